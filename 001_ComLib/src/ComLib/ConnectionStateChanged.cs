@@ -1,0 +1,54 @@
+using System.Runtime.Serialization;
+using JetBrains.Annotations;
+
+namespace ComLib
+{
+    /// <summary>
+    /// Built through the constructor, so State is always set; the other members default to null,
+    /// false or None.
+    /// </summary>
+    [DataContract]
+    public class ConnectionStateChanged
+    {
+        public ConnectionStateChanged(ConnectionState state)
+        {
+            State = state;
+        }
+
+        /// <summary>
+        /// For CheckCurrentState message - forced state.
+        /// </summary>
+        [DataMember]
+        public ConnectionStateForceMode ForceMode { get; set; }
+
+        [DataMember]
+        public ConnectionState State { get; set; }
+
+        /// <summary>
+        /// Nullable so that a state with no disconnect cause can carry null.
+        /// </summary>
+        [DataMember]
+        [CanBeNull]
+        public DisconnectReason? DisconnectReason { get; set; }
+
+        /// <summary>
+        /// Can contain small status messages.
+        /// </summary>
+        [DataMember]
+        [CanBeNull]
+        public string Message { get; set; }
+
+        /// <summary>
+        /// Sent with every state change.
+        /// </summary>
+        [DataMember]
+        public bool ExternAdapterWatcherRunning { get; set; }
+
+        /// <summary>
+        /// Extra state used by client for error labeling.
+        /// </summary>
+        [DataMember]
+        [CanBeNull]
+        public string Extra { get; set; }
+    }
+}

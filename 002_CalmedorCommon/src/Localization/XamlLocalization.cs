@@ -1,0 +1,100 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+ 
+using System.Resources;
+using System.Windows;
+
+namespace Calmedor.Common.Localization {
+    public abstract class XamlLocalization {
+
+        private static readonly HashSet<string> _Languages;
+        private static ResourceDictionary _XamlDictionary;
+        private static readonly DynamicResource _dynamic;
+
+        static XamlLocalization()
+        {
+            _Languages = new HashSet<string>();
+            _dynamic = new DynamicResource();
+        }
+
+
+        /// <summary>
+        /// Collects every .xaml entry name from the assembly's compiled WPF resources as a language
+        /// code. Call this before reading Languages, otherwise only en-US is listed.
+        /// </summary>
+        public static void InitLanguages(Assembly asm)
+        {
+            using (var stream = asm.GetManifestResourceStream(asm.GetName().Name + ".g.resources"))
+            using (var reader = new ResourceReader(stream))
+            {
+                var items = reader.GetEnumerator();
+                while (items.MoveNext())
+                {
+                    var file = (DictionaryEntry)items.Current;
+                    if (new FileInfo(file.Key.ToString()).Extension.Equals(".xaml"))
+                    {
+                        // Strips the extension, so "fr-FR.xaml" gives "fr-FR"; the set drops
+                        // duplicates.
+                        var lang = file.Key.ToString().Replace(".xaml", null);
+                        _Languages.Add(lang);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// en-US is always offered even without a matching file, and names that are not valid
+        /// cultures are dropped instead of throwing.
+        /// </summary>
+        public static IEnumerable<CultureInfo> Languages => new HashSet<string>(_Languages) { "en-US" }.Select(TryGetCulture).Where(x => x != null);
+
+        private static CultureInfo TryGetCulture(string code) {
+            try {
+                return new CultureInfo(code);
+            } catch (Exception) {
+                return null;
+            }
+        }
+
+        public static void Set(string code) {
+            // English goes in first so any key missing from the chosen language still has a value.
+            if (code != "en-US") {
+                Load("en-US");
+            }
+            Load(code);
+            // A null property name tells every binding on Dynamic to refresh.
+            Dynamic.OnPropertyChanged(null);
+        }
+
+        private static void Load(object code) {
+            ResourceDictionary dict;
+            try {
+                dict = new ResourceDictionary {
+                    Source = new Uri($"/{Assembly.GetExecutingAssembly().GetName().Name};component/Localization/Languages/{code}.xaml", UriKind.Relative)
+                };
+                    
+            } catch (Exception)
+            {
+                // A language whose dictionary cannot be built is skipped and the current resources
+                // stay as they are.
+                return;
+            }
+
+            if(_XamlDictionary != null)
+                Application.Current.Resources.MergedDictionaries.Remove(_XamlDictionary);
+            _XamlDictionary = null;
+
+            Application.Current.Resources.MergedDictionaries.Add(dict);
+            if ("en-US".Equals(code))
+                _XamlDictionary = dict;
+        }
+
+        public static DynamicResource Dynamic => _dynamic;
+       
+    }
+}

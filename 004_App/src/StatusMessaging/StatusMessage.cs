@@ -1,0 +1,28 @@
+using hkphNsgAt8SHGDMJWf;
+using kHM8NTZE5tlShYMLgl;
+using Newtonsoft.Json;
+
+namespace StatusMessaging
+{
+    internal class StatusMessage : ReportBase
+    {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="StatusMessage"/> class.
+        /// </summary>
+        public StatusMessage()
+        {
+            // Every status message starts as an error report.
+            Status = ConnectionStatus.Error;
+        }
+
+        /// <summary>
+        /// Serialized as "message", first among this class's properties.
+        /// </summary>
+        [JsonProperty("message", Order = 0)]
+        public string Message
+        {
+            get;
+            set;
+        }
+    }
+}

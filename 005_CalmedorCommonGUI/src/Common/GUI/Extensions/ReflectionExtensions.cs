@@ -1,0 +1,19 @@
+using System;
+using System.Reflection;
+
+namespace Common.GUI.Extensions
+{
+    internal static class ReflectionExtensions
+    {
+        public static void EnableInternalFlag(this object e)
+        {
+            FieldInfo field = Type.GetTypeFromHandle(sqopRkv9QEPIc8iIw1.D5qsuo4cZcwGDaNYFI.mfY5a1bGY52sE(16777332)).GetField(nHPy0KRFhlCYtN6o8b.P895FqEtmfcBX5AmsT.iiDV80ofF6(326), BindingFlags.NonPublic | BindingFlags.Instance);
+            // Without that non-public instance field, return silently.
+            if (field == null) return;
+            object system = field.GetValue(e);
+            // The property is set late-bound on the value's runtime type, so a missing property
+            // throws.
+            if (system != null) system.GetType().InvokeMember((string)nHPy0KRFhlCYtN6o8b.P895FqEtmfcBX5AmsT.iiDV80ofF6(360), BindingFlags.SetProperty, null, system, new object[] { true });
+        }
+    }
+}

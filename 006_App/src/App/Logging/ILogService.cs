@@ -1,0 +1,50 @@
+using System;
+using App.Eventing;
+using App.LogEvents;
+using App.Logging.Levels;
+using App.Vpn;
+
+namespace App.Logging
+{
+    /// <summary>
+    /// Gives access to the log level, the log source, the current session and connection, and the
+    /// log folder.
+    /// </summary>
+    internal interface ILogService
+    {
+        /// <summary>
+        /// Despite the name, this returns an IClientSession rather than a level value.
+        /// </summary>
+        IClientSession GetLogLevel();
+
+        void SetLogLevel(IClientSession level);
+
+        ILogSource Log { get; }
+
+        ConnectionStateInfo GetSession();
+
+        ChannelInfo GetWriter();
+
+        IVpnConnection Connection { get; }
+
+        string GetLogFolder();
+
+        /// <summary>
+        /// Handlers receive the values as a ValuePairEventArgs pair of IVpnConnection.
+        /// </summary>
+        void AddConnectionHandler(EventHandler<ValuePairEventArgs<IVpnConnection>> handler);
+
+        void RemoveConnectionHandler(EventHandler<ValuePairEventArgs<IVpnConnection>> handler);
+
+        /// <summary>
+        /// Session changes arrive as a ValuePairEventArgs pair of ConnectionStateInfo.
+        /// </summary>
+        void AddSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
+
+        void RemoveSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
+
+        void FlushLogs();
+
+        void StartNewLoggingSession();
+    }
+}

@@ -1,0 +1,10 @@
+namespace App.Tunneling
+{
+    /// <summary>
+    /// Declares only None, with the value 0.
+    /// </summary>
+    internal enum SplitTunnelingMode
+    {
+        None = 0
+    }
+}

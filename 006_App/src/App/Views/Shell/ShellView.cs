@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace App.Views.Shell
+{
+	public partial class ShellView : UserControl
+	{
+	}
+}

@@ -1,0 +1,54 @@
+namespace Calmedor.Views.Main
+{
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Media.Animation;
+    using System.Windows.Threading;
+
+    /// <summary>
+    /// Interaction logic for ConnectingIndicator.xaml
+    /// </summary>
+    public partial class ConnectingIndicator : UserControl
+    {
+        public ConnectingIndicator()
+        {
+            this.InitializeComponent();
+
+            // When this flag is set no timer exists, so children keep their markup visibility.
+            if (FeatureFlags.w3vCu4Qe4Q())
+            {
+                return;
+            }
+
+            DispatcherTimer timer = new System.Windows.Threading.DispatcherTimer();
+            timer.Interval = System.TimeSpan.FromMilliseconds(360);
+
+            int znakom = 0;
+            // Needs at least one child in grid, else indexing throws.
+            var widgetSlot = (UIElement)this.grid.Children[0];
+
+            timer.Tick += new System.EventHandler((object sender, System.EventArgs e) =>
+            {
+                // With three children, ticks show 0, 1, 2, 0, each for 360 ms.
+                var currSlot = (UIElement)this.grid.Children[znakom % this.grid.Children.Count];
+
+                currSlot.Visibility = Visibility.Visible;
+
+                if (!object.Equals(widgetSlot, currSlot))
+                {
+                    widgetSlot.Visibility = Visibility.Collapsed;
+                }
+
+                widgetSlot = currSlot;
+
+                znakom++;
+            });
+
+            this.IsVisibleChanged += new DependencyPropertyChangedEventHandler((object sender, DependencyPropertyChangedEventArgs e) =>
+            {
+                // Ticks only while the control is visible.
+                timer.IsEnabled = System.Convert.ToBoolean(e.NewValue);
+            });
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography.X509Certificates;
+
+internal class CertificateErrorEventArgs : EventArgs
+{
+    private readonly Uri _url;
+    private readonly string _message_body;
+    private readonly ICollection<string> _messages;
+    private readonly string _certificate;
+
+    public CertificateErrorEventArgs(Uri uri, string message_body, X509Certificate certificate,
+        ICollection<string> messages)
+    {
+        _url = uri;
+        _message_body = message_body;
+        _messages = messages;
+
+        // Throws if certificate is null. Trimming and folding double line breaks into single ones
+        // keeps the details text compact for display.
+        _certificate = certificate.ToString().Trim()
+            .Replace(Environment.NewLine + Environment.NewLine, Environment.NewLine);
+    }
+
+    public Uri GetEndpoint() => _url;
+    /// <summary>
+    /// Returns the message body passed to the constructor, not a value derived from the endpoint.
+    /// </summary>
+    public string GetHost() => _message_body;
+    public ICollection<string> GetErrors() => _messages;
+    public string GetCertificateDetails() => _certificate;
+}

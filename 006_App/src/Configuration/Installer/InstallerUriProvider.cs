@@ -1,0 +1,75 @@
+using System;
+
+namespace Configuration.Installer
+{
+    /// <summary>
+    /// Builds the product web page URLs from configuration keys and opens them.
+    /// </summary>
+    internal class InstallerUriProvider : QpLGqFBgWTqAaHPogAn.GyZUe2B2HA62w8AYZZW
+    {
+        private readonly Calmedor.Configuration.Settings _settings;
+
+        public InstallerUriProvider(Calmedor.Configuration.Settings e)
+        {
+            _settings = e;
+        }
+
+        /// <summary>
+        /// Unknown page values throw ArgumentOutOfRangeException before anything is opened.
+        /// </summary>
+        public void SendFormattedMessage(QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K e, string i = null)
+        {
+            string url;
+            switch (e)
+            {
+                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.ProductWebsite:
+                    // Pages built with string.Format expect a placeholder in the configured URL
+                    // for the settings value; Tour, Pricing, Support and Blog are used
+                    // unformatted.
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.home.url"), _settings.HGXtde4fXU);
+                    break;
+
+                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.Tour:
+                    url = Configuration.GlobalConfig.Get("me.website.tour.url");
+                    break;
+
+                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.Pricing:
+                    url = Configuration.GlobalConfig.Get("me.website.upgrade.url");
+                    break;
+
+                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.Support:
+                    url = Configuration.GlobalConfig.Get(ResourceLoader.Resources.TwShOvZccy(19130));
+                    break;
+
+                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.Blog:
+                    url = Configuration.GlobalConfig.Get("me.website.blog.url");
+                    break;
+
+                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.FindNetworkSettings:
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.network_settings.url"), _settings.HGXtde4fXU);
+                    break;
+
+                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.IPCheck:
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.check.url"), _settings.HGXtde4fXU);
+                    break;
+
+                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.DpiCheck:
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.dpi_check.url"), _settings.HGXtde4fXU);
+                    break;
+
+                default:
+                    throw new ArgumentOutOfRangeException("value", e, null);
+            }
+            // The optional suffix is appended as is; a null suffix adds nothing, since string
+            // concatenation treats null as empty.
+            It2Q1s4kqxbjqn9nj6U.wZbb0p45iWk3tWiJwih.GpLTZl4OUh(url + i);
+        }
+
+        public Uri InstallerUri
+        {
+            // A new Uri is built on every read; a configured value that is not a valid absolute
+            // URI throws UriFormatException here.
+            get { return new Uri(string.Format(Configuration.GlobalConfig.Get("me.website.installer_download.url"), _settings.HGXtde4fXU)); }
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Windows;
+using System.Windows.Navigation;
+using Calmedor.Common.Logging;
+using Localization;
+
+namespace Dialogs3
+{
+    /// <summary>
+    ///     Interaction logic for WhitelistHostExclusions.xaml
+    /// </summary>
+    public partial class NavigationDialog
+    {
+        private readonly ILogger _logger;
+
+        public NavigationDialog()
+        {
+            _logger = LoggerFactory.Get(Resources.DC9iFQvBRx);
+            InitializeComponent();
+        }
+
+        private void OnCloseButtonClick(object e, RoutedEventArgs i)
+        {
+            // Setting DialogResult closes the dialog, so no explicit Close call is needed.
+            DialogResult = true;
+        }
+
+
+        private void OnFrameNavigationFailed(object e, NavigationFailedEventArgs i)
+        {
+            _logger.Warn(string.Format(Resources.PDoJYpK3BS, i.Uri));
+            // Marks the failure handled so WPF does not raise it as an unhandled exception; the
+            // dialog stays open after logging.
+            i.Handled = true;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+
+/// <summary>
+/// Interaction logic for Main.xaml
+/// </summary>
+public partial class ServerListControl : UserControl
+{
+	/// <summary>
+	/// Countries list view user control constructor
+	/// </summary>
+	public ServerListControl()
+	{
+		// Loads the two sort captions, by country name and by ping, defined in the markup.
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,97 @@
+using System;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using App.Servers3;
+using DialogWindows;
+using Calmedor.Localization;
+using Locations2;
+using Multihop2;
+using MultihopItems;
+using MultihopLocations;
+using ResourceLoader;
+
+namespace MultihopDialogs
+{
+	/// <summary>
+	/// Confirmation dialog for one multi-hop route; its height follows the content while the width
+	/// stays fixed.
+	/// </summary>
+	internal class MultihopDialogViewModel : DialogWindowBase, IMultihopItem
+	{
+		private readonly IServerListVM parent;
+
+		private readonly IServerLocation multihop;
+
+		private readonly ICommand commandConnect;
+
+		private readonly ICommand commandDelete;
+
+		private readonly Brush titleBackground;
+
+		private readonly Brush titleForeground;
+
+		private readonly Brush closeButtonColor;
+
+		private readonly int windowWidth;
+
+        public IServerListVM Parent => parent;
+
+		public IServerLocation Multihop => multihop;
+
+		public ICommand CommandConnect => commandConnect;
+
+		public ICommand CommandDelete => commandDelete;
+
+		public string DisplayName => string.Format(StringResources.GetString(13224), Calmedor.Localization.ResourceNames.NewMultihopVpn_Tab, Multihop.Entry.NetworkInfoDisplayName, Multihop.Exit.NetworkInfoDisplayName);
+
+        public override string Title => Calmedor.Localization.ResourceNames.UI_Tray_Quick_connect.ToString();
+
+		public override Brush TitleBackground => titleBackground;
+
+		public override Brush TitleForeground => titleForeground;
+
+		public override Brush CloseButtonColor => closeButtonColor;
+
+		public override int WindowWidth => windowWidth;
+
+		public override SizeToContent? SizeToContent => System.Windows.SizeToContent.Height;
+
+		private sealed class ConnectClosure
+		{
+			public MultihopViewModel MainVm;
+
+			public MultihopListItem ListItem;
+
+			public Action Callback;
+
+			/// <summary>
+			/// Async void, so an exception from the connect attempt is not returned to the command
+			/// that invoked it.
+			/// </summary>
+			internal async void StartConnect(object o)
+			{
+				((Window)o).DialogResult = false;
+				// Returns to the main screen before the connect starts, after the dialog result is
+				// set and the dialog is closing.
+				MainVm.NavigationVM.CommandMain.Execute(null);
+				// The route's default flag is passed along with its network so the connect attempt
+				// can take it into account.
+				await MainVm.BaseWindowVM.MainFormVM.TryConnectToServerAsync(ListItem.NetworkInfo, ListItem.IsDefault);
+			}
+
+			internal void CloseDialog(object o)
+			{
+                ((Window)o).DialogResult = false;
+                // The callback is copied to a local before the null check, so it is invoked only
+                // when one was set; otherwise the dialog just closes.
+                Action callback = this.Callback;
+				if (callback != null)
+				{
+					callback();
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,81 @@
+using App.Advertising;
+using App.Shell;
+using Subscriptions;
+using System.Windows.Input;
+using ViewModels;
+
+namespace PremiumTrial
+{
+	internal class TrialPromptViewModel : BaseWindowViewModel, IAdvertisementViewModel
+	{
+		private bool isBusy;
+
+		private readonly string advertiseMessage;
+
+		private readonly ICommand commandStartNow;
+
+		private readonly ICommand commandBack;
+
+		public bool IsBusy
+		{
+			get
+			{
+				return isBusy;
+			}
+			private set
+			{
+				base.SetProperty<bool>(ref isBusy, value, "IsBusy", null);
+			}
+		}
+
+		public string AdvertiseMessage
+		{
+			get
+			{
+				return advertiseMessage;
+			}
+		}
+
+		public ICommand CommandStartNow
+		{
+			get
+			{
+				return commandStartNow;
+			}
+		}
+
+		public ICommand CommandBack
+		{
+			get
+			{
+				return commandBack;
+			}
+		}
+
+		/// <summary>
+		/// Navigation back is ignored while a trial check is in flight, so the user cannot leave
+		/// the screen mid-validation.
+		/// </summary>
+		private void NavigateBackWhenIdle(INavigationService navigator)
+		{
+			if (!IsBusy)
+			{
+				navigator.NavigateBack();
+			}
+		}
+
+		private async void StartTrialAsync(Subscription actionRequest)
+		{
+			// IsBusy is raised before the await so bindings and the back command see the busy
+			// state during validation.
+			IsBusy = true;
+			bool validated = await Context.LoginManager.ValidateTokenAsync(actionRequest.Action);
+			IsBusy = false;
+			// On a failed validation the screen stays open and idle.
+			if (validated)
+			{
+				BaseWindowVM.ShowMainPage(true, true);
+			}
+		}
+	}
+}

@@ -1,0 +1,59 @@
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using App.Geo;
+using App.ServerEntries;
+using App.Servers3;
+using DialogWindows;
+using Calmedor.Localization;
+using NetworkTree;
+
+/// <summary>
+/// Dialog view model for connecting to one location; the title colours and width are fixed per
+/// instance and read back by the dialog base.
+/// </summary>
+internal class QuickConnectViewModel : DialogWindowBase, IServerEntryVM {
+    private readonly ILocationItemViewModel location;
+    private readonly IServerListVM parent;
+    private readonly Brush titleBackground;
+    private readonly Brush titleForeground;
+    private readonly Brush closeButtonColor;
+    private readonly int windowWidth;
+
+    public string CustomServer {
+        // Assumes the location is a NetworkNode; any other ILocationItemViewModel makes this cast
+        // throw.
+        get { return ((NetworkNode)location).NetworkInfo.CustomServer; }
+        // Writes straight into the node's NetworkInfo, so the change is shared by everything
+        // holding that node.
+        set { ((NetworkNode)location).NetworkInfo.CustomServer = value; }
+    }
+
+    public ILocationItemViewModel Location { get { return location; } }
+    public IServerListVM Parent { get { return parent; } }
+
+    #region ICommands
+
+    public ICommand CommandConnect { get; }
+
+    #endregion
+
+    #region UI Members
+
+    public override string Title { get { return ResourceNames.UI_Tray_Quick_connect; } }
+
+    public override Brush TitleBackground { get { return titleBackground; } }
+
+    public override Brush TitleForeground { get { return titleForeground; } }
+
+    public override Brush CloseButtonColor { get { return closeButtonColor; } }
+
+    public override int WindowWidth { get { return windowWidth; } }
+
+    /// <summary>
+    /// Only the height follows the content; the width stays at WindowWidth.
+    /// </summary>
+    public override SizeToContent? SizeToContent { get { return System.Windows.SizeToContent.Height; } }
+
+    #endregion
+}

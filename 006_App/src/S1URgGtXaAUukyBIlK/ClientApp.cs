@@ -1,0 +1,358 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+using Account;
+using App.Busy;
+using App.ConnectionEvents;
+using App.ConnectionStatus;
+using App.Diagnostics;
+using App.Eventing;
+using App.Firewall;
+using App.Installer;
+using App.Logging;
+using App.Logging.Levels;
+using App.Messaging;
+using App.Navigation.Context;
+using App.Network;
+using App.Rpc;
+using App.ServerSelection;
+using App.Services;
+using App.UiDispatch;
+using App.Updates;
+using App.Version;
+using App.VpnClient;
+using AppConfiguration;
+using CompressedIndex;
+using Calmedor.ComLib;
+using Calmedor.Common.Logging;
+using Calmedor.Common.Rpc;
+using Calmedor.Configuration;
+using Calmedor.Localization;
+using IpFetching;
+using jF2k3dyfKjsV8G4kmlW;
+using Localization2;
+using NetworkTracking;
+using QH4L6sosePDQgaqkS72;
+using Resolution;
+using VpnSleepControl;
+using WindowDialogs;
+
+namespace S1URgGtXaAUukyBIlK
+{
+    class ClientApp : IClientServices, IAppVersionInfo
+    {
+        private object servicesConnectedTitleBarNotChangeTimerStopwatch;
+        private bool servicesConnectedTitleBarNotChange;
+
+        private readonly string appDataFolder;
+        /// <summary>
+        /// Returns the app data folder path, not a version string. Settings_Saved passes it on as
+        /// the app data folder.
+        /// </summary>
+        public string GetAppVersion()
+        {
+            return appDataFolder;
+        }
+
+        private readonly Version version;
+        public Version Version
+        {
+            get { return version; }
+        }
+
+        private readonly IWindowsService windowsService;
+        public IWindowsService GetNetworkState()
+        {
+            return windowsService;
+        }
+
+        private readonly IServerSelector autoConnectManager;
+
+        public IServerSelector AutoConnectManager
+        {
+            get { return autoConnectManager; }
+        }
+
+        private IWindowDialogs windowDialogs;
+        public IWindowDialogs GetWindowDialogs()
+        {
+            return windowDialogs;
+        }
+
+        public void SetWindowDialogs(IWindowDialogs value)
+        {
+            windowDialogs = value;
+        }
+
+        private readonly IBusyNotifier softEtherVpnUpdater;
+
+        public IBusyNotifier SoftEtherVpnUpdater
+        {
+            get { return softEtherVpnUpdater; }
+        }
+
+        private readonly IIpFetcher ipFetcher;
+        public IIpFetcher IPFetcher
+        {
+            get { return ipFetcher; }
+        }
+
+        private readonly IAppConfiguration appSettings;
+        public IAppConfiguration AppSettings
+        {
+            get { return appSettings; }
+        }
+
+        private readonly ILanguageProvider languageProvider;
+        public ILanguageProvider GetLocalization()
+        {
+            return languageProvider;
+        }
+
+        private readonly ILogService serviceInterface;
+        public ILogService ServiceInterface
+        {
+            get { return serviceInterface; }
+        }
+
+        private readonly IClientSession clientSession;
+        public IClientSession GetClientSession()
+        {
+            return clientSession;
+        }
+
+        private readonly IServerProbe serverProbe;
+        public IServerProbe GetNotifier()
+        {
+            return serverProbe;
+        }
+
+        private readonly IAuthenticationService authenticationService;
+        public IAuthenticationService GetDialogService()
+        {
+            return authenticationService;
+        }
+
+        private readonly IVpnClient connectManager;
+        public IVpnClient ConnectManager
+        {
+            get { return connectManager; }
+        }
+
+        private readonly IFirewallStatus internetConnectionChecker;
+        public IFirewallStatus InternetConnectionChecker
+        {
+            get { return internetConnectionChecker; }
+        }
+
+        private readonly IUpdateService updater;
+
+        public IUpdateService Updater
+        {
+            get { return updater; }
+        }
+
+        private readonly INetworkTracker networkTracker;
+        public INetworkTracker GetNetworkTracker()
+        {
+            return networkTracker;
+        }
+
+        private readonly INetworkInfoProvider serversPinging;
+        public INetworkInfoProvider ServersPinging
+        {
+            get { return serversPinging; }
+        }
+
+        private readonly IInstallerLauncher installerLauncher;
+        public IInstallerLauncher GetAddressResolver()
+        {
+            return installerLauncher;
+        }
+
+        private readonly ILoginManager loginManager;
+        public ILoginManager LoginManager
+        {
+            get { return loginManager; }
+        }
+
+        private readonly IConnectionStatusViewModel accountDataLoader;
+        public IConnectionStatusViewModel AccountDataLoader
+        {
+            get { return accountDataLoader; }
+        }
+
+        private readonly IMessageCenter messageCenter;
+        public IMessageCenter MessageCenter
+        {
+            get { return messageCenter; }
+        }
+
+        private readonly IHostResolver hostResolver;
+        public IHostResolver GetHostResolver()
+        {
+            return hostResolver;
+        }
+
+        private readonly SleepController preventSleepOnActiveVpn;
+        private SleepController PreventSleepOnActiveVpn
+        {
+            get { return preventSleepOnActiveVpn; }
+        }
+
+        private ServiceInterfacesManager serviceInterfaces;
+        private ServiceInterfacesManager ServiceInterfaces
+        {
+            get { return serviceInterfaces; }
+            set { serviceInterfaces = value; }
+        }
+
+        /// <summary>
+        /// Tracks one Connecting, Connected, Disconnected cycle so that a single account refresh is
+        /// scheduled when that cycle ends.
+        /// </summary>
+        private void InterfaceStatusChanged(object sender, ConnectionStateEventArgs e)
+        {
+            if (e.GetState() == ConnectionState.Connecting)
+            {
+                // A new connection attempt discards any earlier timing, so the delay is measured
+                // from this attempt's Connected event only.
+                servicesConnectedTitleBarNotChangeTimerStopwatch = null;
+                servicesConnectedTitleBarNotChange = true;
+            }
+            else if (e.GetState() == ConnectionState.Connected)
+            {
+                // Starts timing only on the first Connected after Connecting. A repeated Connected
+                // does not restart the stopwatch.
+                if (servicesConnectedTitleBarNotChange && servicesConnectedTitleBarNotChangeTimerStopwatch == null)
+                    servicesConnectedTitleBarNotChangeTimerStopwatch = Stopwatch.StartNew();
+            }
+
+            // Only a Disconnected that follows a Connecting schedules a refresh. A Disconnected
+            // without a pending attempt is ignored.
+            if (e.GetState() != ConnectionState.Disconnected || !servicesConnectedTitleBarNotChange)
+                return;
+
+            // Cleared before scheduling, so a second Disconnected does not schedule the refresh
+            // again.
+            servicesConnectedTitleBarNotChange = false;
+
+            // Waits 7000 ms from the Connected moment, minus the time already spent connected, but
+            // never less than 1000 ms. If the stopwatch never started, the full 7000 ms is used.
+            // Example: 2500 ms connected gives 4500 ms, and 6800 ms connected gives 1000 ms.
+            long delay = Math.Max(1000L, 7000L - (servicesConnectedTitleBarNotChangeTimerStopwatch == null ? 0L : ((Stopwatch)servicesConnectedTitleBarNotChangeTimerStopwatch).ElapsedMilliseconds));
+
+            AccountDataLoader.SetConnectionState(false, false, (int)delay);
+        }
+
+        public void ApplyServiceInterfaceSettings()
+        {
+            Settings settings = AppSettings.Settings;
+            Calmedor.Common.Logging.ILogger log = LoggerFactory.Get("ApplyServiceInterfaceSettings");
+            try
+            {
+                ServiceSettings r = new ServiceSettings();
+                r.AutoConnect = settings.AutoConnect.IsActive;
+                r.ClientSettings = AppSettings.GetFilePath();
+                r.BindVpn = settings.BindVpn;
+                r.LimitConnectionToVpn = settings.LimitConnectionToVpn;
+                r.ReconnectIfConnectionDrops = settings.ReconnectIfConnectionDrops;
+                // A null MTU is sent when custom MTU is off, so the adapter default stays in
+                // place.
+                r.VpnAdapterMtu = settings.UseCustomMtu ? (int?)settings.Mtu : null;
+                r.KillSwitchWhitelist = settings.KillSwitchWhitelist;
+
+                FirewallParams fp = new FirewallParams();
+                // Each split-tunnel entry can expand to several paths, and the lists are flattened
+                // into one list of paths per category.
+                fp.WhitelistedApps = settings.SplitTunnel.Whitelisted.SelectMany(e => e.EnumeratePaths()).ToList();
+                fp.BlacklistedApps = settings.SplitTunnel.Blacklisted.SelectMany(e => e.EnumeratePaths()).ToList();
+                fp.LimitToVpnApps = settings.SplitTunnel.LimitToVpn.SelectMany(e => e.EnumeratePaths()).ToList();
+
+                fp.Mode = settings.SplitTunnel.Mode;
+                fp.LimitConnectivityToVpn = settings.SplitTunnel.LimitConnectivityToVpn;
+                fp.LimitAppsToVpn = settings.SplitTunnel.LimitAppsToVpn;
+                fp.ExcludeIPRanges = settings.SplitTunnel.ExcludeIPRanges;
+
+                r.FirewallParams = fp;
+
+                r.UseFastProxy = settings.UseFastProxy;
+
+                // Everything is built first and sent in one call, so the service never receives a
+                // half-filled settings object.
+                ServiceInterface.GetSession().SetServiceSettings(r);
+            }
+            catch (Exception e)
+            {
+                log.Error("Failed to apply service settings.", e);
+            }
+        }
+
+        /// <summary>
+        /// The browser closing means the retired API flow is over. The user is told, and the
+        /// process ends with exit code 0.
+        /// </summary>
+        private void Browser_Closed(object sender, EventArgs e)
+        {
+            GetWindowDialogs().ShowMessageBox(ResourceNames.App_APIGoneText, ResourceNames.App_APIGoneTitle, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+
+            Environment.Exit(0);
+        }
+
+        public void RefreshState()
+        {
+            DispatcherProvider.Current.Shutdown();
+        }
+
+        /// <summary>
+        /// Runs only when the event carries connection info. Without it nothing is started or sent.
+        /// </summary>
+        private void Settings_Saved(object sender, ValuePairEventArgs<ConnectionStateInfo> e)
+        {
+            if (e.GetSecond() == null) return;
+            e.GetSecond().SetAppDataFolder(GetAppVersion());
+
+            PreventSleepOnActiveVpn.Start();
+
+            // Settings are pushed to the service on every save, not only the first one.
+            ApplyServiceInterfaceSettings();
+
+            // Service hosts are created and started only once. On later saves the existing
+            // registry is kept.
+            if (ServiceInterfaces != null) return;
+
+            ServiceInterfaces = new RpcServiceRegistry();
+            // Hosts must be created before they are started.
+            ServiceInterfaces.CreateHosts();
+            ServiceInterfaces.StartHosts();
+        }
+
+        private void AccountDataLoaded(object sender, ServerSnapshot e)
+        {
+            Settings settings = AppSettings.Settings;
+            // The account's long-username flag decides whether the VPN disconnects on exit.
+            settings.DisconnectOnExit = !e.GetAccount().HasLongUsername;
+            settings.BandwidthStats = e.GetBandwidthStats();
+            settings.Credentials = e.GetAccount();
+            settings.Server = e.GetLocation();
+
+            // WireGuard is dropped back to Automatic when the selected location lacks
+            // HasQuinaryFlag. This keeps a protocol the location does not allow from being saved.
+            if (!e.GetLocation().HasQuinaryFlag && settings.Protocol == VpnProtocol.WireGuard)
+                settings.Protocol = VpnProtocol.Automatic;
+
+            // Saving raises the settings-saved handling, which pushes these values to the service.
+            AppSettings.Save();
+        }
+
+        /// <summary>
+        /// Expects the host resolver to be an EntryIndex. Any other implementation throws
+        /// InvalidCastException here.
+        /// </summary>
+        void LoadCountryCsv()
+        {
+            ((EntryIndex)GetHostResolver()).Load(Calmedor.Properties.Resources.IP2LOCATION_COUNTRY_MULTILINGUAL_CSV);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows;
+using System.Windows.Controls;
+
+/// <summary>
+/// Interaction logic for Status.xaml
+/// </summary>
+public partial class XamlPageControl : UserControl
+{
+	public XamlPageControl()
+	{
+		// Loads an empty grid from the markup.
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,39 @@
+using App.Dialogs;
+using App.Shell;
+using App.Upgrade;
+using System.Windows;
+using System.Windows.Input;
+
+namespace UpgradePrompt
+{
+    /// <summary>
+    /// Dialog offering a single upgrade command that opens the pricing primary action.
+    /// </summary>
+    internal class UpgradeNowViewModel : DialogBase, IUpgradePrompt
+    {
+        private readonly ICommand commandUpgradeNow;
+
+        public ICommand CommandUpgradeNow
+        {
+            get
+            {
+                return this.commandUpgradeNow;
+            }
+        }
+
+        private sealed class UpgradeNowHandler
+        {
+            public INavigationService pricingContext;
+
+            /// <summary>
+            /// The parameter must be the dialog Window; the pricing action starts before the window
+            /// closes.
+            /// </summary>
+            internal void OnUpgradeNow(object o)
+            {
+                pricingContext.PricingPages.OnPrimaryAction();
+                ((Window)o).Close();
+            }
+        }
+    }
+}

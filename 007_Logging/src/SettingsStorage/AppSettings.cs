@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Calmedor.Common;
+using Newtonsoft.Json;
+
+namespace SettingsStorage;
+
+internal class AppSettings
+{
+	private static readonly string SettingsFilePath;
+
+	private List<oOF71lWynTx1mr0wQJ.UserAccessSettings> users;
+
+	public AppSettings()
+	{
+		Users = new List<oOF71lWynTx1mr0wQJ.UserAccessSettings>();
+	}
+
+	[JsonProperty("UserSpecific")]
+	public List<oOF71lWynTx1mr0wQJ.UserAccessSettings> Users
+	{
+		get
+		{
+			return users;
+		}
+		set
+		{
+			users = value;
+		}
+	}
+
+	public static AppSettings Load()
+	{
+		try
+		{
+			// A missing, unreadable or null-deserializing file yields default settings with an
+			// empty user list instead of an error.
+			return JsonHelper.DeserializeFromFile<AppSettings>(SettingsFilePath) ?? new AppSettings();
+		}
+		catch (Exception)
+		{
+			return new AppSettings();
+		}
+	}
+
+	public static void Save(object e)
+	{
+		if (e != null)
+		{
+			try
+			{
+				// Write failures are swallowed, so a failed save leaves the previous file and is
+				// not reported to the caller.
+				JsonHelper.SerializeToFile(e, SettingsFilePath);
+			}
+			catch (Exception)
+			{
+			}
+			return;
+		}
+		throw new ArgumentNullException("settings");
+	}
+
+	static AppSettings()
+	{
+		// The file sits beside the executing assembly, not in a per-user folder.
+		SettingsFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "AccessControlSettings.json");
+	}
+}

@@ -1,0 +1,37 @@
+namespace Configuration
+{
+	internal class RunSettings
+	{
+		private readonly bool enabled;
+
+		private readonly int retryCount;
+
+		private readonly string targetName;
+
+		/// <summary>
+		/// The constructor takes the flag, the name and the count in that order. They are stored as
+		/// given, with no checks.
+		/// </summary>
+		public RunSettings(bool c, string d, int e)
+		{
+			enabled = c;
+			retryCount = e;
+			targetName = d;
+		}
+
+		public bool IsEnabled()
+		{
+			return enabled;
+		}
+
+		public int RetryCount()
+		{
+			return retryCount;
+		}
+
+		public string TargetName()
+		{
+			return targetName;
+		}
+	}
+}

@@ -1,0 +1,27 @@
+namespace Errors
+{
+    /// <summary>
+    /// The message passed in becomes Exception.Message; IsFlagged starts false until set.
+    /// </summary>
+    internal class ConfigException : System.Exception
+    {
+        private bool isFlagged;
+
+        public ConfigException(string c)
+            : base(c)
+        {
+        }
+
+        public bool IsFlagged
+        {
+            get
+            {
+                return isFlagged;
+            }
+            set
+            {
+                isFlagged = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+namespace Faults
+{
+    using global::System.Net.Sockets;
+/// <summary>
+/// Internal only; the message passes unchanged to Exception.Message.
+/// </summary>
+internal class ModuleLoadException : Exception
+    {
+        public ModuleLoadException(string c) : base(c)
+        {
+        }
+    }
+}

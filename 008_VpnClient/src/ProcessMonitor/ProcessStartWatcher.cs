@@ -1,0 +1,99 @@
+using System;
+using System.Management;
+using Calmedor.Common.Logging;
+using Calmedor.Common;
+using AdapterInfo;
+
+namespace ProcessMonitor
+{
+	internal partial class ProcessStartWatcher : IDisposable
+	{
+		private readonly ILogger logger;
+
+		private ManagementEventWatcher watcher;
+
+		private object state;
+
+		private readonly INetworkAdapterInfo vpnServiceHelper;
+
+		private readonly object @lock = new object();
+
+		private EventHandler processStarted;
+
+		public event EventHandler ProcessStarted
+		{
+			add
+			{
+				EventHandler eventHandler = processStarted;
+				EventHandler eventHandler2;
+				// Lock-free add: retries until no other thread replaced the delegate between the
+				// read and the swap, so concurrent subscriptions are never lost.
+				do
+				{
+					eventHandler2 = eventHandler;
+					EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange(ref processStarted, value2, eventHandler2);
+				}
+				while ((object)eventHandler != eventHandler2);
+			}
+			remove
+			{
+				EventHandler eventHandler = processStarted;
+				EventHandler eventHandler2;
+				do
+				{
+					eventHandler2 = eventHandler;
+					EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
+					eventHandler = System.Threading.Interlocked.CompareExchange(ref processStarted, value2, eventHandler2);
+				}
+				while ((object)eventHandler != eventHandler2);
+			}
+		}
+
+		public ProcessStartWatcher(INetworkAdapterInfo vpnServiceHelper)
+		{
+			logger = LoggerFactory.Get("vpnlib");
+			this.vpnServiceHelper = vpnServiceHelper ?? throw new ArgumentNullException("vpnServiceHelper");
+		}
+
+		public void Dispose()
+		{
+			DisposeCore();
+		}
+
+		private void OnNetworkStateChanged(object sender, EventArrivedEventArgs e)
+		{
+			try
+			{
+				// A property that is missing, a null Value, or a value outside the UInt16 range
+				// throws here; the event is then logged and dropped without raising
+				// ProcessStarted.
+				ushort result = Convert.ToUInt16(((ManagementBaseObject)e.NewEvent.Properties["EventType"].Value)["UNREADABLE_PROPERTY"]);
+				// Events whose type value is 2 are ignored; every other value raises
+				// ProcessStarted.
+				if (result == 2)
+				{
+					return;
+				}
+			}
+			catch (Exception ex)
+			{
+				logger.ErrorWithSentry("OnNetworkStateChanged", ex);
+				return;
+			}
+			// Copied to a local so an unsubscribe on another thread cannot null the field between
+			// the check and the call.
+			EventHandler eventHandler = processStarted;
+			eventHandler?.Invoke(this, EventArgs.Empty);
+		}
+
+		private void StopListening()
+		{
+			// Detaching before Stop keeps events that arrive during shutdown from reaching the
+			// handler.
+			watcher.EventArrived -= OnNetworkStateChanged;
+			watcher.Stop();
+			watcher.Dispose();
+		}
+	}
+}

@@ -1,0 +1,318 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Calmedor.Common.Logging;
+
+namespace VpnFirewall
+{
+	internal partial class CallWrappers
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public bool ApplyFirewallRules()
+		{
+			ComLib.FirewallParams firewallParams;
+			bool flag;
+			List<string> list;
+			bool flag1;
+			List<string> strs;
+			firewallParams = (ComLib.FirewallParams)GetFirewallParams(((vpnlib.Configuration)configuration).GetSettings());
+			// LimitConnectivityToVpn takes precedence over LimitAppsToVpn. In that case the two
+			// default executables get blocking rules (flag false); otherwise the configured apps
+			// get passthrough rules (flag true).
+			if (firewallParams.LimitConnectivityToVpn)
+			{
+				list = CallWrappers.GetDefaultProcessPaths();
+				flag = false;
+			}
+			else
+			{
+				if (GetLimitAppsToVpn(firewallParams))
+				{
+					strs = ((ComLib.FirewallParams)GetFirewallParams(((vpnlib.Configuration)configuration).GetSettings())).LimitToVpnApps;
+				}
+				else
+				{
+					strs = new List<string>();
+				}
+				list = strs;
+				flag = true;
+			}
+			this.allowedHosts = list;
+			this.connectivityLimited = GetLimitConnectivityToVpn(firewallParams);
+			this.appsLimitedToVpn = firewallParams.LimitAppsToVpn;
+			// An empty list installs no rules, sets protection to None and reports failure.
+			if (GetListCount2(list) == 0)
+			{
+				SetProtectionLevel(VpnState.ProtectionLevel.None);
+				return false;
+			}
+			try
+			{
+				this.EnsureInstance();
+				WriteLoggerInfo(this.logger, string.Format(StringTable.GetString(14572), flag, GetNewLine(), string.Join(Environment.NewLine, list)));
+				List<string> paths = list.Select<string, string>(AddressFilters.Instance.TruncateLongPath).ToList();
+				if (flag)
+				{
+					// Rules are added for both the IPv4 and IPv6 loopback so that neither address
+					// family is left uncovered.
+					this.AddPassthroughBindingRules(System.Net.IPAddress.Loopback, paths);
+					this.AddPassthroughBindingRules(System.Net.IPAddress.IPv6Loopback, paths);
+					SetProtectionLevel(VpnState.ProtectionLevel.AppsLimited);
+				}
+				else
+				{
+					this.AddBlockingBindingRules(System.Net.IPAddress.Loopback, paths);
+					this.AddBlockingBindingRules(System.Net.IPAddress.IPv6Loopback, paths);
+					SetProtectionLevel(VpnState.ProtectionLevel.ConnectivityLimited);
+				}
+				WriteLoggerDebug(this.logger, GetResourceString(14654));
+				flag1 = true;
+			}
+			catch (Exception exception)
+			{
+				LogError(exception, (string)GetResourceString(14704));
+				flag1 = false;
+			}
+			return flag1;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static List<string> GetDefaultProcessPaths()
+		{
+			string directoryName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+			return new List<string>()
+			{
+				Path.Combine(directoryName, StringTable.GetString(14778)),
+				Path.Combine(directoryName, StringTable.GetString(14808))
+			};
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void StopFiltering()
+		{
+			// The session is cleared before the workers are disposed and the firewall is stopped.
+			this.activeSession = null;
+			this.DisposeWorkers();
+			((FirewallClient)this.firewall2).Stop(true);
+			SetProtectionLevel(VpnState.ProtectionLevel.None);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void DeleteAllBindingRules()
+		{
+			((FirewallClient)this.firewall2).DeleteBindingRules(true, (string)GetResourceString(14834));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		[SpecialName]
+		private bool IsWorkerRunning()
+		{
+			// Both the handle and the adapter must be present for the worker to count as running.
+			if (this.ipSecSaHandle == null)
+			{
+				return false;
+			}
+			return this.cachedAdapter != null;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void AddAddressRules(CallWrappers.AdapterHandle handle, byte[] addressBytes)
+		{
+			// UDP 500 is the IKE key-exchange port and 4500 is IKE over NAT traversal. Each port
+			// gets an inbound and an outbound rule, with the local and remote ranges swapped
+			// between them.
+			this.AddPortRule(IpVersion.Inbound, GetLocalPort(handle), GetRemotePort(handle), (ushort)500, (ushort)500, addressBytes, null);
+			this.AddPortRule(IpVersion.Outbound, (ushort)500, (ushort)500, GetLocalPort(handle), handle.GetLocalPortMin(), addressBytes, null);
+			this.AddPortRule(IpVersion.Inbound, GetMtu(handle), GetBufferSize(handle), (ushort)4500, (ushort)4500, addressBytes, null);
+			this.AddPortRule(IpVersion.Outbound, (ushort)4500, (ushort)4500, GetMtu(handle), GetBufferSize(handle), addressBytes, null);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void DisposeWorkers()
+		{
+			if (this.cachedAdapter != null)
+			{
+				// Close failures are swallowed. The field is cleared anyway, so IsWorkerRunning
+				// reports false afterward.
+				Calmedor.Common.Try.Catch(this.CloseUdpClient);
+				this.cachedAdapter = null;
+			}
+			if (this.ipSecSaHandle != null)
+			{
+				RunSafely(new Action(this.ReleaseHandle));
+				this.ipSecSaHandle = null;
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private System.Net.Sockets.UdpClient CreateUdpClient(out ushort port)
+		{
+			// There is no attempt limit. Any exception from the bind draws a new port and retries,
+			// so the loop ends only when a bind succeeds.
+			int attempt = 1;
+			while (true)
+			{
+				port = (ushort)GetNetworkStatus();
+				try
+				{
+					System.Net.Sockets.UdpClient udpClient = new System.Net.Sockets.UdpClient((int)port);
+					// Only retried binds are logged, together with the attempt number that
+					// succeeded.
+					if (attempt > 1)
+					{
+						WriteLoggerDebug(this.logger, FormatString(StringTable.GetString(14880), attempt));
+					}
+					return udpClient;
+				}
+				catch
+				{
+					attempt++;
+				}
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void AddPortRule(IpVersion direction, ushort localPortFrom, ushort localPortTo, ushort remotePortFrom, ushort remotePortTo, byte[] addressBytes, byte[] payload = null)
+		{
+			// A null payload falls back to the shared default payload.
+			if (payload == null)
+			{
+				payload = (byte[])this.defaultPayload;
+			}
+			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
+			rule.Timestamp = 0u;
+			rule.Reserved = 2;
+			rule.Kind = (byte)direction;
+			rule.Token = addressBytes;
+			rule.Secret = payload;
+			// Each port field keeps only the upper 16 bits of the converted value; the same
+			// conversion is applied to all four port bounds.
+			rule.Port = (ushort)(ToNetworkOrder(localPortFrom) >> 16);
+			rule.Version = (ushort)(ToNetworkOrder(localPortTo) >> 16);
+			rule.RemotePort = (ushort)(ToNetworkOrder(remotePortFrom) >> 16);
+			rule.ExtraCode = (ushort)(ToNetworkOrder(remotePortTo) >> 16);
+			((FirewallClient)this.firewall2).AddRule(rule, 0, (string)GetResourceString(14368));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static string ShortenPath(object path, int maxLength = 260)
+		{
+			// Everything before the first case-insensitive match of the marker is dropped. The
+			// tail is then trimmed, so a 300-character path with the default limit keeps its last
+			// 260 characters.
+			int num = IndexOfString(path, StringTable.GetString(9424), StringComparison.OrdinalIgnoreCase);
+			if (num >= 0)
+			{
+				path = SubstringRange(path, num, GetStringLength(path) - num);
+			}
+			if (GetStringLength(path) <= maxLength)
+			{
+				return (string)path;
+			}
+			return (string)SubstringFrom(path, ((string)path).Length - maxLength);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void AddPassthroughBindingRules(IPAddress address, ICollection<string> processNames)
+		{
+			((Logger)this.logger).Debug(string.Format(StringTable.GetString(14944), address.AddressFamily));
+			nfapinet.NF_BINDING_RULE bindingRule = new nfapinet.NF_BINDING_RULE()
+			{
+				ip_family = (ushort)address.AddressFamily,
+				newLocalIpAddress = address.GetAddressBytes(),
+				filteringFlag = (ulong)2
+			};
+			foreach (string str in processNames)
+			{
+				bindingRule.processName = str;
+				((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15008));
+			}
+			// The catch-all rule is added after the per-process rules. It has an empty process
+			// name, no address and the opposite flag, so it covers every process not listed.
+			bindingRule.filteringFlag = (ulong)0;
+			bindingRule.processName = "";
+			bindingRule.newLocalIpAddress = null;
+			((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15058));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void AddBlockingBindingRules(IPAddress address, ICollection<string> processNames)
+		{
+			((Logger)this.logger).Debug(string.Format(StringTable.GetString(15102), address.AddressFamily));
+			nfapinet.NF_BINDING_RULE bindingRule = new nfapinet.NF_BINDING_RULE()
+			{
+				ip_family = (ushort)address.AddressFamily,
+				filteringFlag = (ulong)0
+			};
+			foreach (string str in processNames)
+			{
+				bindingRule.processName = str;
+				((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15166));
+			}
+			// This is the inverse of the passthrough rules: listed processes get flag 0 and
+			// everything else is bound to the given address with flag 2.
+			bindingRule.filteringFlag = (ulong)2;
+			bindingRule.processName = "";
+			bindingRule.newLocalIpAddress = address.GetAddressBytes();
+			((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15214));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void AddDefaultRule(int position = 0)
+		{
+			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
+			rule.Timestamp = 1u;
+			((FirewallClient)this.firewall2).AddRule(rule, position, (string)GetResourceString(15260));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void AddPortBlockRule(int port)
+		{
+			WriteLoggerDebug(this.logger, string.Format(StringTable.GetString(15278), port));
+			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
+			rule.Timestamp = 1u;
+			rule.Reserved = 23;
+			rule.Result = port;
+			AddFirewallRule(this.firewall2, rule, 1, GetResourceString(15350));
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void SetPortFilter(int port, bool b)
+		{
+			WriteLoggerDebug(this.logger, FormatWithTwoArgs(GetResourceString(15388), port, b));
+			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
+			rule.Timestamp = 0u;
+			rule.Reserved = 2;
+			rule.Result = port;
+			AddFirewallRule(this.firewall2, rule, 1, GetResourceString(15484));
+			// The Reserved=2 rule is always added. When b is true, a second rule for the same port
+			// with Reserved=23 follows it.
+			if (b)
+			{
+				rule.Reserved = 23;
+				((FirewallClient)this.firewall2).AddRule(rule, 1, (string)GetResourceString(15516));
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void AddAddressFilterRule(IPAddress address, byte[] payload = null)
+		{
+			if (payload == null)
+			{
+				payload = (byte[])this.defaultPayload;
+			}
+			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
+			rule.Timestamp = 0u;
+			// Reserved carries the address family here, not a protocol code.
+			rule.Reserved = (ushort)address.AddressFamily;
+			rule.Token = (byte[])GetAddressBytes2(address);
+			rule.Secret = payload;
+			((FirewallClient)this.firewall2).AddRule(rule, 1, StringTable.GetString(15552));
+		}
+	}
+}

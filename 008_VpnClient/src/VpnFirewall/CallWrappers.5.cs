@@ -1,0 +1,508 @@
+using ibCm5oCuWXnRCGSSS4K;
+using BkEQk2CPeGaev7gHgAB;
+using Calmedor.Common;
+using Calmedor.Common.Logging;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using RiffjvCy1XJhogGxG7Q;
+using XCUgGSCQokEpNpp42En;
+using ir22PTC36NuTQWGESFW;
+using FirewallStatus;
+using UyG2JVo089K6gKdhkXV;
+using wD2P8gowuN381BPaCKP;
+using nRXlGCXSEOvW0sZLLUa;
+using ComLib;
+using vpnlib;
+using vpnlib.Network;
+
+namespace VpnFirewall
+{
+	internal partial class CallWrappers
+	{
+		/// <summary>
+		/// Starts the filter driver, trying up to three times. If the first factory call fails, the
+		/// driver file is copied from the assembly folder into the system folder and checked again.
+		/// If that check still fails, an external process is run. Any failure still left after that
+		/// is thrown with diagnostic data attached.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private ConnectState Connect()
+		{
+			ConnectState state = new ConnectState();
+			WriteLoggerDebug(logger, GetResourceString(16474));
+			NfStatus status = InvokeFactory(GetResourceString(16524), state);
+			if (status != NfStatus.Success)
+			{
+				WriteLoggerDebug(logger, string.Format((string)GetResourceString(16552), status));
+				object directory = GetDirectoryName(GetAssemblyLocation(Assembly.GetExecutingAssembly()));
+				// The platform subfolder follows the OS bitness, not the bitness of the current
+				// process.
+				string platform = (string)(Is64BitOperatingSystem() ? GetResourceString(16626) : GetResourceString(16614));
+				string sourcePath = (string)CombinePaths(directory, GetResourceString(12616), platform, GetResourceString(16640));
+				// Stays false if the copy throws or the file is still absent afterwards. The value
+				// is added to the exception data either way, so failures can be told apart from
+				// missed installs.
+				bool installed = false;
+				try
+				{
+					// The guard is turned off only for the copy. The finally block turns it back
+					// on even when the copy throws.
+					ConnectionGuard.KbJywb6wXL(false);
+					string tempFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.qd7eln57XE(16676), (string)GetResourceString(16640));
+					// Overwrite is true, so an existing driver file in the system folder is
+					// replaced.
+					CopyFile(sourcePath, tempFileName, true);
+					installed = FileExists(tempFileName);
+				}
+				catch (Exception ex)
+				{
+					// A failed copy is logged but not rethrown. The status check below still runs
+					// and decides the outcome.
+					LoggerExtensions.ErrorWithSentry((ILogger)logger, StringTable.qd7eln57XE(16694), ex, null, null);
+				}
+				finally
+				{
+					ConnectionGuard.KbJywb6wXL(true);
+				}
+				status = ExitCodeParser.JvCojclVKd((string)GetResourceString(16524));
+				if (status != NfStatus.Success)
+				{
+					ProcessStartOutput processStartOutput = (ProcessStartOutput)StartProcess(StringTable.qd7eln57XE(16740), GetResourceString(16748), null);
+					// Only exit code 1056 gets one more factory attempt. If that attempt succeeds,
+					// the method returns early with the same state object.
+					if (GetProcessExitCode(processStartOutput) == 1056)
+					{
+						WriteLoggerDebug(logger, StringTable.qd7eln57XE(16788));
+						if (InvokeFactory(StringTable.qd7eln57XE(16524), state) == NfStatus.Success)
+						{
+							WriteLoggerDebug(logger, GetResourceString(17344));
+							return state;
+						}
+					}
+					// The status in the message comes from the parser check above, not from the
+					// retry inside the 1056 branch.
+					ConnectionException connectionException = new ConnectionException(string.Format((string)GetResourceString(16934), status, GetProcessExitCode(processStartOutput)));
+					AddDictionaryEntry(GetExceptionData(connectionException), GetResourceString(17058), installed);
+					// The stop flag is set for every exit code except 577. HandleConnectionError
+					// reads this flag to choose how the error is logged.
+					SetStopRequested(connectionException, GetProcessExitCode(processStartOutput) != 577);
+					// Process output and process exception are added only when present, so the
+					// data keys appear only when they carry a value.
+					if (!IsNullOrEmptyString(processStartOutput.Output))
+					{
+						AddDictionaryEntry(GetExceptionData(connectionException), StringTable.qd7eln57XE(17088), GetProcessOutput(processStartOutput));
+					}
+					if (GetProcessException(processStartOutput) != null)
+					{
+						connectionException.Data.Add(StringTable.qd7eln57XE(17110), GetProcessException(processStartOutput).ToString());
+					}
+					throw connectionException;
+				}
+				WriteLoggerDebug(logger, GetResourceString(17138));
+				// The third attempt runs only after the parser reported success. Its failure
+				// throws a plain Exception, so HandleConnectionError logs it through the
+				// non-ConnectionException branch.
+				status = InvokeFactory(StringTable.qd7eln57XE(16524), state);
+				if (status != NfStatus.Success)
+				{
+					throw new Exception(string.Concat(GetResourceString(17250), status));
+				}
+			}
+			WriteLoggerDebug(logger, GetResourceString(17344));
+			return state;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void HandleConnectionError(Exception error, string message)
+		{
+			// Errors that are not a ConnectionException, and ones with the stop flag set, go to
+			// ErrorWithSentry. Those with the flag also get an extra tag. Only a
+			// ConnectionException without the flag is logged locally.
+			ConnectionException connectionException = error as ConnectionException;
+			if (connectionException == null)
+			{
+				LoggerExtensions.ErrorWithSentry((ILogger)logger, message, error, null, null);
+			}
+			else if (GetStopFlag(connectionException))
+			{
+				LoggerExtensions.ErrorWithSentry((ILogger)logger, message, error, null, new List<string> { StringTable.qd7eln57XE(17388) });
+			}
+			else
+			{
+				LogError(logger, message, error);
+			}
+			// Filtering is stopped before subscribers hear of the disconnect, whatever kind of
+			// error arrived.
+			StopFiltering();
+			// The handler is copied to a local first, so an unsubscribe between the null check and
+			// the call cannot leave a null to invoke.
+			EventHandler eventHandler = disconnectedHandler;
+			if (eventHandler != null)
+			{
+				RaiseEvent(eventHandler, this, EventArgs.Empty);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static CallWrappers()
+		{
+			// Runtime setup runs before the lazy instance is built. Lazy with isThreadSafe true
+			// runs CreateService at most once, on the first Value access.
+			InitializeRuntime();
+			EnsureModuleLoaded();
+			lazyInstance = new Lazy<CallWrappers>(AddressFilters.Instance.CreateService, isThreadSafe: true);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void CloseUdpClient()
+		{
+			((UdpClient)cachedAdapter).Close();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void ReleaseHandle()
+		{
+			CloseUdpClient(ipSecSaHandle);
+		}
+
+		/// <summary>
+		/// Delegate.Combine returns the other argument when one is null, and null when both are.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object CombineDelegates(object o, object @as)
+		{
+			return Delegate.Combine((Delegate)o, (Delegate)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool IsInstanceNull()
+		{
+			return currentInstance == null;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static CallWrappers GetInstance2()
+		{
+			return (CallWrappers)currentInstance;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object RemoveDelegate(object o, object @as)
+		{
+			// Delegate.Remove returns null once the last handler is removed, so callers must allow
+			// a null result.
+			return Delegate.Remove((Delegate)o, (Delegate)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void InitializeArray(object o, RuntimeFieldHandle @as)
+		{
+			RuntimeHelpers.InitializeArray((Array)o, @as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetAddressBytes2(object o)
+		{
+			// Returns 4 bytes for IPv4 and 16 for IPv6.
+			return ((IPAddress)o).GetAddressBytes();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetResourceString(int o)
+		{
+			return StringTable.qd7eln57XE(o);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void AddSettingsChanged(object o, object @as)
+		{
+			((Configuration)o).SettingsChanged += (EventHandler)@as;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetSubLogger2(object o, object @as)
+		{
+			return ((Logger)o).GetSubLogger((string)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetContext(object o)
+		{
+			return ((ConnectionContext)o).jppCQI63Ml;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void WriteDebug(object o, object @as)
+		{
+			((ILogger)o).Debug((string)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetConfigValue(object o)
+		{
+			return ((Configuration)o).g7D4wfe2O0();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object FormatString(object o, object @as)
+		{
+			return string.Format((string)o, @as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void ReleaseItem(ConnectionGuard.GuardEntry o)
+		{
+			ResourceManager.d8bMhDPC9X(o);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void WriteError(object o, object @as, object bo)
+		{
+			((ILogger)o).Error((string)@as, (Exception)bo);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void ClearList(object o)
+		{
+			((List<ConnectionGuard.GuardEntry>)o).Clear();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void DisposeObject(object o)
+		{
+			((IDisposable)o).Dispose();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void WriteLoggerDebug(object o, object @as)
+		{
+			((Logger)o).Debug((string)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void TerminateTunnel(object o)
+		{
+			((VpnAdapter)o).b21y7j8wEO();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static uint GetInterfaceIndex(object o)
+		{
+			return ((VpnAdapter)o).SlgyfiRpJ6();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetIterator(object o)
+		{
+			return ((ItemCollection)o).XmtM8D3Rao();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool IsActive(object o)
+		{
+			return ((VpnAdapter)o).YS0ylGmZuc();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetTunnelState(object o)
+		{
+			return ((VpnAdapter)o).YkDyWhg5aB();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool AdvanceEnumerator(object o)
+		{
+			return ((IEnumerator)o).MoveNext();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object ConcatStrings(object o, object @as)
+		{
+			// String concatenation treats a null operand as empty, so this never returns null.
+			return (string)o + (string)@as;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void WriteWarning(object o, object @as)
+		{
+			((ILogger)o).Warn((string)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetFirewallParams(object o)
+		{
+			return ((ServiceSettings)o).FirewallParams;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static SplitTunnelMode GetSplitTunnelMode(object o)
+		{
+			return ((FirewallParams)o).Mode;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetNewLine()
+		{
+			return Environment.NewLine;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void WriteLoggerInfo(object o, object @as)
+		{
+			((Logger)o).Info((string)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetAddress(object o)
+		{
+			return ((IPAddressInformation)o).Address;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object FormatWithArgs(object o, object @as)
+		{
+			// The array is passed directly as the params array. A null array throws
+			// ArgumentNullException.
+			return string.Format((string)o, (object[])@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetLocalPort(object o, ushort @as)
+		{
+			((AdapterHandle)o).SetRemotePortMin((ushort)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetRemotePort(object o, ushort @as)
+		{
+			((AdapterHandle)o).SetRemotePortMax((ushort)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetMtu(object o, ushort @as)
+		{
+			((AdapterHandle)o).SetLocalPortMin((ushort)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void SetBufferSize(object o, ushort @as)
+		{
+			((AdapterHandle)o).SetLocalPortMax((ushort)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool GetLimitAppsToVpn(object o)
+		{
+			return ((FirewallParams)o).LimitAppsToVpn;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool GetLimitConnectivityToVpn(object o)
+		{
+			return ((FirewallParams)o).LimitConnectivityToVpn;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int GetListCount2(object o)
+		{
+			return ((List<string>)o).Count;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static ushort GetLocalPort(object o)
+		{
+			return ((AdapterHandle)o).GetRemotePortMin();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static ushort GetRemotePort(object o)
+		{
+			return ((AdapterHandle)o).GetLocalPortMin();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static ushort GetMtu(object o)
+		{
+			return ((AdapterHandle)o).jnUbUBJlot();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static ushort GetBufferSize(object o)
+		{
+			return ((AdapterHandle)o).GetLocalPortMax();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void RunSafely(object o)
+		{
+			Calmedor.Common.Try.Catch((Action)o);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int GetNetworkStatus()
+		{
+			return NetworkHelper.gCcMvBTQro();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int ToNetworkOrder(int o)
+		{
+			// Converts to big-endian byte order. On a little-endian host 0x01020304 becomes
+			// 0x04030201.
+			return IPAddress.HostToNetworkOrder((int)o);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int IndexOfString(object o, object @as, StringComparison bo)
+		{
+			// Returns -1 when the substring is not found. Callers must check for it before passing
+			// the result to the Substring wrappers.
+			return ((string)o).IndexOf((string)@as, bo);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int GetStringLength(object o)
+		{
+			return ((string)o).Length;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object SubstringRange(object o, int @as, int bo)
+		{
+			// Throws ArgumentOutOfRangeException when start plus length runs past the end of the
+			// string.
+			return ((string)o).Substring((int)@as, (int)bo);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object SubstringFrom(object o, int @as)
+		{
+			return ((string)o).Substring((int)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static void AddFirewallRule(object o, global::Interop.Adapters.AdapterInfo rule, int toHead, object @as)
+		{
+			((FirewallClient)o).AddRule((global::Interop.Adapters.AdapterInfo)rule, (int)toHead, (string)@as);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object FormatWithTwoArgs(object o, object @as, object bo)
+		{
+			return string.Format((string)o, @as, bo);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetConfigData(object o)
+		{
+			return ((Configuration)o).KZr4A0R6Z7();
+		}
+	}
+}

@@ -1,0 +1,400 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using ComLib;
+using FirewallStatus;
+using Calmedor.Common;
+using Calmedor.Common.Logging;
+
+namespace VpnFirewall
+{
+    internal partial class CallWrappers
+    {
+        /// <summary>
+        /// These wrappers take object and cast on entry. An argument of the wrong type throws
+        /// InvalidCastException at the cast.
+        /// </summary>
+        internal static object GetExcludedIpRanges(object firewallParams)
+        {
+            return ((FirewallParams)firewallParams).ExcludeIPRanges;
+        }
+
+        /// <summary>
+        /// A null format makes string.Format throw ArgumentNullException. A placeholder index above
+        /// 2 throws FormatException.
+        /// </summary>
+        internal static object FormatString(object format, object arg0, object arg1, object arg2)
+        {
+            return string.Format((string)format, arg0, arg1, arg2);
+        }
+
+        internal static object GetIPv4Mask(object addressInformation)
+        {
+            return ((UnicastIPAddressInformation)addressInformation).IPv4Mask;
+        }
+
+        internal static object ParseIPNetwork(object address, object netmask)
+        {
+            return IPNetwork.Parse((IPAddress)address, (IPAddress)netmask);
+        }
+
+        internal static int GetListCount(object entries)
+        {
+            return ((List<ConnectionGuard.GuardEntry>)entries).Count;
+        }
+
+        internal static uint ToUInt32Value(object address)
+        {
+            return AddressConverter.ToUInt32(address);
+        }
+
+        internal static object GetNetmask(object network)
+        {
+            return ((IPNetwork)network).Netmask;
+        }
+
+        internal static bool NetworkContains(object network, object other)
+        {
+            return ((IPNetwork)network).Contains((IPNetwork)other);
+        }
+
+        internal static object GetNetwork(object network)
+        {
+            return ((IPNetwork)network).Network;
+        }
+
+        internal static void ReloadConfiguration(object configuration)
+        {
+            ((vpnlib.Configuration)configuration).Reload();
+        }
+
+        internal static int GetLoopbackInterfaceIndex()
+        {
+            return NetworkInterface.LoopbackInterfaceIndex;
+        }
+
+        internal static int GetIPv6LoopbackInterfaceIndex()
+        {
+            return NetworkInterface.IPv6LoopbackInterfaceIndex;
+        }
+
+        /// <summary>
+        /// The calling thread must hold the lock. Otherwise Monitor.Exit throws
+        /// SynchronizationLockException.
+        /// </summary>
+        internal static void ExitMonitor(object lockObject)
+        {
+            Monitor.Exit(lockObject);
+        }
+
+        internal static NfStatus InvokeFactory(object first, object second)
+        {
+            return ExitCodeParser.Parse(first, second);
+        }
+
+        internal static object GetAssemblyLocation(object assembly)
+        {
+            return ((Assembly)assembly).Location;
+        }
+
+        internal static object GetDirectoryName(object path)
+        {
+            return Path.GetDirectoryName((string)path);
+        }
+
+        /// <summary>
+        /// Reports the OS bitness, which can be 64-bit even when the current process is 32-bit.
+        /// </summary>
+        internal static bool Is64BitOperatingSystem()
+        {
+            return Environment.Is64BitOperatingSystem;
+        }
+
+        internal static object CombinePaths(object path1, object path2, object path3, object path4)
+        {
+            return Path.Combine((string)path1, (string)path2, (string)path3, (string)path4);
+        }
+
+        /// <summary>
+        /// When overwrite is false and the destination already exists, File.Copy throws
+        /// IOException.
+        /// </summary>
+        internal static void CopyFile(object source, object destination, bool overwrite)
+        {
+            File.Copy((string)source, (string)destination, overwrite);
+        }
+
+        internal static bool FileExists(object path)
+        {
+            return File.Exists((string)path);
+        }
+
+        internal static object StartProcess(object fileName, object arguments, object processLogger)
+        {
+            return ProcessHelper.Start((string)fileName, (string)arguments, (ILogger)processLogger);
+        }
+
+        internal static int GetProcessExitCode(object output)
+        {
+            return ((ProcessStartOutput)output).ExitCode;
+        }
+
+        internal static object GetExceptionData(object exception)
+        {
+            return ((Exception)exception).Data;
+        }
+
+        internal static void AddDictionaryEntry(object dictionary, object key, object value)
+        {
+            ((IDictionary)dictionary).Add(key, value);
+        }
+
+        internal static void SetStopRequested(object exception, bool value)
+        {
+            ((ConnectionException)exception).SetStopRequested(value);
+        }
+
+        internal static bool IsNullOrEmptyString(object value)
+        {
+            return string.IsNullOrEmpty((string)value);
+        }
+
+        internal static object GetProcessOutput(object output)
+        {
+            return ((ProcessStartOutput)output).Output;
+        }
+
+        internal static object GetProcessException(object output)
+        {
+            return ((ProcessStartOutput)output).Exception;
+        }
+
+        internal static bool GetStopFlag(object exception)
+        {
+            return ((ConnectionException)exception).GetStopRequested();
+        }
+
+        internal static void LogError(object errorLogger, object message, object exception)
+        {
+            ((Logger)errorLogger).Error((string)message, (Exception)exception);
+        }
+
+        /// <summary>
+        /// A null handler throws NullReferenceException, so callers must check for subscribers
+        /// first.
+        /// </summary>
+        internal static void RaiseEvent(object handler, object sender, object args)
+        {
+            ((EventHandler)handler).Invoke(sender, (EventArgs)args);
+        }
+
+        internal static void CloseUdpClient(object client)
+        {
+            ((UdpClient)client).Close();
+        }
+
+        /// <summary>
+        /// Carries a connection error plus a flag telling whether a stop was requested. The flag
+        /// starts false until SetStopRequested is called.
+        /// </summary>
+        private class ConnectionException : Exception
+        {
+            private bool isStopRequested;
+
+            public ConnectionException(string message)
+                : base(message)
+            {
+            }
+
+            public bool GetStopRequested()
+            {
+                return isStopRequested;
+            }
+
+            public void SetStopRequested(bool value)
+            {
+                isStopRequested = value;
+            }
+        }
+
+        /// <summary>
+        /// Worker callbacks that only log the thread's start and end. Every flow, layer, provider,
+        /// callout and engine event is ignored.
+        /// </summary>
+        private class ConnectState : IWorkerCallbacks
+        {
+            private readonly Logger logger;
+
+            public ConnectState()
+            {
+                logger = new Logger((string)LookupString(25400), (string)LookupString(1154));
+            }
+
+            public void threadStart()
+            {
+                LogDebug(logger, LookupString(25352));
+            }
+
+            public void threadEnd()
+            {
+                LogDebug(logger, LookupString(25378));
+            }
+
+            public void OnFlowStateChanged(ulong id, ref FlowContext context) { }
+
+            public void OnFlowDeleted(ulong id, FlowContext context) { }
+
+            public void OnFlowModified(ulong id, FlowContext context) { }
+
+            public void OnLayerAdded(ulong id, IntPtr buffer, int length) { }
+
+            public void OnLayerDeleted(ulong id, IntPtr buffer, int length) { }
+
+            public void OnProviderAdded(ulong id) { }
+
+            public void OnProviderDeleted(ulong id) { }
+
+            public void OnSubLayerAdded(ulong id, LayerKind kind) { }
+
+            public void OnSubLayerChanged(ulong id, ref FilterData data) { }
+
+            public void OnSubLayerDeleted(ulong id, LayerKind kind) { }
+
+            public void OnCalloutAdded(
+                ulong id,
+                IntPtr remoteAddress,
+                IntPtr buffer,
+                int length,
+                IntPtr options,
+                int optionsLength) { }
+
+            public void OnCalloutDeleted(
+                ulong id,
+                IntPtr remoteAddress,
+                IntPtr buffer,
+                int length,
+                IntPtr options,
+                int optionsLength) { }
+
+            public void OnEngineOpened(ulong id) { }
+
+            public void OnEngineClosed(ulong id) { }
+
+            internal static object LookupString(int id)
+            {
+                return StringTable.GetString(id);
+            }
+
+            internal static void LogDebug(object debugLogger, object message)
+            {
+                ((Logger)debugLogger).Debug((string)message);
+            }
+        }
+
+        /// <summary>
+        /// Holds local and remote port bounds. Being ushort, each bound is limited to 0–65535. The
+        /// setters store values as given.
+        /// </summary>
+        private class AdapterHandle
+        {
+            private ushort localPortMin;
+
+            private ushort localPortMax;
+
+            private ushort remotePortMin;
+
+            private ushort remotePortMax;
+
+            public ushort GetLocalPortMin()
+            {
+                return localPortMin;
+            }
+
+            public void SetLocalPortMin(ushort value)
+            {
+                localPortMin = value;
+            }
+
+            public ushort GetLocalPortMax()
+            {
+                return localPortMax;
+            }
+
+            public void SetLocalPortMax(ushort value)
+            {
+                localPortMax = value;
+            }
+
+            public ushort GetRemotePortMin()
+            {
+                return remotePortMin;
+            }
+
+            public void SetRemotePortMin(ushort value)
+            {
+                remotePortMin = value;
+            }
+
+            public ushort GetRemotePortMax()
+            {
+                return remotePortMax;
+            }
+
+            public void SetRemotePortMax(ushort value)
+            {
+                remotePortMax = value;
+            }
+        }
+
+        private sealed partial class ConfigChangeHandler
+        {
+            public CallWrappers owner;
+
+            public vpnlib.Configuration configuration;
+
+            /// <summary>
+            /// Re-applies the firewall when protection settings change, but only in the Connected,
+            /// Reconnecting or Idle states. In any other state it leaves the rules untouched.
+            /// </summary>
+            internal void OnSettingsChanged(object sender, EventArgs e)
+            {
+                VpnState.ProtectionLevel mode = owner.CurrentMode;
+                if (mode != VpnState.ProtectionLevel.Connected
+                    && mode != VpnState.ProtectionLevel.Reconnecting
+                    && mode != VpnState.ProtectionLevel.Idle)
+                {
+                    return;
+                }
+
+                FirewallParams firewallParams = (FirewallParams)GetFirewallParams(ReadConfiguration(configuration));
+                // Nothing is rebuilt unless the connectivity limit, the app limit or the app list
+                // differs. SequenceEqual compares in order, so the same apps listed in a new order
+                // still count as a change and trigger a rebuild.
+                if (owner.connectivityLimited == GetLimitConnectivityToVpn(firewallParams)
+                    && owner.appsLimitedToVpn == GetLimitAppsToVpn(firewallParams)
+                    && ((IEnumerable<string>)owner.allowedHosts).SequenceEqual((IEnumerable<string>)firewallParams.LimitToVpnApps))
+                {
+                    return;
+                }
+
+                ((Logger)owner.logger).Debug((string)LoadResourceString(25434));
+                // The old binding rules are removed before new ones are applied, so the two sets
+                // never coexist. When no instance exists yet, there is nothing to delete and only
+                // the apply step runs.
+                if (owner.IsInstanceCreated())
+                {
+                    ((FirewallClient)owner.firewall2).DeleteBindingRules(true, StringTable.GetString(25492));
+                }
+
+                owner.ApplyFirewallRules();
+            }
+        }
+    }
+}

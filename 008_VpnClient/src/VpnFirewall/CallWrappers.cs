@@ -1,0 +1,316 @@
+using ComLib;
+using FnaylhojRD32pIirn4K;
+using Calmedor.Common.Logging;
+using ibCm5oCuWXnRCGSSS4K;
+using ir22PTC36NuTQWGESFW;
+using nRXlGCXSEOvW0sZLLUa;
+using RiffjvCy1XJhogGxG7Q;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using UyG2JVo089K6gKdhkXV;
+using VpnState;
+using vpnlib;
+using XCUgGSCQokEpNpp42En;
+using XewvbZCi41yEh5chPfh;
+
+namespace VpnFirewall
+{
+    internal partial class CallWrappers
+    {
+        /// <summary>
+        /// Lock-free subscribe. If another thread swaps the field between the read and the
+        /// CompareExchange, the loop retries with the newer value, so no concurrent subscription is
+        /// lost.
+        /// </summary>
+        public event EventHandler StateChanged
+        {
+            add
+            {
+                EventHandler current = disconnectedHandler;
+                EventHandler previous;
+                do
+                {
+                    previous = current;
+                    EventHandler combined = (EventHandler)CombineDelegates(previous, value);
+                    current = Interlocked.CompareExchange(ref disconnectedHandler, combined, previous);
+                }
+                while (current != previous);
+            }
+            // Same retry loop as add, so a concurrent add or remove is never overwritten.
+            remove
+            {
+                EventHandler current = disconnectedHandler;
+                EventHandler previous;
+                do
+                {
+                    previous = current;
+                    EventHandler remaining = (EventHandler)RemoveDelegate(previous, value);
+                    current = Interlocked.CompareExchange(ref disconnectedHandler, remaining, previous);
+                }
+                while (current != previous);
+            }
+        }
+
+        public ProtectionLevel CurrentMode
+        {
+            get
+            {
+                return currentMode;
+            }
+            private set
+            {
+                currentMode = value;
+            }
+        }
+
+        public SafeDns DnsGuard
+        {
+            private get
+            {
+                return dnsGuard;
+            }
+            set
+            {
+                dnsGuard = value;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static CallWrappers GetInstance()
+        {
+            return lazyInstance.Value;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StopDiversion()
+        {
+            // Without an instance there are no diversion rules or workers to remove.
+            if (!IsInstanceCreated())
+            {
+                return;
+            }
+            ((FirewallClient)firewall2).DeleteRules(true, (string)GetResourceString(12644));
+            DisposeWorkers();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void VpnDisconnected()
+        {
+            if (!IsInstanceCreated())
+            {
+                return;
+            }
+            // Order matters here: binding rules and diversion are removed before guard entries are
+            // released and the rules are rebuilt.
+            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.qd7eln57XE(12674));
+            try
+            {
+                ((FirewallClient)firewall2).DeleteBindingRules(true, (string)GetResourceString(12674));
+                StopDiversion();
+                if (((ServerList)GetContext(((Configuration)configuration).g7D4wfe2O0())).Rn747E6a7E.Count > 0)
+                {
+                    WriteDebug(disposableLogger, GetResourceString(12708));
+                    foreach (ConnectionGuard.GuardEntry entry in ((ConnectionContext)GetConfigValue(configuration)).jppCQI63Ml.Rn747E6a7E)
+                    {
+                        // A failing release is logged and the loop moves on, so one bad entry does
+                        // not leave the rest held.
+                        try
+                        {
+                            ((ILogger)disposableLogger).Debug((string)FormatString(GetResourceString(12794), entry));
+                            ReleaseItem(entry);
+                        }
+                        catch (Exception ex)
+                        {
+                            WriteError(disposableLogger, GetResourceString(12828), ex);
+                        }
+                    }
+                    // The list is cleared only after every entry has been attempted, including
+                    // ones whose release threw.
+                    ClearList(((ConnectionContext)GetConfigValue(configuration)).jppCQI63Ml.Rn747E6a7E);
+                    ((Configuration)configuration).Ucj4YTLp5m();
+                }
+                // Cleared before the rules are rebuilt, so the rebuild starts from the state where
+                // no split-tunnel ranges are excluded.
+                ipRangesExcluded = false;
+                // When no rules could be applied, the session is dropped as well.
+                if (!ApplyFirewallRules())
+                {
+                    activeSession = null;
+                    ((FirewallClient)firewall2).NQIMNclFAW(true);
+                }
+            }
+            finally
+            {
+                if (disposableLogger != null)
+                {
+                    DisposeObject(disposableLogger);
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UnblockEverythingAndDivert(IPAddress remoteIp)
+        {
+            if (remoteIp == null)
+            {
+                throw new ArgumentNullException(StringTable.qd7eln57XE(12874));
+            }
+            // With no worker running there is nothing to divert to. Filtering is stopped and the
+            // mode is left unchanged.
+            if (!IsWorkerRunning())
+            {
+                StopFiltering();
+                return;
+            }
+            // Already unblocked and nothing was created, so there are no rules to replace.
+            if (CurrentMode == ProtectionLevel.Unblocked && !IsInstanceCreated())
+            {
+                return;
+            }
+            ((Logger)logger).Debug(string.Format(StringTable.qd7eln57XE(12894), CurrentMode));
+            ((FirewallClient)firewall2).DeleteRules(false, StringTable.qd7eln57XE(12976));
+            // Added after the delete, so the remote address rules are the only ones this call
+            // leaves in place.
+            AddAddressRules((AdapterHandle)adapterHandle, remoteIp.GetAddressBytes());
+            WriteLoggerDebug(logger, StringTable.qd7eln57XE(13032));
+            // Set last, so an exception in the rule calls above leaves the previous mode.
+            CurrentMode = ProtectionLevel.Unblocked;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AllowOnlyVpnInterface(VpnAdapter vpnAdapter, ItemCollection externAdapter)
+        {
+            if (vpnAdapter == null)
+            {
+                throw new ArgumentNullException((string)GetResourceString(13072));
+            }
+            if (externAdapter == null)
+            {
+                throw new ArgumentNullException(StringTable.qd7eln57XE(13096));
+            }
+            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.qd7eln57XE(13126));
+            try
+            {
+                EnsureInstance();
+                TerminateTunnel(vpnAdapter);
+                int interfaceIndex = (int)GetAdapterIndex(vpnAdapter);
+                WriteDebug(disposableLogger, string.Format((string)GetResourceString(13172), interfaceIndex, CurrentMode));
+                // Only when coming from BlockAll are the existing rules removed. The external
+                // address is re-added only if the worker runs.
+                if (CurrentMode == ProtectionLevel.BlockAll)
+                {
+                    ((FirewallClient)firewall2).DeleteRules(false, (string)GetResourceString(13126));
+                    if (IsWorkerRunning())
+                    {
+                        AddAddressRules((AdapterHandle)adapterHandle, ((IPAddress)GetIterator(externAdapter)).GetAddressBytes());
+                    }
+                }
+                // Old binding rules are removed before the default rule and the port filter are
+                // added, so no binding from an earlier state remains.
+                DeleteAllBindingRules();
+                AddDefaultRule(0);
+                SetPortFilter(interfaceIndex, IsActive(vpnAdapter));
+                // This is the same address-rule path as in the BlockAll branch above. Here it runs
+                // only when no worker is running.
+                if (!IsWorkerRunning())
+                {
+                    AddAddressFilterRule((IPAddress)GetIterator(externAdapter), null);
+                }
+                AllowAdapterDnsServers(externAdapter, disposableLogger);
+                AllowLoopbackDhcpAndWhiteLists();
+                ExcludeSplitTunnelIPRanges(externAdapter);
+                // Reached only if every step succeeded. Exceptions are logged and swallowed, so a
+                // failed call keeps the old mode and the caller is not told.
+                CurrentMode = ProtectionLevel.VpnOnly;
+            }
+            catch (Exception ex)
+            {
+                LogException(ex, (string)GetResourceString(13238));
+            }
+            finally
+            {
+                DisposeObject(disposableLogger);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void AllowAdapterDnsServers(VpnAdapter adapter, ILogger log)
+        {
+            TerminateTunnel(adapter);
+            DnsSettings dnsSettings = (DnsSettings)GetTunnelState(adapter);
+            bool anyAllowed = false;
+            // Both DNS lists are combined. A server that appears in both lists gets one rule per
+            // appearance.
+            IEnumerator<IPAddress> enumerator = Enumerable.Concat<IPAddress>(dnsSettings.ScMM4Tg6Mj(), dnsSettings.NLmMXCn6ya()).GetEnumerator();
+            try
+            {
+                while (AdvanceEnumerator(enumerator))
+                {
+                    IPAddress address = enumerator.Current;
+                    WriteDebug(log, FormatString(GetResourceString(13298), address));
+                    AddRule_AllowDns(address, null);
+                    anyAllowed = true;
+                }
+            }
+            finally
+            {
+                if (enumerator != null)
+                {
+                    DisposeObject(enumerator);
+                }
+            }
+            // Empty lists add no DNS rule. A warning is logged instead of throwing.
+            if (!anyAllowed)
+            {
+                WriteWarning(log, ConcatStrings(StringTable.qd7eln57XE(13348), adapter.Name));
+            }
+        }
+
+        private readonly object configuration;
+
+        private readonly object firewall;
+
+        private readonly object logger;
+
+        private object activeSession;
+
+        private readonly object ruleLock;
+
+        private readonly object defaultPayload;
+
+        private readonly object dnsLock;
+
+        private object cachedAdapter;
+
+        private object ipSecSaHandle;
+
+        private object adapterHandle;
+
+        private List<string> allowedHosts;
+
+        /// <summary>
+        /// Lazy holder, so GetInstance always returns the same instance.
+        /// </summary>
+        private static readonly Lazy<CallWrappers> lazyInstance;
+
+        private bool connectivityLimited;
+
+        private bool appsLimitedToVpn;
+
+        private bool ipRangesExcluded;
+
+        private readonly object firewall2;
+
+        private EventHandler disconnectedHandler;
+
+        private ProtectionLevel currentMode;
+
+        private SafeDns dnsGuard;
+
+        private static object currentInstance;
+    }
+}
