@@ -37,9 +37,9 @@ namespace Calmedor.Common
             var operations = new List<Tuple<string, string>>();
             foreach (string item in Directory.GetFiles(sourceDirectory, @"*.*", SearchOption.AllDirectories))
             {
-                // Strips the source prefix and leading backslashes, so "C:\src\a\b.dll" under
+                // Strips the source prefix and leading separators, so "C:\src\a\b.dll" under
                 // "C:\src" becomes "a\b.dll".
-                string relativePath = Path.GetFullPath(item).ReplaceFirst(sourceDirectory, null).Trim(@"\".ToCharArray());
+                string relativePath = Path.GetFullPath(item).ReplaceFirst(sourceDirectory, null).Trim(@"\/".ToCharArray());
                 string targetPath = Path.Combine(targetDirectory, relativePath);
                 Func<string, bool> verify = verifier;
                 if (verify != null && !verify.Invoke(item))
@@ -129,9 +129,11 @@ namespace Calmedor.Common
                 {
                     try
                     {
-                        // Removing the last four characters turns "x.dll.tmp-bak" into
-                        // "x.dll.tmp", so a restored file gets that name rather than the target's.
-                        File.Move(item3, item3.Substring(0, item3.Length - 4));
+                        // "x.dll.tmp-bak" goes back to "x.dll", replacing the copy made before the
+                        // failure.
+                        string original = item3.Substring(0, item3.Length - @".tmp-bak".Length);
+                        IOHelper.SafeDelete(original);
+                        File.Move(item3, original);
                     }
                     catch (Exception)
                     {

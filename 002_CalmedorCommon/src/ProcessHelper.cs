@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Text;
 using Calmedor.Common.Logging;
 using SharpRaven.Data;
-using Calmedor.Common.Update;
 
 namespace Calmedor.Common
 {

@@ -72,13 +72,13 @@ namespace Calmedor.Common
             buffer = new byte[fileLength];
             int offset = 0;
             // GZipStream may return fewer bytes than requested, so reading loops until the record
-            // is full or the stream ends.
+            // is full; a stream that ends first is a truncated package.
             while (offset < buffer.Length)
             {
                 int read = reader.Read(buffer, offset, buffer.Length - offset);
                 if (read <= 0)
                 {
-                    break;
+                    throw new InvalidDataException("Package ends inside a file.");
                 }
                 offset += read;
             }
@@ -98,8 +98,6 @@ namespace Calmedor.Common
 
             using (FileStream fs = new FileStream(destFile, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                // Writes fileLength bytes even when the stream ended early; the unread tail stays
-                // zero.
                 fs.Write(buffer, 0, fileLength);
             }
 

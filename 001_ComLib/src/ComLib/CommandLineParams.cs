@@ -1,7 +1,7 @@
 using System.Runtime.Serialization;
 using JetBrains.Annotations;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Sent across the service boundary as a data contract, so renaming or removing a member breaks

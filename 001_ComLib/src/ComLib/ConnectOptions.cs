@@ -2,7 +2,7 @@ using System.Net;
 using System.Runtime.Serialization;
 using JetBrains.Annotations;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Only the configuration matching Protocol is expected; the others may stay null.

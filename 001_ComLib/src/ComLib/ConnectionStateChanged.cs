@@ -1,7 +1,7 @@
 using System.Runtime.Serialization;
 using JetBrains.Annotations;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Built through the constructor, so State is always set; the other members default to null,

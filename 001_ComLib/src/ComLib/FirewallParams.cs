@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using JetBrains.Annotations;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Split-tunnel and firewall rules; the lists start empty, not null.

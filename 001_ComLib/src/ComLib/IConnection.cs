@@ -2,37 +2,6 @@ using System.ServiceModel;
 
 namespace ComLib
 {
-    public enum ConnectionState
-    {
-        Disconnected,
-        Connecting,
-        Connected,
-        Disconnecting
-    }
-
-    /// <summary>
-    /// Generic is -1, keeping the other reasons numbered from 0.
-    /// </summary>
-    public enum DisconnectReason
-    {
-        Generic = -1,
-        Exception,
-        User,
-        Timeout,
-        AuthFailed,
-        TapDriverException,
-        SoftEtherDriverException,
-        SoftEtherConflictedInstallation,
-        SoftEtherMissedFiles,
-    }
-
-    public enum ConnectionStateForceMode
-    {
-        None,
-        Server,
-        Client
-    }
-
     /// <summary>
     /// Needs a session so the service can push state, traffic and update events through the
     /// callback channel.

@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     [DataContract]
     public class IKEv2Configuration

@@ -25,15 +25,4 @@ namespace ComLib
         [OperationContract]
         void SetServiceSettings(ServiceSettings config);
     }
-
-    /// <summary>
-    /// Stored as a byte; Display names give the label shown in the UI.
-    /// </summary>
-    public enum OpenVpnProtocol : byte
-    {
-        [System.ComponentModel.DataAnnotations.Display(Name = "UDP")]
-        Udp,
-        [System.ComponentModel.DataAnnotations.Display(Name = "TCP")]
-        Tcp
-    }
 }

@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 using System.Text;
 using JetBrains.Annotations;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Created with the local time at construction; the sender may overwrite DateTime.

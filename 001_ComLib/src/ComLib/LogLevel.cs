@@ -1,4 +1,4 @@
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Ordered from least to most severe; LogEntry maps each one to a short code.
@@ -8,6 +8,11 @@ namespace ComLib
         Debug,
         Info,
         Warning,
-        Error
+        Error,
+
+        // Names that other versions of the code use: Trace below Debug, None above every level.
+        Trace = -1,
+        None = 4,
+        Warn = Warning
     }
 }

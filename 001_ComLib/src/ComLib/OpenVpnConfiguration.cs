@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Options for the OpenVPN tunnel only.

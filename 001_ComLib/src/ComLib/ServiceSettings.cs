@@ -1,7 +1,7 @@
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Constructor defaults keep the collections non-null for new instances.

@@ -1,7 +1,7 @@
 using System.Runtime.Serialization;
 using JetBrains.Annotations;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Options for the SoftEther tunnel only.

@@ -1,4 +1,4 @@
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// None turns off app-based split tunneling; the other two choose which FirewallParams app list
@@ -8,6 +8,13 @@ namespace ComLib
     {
         None,
         Blacklisted,
-        Whitelisted
+        Whitelisted,
+
+        // Names that other versions of the code use: the listed apps leave the tunnel (Exclusive) or only
+        // they use it (Inclusive).
+        Off = None,
+        Disabled = None,
+        Exclusive = Blacklisted,
+        Inclusive = Whitelisted
     }
 }

@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Byte-like counters are unsigned 64-bit, so they never go negative.

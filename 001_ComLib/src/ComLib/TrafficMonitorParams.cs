@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Interval is taken in seconds.

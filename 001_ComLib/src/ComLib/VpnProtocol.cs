@@ -1,6 +1,6 @@
 using System;
 
-namespace ComLib
+namespace Calmedor.ComLib
 {
     /// <summary>
     /// Auto is -1 so the real protocols keep values starting at 0. Reordering members changes the
@@ -21,6 +21,24 @@ namespace ComLib
         Sstp,
         OpenVpn,
         SoftEtherVpn,
+        WireGuard,
+
+        // Names that other versions of the code use for the same protocols.
+        Automatic = Auto,
+        Undefined = Auto,
+        Unknown = Auto,
+        Null = Auto,
+        None = Auto,
+        IKEv2 = Ikev2,
+        L2TP = L2tp,
+        SSTP = Sstp,
+        OpenVPN = OpenVpn,
+        OpenVPN_TCP = OpenVpn,
+        SoftEther = SoftEtherVpn,
+        SoftEtherVPN = SoftEtherVpn,
+        WireGuardDll = WireGuard,
+        WIREGUARD_UDP = WireGuard,
+        IPsec = WireGuard,
     }
 
     public static class VpnProtocolExtensions

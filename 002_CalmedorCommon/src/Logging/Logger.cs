@@ -74,7 +74,7 @@ namespace Calmedor.Common.Logging
             // The counter is static and incremented atomically, so every sub-logger from any
             // Logger instance gets a distinct number, e.g. "Worker-3-Fetch", even when two have
             // the same subname.
-            return new SubLogger(string.Format("{0}-{1}-{2}", _name, Interlocked.Increment(ref _logInstanceCounter), subname), _source);
+            return new Implementation.SubLogger(string.Format("{0}-{1}-{2}", _name, Interlocked.Increment(ref _logInstanceCounter), subname));
         }
 
         #region Helpers
@@ -86,7 +86,7 @@ namespace Calmedor.Common.Logging
             logEntry.Level = level;
             logEntry.LoggerName = _name;
             logEntry.Source = _source;
-            LoggerWorker.LogMessage(logEntry);
+            LoggerWorkers.Get()?.LogMessage(logEntry);
         }
 
         #endregion

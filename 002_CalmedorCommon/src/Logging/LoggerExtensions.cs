@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Calmedor.Common.Sentry;
-using Calmedor.Common.Utils;
+using JetBrains.Annotations;
 using Calmedor.ComLib;
 
 namespace Calmedor.Common.Logging

@@ -24,6 +24,11 @@ namespace Calmedor.Common.Logging
 
         public string Name => _name;
 
+        public MemoryLogger(string name)
+        {
+            _name = name;
+        }
+
         public void Debug(string message)
         {
             Log(message, LogLevel.Debug);

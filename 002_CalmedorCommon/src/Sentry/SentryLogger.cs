@@ -1,4 +1,4 @@
-using Calmedor.Common.Configuration;
+using Configuration;
 using Calmedor.ComLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -436,6 +436,11 @@ namespace Calmedor.Common.Sentry
         private partial class CalmeDorRavenClient : RavenClient
         {
             private static readonly JsonPacketFactory Factory = new JsonPacketFactory();
+
+            public CalmeDorRavenClient(string dsn)
+                : base(dsn)
+            {
+            }
 
             public JsonPacket ConvertSentryEventToJsonPacket(SentryEvent evt)
             {

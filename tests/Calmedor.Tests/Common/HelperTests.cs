@@ -1,0 +1,52 @@
+using System;
+using System.ServiceModel;
+using Calmedor.ComLib;
+using Calmedor.Common;
+using Calmedor.Common.Rpc;
+using Xunit;
+
+namespace Calmedor.Tests.Common
+{
+    public class HelperTests
+    {
+        [Fact]
+        public void ServiceMethodTurnsEveryFailureIntoAServiceFault()
+        {
+            var fault = Assert.Throws<ServiceFaultException>(() => ServiceMethod.Run(
+                () => throw new FaultException<ExceptionDetail>(new ExceptionDetail(new InvalidOperationException("inner")), "outer")));
+            Assert.Equal("outer", fault.Message);
+            Assert.Contains("inner", fault.InnerException.Message);
+            Assert.True(fault.LogToSentry);
+
+            var timeout = Assert.Throws<ServiceFaultException>(() => ServiceMethod.Run(() => throw new TimeoutException("slow")));
+            Assert.IsType<TimeoutException>(timeout.InnerException);
+            Assert.False(timeout.LogToSentry);
+        }
+
+        [Fact]
+        public void JsonRoundTripKeepsTheSettingsButNotTheClientPart()
+        {
+            var settings = new ServiceSettings { BindVpn = true, ClientSettings = "private", VpnAdapterMtu = 1400, KillSwitchWhitelist = new[] { "example.org" } };
+            settings.FirewallParams.Mode = SplitTunnelMode.Whitelisted;
+
+            var copy = JsonHelper.DeserializeFromString<ServiceSettings>(JsonHelper.SerializeToString(settings));
+
+            Assert.True(copy.BindVpn);
+            Assert.Null(copy.ClientSettings);
+            Assert.Equal(1400, copy.VpnAdapterMtu);
+            Assert.Equal(new[] { "example.org" }, copy.KillSwitchWhitelist);
+            Assert.Equal(SplitTunnelMode.Inclusive, copy.FirewallParams.Mode);
+        }
+
+        [Fact]
+        public void ProcessHelperCapturesBothStreamsAndTheExitCode()
+        {
+            var output = ProcessHelper.Start("/bin/sh", "-c \"echo out; echo err 1>&2; exit 3\"");
+            Assert.Null(output.Exception);
+            Assert.Equal(new[] { "out", "err" }, output.Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            Assert.Equal(3, output.ExitCode);
+
+            Assert.NotNull(ProcessHelper.Start("/no/such/program", "").Exception);
+        }
+    }
+}
