@@ -1,5 +1,5 @@
 using hkphNsgAt8SHGDMJWf;
-using kHM8NTZE5tlShYMLgl;
+using ConnectionStatus = MessagingHost.ResultStatus;
 using Newtonsoft.Json;
 
 namespace StatusMessaging
