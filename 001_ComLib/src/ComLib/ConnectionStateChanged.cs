@@ -50,5 +50,12 @@ namespace Calmedor.ComLib
         [DataMember]
         [CanBeNull]
         public string Extra { get; set; }
+
+        /// <summary>
+        /// A WireGuard connect's answer about the client's access token: empty when the client must drop it.
+        /// </summary>
+        [DataMember]
+        [CanBeNull]
+        public string AccessToken { get; set; }
     }
 }

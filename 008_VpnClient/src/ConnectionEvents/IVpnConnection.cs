@@ -1,4 +1,4 @@
-using ComLib;
+using Calmedor.ComLib;
 using DotRas;
 using Microsoft.Win32;
 using System;
@@ -15,15 +15,20 @@ namespace ConnectionEvents
     /// </summary>
     internal interface IVpnConnection : IDisposable
     {
-        ComLib.VpnProtocol Protocol { get; }
+        VpnProtocol Protocol { get; }
 
         /// <summary>
         /// Handlers receive each state change of this connection.
         /// </summary>
-        void AddStateChangedHandler(EventHandler<ComLib.ConnectionStateChanged> value);
+        void AddStateChangedHandler(EventHandler<ConnectionStateChanged> value);
 
-        void RemoveStateChangedHandler(EventHandler<ComLib.ConnectionStateChanged> value);
+        void RemoveStateChangedHandler(EventHandler<ConnectionStateChanged> value);
 
         void SetEnabled(bool enabled);
+
+        /// <summary>
+        /// Ends the connection; a silent one skips the Disconnecting state.
+        /// </summary>
+        void Disconnect(bool silent);
     }
 }

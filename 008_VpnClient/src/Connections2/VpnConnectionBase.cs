@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using Calmedor.Common.Logging;
 using Calmedor.ComLib;
-using ConnectionControl;
+using ConnectionEvents;
 using VpnContext;
 
 namespace Connections2
@@ -10,9 +10,9 @@ namespace Connections2
     /// <summary>
     /// Base class for VPN connection types.
     /// </summary>
-    internal abstract class VpnConnectionBase : IConnectionController, IDisposable
+    internal abstract class VpnConnectionBase : IVpnConnection
     {
-        private ConnectionState _state;
+        private volatile ConnectionState _state;
         private EventHandler<ConnectionStateChanged> _stateChanged;
         private readonly ILogger _logger;
         private readonly IVpnEnvironment _conn;
@@ -23,12 +23,17 @@ namespace Connections2
         /// <value>The protocol.</value>        
         public abstract VpnProtocol Protocol { get; }
 
-        public abstract void SetExternalLoggingEnabled(bool enabled);
+        /// <summary>No protocol of the first commit overrides it and nothing calls it.</summary>
+        public virtual void SetEnabled(bool enabled)
+        {
+        }
+
+        public abstract void Disconnect(bool silent);
 
         /// <summary>
         /// Registers a handler for changes of the VPN connection state of this instance.
         /// </summary>
-        public void AddStateListener(EventHandler<ConnectionStateChanged> handler)
+        public void AddStateChangedHandler(EventHandler<ConnectionStateChanged> handler)
         {
             // Lock-free add: build the combined delegate from a snapshot and publish it only if no
             // other thread replaced the field meanwhile; otherwise retry with the newer value so
@@ -48,7 +53,7 @@ namespace Connections2
         /// <summary>
         /// Unregisters a handler for changes of the VPN connection state of this instance.
         /// </summary>
-        public void RemoveStateListener(EventHandler<ConnectionStateChanged> handler)
+        public void RemoveStateChangedHandler(EventHandler<ConnectionStateChanged> handler)
         {
             EventHandler<ConnectionStateChanged> current = _stateChanged;
             EventHandler<ConnectionStateChanged> original;
@@ -70,8 +75,20 @@ namespace Connections2
         /// <returns>The VPN connection state.</returns>
         protected ConnectionState GetState()
         {
-            // Volatile read so a state written on another thread is seen without taking a lock.
-            return Volatile.Read(ref _state);
+            // The field is volatile, so a state written on another thread is seen without taking a lock.
+            return _state;
+        }
+
+        protected void SetState(ConnectionState state)
+        {
+            _state = state;
+        }
+
+        /// <summary>Takes the state as the session's own and reports it to the listeners.</summary>
+        protected void OnConnectionStateChanged(ConnectionStateChanged change)
+        {
+            SetState(change.State);
+            _stateChanged?.Invoke(this, change);
         }
 
         protected ILogger GetLogger()

@@ -1,5 +1,5 @@
 using System;
-using vpnlib;
+using Calmedor.VpnLib;
 
 namespace FaultHandling
 {

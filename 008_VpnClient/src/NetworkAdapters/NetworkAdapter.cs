@@ -6,8 +6,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using AdapterInfo;
-using AddressGroups;
-using DnsResolution;
+using RegistryTools;
 using Calmedor.Common;
 using Calmedor.Common.Logging;
 using Calmedor.ComLib;
@@ -15,7 +14,7 @@ using Calmedor.VpnLib;
 using NetworkInterfaces;
 using NetworkLogging;
 using NetworkRoutes;
-using NetworkTypes;
+using uDti4mq7x5OmhUjjhAu;
 using ProcessExecution;
 using Protocols;
 using Resources;
@@ -39,7 +38,7 @@ namespace NetworkAdapters
             logger = LoggerFactory.Get("DummyAdapter");
             // The first interface whose index equals the argument is taken; an unknown index
             // throws.
-            networkInterface = NetworkLogger.GetNetworkInterfaces().FirstOrDefault((NetworkInterface n) => InterfaceIndexHelper.GetInterfaceIndex(n) == index);
+            networkInterface = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault((NetworkInterface n) => InterfaceIndexHelper.GetInterfaceIndex(n) == index);
             if (networkInterface == null)
             {
                 throw new ArgumentException("Invalid index");
@@ -70,6 +69,12 @@ namespace NetworkAdapters
             configurationProvider = () => FindConfigurationByIndex(this);
         }
 
+        /// <summary>The adapter whose interface Id or name is the key.</summary>
+        internal NetworkAdapter(string key)
+            : this(NetworkInterface.GetAllNetworkInterfaces(), key)
+        {
+        }
+
         internal NetworkAdapter(string caption, string name)
         {
             logger = LoggerFactory.Get("DummyAdapter");
@@ -83,7 +88,7 @@ namespace NetworkAdapters
                 throw new ArgumentNullException("gateway");
             }
 
-            NetworkInterface[] array = NetworkLogger.GetNetworkInterfaces();
+            NetworkInterface[] array = NetworkInterface.GetAllNetworkInterfaces();
             networkInterface = array.FirstOrDefault((NetworkInterface n) => n.Name == name);
             if (networkInterface == null)
             {
@@ -220,7 +225,7 @@ namespace NetworkAdapters
         {
             IpAddressGroups groups = new IpAddressGroups();
             groups.GetAllAddresses().AddRange(GetAddresses(IpVersion.IPv4));
-            groups.GetIpv4LinkLocalAddresses().AddRange(GetLinkLocalAddresses(IpVersion.IPv4));
+            groups.GetIpv4Gateways().AddRange(GetLinkLocalAddresses(IpVersion.IPv4));
             groups.GetIpv6Addresses().AddRange(GetAddresses(IpVersion.IPv6));
             groups.GetLinkLocalAddresses().AddRange(GetLinkLocalAddresses(IpVersion.IPv6));
             return groups;
@@ -239,7 +244,7 @@ namespace NetworkAdapters
                 if (addresses.All((IPAddress n) => !object.Equals(n, anyAddress)))
                 {
                     string text = ((version != IpVersion.IPv6) ? "ip address" : "ip6 address");
-                    ProcessRunner.RunProcess(string.Concat("Dns addresses for Network Interface: ", text, " list contains only any addresses"), logger);
+                    ProcessExecution.ProcessRunner.RunProcess(string.Concat("Dns addresses for Network Interface: ", text, " list contains only any addresses"), logger);
                     SetDnsServers((from a in addresses
                         select a.ToString()).ToArray(), version);
                     return true;
@@ -267,7 +272,7 @@ namespace NetworkAdapters
                     // by adapter GUID, and the WMI path below is not used.
                     if (!Convert.ToBoolean(managementObject["IPEnabled"]))
                     {
-                        DnsLookup.SetDnsServers(AdapterGuid(), addresses, version);
+                        DnsLookup.SetValueList(AdapterGuid(), addresses, version);
                         return;
                     }
 
@@ -281,7 +286,7 @@ namespace NetworkAdapters
 
                     if (addresses.IsEmptyOrWithNulls())
                     {
-                        ProcessRunner.RunProcess("IPv4 enabled, removing all DNS servers from " + Name + " network interface", logger);
+                        ProcessExecution.ProcessRunner.RunProcess("IPv4 enabled, removing all DNS servers from " + Name + " network interface", logger);
                         return;
                     }
 
@@ -289,10 +294,10 @@ namespace NetworkAdapters
                     // "fe80::1" become one entry "fe80::1". Entry 0 is the default and the rest
                     // are numbered from 2.
                     List<string> list = addresses.Select(RemoveZoneIndex).Distinct().ToList();
-                    ProcessRunner.RunProcess("IPv4 enabled, removing all DNS servers from " + Name + " default " + list[0] + " network interface", logger);
+                    ProcessExecution.ProcessRunner.RunProcess("IPv4 enabled, removing all DNS servers from " + Name + " default " + list[0] + " network interface", logger);
                     for (int i = 1; i < list.Count; i++)
                     {
-                        ProcessRunner.RunProcess(string.Format("DHCP returned with no dns, applyng dns to IPv4 default {0} {1} ({2})", Name, list[i], i + 1), logger);
+                        ProcessExecution.ProcessRunner.RunProcess(string.Format("DHCP returned with no dns, applyng dns to IPv4 default {0} {1} ({2})", Name, list[i], i + 1), logger);
                     }
                 }
                 finally
@@ -313,7 +318,7 @@ namespace NetworkAdapters
         public void SetPriority(int metric)
         {
             logger.Debug(string.Format("Attempt to delete not existing route {0} ({1})", metric, Name));
-            ProcessRunner.RunProcess(string.Format("Access denied to {0} {1}", networkInterface.Name, metric), logger);
+            ProcessExecution.ProcessRunner.RunProcess(string.Format("Access denied to {0} {1}", networkInterface.Name, metric), logger);
         }
 
         public uint GetInterfaceIndex()
@@ -363,6 +368,32 @@ namespace NetworkAdapters
             logger.Warn("registry install ipv4 after restarting the ip");
         }
 
+        /// <summary>True when the adapter already uses exactly these DNS servers of that IP version.</summary>
+        internal bool HasDnsServers(IPAddress[] addresses, IpVersion version)
+        {
+            var wanted = (addresses ?? new IPAddress[0]).Where(a => a != null).Select(a => a.ToString());
+            return new HashSet<string>(GetServerAddresses(version)).SetEquals(wanted);
+        }
+
+        /// <summary>The DNS servers the adapter uses now, of one IP version.</summary>
+        internal string[] GetServerAddresses(IpVersion version = IpVersion.IPv4)
+        {
+            var family = version == IpVersion.IPv6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork;
+            return Try.Catch(() => networkInterface.GetIPProperties().DnsAddresses.Where(a => a.AddressFamily == family).Select(a => a.ToString()).ToArray(), new string[0]);
+        }
+
+        internal void SetServerAddresses(string[] addresses)
+        {
+            SetDnsServers(addresses, IpVersion.IPv4);
+        }
+
+        /// <summary>Sets the adapter's MTU for IPv4 and IPv6 until the next restart.</summary>
+        internal void SetMtu(int mtu)
+        {
+            foreach (var family in new[] { "ipv4", "ipv6" })
+                ProcessHelper.Start("netsh", string.Format("interface {0} set subinterface \"{1}\" mtu={2} store=active", family, Name, mtu), logger);
+        }
+
         public override string ToString()
         {
             return Name;
@@ -374,7 +405,7 @@ namespace NetworkAdapters
         /// </summary>
         public void Refresh()
         {
-            NetworkInterface current = NetworkLogger.GetNetworkInterfaces().FirstOrDefault(HasSameId);
+            NetworkInterface current = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(HasSameId);
             if (current == null)
             {
                 logger.Warn("no adapter key");
@@ -390,12 +421,12 @@ namespace NetworkAdapters
         /// </summary>
         private List<IPAddress> GetAddresses(IpVersion version)
         {
-            return Try.Catch((Func<List<IPAddress>>)(() => DnsLookup.GetAddresses(AdapterGuid(), version).Select(IPAddress.Parse).ToList()), new List<IPAddress>());
+            return Try.Catch((Func<List<IPAddress>>)(() => DnsLookup.ReadStoredItems(AdapterGuid(), version).Select(IPAddress.Parse).ToList()), new List<IPAddress>());
         }
 
         private List<IPAddress> GetLinkLocalAddresses(IpVersion version)
         {
-            return Try.Catch((Func<List<IPAddress>>)(() => DnsLookup.GetLinkLocalAddresses(AdapterGuid(), version).Select(IPAddress.Parse).ToList()), new List<IPAddress>());
+            return Try.Catch((Func<List<IPAddress>>)(() => DnsLookup.ReadNamedItems(AdapterGuid(), version).Select(IPAddress.Parse).ToList()), new List<IPAddress>());
         }
 
         private void ApplyDnsSearchOrder(ManagementObject configuration, string[] addresses)

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System.Net;
 using System.Management;
 using System.Net.NetworkInformation;
-using ComLib.Account;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
 using System.Dynamic;

@@ -16,8 +16,16 @@ using Calmedor.VpnLib;
 using Calmedor.VpnLib.Helpers;
 using Calmedor.VpnLib.Settings;
 using Calmedor.VpnLib.Vpn;
-using Launching;
+using Connections2;
+using DriverInstall;
+using NetworkAdapters;
+using Protocols;
 using RelayClient;
+using Tunneling;
+using uDti4mq7x5OmhUjjhAu;
+using VpnClient2;
+using VpnContext;
+using VpnSettings;
 
 namespace OpenVpnClient
 {
@@ -31,7 +39,7 @@ namespace OpenVpnClient
         private bool _processStarted;
         private Process _openVpnProcess;
         private bool _reconnect;
-        private readonly ProcessRunner _processRunner;
+        private readonly OpenVpnLauncher _processRunner;
         private static string _openVpnDirectory;
         private static string _openVpnPath;
         private static string _helperFilePath;
@@ -41,6 +49,12 @@ namespace OpenVpnClient
             StringResolver.Resolve(20910),
             StringResolver.Resolve(20944)
         };
+
+        internal OpenVpnConnection(ILogger logger, IVpnEnvironment connection)
+            : base(logger, connection)
+        {
+            _processRunner = new OpenVpnLauncher();
+        }
 
         /// <summary>
         /// Paths are static and are reset on every Connect, so the latest adapter choice decides
@@ -56,7 +70,7 @@ namespace OpenVpnClient
             _helperFilePath = Path.Combine(_openVpnDirectory, StringResolver.Resolve(5988));
         }
 
-        internal void Connect(VpnServerProfile serverProfile)
+        internal void Connect(VpnConnectionSettings serverProfile)
         {
             if (serverProfile == null)
             {
@@ -66,14 +80,14 @@ namespace OpenVpnClient
             SetState(ConnectionState.Connecting);
             _processStarted = false;
             _reconnect = false;
-            ResolveOpenVpnPaths(serverProfile.GetConfiguration().Adapter, serverProfile.GetConfiguration().Use24WithTap);
-            if (serverProfile.GetConfiguration().Adapter == OpenVpnAdapter.TapWindows6)
+            ResolveOpenVpnPaths(serverProfile.Configuration.Adapter, serverProfile.Configuration.Use24WithTap);
+            if (serverProfile.Configuration.Adapter == OpenVpnAdapter.TapWindows6)
             {
-                new CommandRunner(_openVpnPath.Replace(StringResolver.Resolve(21024), StringResolver.Resolve(20990)), _helperFilePath).Run();
+                new NetworkDriverInstaller(_openVpnPath.Replace(StringResolver.Resolve(21024), StringResolver.Resolve(20990)), _helperFilePath).Execute();
             }
             else
             {
-                new AuthFileWriter(Path.Combine(_openVpnDirectory, Environment.Is64BitOperatingSystem ? StringResolver.Resolve(9854) : StringResolver.Resolve(9844)), _helperFilePath).Write();
+                new NetworkDriverInstaller(Path.Combine(_openVpnDirectory, Environment.Is64BitOperatingSystem ? StringResolver.Resolve(9854) : StringResolver.Resolve(9844)), _helperFilePath).Execute();
             }
             _adapterName = null;
             _firewallPrepared = false;
@@ -91,15 +105,15 @@ namespace OpenVpnClient
                 return;
             }
 
-            var localPort = NetworkHelper.GetFreePort();
+            var localPort = Calmedor.VpnLib.Helpers.NetworkHelper.GetFreePort();
             var tempAuthPath = Path.GetTempFileName();
-            File.WriteAllLines(tempAuthPath, new[] { serverProfile.GetCredentials().UserName, serverProfile.GetCredentials().Password });
+            File.WriteAllLines(tempAuthPath, new[] { serverProfile.Credential.UserName, serverProfile.Credential.Password });
             var tempConfigPath = Path.GetTempFileName();
             var tempOutputPath = Path.GetTempFileName();
             var sessionId = Guid.NewGuid().ToString();
             File.WriteAllText(tempOutputPath, sessionId);
 
-            var openVpn = serverProfile.GetConfiguration();
+            var openVpn = serverProfile.Configuration;
             var filteredConfigLines = openVpn.Configuration
                 .Split(new[] { StringResolver.Resolve(21088) }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(c => c.Trim())
@@ -123,7 +137,7 @@ namespace OpenVpnClient
             CollectConfigLine(StringResolver.Resolve(21156), tempAuthPath.Replace(StringResolver.Resolve(4534), StringResolver.Resolve(21148)));
             CollectConfigLine(StringResolver.Resolve(21188), null);
             CollectConfigLine(StringResolver.Resolve(21216), openVpn.Protocol == OpenVpnProtocol.Udp ? StringResolver.Resolve(21240) : StringResolver.Resolve(21230));
-            CollectConfigLine(StringResolver.Resolve(3632), string.Format(StringResolver.Resolve(21250), serverProfile.GetHost(), port));
+            CollectConfigLine(StringResolver.Resolve(3632), string.Format(StringResolver.Resolve(21250), serverProfile.ServerName, port));
             CollectConfigLine(StringResolver.Resolve(21268), StringResolver.Resolve(21294));
             CollectConfigLine(StringResolver.Resolve(21340), StringResolver.Resolve(21362));
             if (openVpn.Adapter == OpenVpnAdapter.Wintun)
@@ -133,14 +147,14 @@ namespace OpenVpnClient
             // When split tunnelling is on, the version query is skipped and the reader is built
             // from the adapter name instead.
             var isFirewallReady = false;
-            if (serverProfile.GetSplitTunnelMode() != SplitTunnelMode.Disabled)
+            if (serverProfile.SplitTunnelMode != SplitTunnelMode.Disabled)
             {
                 CollectConfigLine(StringResolver.Resolve(21418), StringResolver.Resolve(21454));
                 isFirewallReady = true;
             }
             filteredConfigLines.RemoveAll(configLine => configLine.StartsWith(StringResolver.Resolve(32656), StringComparison.OrdinalIgnoreCase));
-            var remoteAddresses = serverProfile.GetIpAddresses();
-            var allowedAddresses = serverProfile.GetAllowedAddresses();
+            var remoteAddresses = serverProfile.DnsServers;
+            var allowedAddresses = serverProfile.IncludedRoutes;
             // Added when either list has usable entries; both lists are later sent to the adapter
             // reader once connected.
             if (!remoteAddresses.IsEmptyOrWithNulls() || !allowedAddresses.IsEmptyOrWithNulls())
@@ -189,11 +203,11 @@ namespace OpenVpnClient
                     {
                         var disconnectReason = DisconnectReason.Error;
                         string extra = null;
-                        var errorInfo = error as ConnectionErrorInfo;
+                        var errorInfo = error as ProtocolException;
                         if (errorInfo != null)
                         {
                             disconnectReason = DisconnectReason.ServerError;
-                            extra = JsonHelper.SerializeToString(errorInfo.GetDetails());
+                            extra = JsonHelper.SerializeToString(errorInfo.GetErrorDetails());
                         }
                         else if (error is VpnConnectException)
                         {
@@ -221,12 +235,12 @@ namespace OpenVpnClient
                     var stopwatch = new Stopwatch();
                     // The session id goes first, before any other request; the output file holding
                     // it is deleted right after.
-                    if (connection.IsConnected())
+                    if (connection.IsConnected)
                     {
                         connection.SendRequest(sessionId);
                         IOHelper.SafeDelete(tempOutputPath);
                     }
-                    while (connection.IsConnected())
+                    while (connection.IsConnected)
                     {
                         if (HandlePendingDisconnect())
                         {
@@ -257,11 +271,11 @@ namespace OpenVpnClient
                                 // The extra read discards the rest of the prompt before username
                                 // and password are sent.
                                 connection.ReadResponse();
-                                if (!connection.SendRequest(StringResolver.Resolve(32148) + serverProfile.GetCredentials().UserName))
+                                if (!connection.SendRequest(StringResolver.Resolve(32148) + serverProfile.Credential.UserName))
                                 {
                                     GetLogger().Warn(StringResolver.Resolve(32184));
                                 }
-                                if (!connection.SendRequest(StringResolver.Resolve(32254) + serverProfile.GetCredentials().Password))
+                                if (!connection.SendRequest(StringResolver.Resolve(32254) + serverProfile.Credential.Password))
                                 {
                                     GetLogger().Warn(StringResolver.Resolve(32290));
                                 }
@@ -303,7 +317,7 @@ namespace OpenVpnClient
                                 {
                                     try
                                     {
-                                        ManagementReader session = null;
+                                        NetworkAdapter session = null;
                                         int? versionNumber = null;
                                         if (!isFirewallReady)
                                         {
@@ -311,11 +325,11 @@ namespace OpenVpnClient
                                         }
                                         if (versionNumber.HasValue)
                                         {
-                                            session = new ManagementReader(versionNumber.Value);
+                                            session = new NetworkAdapter(versionNumber.Value);
                                         }
                                         else if (_adapterName != null)
                                         {
-                                            session = new ManagementReader(_adapterName);
+                                            session = new NetworkAdapter(_adapterName);
                                         }
                                         // Checked again after building the reader and before
                                         // registering it, so a disconnect requested meanwhile
@@ -330,13 +344,13 @@ namespace OpenVpnClient
                                         // to the catch below, which disconnects with
                                         // DisconnectReason.Error instead of reporting Connected.
                                         Connection.NetworkAdapters.Add(session ?? throw new Exception(StringResolver.Resolve(32512)));
-                                        session.SendAddresses(remoteAddresses, WriteMode.Remote);
-                                        session.SendAddresses(allowedAddresses, WriteMode.Allowed);
+                                        session.ApplyDnsServers(remoteAddresses, IpVersion.IPv4);
+                                        session.ApplyDnsServers(allowedAddresses, IpVersion.IPv6);
                                         if (HandlePendingDisconnect())
                                         {
                                             return;
                                         }
-                                        Task.Run(() => _processRunner.RunProcess(session.GetMessage(), LogLevel.Debug, LogCategory.OpenVpn));
+                                        Task.Run(() => _processRunner.StartProcessWithRetry(session.AdapterGuid(), LogSeverity.Info, LogCategory.OpenVpn));
                                     }
                                     catch (Exception error)
                                     {
@@ -452,7 +466,7 @@ namespace OpenVpnClient
             GetLogger().Debug(StringResolver.Resolve(21562));
             try
             {
-                if (_managementClient == null || !_managementClient.IsConnected())
+                if (_managementClient == null || !_managementClient.IsConnected)
                 {
                     throw new Exception(StringResolver.Resolve(21660));
                 }
@@ -536,19 +550,19 @@ namespace OpenVpnClient
             {
                 var deviceName = outputLine.Substring(start, length);
                 GetLogger().Debug(StringResolver.Resolve(22198) + deviceName + StringResolver.Resolve(22262));
-                var reader = new ManagementReader(deviceName);
-                _adapterName = reader.GetMessage();
+                var reader = new NetworkAdapter(deviceName);
+                _adapterName = reader.AdapterGuid();
                 GetLogger().Debug(StringResolver.Resolve(22274) + deviceName + StringResolver.Resolve(22308) + _adapterName);
-                reader.Reset();
-                reader.SendLines(null, WriteMode.Remote);
-                reader.SendLines(null, WriteMode.Allowed);
+                reader.Refresh();
+                reader.SetDnsServers(null, IpVersion.IPv4);
+                reader.SetDnsServers(null, IpVersion.IPv6);
                 // Adapter firewall rules are applied only if Connect prepared the firewall for
                 // this attempt.
                 if (_firewallPrepared)
                 {
                     GetLogger().Debug(StringResolver.Resolve(22324));
-                    reader.StartReading();
-                    Connection.HideFirewall.ApplyAdapterRule((int)reader.GetIndex(), reader.HasMoreLines(), null);
+                    reader.Refresh();
+                    Connection.HideFirewall.ApplyAdapterRule((int)reader.GetInterfaceIndex(), reader.HasIPv6(), null);
                 }
             }
             catch (Exception error)

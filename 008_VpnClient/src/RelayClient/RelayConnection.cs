@@ -17,7 +17,7 @@ namespace RelayClient
 
         public bool SendRequest(string request)
         {
-            return this.Write(request + "rn");
+            return this.Write(request + "\r\n");
         }
 
         private bool Write(string text)

@@ -1,4 +1,4 @@
-using y1wNwk7QSvyDuJmYAID;
+using Calmedor.VpnLib.Vpn.Ras;
 
 namespace Sessions
 {

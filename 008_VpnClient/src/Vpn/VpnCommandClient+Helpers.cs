@@ -115,7 +115,7 @@ namespace Vpn
 						CultureInfo.InvariantCulture,
 						out lineLen))
 					{
-						_logger.ErrorWithSentry(DecodeString(23158), data: new Dictionary<string, string>
+						_logger.ErrorWithSentry(DecodeString(23158), extraInformation: new Dictionary<string, string>
 						{
 							{DecodeString(23232), e.Data}
 						});

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -34,7 +35,7 @@ namespace VpnClient
 			/// </summary>
 			internal void OnProcessExited(object sender, EventArgs e)
 			{
-				this.Owner.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Disconnected) {
+				this.Owner.OnConnectionStateChanged(new ConnectionStateChanged(ConnectionState.Disconnected) {
 					DisconnectReason = this.Owner.disconnectReason.GetValueOrDefault((DisconnectReason)(-1))
 				});
 				Task.Run(TempFileCleaner.CleanupAction ?? (TempFileCleaner.CleanupAction = TempFileCleaner.Instance.DeleteTempFiles));
@@ -60,7 +61,7 @@ namespace VpnClient
 			/// </summary>
 			internal void ConnectWithRetry()
 			{
-				while (this.Owner.client.IsConnected())
+				while (this.Owner.client.IsConnected)
 				{
 					try
 					{
@@ -131,7 +132,7 @@ namespace VpnClient
 								while (true)
 								{
 									this.Adapter.Refresh();
-									addresses = this.Adapter.GetAddresses();
+									addresses = this.Adapter.UnicastAddresses().Select(a => a.Address).ToList();
 									if (addresses.Count != 0)
 										break;
 									Thread.Sleep(500);
@@ -139,7 +140,7 @@ namespace VpnClient
 										return;
 								}
 								this.Owner.GetLogger().Debug(string.Format(StringResources.Get(31430), (object)stopwatch.ElapsedMilliseconds, addresses.StringJoin()));
-								this.Owner.Connection.NetworkAdapters.Register(this.Adapter);
+								this.Owner.Connection.NetworkAdapters.Add(this.Adapter);
 								Task.Run(this.RetryAction ?? (this.RetryAction = this.NotifyStatus));
 							}
 							catch (Exception connectException)
@@ -150,7 +151,7 @@ namespace VpnClient
 							}
 							if (this.Owner.CheckDisconnectRequested())
 								return;
-							this.Owner.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Connected));
+							this.Owner.OnConnectionStateChanged(new ConnectionStateChanged(ConnectionState.Connected));
 						}
 					}
 					catch (Exception exception)

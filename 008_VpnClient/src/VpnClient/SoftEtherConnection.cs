@@ -33,6 +33,13 @@ namespace VpnClient
         private DisconnectReason? disconnectReason;
         private readonly OpenVpnLauncher launcher;
 
+        internal SoftEtherConnection(Calmedor.Common.Logging.ILogger logger, VpnContext.IVpnEnvironment connection)
+            : base(logger, connection)
+        {
+            this.accountName = global::Configuration.GlobalConfig.Get("product");
+            this.launcher = new OpenVpnLauncher(StringResources.Get(10328));
+        }
+
         /// <summary>
         /// Runs the whole connect sequence on the calling thread and returns once the account
         /// connect is issued; the session is then watched by ConnectWithRetry on a long-running
@@ -130,7 +137,7 @@ namespace VpnClient
             }
             catch (Exception ex)
             {
-                if (!this.client.IsConnecting())
+                if (!this.client.IsConnecting)
                     throw new VpnConnectException(ex.Message, ex);
                 try
                 {
@@ -246,7 +253,7 @@ namespace VpnClient
             string adapterName;
             nicSettings.TryGetValue(StringResources.Get(20420), out adapterName);
             context.Adapter = new NetworkAdapter(adapterName);
-            context.Adapter.Initialize();
+            context.Adapter.Refresh();
             // DNS on the adapter is cleared for each IP version unless it already holds the wanted
             // servers, so stale entries do not linger.
             if (!context.Adapter.HasDnsServers(settings.DnsServers, IpVersion.IPv4))
@@ -275,7 +282,7 @@ namespace VpnClient
             // raised here instead.
             if (!this.connectionStarted)
             {
-                this.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Disconnected)
+                this.OnConnectionStateChanged(new ConnectionStateChanged(ConnectionState.Disconnected)
                 {
                     DisconnectReason = DisconnectReason.Successfull
                 });
@@ -287,7 +294,7 @@ namespace VpnClient
             this.GetLogger().Debug(string.Format(StringResources.Get(20432), (object) reason));
             this.disconnectReason = reason;
             if (notify)
-                this.RaiseStateChanged(new ConnectionStateChanged(ConnectionState.Disconnecting));
+                this.OnConnectionStateChanged(new ConnectionStateChanged(ConnectionState.Disconnecting));
             this.DisconnectAccount();
         }
 

@@ -1,14 +1,21 @@
 using System;
 using System.Net;
 using System.Linq;
-using ComLib;
+using Calmedor.ComLib;
 using Calmedor.Common;
+using Calmedor.Common.Logging;
+using ConnectionEvents;
 using DotRas;
+using NetworkAdapters;
+using RasConnectionManagement;
 using System.Threading;
+using uDti4mq7x5OmhUjjhAu;
+using VpnConnectionSetup;
+using Adapters = Calmedor.VpnLib.Settings.NetworkAdapters;
 
 namespace VpnClient
 {
-    internal partial class VpnConnection : IVpnSession, IDisposable
+    internal partial class VpnConnection : IVpnConnection, IDisposable
     {
         public event EventHandler<ConnectionStateChanged> StateChanged;
 
@@ -21,25 +28,29 @@ namespace VpnClient
 
         private RasDialer dialer;
         private readonly VpnProtocol protocol;
-        private ProfileEntry profile;
+        private RasEntryWrapper profile;
+        private readonly Adapters adapters;
         private readonly object syncRoot = new object();
 
         /// <summary>
         /// Constructor for a new connection.
         /// </summary>
-        public VpnConnection(string entryName, VpnProtocol protocol, string serverHost, IPAddress[] addresses)
+        public VpnConnection(string entryName, VpnProtocol protocol, string serverHost, IPAddress[] addresses, Adapters adapters)
         {
             this.entryName = entryName ?? throw new ArgumentNullException(nameof(entryName));
             this.protocol = protocol;
-            using (var p = new ServerEndpoint(entryName))
+            this.adapters = adapters;
+            using (var p = new RasEntryManager(entryName))
             {
-                foreach (var ps in p.GetProfiles())
+                foreach (var ps in p.EnumerateConnections())
                 {
                     // Every profile stored under the entry gets the same addresses and host, so
-                    // whichever profile is later dialled points at this server.
-                    ps.SetAddresses(addresses, false);
+                    // whichever profile is later dialled points at this server; ApplyDeviceSettings
+                    // writes them to the phonebook.
+                    ps.SetDnsAddresses(addresses, null);
 
-                    ps.SetServerHost(serverHost);
+                    ps.SetPhoneNumber(serverHost);
+                    ps.ApplyDeviceSettings();
                 }
             }
 
@@ -49,23 +60,24 @@ namespace VpnClient
         /// <summary>
         /// Constructor for an existing connection.
         /// </summary>
-        private VpnConnection(string entryName, RasConnection connection)
+        private VpnConnection(string entryName, RasConnection connection, Adapters adapters)
         {
             if (connection == null)
                 throw new ArgumentNullException(nameof(connection));
 
             this.entryName = entryName ?? throw new ArgumentNullException(nameof(entryName));
-            using (var n = new ServerEndpoint(entryName))
+            this.adapters = adapters;
+            using (var n = new RasEntryManager(entryName))
             {
                 // First throws InvalidOperationException if no stored profile has the active
                 // connection's entry name; TryCreate swallows that and moves on to the next
                 // connection.
-                profile = n.GetProfiles().First(v => connection.EntryName == v.GetProfileName());
+                profile = n.EnumerateConnections().First(v => connection.EntryName == v.GetEntryName());
             }
 
             InitializeWatcher();
 
-            protocol = profile.GetProtocol();
+            protocol = profile.GetVpnProtocol();
             connectionHandle = connection.Handle;
 
             PrepareDialer(false, connection);
@@ -105,7 +117,7 @@ namespace VpnClient
 
             if (e.ErrorCode != 0)
             {
-                log.Warn("Unable to connect: {0} ({1}).", e.ErrorMessage, e.ErrorCode);
+                log.Warn(string.Format("Unable to connect: {0} ({1}).", e.ErrorMessage, e.ErrorCode));
 
                 var cse = new ConnectionStateChanged(ConnectionState.Disconnected)
                 {
@@ -124,23 +136,23 @@ namespace VpnClient
         /// </summary>
         private void PrepareDialer(bool connect, RasConnection connection)
         {
-            DialerSession e = new DialerSession(connection.Device.Name, profile.GetProfileName());
-            ObjectHelper.Register(e);
+            NetworkAdapter e = new NetworkAdapter(connection.Device.Name, profile.GetEntryName());
+            adapters.Add(e);
 
-            e.Connect();
+            e.Refresh();
 
             // Server names are pushed to the session only when the list is non-empty, holds no
             // nulls and has no IPAddress.Any placeholder; otherwise the session keeps whatever
             // names it already had.
-            if (!profile.GetServerAddresses().IsEmptyOrWithNulls()
-                && profile.GetServerAddresses().All(p => !Equals(p, IPAddress.Any)))
+            if (!profile.GetDnsAddresses().IsEmptyOrWithNulls()
+                && profile.GetDnsAddresses().All(p => !Equals(p, IPAddress.Any)))
             {
-                e.SetServerNames(profile.GetServerAddresses().Select(p => p.ToString()).ToArray());
+                e.SetDnsServers(profile.GetDnsAddresses().Select(p => p.ToString()).ToArray(), IpVersion.IPv4);
             }
 
             if (connect)
             {
-                OnStateChanged(new ConnectionStateChanged(ConnectionState.Connecting));
+                OnStateChanged(new ConnectionStateChanged(ConnectionState.Connected));
             }
 
             // Drop notifications are turned on only after the session is set up, so a disconnect
@@ -184,15 +196,15 @@ namespace VpnClient
         /// <summary>
         /// Searches the RAS entries and returns an existing connection.
         /// </summary>
-        public static VpnConnection TryCreate(object entryName)
+        public static VpnConnection TryCreate(object entryName, Adapters adapters)
         {
             string[] names;
 
             // entryName is cast directly, so a non-string argument throws InvalidCastException
             // here rather than returning null.
-            using (var p = new ServerEndpoint((string)entryName))
+            using (var p = new RasEntryManager((string)entryName))
             {
-                names = p.GetProfiles().Select(def => def.GetProfileName()).ToArray();
+                names = p.EnumerateConnections().Select(def => def.GetEntryName()).ToArray();
             }
 
             var conns = RasConnection.GetActiveConnections()
@@ -217,7 +229,7 @@ namespace VpnClient
                         // The first connected entry wins; if attaching to it fails, the exception
                         // is discarded and the remaining connections are tried, with null returned
                         // when none succeed.
-                        return new VpnConnection((string)entryName, conn);
+                        return new VpnConnection((string)entryName, conn, adapters);
                     }
                     catch(Exception) { }
                 }
@@ -228,7 +240,7 @@ namespace VpnClient
 
         private bool MatchesEntryName(RasConnection connection)
         {
-            return connection.EntryName == profile.GetProfileName();
+            return connection.EntryName == profile.GetEntryName();
         }
 
         private bool MatchesHandle(RasConnection connection)

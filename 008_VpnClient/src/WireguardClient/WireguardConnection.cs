@@ -1,6 +1,6 @@
 using Configuration;
 using Connections2;
-using DnsResolution;
+using RegistryTools;
 using Calmedor.Common;
 using Calmedor.ComLib;
 using Calmedor.VpnLib.Vpn.Wireguard;
@@ -42,6 +42,11 @@ namespace WireguardClient
     private object m_proc;
     private static readonly string s_interfaceName = GlobalConfig.Get(StringResources.GetString(28320));
     private static readonly string s_pipeName = StringResources.GetString(28356) + s_interfaceName;
+
+    internal WireguardConnection(Calmedor.Common.Logging.ILogger logger, VpnContext.IVpnEnvironment connection)
+      : base(logger, connection)
+    {
+    }
 
     public override VpnProtocol Protocol
     {
@@ -89,24 +94,24 @@ namespace WireguardClient
       // 25000000000 becomes 25, and anything under one second becomes 0.
       ulong time = connect.PersistentKeepalive / 1000000000;
 
-      string tunnelRoutes = splitTunnel.TunnelMode() == SplitTunnelMode.Disabled
+      string tunnelRoutes = splitTunnel.TunnelMode == SplitTunnelMode.Disabled
         ? StringResources.GetString(28760)
         : StringResources.GetString(28686);
 
       var dnsList = new List<string>();
       // Split-tunnel addresses, included first and then excluded, replace the server's DNS list;
       // the server list is used only when both yield nothing.
-      if (splitTunnel.IncludedAddresses() != null)
+      if (splitTunnel.IncludedAddresses != null)
       {
-        foreach (IPAddress address in splitTunnel.IncludedAddresses())
+        foreach (IPAddress address in splitTunnel.IncludedAddresses)
         {
           if (address != null)
             dnsList.Add(address.ToString());
         }
       }
-      if (splitTunnel.ExcludedAddresses() != null)
+      if (splitTunnel.ExcludedAddresses != null)
       {
-        foreach (IPAddress address in splitTunnel.ExcludedAddresses())
+        foreach (IPAddress address in splitTunnel.ExcludedAddresses)
         {
           if (address != null)
             dnsList.Add(address.ToString());
@@ -257,7 +262,7 @@ namespace WireguardClient
             try
             {
               route = new NetworkAdapter(values[StringResources.GetString(32696)][0]);
-              route.Apply();
+              route.Refresh();
               Connection.NetworkAdapters.Add(route);
               Task.Run(() => new OpenVpnLauncher(StringResources.GetString(10328)).StartProcessWithRetry(route.AdapterGuid(), LogSeverity.None, LogCategory.All));
             }
@@ -300,12 +305,12 @@ namespace WireguardClient
 
       if (p_bDisposing)
       {
-        Try.Catch(() => { OnDisconnect(false); });
-        DnsLookup.Release(s_interfaceName);
+        Try.Catch(() => { Disconnect(false); });
+        DnsLookup.ScanRegistryViews(s_interfaceName);
       }
     }
 
-    public override void OnDisconnect(bool p_IsExternalCall)
+    public override void Disconnect(bool p_IsExternalCall)
     {
       // Repeated disconnect requests after the state is already Disconnected are ignored.
       if (GetState() == ConnectionState.Disconnected)

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Calmedor.Common;
 
-namespace vpnlib
+namespace Calmedor.VpnLib
 {
     public abstract class MachineId
     {

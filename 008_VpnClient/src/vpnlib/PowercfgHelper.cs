@@ -2,7 +2,7 @@ using System;
 using Calmedor.Common;
 using Calmedor.Common.Logging;
 
-namespace vpnlib
+namespace Calmedor.VpnLib
 {
     public abstract class PowercfgHelper
     {

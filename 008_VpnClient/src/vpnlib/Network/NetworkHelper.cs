@@ -1,14 +1,18 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using Calmedor.Common;
+using NetworkRoutes;
 
-namespace vpnlib.Network
+namespace Calmedor.VpnLib.Helpers
 {
     /// <summary>
     ///     Static class that helps for retrieving information about the VPN.
     /// </summary>
-    public static class NetworkHelper
+    public static partial class NetworkHelper
     {
         /// <summary>
         /// MethodImplOptions.NoInlining - Specifies that the method cannot be inlined.
@@ -16,10 +20,10 @@ namespace vpnlib.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void FlushArpCache()
         {
-            var arpCache = ObjectHelper.wCsx7ogl7n();
+            var arpCache = ServiceContext.Instance.Configuration.PublicExternAdapter;
 
             // A null result makes the flush a silent no-op.
-            arpCache?.sBaD2bAhdJ();
+            arpCache?.FlushArpCache();
         }
 
         /// <summary>
@@ -28,11 +32,8 @@ namespace vpnlib.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void EnableInternet()
         {
-            var networkSharing = VpnAdapter.DrnxW08s2L();
-
-            networkSharing.eVGdKGOGeX();
-            // Runs after the adapter change so the status reflects it.
-            NetworkStatus.UgWVfQZgmn();
+            // Lifts the block the kill switch holds.
+            ServiceContext.Instance.FreeFirewall();
         }
 
         /// <summary>
@@ -62,7 +63,7 @@ namespace vpnlib.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ResetIpSettings()
         {
-            NetshRunner.OdOD3jgyMG("ipconfig /release");
+            ProcessHelper.Start("ipconfig", "/release");
         }
 
         /// <summary>
@@ -72,10 +73,10 @@ namespace vpnlib.Network
         public static void AddHostsEntry(string ip, string url)
         {
             var hosts = new HostsFileEditor();
-            hosts.RBbxmHMosV(ip, url);
+            hosts.Add(ip, url);
 
             // Runs after the hosts edit so cached lookups don't keep the old mapping.
-            JQ2cc5PsZmddcZLw6BI.jC1GA5P3sJpx7QWpp0c.uFfD7B5O9W();
+            IpHelperNative.DnsFlushResolverCache();
         }
 
         /// <summary>
@@ -85,9 +86,9 @@ namespace vpnlib.Network
         public static void DeleteHostsEntry(string ip)
         {
             var hosts = new HostsFileEditor();
-            hosts.NypxIpP0nH(ip);
+            hosts.Delete(ip);
 
-            JQ2cc5PsZmddcZLw6BI.jC1GA5P3sJpx7QWpp0c.uFfD7B5O9W();
+            IpHelperNative.DnsFlushResolverCache();
         }
 
         /// <summary>
@@ -97,9 +98,9 @@ namespace vpnlib.Network
         public static void DeleteHostsEntries()
         {
             var hosts = new HostsFileEditor();
-            hosts.IKXxQ8gehs();
+            hosts.DeleteAll();
 
-            JQ2cc5PsZmddcZLw6BI.jC1GA5P3sJpx7QWpp0c.uFfD7B5O9W();
+            IpHelperNative.DnsFlushResolverCache();
         }
 
 
@@ -109,9 +110,9 @@ namespace vpnlib.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetMACAddress()
         {
-            var device = ObjectHelper.wCsx7ogl7n();
+            var device = ServiceContext.Instance.Configuration.PublicExternAdapter;
             if (device != null)
-                return device.qLEDwSNwlc();
+                return device.MacAddress;
 
             // Kinds are probed in this order, and the first non-null adapter's result is returned.
             string[] devs = new string[] { "ethernet", "wireless", "ppp", "network" };
@@ -122,10 +123,10 @@ namespace vpnlib.Network
                 // still tried.
                 try
                 {
-                    var adapter = ObjectConverter.Xw0DMZXttZ(dev);
+                    var adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.NetworkInterfaceType.ToString().ToLowerInvariant().Contains(dev));
                     if (adapter != null)
                     {
-                        var mac = adapter.qLEDwSNwlc();
+                        var mac = adapter.GetPhysicalAddress().ToString();
                         return mac;
                     }
                 }
@@ -135,6 +136,16 @@ namespace vpnlib.Network
             }
             // When no kind yields an adapter, callers get an empty string instead of an exception.
             return string.Empty;
+        }
+
+        /// <summary>A TCP port of the loopback address that no listener holds right now.</summary>
+        public static int GetFreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 }

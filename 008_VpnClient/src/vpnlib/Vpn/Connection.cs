@@ -2,23 +2,35 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Security.Authentication;
 using System.Threading.Tasks;
-using ComLib;
-using CommandLineErrors;
+using Calmedor.ComLib;
+using CommandLine.Exceptions;
+using ConnectionEvents;
 using ErrorMessages;
 using Calmedor.Common;
+using Calmedor.Common.Logging;
+using Calmedor.VpnLib.Vpn.SoftEtherVpn;
+using Calmedor.VpnLib.Vpn.Wireguard;
+using NetworkAdapters;
+using OpenVpnClient;
+using SplitTunneling;
+using TrafficMonitoring;
+using Tunnel.Settings;
 using VpnClient;
-using Logger = Calmedor.Common.Logger;
+using VpnContext;
+using VpnSettings;
+using WireguardClient;
 
-namespace vpnlib.Vpn
+namespace Calmedor.VpnLib.Vpn
 {
-    public partial class Connection : IDisposable
+    public partial class Connection : IDisposable, IVpnEnvironment
     {
         private static readonly Logger logger = new Logger(nameof(Connection), GetResourceString(1172));
 
-        private IVpnSession vpnSession = null;
+        private IVpnConnection vpnSession = null;
 
-        private TrafficStatsMonitor trafficMonitor = null;
+        private TrafficMonitor trafficMonitor = null;
 
         private Action connectAction = null;
 
@@ -29,7 +41,7 @@ namespace vpnlib.Vpn
 
         private readonly StateWorker stateWorker = null;
 
-        private readonly SoftEtherClient softEtherClient = null;
+        private readonly SoftEtherVpnUpdater softEtherClient = null;
 
         private bool adapterWatcherRunning = false;
 
@@ -40,6 +52,10 @@ namespace vpnlib.Vpn
         private string server = null;
 
         private readonly VpnAdapter vpnAdapter;
+
+        private readonly ServiceContext context;
+
+        private IPAddress remoteAddress;
 
         /// <summary>
         /// Current connection state
@@ -54,16 +70,36 @@ namespace vpnlib.Vpn
 
         public event EventHandler<string> SoftEtherVpnUpdated;
 
+        /// <summary>The server of the current connect, resolved on first use.</summary>
+        public IPAddress RemoteAddress => remoteAddress ?? (remoteAddress = IPAddress.TryParse(server, out var ip) ? ip : Dns.GetHostAddresses(server).First());
+
+        public HideFirewall HideFirewall => context.HideFirewall;
+
+        public Settings.NetworkAdapters NetworkAdapters { get; } = new Settings.NetworkAdapters();
+
+        public SoftEtherVpnUpdater SoftEtherVpnUpdater => context.SoftEtherVpnUpdater;
+
+        /// <summary>The VPN server's API that a WireGuard connect goes through.</summary>
+        public VpnServerApi VpnApi { get; private set; }
+
+        private Settings.Configuration Configuration => context.Configuration;
+
         #region Implementation
 
         /// <summary>
         /// Create a new connection object and initialize all ressources.
         /// </summary>
         public Connection()
+            : this(ServiceContext.Instance)
         {
+        }
+
+        internal Connection(ServiceContext context)
+        {
+            this.context = context;
             stateWorker = new StateWorker(this);
 
-            softEtherClient = new SoftEtherClient();
+            softEtherClient = context.SoftEtherVpnUpdater;
             vpnAdapter = VpnAdapter.Create();
             State = ConnectionState.Disconnected;
         }
@@ -89,12 +125,13 @@ namespace vpnlib.Vpn
 
             NetworkCredential credential = new NetworkCredential(options.Username, options.Password);
             server = options.Server;
+            remoteAddress = null;
 
-            IVpnSession session;
+            IVpnConnection session;
 
             if (VpnProtocolExtensions.IsRasProtocol(options.Protocol))
             {
-                VpnConnection rasConnection = new VpnConnection(entryName, options.Protocol, options.Server, options.DnsAddresses);
+                VpnConnection rasConnection = new VpnConnection(entryName, options.Protocol, options.Server, options.DnsAddresses, NetworkAdapters);
 
                 // Each branch only captures how to dial; ConnectCore runs it after Connecting is
                 // reported.
@@ -104,27 +141,45 @@ namespace vpnlib.Vpn
             }
             else if (options.Protocol == VpnProtocol.SoftEther)
             {
-                SoftEtherConnection softEtherConnection = new SoftEtherConnection(softEtherClient);
+                SoftEtherConnection softEtherConnection = new SoftEtherConnection(logger, this);
 
                 connectAction = delegate
                 {
-                    softEtherConnection.Connect(options.SoftEtherVPNConfiguration,
-                        options.Server, credential, options.DnsAddresses);
+                    softEtherConnection.ConnectToServer(new TunnelSettings
+                    {
+                        VpnConfiguration = options.SoftEtherVpnConfiguration, Credentials = credential,
+                        DnsServers = options.DnsAddresses, RouteServers = options.DnsAddressesV6, SplitTunnelMode = Configuration.FirewallParams.Mode
+                    });
                 };
 
                 session = softEtherConnection;
             }
             else if (options.Protocol == VpnProtocol.OpenVPN)
             {
-                OpenVpnConnection openVpnConnection = new OpenVpnConnection();
+                OpenVpnConnection openVpnConnection = new OpenVpnConnection(logger, this);
 
                 connectAction = delegate
                 {
-                    openVpnConnection.Connect(options.OpenVpnConfiguration, options.Server,
-                    credential, options.DnsAddresses);
+                    openVpnConnection.Connect(new VpnConnectionSettings
+                    {
+                        Configuration = options.OpenVpnConfiguration, ServerName = options.Server, Credential = credential,
+                        DnsServers = options.DnsAddresses, IncludedRoutes = options.DnsAddressesV6, SplitTunnelMode = Configuration.FirewallParams.Mode
+                    });
                 };
 
                 session = openVpnConnection;
+            }
+            else if (options.Protocol == VpnProtocol.WireGuard)
+            {
+                WireguardConnection wireguardConnection = new WireguardConnection(logger, this);
+                VpnApi = new VpnServerApi { Username = options.Username, Password = options.Password, Hostname = options.Server, Server = options.Server };
+
+                connectAction = delegate
+                {
+                    wireguardConnection.StartConnection(new SplitTunnelConfig { TunnelMode = Configuration.FirewallParams.Mode });
+                };
+
+                session = wireguardConnection;
             }
             else
             {
@@ -136,7 +191,7 @@ namespace vpnlib.Vpn
             ConnectCore();
         }
 
-        private IVpnSession VpnSession
+        private IVpnConnection VpnSession
         {
             get
             {
@@ -154,19 +209,19 @@ namespace vpnlib.Vpn
                 // applied.
                 if (vpnSession != null)
                 {
-                    vpnSession.RemoveStateChanged(OnSessionStateChanged);
+                    vpnSession.RemoveStateChangedHandler(OnSessionStateChanged);
                     vpnSession.Dispose();
                 }
 
                 vpnSession = value;
                 if (vpnSession != null)
                 {
-                    vpnSession.AddStateChanged(OnSessionStateChanged);
+                    vpnSession.AddStateChangedHandler(OnSessionStateChanged);
                 }
             }
         }
 
-        private TrafficStatsMonitor TrafficMonitor
+        private TrafficMonitor TrafficMonitor
         {
             get
             {
@@ -184,8 +239,7 @@ namespace vpnlib.Vpn
                 // here, the caller adds its handler.
                 if (trafficMonitor != null)
                 {
-                    trafficMonitor.RemoveTrafficUpdated(OnTrafficUpdated);
-                    trafficMonitor.Stop();
+                    trafficMonitor.TrafficInfoUpdated -= OnTrafficUpdated;
                     trafficMonitor.Dispose();
                 }
 
@@ -315,7 +369,7 @@ namespace vpnlib.Vpn
         private void OnDisconnected(ConnectionState previousState)
         {
             bool reconnect = false, blockNetwork = false;
-            DialerSession session = null;
+            NetworkAdapter session = null;
 
             // Stopped first so adapter changes during teardown do not call Disconnect again.
             StopAdapterWatcher(adapterWatcher);
@@ -347,10 +401,10 @@ namespace vpnlib.Vpn
                         // TryReconnect; other protocols pass null.
                         if (VpnSession.Protocol == VpnProtocol.SoftEther || VpnSession.Protocol == VpnProtocol.OpenVPN)
                         {
-                            session = ObjectHelper.GetDefaultSettings();
+                            session = NetworkAdapters.Default;
                         }
 
-                        if (vpnAdapter.TryReconnect(server, ObjectHelper.GetCurrentSettings(), session))
+                        if (vpnAdapter.TryReconnect(server, NetworkAdapters, session))
                         {
                             reconnect = true;
                         }
@@ -373,7 +427,7 @@ namespace vpnlib.Vpn
                 // Binding to interface 0 is the last resort, used only when the adapter is not
                 // open and cannot be opened.
                 if (vpnAdapter.GetStatus() != VpnSessionStates.AdapterStatus.Open &&
-                    !vpnAdapter.TryConnect(ObjectHelper.GetCurrentSettings(), true))
+                    !vpnAdapter.TryConnect(NetworkAdapters, true))
                 {
                     logger.Warn(GetResourceString(3550));
                     NetworkStatus.BindToInterface(0u);
@@ -384,7 +438,7 @@ namespace vpnlib.Vpn
                 if (NetworkStatus.IsNetworkReady())
                 {
                     logger.Debug(GetResourceString(3596));
-                    NetworkStatus.ClearArpEntries();
+                    Configuration.PublicExternAdapter?.FlushArpCache();
                 }
 
                 // When a reconnect follows, the adapter stays as it is for the retry.
@@ -404,9 +458,8 @@ namespace vpnlib.Vpn
             else
             {
                 Task.Factory.StartNew(ConnectionHooks.OnDisconnected);
-                ObjectHelper.ResetSettings();
-                ObjectHelper.SetTaskCallback(null);
-                ObjectHelper.SetTaskContinuation(null);
+                // Drops the session's adapters and its DNS protection request.
+                NetworkAdapters.Clear();
                 TrafficMonitor = null;
                 VpnSession = null;
             }
@@ -432,7 +485,7 @@ namespace vpnlib.Vpn
             }
             catch (Exception ex)
             {
-                logger.Exception(ex, GetResourceString(3714), false);
+                logger.Error(GetResourceString(3714), ex);
             }
         }
 
@@ -477,7 +530,7 @@ namespace vpnlib.Vpn
             // StopAdapterWatcher can still detach it.
             if (VpnSession.Protocol == VpnProtocol.IKEv2 && IsConnected())
             {
-                ObjectConverter settings = ObjectHelper.GetCurrentSettings();
+                Settings.NetworkAdapters settings = NetworkAdapters;
                 if (settings != null)
                 {
                     AdapterWatcher watcher = new AdapterWatcher(settings);
@@ -491,14 +544,14 @@ namespace vpnlib.Vpn
                     }
                     catch (Exception ex)
                     {
-                        logger.Exception(ex, GetResourceString(3842), false);
+                        logger.Error(GetResourceString(3842), ex);
                     }
 
                     adapterWatcher = watcher;
                 }
             }
 
-            DialerSession session = ObjectHelper.GetDefaultSettings();
+            NetworkAdapter session = NetworkAdapters.Default;
             if (Configuration.VpnAdapaterMtu.HasValue && IsConnected())
             {
                 session.SetMtu(Configuration.VpnAdapaterMtu.Value);
@@ -508,16 +561,16 @@ namespace vpnlib.Vpn
             {
                 // IsNotConnected is passed as a callback so the protection can check the state
                 // again later.
-                ObjectHelper.ProtectDns(ShouldAvoidDnsLeak(), IsNotConnected);
-                logger.Info(GetResourceString(3944) + string.Join(GetResourceString(4008), ObjectHelper.GetCurrentSettings().GetAdapterNames()));
-                logger.Info(GetResourceString(4016) + string.Join(GetResourceString(4008), ObjectHelper.GetCurrentSettings().GetAdapterAddresses()));
+                NetworkAdapters.ProtectDns(ShouldAvoidDnsLeak(), IsNotConnected);
+                logger.Info(GetResourceString(3944) + string.Join(GetResourceString(4008), NetworkAdapters.GetAdapterNames()));
+                logger.Info(GetResourceString(4016) + string.Join(GetResourceString(4008), NetworkAdapters.GetAdapterAddresses()));
             }
 
             TrafficMonitorParams trafficParams = (TrafficMonitorParams)Configuration.TrafficMonitorParams;
             if (trafficParams != null && IsConnected())
             {
-                TrafficMonitor = TrafficStatsMonitor.Create(session, trafficParams);
-                TrafficMonitor.AddTrafficUpdated(OnTrafficUpdated);
+                TrafficMonitor = TrafficMonitor.Start(session, trafficParams, out _);
+                TrafficMonitor.TrafficInfoUpdated += OnTrafficUpdated;
             }
 
             // An existing connection never turned the bind address off, so only a fresh dial
@@ -529,14 +582,14 @@ namespace vpnlib.Vpn
 
             if (IsConnected())
             {
-                vpnlib.Network.NetworkHelper.FlushArpCache();
+                Helpers.NetworkHelper.FlushArpCache();
             }
 
             // Only a fresh dial with both options on; SoftEther and OpenVPN are never bound here.
             if (Configuration.BindVpn && Configuration.LimitConnectionToVpn && !existingConnection && IsConnected())
             {
-                uint adapterIndex = session.GetAdapterIndex();
-                if (!vpnAdapter.IsReady((int)adapterIndex, ObjectHelper.GetCurrentSettings()) &&
+                uint adapterIndex = session.GetInterfaceIndex();
+                if (!vpnAdapter.IsReady((int)adapterIndex, NetworkAdapters) &&
                     VpnSession.Protocol != VpnProtocol.SoftEther && VpnSession.Protocol != VpnProtocol.OpenVPN)
                 {
                     logger.Warn(GetResourceString(4078));
@@ -557,7 +610,7 @@ namespace vpnlib.Vpn
             }
 
             adapterLostHandled = true;
-            IVpnSession session = VpnSession;
+            IVpnConnection session = VpnSession;
             if (session == null)
             {
                 return;
@@ -582,7 +635,7 @@ namespace vpnlib.Vpn
 
             if (State != ConnectionState.Disconnecting && State != ConnectionState.Disconnected)
             {
-                IVpnSession session = VpnSession;
+                IVpnConnection session = VpnSession;
                 if (session == null)
                 {
                     // With no session, State is set directly and no StateChanged is raised.
@@ -596,6 +649,16 @@ namespace vpnlib.Vpn
 
             // Cleared whatever the state, including when already disconnected.
             TrafficMonitor = null;
+        }
+
+        /// <summary>
+        /// Gives the network back after a drop that blocked it (NetworkBlocked): the hold on the VPN adapter
+        /// and the kill switch's block are let go.
+        /// </summary>
+        public void FinalizeDisconnection()
+        {
+            vpnAdapter.Close();
+            context.FreeFirewall();
         }
 
         private void ConnectCore()
@@ -618,13 +681,13 @@ namespace vpnlib.Vpn
                 if (ex is ProtocolException)
                 {
                     reason = DisconnectReason.ProtocolError;
-                    extra = JsonHelpers.SerializeToString(((ProtocolException)ex).GetErrorDetails());
+                    extra = JsonHelper.SerializeToString(((ProtocolException)ex).GetErrorDetails());
                     connectException = new VpnConnectException(ex.Message, ex);
                 }
                 else if (ex is CommandLineException)
                 {
                     reason = DisconnectReason.CommandLineError;
-                    extra = JsonHelpers.SerializeToString(((CommandLineException)ex).Parameters());
+                    extra = JsonHelper.SerializeToString(((CommandLineException)ex).Parameters);
                     connectException = new VpnConnectException(ex.Message, ex);
                 }
                 else if (ex is AuthenticationException)
@@ -669,13 +732,13 @@ namespace vpnlib.Vpn
         /// <param name="dnsAddresses">The DNS client addresses to set.</param>
         public void UpdateDns(IPAddress[] dnsAddresses)
         {
-            DialerSession session = ObjectHelper.GetDefaultSettings();
+            NetworkAdapter session = NetworkAdapters.Default;
             if (session == null)
             {
                 return;
             }
 
-            vpnlib.Network.NetworkHelper.RejectReservedAddresses(dnsAddresses);
+            Helpers.NetworkHelper.RejectReservedAddresses(dnsAddresses);
             // Empty input or input with nulls writes the current server list back unchanged.
             session.SetServerAddresses(!dnsAddresses.IsEmptyOrWithNulls()
                 ? dnsAddresses.Select(ip => ip.ToString()).ToArray()
@@ -686,7 +749,7 @@ namespace vpnlib.Vpn
         /// check if there is any dotras vpn connection alrady present in the PC.
         /// </summary>
         /// <param name="vpnEntryName">The name of the dotras vpn entry</param>
-        public bool CheckforExistingRASConnection(string vpnEntryName)
+        public bool CheckForExistingRASConnection(string vpnEntryName)
         {
             // Any session already held counts as existing, whatever its entry name.
             if (VpnSession != null)
@@ -694,7 +757,7 @@ namespace vpnlib.Vpn
                 return true;
             }
 
-            VpnConnection rasConn = VpnConnection.TryCreate(vpnEntryName);
+            VpnConnection rasConn = VpnConnection.TryCreate(vpnEntryName, NetworkAdapters);
             if (rasConn == null)
             {
                 return false;
@@ -704,14 +767,14 @@ namespace vpnlib.Vpn
             // Reported on another task as an existing connection, so OnConnected skips steps meant
             // only for a fresh dial.
             Task.Factory.StartNew(ReportExistingConnection);
-            logger.Info("Found existing RAS connection matching name", rasConn.Protocol);
+            logger.Info("Found existing RAS connection matching name " + rasConn.Protocol);
             return true;
         }
 
         public void BeginUpdateSoftEtherVpn(string url, string hash)
         {
             // Only one update at a time; a request made while busy is dropped.
-            if (softEtherClient.IsBusy())
+            if (softEtherClient.IsUpdateAvailable())
             {
                 logger.Debug(GetResourceString(4410));
                 return;
@@ -729,8 +792,10 @@ namespace vpnlib.Vpn
                 {
                     // Exceptions already reported elsewhere are logged without being reported
                     // again.
-                    bool report = !(ex is ReportedException);
-                    logger.Exception(ex, GetResourceString(19320), report);
+                    if (ex is ReportedException)
+                        logger.Error(GetResourceString(19320), ex);
+                    else
+                        logger.ErrorWithSentry(GetResourceString(19320), ex);
                 }
             });
         }

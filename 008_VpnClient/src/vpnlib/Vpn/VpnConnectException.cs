@@ -1,6 +1,6 @@
 using System;
 
-namespace vpnlib.Vpn
+namespace Calmedor.VpnLib.Vpn
 {
     public class VpnConnectException : Exception
     {

@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceProcess;
-using ComLib;
+using Calmedor.ComLib;
 using DotRas;
+using Networking;
+using RasConnectionManagement;
 using Resources;
+using Sessions;
 
-namespace vpnlib.Vpn.Ras
+namespace Calmedor.VpnLib.Vpn.Ras
 {
     public static class RasHelper
     {
@@ -14,7 +17,7 @@ namespace vpnlib.Vpn.Ras
         /// Offers IKEv2, SSTP and PPTP in that order. L2TP is handled by the mappings below but is
         /// not yielded here.
         /// </summary>
-        internal static IEnumerable<VpnProtocol> EnumerateProtocols()
+        internal static IEnumerable<VpnProtocol> EnumProfiles()
         {
             yield return VpnProtocol.IKEv2;
             yield return VpnProtocol.SSTP;
@@ -24,13 +27,13 @@ namespace vpnlib.Vpn.Ras
         public static void PrepareRasBook(string path)
         {
             // The using block disposes the endpoint even if Apply throws.
-            using (var book = new ServerEndpoint(path))
+            using (var book = new RasEntryManager(path))
             {
-                book.Apply();
+                book.SyncEntries();
             }
         }
 
-        internal static RasVpnStrategy ToRasStrategy(VpnProtocol p) {
+        internal static RasVpnStrategy GetVpnStrategy(VpnProtocol p) {
             switch (p) {
                 case VpnProtocol.IKEv2: return RasVpnStrategy.Ikev2Only;
                 case VpnProtocol.Pptp: return RasVpnStrategy.PptpOnly;
@@ -44,7 +47,7 @@ namespace vpnlib.Vpn.Ras
         /// Exact inverse of ToRasStrategy for the four "Only" strategies. Any other strategy value
         /// throws NotSupportedException.
         /// </summary>
-        internal static VpnProtocol ToVpnProtocol(RasVpnStrategy s) {
+        internal static VpnProtocol GetVpnProtocol(RasVpnStrategy s) {
             switch (s) {
                 case RasVpnStrategy.PptpOnly: return VpnProtocol.Pptp;
                 case RasVpnStrategy.L2tpOnly: return VpnProtocol.L2TP;
@@ -53,7 +56,7 @@ namespace vpnlib.Vpn.Ras
                 default: throw new NotSupportedException();
             }
         }
-        internal static RasDevice FindRasDevice(VpnProtocol protocol) {
+        internal static RasDevice GetDevice(VpnProtocol protocol) {
             string matchedDeviceName;
             switch (protocol) {
                 case VpnProtocol.IKEv2:
@@ -77,7 +80,7 @@ namespace vpnlib.Vpn.Ras
             return RasDevice.GetDevices().First(d => d.DeviceType == RasDeviceType.Vpn && d.Name.ToLower().Contains(matchedDeviceName));
         }
 
-        internal static string GetProtocolName(VpnProtocol p) {
+        internal static string DecorateEntryName(VpnProtocol p) {
             switch(p) {
                 case VpnProtocol.Pptp: return (string)ResourceStrings.Get(7450);
                 case VpnProtocol.L2TP: return (string)ResourceStrings.Get(7478);
@@ -89,45 +92,48 @@ namespace vpnlib.Vpn.Ras
             }
         }
 
-        internal static RasEntry CreateRasEntry(VpnProtocol p) {
-            RasEntry r = new RasEntry();
-            r.SetFlags(0);
-            r.SetOptions(0);
-            r.SetEnabled(true);
+        /// <summary>
+        /// The dial settings of the phonebook entry for a protocol: redial count and pause, server address,
+        /// protocol, and the authentication the entry requires.
+        /// </summary>
+        internal static ConnectionSettings GetConnectionSettings(VpnProtocol p) {
+            ConnectionSettings r = new ConnectionSettings();
+            r.SetTimeout(0);
+            r.SetRetryCount(0);
             r.SetAddress((string)ResourceStrings.Get(7564));
 
-            RasEntryProperties properties;
+            SessionState properties;
 
             switch (p) {
                 case VpnProtocol.IKEv2:
                     r.SetProtocol(VpnProtocol.IKEv2);
                     // IKEv2 keeps default properties, with no remote-access or encryption
                     // settings.
-                    r.SetProperties(new RasEntryProperties());
+                    r.SetSession(new SessionState());
                     break;
                 case VpnProtocol.Pptp:
                     r.SetProtocol(VpnProtocol.Pptp);
-                    properties = new RasEntryProperties();
-                    properties.SetRemoteAccess(false);
-                    properties.SetEncryptionRequired(true);
-                    r.SetProperties(properties);
+                    properties = new SessionState();
+                    properties.SetVisible(false);
+                    properties.SetEnabled(true);
+                    r.SetSession(properties);
                     break;
                 case VpnProtocol.L2TP:
                     r.SetProtocol(VpnProtocol.L2TP);
-                    properties = new RasEntryProperties();
-                    properties.SetRemoteAccess(false);
-                    properties.SetEncryptionRequired(true);
-                    // Only L2TP gets its own server address and an explicit tunnel type.
-                    properties.SetServerAddress((string)ResourceStrings.Get(7598));
-                    properties.SetTunnelType(TunnelType.L2tp);
-                    r.SetProperties(properties);
+                    properties = new SessionState();
+                    properties.SetVisible(false);
+                    properties.SetEnabled(true);
+                    // Only L2TP gets its own pre-shared key, which the client sends.
+                    properties.SetLabel((string)ResourceStrings.Get(7598));
+                    properties.SetHandler(AuthenticationMode.Client);
+                    r.SetSession(properties);
                     break;
                 case VpnProtocol.SSTP:
                     r.SetProtocol(VpnProtocol.SSTP);
-                    properties = new RasEntryProperties();
-                    properties.SetRemoteAccess(false);
-                    properties.SetEncryptionRequired(true);
-                    r.SetProperties(properties);
+                    properties = new SessionState();
+                    properties.SetVisible(false);
+                    properties.SetEnabled(true);
+                    r.SetSession(properties);
                     break;
                 // Unknown protocols give null, so callers must check the result before using it.
                 default:

@@ -1,0 +1,53 @@
+using System;
+using System.Threading;
+using Calmedor.VpnLib.Vpn;
+using Calmedor.VpnLib.Vpn.SoftEtherVpn;
+
+namespace Calmedor.VpnLib
+{
+    /// <summary>
+    /// The engine's hub for one user of the service: the settings that user's client sends, the kill switch,
+    /// the SoftEther updater and the watcher of outside adapter changes, shared by every connection it creates.
+    /// </summary>
+    public class ServiceContext
+    {
+        private static ServiceContext instance;
+
+        public ServiceContext()
+        {
+            Configuration = new Settings.Configuration();
+            HideFirewall = new HideFirewall();
+            SoftEtherVpnUpdater = new SoftEtherVpnUpdater();
+            ExternAdapterChangeHandler = new ExternAdapterChangeHandler();
+            Interlocked.CompareExchange(ref instance, this, null);
+        }
+
+        /// <summary>The first context made in this process, made on first use when there is none.</summary>
+        public static ServiceContext Instance => instance ?? new ServiceContext();
+
+        public Settings.Configuration Configuration { get; }
+
+        public HideFirewall HideFirewall { get; }
+
+        public SoftEtherVpnUpdater SoftEtherVpnUpdater { get; }
+
+        public ExternAdapterChangeHandler ExternAdapterChangeHandler { get; }
+
+        public Connection CreateConnection()
+        {
+            return new Connection(this);
+        }
+
+        /// <summary>Runs once for a context made at boot: applies the settings the user's client stored last.</summary>
+        public void RunOnInit()
+        {
+            Configuration.LoadSettings();
+        }
+
+        /// <summary>Lifts whatever the kill switch holds, as the service stops.</summary>
+        public void FreeFirewall()
+        {
+            HideFirewall.Free();
+        }
+    }
+}

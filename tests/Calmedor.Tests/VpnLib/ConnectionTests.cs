@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Threading;
+using Calmedor.ComLib;
+using Calmedor.VpnLib;
+using Calmedor.VpnLib.Vpn;
+using Xunit;
+
+namespace Calmedor.Tests.VpnLib
+{
+    public class ConnectionTests
+    {
+        // A phonebook whose IKEv2 entry is named after a network interface of this machine, as Windows
+        // names a dialled link after its entry.
+        private static string WritePhoneBook()
+        {
+            string name = NetworkInterface.GetAllNetworkInterfaces().First(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback).Name;
+            string path = Path.Combine(TempDir.Create(), "book.pbk");
+            File.WriteAllLines(path, new[] { "[" + name + "]", "VpnStrategy=7", "Device=WAN Miniport (IKEv2)", "Type=2" });
+            return path;
+        }
+
+        private static ConnectionStateChanged WaitFor(BlockingCollection<ConnectionStateChanged> changes, ConnectionState state)
+        {
+            ConnectionStateChanged change;
+            while (changes.TryTake(out change, TimeSpan.FromSeconds(20)))
+            {
+                if (change.State == state)
+                    return change;
+            }
+            throw new TimeoutException("No " + state + " state");
+        }
+
+        private static BlockingCollection<ConnectionStateChanged> Watch(Connection connection)
+        {
+            var changes = new BlockingCollection<ConnectionStateChanged>();
+            connection.StateChanged += (s, e) => changes.Add(e);
+            return changes;
+        }
+
+        [Fact]
+        public void RasConnectReachesConnectedAndDisconnectHangsUp()
+        {
+            string book = WritePhoneBook();
+            var connection = new ServiceContext().CreateConnection();
+            var changes = Watch(connection);
+
+            connection.Connect(new ConnectOptions { Protocol = VpnProtocol.IKEv2, Server = "127.0.0.1", Username = "user", Password = "secret" }, book);
+
+            WaitFor(changes, ConnectionState.Connected);
+            Assert.Equal(ConnectionState.Connected, connection.State);
+            Assert.Contains("PhoneNumber=127.0.0.1", File.ReadAllLines(book));
+            Assert.Single(DotRas.RasConnection.GetActiveConnections(), c => c.PhoneBookPath == book);
+
+            connection.Disconnect(false);
+
+            WaitFor(changes, ConnectionState.Disconnected);
+            Assert.DoesNotContain(DotRas.RasConnection.GetActiveConnections(), c => c.PhoneBookPath == book);
+        }
+
+        [Fact]
+        public void RejectedCredentialsEndTheDialAsAuthenticationFailure()
+        {
+            var connection = new ServiceContext().CreateConnection();
+            var changes = Watch(connection);
+
+            connection.Connect(new ConnectOptions { Protocol = VpnProtocol.IKEv2, Server = "127.0.0.1", Username = "", Password = "" }, WritePhoneBook());
+
+            Assert.Equal(DisconnectReason.AuthFailed, WaitFor(changes, ConnectionState.Disconnected).DisconnectReason);
+        }
+
+        [Fact]
+        public void ExistingRasConnectionIsTakenOverAsConnected()
+        {
+            string book = WritePhoneBook();
+            var first = new ServiceContext().CreateConnection();
+            var firstChanges = Watch(first);
+            first.Connect(new ConnectOptions { Protocol = VpnProtocol.IKEv2, Server = "127.0.0.1", Username = "user", Password = "secret" }, book);
+            WaitFor(firstChanges, ConnectionState.Connected);
+
+            var second = new ServiceContext().CreateConnection();
+            var secondChanges = Watch(second);
+
+            Assert.True(second.CheckForExistingRASConnection(book));
+            WaitFor(secondChanges, ConnectionState.Connected);
+            first.Disconnect(true);
+        }
+    }
+}
