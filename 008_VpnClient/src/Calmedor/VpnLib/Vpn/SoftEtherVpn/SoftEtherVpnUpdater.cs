@@ -33,7 +33,7 @@ namespace Calmedor.VpnLib.Vpn.SoftEtherVpn
         /// <summary>Starts the update in the background; a request made while one runs is dropped.</summary>
         public void BeginUpdate(string url, string hash)
         {
-            if (IsUpdateAvailable())
+            if (Interlocked.CompareExchange(ref busy, 1, 0) != 0)
             {
                 logger.Debug("SoftEther update already running");
                 return;
@@ -43,7 +43,7 @@ namespace Calmedor.VpnLib.Vpn.SoftEtherVpn
             {
                 try
                 {
-                    Update(url, hash);
+                    Install(url, hash);
                     Updated?.Invoke(this, hash);
                 }
                 catch (Exception ex)
@@ -53,12 +53,29 @@ namespace Calmedor.VpnLib.Vpn.SoftEtherVpn
                     else
                         logger.ErrorWithSentry("SoftEther update failed", ex);
                 }
+                finally
+                {
+                    Volatile.Write(ref busy, 0);
+                }
             });
         }
 
+        /// <summary>Runs an update on the calling thread.</summary>
         internal void Update(string url, string hash)
         {
             Volatile.Write(ref busy, 1);
+            try
+            {
+                Install(url, hash);
+            }
+            finally
+            {
+                Volatile.Write(ref busy, 0);
+            }
+        }
+
+        private void Install(string url, string hash)
+        {
             string package = Path.GetTempFileName();
             string unpacked = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             try
@@ -81,7 +98,6 @@ namespace Calmedor.VpnLib.Vpn.SoftEtherVpn
             {
                 IOHelper.SafeDelete(package);
                 Try.Catch(() => Directory.Delete(unpacked, true));
-                Volatile.Write(ref busy, 0);
             }
         }
     }
