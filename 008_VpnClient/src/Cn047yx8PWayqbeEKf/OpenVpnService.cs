@@ -1,5 +1,6 @@
-using ComLib;
+using Calmedor.ComLib;
 using Calmedor.Common;
+using Calmedor.Common.Logging;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
@@ -49,7 +50,7 @@ namespace Cn047yx8PWayqbeEKf
             }
             catch (Exception ex)
             {
-                Log.Warn("Could not run OpenVpn service: {0}", ex.Message);
+                Log.Warn(string.Format("Could not run OpenVpn service: {0}", ex.Message));
                 try
                 {
                     StartInteractiveOpenVpn();
@@ -127,7 +128,7 @@ namespace Cn047yx8PWayqbeEKf
                     RedirectStandardError = true
                 };
 
-                Log.Info("Will run openvpn.exe interactive: {0}", process.StartInfo.FileName + " " + process.StartInfo.Arguments);
+                Log.Info(string.Format("Will run openvpn.exe interactive: {0}", process.StartInfo.FileName + " " + process.StartInfo.Arguments));
 
                 process.Start();
 
@@ -165,7 +166,7 @@ namespace Cn047yx8PWayqbeEKf
                     RedirectStandardError = true
                 };
 
-                Log.Info("Ran with commands: {0}", process.StartInfo.FileName + " " + process.StartInfo.Arguments);
+                Log.Info(string.Format("Ran with commands: {0}", process.StartInfo.FileName + " " + process.StartInfo.Arguments));
 
                 process.Start();
                 process.WaitForExit();

@@ -1,5 +1,5 @@
 // Stand-in for the hidden-string holders the engine calls (Resources.StringResources, Resources.ResourceStrings,
-// StringResolver, StringTable and RasEntryManager's Resources); the first commit does not hold their string
+// StringResolver, StringTable, ResourceStore.ResourceStrings and RasEntryManager's Resources); the first commit does not hold their string
 // table. Each returns a placeholder made from the id, "#" + id, and decodes nothing.
 namespace Resources
 {
@@ -28,6 +28,25 @@ namespace Calmedor.VpnLib
     internal static class StringTable
     {
         internal static string Get(int id) => "#" + id;
+    }
+}
+
+namespace Diagnostics
+{
+    internal static class StringTable
+    {
+        internal static string GetString(int id) => "#" + id;
+    }
+}
+
+namespace Logging
+{
+    internal static class ResourceStore
+    {
+        internal static class ResourceStrings
+        {
+            internal static string rRSxbGKPVw(int id) => "#" + id;
+        }
     }
 }
 

@@ -1,4 +1,5 @@
 using Calmedor.Common;
+using Calmedor.Common.Logging;
 
 using Newtonsoft.Json;
 
@@ -58,7 +59,7 @@ namespace Logging
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void LogWarning(object target, object message, object args)
         {
-            ((Logger)target).Warn((string)message, (object[])args);
+            ((Logger)target).Warn(string.Format((string)message, (object[])args));
         }
     }
 }
