@@ -1,7 +1,7 @@
 // Stand-in for DotRas, the wrapper of the Windows Remote Access Service (RAS), which no registry here serves
 // and which only runs on Windows. It holds only the members Calmedor.VpnLib calls. It plays the RAS service
 // plainly: a phonebook is a text file of [entry] sections with key=value lines; a dial on a phonebook entry
-// reports its steps through StateChanged and ends with DialCompleted; a connected dial becomes an active
+// reports its steps through StateChanged, a moment each, and ends with DialCompleted; a connected dial becomes an active
 // connection until it is hung up, which the connection watchers report. A dial fails with RAS error 623 when
 // the phonebook has no such entry, and with 691 when no user name is given.
 using System;
@@ -333,9 +333,13 @@ namespace DotRas
         public bool Connected { get; }
     }
 
-    /// <summary>Dials a phonebook entry; the steps and the end are reported on a worker thread.</summary>
+    /// <summary>
+    /// Dials a phonebook entry; the steps and the end are reported on a worker thread, each step after a
+    /// moment, as a dial over the network takes.
+    /// </summary>
     public sealed class RasDialer : IDisposable
     {
+        private const int StepMilliseconds = 100;
         private int disposed;
 
         public string EntryName { get; set; }
@@ -386,6 +390,7 @@ namespace DotRas
 
         private void Report(RasConnectionState state, int code, string message)
         {
+            Thread.Sleep(StepMilliseconds);
             if (Volatile.Read(ref disposed) == 0)
                 StateChanged?.Invoke(this, new StateChangedEventArgs(state, code, message));
         }

@@ -73,6 +73,28 @@ namespace Calmedor.Tests.VpnLib
         }
 
         [Fact]
+        public void DroppedConnectionIsDialledAgainWhenTheSettingsAskForIt()
+        {
+            string book = WritePhoneBook();
+            var context = new ServiceContext();
+            context.Configuration.SetSettings(new ServiceSettings { ReconnectIfConnectionDrops = true });
+            var connection = context.CreateConnection();
+            var changes = Watch(connection);
+            connection.Connect(new ConnectOptions { Protocol = VpnProtocol.IKEv2, Server = "127.0.0.1", Username = "user", Password = "secret" }, book);
+            WaitFor(changes, ConnectionState.Connected);
+            var dropped = DotRas.RasConnection.GetActiveConnections().Single(c => c.PhoneBookPath == book);
+
+            dropped.HangUp();
+
+            WaitFor(changes, ConnectionState.Connecting);
+            WaitFor(changes, ConnectionState.Connected);
+            var redialled = DotRas.RasConnection.GetActiveConnections().Single(c => c.PhoneBookPath == book);
+            Assert.NotSame(dropped, redialled);
+            connection.Dispose();
+            redialled.HangUp();
+        }
+
+        [Fact]
         public void ExistingRasConnectionIsTakenOverAsConnected()
         {
             string book = WritePhoneBook();

@@ -11,6 +11,9 @@ using Xunit;
 
 namespace Calmedor.Tests.VpnLib
 {
+    // Tests that write a tool and start it run one at a time: a process started meanwhile elsewhere would
+    // hold the tool file open and its start would fail.
+    [Collection("Fake tools")]
     public class SoftEtherTests
     {
         // A stand-in for the vpncmd tool that speaks the client's line protocol: the ready line, then for

@@ -12,6 +12,9 @@ using Xunit;
 
 namespace Calmedor.Tests.VpnLib
 {
+    // Tests that write a tool and start it run one at a time: a process started meanwhile elsewhere would
+    // hold the tool file open and its start would fail.
+    [Collection("Fake tools")]
     public class TrafficAndMtuTests
     {
         private sealed class Counters : ITimestampSource
