@@ -45,13 +45,18 @@ namespace Calmedor.Tests.VpnLib
         public void RasConnectReachesConnectedAndDisconnectHangsUp()
         {
             string book = WritePhoneBook();
-            var connection = new ServiceContext().CreateConnection();
+            var context = new ServiceContext();
+            context.Configuration.TrafficMonitorParams = new TrafficMonitorParams { Interval = 50 };
+            var connection = context.CreateConnection();
             var changes = Watch(connection);
+            var traffic = new BlockingCollection<TrafficInfo>();
+            connection.TrafficUpdated += (s, e) => traffic.Add(e);
 
             connection.Connect(new ConnectOptions { Protocol = VpnProtocol.IKEv2, Server = "127.0.0.1", Username = "user", Password = "secret" }, book);
 
             WaitFor(changes, ConnectionState.Connected);
             Assert.Equal(ConnectionState.Connected, connection.State);
+            Assert.True(traffic.TryTake(out _, TimeSpan.FromSeconds(10)));
             Assert.Contains("PhoneNumber=127.0.0.1", File.ReadAllLines(book));
             Assert.Single(DotRas.RasConnection.GetActiveConnections(), c => c.PhoneBookPath == book);
 
