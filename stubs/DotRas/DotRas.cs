@@ -16,15 +16,15 @@ using DotRas.Design;
 
 namespace DotRas
 {
-    public enum RasConnectionState { OpenPort, PortOpened, ConnectDevice, DeviceConnected, Authenticate, Authenticated, Connected, Disconnected }
+    public enum RasConnectionState { OpenPort, ConnectDevice, Authenticate, Connected, Disconnected }
 
     public enum RasVpnStrategy { PptpOnly = 1, L2tpOnly = 3, SstpOnly = 5, Ikev2Only = 7 }
 
-    public enum RasDeviceType { Modem, Isdn, X25, Vpn, Pad, Generic }
+    public enum RasDeviceType { Vpn = 3 }
 
-    public enum RasEntryType { Phone = 1, Vpn = 2, Direct = 3, Internet = 4, Broadband = 5 }
+    public enum RasEntryType { Vpn = 2 }
 
-    public enum RasFramingProtocol { Ppp = 1, Slip = 2 }
+    public enum RasFramingProtocol { Ppp = 1 }
 
     public enum RasPreSharedKey { Client, Server, Ddm }
 
@@ -37,7 +37,7 @@ namespace DotRas
         public string Name { get; private set; }
         public RasDeviceType DeviceType { get; private set; }
 
-        public static RasDevice Create(string name, RasDeviceType type) => new RasDevice { Name = name, DeviceType = type };
+        internal static RasDevice Create(string name, RasDeviceType type) => new RasDevice { Name = name, DeviceType = type };
 
         /// <summary>The VPN miniports a Windows machine offers.</summary>
         public static IEnumerable<RasDevice> GetDevices()
@@ -155,7 +155,7 @@ namespace DotRas
             Entries = new RasEntryCollection(this);
         }
 
-        public string Path { get; private set; }
+        internal string Path { get; private set; }
 
         public RasEntryCollection Entries { get; }
 
