@@ -29,6 +29,12 @@ namespace ConfigurationService
 
       private readonly ServiceContext m_ServiceContext;
 
+      public VpnConfigurationService()
+         : base(nameof(VpnConfigurationService))
+      {
+         m_ServiceContext = ServiceContextRegistry.GetOrCreateContext(null, out _);
+      }
+
       public static void ApplyUserSettings(IntPtr hNewToken)
       {
          if (hNewToken == IntPtr.Zero)
@@ -83,12 +89,12 @@ namespace ConfigurationService
             InitializeUserContext(user, appDataFolder);
 
             AppSettings settings = AppSettings.Load();
-            List<UserEntry> users = settings.Users;
+            List<UserAccessSettings> users = settings.Users;
 
-            UserEntry entry = users.FirstOrDefault(x => x.User == user);
+            UserAccessSettings entry = users.FirstOrDefault(x => x.User == user);
             if (entry == null)
             {
-               entry = new UserEntry();
+               entry = new UserAccessSettings();
                entry.User = user;
                users.Add(entry);
             }

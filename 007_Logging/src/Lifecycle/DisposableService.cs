@@ -10,6 +10,12 @@ namespace Lifecycle
         private readonly string contextName;
         private readonly ILogger logger;
 
+        protected DisposableService(string contextName)
+        {
+            this.contextName = contextName;
+            logger = LoggerFactory.Get(contextName);
+        }
+
         protected ILogger GetLogger()
         {
             return logger;

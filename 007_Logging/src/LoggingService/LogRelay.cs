@@ -22,6 +22,17 @@ namespace LoggingService
         private readonly ILogCallback proxy;
         private readonly LoggerWorker worker;
 
+        /// <summary>
+        /// Relays to the log worker of the calling user, which SetAppDataFolder or the service's start made.
+        /// </summary>
+        public LogRelay()
+            : base(nameof(LogRelay))
+        {
+            proxy = OperationContext.Current.GetCallbackChannel<ILogCallback>();
+            worker = LoggerWorkers.Get();
+            worker.MessagesLogged += ProxyHandler;
+        }
+
         public bool Ping()
         {
             return true;

@@ -5,6 +5,7 @@ using Calmedor.ComLib;
 using Calmedor.Common.Rpc;
 using Calmedor.VpnLib.Settings;
 using Lifecycle;
+using ServiceContextCache;
 
 namespace NetworkService
 {
@@ -19,6 +20,12 @@ namespace NetworkService
     class NetworkAdapterService : DisposableService, INetwork
     {
         private readonly ServiceContext serviceContext;
+
+        public NetworkAdapterService()
+            : base(nameof(NetworkAdapterService))
+        {
+            serviceContext = ServiceContextRegistry.GetOrCreateContext(null, out _);
+        }
 
         /// <summary>
         /// Works on the public external adapter only; any failure becomes a logged fault for the

@@ -16,6 +16,11 @@ namespace ServiceInstallers
         private object serviceProcessInstaller;
         private object serviceInstaller;
 
+        public WindowsServiceInstaller()
+        {
+            InitializeComponent();
+        }
+
         protected override void Dispose(bool disposing)
         {
             // components is never assigned here, so it stays null and nothing is disposed.

@@ -1,10 +1,22 @@
 using System.Collections.Generic;
+using bi5sgP1Hnk6SnM0lN5;
+using Calmedor.ComLib;
 using Calmedor.Common.Rpc;
+using Configuration;
+using ConfigurationService;
+using LoggingService;
+using NetworkService;
+using VpnServiceHost;
 
 namespace Services;
 
 internal class ServiceRegistry : ServiceInterfacesManager
 {
+    public ServiceRegistry(string baseAddress)
+        : base(baseAddress)
+    {
+    }
+
     protected override IEnumerable<ServiceDesc> GetServices()
     {
         return EnumerateServices();
@@ -12,11 +24,12 @@ internal class ServiceRegistry : ServiceInterfacesManager
 
     public static IEnumerable<ServiceDesc> EnumerateServices()
     {
-        // Every interface is listed with the same pipe address string. The list is lazy, so each
-        // enumeration builds new descriptors.
-        yield return new ServiceDesc(typeof(IProtocolStatusProxy), typeof(EngineEvents), "rpc_pipe_name");
-        yield return new ServiceDesc(typeof(IManagement), typeof(ManagementAccess), "rpc_pipe_name");
-        yield return new ServiceDesc(typeof(IUI), typeof(UIAccess), "rpc_pipe_name");
-        yield return new ServiceDesc(typeof(UpdateHandler), typeof(UpdateAccess), "rpc_pipe_name");
+        // Each endpoint is the pipe base with its suffix, exactly where the client opens it. The list is lazy,
+        // so each enumeration builds new descriptors.
+        var pipe = GlobalConfig.Get(ConfigConsts.ServicePipeBaseAddr);
+        yield return new ServiceDesc(typeof(LogRelay), typeof(ILog), pipe + ".Log");
+        yield return new ServiceDesc(typeof(VpnConfigurationService), typeof(IConfiguration), pipe + ".Configuration");
+        yield return new ServiceDesc(typeof(NetworkAdapterService), typeof(INetwork), pipe + ".Network");
+        yield return new ServiceDesc(typeof(VpnConnectionService), typeof(IConnection), pipe + ".Connection");
     }
 }

@@ -16,6 +16,10 @@ using Calmedor.Common.Logging;
 using Calmedor.Common.Rpc;
 using Calmedor.VpnLib.Helpers;
 using ServiceInstallers;
+using ServiceContextCache;
+using Calmedor.VpnLib;
+using Services;
+using NetworkHelper = Calmedor.VpnLib.Helpers.NetworkHelper;
 using WindowsService;
 
 namespace VpnService
@@ -27,6 +31,8 @@ namespace VpnService
 
         private static int Main(string[] args)
         {
+            LoggerFactory.Creator = name => new Logger(name);
+
             AppDomain.CurrentDomain.UnhandledException += (sender, eventArgs) =>
                 Logger.ErrorWithSentry("Unhandled exception", (Exception) eventArgs.ExceptionObject, null, null);
 
@@ -69,6 +75,7 @@ namespace VpnService
         private static void StartCalmeDorServiceInConsole()
         {
             Console.WriteLine("Opening services...");
+            ServiceContextRegistry.ContextFactory = () => new ServiceContext();
 
             var binding = ServiceInterfacesManager.GetServicesBinding();
             var services = new List<ServiceHost>();

@@ -14,6 +14,7 @@ namespace VpnServiceHost
     using Calmedor.VpnLib.Vpn;
     using Calmedor.VpnLib.Vpn.Ras;
     using Lifecycle;
+    using ServiceContextCache;
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
     internal class VpnConnectionService : DisposableService, IConnection
@@ -25,6 +26,24 @@ namespace VpnServiceHost
         private object rasBookPath;
 
         private readonly ServiceContext serviceContext;
+
+        /// <summary>
+        /// Each client session drives its own connection of the calling user's context, and hears its events.
+        /// </summary>
+        public VpnConnectionService()
+            : base(nameof(VpnConnectionService))
+        {
+            callback = OperationContext.Current.GetCallbackChannel<IConnectionCallback>();
+            serviceContext = ServiceContextRegistry.GetOrCreateContext(null, out _);
+            var vpnConnection = serviceContext.CreateConnection();
+            vpnConnection.StateChanged += OnConnectionStateChanged;
+            vpnConnection.NetworkBlocked += OnNetworkBlocked;
+            vpnConnection.TrafficUpdated += OnTrafficUpdated;
+            connection = vpnConnection;
+            serviceContext.HideFirewall.OnException += OnHideFirewallException;
+            serviceContext.ExternAdapterChangeHandler.ExternAdapterChanged += OnExternAdapterChanged;
+            serviceContext.SoftEtherVpnUpdater.Updated += OnSoftEtherVpnUpdated;
+        }
 
         private void OnExternAdapterChanged(object sender, ExternAdapterChangeEventArgs args)
         {
@@ -189,7 +208,7 @@ namespace VpnServiceHost
             {
                 // Checking requires PrepareRasBook to have succeeded earlier in this session.
                 EnsureRasBookPrepared();
-                return ((Connection)connection).CheckForExistingRASConnection();
+                return ((Connection)connection).CheckForExistingRASConnection((string)rasBookPath);
             }
             catch (Exception ex)
             {
@@ -245,6 +264,21 @@ namespace VpnServiceHost
             }
         }
 
+        /// <summary>
+        /// The network the machine is connected through, as the last adapter change reported it.
+        /// </summary>
+        public ConnectionInfo GetConnectionInfo()
+        {
+            try
+            {
+                return new ConnectionInfo { WifiInfo = serviceContext.ExternAdapterChangeHandler.LastChange?.NetworkChangeInfo?.WifiInfo };
+            }
+            catch (Exception ex)
+            {
+                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), nameof(GetConnectionInfo), ex, true);
+            }
+        }
+
         public NetworkChangeInfo GetLastNonHandledNetworkChange()
         {
             try
@@ -283,7 +317,7 @@ namespace VpnServiceHost
                 // still closed and deleted.
                 try
                 {
-                    ((Connection)connection).Disconnect(hard: false);
+                    ((Connection)connection).Disconnect(false);
                     ((Connection)connection).Dispose();
                 }
                 catch (Exception ex)

@@ -14,6 +14,7 @@ using Calmedor.VpnLib;
 using mTBKiqrVAICKTkqd9G;
 using NativeHandles;
 using ServiceContextCache;
+using Services;
 using SettingsStorage;
 
 namespace WindowsService;
@@ -26,11 +27,14 @@ internal class VpnService2 : ServiceBase {
 
 	public VpnService2() {
 		InitializeComponent();
+		_svcHosts = new ServiceRegistry(GlobalConfig.Get(bi5sgP1Hnk6SnM0lN5.ConfigConsts.ServicePipeBaseAddr));
+		ServiceContextRegistry.ContextFactory = ServiceContextAlloc;
 	}
 
 	private void InitializeComponent() {
 		components = new System.ComponentModel.Container();
 		ServiceName = "bramebex";
+		CanHandlePowerEvent = true;
 	}
 
 	/// <summary>

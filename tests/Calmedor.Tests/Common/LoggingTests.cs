@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Calmedor.Tests.Common
 {
+    [Collection("LoggerWorkers")]
     public class LoggingTests : IDisposable
     {
         private readonly string dir = TempDir.Create();
