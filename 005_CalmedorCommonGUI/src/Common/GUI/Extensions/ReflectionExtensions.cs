@@ -7,7 +7,7 @@ namespace Common.GUI.Extensions
     {
         public static void EnableInternalFlag(this object e)
         {
-            FieldInfo field = Type.GetTypeFromHandle(sqopRkv9QEPIc8iIw1.D5qsuo4cZcwGDaNYFI.mfY5a1bGY52sE(16777332)).GetField(nHPy0KRFhlCYtN6o8b.P895FqEtmfcBX5AmsT.iiDV80ofF6(326), BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo field = Type.GetTypeFromHandle(Calmedor.Common.GUI.Metadata.ModuleTokenResolver.GetTypeHandle(16777332)).GetField(nHPy0KRFhlCYtN6o8b.P895FqEtmfcBX5AmsT.iiDV80ofF6(326), BindingFlags.NonPublic | BindingFlags.Instance);
             // Without that non-public instance field, return silently.
             if (field == null) return;
             object system = field.GetValue(e);
