@@ -12,8 +12,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using ACeHCHy7GndrMFKTX7S;
-using aE314AXyC77bCxT8MNi;
 using App.Accounts;
 using App.Errors;
 using App.Events;
@@ -28,17 +26,12 @@ using Archives;
 using Certificates;
 using Configuration;
 using Core.Services;
-using dcLomqX9shhfCKbG824;
-using dl8yR1yutene9rU9YH3;
 using Calmedor.Common;
 using Calmedor.Common.Logging;
 using Calmedor.Common.Sentry;
 using Newtonsoft.Json;
 using Notices2;
-using ottMroXJ0qfx9aBjr6x;
-using qxtO70XxGNMv2OvWSWh;
 using Releases;
-using TEg1I2oNeMQcasQoqUB;
 using Templates;
 
 namespace ApiClient
@@ -329,12 +322,12 @@ namespace ApiClient
 			return this.Send<ErrorResponse>(request).GetResult();
 		}
 
-		public ywtpkAXVyT19nZmGoRy.Credentials2 GetServerByName(string operation)
+		public Credentials2 GetServerByName(string operation)
 		{
-			HttpApiClient.ApiRequest<ywtpkAXVyT19nZmGoRy.Credentials2> request = new HttpApiClient.ApiRequest<ywtpkAXVyT19nZmGoRy.Credentials2>(operation, ResourceLoader.StringResources.GetString(24062), false);
+			HttpApiClient.ApiRequest<Credentials2> request = new HttpApiClient.ApiRequest<Credentials2>(operation, ResourceLoader.StringResources.GetString(24062), false);
 			request.SetRetryDisabled(true);
 			request.SetCacheable(false);
-			ResponseParser<ywtpkAXVyT19nZmGoRy.Credentials2> result = this.Send<ywtpkAXVyT19nZmGoRy.Credentials2>(request);
+			ResponseParser<Credentials2> result = this.Send<Credentials2>(request);
 			// Any status other than 201 Created gives null, even if a body was parsed.
 			if (result.GetStatusCode() != HttpStatusCode.Created)
 			{
@@ -345,10 +338,10 @@ namespace ApiClient
 
 		public bool IsEmailRegistered(string operation)
 		{
-			HttpApiClient.ApiRequest<ywtpkAXVyT19nZmGoRy.Credentials2> request = new HttpApiClient.ApiRequest<ywtpkAXVyT19nZmGoRy.Credentials2>(operation, ResourceLoader.StringResources.GetString(24082), false);
+			HttpApiClient.ApiRequest<Credentials2> request = new HttpApiClient.ApiRequest<Credentials2>(operation, ResourceLoader.StringResources.GetString(24082), false);
 			request.SetRetryDisabled(true);
 			request.SetCacheable(false);
-			return this.Send<ywtpkAXVyT19nZmGoRy.Credentials2>(request).GetStatusCode() == HttpStatusCode.Created;
+			return this.Send<Credentials2>(request).GetStatusCode() == HttpStatusCode.Created;
 		}
 
 		public bool IsEmailValid(string operation)

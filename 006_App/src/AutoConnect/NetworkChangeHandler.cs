@@ -11,8 +11,7 @@ using AutoConnectSettings;
 using Core.Services;
 using Calmedor.ComLib;
 using Calmedor.Configuration;
-using Calmedor.Core.Backend.Api;
-using QH4L6sosePDQgaqkS72;
+using Calmedor.Model.Api;
 using ResourceLoader;
 using WifiNetworks;
 

@@ -9,7 +9,6 @@ using Calmedor.Common;
 using Calmedor.Common.Sentry;
 using Calmedor.ComLib;
 using Calmedor.Localization;
-using TEg1I2oNeMQcasQoqUB;
 
 namespace ConnectionValidation
 {

@@ -14,7 +14,7 @@ using Core.Services;
 using Calmedor.ComLib;
 using Calmedor.Common;
 using Calmedor.Core;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 
 namespace Connectivity
 {

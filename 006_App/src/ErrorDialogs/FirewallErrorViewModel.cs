@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Input;
 using App.Installer;
 using App.Navigation.Context;
-using aW7j4boOH1XL2xZnjy7;
 using DialogWindows;
 using Calmedor.Localization;
 

@@ -10,7 +10,7 @@ using App.Network.Info;
 using App.NetworkList;
 using ByteConversion;
 using DialogWindows;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 using Calmedor.Localization;
 using LocationSelection;
 using NetworkInfoExtensions;

@@ -1,6 +1,6 @@
 using Calmedor.ComLib;
 
-namespace NetworkInfo;
+namespace HardwareIdentity;
 
 /// <summary>
 /// Supplies the MAC address by delegating to the log service's writer.

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 
 namespace NetworkInfoExtensions
 {

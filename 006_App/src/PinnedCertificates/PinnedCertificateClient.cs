@@ -9,7 +9,6 @@ using App.Diagnostics;
 using App.Events;
 using Configuration;
 using Calmedor.Common;
-using TEg1I2oNeMQcasQoqUB;
 
 namespace PinnedCertificates
 {

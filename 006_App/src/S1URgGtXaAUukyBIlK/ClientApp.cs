@@ -30,10 +30,8 @@ using Calmedor.Common.Rpc;
 using Calmedor.Configuration;
 using Calmedor.Localization;
 using IpFetching;
-using jF2k3dyfKjsV8G4kmlW;
 using Localization2;
 using NetworkTracking;
-using QH4L6sosePDQgaqkS72;
 using Resolution;
 using VpnSleepControl;
 using WindowDialogs;
@@ -42,6 +40,55 @@ namespace S1URgGtXaAUukyBIlK
 {
     class ClientApp : IClientServices, IAppVersionInfo
     {
+        /// <summary>
+        /// Builds every service in the order each one needs the ones before it: settings, web
+        /// pages, language, the service channels and controller, the API client, reports, the
+        /// connect manager and what watches it, login, account data, servers, messages, the
+        /// IP-to-country index, the validators, the driver updater and auto-connect.
+        /// </summary>
+        public ClientApp()
+        {
+            appDataFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Configuration.GlobalConfig.Get("AppDataFolderName"));
+            version = new Version(FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion);
+
+            // The settings file lives in the app data folder, so the folder must exist first.
+            System.IO.Directory.CreateDirectory(GetAppVersion());
+            appSettings = new SettingsManager(System.IO.Path.Combine(GetAppVersion(), ResourceLoader.StringResources.GetString(66)), Version.ToString());
+            installerLauncher = new Configuration.Installer.InstallerUriProvider(AppSettings.Settings);
+            languageProvider = new LanguageSwitching.LanguageSwitcher();
+            serviceInterface = new App.ServiceClient.ServiceConnector();
+            windowsService = new ServiceWatcher.ManagedService();
+            System.Net.ServicePointManager.CheckCertificateRevocationList = true;
+            System.Net.WebRequest.DefaultWebProxy = null;
+            System.Net.ServicePointManager.DefaultConnectionLimit = 50;
+            internetConnectionChecker = new ConnectionMonitoring.ConnectionMonitor();
+            clientSession = new ApiClient.HttpApiClient(this);
+            clientSession.AddSessionChanged(Browser_Closed);
+            ServiceInterface.SetLogLevel(clientSession);
+            serverProbe = new PinnedCertificates.PinnedCertificateClient();
+            authenticationService = new Feedback.ReportSender(new HardwareIdentity.MacAddressProvider(ServiceInterface), this);
+            connectManager = new VpnClientCore.VpnConnectionManager(this);
+            ConnectManager.ConnectionStateChanged += InterfaceStatusChanged;
+            preventSleepOnActiveVpn = new SleepController(ConnectManager, AppSettings.Settings, ServiceInterface);
+            updater = new AppUpdater.UpdateChecker2(this);
+            ipFetcher = new ConnectionWatch.ConnectionWatcher(this);
+            loginManager = new Sessions.Login.LoginService(clientSession, new MachineIdentity2.MachineIdProvider(ServiceInterface), AppSettings);
+            accountDataLoader = new Connectivity.ConnectionMonitor(this);
+            AccountDataLoader.ConnectionInfoChanged += AccountDataLoaded;
+            networkTracker = new App.Servers2.ServerListViewModel(this, () => ResourceNames.NetworkNode_Automatic.ToString());
+            serversPinging = new ServerSelection.ServerListProvider(this);
+            messageCenter = new Calmedor.VpnClient.Services.MessageService(this);
+            hostResolver = new EntryIndex();
+            // The country index loads on a pool thread; look-ups before it ends find nothing.
+            System.Threading.Tasks.Task.Run(LoadCountryCsv);
+            new VpnConnection.ConnectionMonitor(ConnectManager, InternetConnectionChecker).Start();
+            new ConnectionValidation.ConnectionValidator(this, (IStatusEventSource)clientSession, (IStatusEventSource)serverProbe, (IStatusEventSource)authenticationService).SubscribeValidators();
+            softEtherVpnUpdater = new App.Vpn.Controllers.VpnConnectController(this);
+            // Last but one, so Settings_Saved finds every service it uses.
+            ServiceInterface.AddSessionHandler(Settings_Saved);
+            autoConnectManager = new AutoConnect.NetworkChangeHandler(this);
+        }
+
         private object servicesConnectedTitleBarNotChangeTimerStopwatch;
         private bool servicesConnectedTitleBarNotChange;
 

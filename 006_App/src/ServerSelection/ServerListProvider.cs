@@ -10,7 +10,7 @@ using App.Network;
 using Core.Services;
 using Calmedor.ComLib;
 using Calmedor.Common;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 using NetworkInfoExtensions;
 
 namespace ServerSelection

@@ -14,7 +14,7 @@ using App.Servers.Items;
 using App.Servers.Sorting;
 using AppConfiguration;
 using BackCommands;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 using Calmedor.Localization;
 using Calmedor.ViewModels.Locations;
 using Locations2;

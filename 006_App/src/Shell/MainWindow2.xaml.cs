@@ -210,7 +210,7 @@ namespace Shell
             _hostDialogOpen = true;
             bool? result = DispatcherProvider.Current.Invoke<bool?>(() =>
             {
-                aeWSQZ5doWXtHBXiiM.aqDIelbqLS8JUAK44H hostWindow = new aeWSQZ5doWXtHBXiiM.aqDIelbqLS8JUAK44H
+                App.Shell.MainWindow hostWindow = new App.Shell.MainWindow
                 {
                     DataContext = contentFactory()
                 };
@@ -360,13 +360,13 @@ namespace Shell
         {
             ConfirmDialog dialog = new ConfirmDialog
             {
-                DataContext = new XsdLMJ2anSO4TJK8tD3.SplitTunnelingAppsViewModel(title, applications)
+                DataContext = new SplitTunnelingAppsViewModel(title, applications)
             };
             if (ShowDialogCore(dialog, ResourceLoader.StringResources.GetString(4184)).GetValueOrDefault(false))
             {
                 // The selection is filtered lazily, so it reflects the Selected flags at the time
                 // the caller enumerates the result.
-                return ((IEnumerable<AppItems.ISelectableApp>)((XsdLMJ2anSO4TJK8tD3.SplitTunnelingAppsViewModel)dialog.DataContext).Apps)
+                return ((IEnumerable<AppItems.ISelectableApp>)((SplitTunnelingAppsViewModel)dialog.DataContext).Apps)
                     .Where(app => app.Selected);
             }
             // When the dialog is cancelled or closed without a true result, an empty sequence is
@@ -412,19 +412,19 @@ namespace Shell
         public MessageBoxResult ShowMessageBox(ResourceName text, ResourceName caption, MessageBoxButton buttons, MessageBoxImage icon)
         {
             return DispatcherProvider.Current.Invoke<MessageBoxResult>(() =>
-                ufH3fV1NuLI45mtmk3C.gsUiW21l2Kgmm4y9W3F.MlIGMKnUJx(ShowWindow(), text, caption, buttons, icon));
+                MessageDialog.Show(ShowWindow(), text, caption, buttons, icon));
         }
 
         public MessageBoxResult ShowMessageBox(string text, string caption, MessageBoxButton buttons, MessageBoxImage icon)
         {
             return DispatcherProvider.Current.Invoke<MessageBoxResult>(() =>
-                ufH3fV1NuLI45mtmk3C.gsUiW21l2Kgmm4y9W3F.DfQGAyW6FC(ShowWindow(), text, caption, buttons, icon));
+                MessageDialog.Show(ShowWindow(), text, caption, buttons, icon));
         }
 
         public MessageBoxResult ShowMessageBoxDialog(ResourceName text, ResourceName caption, MessageBoxButton buttons, MessageBoxImage icon, bool doNotSetOwner = false, ResourceName yesButtonCaption = null, ResourceName noButtonCaption = null)
         {
             return DispatcherProvider.Current.Invoke<MessageBoxResult>(() =>
-                ufH3fV1NuLI45mtmk3C.gsUiW21l2Kgmm4y9W3F.iT8G6rZVhi(ShowWindow(), text, caption, buttons, icon, doNotSetOwner, yesButtonCaption, noButtonCaption));
+                MessageDialog.ShowCustom(ShowWindow(), text, caption, buttons, icon, doNotSetOwner, yesButtonCaption, noButtonCaption));
         }
 
         /// <summary>

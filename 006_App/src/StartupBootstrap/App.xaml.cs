@@ -49,7 +49,26 @@ namespace StartupBootstrap
 			// The logger factory is set before the host is constructed, so loggers created during
 			// construction use it.
 			LoggerFactory.Creator = name => new FallbackSentryLogger(name);
-			ourMain = new ClientServiceHost();
+			ourMain = new ClientApp();
+		}
+
+		public StartupApplication()
+		{
+			myLockObject = new object();
+			myLog = LoggerFactory.Get(nameof(StartupApplication));
+			myLogService = ourMain.ServiceInterface;
+			DispatcherUnhandledException += OnDispatcherUnhandledException;
+			AppDomain.CurrentDomain.UnhandledException += OnDomainUnhandledException;
+			TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+		}
+
+		/// <summary>
+		/// Called by the single-instance host before Run: loads the XAML, which hooks the Startup
+		/// handler OnAppLoaded.
+		/// </summary>
+		public void Prestart()
+		{
+			InitializeComponent();
 		}
 
 		internal static IClientServices GetAppHost()
@@ -126,6 +145,64 @@ namespace StartupBootstrap
 			// Initialisation runs on a pool thread so the Startup handler returns at once; UI work
 			// from there has to go through the dispatcher.
 			Task.Run(() => InitApp(startupEventArgs)); //init async
+		}
+
+		/// <summary>
+		/// Runs on a pool thread: fonts and language on the UI thread, then the Windows service
+		/// (started on request), the four service channels and the service monitor, and last the
+		/// main window, which decides itself whether it shows.
+		/// </summary>
+		private void InitApp(StartupEventArgs startupEventArgs)
+		{
+			try
+			{
+				DispatcherProvider.Current.Invoke(() =>
+				{
+					LoadFonts();
+					ourMain.GetLocalization().SetLanguage(ourMain.AppSettings.Settings.LanguageCodeTwoLetter ?? "en-US");
+				});
+
+				if (!ourMain.GetNetworkState().IsServiceRunning())
+				{
+					ourMain.GetNetworkState().SetServiceStatus(ServiceControllerStatus.Stopped);
+					if (!DispatcherProvider.Current.Invoke<bool>(TryRestartService))
+					{
+						return;
+					}
+				}
+				else
+				{
+					try
+					{
+						myLogService.FlushLogs();
+					}
+					catch (Exception ex)
+					{
+						myLog.Error(nameof(InitApp), ex);
+						if (!DispatcherProvider.Current.Invoke<bool>(TryRestartService))
+						{
+							return;
+						}
+					}
+				}
+
+				StartServiceMonitor();
+
+				DispatcherProvider.Current.Invoke(() =>
+				{
+					lock (myLockObject)
+					{
+						var window = new Shell.MainWindow2(ourMain);
+						myMainWindow = window;
+						MainWindow = window;
+						window.ApplyStartupVisibility();
+					}
+				});
+			}
+			catch (Exception ex)
+			{
+				HandleException(ex, nameof(InitApp), true, true);
+			}
 		}
 
 		private void ReportServiceStartFailure()

@@ -12,7 +12,7 @@ namespace App.Errors
         public ApiErrors.ApiErrorKind ErrorType { get; set; }
 
         [JsonProperty("error_code")]
-        public axe4rOCs8wqkoeTbavT.ApiErrorCode ErrorCode { get; set; }
+        public ApiErrorCode ErrorCode { get; set; }
 
         [JsonProperty("error_message")]
         public string ErrorMessage { get; set; }

@@ -1,4 +1,4 @@
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 
 namespace App.Network
 {

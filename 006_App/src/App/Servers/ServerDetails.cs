@@ -16,7 +16,7 @@ namespace App.Servers
         public List<string> Flags { get; set; }
 
         [JsonProperty("defaultLocation")]
-        public OYMSHNyTOL2ChvUrrcN.ServerConfig DefaultLocation { get; set; }
+        public ServerConfig DefaultLocation { get; set; }
 
         [JsonProperty("upgradeAction")]
         public App.Upgrades.UpgradeOptions UpgradeAction { get; set; }

@@ -7,7 +7,7 @@ using App.Servers;
 using App.Snapshots;
 using ByteConversion;
 using Core.Services;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 using Calmedor.Localization;
 using NetworkTracking;
 using ResourceLoader;

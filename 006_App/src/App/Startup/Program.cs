@@ -9,7 +9,7 @@ namespace App.Startup
 		public static void Main(string[] e)
 		{
 			// Arguments go to the wrapper so one copy runs.
-			App.SingleInstance.SingleInstanceApp p = new App.SingleInstance.SingleInstanceApp();
+			SingleInstanceApp p = new SingleInstanceApp();
 			p.Run(e);
 		}
 	}

@@ -17,7 +17,7 @@ namespace App.Startup
         protected override bool OnStartup(Microsoft.VisualBasic.ApplicationServices.StartupEventArgs eventArgs)
         {
             // Create the WPF app and launch the main window
-            var app = new AppBootstrapper();
+            var app = new StartupBootstrap.StartupApplication();
             app.Prestart();
             app.Run();
             // Run blocks until the WPF app exits; returning false stops the Visual Basic loader
@@ -29,7 +29,7 @@ namespace App.Startup
         protected override void OnStartupNextInstance(Microsoft.VisualBasic.ApplicationServices.StartupNextInstanceEventArgs eventArgs)
         {
             // bring the app to foreground if executed second time
-            var mainWindow = Application.Current.MainWindow as MainWindowHost;
+            var mainWindow = Application.Current.MainWindow as Shell.MainWindow2;
             // No window yet (still starting up) means there is nothing to bring forward.
             if (mainWindow == null) return;
 

@@ -16,6 +16,8 @@ internal abstract class DispatcherProvider
     private static readonly Lazy<IUiDispatcher> DefaultInstance =
         new Lazy<IUiDispatcher>(() => new DispatcherWrapper(Application.Current.Dispatcher), true);
 
+    public static IUiDispatcher Current => GetInstance();
+
     public static IUiDispatcher GetInstance()
     {
         // A value passed to SetInstance takes precedence; setting null falls back to the

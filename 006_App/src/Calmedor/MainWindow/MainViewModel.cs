@@ -28,22 +28,17 @@ using App.Upgrades;
 using App.VpnClient;
 using AppConfiguration;
 using ConnectionNotices;
-using Eh6au71wLXpXHoccvJ2;
 using Calmedor.ComLib;
 using Calmedor.Common.Localization;
 using Calmedor.Common.Logging;
-using Calmedor.Core.Backend.Api;
 using Calmedor.Localization;
+using Calmedor.Model.Api;
 using IpFetching;
 using NetworkTracking;
-using PRv31kIxrpUMIprAHot;
-using QH4L6sosePDQgaqkS72;
 using ResourceLoader;
 using ResourceLoading;
 using TimedNotices;
 using ViewModels;
-using aE314AXyC77bCxT8MNi;
-using qxtO70XxGNMv2OvWSWh;
 using r0EPCfCJbTLFiNNnXfa;
 
 namespace CalmeDor.MainWindow

@@ -8,13 +8,11 @@ using App.Commands;
 using App.Logging.Entries;
 using App.Shell;
 using Calmedor.Localization;
-using lZ6oaEtG6kRRh519EiB;
 using Messages.Formatted;
 using Messages.Images;
 using Messages.Items;
 using Messages.Standard;
 using Notifications;
-using v6IBqrNw5qFxJCl6DS;
 
 namespace MessageCenter.ViewModels
 {

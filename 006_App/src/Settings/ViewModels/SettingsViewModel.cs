@@ -16,7 +16,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 
-namespace Settings.ViewModels
+namespace SettingsPage.ViewModels
 {
     /// <summary>
     /// Settings screen view-model with tabs; the Lab tab stays hidden unless the account's

@@ -1,5 +1,4 @@
 using System;
-using iQFd54gm0cTjeBorPji;
 
 namespace App.Contracts.Events;
 

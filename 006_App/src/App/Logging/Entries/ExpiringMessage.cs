@@ -1,5 +1,5 @@
 using System;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 using App.Messaging2;
 
 namespace App.Logging.Entries

@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Calmedor.Configuration;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 
 namespace App.Navigation.Context
 {
@@ -177,9 +177,9 @@ namespace IpTracking
 	/// </summary>
 	internal interface IIpFetcher
 	{
-		void AddStatusChanged(EventHandler<qxtO70XxGNMv2OvWSWh.IpInfo> handler);
+		void AddStatusChanged(EventHandler<IpInfo> handler);
 
-		void RemoveStatusChanged(EventHandler<qxtO70XxGNMv2OvWSWh.IpInfo> handler);
+		void RemoveStatusChanged(EventHandler<IpInfo> handler);
 
 		void SetRefreshInterval(int interval);
 	}
@@ -340,9 +340,9 @@ namespace IOm9dboRNXYBiX2ebU2
 {
 	internal interface ILoginManager
 	{
-		Task<dcLomqX9shhfCKbG824.Subscription> LoadAccountAsync();
+		Task<Subscription> LoadAccountAsync();
 
-		Task<dcLomqX9shhfCKbG824.Subscription> LoadPlanAsync();
+		Task<Subscription> LoadPlanAsync();
 
 		Task<bool> SignInAsync(string username, string password);
 
@@ -585,9 +585,9 @@ namespace App.Logging.Levels
 {
 	internal interface IClientSession : App.Events.IStatusEventSource
 	{
-		void AddLoginChanged(EventHandler<TEg1I2oNeMQcasQoqUB.CertificateErrorEventArgs> handler);
+		void AddLoginChanged(EventHandler<CertificateErrorEventArgs> handler);
 
-		void RemoveLoginChanged(EventHandler<TEg1I2oNeMQcasQoqUB.CertificateErrorEventArgs> handler);
+		void RemoveLoginChanged(EventHandler<CertificateErrorEventArgs> handler);
 
 		void AddSessionChanged(EventHandler handler);
 
@@ -599,30 +599,30 @@ namespace App.Logging.Levels
 
 		App.Features.IFeatureToggle GetUserProfile();
 
-		dl8yR1yutene9rU9YH3.TaggedText GetSessionInfo();
+		TaggedText GetSessionInfo();
 
-		void SetSessionInfo(dl8yR1yutene9rU9YH3.TaggedText info);
+		void SetSessionInfo(TaggedText info);
 
 		/// <summary>
 		/// The argument is a nullable struct, so null is an accepted input here.
 		/// </summary>
-		ACeHCHy7GndrMFKTX7S.ResponseParser<DateTime?> GetExpirationDate(dl8yR1yutene9rU9YH3.TaggedText? info);
+		ResponseParser<DateTime?> GetExpirationDate(TaggedText? info);
 
 		Notices2.Notice FindServer(string name);
 
-		qxtO70XxGNMv2OvWSWh.IpInfo GetErrorInfo();
+		IpInfo GetErrorInfo();
 
 		bool ValidateCredentials(string username, string password);
 
-		ACeHCHy7GndrMFKTX7S.ResponseParser<App.Credentials.Credentials2> GetNotificationsAsync();
+		ResponseParser<App.Credentials.Credentials2> GetNotificationsAsync();
 
-		ACeHCHy7GndrMFKTX7S.ResponseParser<List<NetworkInfo>> LoadNetworksAsync(App.Sharing.LinkInfo link);
+		ResponseParser<List<NetworkInfo>> LoadNetworksAsync(App.Sharing.LinkInfo link);
 
-		ACeHCHy7GndrMFKTX7S.ResponseParser<App.Servers.ServerDetails> GetAccountDetailsAsync(string account);
+		ResponseParser<App.Servers.ServerDetails> GetAccountDetailsAsync(string account);
 
-		ACeHCHy7GndrMFKTX7S.ResponseParser<aE314AXyC77bCxT8MNi.BandwidthStats> GetPlanAsync();
+		ResponseParser<BandwidthStats> GetPlanAsync();
 
-		ACeHCHy7GndrMFKTX7S.ResponseParser<List<Message>> GetMessagesAsync();
+		ResponseParser<List<Message>> GetMessagesAsync();
 
 		App.Messaging2.ServerMessage SignInAsync(string username, string password);
 
@@ -646,7 +646,7 @@ namespace App.Logging.Levels
 
 		string ComposeRequest(string first, string second, bool flag, string third);
 
-		ywtpkAXVyT19nZmGoRy.Credentials2 GetServerByName(string name);
+		Credentials2 GetServerByName(string name);
 
 		bool IsEmailRegistered(string email);
 
@@ -660,9 +660,9 @@ namespace App.Logging.Levels
 
 		App.Errors.ErrorResponse GetLocations(string filter);
 
-		dcLomqX9shhfCKbG824.Subscription GetUserAsync(string user);
+		Subscription GetUserAsync(string user);
 
-		dcLomqX9shhfCKbG824.Subscription GetTrialStatusAsync();
+		Subscription GetTrialStatusAsync();
 
 		void Notify(object message);
 
@@ -751,7 +751,7 @@ namespace Localization
 	}
 }
 
-namespace Hardware
+namespace HardwareIdentity
 {
 	internal interface IMacAddressProvider
 	{

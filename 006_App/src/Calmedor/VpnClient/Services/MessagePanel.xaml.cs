@@ -12,7 +12,7 @@ using App.UiDispatch;
 using Core.Services;
 using Calmedor.Common.Logging;
 using Calmedor.Configuration;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 using Calmedor.VpnClient.Models;
 using ResourceLoader;
 

@@ -14,7 +14,7 @@ using App.NetworkList;
 using App.Navigation.Context;
 using App.Routing;
 using ByteConversion;
-using Calmedor.Core.Backend.Api;
+using Calmedor.Model.Api;
 using MultihopSelection;
 
 namespace Calmedor.ViewModels.Settings.MultihopVpn
