@@ -1,4 +1,5 @@
 using System;
+using Calmedor.GUI.Core;
 
 /// <summary>
 /// Carries an update prompt; a handler sets the handled flag so the raiser can tell whether a

@@ -16,7 +16,7 @@ using SplitTunneling;
 using SplitTunnelingApp;
 using VpnApp.Theme.Contracts.SettingsPage;
 
-internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection.IAppSelector
+internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection2.IAppSelector
 {
 	public SplitTunnelingAppsViewModel(string subTitle, IEnumerable<ISplitTunnelingApplicationInfoVM> initialApps)
 	{
@@ -43,7 +43,7 @@ internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection.I
 		}
 	}
 
-	public ObservableCollection<AppItems.ISelectableApp> Apps
+	public ObservableCollection<SplitTunnelingItems.ISelectableApp> Apps
 	{
 		get
 		{
@@ -51,7 +51,7 @@ internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection.I
 		}
 		private set
 		{
-			base.SetProperty<ObservableCollection<AppItems.ISelectableApp>>(ref this._apps, value, ResourceLoader.StringResources.GetString(9116), null);
+			base.SetProperty<ObservableCollection<SplitTunnelingItems.ISelectableApp>>(ref this._apps, value, ResourceLoader.StringResources.GetString(9116), null);
 		}
 	}
 
@@ -126,7 +126,7 @@ internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection.I
 			// Keeps only scanned apps not equal to any initial entry, so apps already excluded are
 			// not offered twice. Each initial item must be a SplitTunnelingAppViewModel or the
 			// cast throws.
-			this.Apps = new ObservableCollection<AppItems.ISelectableApp>(from x in t.Result
+			this.Apps = new ObservableCollection<SplitTunnelingItems.ISelectableApp>(from x in t.Result
 			where this._initialApps.All((ISplitTunnelingApplicationInfoVM y) => !((SplitTunnelingAppViewModel)y).GetEntry().Equals(x))
 			select new SplitTunnelingAppViewModel(x));
 			this.IsBusy = false;
@@ -145,7 +145,7 @@ internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection.I
 		// completes.
 		while (this.Apps != null)
 		{
-			using (IEnumerator<AppItems.ISelectableApp> enumerator = this.Apps.GetEnumerator())
+			using (IEnumerator<SplitTunnelingItems.ISelectableApp> enumerator = this.Apps.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
@@ -182,7 +182,7 @@ internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection.I
 
 	private readonly IEnumerable<ISplitTunnelingApplicationInfoVM> _initialApps;
 
-	private ObservableCollection<AppItems.ISelectableApp> _apps;
+	private ObservableCollection<SplitTunnelingItems.ISelectableApp> _apps;
 
 	private bool _isBusy;
 

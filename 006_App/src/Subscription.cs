@@ -1,4 +1,3 @@
-using ProductCatalog;
 using Newtonsoft.Json;
 
 internal class Subscription

@@ -17,13 +17,12 @@ namespace AppUpdater
     using System.IO;
     using App.Branding;
     using App.Logging.Levels;
-    using App.Models;
-    using App.Sessions;
     using App.Updates;
     using App.Version;
     using Core.Services;
     using Releases;
     using ResourceLoader;
+using Calmedor.GUI.Core;
 
     class UpdateChecker2 : LoggedServiceBase, IUpdateService
     {

@@ -11,9 +11,10 @@ using AutoConnectSettings;
 using Core.Services;
 using Calmedor.ComLib;
 using Calmedor.Configuration;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using ResourceLoader;
 using WifiNetworks;
+using Calmedor.GUI.Core;
 
 namespace AutoConnect
 {

@@ -1,5 +1,4 @@
     using ResourceLoader;
-    using Startup5;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -8,7 +7,7 @@
 
 namespace CompressedIndex
 {
-    class EntryIndex : Resolution.IHostResolver
+    class EntryIndex : Dns.IHostResolver
     {
         public EntryIndex()
         {

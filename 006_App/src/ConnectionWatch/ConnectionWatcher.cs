@@ -3,7 +3,6 @@ namespace ConnectionWatch
 	using System;
 	using System.Collections.Generic;
 	using System.Threading;
-	using IpLookup;
 	using App.VpnClient;
 
 	using Calmedor.ComLib;
@@ -11,7 +10,7 @@ namespace ConnectionWatch
 	using Calmedor.Common.Sentry;
 	using App.Logging;
 	using Core.Services;
-	using IpFetching;
+	using IpTracking;
 	using ResourceLoader;
 
 	class ConnectionWatcher : LoggedServiceBase, IIpFetcher
@@ -44,6 +43,16 @@ namespace ConnectionWatch
 		}
 
 		public event EventHandler<IpInfo> StatusChanged;
+
+		public void AddStatusChanged(EventHandler<IpInfo> handler)
+		{
+			StatusChanged += handler;
+		}
+
+		public void RemoveStatusChanged(EventHandler<IpInfo> handler)
+		{
+			StatusChanged -= handler;
+		}
 
 		/// <summary>
 		/// Blocks the calling thread: up to maxAttempts checks, sleeping before each one. The first

@@ -14,7 +14,8 @@ using Core.Services;
 using Calmedor.ComLib;
 using Calmedor.Common;
 using Calmedor.Core;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
+using Calmedor.GUI.Core;
 
 namespace Connectivity
 {

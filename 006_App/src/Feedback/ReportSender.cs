@@ -57,7 +57,7 @@ namespace Feedback
             return this.SendJsonRequest<StatusResponse>(this.usageApiUrl + "heartbeat", "POST", body, 30000).GetResult()?.Success ?? false;
         }
 
-        public void ScheduleSend(Settings settings, Telemetry.ConversionEvent reason, int delayMs = 0)
+        public void ScheduleSend(Settings settings, Usage.ConversionEvent reason, int delayMs = 0)
         {
             // This is fire-and-forget, so the caller never sees exceptions or the outcome. Sleep
             // holds a thread-pool thread for the whole delay.
@@ -72,7 +72,7 @@ namespace Feedback
             });
         }
 
-        public void DispatchReport(Settings settings, Telemetry.ConversionEvent reason)
+        public void DispatchReport(Settings settings, Usage.ConversionEvent reason)
         {
             string uuid = settings.Credentials.Uuid;
             // Without an account uuid nothing is sent, so events raised before login are dropped.
@@ -81,7 +81,7 @@ namespace Feedback
             this.SendReport(reason, uuid);
         }
 
-        private void SendReport(Telemetry.ConversionEvent reason, string uuid)
+        private void SendReport(Usage.ConversionEvent reason, string uuid)
         {
             var data = new UsageEvent { Uuid = uuid };
             data.Source = "service_app";
@@ -92,19 +92,19 @@ namespace Feedback
             data.Payload.Add("mac", macAddress);
             switch (reason)
             {
-                case Telemetry.ConversionEvent.FreeTrialActivation:
+                case Usage.ConversionEvent.FreeTrialActivation:
                     data.Type = "trial_started";
                     break;
-                case Telemetry.ConversionEvent.FirstVpnConnection:
+                case Usage.ConversionEvent.FirstVpnConnection:
                     data.Type = "first_connection";
                     break;
-                case Telemetry.ConversionEvent.BandwidthLimitReached:
+                case Usage.ConversionEvent.BandwidthLimitReached:
                     data.Type = "bandwidth_consumption";
                     break;
-                case Telemetry.ConversionEvent.Purchase:
+                case Usage.ConversionEvent.Purchase:
                     data.Type = "license_purchased";
                     break;
-                case Telemetry.ConversionEvent.Uninstall:
+                case Usage.ConversionEvent.Uninstall:
                     data.Type = "uninstall";
                     break;
                 default:

@@ -1,9 +1,17 @@
-// Stand-in for the hidden-string holder the GUI calls (ResourceLoader.StringResources); the first commit
-// does not hold its string table. It returns a placeholder made from the id and decodes nothing.
+// Stand-in for the hidden-string holders the GUI calls (ResourceLoader.StringResources, ResourceLoader.Resources);
+// the first commit does not hold their string table. They return a placeholder made from the id and decode nothing.
 namespace ResourceLoader
 {
     internal static class StringResources
     {
         internal static string GetString(int id) => "#" + id;
+
+        // There is no table to load.
+        internal static void Initialize() { }
+    }
+
+    internal static class Resources
+    {
+        internal static string TwShOvZccy(int id) => "#" + id;
     }
 }

@@ -4,11 +4,10 @@ using System.Linq;
 using System.Threading;
 
 using Calmedor.Common.Localization;
-using MetadataLookup;
 
 namespace LanguageSwitching
 {
-	internal class LanguageSwitcher : Localization2.ILanguageProvider
+	internal class LanguageSwitcher : Localization.ILanguageProvider
 	{
 		private EventHandler languageChanged;
 
@@ -52,7 +51,7 @@ namespace LanguageSwitching
 
 		public LanguageSwitcher()
 		{
-			XamlLocalization.InitLanguages(Type.GetTypeFromHandle(TokenResolver.ResolveHandle(16777289)).Assembly);
+			XamlLocalization.InitLanguages(typeof(XamlLocalization).Assembly);
 			((DynamicResource)XamlLocalization.Dynamic).PropertyChanged += delegate(object sender, PropertyChangedEventArgs args)
 			{
 				// A null property name signals that all resources changed, which is taken as a

@@ -2,7 +2,7 @@ using App.Logging;
 
 namespace MachineIdentity2
 {
-	class MachineIdProvider : MachineIdentity.IMachineIdentity
+	class MachineIdProvider : Machine.IMachineIdentity
 	{
 		readonly ILogService _logService;
 

@@ -3,8 +3,8 @@ using App.Favorites;
 using App.Geo;
 using App.Localization;
 using App.Servers.Items;
-using Calmedor.Model.Api;
-using Locations2;
+using Calmedor.Core.Backend.Api;
+using Routes;
 
 namespace MultihopItems
 {

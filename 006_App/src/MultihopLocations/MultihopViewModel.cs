@@ -17,6 +17,7 @@ using MultihopDialogs;
 using MultihopItems;
 using NetworkTree;
 using ServerSelection2;
+using Routes;
 
 namespace MultihopLocations
 {

@@ -10,9 +10,9 @@ using App.Network.Info;
 using App.NetworkList;
 using ByteConversion;
 using DialogWindows;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using Calmedor.Localization;
-using LocationSelection;
+using Multihop;
 using NetworkInfoExtensions;
 
 namespace MultihopSelection
@@ -104,11 +104,11 @@ namespace MultihopSelection
             _lastSelectedId = value;
         }
 
-        public INetworkInfo EntryServer { get; private set; }
-        public INetworkInfo ExitServer { get; private set; }
+        public INetworkInfo EntryServer { get; set; }
+        public INetworkInfo ExitServer { get; set; }
 
-        public string LocationsInFilter { get; private set; }
-        public string LocationsOutFilter { get; private set; }
+        public string LocationsInFilter { get; set; }
+        public string LocationsOutFilter { get; set; }
 
         private void SetLocationsFilter(IEnumerable<INetworkInfo> networks, string text)
         {

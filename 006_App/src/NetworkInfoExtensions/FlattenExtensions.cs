@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 
 namespace NetworkInfoExtensions
 {

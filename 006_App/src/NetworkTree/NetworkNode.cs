@@ -3,7 +3,7 @@ using App.Favorites;
 using App.Geo;
 using App.Localization;
 using App.Servers.Items;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using Calmedor.Localization;
 using ResourceLoading;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using App.Advertising;
 using App.Shell;
-using Subscriptions;
 using System.Windows.Input;
 using ViewModels;
 

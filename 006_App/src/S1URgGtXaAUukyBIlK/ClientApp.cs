@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using Account;
+using IOm9dboRNXYBiX2ebU2;
 using App.Busy;
 using App.ConnectionEvents;
 using App.ConnectionStatus;
@@ -29,12 +29,14 @@ using Calmedor.Common.Logging;
 using Calmedor.Common.Rpc;
 using Calmedor.Configuration;
 using Calmedor.Localization;
-using IpFetching;
-using Localization2;
-using NetworkTracking;
-using Resolution;
+using IpTracking;
+using Localization;
+using Networks;
+using Dns;
 using VpnSleepControl;
 using WindowDialogs;
+using Calmedor.GUI.Core;
+using App.Authentication;
 
 namespace S1URgGtXaAUukyBIlK
 {

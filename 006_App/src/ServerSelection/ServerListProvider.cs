@@ -10,8 +10,9 @@ using App.Network;
 using Core.Services;
 using Calmedor.ComLib;
 using Calmedor.Common;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using NetworkInfoExtensions;
+using Calmedor.GUI.Core;
 
 namespace ServerSelection
 {

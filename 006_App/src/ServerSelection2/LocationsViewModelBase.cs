@@ -13,16 +13,16 @@ using App.Servers;
 using App.Servers.Items;
 using App.Servers.Sorting;
 using AppConfiguration;
-using BackCommands;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using Calmedor.Localization;
 using Calmedor.ViewModels.Locations;
-using Locations2;
+using Routes;
 using MultihopItems;
 using NetworkTree;
 using ResourceLoader;
 using ShellMenuItems;
 using SimpleMenuItems;
+using Navigation.Base;
 
 namespace ServerSelection2 {
 	/// <summary>

@@ -34,7 +34,7 @@ using VpnCommands;
 
 namespace Shell
 {
-    internal partial class MainWindow2 : Window, WindowDialogs.IWindowDialogs, ITrayNotifier, gcjdfS1TOZdUXZP493D.tcHTik1WGNacigUgmwS
+    internal partial class MainWindow2 : Window, WindowDialogs.IWindowDialogs, ITrayNotifier, gcjdfS1TOZdUXZP493D.IMessageBoxService
     {
         private const int WM_SYSCOMMAND = 0x0112;
         private const int SC_MINIMIZE = 0xF020;
@@ -366,7 +366,7 @@ namespace Shell
             {
                 // The selection is filtered lazily, so it reflects the Selected flags at the time
                 // the caller enumerates the result.
-                return ((IEnumerable<AppItems.ISelectableApp>)((SplitTunnelingAppsViewModel)dialog.DataContext).Apps)
+                return ((IEnumerable<SplitTunnelingItems.ISelectableApp>)((SplitTunnelingAppsViewModel)dialog.DataContext).Apps)
                     .Where(app => app.Selected);
             }
             // When the dialog is cancelled or closed without a true result, an empty sequence is

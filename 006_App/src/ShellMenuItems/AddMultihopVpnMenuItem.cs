@@ -1,11 +1,10 @@
 namespace ShellMenuItems {
     using System.Windows.Input;
     using System;
-    using App.Components.Host;
     using App.Localization.Components;
     using App.Navigation.Context;
     using App.Servers.Items;
-    using CommandHolding;
+    using CommandSource;
     using MultihopSelection;
 
     /// <summary>

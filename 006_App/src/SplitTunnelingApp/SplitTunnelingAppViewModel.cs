@@ -2,7 +2,7 @@ using SplitTunneling;
 
 namespace SplitTunnelingApp
 {
-    class SplitTunnelingAppViewModel : SplitTunnelingAppInfoBase, AppItems.ISelectableApp, VpnApp.Theme.Contracts.SettingsPage.ISplitTunnelingApplicationInfoVM
+    class SplitTunnelingAppViewModel : SplitTunnelingAppInfoBase, SplitTunnelingItems.ISelectableApp, VpnApp.Theme.Contracts.SettingsPage.ISplitTunnelingApplicationInfoVM
     {
         /// <summary>
         /// Kept apart from the base IsSelected, which raises no change notification; only Selected

@@ -19,7 +19,6 @@ using Calmedor.Common.Sentry;
 using Calmedor.ComLib;
 using Calmedor.Localization;
 using App.Bootstrap;
-using App.Dialogs;
 using App.Logging;
 using App.Navigation.Context;
 using App.Shell;

@@ -6,8 +6,8 @@ using App.Localization;
 using App.Navigation.Context;
 using App.Updates;
 using App.Version;
-using App.Web;
 using Calmedor.Localization;
+using Calmedor.GUI.Core;
 
 namespace UpdateChecker
 {

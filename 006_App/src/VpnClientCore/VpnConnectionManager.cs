@@ -19,7 +19,7 @@ using Calmedor.Common;
 using Calmedor.Common.Sentry;
 using Calmedor.Configuration;
 using Calmedor.Core;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using Calmedor.Localization;
 using KillSwitchScripts;
 using ResourceLoader;

@@ -5,7 +5,7 @@ namespace VpnCommands
 {
     using App.Localization;
     using App.VpnClient;
-    using Recovery;
+    using Reconnect;
 
     /// <summary>
     /// Exposes reconnect and firewall commands for binding; both fields are readonly and set

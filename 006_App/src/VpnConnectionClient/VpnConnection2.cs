@@ -194,6 +194,13 @@ namespace VpnConnectionClient {
 			});
 			return hasExistingConnection;
 		}
+		public ConnectionInfo GetConnectionInfo() {
+			ConnectionInfo connectionInfo = null;
+			ServiceMethod.Run(delegate {
+				connectionInfo = this.inner.GetConnectionInfo();
+			});
+			return connectionInfo;
+		}
 		public ConnectionState GetCurrentConnectionState() {
 			ConnectionState connectionState = ConnectionState.Disconnected;
 			try {

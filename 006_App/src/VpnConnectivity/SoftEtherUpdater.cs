@@ -1,9 +1,14 @@
 using App.Logging;
 using Calmedor.ComLib;
+using Nq491M7Gv0X28BN2sJG;
 using wVTCZHMZEfvfGV1rQ1X;
+using wVttLdK0MYZFTLxcCFd;
+using xSG5oTTCjGPcfZaNbqO;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
+using ceJvmdTqmqB6MBjWPrQ;
+using dkGmQ1aTqr0BTPw9XxH;
 
 namespace VpnConnectivity
 {

@@ -1,5 +1,10 @@
+using gr2gKmM9Tl1LtepFhBI;
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using tl6KZTLlhgcHtaHVrHo;
+using tuQAsZa0PegF81CloLr;
+using UEAfcTLuQSv2hUcQJbk;
+using zWOZBgM8StvNsI4jB62;
 
 namespace wVTCZHMZEfvfGV1rQ1X
 {

@@ -1,6 +1,6 @@
 using System.Windows.Input;
 using App.Intro.ViewModels;
-using Onboarding;
+using Intro;
 
 namespace Activation.Dialogs {
     internal class TrialStartViewModel : IntroPageViewModel, IOnboardingViewModel {

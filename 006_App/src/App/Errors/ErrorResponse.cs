@@ -9,7 +9,7 @@ namespace App.Errors
     class ErrorResponse
     {
         [JsonProperty("error_type")]
-        public ApiErrors.ApiErrorKind ErrorType { get; set; }
+        public ApiErrors2.ApiErrorKind ErrorType { get; set; }
 
         [JsonProperty("error_code")]
         public ApiErrorCode ErrorCode { get; set; }

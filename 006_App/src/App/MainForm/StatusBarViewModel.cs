@@ -8,7 +8,7 @@ using App.Main;
 using App.Servers;
 using App.Shell;
 using Calmedor.ComLib;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using Calmedor.ViewModels;
 using CalmeDor.MainWindow;
 using ResourceLoader;

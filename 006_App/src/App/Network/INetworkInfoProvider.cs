@@ -1,4 +1,4 @@
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 
 namespace App.Network
 {

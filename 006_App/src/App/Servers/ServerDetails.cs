@@ -22,7 +22,7 @@ namespace App.Servers
         public App.Upgrades.UpgradeOptions UpgradeAction { get; set; }
 
         [JsonProperty("plan")]
-        public r0EPCfCJbTLFiNNnXfa.audijoC3PM5fXDCYipp Plan { get; set; }
+        public r0EPCfCJbTLFiNNnXfa.ExpirationInfo Plan { get; set; }
 
         [JsonProperty("networkList")]
         public List<App.Sharing.LinkInfo> NetworkList { get; set; }

@@ -4,14 +4,13 @@ using System.Linq;
 using System.Threading;
 using App.Navigation.Context;
 using App.Servers;
-using App.Snapshots;
 using ByteConversion;
 using Core.Services;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using Calmedor.Localization;
-using NetworkTracking;
+using Networks;
 using ResourceLoader;
-using Startup5;
+using Calmedor.GUI.Core;
 
 namespace App.Servers2
 {

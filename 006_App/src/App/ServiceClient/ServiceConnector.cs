@@ -4,7 +4,7 @@ using System.Threading;
 using Calmedor.ComLib;
 using Calmedor.Common;
 using Calmedor.Common.Logging;
-using Calmedor.Services.VpnSvc;
+using Calmedor.Service;
 using Configuration;
 using App.Eventing;
 using App.Logging;

@@ -8,23 +8,20 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using App.Branding;
-using App.Certificates;
 using App.Common;
 using App.Defaults;
 using App.Dialogs2;
 using App.Events;
 using App.Favorites;
-using App.Lists;
 using App.Navigation.Context;
-using App.ServerInfo;
 using App.Servers.Items;
-using App.Sessions;
 using Calmedor.ComLib;
 using Calmedor.Common.Logging;
 using Calmedor.Core;
 using Notifications;
 using VpnApp.Theme.Contracts.LocationsPage;
 using VpnApp.Theme.Contracts.SettingsPage;
+using Calmedor.GUI.Core;
 
 namespace App.Updates
 {
@@ -227,7 +224,7 @@ namespace App.Diagnostics
 
         void Reconnect();
 
-        void Reset();
+        void CancelConnection();
 
         void Ping();
     }

@@ -1,10 +1,7 @@
 using System.Windows.Input;
-using App.Browser;
 using App.Shell;
 using App.Upgrade3;
 using Calmedor.Common.Logging;
-using Calmedor.GUI.WPF.Controls.Buttons;
-using ProductCatalog;
 using ResourceLoader;
 using ViewModels;
 

@@ -41,7 +41,7 @@ namespace App.VpnClient
 
         IEnumerable<VpnProtocol> GetAvailableProtocols();
 
-        void SetNetworkLock(bool enabled);
+        void SetTrafficMonitorParameters(bool enabled);
 
         /// <summary>
         /// Gives the result as a bool; attempt starts at 0, and a null port is the default.

@@ -32,14 +32,16 @@ using Calmedor.ComLib;
 using Calmedor.Common.Localization;
 using Calmedor.Common.Logging;
 using Calmedor.Localization;
-using Calmedor.Model.Api;
-using IpFetching;
-using NetworkTracking;
+using Calmedor.Core.Backend.Api;
+using IpTracking;
+using Networks;
 using ResourceLoader;
 using ResourceLoading;
 using TimedNotices;
 using ViewModels;
 using r0EPCfCJbTLFiNNnXfa;
+using Calmedor.GUI.Core;
+using NoticeEvents;
 
 namespace CalmeDor.MainWindow
 {

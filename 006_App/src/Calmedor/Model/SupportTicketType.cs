@@ -1,8 +1,7 @@
-using Serialization;
 
 namespace Calmedor.Model
 {
-	[SerializedName("SupportTicketType")]
+	[UtDnY7BYxgqcZYXUO8.Description("SupportTicketType")]
 	internal enum SupportTicketType
 	{
 		/// <summary>

@@ -1,6 +1,5 @@
 using System;
-using ComLib;
-using Dispatch;
+using Calmedor.ComLib;
 
 namespace Calmedor.Service;
 

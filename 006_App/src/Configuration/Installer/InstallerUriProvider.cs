@@ -5,7 +5,7 @@ namespace Configuration.Installer
     /// <summary>
     /// Builds the product web page URLs from configuration keys and opens them.
     /// </summary>
-    internal class InstallerUriProvider : QpLGqFBgWTqAaHPogAn.GyZUe2B2HA62w8AYZZW
+    internal class InstallerUriProvider : App.Installer.IInstallerLauncher
     {
         private readonly Calmedor.Configuration.Settings _settings;
 
@@ -17,43 +17,43 @@ namespace Configuration.Installer
         /// <summary>
         /// Unknown page values throw ArgumentOutOfRangeException before anything is opened.
         /// </summary>
-        public void SendFormattedMessage(QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K e, string i = null)
+        public void Install(App.Installer.InstallOptions e, string i = null)
         {
             string url;
             switch (e)
             {
-                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.ProductWebsite:
+                case App.Installer.InstallOptions.ProductWebsite:
                     // Pages built with string.Format expect a placeholder in the configured URL
                     // for the settings value; Tour, Pricing, Support and Blog are used
                     // unformatted.
                     url = string.Format(Configuration.GlobalConfig.Get("me.website.home.url"), _settings.HGXtde4fXU);
                     break;
 
-                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.Tour:
+                case App.Installer.InstallOptions.Tour:
                     url = Configuration.GlobalConfig.Get("me.website.tour.url");
                     break;
 
-                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.Pricing:
+                case App.Installer.InstallOptions.Pricing:
                     url = Configuration.GlobalConfig.Get("me.website.upgrade.url");
                     break;
 
-                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.Support:
+                case App.Installer.InstallOptions.Support:
                     url = Configuration.GlobalConfig.Get(ResourceLoader.Resources.TwShOvZccy(19130));
                     break;
 
-                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.Blog:
+                case App.Installer.InstallOptions.Blog:
                     url = Configuration.GlobalConfig.Get("me.website.blog.url");
                     break;
 
-                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.FindNetworkSettings:
+                case App.Installer.InstallOptions.FindNetworkSettings:
                     url = string.Format(Configuration.GlobalConfig.Get("me.website.network_settings.url"), _settings.HGXtde4fXU);
                     break;
 
-                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.IPCheck:
+                case App.Installer.InstallOptions.IPCheck:
                     url = string.Format(Configuration.GlobalConfig.Get("me.website.check.url"), _settings.HGXtde4fXU);
                     break;
 
-                case QMbMo7BS1EWDmXhFA8K.nmAZX5BfR6bZQvnOy4K.DpiCheck:
+                case App.Installer.InstallOptions.DpiCheck:
                     url = string.Format(Configuration.GlobalConfig.Get("me.website.dpi_check.url"), _settings.HGXtde4fXU);
                     break;
 
@@ -62,7 +62,7 @@ namespace Configuration.Installer
             }
             // The optional suffix is appended as is; a null suffix adds nothing, since string
             // concatenation treats null as empty.
-            It2Q1s4kqxbjqn9nj6U.wZbb0p45iWk3tWiJwih.GpLTZl4OUh(url + i);
+            Calmedor.GUI.Core.SafeUrlOpener.TryOpenUrl(url + i);
         }
 
         public Uri InstallerUri

@@ -4,13 +4,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using App.Api;
 using App.Credentials;
 using App.Errors;
 using App.Logging.Levels;
 using App.Login2;
 using App.Navigation.Context;
-using ApiErrors;
 using DialogWindows;
 using Calmedor.Common.GUI.Helpers;
 using Calmedor.Common.Logging;
@@ -66,11 +64,23 @@ namespace Credentials.Dialogs
 			}
 		}
 
-		public string Username => (string)username;
+		public string Username
+		{
+			get => (string)username;
+			set => SetProperty(ref username, value);
+		}
 
 		public bool HasEmail => !string.IsNullOrEmpty(Email);
 
-		public string Email => (string)email;
+		public string Email
+		{
+			get => (string)email;
+			set
+			{
+				SetProperty(ref email, value);
+				RaisePropertyChanged(nameof(HasEmail));
+			}
+		}
 
 		public bool HasUsernameError => !string.IsNullOrEmpty(UsernameError);
 
@@ -110,7 +120,7 @@ namespace Credentials.Dialogs
 			{
 				return (string)passwordError;
 			}
-			private set
+			set
 			{
 				SetProperty(ref passwordError, value, nameof(PasswordError));
 				RaisePropertyChanged(nameof(HasPasswordError));

@@ -13,6 +13,7 @@ using Messages.Images;
 using Messages.Items;
 using Messages.Standard;
 using Notifications;
+using Navigation.Base;
 
 namespace MessageCenter.ViewModels
 {
@@ -116,7 +117,7 @@ namespace MessageCenter.ViewModels
 
         private async Task NavigateMessageId(string messageId)
         {
-            await Context.MessageCenter.ReloadMessagesAsync();
+            await Context.MessageCenter.ReaquireMessages();
 
             foreach (var message in Context.MessageCenter.Messages)
             {
@@ -162,7 +163,7 @@ namespace MessageCenter.ViewModels
 
             // Selection is set only after all items are added, so an id with no matching item
             // leaves SelectedMessage null and the list is shown.
-            this.SelectedMessage = Messages.OfType<MessageItemBase>().FirstOrDefault(x => x.GetMessage().Message.ID == messageId);
+            this.SelectedMessage = Messages.OfType<MessageItemBase>().FirstOrDefault(x => x.GetMessage().Message.Id == messageId);
         }
 
         protected virtual void OnMessagePropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)

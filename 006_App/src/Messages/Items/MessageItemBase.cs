@@ -79,7 +79,7 @@ namespace Messages.Items
 		{
 			get
 			{
-				return GetMessage().Message.Qjfa4dZbl9;
+				return GetMessage().Message.CanDelete;
 			}
 		}
 
@@ -124,12 +124,12 @@ namespace Messages.Items
 		public void ToggleBlocked()
 		{
 			var configuration = Context.AppSettings;
-			if(configuration.Settings.FuernY9wdc.Contains(GetMessage().Message.FIiaVhrE8E))
+			if(configuration.Settings.DismissedMessages.Contains(GetMessage().Message.Id))
 				return;
 			// The flag is set before the settings save so the list reflects the change even if the
 			// session call fails later.
 			GetMessage().Message.IsRead = true;
-			configuration.Settings.FuernY9wdc.Add(GetMessage().Message.FIiaVhrE8E);
+			configuration.Settings.DismissedMessages.Add(GetMessage().Message.Id);
 			configuration.Save();
 			// The session call runs off the calling thread; its failure is not observed here and
 			// does not undo the local state.
@@ -162,13 +162,13 @@ namespace Messages.Items
 		void ApplyInSession()
 		{
 			Context.GetClientSession()
-					.ApplyLicense(GetMessage().Message.FIiaVhrE8E);
+					.ApplyLicense(GetMessage().Message.Id);
 		}
 
 		void SelectInSession()
 		{
 			Context.GetClientSession()
-					.SelectServer(GetMessage().Message.FIiaVhrE8E);
+					.SelectServer(GetMessage().Message.Id);
 		}
 	}
 }

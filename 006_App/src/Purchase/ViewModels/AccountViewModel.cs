@@ -3,10 +3,10 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Calmedor.Localization;
 using Calmedor.Common.Logging;
-using FreeAccount;
-using ProductCatalog;
+using FreeAccount2;
 using ResourceLoader;
 using ViewModels;
+using Calmedor.GUI.Core;
 
 namespace Purchase.ViewModels
 {

@@ -10,16 +10,16 @@ namespace Sessions.Login
     /// lookups. Each public method runs its blocking work on the thread pool and reports failure as
     /// false or null.
     /// </summary>
-    internal class LoginService : Account.ILoginService
+    internal class LoginService : IOm9dboRNXYBiX2ebU2.ILoginManager
     {
         private readonly App.Logging.Levels.IClientSession    _session;
-        private readonly MachineIdentity.IMachineIdentity     _machineIdentity;
+        private readonly Machine.IMachineIdentity     _machineIdentity;
         private readonly AppConfiguration.IAppConfiguration   _configuration;
         private readonly ILogger                              _logger;
 
         public LoginService(
             App.Logging.Levels.IClientSession  session,
-            MachineIdentity.IMachineIdentity   machineIdentity,
+            Machine.IMachineIdentity   machineIdentity,
             AppConfiguration.IAppConfiguration configuration)
         {
             _logger          = LoggerFactory.Get(GetType());

@@ -1,4 +1,5 @@
 using System;
+using iQFd54gm0cTjeBorPji;
 
 namespace App.Contracts.Events;
 

@@ -1,5 +1,5 @@
 using App.Shell;
-using Introduction;
+using IntroItems;
 using System;
 using System.Collections.Generic;
 using ViewModels;

@@ -1,5 +1,5 @@
 using System;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using App.Messaging2;
 
 namespace App.Logging.Entries

@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Calmedor.Configuration;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 
 namespace App.Navigation.Context
 {
@@ -21,7 +21,7 @@ namespace App.Navigation.Context
 
 		AppConfiguration.IAppConfiguration AppSettings { get; }
 
-		Localization.ILanguageProvider GetLocalization();
+		global::Localization.ILanguageProvider GetLocalization();
 
 		App.Logging.ILogService ServiceInterface { get; }
 
@@ -85,7 +85,7 @@ namespace AppConfiguration
 
 namespace WindowDialogs
 {
-	internal interface IWindowDialogs : App.TrayIcon.ITrayNotifier, gcjdfS1TOZdUXZP493D.tcHTik1WGNacigUgmwS
+	internal interface IWindowDialogs : App.TrayIcon.ITrayNotifier, gcjdfS1TOZdUXZP493D.IMessageBoxService
 	{
 		/// <summary>
 		/// The window is passed as a factory, so the dialog service decides when the window is
@@ -99,7 +99,7 @@ namespace WindowDialogs
 	}
 }
 
-namespace Notifications2
+namespace Notifications
 {
     /// <summary>
     /// IsChecked is the only writable member. The others reflect the item's state as reported.
@@ -616,7 +616,7 @@ namespace App.Logging.Levels
 
 		ResponseParser<App.Credentials.Credentials2> GetNotificationsAsync();
 
-		ResponseParser<List<NetworkInfo>> LoadNetworksAsync(App.Sharing.LinkInfo link);
+		ResponseParser<List<NetworkInfo>> GetNetworkInfo(App.Sharing.LinkInfo link);
 
 		ResponseParser<App.Servers.ServerDetails> GetAccountDetailsAsync(string account);
 
@@ -644,7 +644,7 @@ namespace App.Logging.Levels
 
 		Archives.ArchiveInfo GetConnectionInfo();
 
-		string ComposeRequest(string first, string second, bool flag, string third);
+		string PostAndReadHeader(string first, string second, bool flag, string third);
 
 		Credentials2 GetServerByName(string name);
 

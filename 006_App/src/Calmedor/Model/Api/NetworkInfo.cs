@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 
-namespace Calmedor.Model.Api
+namespace Calmedor.Core.Backend.Api
 {
 	class NetworkInfo
 	{

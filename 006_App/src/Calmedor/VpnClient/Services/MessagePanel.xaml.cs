@@ -12,9 +12,9 @@ using App.UiDispatch;
 using Core.Services;
 using Calmedor.Common.Logging;
 using Calmedor.Configuration;
-using Calmedor.Model.Api;
-using Calmedor.VpnClient.Models;
+using Calmedor.Core.Backend.Api;
 using ResourceLoader;
+using Calmedor.GUI.Core;
 
 namespace Calmedor.VpnClient.Services
 {
@@ -191,7 +191,7 @@ namespace Calmedor.VpnClient.Services
             }
         }
 
-        public async Task InitializeAsync()
+        public async Task ReaquireMessages()
         {
             await Task.Run(() => LoadMessageChannels());
         }

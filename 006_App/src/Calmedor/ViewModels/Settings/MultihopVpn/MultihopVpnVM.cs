@@ -6,7 +6,6 @@ using System.Windows.Input;
 using App.Branding;
 using App.Commands;
 using App.Common;
-using App.Components.Host;
 using App.Connections;
 using App.Localization.Components;
 using App.Multihop;
@@ -14,7 +13,7 @@ using App.NetworkList;
 using App.Navigation.Context;
 using App.Routing;
 using ByteConversion;
-using Calmedor.Model.Api;
+using Calmedor.Core.Backend.Api;
 using MultihopSelection;
 
 namespace Calmedor.ViewModels.Settings.MultihopVpn
@@ -47,7 +46,11 @@ namespace Calmedor.ViewModels.Settings.MultihopVpn
         /// <summary>
         /// Gets the selected connection.
         /// </summary>
-        public IConnectionEntry SelectedConnection => (IConnectionEntry)_changedEvent;
+        public IConnectionEntry SelectedConnection
+        {
+            get => (IConnectionEntry)_changedEvent;
+            set => SetProperty(ref _changedEvent, value);
+        }
 
         /// <summary>
         /// Command to create a feedback.

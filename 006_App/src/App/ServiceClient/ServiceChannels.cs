@@ -1,0 +1,17 @@
+using Calmedor.ComLib;
+
+/// <summary>
+/// The service's ".Configuration" channel as ServiceConnector hands it out (GetSession); its
+/// implementer is ServiceConfigurationBridge.ConfigurationProxy.
+/// </summary>
+internal interface ConnectionStateInfo : IConfiguration
+{
+}
+
+/// <summary>
+/// The service's ".Network" channel as ServiceConnector hands it out (GetWriter); its implementer
+/// is NetworkAddressService.
+/// </summary>
+internal interface ChannelInfo : INetwork
+{
+}
