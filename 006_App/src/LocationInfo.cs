@@ -57,6 +57,9 @@ internal class LocationInfo
         }
     }
 
+    [JsonProperty("countryName")]
+    public string CountryName { get; set; }
+
     [JsonProperty("continent")]
     public string Continent
     {

@@ -23,10 +23,10 @@ internal class QuickConnectViewModel : DialogWindowBase, IServerEntryVM {
     public string CustomServer {
         // Assumes the location is a NetworkNode; any other ILocationItemViewModel makes this cast
         // throw.
-        get { return ((NetworkNode)location).NetworkInfo.CustomServer; }
+        get { return ((NetworkNode)location).NetworkInfo.ServerAddress; }
         // Writes straight into the node's NetworkInfo, so the change is shared by everything
         // holding that node.
-        set { ((NetworkNode)location).NetworkInfo.CustomServer = value; }
+        set { ((NetworkNode)location).NetworkInfo.ServerAddress = value; }
     }
 
     public ILocationItemViewModel Location { get { return location; } }

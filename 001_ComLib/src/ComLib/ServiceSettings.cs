@@ -44,5 +44,11 @@ namespace Calmedor.ComLib
 
         [DataMember]
         public FirewallParams FirewallParams { get; set; }
+
+        [DataMember]
+        public bool AutoConnect { get; set; }
+
+        [DataMember]
+        public bool UseFastProxy { get; set; }
     }
 }

@@ -670,7 +670,7 @@ namespace ApiClient
 					// An auth request whose name has already succeeded once (it is in the
 					// persisted set) uses the default cache policy. A name seen for the first time
 					// must revalidate with the server.
-					httpWebRequest.CachePolicy = (this.GetAppContext().AppSettings.Settings.rMtrLwUB6E.Contains(request.GetName()) ? HttpApiClient.defaultCachePolicy : HttpApiClient.revalidateCachePolicy);
+					httpWebRequest.CachePolicy = (this.GetAppContext().AppSettings.Settings.CachedRequests.Contains(request.GetName()) ? HttpApiClient.defaultCachePolicy : HttpApiClient.revalidateCachePolicy);
 				}
 				else
 				{
@@ -738,7 +738,7 @@ namespace ApiClient
 				}
 				// Add returns true only for a name not yet in the set, so settings are saved once
 				// per new request name, not on every call.
-				if (request.RequiresAuth() && this.GetAppContext().AppSettings.Settings.rMtrLwUB6E.Add(request.GetName()))
+				if (request.RequiresAuth() && this.GetAppContext().AppSettings.Settings.CachedRequests.Add(request.GetName()))
 				{
 					this.GetAppContext().AppSettings.Save();
 				}
@@ -805,11 +805,11 @@ namespace ApiClient
 				// once. Each waiting caller still signs in again after the lock is released.
 				lock (this.reauthLock)
 				{
-					if (this.ValidateCredentials(this.Settings.Settings.Username, this.Settings.GetConfigStore().XMpFFDHQKv()))
+					if (this.ValidateCredentials(this.Settings.Settings.Username, this.Settings.GetConfigStore().ReadStoredPassword()))
 					{
 						reauthenticated = true;
 						// The new token is persisted so later runs start with it.
-						this.Settings.Settings.vNLkpY8gnT = this.GetSessionToken();
+						this.Settings.Settings.AccessToken = this.GetSessionToken();
 						this.Settings.Save();
 					}
 				}
@@ -903,6 +903,15 @@ namespace ApiClient
 				stateHandler(this, new CertificateErrorEventArgs(httpWebRequest.Address, pin, certificate, pins));
 			}
 			return false;
+		}
+
+		public HttpApiClient(IClientServices appContext) : base(appContext, nameof(HttpApiClient))
+		{
+			responseCache = new ConcurrentDictionary<string, object>();
+			requestEndpoints = new ConcurrentDictionary<HttpWebRequest, TaggedText>();
+			requestedUrls = new ConcurrentDictionary<string, byte>();
+			reauthLock = new object();
+			featureToggle = new OfflineMode();
 		}
 
 		/// <summary>

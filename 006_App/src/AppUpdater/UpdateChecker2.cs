@@ -29,6 +29,10 @@ using Calmedor.GUI.Core;
         // Properties
         private IClientSession API { get => GetAppContext().GetClientSession(); }
 
+        public UpdateChecker2(App.Navigation.Context.IClientServices appContext) : base(appContext, nameof(UpdateChecker2))
+        {
+        }
+
         bool updateAvailable;
         public bool UpdateAvailable
         {
@@ -90,12 +94,12 @@ using Calmedor.GUI.Core;
                 {
                     if (settings != null)
                     {
-                        GetAppContext().AppSettings.Settings.updateSettings(settings);
+                        GetAppContext().AppSettings.Settings.CopyFrom(settings);
                         GetAppContext().AppSettings.Save();
                     }
 
                     // Start update process
-                    UpdateGui(GetAppContext().AppSettings.Settings.UpdaterParameter, releaseInfo);
+                    UpdateGui(GetAppContext().AppSettings.Settings.Version, releaseInfo);
                 }
                 else if (versionInfo.IsMandatoryUpdate)
                 {

@@ -22,6 +22,16 @@ namespace AutoConnect
 	{
 		private EventHandler<WifiChangedEventArgs> wifiChanged;
 
+		/// <summary>
+		/// Acts on the first account data (connect after start, or the network change the start
+		/// was for) and on every network change the service reports.
+		/// </summary>
+		public NetworkChangeHandler(App.Navigation.Context.IClientServices appContext) : base(appContext, nameof(NetworkChangeHandler))
+		{
+			appContext.AccountDataLoader.ConnectionInfoChanged += Instance_AccountDataLoaderChanged;
+			appContext.ServiceInterface.AddConnectionHandler(OnVpnConnectionChanged);
+		}
+
 		public void AddServerChangedHandler(EventHandler<WifiChangedEventArgs> e)
 		{
 			// Lock-free add: if another thread changed wifiChanged after it was read,
@@ -78,7 +88,7 @@ namespace AutoConnect
 		private async void Instance_AccountDataLoaderChanged(object sender, ServerSnapshot snapshot)
 		{
 			// Unsubscribes itself first, so this startup logic runs only once.
-			GetAppContext().AccountDataLoader.jlvSwTqJH9t(new EventHandler<ServerSnapshot>(Instance_AccountDataLoaderChanged));
+			GetAppContext().AccountDataLoader.ConnectionInfoChanged -= Instance_AccountDataLoaderChanged;
 			// Blocks this thread, polling every 100 ms, until the updater is no longer busy.
 			while (GetAppContext().Updater.IsBusy)
 			{
@@ -105,7 +115,7 @@ namespace AutoConnect
 
 		private void SaveNetworkAction(WifiChangedEventArgs e, AutoConnectDefaultAction i)
 		{
-			AutoConnectOptions autoConnect = GetAppContext().AppSettings.Settings.RxXriAQSlm;
+			AutoConnectOptions autoConnect = GetAppContext().AppSettings.Settings.AutoConnectSettings;
 			// A null WifiInfo means a wired network, which has one shared rule rather than
 			// per-network entries.
 			if (e.WifiInfo == null)
@@ -143,7 +153,7 @@ namespace AutoConnect
 			{
 				return;
 			}
-			AutoConnectOptions autoConnect = GetAppContext().AppSettings.Settings.RxXriAQSlm;
+			AutoConnectOptions autoConnect = GetAppContext().AppSettings.Settings.AutoConnectSettings;
 			if (!autoConnect.IsActive)
 			{
 				return;
@@ -225,8 +235,8 @@ namespace AutoConnect
 				GetLogger().Warn(StringResources.GetString(30116));
 				return;
 			}
-			string exitName = network.Exit?.xaPgaxavjr;
-			await GetAppContext().ConnectManager.ConnectAsync(network.xaPgaxavjr, exitName, GetAppContext().AppSettings.Settings.k1KBseiRxn, false, 0, null);
+			string exitName = network.Exit?.HostName;
+			await GetAppContext().ConnectManager.ConnectAsync(network.HostName, exitName, GetAppContext().AppSettings.Settings.VpnType, false, 0, null);
 		}
 
 		/// <summary>

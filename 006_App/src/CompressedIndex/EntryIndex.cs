@@ -4,6 +4,7 @@
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
+using Startup5;
 
 namespace CompressedIndex
 {

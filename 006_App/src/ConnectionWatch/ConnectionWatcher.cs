@@ -18,6 +18,15 @@ namespace ConnectionWatch
 		private readonly int maxAttempts;
 		private readonly int retryDelay;
 
+		/// <summary>
+		/// Up to three look-ups of the public IP, five seconds apart.
+		/// </summary>
+		public ConnectionWatcher(App.Navigation.Context.IClientServices appContext) : base(appContext, nameof(ConnectionWatcher))
+		{
+			maxAttempts = 3;
+			retryDelay = 5000;
+		}
+
 		private IVpnClient ConnectManager
 		{
 			get

@@ -16,6 +16,7 @@ using Calmedor.Common;
 using Calmedor.Core;
 using Calmedor.Core.Backend.Api;
 using Calmedor.GUI.Core;
+using ResourceLoader;
 
 namespace Connectivity
 {
@@ -29,6 +30,10 @@ namespace Connectivity
 		public event EventHandler<NoDataReason> NoDataReasonRaised;
 
 		public event EventHandler<ServerSnapshot> ConnectionInfoChanged;
+
+		public ConnectionMonitor(IClientServices appContext) : base(appContext, nameof(ConnectionMonitor))
+		{
+		}
 
 		/// <summary>
 		/// waitTime is stored as RetryCount and used as the initial delay in milliseconds before
@@ -46,7 +51,7 @@ namespace Connectivity
 			m_forceStopServiceTask = new CancellationTokenSource();
 			if (resetSettings)
 			{
-				GetAppContext().AppSettings.Settings.rMtrLwUB6E.Clear();
+				GetAppContext().AppSettings.Settings.CachedRequests.Clear();
 				GetAppContext().AppSettings.Save();
 			}
 			m_cachedTryAgainActionTask = Task.Run(new Action(state.RunCheckLoop));
@@ -192,8 +197,8 @@ namespace Connectivity
 
 					RaiseNoDataReason(NoDataReason.ReachingApi);
 					IClientSession session = context.GetClientSession();
-					ResponseParser<Credentials2> credentialsResponse = session.GetNotificationsAsync();
-					Credentials2 credentials = credentialsResponse.GetResult();
+					ResponseParser<App.Credentials.Credentials2> credentialsResponse = session.GetNotificationsAsync();
+					App.Credentials.Credentials2 credentials = credentialsResponse.GetResult();
 					if (credentials == null)
 					{
 						if (CheckResponse(credentialsResponse, StringResources.GetString(31030)))
@@ -206,7 +211,7 @@ namespace Connectivity
 					bool changed = false;
 					// A credential hash that differs from the stored one clears any stored
 					// password before the rest of the data is fetched.
-					if (credentials.Hash != context.AppSettings.Settings.Oa1rVOOrvu.Hash
+					if (credentials.Hash != context.AppSettings.Settings.Credentials.Hash
 						&& context.AppSettings.GetConfigStore().ReadStoredPassword() != null)
 					{
 						context.AppSettings.GetConfigStore().StorePassword(null);
@@ -214,17 +219,17 @@ namespace Connectivity
 					}
 					// With SuppressLog set, storedHash is null, so the stored details are never
 					// reused and the details, networks and messages are all fetched again.
-					string storedHash = SuppressLog ? null : context.AppSettings.Settings.Oa1rVOOrvu.Hash;
+					string storedHash = SuppressLog ? null : context.AppSettings.Settings.Credentials.Hash;
 
 					ServerDetails details;
 					if (credentials.Hash == storedHash)
 					{
-						details = (ServerDetails)context.AppSettings.Settings.OWZrr2caDK;
+						details = (ServerDetails)context.AppSettings.Settings.ServerDetails;
 					}
 					else
 					{
 						changed = true;
-						ResponseParser<ServerDetails> detailsResponse = context.GetClientSession().GetAccountDetailsAsync(context.AppSettings.Settings.xUlBBo0lsv);
+						ResponseParser<ServerDetails> detailsResponse = context.GetClientSession().GetAccountDetailsAsync(context.AppSettings.Settings.LanguageCodeTwoLetter);
 						details = detailsResponse.GetResult();
 						if (details == null)
 						{
@@ -250,7 +255,7 @@ namespace Connectivity
 						foreach (LinkInfo link in details.NetworkList)
 						{
 							index++;
-							networkResponse = context.GetClientSession().GetNetworksAsync(link);
+							networkResponse = context.GetClientSession().GetNetworkInfo(link);
 							List<NetworkInfo> result = networkResponse.GetResult();
 							if (result == null)
 							{
@@ -282,8 +287,8 @@ namespace Connectivity
 						sharedLink.IsPrivate = true;
 						// Hyphens in the value are replaced with underscores to build the private
 						// link URL.
-						sharedLink.Url = StringResources.GetString(31080) + context.AppSettings.Settings.xUlBBo0lsv.Replace('-', '_');
-						ResponseParser<List<NetworkInfo>> sharedResponse = linkSession.GetNetworksAsync(sharedLink);
+						sharedLink.Url = StringResources.GetString(31080) + context.AppSettings.Settings.LanguageCodeTwoLetter.Replace('-', '_');
+						ResponseParser<List<NetworkInfo>> sharedResponse = linkSession.GetNetworkInfo(sharedLink);
 						sharedNetworks = sharedResponse.GetResult();
 						if (sharedNetworks == null)
 						{

@@ -15,3 +15,13 @@ namespace ResourceLoader
         internal static string TwShOvZccy(int id) => "#" + id;
     }
 }
+
+// Stand-in for the obfuscator's runtime initialiser (Startup5.Bootstrap2.Run2), which the first commit does not
+// hold either; with no string table there is nothing to set up.
+namespace Startup5
+{
+    internal static class Bootstrap2
+    {
+        internal static void Run2() { }
+    }
+}

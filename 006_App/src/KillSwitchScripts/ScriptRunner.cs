@@ -223,7 +223,7 @@ internal abstract class ScriptRunner
 
 	internal static object GetScriptSettings(object e)
 	{
-		return ((Settings)e).Vi8rKwo9iP;
+		return ((Settings)e).CustomScripts;
 	}
 
 	internal static object GetKillSwitchOff(object e)

@@ -170,7 +170,7 @@ namespace MessagingHostService
         /// </summary>
         private static NetworkInfo FindLocation(int locationId, IEnumerable<NetworkInfo> networks)
         {
-            foreach (var net in networks.Where(net => !net.Hidden))
+            foreach (var net in networks.Where(net => net.IsNotHidden))
             {
                 if (net.Id == locationId)
                     return net;
@@ -281,12 +281,12 @@ namespace MessagingHostService
 
         internal static object GetAccountInfo(object settings)
         {
-            return ((Calmedor.Configuration.Settings)settings).AccountInfo;
+            return ((Calmedor.Configuration.Settings)settings).ServerDetails;
         }
 
         internal static DateTime GetExpiryDate(object plan)
         {
-            return ((AccountPlan)plan).Expiration;
+            return ((ExpirationInfo)plan).Expiration;
         }
 
         internal static object GetUpgradeInfo(object details)
@@ -316,7 +316,7 @@ namespace MessagingHostService
 
         internal static VpnProtocol GetVpnProtocol(object settings)
         {
-            return ((Calmedor.Configuration.Settings)settings).VpnProtocol;
+            return ((Calmedor.Configuration.Settings)settings).VpnType;
         }
 
         internal static object ResolveClient()

@@ -18,6 +18,7 @@ using MultihopItems;
 using NetworkTree;
 using ServerSelection2;
 using Routes;
+using Calmedor.GUI.Core;
 
 namespace MultihopLocations
 {
@@ -84,9 +85,9 @@ namespace MultihopLocations
         private void RemoveMultihop(MultihopListItem multihop)
         {
             Context.AppSettings.Settings.Multihops.Remove(multihop.Id);
-            Context.AppSettings.Settings.FavoriteMultihops.Remove(multihop.Id);
+            Context.AppSettings.Settings.MultihopFavorites.Remove(multihop.Id);
             Context.AppSettings.Save();
-            Context.AppSettings.Settings.Apply();
+            Context.AppSettings.Settings.RaiseChanged();
 
             // Settings are saved and applied before the cached lists are touched, so the stored
             // route and favourite entries are gone even if the cached lookups below find nothing.

@@ -122,7 +122,7 @@ namespace MultihopSelection
                 return;
             }
 
-            var matchingCodes = Context.GetHostResolver().FindMatchingCodes(text);
+            var matchingCodes = Context.GetHostResolver().ResolveHostAddresses(text);
             // Holds ids of items already shown, so a child whose ParentId is in the set is shown
             // too. This works only if parents come before their children in the list.
             var already = new HashSet<int>();

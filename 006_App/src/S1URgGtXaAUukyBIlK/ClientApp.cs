@@ -37,6 +37,8 @@ using VpnSleepControl;
 using WindowDialogs;
 using Calmedor.GUI.Core;
 using App.Authentication;
+using Core.Configuration;
+using App.Events;
 
 namespace S1URgGtXaAUukyBIlK
 {
@@ -302,7 +304,7 @@ namespace S1URgGtXaAUukyBIlK
             try
             {
                 ServiceSettings r = new ServiceSettings();
-                r.AutoConnect = settings.AutoConnect.IsActive;
+                r.AutoConnect = settings.AutoConnectSettings.IsActive;
                 r.ClientSettings = AppSettings.GetFilePath();
                 r.BindVpn = settings.BindVpn;
                 r.LimitConnectionToVpn = settings.LimitConnectionToVpn;
@@ -310,19 +312,19 @@ namespace S1URgGtXaAUukyBIlK
                 // A null MTU is sent when custom MTU is off, so the adapter default stays in
                 // place.
                 r.VpnAdapterMtu = settings.UseCustomMtu ? (int?)settings.Mtu : null;
-                r.KillSwitchWhitelist = settings.KillSwitchWhitelist;
+                r.KillSwitchWhitelist = settings.KillswitchWhitelist;
 
                 FirewallParams fp = new FirewallParams();
                 // Each split-tunnel entry can expand to several paths, and the lists are flattened
                 // into one list of paths per category.
-                fp.WhitelistedApps = settings.SplitTunnel.Whitelisted.SelectMany(e => e.EnumeratePaths()).ToList();
-                fp.BlacklistedApps = settings.SplitTunnel.Blacklisted.SelectMany(e => e.EnumeratePaths()).ToList();
-                fp.LimitToVpnApps = settings.SplitTunnel.LimitToVpn.SelectMany(e => e.EnumeratePaths()).ToList();
+                fp.WhitelistedApps = settings.SplitTunneling.Whitelisted.SelectMany(e => e.EnumeratePaths()).ToList();
+                fp.BlacklistedApps = settings.SplitTunneling.Blacklisted.SelectMany(e => e.EnumeratePaths()).ToList();
+                fp.LimitToVpnApps = settings.SplitTunneling.LimitToVpn.SelectMany(e => e.EnumeratePaths()).ToList();
 
-                fp.Mode = settings.SplitTunnel.Mode;
-                fp.LimitConnectivityToVpn = settings.SplitTunnel.LimitConnectivityToVpn;
-                fp.LimitAppsToVpn = settings.SplitTunnel.LimitAppsToVpn;
-                fp.ExcludeIPRanges = settings.SplitTunnel.ExcludeIPRanges;
+                fp.Mode = settings.SplitTunneling.Mode;
+                fp.LimitConnectivityToVpn = settings.SplitTunneling.LimitConnectivityToVpn;
+                fp.LimitAppsToVpn = settings.SplitTunneling.LimitAppsToVpn;
+                fp.ExcludeIPRanges = settings.SplitTunneling.ExcludeIPRanges;
 
                 r.FirewallParams = fp;
 
@@ -384,12 +386,12 @@ namespace S1URgGtXaAUukyBIlK
             settings.DisconnectOnExit = !e.GetAccount().HasLongUsername;
             settings.BandwidthStats = e.GetBandwidthStats();
             settings.Credentials = e.GetAccount();
-            settings.Server = e.GetLocation();
+            settings.ServerDetails = e.GetLocation();
 
             // WireGuard is dropped back to Automatic when the selected location lacks
             // HasQuinaryFlag. This keeps a protocol the location does not allow from being saved.
-            if (!e.GetLocation().HasQuinaryFlag && settings.Protocol == VpnProtocol.WireGuard)
-                settings.Protocol = VpnProtocol.Automatic;
+            if (!e.GetLocation().HasQuinaryFlag && settings.VpnType == VpnProtocol.WireGuard)
+                settings.VpnType = VpnProtocol.Automatic;
 
             // Saving raises the settings-saved handling, which pushes these values to the service.
             AppSettings.Save();

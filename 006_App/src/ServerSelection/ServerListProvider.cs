@@ -13,6 +13,7 @@ using Calmedor.Common;
 using Calmedor.Core.Backend.Api;
 using NetworkInfoExtensions;
 using Calmedor.GUI.Core;
+using App.Navigation.Context;
 
 namespace ServerSelection
 {
@@ -26,6 +27,32 @@ namespace ServerSelection
         private Timer timerLocations;
         private List<NetworkInfo> Locations;
         private IpInfo currentIpInfo;
+
+        /// <summary>
+        /// Recomputes the nearest location whenever the public IP or the server list changes, and
+        /// pings the list once an hour.
+        /// </summary>
+        public ServerListProvider(IClientServices appContext) : base(appContext, nameof(ServerListProvider))
+        {
+            appContext.IPFetcher.AddStatusChanged(IpInfoChanged);
+            appContext.AccountDataLoader.ConnectionInfoChanged += NetworkInfoChangedPing;
+        }
+
+        /// <summary>
+        /// Pings every location; the fastest one that answers becomes GetCurrentNetwork. As for the
+        /// nearest pick, free servers do not count while a paid one is available.
+        /// </summary>
+        private async Task UpdatePingsAsync()
+        {
+            var locations = Locations;
+            if (locations == null)
+                return;
+
+            minPing = long.MaxValue;
+            SetFastestPing(null);
+            bool excludeFreeServers = HasAvailableServers(locations);
+            await Task.WhenAll(locations.Select(n => UpdateFastestPingAsync(n, excludeFreeServers)));
+        }
 
         public NetworkInfo GetCurrentNetwork()
         {
@@ -94,10 +121,10 @@ namespace ServerSelection
 
             foreach (var item in locations)
             {
-                if (!item.n9e9fJLNpj)
+                if (!item.IsEnabled)
                     continue;
 
-                var latLng = item.SoagLOpyKM;
+                var latLng = item.Location;
 
                 if (float.IsNaN(latLng.Latitude) || float.IsNaN(latLng.Longitude))
                     continue;
@@ -108,7 +135,7 @@ namespace ServerSelection
                     ipInfo.Longitude,
                     latLng.Longitude);
 
-                item.dVA9trjC8I = distance;
+                item.Distance = distance;
 
                 // Distance is stored for every server that has coordinates. Free servers are left
                 // out of the nearest pick only when at least one paid server is available.
@@ -124,8 +151,8 @@ namespace ServerSelection
 
             GetLogger().Debug(string.Format(
                 ResourceLoader.StringResources.GetString(15520),
-                GetPreviousNetwork()?.xaPgaxavjr,
-                GetPreviousNetwork()?.dVA9trjC8I));
+                GetPreviousNetwork()?.HostName,
+                GetPreviousNetwork()?.Distance));
         }
 
         /// <summary>
@@ -134,7 +161,7 @@ namespace ServerSelection
         /// </summary>
         private static bool HasAvailableServers(IEnumerable<NetworkInfo> networkInfos)
         {
-            return networkInfos.Any(a => !a.IsFree && !a.IsUpgrade && a.n9e9fJLNpj);
+            return networkInfos.Any(a => !a.IsFree && !a.IsUpgrade && a.IsEnabled);
         }
 
         /// <summary>
@@ -148,17 +175,17 @@ namespace ServerSelection
             long? pingValue = null;
 
             //Hostname needs to be resolved, if it fails tell that a connection is not possible.
-            IPAddress ipAddr = await NetworkHelper.ResolveHostAsync(networkInfo.xaPgaxavjr, AddressFamily.Unspecified, false);
+            IPAddress ipAddr = await NetworkHelper.ResolveHostAsync(networkInfo.HostName, AddressFamily.Unspecified, false);
             // If normal DNS resolution fails, the client session is asked for the endpoint
             // address. If that also yields nothing, the server is skipped and its Ping is left as
             // it was.
             if (ipAddr.Equals(IPAddress.None))
             {
-                GetLogger().Debug(ResourceLoader.StringResources.GetString(30698) + networkInfo.xaPgaxavjr);
+                GetLogger().Debug(ResourceLoader.StringResources.GetString(30698) + networkInfo.HostName);
 
-                var endpoint = await Task.Run(() => GetAppContext().GetClientSession().sXmSEo7G0Vo(networkInfo.xaPgaxavjr));
-                if (endpoint != null && !string.IsNullOrEmpty(endpoint.WPLOK0eFTS()))
-                    IPAddress.TryParse(endpoint.WPLOK0eFTS(), out ipAddr);
+                var endpoint = await Task.Run(() => GetAppContext().GetClientSession().FindServer(networkInfo.HostName));
+                if (endpoint != null && !string.IsNullOrEmpty(endpoint.GetTitle()))
+                    IPAddress.TryParse(endpoint.GetTitle(), out ipAddr);
             }
 
             if (ipAddr == null || ipAddr.Equals(IPAddress.None))
@@ -168,7 +195,7 @@ namespace ServerSelection
             var isOpen = await Task.Run(() =>
             {
                 IPAddress localAddress = null;
-                return NetworkHelper.CanConnect(ipAddr, ref pingValue, ref localAddress);
+                return NetworkHelper.CanConnect(ipAddr, out pingValue, out localAddress);
             });
 
             if (isOpen && !(excludeFreeServers && networkInfo.IsFree))

@@ -199,7 +199,7 @@ namespace ServerSelection2 {
 
 		string RequestLocationUrl
 		{
-			get => (string)((ServerDetails)((IAppConfiguration)Context.AppSettings).Settings.RequestLocationDetails).RequestUrl;
+			get => (string)((ServerDetails)((IAppConfiguration)Context.AppSettings).Settings.ServerDetails).SurveyUrl;
 		}
 
 		IReadOnlyCollection<NetworkInfo> Networks => Context.GetNetworkTracker().GetNetworks();
@@ -250,7 +250,7 @@ namespace ServerSelection2 {
 					AddMultihopVpnMenuItem addItem = null;
 					addItem = new AddMultihopVpnMenuItem( Context, mhId => {
 						var network = Context.GetNetworkTracker().GetNetworks()
-							.First( n => n.Id == mhId && n.IsCustomNetworkInfo );
+							.First( n => n.Id == mhId && n.IsCustom );
 						var item = new MultihopListItem( network, new NetworkNode( network.Entry, null ),
 							new NetworkNode( network.Exit, null ) );
 						lists.GetMultihopLocations().Add( item );
@@ -413,7 +413,7 @@ namespace ServerSelection2 {
 
 				// Hostnames matching the filter text through the host resolver. This lets a search
 				// find a server by service name as well as by display name.
-				var serviceNames = Context.GetHostResolver().FindMatchingHosts(this.serversFilter);
+				var serviceNames = Context.GetHostResolver().ResolveHostAddresses(this.serversFilter);
 
 				foreach (var e1 in elements)
 				{
@@ -431,9 +431,9 @@ namespace ServerSelection2 {
 									serverNames.Contains(info.Id)
 									|| info.DisplayName.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
 									|| info.Keywords.Any(s => s.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0)
-									|| info.Location.City?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
-									|| info.Location.Hostname?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
-									|| info.Location.Hostname != null && serviceNames.Contains(info.Location.Hostname);
+									|| info.Location.CityName?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
+									|| info.HostName?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
+									|| info.HostName != null && serviceNames.Contains(info.HostName);
 
 								if (itemVisible)
 								{
@@ -485,9 +485,9 @@ namespace ServerSelection2 {
 							showedNetworkInfoIds.Contains(info.Id)
 							|| info.DisplayName.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
 							|| info.Keywords.Any(s => s.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0)
-							|| info.Location.City?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
-							|| info.Location.Hostname?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
-							|| info.Location.Hostname != null && serviceNames.Contains(info.Location.Hostname);
+							|| info.Location.CityName?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
+							|| info.HostName?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
+							|| info.HostName != null && serviceNames.Contains(info.HostName);
 
 						if (itemVisible)
 						{
@@ -789,7 +789,7 @@ namespace ServerSelection2 {
 				if ( !node.IsUpgrade )
 					numValidServers++;
 
-				if ( !node.IsCustomNetworkInfo ) {
+				if ( !node.IsCustom ) {
 					var vm = CreateCountryViewModel( node, parent );
 					NetworkNode pingVm = null;
 					if ( node.IsRecommended || pingParent != null ) {

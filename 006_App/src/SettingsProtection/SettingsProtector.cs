@@ -73,7 +73,7 @@ namespace SettingsProtection
                 try
                 {
                     var outBytes = ProtectedData.Protect(inBytes, entropy, scope);
-                    _settings.JDgrsauweb = Convert.ToBase64String(outBytes);
+                    _settings.ProtectedCredentials = Convert.ToBase64String(outBytes);
                     return;
                 }
                 catch (Exception ex)
@@ -92,7 +92,7 @@ namespace SettingsProtection
             byte[] outBytes;
             try
             {
-                outBytes = Convert.FromBase64String(_settings.JDgrsauweb);
+                outBytes = Convert.FromBase64String(_settings.ProtectedCredentials);
             }
             catch (Exception)
             {
@@ -162,7 +162,7 @@ namespace SettingsProtection
 
         private byte[] LegacyEntropy()
         {
-            return Encoding.ASCII.GetBytes(_settings.vNLkpY8gnT + _settings.Username);
+            return Encoding.ASCII.GetBytes(_settings.AccessToken + _settings.Username);
         }
     }
 }

@@ -13,7 +13,7 @@ using App.Shell;
 using App.TrayIcon;
 using App.UiDispatch;
 using App.Updates;
-using App.Views.Main;
+using Views.Main;
 using App.Views.Status;
 using App.Vpn;
 using App.VpnClient;
@@ -72,7 +72,7 @@ namespace Shell
                         DataContext = new VpnCommandViewModel((IVpnClient)_services.ConnectManager)
                     },
                     ResourceLoader.StringResources.GetString(28964)));
-            services.AutoConnectManager.XViSbK9EiEB(new EventHandler<WifiChangedEventArgs>((sender, args) =>
+            services.AutoConnectManager.AddServerChangedHandler(new EventHandler<WifiChangedEventArgs>((sender, args) =>
                 ShowHostWindowDialog(
                     () =>
                     {
@@ -118,13 +118,13 @@ namespace Shell
             if (AppSettings.HasChanges())
             {
                 _logger.Debug(ResourceLoader.StringResources.GetString(3936));
-                _services.GetClientSession().vcKSE2kHHsW((string)settings.vNLkpY8gnT);
+                _services.GetClientSession().SetSessionToken((string)settings.AccessToken);
                 ((MainWindowViewModel)DataContext).ShowMainPage(true, false);
             }
             else
             {
                 _logger.Debug(ResourceLoader.StringResources.GetString(3978));
-                ((MainWindowViewModel)DataContext).CnjfIuHTrL();
+                ((MainWindowViewModel)DataContext).ShowStartPage();
             }
 
             if (settings.StartMinimized)
@@ -168,13 +168,13 @@ namespace Shell
                 return;
             }
             Calmedor.Configuration.Settings settings = (Calmedor.Configuration.Settings)AppSettings.Settings;
-            if (settings.u5pBPs298B)
+            if (settings.TrayMessageShown)
             {
                 return;
             }
             ShowTrayIconMessage(ResourceNames.UI_trayIcon_BallonTipText.ToString(), "", null, 0);
             _trayHintShown = true;
-            settings.u5pBPs298B = true;
+            settings.TrayMessageShown = true;
             AppSettings.Save();
         }
 

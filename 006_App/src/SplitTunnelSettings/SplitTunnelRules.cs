@@ -1,5 +1,5 @@
 using Projects;
-using App.Tunneling;
+using Calmedor.ComLib;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 
@@ -11,7 +11,7 @@ namespace SplitTunnelSettings
     /// </summary>
     class SplitTunnelRules
     {
-        private SplitTunnelingMode mode;
+        private SplitTunnelMode mode;
         private List<WorkspaceItem> blackListed;
         private List<WorkspaceItem> whiteListed;
         private List<WorkspaceItem> limitToVPN;
@@ -20,7 +20,7 @@ namespace SplitTunnelSettings
         private string[] excludeIPRanges;
 
         [JsonProperty("Mode")]
-        public SplitTunnelingMode Mode
+        public SplitTunnelMode Mode
         {
             get { return this.mode; }
             set

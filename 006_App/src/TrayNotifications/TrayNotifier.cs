@@ -13,12 +13,16 @@ namespace TrayNotifications
     /// </summary>
     class TrayNotifier : LoggedServiceBase
     {
+        public TrayNotifier(App.Navigation.Context.IClientServices appContext) : base(appContext, nameof(TrayNotifier))
+        {
+        }
+
         public void Initialize()
         {
             // The firewall message appears once at start, and only when notifications are on and a
             // split-tunnel limit is set.
             if (GetAppContext().AppSettings.Settings.ShowNotifications &&
-                (GetAppContext().AppSettings.Settings.SplitTunnel.LimitConnectivityToVpn || GetAppContext().AppSettings.Settings.SplitTunnel.LimitAppsToVpn))
+                (GetAppContext().AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn || GetAppContext().AppSettings.Settings.SplitTunneling.LimitAppsToVpn))
                 ((ITrayNotifier)GetAppContext().GetWindowDialogs()).ShowTrayIconMessage((Calmedor.Localization.ResourceNames.Notification_FirewallActive).ToString(), "", null, 250);
 
             GetAppContext().IPFetcher.AddStatusChanged(StoreExternalIP);

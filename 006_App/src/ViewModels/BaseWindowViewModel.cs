@@ -11,5 +11,10 @@ namespace ViewModels
 		private readonly INavigationService m_BaseWindowVM;
 
 		public INavigationService BaseWindowVM => m_BaseWindowVM;
+
+		protected BaseWindowViewModel(INavigationService navigation) : base(navigation.Context)
+		{
+			m_BaseWindowVM = navigation;
+		}
 	}
 }

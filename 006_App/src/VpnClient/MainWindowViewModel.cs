@@ -324,8 +324,8 @@ namespace VpnClient
         /// </summary>
         private void UpdateLimitToVpn(bool limitToVpn)
         {
-            Context.AppSettings.Settings.SplitTunnel.LimitConnectivityToVpn = limitToVpn;
-            Context.AppSettings.Settings.SplitTunnel.LimitAppsToVpn = false;
+            Context.AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn = limitToVpn;
+            Context.AppSettings.Settings.SplitTunneling.LimitAppsToVpn = false;
             // Settings are saved before they are pushed to the service so the stored and applied
             // values match.
             Context.AppSettings.Save();
@@ -385,7 +385,7 @@ namespace VpnClient
 
             Context.AppSettings.Settings.AccessToken = "";
             Context.AppSettings.Settings.Favorites.Clear();
-            Context.AppSettings.Settings.Credentials = new Credentials2();
+            Context.AppSettings.Settings.Credentials = new App.Credentials.Credentials2();
             Context.AppSettings.Settings.ServerDetails = new ServerDetails();
 
             // Stored credentials are loaded, blanked and written back so no username or password
@@ -396,7 +396,7 @@ namespace VpnClient
             Context.AppSettings.Settings.Username = null;
             Context.AppSettings.GetConfigStore().Protect(credentials);
 
-            Context.AppSettings.Settings.VpnProtocol = DefaultVpnProtocol;
+            Context.AppSettings.Settings.VpnType = DefaultVpnProtocol;
             Context.AppSettings.Save();
 
             ShowStartPage();
@@ -549,7 +549,7 @@ namespace VpnClient
             {
                 case ConnectionState.Disconnected:
                 {
-                    var splitTunnel = Context.AppSettings.Settings.SplitTunnel;
+                    var splitTunnel = Context.AppSettings.Settings.SplitTunneling;
                     var format = splitTunnel.LimitConnectivityToVpn || splitTunnel.LimitAppsToVpn
                         ? ResourceNames.ToolTip_Disconnected_Firewall
                         : ResourceNames.ToolTip_Disconnected;
@@ -675,7 +675,7 @@ namespace VpnClient
 
         private bool CanDisableLimitToVpn()
         {
-            return CanFirewall && Context.AppSettings.Settings.SplitTunnel.LimitConnectivityToVpn;
+            return CanFirewall && Context.AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn;
         }
 
         private void EnableLimitToVpn(object parameter)
@@ -694,7 +694,7 @@ namespace VpnClient
 
         private bool CanEnableLimitToVpn()
         {
-            return CanFirewall && !Context.AppSettings.Settings.SplitTunnel.LimitConnectivityToVpn;
+            return CanFirewall && !Context.AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn;
         }
 
         private void DisableLimitToVpnForMinutes(object parameter)
@@ -721,7 +721,7 @@ namespace VpnClient
         /// </summary>
         private bool CanDisableLimitToVpnForMinutes()
         {
-            return CanFirewall && Context.AppSettings.Settings.SplitTunnel.LimitConnectivityToVpn;
+            return CanFirewall && Context.AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn;
         }
 
         private void OnSettingsChanged(object sender, EventArgs e)

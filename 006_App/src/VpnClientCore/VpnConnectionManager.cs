@@ -38,6 +38,15 @@ namespace VpnClientCore
         private bool networkDisabled;
         private VpnProtocol currentProtocol;
 
+        /// <summary>
+        /// Follows the service's ".Connection" channel: each new channel's state, traffic and
+        /// network-disabled events are passed on from this object.
+        /// </summary>
+        public VpnConnectionManager(App.Navigation.Context.IClientServices appContext) : base(appContext, nameof(VpnConnectionManager))
+        {
+            appContext.ServiceInterface.AddConnectionHandler(OnConnectionChanged);
+        }
+
         private ILogService ServiceInterface
         {
             get { return GetAppContext().ServiceInterface; }
@@ -179,7 +188,7 @@ namespace VpnClientCore
 
         public void SetTrafficMonitorParameters(bool enable)
         {
-            if (enable && GetAppContext().AppSettings.Settings.LastUsedConnectionInfo.HasTertiaryFlag)
+            if (enable && GetAppContext().AppSettings.Settings.ServerDetails.HasTertiaryFlag)
             {
                 var parameters = new TrafficMonitorParams();
                 // Bandwidth is converted from megabytes to bytes, for example 5 → 5 × 1024 × 1024
@@ -254,11 +263,11 @@ namespace VpnClientCore
                 if (protocol == VpnProtocol.Undefined)
                 {
                     autoProtocol = true;
-                    if (!Enum.TryParse(settings.LastUsedConnectionInfo.DefaultLocation.Protocol, true, out protocol))
+                    if (!Enum.TryParse(settings.ServerDetails.DefaultLocation.Protocol, true, out protocol))
                     {
                         protocol = VpnProtocol.IKEv2;
                     }
-                    preferTcp = settings.LastUsedConnectionInfo.DefaultLocation.PreferTcp;
+                    preferTcp = settings.ServerDetails.DefaultLocation.PreferTcp;
                 }
 
                 if (string.IsNullOrEmpty(hostname))
@@ -267,12 +276,12 @@ namespace VpnClientCore
                     {
                         case BestLocationMode.BestPing:
 
-                            NetworkInfo n = GetAppContext().ServersPinging.GetBestLocation();
+                            NetworkInfo n = GetAppContext().ServersPinging.GetCurrentNetwork();
                             // A best-ping location is used only when its ping is known and below
                             // 100. Otherwise the nearest or the default server is used.
                             if (n != null && n.Ping != null && n.Ping < 100)
                             {
-                                hostname = n.Hostname;
+                                hostname = n.HostName;
                             }
 
                             break;
@@ -280,14 +289,14 @@ namespace VpnClientCore
                         case BestLocationMode.NearestLocation:
 
                             // The nearest location is taken only when its distance is known.
-                            if (GetAppContext().ServersPinging.GetNearestLocation()?.Distance != null) 
-                                hostname = GetAppContext().ServersPinging.GetNearestLocation().Hostname;
+                            if (GetAppContext().ServersPinging.GetPreviousNetwork() != null) 
+                                hostname = GetAppContext().ServersPinging.GetPreviousNetwork().HostName;
 
                             break;
                     }
                     // Last resort: the default location's server.
                     if (string.IsNullOrEmpty(hostname))
-                        hostname = settings.LastUsedConnectionInfo.DefaultLocation.Server;
+                        hostname = settings.ServerDetails.DefaultLocation.Server;
                 }
             }
 
@@ -723,7 +732,7 @@ namespace VpnClientCore
                     return;
 
                 // Reconnects with the last used protocol, not the current one.
-                await ConnectAsync(GetConnectedServer(), GetVpnIpAddress(), GetAppContext().AppSettings.Settings.LastUsedProtocol, true, 200);
+                await ConnectAsync(GetConnectedServer(), GetVpnIpAddress(), GetAppContext().AppSettings.Settings.VpnType, true, 200);
             });
         }
 
@@ -773,11 +782,11 @@ namespace VpnClientCore
         private List<VpnProtocol> GetMultihopProtocols(VpnProtocol currentProtocol, out bool multihop)
         {
             Settings u = AppSettings.Settings;
-            if (u.MultihopProtocolsList.Count > 0)
+            if (u.CustomFallback.Count > 0)
             {
                 // A copy, so the removals made during fallback never touch the stored settings
                 // list.
-                var _multihopProtocols = new List<VpnProtocol>(u.MultihopProtocolsList);
+                var _multihopProtocols = new List<VpnProtocol>(u.CustomFallback);
 
                 _multihopProtocols.Remove(currentProtocol);
                 multihop = true;

@@ -85,11 +85,11 @@ namespace VpnConnectionClient {
 			// Unspecified asks for both families. Any other family that is neither IPv4 nor IPv6
 			// leaves both texts null and yields an empty array.
 			if (addressFamily == AddressFamily.Unspecified) {
-				ipv4Text = notice.WPLOK0eFTS();
+				ipv4Text = notice.GetTitle();
 				ipv6Text = notice.GetSubtitle();
 			} else {
 				bool wantsIpv4 = addressFamily == AddressFamily.InterNetwork;
-				ipv4Text = wantsIpv4 ? notice.WPLOK0eFTS() : null;
+				ipv4Text = wantsIpv4 ? notice.GetTitle() : null;
 				bool wantsIpv6 = addressFamily == AddressFamily.InterNetworkV6;
 				ipv6Text = wantsIpv6 ? notice.GetSubtitle() : null;
 			}

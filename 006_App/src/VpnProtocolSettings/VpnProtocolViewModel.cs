@@ -36,7 +36,7 @@ namespace VpnProtocolSettings
 				}
 				// Only WireGuard depends on the account. The flag is read on every get and never
 				// cached, so a raised change notification is enough to refresh it.
-				return ((ServerDetails)((Settings)((AppConfiguration.IAppConfiguration)Context.AppSettings).Settings).OWZrr2caDK).HasQuinaryFlag;
+				return ((ServerDetails)((Settings)((AppConfiguration.IAppConfiguration)Context.AppSettings).Settings).ServerDetails).HasQuinaryFlag;
 			}
 		}
 

@@ -5,7 +5,6 @@ using App.ContactSupport;
 using App.KillSwitch;
 using App.Navigation;
 using App.Servers;
-using App.Tunneling;
 using App.UiDispatch;
 using App.Version;
 using EnumBinding;
@@ -223,7 +222,7 @@ namespace VpnSettings
             }
         }
 
-        public string AccountExpirationDate => this.Context.AppSettings.Settings.UserInfo.Plan.Expiration.ToShortDateString();
+        public string AccountExpirationDate => this.Context.AppSettings.Settings.ServerDetails.Plan.Expiration.ToShortDateString();
 
         public string Version
         {
@@ -257,12 +256,12 @@ namespace VpnSettings
                         // The handler is detached from the old instance before the new one is
                         // attached. This keeps a replaced settings object from still calling back
                         // into this view model.
-                        this._settings.RemoveChanged(this.OnSettingsChanged);
+                        this._settings.Changed -= this.OnSettingsChanged;
                     }
 
                     this._settings = value;
 
-                    this._settings.AddChanged(this.OnSettingsChanged);
+                    this._settings.Changed += this.OnSettingsChanged;
 
                     // The first assignment does not raise the change handler; only a later
                     // replacement refreshes the dependents as if the settings had changed.
@@ -279,7 +278,7 @@ namespace VpnSettings
                     // the two lists.
                     foreach (var protocol in this.VpnProtocols.Skip(1).Where(p => p.Enable))
                     {
-                        if (this.Settings.FallbackProtocols.Contains(protocol.Protocol))
+                        if (this.Settings.CustomFallback.Contains(protocol.Protocol))
                         {
                             this.FallbackProtocols.Add(protocol);
                         }
@@ -373,7 +372,7 @@ namespace VpnSettings
 
         public bool IsNotFreeTrial => !this.Context.AppSettings.Settings.Credentials.HasLongUsername;
 
-        public bool UserHasUnlimitedTraffic => !this.Context.AppSettings.Settings.UserInfo.HasTertiaryFlag;
+        public bool UserHasUnlimitedTraffic => !this.Context.AppSettings.Settings.ServerDetails.HasTertiaryFlag;
 
         #region Commands
 
@@ -499,7 +498,7 @@ namespace VpnSettings
         /// This cast assumes SplitTunnelingVM is always the concrete SplitTunnelingVM type created
         /// in the Settings setter.
         /// </summary>
-        public bool CanLimitConnectionToVpn => ((SplitTunnelingViewModel)this.SplitTunnelingVM).Mode == SplitTunnelingMode.None;
+        public bool CanLimitConnectionToVpn => ((SplitTunnelingViewModel)this.SplitTunnelingVM).Mode == SplitTunnelMode.None;
 
         #endregion
 
@@ -558,7 +557,7 @@ namespace VpnSettings
 
         private void SaveSettings()
         {
-            this.Settings.FallbackProtocols = new HashSet<VpnProtocol>(this.FallbackProtocols.Select(p => p.Protocol));
+            this.Settings.CustomFallback = new HashSet<VpnProtocol>(this.FallbackProtocols.Select(p => p.Protocol));
 
             // Blank or whitespace-only entries become null so the promotion and parsing below
             // treat them as absent rather than as malformed text.
@@ -655,13 +654,13 @@ namespace VpnSettings
 
             var splitTunneling = this.Settings.SplitTunneling;
 
-            if (splitTunneling.Mode != SplitTunnelingMode.None
+            if (splitTunneling.Mode != SplitTunnelMode.None
                 && (splitTunneling.LimitConnectivityToVpn || splitTunneling.LimitAppsToVpn))
             {
                 this.Context.GetWindowDialogs().ShowMessageBox(ResourceNames.Msg_SplitTunnelWillBeIgnored, ResourceNames.Common_Notice, MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
 
-            var languageChanged = settings.Language != this.Settings.LanguageCodeTwoLetter;
+            var languageChanged = settings.LanguageCodeTwoLetter != this.Settings.LanguageCodeTwoLetter;
 
             // These values must be computed before CopyFrom, which makes the live settings equal
             // to the edited copy and would hide every difference.
@@ -670,7 +669,7 @@ namespace VpnSettings
                                 || settings.DnsIPv6 != this.Settings.DnsIPv6
                                 || settings.Dns2IPv6 != this.Settings.Dns2IPv6
                                 || settings.LimitConnectionToVpn != this.Settings.LimitConnectionToVpn
-                                || string.Join(Environment.NewLine, settings.KillSwitchWhitelist) != string.Join(Environment.NewLine, this.Settings.KillswitchWhitelist)
+                                || string.Join(Environment.NewLine, settings.KillswitchWhitelist) != string.Join(Environment.NewLine, this.Settings.KillswitchWhitelist)
                                 || settings.UseFastProxy != this.Settings.UseFastProxy
                                 || settings.SplitTunneling.Mode != this.Settings.SplitTunneling.Mode;
 
@@ -683,7 +682,7 @@ namespace VpnSettings
 
             if (languageChanged)
             {
-                this.Context.AccountDataLoader.Reload(false, true, 0);
+                this.Context.AccountDataLoader.SetConnectionState(false, true, 0);
             }
 
             if (serviceSettingsChanged)

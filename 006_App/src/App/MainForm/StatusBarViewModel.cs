@@ -27,7 +27,7 @@ namespace App.MainForm
         {
             get
             {
-                 var settings = Context.AppSettings.Settings.OWZrr2caDK;
+                 var settings = Context.AppSettings.Settings.ServerDetails;
                  // The meter shows only with the tertiary flag and without the quaternary one.
                  if (!settings.HasTertiaryFlag) return false;
                  return !settings.HasQuaternaryFlag;
@@ -38,7 +38,7 @@ namespace App.MainForm
         {
             get
             {
-                return this.Context.AppSettings.Settings.OWZrr2caDK.ThereAreLabFeatures;
+                return this.Context.AppSettings.Settings.ServerDetails.ThereAreLabFeatures;
             }
         }
 
@@ -46,7 +46,7 @@ namespace App.MainForm
         {
             get
             {
-                return this.Context.AppSettings.Settings.OWZrr2caDK.HasSenaryFlag;
+                return this.Context.AppSettings.Settings.ServerDetails.HasSenaryFlag;
             }
         }
 
@@ -54,7 +54,7 @@ namespace App.MainForm
         {
             get
             {
-                return this.Context.AppSettings.Settings.tJmkw0ALhe;
+                return this.Context.AppSettings.Settings.HasLabExclamation;
             }
         }
 
@@ -81,12 +81,12 @@ namespace App.MainForm
                 // flagged as one.
                 if (IsPlanExpired) return false;
 
-                if (ResolveSelectedServer()?.zJEgj0jKe5 == true) return true;
+                if (ResolveSelectedServer()?.IsUnlimitedFree == true) return true;
                 return false;
             }
         }
 
-        public bool TrialEndsSoon => BaseWindowVM.Context.AppSettings.Settings.OWZrr2caDK.TrialEndsSoon;
+        public bool TrialEndsSoon => BaseWindowVM.Context.AppSettings.Settings.ServerDetails.TrialEndsSoon;
 
         public ICommand CommandUnlimitedFreeClick => _commandUnlimitedFreeClick;
         public ICommand CommandPlanExpiredClick => _commandPlanExpiredClick;
@@ -145,7 +145,7 @@ namespace App.MainForm
         {
             if (base.ValidateBeforeConnect(showAllertIfCantConnect, isAutoConnect))
             {
-                var settings = Context.AppSettings.Settings.OWZrr2caDK;
+                var settings = Context.AppSettings.Settings.ServerDetails;
 
                 // When the call asks for no alert and the quaternary flag is set, the pricing
                 // action runs and the connect is refused.
@@ -159,7 +159,7 @@ namespace App.MainForm
                 if (isAutoConnect) return true;
 
                 // Picking an unlimited-free server by hand opens pricing instead of connecting.
-                if (ResolveSelectedServer().zJEgj0jKe5)
+                if (ResolveSelectedServer().IsUnlimitedFree)
                 {
                     BaseWindowVM.PricingPages.OnSenaryAction();
                     return false;
@@ -173,15 +173,15 @@ namespace App.MainForm
 
         private void vm_TrafficUpdated(object sender, TrafficInfo e)
         {
-            if (!Context.AppSettings.Settings.OWZrr2caDK.HasTertiaryFlag) return;
+            if (!Context.AppSettings.Settings.ServerDetails.HasTertiaryFlag) return;
 
             // Traffic on an unlimited-free server is neither metered nor warned about.
-            if (ResolveSelectedServer().zJEgj0jKe5) return;
+            if (ResolveSelectedServer().IsUnlimitedFree) return;
 
             // Bytes are converted to whole megabytes by integer division. For example, 3,145,728 +
             // 524,288 bytes gives 3 MB; any remainder is dropped.
             int usagePercentage = UpdateTrafficIndicator((int)((e.CurrentTrafficIn + e.CurrentTrafficOut) / 1024 / 1024),
-                Context.AppSettings.Settings.zcVrEPi6xX.BandwidthAvailable,
+                Context.AppSettings.Settings.BandwidthStats.BandwidthAvailable,
                 e);
 
             if (_wasNotificationShown)
@@ -236,7 +236,7 @@ namespace App.MainForm
 
             internal void ShowTrialExpiredPage(object parameter)
             {
-                string storedHash = owner.Context.AppSettings.Settings.Oa1rVOOrvu.Hash;
+                string storedHash = owner.Context.AppSettings.Settings.Credentials.Hash;
                 var notifications = owner.Context.GetClientSession().GetNotificationsAsync();
 
                 // When the server's notification hash differs from the stored one, the user is
@@ -250,7 +250,7 @@ namespace App.MainForm
 
                 // Accounts with a trial upgrade path get the trial-expired page; all others get
                 // plan selection.
-                pages.ShowPage(owner.Context.AppSettings.Settings.OWZrr2caDK.UpgradeAction.UpgradeFromTrial != null ? CalmeDorPages.PremiumTrialExpired : CalmeDorPages.PlanSelection, null);
+                pages.ShowPage(owner.Context.AppSettings.Settings.ServerDetails.UpgradeAction.UpgradeFromTrial != null ? CalmeDorPages.PremiumTrialExpired : CalmeDorPages.PlanSelection, null);
             }
 
             internal void CloseWindowOnState(object parameter)

@@ -73,7 +73,7 @@ internal class NetworkItemViewModel : App.Localization.ObservableViewModel, App.
 
 	internal static int GetNetworkId(object e)
 	{
-		return ((Calmedor.Core.Backend.Api.NetworkInfo)e).I5mgcIPugq;
+		return ((Calmedor.Core.Backend.Api.NetworkInfo)e).Id;
 	}
 
 	internal static object GetDisplayName(object e)

@@ -11,6 +11,7 @@ using Calmedor.Localization;
 using Networks;
 using ResourceLoader;
 using Calmedor.GUI.Core;
+using Startup5;
 
 namespace App.Servers2
 {
@@ -92,7 +93,7 @@ namespace App.Servers2
             // Starts empty so GetNetworks never returns null before the first account data load.
             networks = new NetworkInfo[0];
             this.networkNameProvider = networkNameProvider ?? throw new ArgumentNullException(StringResources.GetString(15958));
-            services.AccountDataLoader.AddDataLoaded(OnAccountDataLoaded);
+            services.AccountDataLoader.ConnectionInfoChanged += OnAccountDataLoaded;
             services.AppSettings.Settings.AddSettingsChanged(OnSettingsChanged);
         }
 
@@ -189,7 +190,7 @@ namespace App.Servers2
             // Each stored pair packs an entry id and an exit id into one int as two Int16 halves.
             // A pair is skipped when either half no longer matches a location in the list, so
             // stale pairs stay in settings but are never shown.
-            foreach (int pair in GetAppContext().AppSettings.Settings.MultihopPairs)
+            foreach (int pair in GetAppContext().AppSettings.Settings.Multihops)
             {
                 short entryId;
                 short exitId;

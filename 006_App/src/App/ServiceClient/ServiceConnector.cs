@@ -303,7 +303,7 @@ namespace App.ServiceClient
                 ((ICommunicationObject)commClient).Faulted += ConnectLogger;
                 // The callback object is registered with its channel before it is published
                 // through Log, so subscribers never see a source without a channel.
-                serviceCallback.Register(commClient);
+                serviceCallback.SetTarget(commClient);
                 Log = serviceCallback;
             }
         }
@@ -382,7 +382,7 @@ namespace App.ServiceClient
             if (((ICommunicationObject)commClient).TryOpen())
             {
                 ((ICommunicationObject)commClient).Faulted += ConfigureLogServerConnection;
-                serviceCallback.Configure(commClient);
+                serviceCallback.SetInner(commClient);
                 Connection = serviceCallback;
             }
         }

@@ -86,13 +86,13 @@ namespace CalmeDor.MainWindow
 			this.connectionStopwatch = new Stopwatch();
 			this.Context.ConnectManager.ConnectionStateChanged += new EventHandler<ConnectionStateEventArgs>(this.OnConnectManagerOnConnectionStateChanged);
 			this.Context.ConnectManager.AddReconnectStateHandler(new EventHandler<bool>(this.OnReconnectStateChanged));
-			this.Context.AppSettings.Settings.HFAdXlcQCc(new EventHandler<ServerDetails>(this.OnUserConfigurationChanged));
+			this.Context.AppSettings.Settings.AddUserInfoChanged(new EventHandler<ServerDetails>(this.OnUserConfigurationChanged));
 			this.Context.GetNetworkTracker().AddCurrentNetworkChanged(new EventHandler<NetworkInfo>(this.OnCurrentNetworkChanged));
-			this.Context.AppSettings.Settings.KErrUOO24P(new EventHandler(this.OnVpnTypeChanged));
-			this.Context.AppSettings.Settings.rpArTep1ad(new EventHandler(this.OnSettingsRequireNewConnection));
+			this.Context.AppSettings.Settings.AddVpnTypeChanged(new EventHandler(this.OnVpnTypeChanged));
+			this.Context.AppSettings.Settings.AddSettingsChanged(new EventHandler(this.OnSettingsRequireNewConnection));
 			((IBusyNotifier)this.Context.SoftEtherVpnUpdater).AddIsBusyChangedHandler(new EventHandler<bool>(this.OnSoftEtherInstallingChanged));
 			((IIpFetcher)this.Context.IPFetcher).AddStatusChanged(new EventHandler<IpInfo>(this.OnIpInfoChanged));
-			((IConnectionStatusViewModel)this.Context.AccountDataLoader).add_ConnectionInfoChanged(new EventHandler<ServerSnapshot>(this.OnConnectionInfoChanged));
+			((IConnectionStatusViewModel)this.Context.AccountDataLoader).ConnectionInfoChanged += this.OnConnectionInfoChanged;
 			this.Context.MessageCenter.AddMessageAddedHandler(new EventHandler<ExpiringMessage>(this.OnMessageAdded));
 			((INotifyCollectionChanged)this.Context.MessageCenter.Messages).CollectionChanged += new NotifyCollectionChangedEventHandler(this.OnMessagesCollectionChanged);
 			this.trafficIndicatorVM = new Calmedor.ViewModels.TrafficIndicatorVM();
@@ -191,7 +191,7 @@ namespace CalmeDor.MainWindow
 				// tracker's name provider is used only when there is no saved name and O3oBSi4qbW
 				// is -1.
 				string text = this.Context.AppSettings.Settings.SelectedServerDisplayName;
-				if (text == null && this.Context.AppSettings.Settings.O3oBSi4qbW == -1)
+				if (text == null && this.Context.AppSettings.Settings.SelectedServerId == -1)
 				{
 					text = this.Context.GetNetworkTracker().GetNetworkNameProvider().Invoke();
 				}
@@ -204,7 +204,7 @@ namespace CalmeDor.MainWindow
 			get
 			{
 				NetworkInfo networkInfo = this.ResolveSelectedServer();
-				if (networkInfo == null || !networkInfo.quYgwI5wiE)
+				if (networkInfo == null || !networkInfo.IsMultihop)
 				{
 					return string.Empty;
 				}
@@ -349,7 +349,7 @@ namespace CalmeDor.MainWindow
 		{
 			get
 			{
-				ServerDetails serverDetails = (ServerDetails)((IClientServices)this.BaseWindowVM.Context).AppSettings.Settings.OWZrr2caDK;
+				ServerDetails serverDetails = (ServerDetails)((IClientServices)this.BaseWindowVM.Context).AppSettings.Settings.ServerDetails;
 				if (serverDetails.CanConnect)
 				{
 					return false;
@@ -431,7 +431,7 @@ namespace CalmeDor.MainWindow
 		{
 			get
 			{
-				ServerDetails serverDetails = (ServerDetails)this.Context.AppSettings.Settings.OWZrr2caDK;
+				ServerDetails serverDetails = (ServerDetails)this.Context.AppSettings.Settings.ServerDetails;
 				UpgradeOptions upgradeOptions = (UpgradeOptions)serverDetails.UpgradeAction;
 				if (upgradeOptions.Upgrade != null || upgradeOptions.UpgradeFromPaid != null)
 				{
@@ -639,7 +639,7 @@ namespace CalmeDor.MainWindow
 
 		private void UpdateBandwidth()
 		{
-			this.UpdateTrafficIndicator(((BandwidthStats)this.Context.AppSettings.Settings.zcVrEPi6xX).Bandwidth, ((BandwidthStats)this.Context.AppSettings.Settings.zcVrEPi6xX).BandwidthAvailable, null);
+			this.UpdateTrafficIndicator(((BandwidthStats)this.Context.AppSettings.Settings.BandwidthStats).Bandwidth, ((BandwidthStats)this.Context.AppSettings.Settings.BandwidthStats).BandwidthAvailable, null);
 		}
 
 		protected virtual void OnUserConfigurationChanged(object sender, ServerDetails details)
@@ -872,12 +872,12 @@ namespace CalmeDor.MainWindow
 			// connection leaves the stored choice alone.
 			if (changeCurrent)
 			{
-				this.Context.AppSettings.Settings.O3oBSi4qbW = server.I5mgcIPugq;
+				this.Context.AppSettings.Settings.SelectedServerId = server.Id;
 				this.Context.AppSettings.Settings.SelectedServerDisplayName = server.DisplayName;
 				this.Context.AppSettings.Save();
 			}
 			NetworkInfo exit = server.Exit;
-			bool connected = await this.Context.ConnectManager.ConnectAsync(server.xaPgaxavjr, (exit != null) ? exit.xaPgaxavjr : null, this.Context.AppSettings.Settings.k1KBseiRxn, false, 0, null);
+			bool connected = await this.Context.ConnectManager.ConnectAsync(server.HostName, (exit != null) ? exit.HostName : null, this.Context.AppSettings.Settings.VpnType, false, 0, null);
 			if (!connected)
 			{
 				this.SetCanConnectDisconnect(true);
@@ -898,7 +898,7 @@ namespace CalmeDor.MainWindow
 		{
 			get
 			{
-				return (string)((audijoC3PM5fXDCYipp)((ServerDetails)this.Context.AppSettings.Settings.OWZrr2caDK).Plan).WNLOGL3psR;
+				return (string)((audijoC3PM5fXDCYipp)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Plan).WNLOGL3psR;
 			}
 		}
 
@@ -986,11 +986,11 @@ namespace CalmeDor.MainWindow
 			this.Context.MessageCenter.RemoveMessageAddedHandler(new EventHandler<ExpiringMessage>(this.OnMessageAdded));
 			((INotifyCollectionChanged)this.Context.MessageCenter.Messages).CollectionChanged -= new NotifyCollectionChangedEventHandler(this.OnMessagesCollectionChanged);
 			((IBusyNotifier)this.Context.SoftEtherVpnUpdater).RemoveIsBusyChangedHandler(new EventHandler<bool>(this.OnSoftEtherInstallingChanged));
-			this.Context.AppSettings.Settings.bCIdta1BT9(new EventHandler<ServerDetails>(this.OnUserConfigurationChanged));
-			((IConnectionStatusViewModel)this.Context.AccountDataLoader).remove_ConnectionInfoChanged(new EventHandler<ServerSnapshot>(this.OnConnectionInfoChanged));
+			this.Context.AppSettings.Settings.RemoveUserInfoChanged(new EventHandler<ServerDetails>(this.OnUserConfigurationChanged));
+			((IConnectionStatusViewModel)this.Context.AccountDataLoader).ConnectionInfoChanged -= this.OnConnectionInfoChanged;
 			this.Context.GetNetworkTracker().RemoveCurrentNetworkChanged(new EventHandler<NetworkInfo>(this.OnCurrentNetworkChanged));
-			this.Context.AppSettings.Settings.xMYruShGhJ(new EventHandler(this.OnVpnTypeChanged));
-			this.Context.AppSettings.Settings.pJsrz1NWwB(new EventHandler(this.OnSettingsRequireNewConnection));
+			this.Context.AppSettings.Settings.RemoveVpnTypeChanged(new EventHandler(this.OnVpnTypeChanged));
+			this.Context.AppSettings.Settings.RemoveSettingsChanged(new EventHandler(this.OnSettingsRequireNewConnection));
 		}
 
 		#endregion
@@ -1017,7 +1017,7 @@ namespace CalmeDor.MainWindow
 
 		private void OnRateShowFeedback(object parameter)
 		{
-			SafeUrlOpener.TryOpenUrl(((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.OWZrr2caDK).Rating).Feedback);
+			SafeUrlOpener.TryOpenUrl(((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Rating).Feedback);
 		}
 
 		/// <summary>
@@ -1025,17 +1025,17 @@ namespace CalmeDor.MainWindow
 		/// </summary>
 		private bool CanRateShowFeedback()
 		{
-			return !string.IsNullOrEmpty((string)((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.OWZrr2caDK).Rating).Feedback);
+			return !string.IsNullOrEmpty((string)((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Rating).Feedback);
 		}
 
 		private void OnRateShowReview(object parameter)
 		{
-			SafeUrlOpener.TryOpenUrl(((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.OWZrr2caDK).Rating).Review);
+			SafeUrlOpener.TryOpenUrl(((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Rating).Review);
 		}
 
 		private bool CanRateShowReview()
 		{
-			return !string.IsNullOrEmpty((string)((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.OWZrr2caDK).Rating).Review);
+			return !string.IsNullOrEmpty((string)((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Rating).Review);
 		}
 	}
 }

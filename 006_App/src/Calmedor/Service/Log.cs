@@ -1,9 +1,10 @@
 using System;
 using Calmedor.ComLib;
+using Calmedor.Common.Rpc;
 
 namespace Calmedor.Service;
 
-internal class Log : ILog, ILogCallback
+internal class Log : App.LogEvents.ILogSource, ILogCallback
 {
     private ILog serviceClient;
 
@@ -43,6 +44,12 @@ internal class Log : ILog, ILogCallback
         while ((object)tmp != comparand);
     }
 
+    public event EventHandler<LogEntry[]> LogEntryAdded
+    {
+        add => AddMessagesLoggedHandler(value);
+        remove => RemoveMessagesLoggedHandler(value);
+    }
+
     internal void SetTarget(ILog log)
     {
         serviceClient = log ?? throw new ArgumentNullException("log");
@@ -61,7 +68,7 @@ internal class Log : ILog, ILogCallback
 
     public void LogMessage(LogEntry e)
     {
-        ActionInvoker.Invoke2(new Action(delegate
+        ServiceMethod.Run(new Action(delegate
         {
             serviceClient.LogMessage(e);
         }));

@@ -26,7 +26,7 @@ namespace Configuration.Installer
                     // Pages built with string.Format expect a placeholder in the configured URL
                     // for the settings value; Tour, Pricing, Support and Blog are used
                     // unformatted.
-                    url = string.Format(Configuration.GlobalConfig.Get("me.website.home.url"), _settings.HGXtde4fXU);
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.home.url"), _settings.LanguageCodeTwoLetter);
                     break;
 
                 case App.Installer.InstallOptions.Tour:
@@ -46,15 +46,15 @@ namespace Configuration.Installer
                     break;
 
                 case App.Installer.InstallOptions.FindNetworkSettings:
-                    url = string.Format(Configuration.GlobalConfig.Get("me.website.network_settings.url"), _settings.HGXtde4fXU);
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.network_settings.url"), _settings.LanguageCodeTwoLetter);
                     break;
 
                 case App.Installer.InstallOptions.IPCheck:
-                    url = string.Format(Configuration.GlobalConfig.Get("me.website.check.url"), _settings.HGXtde4fXU);
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.check.url"), _settings.LanguageCodeTwoLetter);
                     break;
 
                 case App.Installer.InstallOptions.DpiCheck:
-                    url = string.Format(Configuration.GlobalConfig.Get("me.website.dpi_check.url"), _settings.HGXtde4fXU);
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.dpi_check.url"), _settings.LanguageCodeTwoLetter);
                     break;
 
                 default:
@@ -69,7 +69,7 @@ namespace Configuration.Installer
         {
             // A new Uri is built on every read; a configured value that is not a valid absolute
             // URI throws UriFormatException here.
-            get { return new Uri(string.Format(Configuration.GlobalConfig.Get("me.website.installer_download.url"), _settings.HGXtde4fXU)); }
+            get { return new Uri(string.Format(Configuration.GlobalConfig.Get("me.website.installer_download.url"), _settings.LanguageCodeTwoLetter)); }
         }
     }
 }

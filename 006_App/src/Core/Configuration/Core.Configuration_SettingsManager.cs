@@ -89,7 +89,7 @@ internal class SettingsManager : AppConfiguration.IAppConfiguration
       return new Settings
       {
         Version = version,
-        cDVrG89LaE = true
+        FirstRun = true
       };
 
     // Before Windows 8 the adapter falls back to its default value and the fast proxy is turned
@@ -102,7 +102,7 @@ internal class SettingsManager : AppConfiguration.IAppConfiguration
 
     // Custom DNS stays on only if both address values hold entries without nulls.
     if (settings.UseCustomDns
-        && (settings.ylRrFc99ng.IsEmptyOrWithNulls() || settings.aEerc1jcoE.IsEmptyOrWithNulls()))
+        && (settings.DnsAddresses.IsEmptyOrWithNulls() || settings.DnsAddressesV6.IsEmptyOrWithNulls()))
     {
       settings.UseCustomDns = false;
     }
@@ -121,7 +121,7 @@ internal class SettingsManager : AppConfiguration.IAppConfiguration
   /// </summary>
   public bool HasChanges()
   {
-    return !string.IsNullOrEmpty(Settings.vNLkpY8gnT) && !string.IsNullOrEmpty(Settings.JDgrsauweb);
+    return !string.IsNullOrEmpty(Settings.AccessToken) && !string.IsNullOrEmpty(Settings.ProtectedCredentials);
   }
 
   /// <summary>

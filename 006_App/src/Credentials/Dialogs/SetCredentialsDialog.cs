@@ -264,7 +264,7 @@ namespace Credentials.Dialogs
 			{
 				Calmedor.Configuration.Settings settings = (Calmedor.Configuration.Settings)((IAppConfiguration)((IClientServices)Context).AppSettings).Settings;
 				string token;
-				if (!((IClientSession)((IClientServices)Context).GetClientSession()).TryRefreshToken(((Credentials2)settings.AccountCredentials).Uuid, Username, passwordInput.Password, Email, out token))
+				if (!((IClientSession)((IClientServices)Context).GetClientSession()).TryRefreshToken(((App.Credentials.Credentials2)settings.Credentials).Uuid, Username, passwordInput.Password, Email, out token))
 				{
 					return null;
 				}

@@ -6,6 +6,7 @@ using App.Commands;
 using App.Logging.Entries;
 using App.Messages;
 using App.Navigation.Context;
+using Calmedor.GUI.Core;
 using StringResources = ResourceLoader.StringResources;
 
 namespace Messages.Images

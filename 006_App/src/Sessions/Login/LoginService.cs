@@ -129,7 +129,7 @@ namespace Sessions.Login
 
             // The session token is stored before the configuration is saved, so it is only
             // persisted if every following step succeeds.
-            _configuration.Settings.SessionToken = _session.GetSessionToken();
+            _configuration.Settings.AccessToken = _session.GetSessionToken();
 
             var credentials = _configuration.GetConfigStore().LoadCredentials();
 
@@ -154,7 +154,7 @@ namespace Sessions.Login
                 // gets a token blocks for about 20 s.
                 if (i > 0) Thread.Sleep(5000);
 
-                token = _session.RequestConnection(name, machineId, check, _configuration.Settings.StoredToken);
+                token = _session.RequestConnection(name, machineId, check, _configuration.Settings.AccessToken);
 
                 if (token != null) break;
             }

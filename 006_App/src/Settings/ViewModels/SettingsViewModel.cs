@@ -15,6 +15,7 @@ using LoginViews;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
+using Calmedor.GUI.Core;
 
 namespace SettingsPage.ViewModels
 {
@@ -65,7 +66,7 @@ namespace SettingsPage.ViewModels
 
             // Sets the initial Lab visibility from the stored details, since ApiOnUserInfoChanged
             // only runs on later updates.
-            UpdateLabTabVisibility((ServerDetails)Context.AppSettings.Settings.OWZrr2caDK);
+            UpdateLabTabVisibility((ServerDetails)Context.AppSettings.Settings.ServerDetails);
         }
 
         public ICommand CommandFastProxyFeedback => commandFastProxyFeedback;
@@ -76,7 +77,7 @@ namespace SettingsPage.ViewModels
         /// Reads the current details on every get, so bindings refresh only when
         /// ApiOnUserInfoChanged raises the change notification.
         /// </summary>
-        public bool ShowSetAccountCredentialsTab => ((ServerDetails)Context.AppSettings.Settings.OWZrr2caDK).HasSenaryFlag;
+        public bool ShowSetAccountCredentialsTab => ((ServerDetails)Context.AppSettings.Settings.ServerDetails).HasSenaryFlag;
         public ICommand CommandSetMyCredentials => commandSetMyCredentials;
 
         public int SelectedLabTab
@@ -91,7 +92,7 @@ namespace SettingsPage.ViewModels
         {
             get
             {
-                return (((ServerDetails)Context.AppSettings.Settings.OWZrr2caDK)).ThereAreLabFeatures;
+                return (((ServerDetails)Context.AppSettings.Settings.ServerDetails)).ThereAreLabFeatures;
             }
         }
 
@@ -99,7 +100,7 @@ namespace SettingsPage.ViewModels
         {
             get
             {
-                return (((ServerDetails)Context.AppSettings.Settings.OWZrr2caDK)).CanUseMultihop;
+                return (((ServerDetails)Context.AppSettings.Settings.ServerDetails)).CanUseMultihop;
             }
         }
 
@@ -107,7 +108,7 @@ namespace SettingsPage.ViewModels
         {
             get
             {
-                return (((ServerDetails)Context.AppSettings.Settings.OWZrr2caDK)).CanUseFastProxy;
+                return (((ServerDetails)Context.AppSettings.Settings.ServerDetails)).CanUseFastProxy;
             }
         }
 
@@ -122,7 +123,7 @@ namespace SettingsPage.ViewModels
 
             if(e == SettingsTab.Lab)
             {
-                this.Context.AppSettings.Settings.tJmkw0ALhe = false;
+                this.Context.AppSettings.Settings.HasLabExclamation = false;
             }
         }
 

@@ -32,6 +32,17 @@ namespace App.Vpn.Controllers
 
 		private EventHandler<bool> isBusyChanged;
 
+		/// <summary>
+		/// Watches connects (an update after a working connect, a forced one after a failed one),
+		/// account changes (a recheck every 8 hours) and the service channel (the update's result).
+		/// </summary>
+		public VpnConnectController(IClientServices appContext) : base(appContext, nameof(VpnConnectController))
+		{
+			appContext.ConnectManager.ConnectionStateChanged += OnConnectionStateChanged;
+			appContext.AppSettings.Settings.AddUserInfoChanged(OnServerDetailsChanged);
+			appContext.ServiceInterface.AddConnectionHandler(OnConnectionChanged);
+		}
+
 		public bool IsBusy
 		{
 			get
@@ -81,7 +92,7 @@ namespace App.Vpn.Controllers
 			DisconnectReason? disconnectReason = args.GetDisconnectReason();
 			if (disconnectReason == DisconnectReason.NoWorkingMethods)
 			{
-				((Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings.SavedUpdateVersion = null;
+				((Calmedor.Configuration.Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings.SavedUpdateVersion = null;
 				((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Save();
 				// Clearing the saved version first makes the hash comparison below always fail, so
 				// the update is forced and a reconnect follows.
@@ -92,7 +103,7 @@ namespace App.Vpn.Controllers
 			{
 				return;
 			}
-			if (((Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings.SavedUpdateVersion == null)
+			if (((Calmedor.Configuration.Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings.SavedUpdateVersion == null)
 			{
 				GetLogger().Info(string.Format((string)ResourceLoader.StringResources.GetString(22834), 3));
 				Task.Run(() => UpdateWhenStillConnectedAsync());
@@ -120,7 +131,7 @@ namespace App.Vpn.Controllers
 					{
 						return;
 					}
-					if (archiveInfo.Sha256 == ((SoftEtherVpnSettings)((Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings).SavedUpdateVersion)
+					if (archiveInfo.Sha256 == ((SoftEtherVpnSettings)((Calmedor.Configuration.Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings).SavedUpdateVersion)
 					{
 						// Installed hash matches the published archive, so only the 8 hour recheck
 						// timer restarts and the busy state stays untouched.
@@ -186,7 +197,7 @@ namespace App.Vpn.Controllers
 			GetLogger().Debug((string)ResourceLoader.StringResources.GetString(22926) + (version ?? (string)ResourceLoader.StringResources.GetString(22990)));
 			if (version != null)
 			{
-				((SoftEtherVpnSettings)((Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings).SavedUpdateVersion = version;
+				((SoftEtherVpnSettings)((Calmedor.Configuration.Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings).SavedUpdateVersion = version;
 				((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Save();
 				// Only a reported version counts as success; a null version clears the busy state
 				// without recording anything.

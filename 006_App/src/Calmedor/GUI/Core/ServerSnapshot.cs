@@ -11,14 +11,14 @@ namespace Calmedor.GUI.Core
     /// </summary>
     class ServerSnapshot
     {
-        private readonly Credentials2 state;
+        private readonly App.Credentials.Credentials2 state;
         private readonly ServerDetails connectionState;
         private readonly List<NetworkInfo> recentNetworks;
         private readonly List<NetworkInfo> publicNetworks;
         private readonly BandwidthStats updateState;
         private readonly List<Message> messages;
 
-        public ServerSnapshot(Credentials2 state, ServerDetails connState, 
+        public ServerSnapshot(App.Credentials.Credentials2 state, ServerDetails connState, 
             List<NetworkInfo> recentNetworks, 
             List<NetworkInfo> publicNetworks,
             BandwidthStats updateState,
@@ -32,7 +32,7 @@ namespace Calmedor.GUI.Core
             this.messages = messages;
         }
 
-        public Credentials2 GetAccount()
+        public App.Credentials.Credentials2 GetAccount()
         {
             return state;
         }

@@ -28,8 +28,8 @@ namespace Calmedor.Core.Backend.Api
 		public string HostName { get => hostname; set { hostname = value; } }
 
 		/// <summary>
-		/// Tag checks are case-sensitive and need Tags set; a JSON object without "tags" leaves it
-		/// null, and these getters then throw.
+		/// Tag checks are case-sensitive; a JSON "tags": null leaves Tags null, and these getters then
+		/// throw.
 		/// </summary>
 		[JsonIgnore]
 		public bool IsNotProSlot => !tags.Contains("pro-slot");
@@ -41,7 +41,13 @@ namespace Calmedor.Core.Backend.Api
 		public bool IsVirtual => tags.Contains("virtual");
 
 		[JsonIgnore]
-		public bool HasSpecialTag => tags.Contains("streaming");
+		public bool IsStreaming => tags.Contains("streaming");
+
+		/// <summary>
+		/// A location kept for paid plans: listed, but choosing it offers the upgrade.
+		/// </summary>
+		[JsonIgnore]
+		public bool IsUpgrade => !IsNotProSlot;
 
 		/// <summary>
 		/// Only the exact id -2 marks a custom entry.
@@ -69,6 +75,87 @@ namespace Calmedor.Core.Backend.Api
 		/// </summary>
 		[JsonIgnore]
 		public bool HasChildren => Children.Count > 0;
+
+		[JsonProperty("description")]
+		public string Description { get; set; }
+
+		[JsonProperty("keywords")]
+		public List<string> Keywords { get; set; } = new List<string>();
+
+		[JsonProperty("aliases")]
+		public List<string> Aliases { get; set; } = new List<string>();
+
+		[JsonProperty("parentId")]
+		public int ParentId { get; set; }
+
+		[JsonProperty("location")]
+		public LocationInfo Location { get; set; } = new LocationInfo();
+
+		[JsonProperty("enabled")]
+		public bool IsEnabled { get; set; } = true;
+
+		[JsonProperty("entryDisabled")]
+		public bool IsEntryDisabled { get; set; }
+
+		[JsonProperty("exitDisabled")]
+		public bool IsExitDisabled { get; set; }
+
+		[JsonProperty("free")]
+		public bool IsFree { get; set; }
+
+		[JsonProperty("unlimitedFree")]
+		public bool IsUnlimitedFree { get; set; }
+
+		[JsonProperty("recommended")]
+		public bool IsRecommended { get; set; }
+
+		[JsonProperty("flagged")]
+		public bool IsFlagged { get; set; }
+
+		[JsonProperty("labelBold")]
+		public bool IsLabelBold { get; set; }
+
+		[JsonProperty("labelBestEffort")]
+		public bool IsLabelBestEffort { get; set; }
+
+		[JsonProperty("labelPreferred")]
+		public bool IsLabelPreferred { get; set; }
+
+		/// <summary>
+		/// The address the user typed for the custom entry (Id -2).
+		/// </summary>
+		[JsonProperty("serverAddress")]
+		public string ServerAddress { get; set; }
+
+		/// <summary>
+		/// Round-trip time in milliseconds of the last probe, null when the server did not answer.
+		/// </summary>
+		[JsonIgnore]
+		public long? Ping { get; set; }
+
+		/// <summary>
+		/// Distance in kilometres from the public IP's location, set by the nearest-location pick.
+		/// </summary>
+		[JsonIgnore]
+		public float Distance { get; set; }
+
+		/// <summary>
+		/// The two locations of a multihop route; both are null for a single location.
+		/// </summary>
+		[JsonIgnore]
+		public NetworkInfo Entry { get; set; }
+
+		[JsonIgnore]
+		public NetworkInfo Exit { get; set; }
+
+		[JsonIgnore]
+		public bool IsMultihop => Entry != null && Exit != null;
+
+		public NetworkInfo()
+		{
+			tags = new HashSet<string>();
+			children = new List<NetworkInfo>();
+		}
 
 		public override string ToString()
 		{

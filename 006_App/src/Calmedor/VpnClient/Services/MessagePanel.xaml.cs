@@ -36,6 +36,18 @@ namespace Calmedor.VpnClient.Services
 
         public ReadOnlyObservableCollection<ExpiringMessage> Messages => readOnlyMessages;
 
+        /// <summary>
+        /// Takes the messages of each account data load, announces new pop-up messages and marks
+        /// expired ones read once a minute.
+        /// </summary>
+        public MessageService(App.Navigation.Context.IClientServices appContext) : base(appContext, nameof(MessageService))
+        {
+            readOnlyMessages = new ReadOnlyObservableCollection<ExpiringMessage>(messages);
+            messages.CollectionChanged += AccountData_CollectionChanged;
+            appContext.AccountDataLoader.ConnectionInfoChanged += UpdateMessages;
+            Task.Run(PollMessagesAsync);
+        }
+
         public void AddMessageRemovedHandler(EventHandler<ExpiringMessage> handler)
         {
             MessageReceived += handler;
@@ -171,7 +183,7 @@ namespace Calmedor.VpnClient.Services
             {
                 await Task.Run(() =>
                 {
-                    var channel = GetAppContext().GetClientSession().SignInAsync(messageInfo.Message.Id, GetAppContext().AppSettings.Settings.Language);
+                    var channel = GetAppContext().GetClientSession().SignInAsync(messageInfo.Message.Id, GetAppContext().AppSettings.Settings.LanguageCodeTwoLetter);
                     messageInfo.SetChannel(channel);
                 });
             }
@@ -234,7 +246,7 @@ namespace Calmedor.VpnClient.Services
                     {
                         continue;
                     }
-                    var channel = GetAppContext().GetClientSession().SignInAsync(message.Message.Id, GetAppContext().AppSettings.Settings.Language);
+                    var channel = GetAppContext().GetClientSession().SignInAsync(message.Message.Id, GetAppContext().AppSettings.Settings.LanguageCodeTwoLetter);
                     message.SetChannel(channel);
                 }
             }

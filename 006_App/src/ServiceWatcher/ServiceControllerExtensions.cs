@@ -1,0 +1,51 @@
+using System;
+using System.Linq;
+using System.ServiceProcess;
+using Microsoft.Win32;
+
+namespace Calmedor.Common
+{
+    /// <summary>
+    /// The Service Control Manager look-ups ManagedService and the start-up checks call.
+    /// </summary>
+    internal static class ServiceControllerExtensions
+    {
+        public static bool IsServiceInstalled(this string serviceName)
+        {
+            return ServiceController.GetServices().Any(s => string.Equals(s.ServiceName, serviceName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Null when no service of that name is installed.</summary>
+        public static ServiceController GetService(this string serviceName)
+        {
+            return serviceName.IsServiceInstalled() ? new ServiceController(serviceName) : null;
+        }
+
+        /// <summary>The service's command line as registered, or null.</summary>
+        public static string GetImagePath(this ServiceController service)
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + service.ServiceName))
+                return key?.GetValue("ImagePath") as string;
+        }
+
+        public static bool IsRunning(this ServiceController service)
+        {
+            service.Refresh();
+            return service.Status == ServiceControllerStatus.Running;
+        }
+
+        /// <summary>False when the service is not running within the given milliseconds.</summary>
+        public static bool WaitForRunning(this ServiceController service, int timeoutMilliseconds)
+        {
+            try
+            {
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(timeoutMilliseconds));
+                return true;
+            }
+            catch (System.ServiceProcess.TimeoutException)
+            {
+                return false;
+            }
+        }
+    }
+}
