@@ -1,5 +1,5 @@
 using Calmedor.Localization;
-using Introduction;
+using IntroItems;
 
 /// <summary>
 /// Welcome-tour pages; each property reads its localized string on every access, so a language

@@ -13,6 +13,16 @@ namespace Calmedor.ComLib
         [DataMember]
         public VpnProtocol Protocol { get; set; }
 
+        /// <summary>The exit server of a multihop route; null for a single server.</summary>
+        [DataMember]
+        public string ExitServer { get; set; }
+
+        [DataMember]
+        public ServerIpVersionType ServerIpVersion { get; set; }
+
+        [DataMember]
+        public string AccessToken { get; set; }
+
         [DataMember]
         [NotNull]
         public string Server { get; set; }

@@ -44,11 +44,26 @@ namespace Calmedor.ComLib
         [DataMember]
         public bool ExternAdapterWatcherRunning { get; set; }
 
+        /// <summary>Whether the connection runs through the fast proxy.</summary>
+        [DataMember]
+        public bool FastActive { get; set; }
+
+        /// <summary>Whether the connection runs over a multihop route; null when the service does not say.</summary>
+        [DataMember]
+        public bool? MultihopActive { get; set; }
+
         /// <summary>
         /// Extra state used by client for error labeling.
         /// </summary>
         [DataMember]
         [CanBeNull]
         public string Extra { get; set; }
+
+        /// <summary>
+        /// A WireGuard connect's answer about the client's access token: empty when the client must drop it.
+        /// </summary>
+        [DataMember]
+        [CanBeNull]
+        public string AccessToken { get; set; }
     }
 }

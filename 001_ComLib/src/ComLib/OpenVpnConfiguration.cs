@@ -26,5 +26,12 @@ namespace Calmedor.ComLib
         /// </summary>
         [DataMember]
         public OpenVpnProtocol Protocol { get; set; }
+
+        [DataMember]
+        public OpenVpnAdapter Adapter { get; set; }
+
+        /// <summary>Runs the OpenVPN 2.4 build when the adapter is TAP-Windows6.</summary>
+        [DataMember]
+        public bool Use24WithTap { get; set; }
     }
 }

@@ -479,11 +479,11 @@ namespace ApiClient
 			ResponseParser<AuthToken> result = this.Send<AuthToken>(request);
 			AuthToken token = result.GetResult();
 			// Success requires a non-null token field, not just a 2xx status.
-			if (((token == null) ? null : token.DalaBUxIoq) == null)
+			if (((token == null) ? null : token.Token) == null)
 			{
 				return false;
 			}
-			this.SetSessionToken(result.GetResult().DalaBUxIoq);
+			this.SetSessionToken(result.GetResult().Token);
 			return true;
 		}
 

@@ -116,7 +116,7 @@ using Calmedor.GUI.Core;
 
             try
             {
-                releaseInfo = API.GetClientVersion();
+                releaseInfo = API.GetReleaseInfo();
                 if (releaseInfo == null)
                 {
                     return versionInfo;

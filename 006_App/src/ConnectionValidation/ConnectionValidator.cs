@@ -43,7 +43,7 @@ namespace ConnectionValidation
 			// A DNS lookup failure must not stop the report, so addresses fall back to null.
 			try
 			{
-				ipAddresses = Dns.GetHostAddresses(e.GetEndpoint().Host).Select(a => a.ToString()).ToArray();
+				ipAddresses = System.Net.Dns.GetHostAddresses(e.GetEndpoint().Host).Select(a => a.ToString()).ToArray();
 			}
 			catch (Exception)
 			{

@@ -15,7 +15,7 @@ namespace Dialogs3
 
         public NavigationDialog()
         {
-            _logger = LoggerFactory.Get(Resources.DC9iFQvBRx);
+            _logger = LoggerFactory.Get(Localization.Resources.DC9iFQvBRx);
             InitializeComponent();
         }
 
@@ -28,7 +28,7 @@ namespace Dialogs3
 
         private void OnFrameNavigationFailed(object e, NavigationFailedEventArgs i)
         {
-            _logger.Warn(string.Format(Resources.PDoJYpK3BS, i.Uri));
+            _logger.Warn(string.Format(Localization.Resources.PDoJYpK3BS, i.Uri));
             // Marks the failure handled so WPF does not raise it as an unhandled exception; the
             // dialog stays open after logging.
             i.Handled = true;

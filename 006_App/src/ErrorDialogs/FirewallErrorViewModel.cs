@@ -16,6 +16,14 @@ namespace ErrorDialogs
 
 		#endregion
 
+		/// <summary>The one action starts a repair install and closes the dialog.</summary>
+		public FirewallErrorViewModel(IClientServices services) : base(services)
+		{
+			title = ResourceNames.Common_Error.ToString();
+			var handler = new DialogCloseHandler { owner = services };
+			commandContactSupport = new App.Commands.RelayCommand(handler.OnDialogClose);
+		}
+
 		#region properties
 
 		public override string Title

@@ -52,7 +52,7 @@ namespace Feedback
             string session, string code)
         {
             // An empty email is sent as JSON null rather than "".
-            var body = JsonConvert.SerializeObject(new ErrorReport { Email = string.IsNullOrEmpty(email) ? null : email, Message = message, Title = title, Payload = requestDiagnostics, Session = code, EventId = session });
+            var body = JsonConvert.SerializeObject(new ErrorReport { Email = string.IsNullOrEmpty(email) ? null : email, Message = message, Title = title, Payload = requestDiagnostics, ID = code, EventId = session });
             // Returns false when the request fails, the body parses to null, or Success is false.
             return this.SendJsonRequest<StatusResponse>(this.usageApiUrl + "heartbeat", "POST", body, 30000).GetResult()?.Success ?? false;
         }
@@ -83,7 +83,7 @@ namespace Feedback
 
         private void SendReport(Usage.ConversionEvent reason, string uuid)
         {
-            var data = new UsageEvent { Uuid = uuid };
+            var data = new Messaging.EventMessage { Uuid = uuid };
             data.Source = "service_app";
             data.Payload = new Dictionary<string, string>();
             data.Payload.Add("version", this.versionInfo.Version.ToString());
@@ -93,24 +93,24 @@ namespace Feedback
             switch (reason)
             {
                 case Usage.ConversionEvent.FreeTrialActivation:
-                    data.Type = "trial_started";
+                    data.MessageType = "trial_started";
                     break;
                 case Usage.ConversionEvent.FirstVpnConnection:
-                    data.Type = "first_connection";
+                    data.MessageType = "first_connection";
                     break;
                 case Usage.ConversionEvent.BandwidthLimitReached:
-                    data.Type = "bandwidth_consumption";
+                    data.MessageType = "bandwidth_consumption";
                     break;
                 case Usage.ConversionEvent.Purchase:
-                    data.Type = "license_purchased";
+                    data.MessageType = "license_purchased";
                     break;
                 case Usage.ConversionEvent.Uninstall:
-                    data.Type = "uninstall";
+                    data.MessageType = "uninstall";
                     break;
                 default:
                     // Events with no mapped name are sent under their enum name, e.g. "Purchase"
                     // would become "Purchase" if it were unmapped.
-                    data.Type = reason.ToString();
+                    data.MessageType = reason.ToString();
                     break;
             }
 

@@ -46,7 +46,7 @@ namespace HashCheck
         {
             get
             {
-                return new EnumValuesExtension(typeof(Enums.CustomScriptVisibilities)).GetNicedEnumList();
+                return new EnumValuesExtension(typeof(Calmedor.Configuration.CustomScriptVisibility)).ProvideValue();
             }
         }
 
@@ -54,7 +54,7 @@ namespace HashCheck
         {
             get
             {
-                return new EnumValuesExtension(typeof(Enums.CustomScriptInvokeAs)).GetNicedEnumList();
+                return new EnumValuesExtension(typeof(Calmedor.Configuration.CustomScriptInvokeAs)).ProvideValue();
             }
         }
 

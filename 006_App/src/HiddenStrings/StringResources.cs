@@ -25,3 +25,15 @@ namespace Startup5
         internal static void Run2() { }
     }
 }
+
+// Stand-in for the hidden-string holder Dialogs3.NavigationDialog reads by member (Localization.Resources); it
+// returns a placeholder made from the member's name and decodes nothing.
+namespace Localization
+{
+    internal static class Resources
+    {
+        internal static string DC9iFQvBRx => "#" + nameof(DC9iFQvBRx);
+
+        internal static string PDoJYpK3BS => "#" + nameof(PDoJYpK3BS);
+    }
+}

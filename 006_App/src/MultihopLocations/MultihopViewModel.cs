@@ -87,7 +87,7 @@ namespace MultihopLocations
             Context.AppSettings.Settings.Multihops.Remove(multihop.Id);
             Context.AppSettings.Settings.MultihopFavorites.Remove(multihop.Id);
             Context.AppSettings.Save();
-            Context.AppSettings.Settings.RaiseChanged();
+            Context.AppSettings.Settings.Apply();
 
             // Settings are saved and applied before the cached lists are touched, so the stored
             // route and favourite entries are gone even if the cached lookups below find nothing.
@@ -122,7 +122,7 @@ namespace MultihopLocations
                     // except Alphabetically sorts by ping.
                     switch (SortMode)
                     {
-                        case SortMode.Alphabetically:
+                        case App.Servers.Sorting.SortMode.ByCountryName:
                             cmp = nameComparer;
                             break;
                         default:

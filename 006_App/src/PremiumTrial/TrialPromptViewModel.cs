@@ -15,6 +15,17 @@ namespace PremiumTrial
 
 		private readonly ICommand commandBack;
 
+		/// <summary>
+		/// The parameter is the trial offer (a Subscription) whose action "start now" validates;
+		/// back returns unless a validation is running.
+		/// </summary>
+		public TrialPromptViewModel(INavigationService navigator, object parameter) : base(navigator)
+		{
+			var offer = parameter as Subscription;
+			commandStartNow = new App.Commands.RelayCommand(o => StartTrialAsync(offer));
+			commandBack = new App.Commands.RelayCommand(o => NavigateBackWhenIdle(navigator));
+		}
+
 		public bool IsBusy
 		{
 			get

@@ -18,6 +18,14 @@ namespace PricingPrompt
 
         private readonly ICommand commandUpgradeYourPlan;
 
+        public QuotaExceededViewModel(INavigationService pricingContext, Func<System.Windows.Controls.ContentControl> contentFactory)
+            : base(pricingContext.Context, contentFactory)
+        {
+            var handler = new PricingPromptHandler { pricingContext = pricingContext };
+            commandConnectToVpn = new App.Commands.RelayCommand(handler.ShowPricingAsync);
+            commandUpgradeYourPlan = new App.Commands.RelayCommand(handler.OnPricingClosed);
+        }
+
         public ICommand CommandConnectToVPN
         {
             get

@@ -1,6 +1,6 @@
 using App.Dialogs;
 using App.Navigation.Context;
-using Disconnection;
+using Disconnect;
 using Calmedor.Localization;
 using System;
 using System.Windows;
@@ -15,6 +15,13 @@ namespace QuotaLimit
     internal class QuotaLimitViewModel : DialogBase, IDisconnectPrompt
     {
         private readonly ICommand commandDisconnect;
+
+        public QuotaLimitViewModel(IClientServices clientServices, Func<System.Windows.Controls.ContentControl> contentFactory)
+            : base(clientServices, contentFactory)
+        {
+            var handler = new DisconnectHandler { clientServices = clientServices };
+            commandDisconnect = new App.Commands.RelayCommand(handler.DisconnectAsync);
+        }
 
         public ICommand CommandDisconnect
         {

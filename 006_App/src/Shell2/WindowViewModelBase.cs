@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using App.Dialogs;
 using App.Shell;
-using App.Web;
+using Calmedor.GUI.Core;
 using Core.Services;
 using Calmedor.Configuration;
 using Newtonsoft.Json;
@@ -17,6 +17,11 @@ namespace Shell2
 
 
         public INavigationService BaseWindowVM => _baseWindowVM;
+
+        protected WindowViewModelBase(INavigationService baseWindowVM) : base(baseWindowVM.Context, nameof(WindowViewModelBase))
+        {
+            _baseWindowVM = baseWindowVM;
+        }
 
         public void OnPrimaryAction()
         {

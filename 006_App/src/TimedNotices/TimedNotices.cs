@@ -11,6 +11,12 @@ namespace TimedNotices
 
 		public event EventHandler<NoticeEventArgs> StateChanged;
 
+		/// <summary>The title identifies the notice, so one is not shown twice.</summary>
+		public TimedNotice(string title, App.Navigation.Context.IClientServices context) : base(context)
+		{
+			this.title = title;
+		}
+
 		public string Title
 		{
 			get

@@ -13,6 +13,13 @@ namespace UpgradePrompt
     {
         private readonly ICommand commandUpgradeNow;
 
+        public UpgradeNowViewModel(INavigationService pricingContext, System.Func<System.Windows.Controls.ContentControl> contentFactory)
+            : base(pricingContext.Context, contentFactory)
+        {
+            var handler = new UpgradeNowHandler { pricingContext = pricingContext };
+            commandUpgradeNow = new App.Commands.RelayCommand(handler.OnUpgradeNow);
+        }
+
         public ICommand CommandUpgradeNow
         {
             get

@@ -36,6 +36,13 @@ using Purchase.ViewModels;
 using ResourceLoader;
 using SettingsPage.ViewModels;
 using VpnProtocolSettings;
+using Navigation.Base;
+using Calmedor.Model;
+using Calmedor.GUI.Core;
+using Calmedor.ViewModels.Main;
+using App.Login.ViewModels;
+using Navigation.Pages;
+using App.Navigation.Context;
 using LocationsMode = Calmedor.ViewModels.Locations.Mode;
 
 namespace VpnClient
@@ -53,6 +60,35 @@ namespace VpnClient
         private CalmeDorPages _currentPage;
         private readonly Stack<CalmeDorPages> _navigationStack;
         private Timer _disableLimitToVpnForMinutesTimer;
+
+        /// <summary>
+        /// Builds the tray commands and the pricing pages and follows the services the tray menu,
+        /// the tooltip, the icon and the navigation depend on; no page is shown until
+        /// MainWindow2.ApplyStartupVisibility asks for one.
+        /// </summary>
+        public MainWindowViewModel(IClientServices context) : base(context)
+        {
+            _logger = LoggerFactory.Get(nameof(MainWindowViewModel));
+            _navigationStack = new Stack<CalmeDorPages>();
+            _currentPage = CalmeDorPages.None;
+            PricingPages = new PremiumTrialPage(this);
+
+            CommandConnect = new RelayCommand(ConnectToNode);
+            CommandDisconnect = new RelayCommand(Connect);
+            CommandExit = new RelayCommand(Exit);
+            CommandDisableLimitToVpn = new RelayCommand(DisableLimitToVpn, CanDisableLimitToVpn);
+            CommandEnableLimitToVpn = new RelayCommand(EnableLimitToVpn, CanEnableLimitToVpn);
+            CommandDisableLimitToVpnForMinutes = new RelayCommand(DisableLimitToVpnForMinutes, CanDisableLimitToVpnForMinutes);
+
+            context.ConnectManager.ConnectionStateChanged += OnConnectionStateChanged;
+            context.AppSettings.Settings.AddUserInfoChanged(OnServerDetailsChanged);
+            context.AppSettings.Settings.AddSettingsChanged(OnAppSettingsChanged);
+            context.AppSettings.Settings.Changed += OnSettingsChanged;
+            context.AccountDataLoader.NoDataReasonRaised += OnNoData;
+            context.GetNetworkTracker().AddNetworksChanged(OnNetworksChanged);
+            context.MessageCenter.AddMessageRemovedHandler(OnMessageReceived);
+            RefreshAppIcon(null);
+        }
 
         public string Title => Configuration.GlobalConfig.Get(StringResources.GetString(1454));
 
@@ -854,10 +890,16 @@ namespace VpnClient
 
         private class StreamingServersNode : NetworkNode
         {
+            public StreamingServersNode() : base(new NetworkInfo { DisplayName = ResourceNames.Servers_Streaming.ToString() }, null)
+            {
+            }
         }
 
         private class MultihopServersNode : NetworkNode
         {
+            public MultihopServersNode() : base(new NetworkInfo { DisplayName = ResourceNames.NewMultihopVpn_Tab.ToString() }, null)
+            {
+            }
         }
 
         private enum PendingAction

@@ -267,7 +267,7 @@ namespace VpnClientCore
                     {
                         protocol = VpnProtocol.IKEv2;
                     }
-                    preferTcp = settings.ServerDetails.DefaultLocation.PreferTcp;
+                    preferTcp = settings.ServerDetails.DefaultLocation.Tcp;
                 }
 
                 if (string.IsNullOrEmpty(hostname))
@@ -296,7 +296,7 @@ namespace VpnClientCore
                     }
                     // Last resort: the default location's server.
                     if (string.IsNullOrEmpty(hostname))
-                        hostname = settings.ServerDetails.DefaultLocation.Server;
+                        hostname = settings.ServerDetails.DefaultLocation.Hostname;
                 }
             }
 
@@ -354,8 +354,8 @@ namespace VpnClientCore
             // neither list is sent.
             if (settings.UseCustomDns && !settings.DnsAddresses.IsEmptyOrWithNulls() && !settings.DnsAddressesV6.IsEmptyOrWithNulls())
             {
-                options.DnsAddresses = settings.DnsAddresses;
-                options.DnsAddressesV6 = settings.DnsAddressesV6;
+                options.DnsAddresses = settings.DnsAddresses.Select(System.Net.IPAddress.Parse).ToArray();
+                options.DnsAddressesV6 = settings.DnsAddressesV6.Select(System.Net.IPAddress.Parse).ToArray();
             }
 
             switch (protocol)
@@ -367,10 +367,10 @@ namespace VpnClientCore
                     var openVpnSettings = settings.OpenVpnSettings;
                     // An out-of-range port is reset to the lowest allowed port on the settings
                     // object itself, so the corrected value persists when settings are next saved.
-                    if (openVpnSettings.Port < configuration.Ports.OpenVpnPorts.Min || openVpnSettings.Port > configuration.Ports.OpenVpnPorts.Max)
+                    if (openVpnSettings.Port < configuration.Options.Port.Min || openVpnSettings.Port > configuration.Options.Port.Max)
                     {
-                        GetLogger().Debug($"Invalid openvpn port: {openVpnSettings.Port}. Restoring to min one: {configuration.Ports.OpenVpnPorts.Min}");
-                        openVpnSettings.Port = configuration.Ports.OpenVpnPorts.Min;
+                        GetLogger().Debug($"Invalid openvpn port: {openVpnSettings.Port}. Restoring to min one: {configuration.Options.Port.Min}");
+                        openVpnSettings.Port = configuration.Options.Port.Min;
                     }
                     options.OpenVpnConfiguration = new OpenVpnConfiguration()
                     {
@@ -379,7 +379,7 @@ namespace VpnClientCore
                         ChooseRandomPort = openVpnSettings.ChooseRandomPort,
                         Configuration = configuration.Template,
                         PortRange = openVpnSettings.ChooseRandomPort
-                            ? new Tuple<int, int>(configuration.Ports.OpenVpnPorts.Min, configuration.Ports.OpenVpnPorts.Max)
+                            ? new Tuple<int, int>(configuration.Options.Port.Min, configuration.Options.Port.Max)
                             : new Tuple<int, int>(openVpnSettings.Port, openVpnSettings.Port)
                     };
                     break;

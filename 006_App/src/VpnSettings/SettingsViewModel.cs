@@ -14,6 +14,7 @@ using Calmedor.Common.GUI;
 using Calmedor.Common.Localization;
 using Calmedor.Common.Logging;
 using Calmedor.Localization;
+using Calmedor.Configuration;
 using Calmedor.ViewModels.Settings;
 using KillSwitch;
 using Ranges;
@@ -114,7 +115,7 @@ namespace VpnSettings
 
         public string AccountType => (string)this.BaseWindowVM.MainFormVM.AccountType;
 
-        public IEnumerable AvailableServerIpVersions => new EnumValuesExtension(typeof(ServerIpVersion)).ProvideValue();
+        public IEnumerable AvailableServerIpVersions => new EnumValuesExtension(typeof(ServerIpVersionType)).ProvideValue();
 
         public IEnumerable AvailableOpenVpnAdapters => new EnumValuesExtension(typeof(OpenVpnAdapter)).ProvideValue();
 
@@ -366,7 +367,7 @@ namespace VpnSettings
 
                 // The language is changed at once when it is selected, not at save; the account
                 // data reload waits until SaveSettings.
-                this.Context.GetLocalization().ChangeLanguage(this.Settings.LanguageCodeTwoLetter);
+                this.Context.GetLocalization().SetLanguage(this.Settings.LanguageCodeTwoLetter);
             }
         }
 
@@ -599,8 +600,8 @@ namespace VpnSettings
             // Non-short-circuit & so both addresses are always parsed and both out values are set.
             // The final flag marks the primary as required and the secondary as optional, so an
             // empty secondary can still count as valid.
-            var ipv4Valid = NetworkHelper.ParseIP(this.Settings.Dns, ref ipv4Addr, AddressFamily.InterNetwork, true)
-                          & NetworkHelper.ParseIP(this.Settings.Dns2, ref ipv4Addr2, AddressFamily.InterNetwork, false);
+            var ipv4Valid = NetworkHelper.ParseIP(this.Settings.Dns, out ipv4Addr, AddressFamily.InterNetwork, true)
+                          & NetworkHelper.ParseIP(this.Settings.Dns2, out ipv4Addr2, AddressFamily.InterNetwork, false);
 
             if (ipv4Valid)
             {
@@ -614,8 +615,8 @@ namespace VpnSettings
             }
 
             IPAddress ipv6Addr = null, ipv6Addr2 = null;
-            var ipv6Valid = NetworkHelper.ParseIP(this.Settings.DnsIPv6, ref ipv6Addr, AddressFamily.InterNetworkV6, true)
-                          & NetworkHelper.ParseIP(this.Settings.Dns2IPv6, ref ipv6Addr2, AddressFamily.InterNetworkV6, false);
+            var ipv6Valid = NetworkHelper.ParseIP(this.Settings.DnsIPv6, out ipv6Addr, AddressFamily.InterNetworkV6, true)
+                          & NetworkHelper.ParseIP(this.Settings.Dns2IPv6, out ipv6Addr2, AddressFamily.InterNetworkV6, false);
 
             if (ipv6Valid)
             {
@@ -754,7 +755,7 @@ namespace VpnSettings
             IntRange result;
             try
             {
-                result = this.Context.GetClientSession().GetVpnSettings().Ports.Port;
+                result = this.Context.GetClientSession().GetVpnSettings().Options.Port;
             }
             catch (Exception)
             {

@@ -7,6 +7,7 @@ using Calmedor.Localization;
 using DialogWindows;
 using App.Navigation.Context;
 using App.Servers.Events;
+using App.Commands;
 
 namespace WifiConnectUi
 {
@@ -26,14 +27,14 @@ namespace WifiConnectUi
         private readonly ICommand commandEnableVpn;
 
         public WifiConnectDialog(IClientServices managerOwner, WifiChangedEventArgs selectedWifi)
-            : base()
+            : base(managerOwner)
         {
             wifiInfo = selectedWifi.WifiInfo;
             // Remembering the choice is on unless the user clears it.
             rememberMyChoice = true;
             // The command parameter must be the hosting Window. Setting DialogResult on a modal
             // WPF window closes it before the choice is recorded.
-            commandIgnore = new DelegateCommand(o =>
+            commandIgnore = new RelayCommand(o =>
                 {
                     ((Window)o).DialogResult = true;
 
@@ -41,7 +42,7 @@ namespace WifiConnectUi
                     // remember setting at the moment of the click is what gets passed.
                     managerOwner.AutoConnectManager.SetServerHidden(selectedWifi, RememberMyChoice);
                 });
-            commandEnableVpn = new DelegateCommand(o =>
+            commandEnableVpn = new RelayCommand(o =>
                 {
                     ((Window)o).DialogResult = true;
 

@@ -16,6 +16,14 @@ namespace App.Connection
 
         private readonly ICommand commandUpgradeYourPlan;
 
+        public VpnUpgradeDialog(INavigationService mainForm, System.Func<System.Windows.Controls.ContentControl> contentFactory)
+            : base(mainForm.Context, contentFactory)
+        {
+            var actions = new ConnectActions { MainForm = mainForm };
+            commandConnectToVpn = new App.Commands.RelayCommand(actions.ConnectToVpn);
+            commandUpgradeYourPlan = new App.Commands.RelayCommand(actions.UpgradePlan);
+        }
+
         public ICommand CommandConnectToVPN
         {
             get

@@ -12,6 +12,14 @@ namespace App.Expiry
     {
         private readonly ICommand commandRenew;
 
+        /// <summary>Renew closes the dialog and opens plan selection.</summary>
+        public RenewPlanDialog(INavigationService pageHost, Func<System.Windows.Controls.ContentControl> contentFactory)
+            : base(pageHost.Context, contentFactory)
+        {
+            var actions = new PlanSelectionActions { PageHost = pageHost };
+            commandRenew = new App.Commands.RelayCommand(actions.ShowPlanSelection);
+        }
+
         public ICommand CommandRenew
         {
             get

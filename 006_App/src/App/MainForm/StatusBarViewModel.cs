@@ -23,6 +23,19 @@ namespace App.MainForm
         private readonly ICommand _commandPlanExpiredClick;
         private readonly ICommand _commandTrialEndsSoonClick;
 
+        /// <summary>
+        /// The main page: an expired plan leads to the trial-expired or plan page, the unlimited-free
+        /// and trial-ends-soon notices to the checkout page; traffic updates drive the meter.
+        /// </summary>
+        public StatusBarViewModel(INavigationService pages) : base(pages)
+        {
+            var router = new PageRouter { pages = pages, owner = this };
+            _commandUnlimitedFreeClick = new App.Commands.RelayCommand(router.CloseCurrentPage);
+            _commandPlanExpiredClick = new App.Commands.RelayCommand(router.ShowTrialExpiredPage);
+            _commandTrialEndsSoonClick = new App.Commands.RelayCommand(router.CloseWindowOnState);
+            Context.ConnectManager.TrafficUpdated += vm_TrafficUpdated;
+        }
+
         public bool ShowTrafficMeter
         {
             get
@@ -206,7 +219,7 @@ namespace App.MainForm
             if (!expirationDate.HasValue)
             {
                 _wasNotificationShown = true;
-                BaseWindowVM.PricingPages.eswl4jTWcK();
+                BaseWindowVM.PricingPages.OnSecondaryAction();
             }
 
             _isUiUpdating = false;

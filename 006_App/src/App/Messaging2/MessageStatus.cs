@@ -16,5 +16,7 @@ internal enum MessageStatus
     None = JSToNativeLib,
     Notification = CLibToJS,
     BbCode = CLibToJS,
-    Rich = CLibToJS
+
+    /// <summary>A formatted kind the message centre shows like BbCode; no "type" maps to it.</summary>
+    Rich
 }

@@ -15,7 +15,7 @@ namespace App.Shell
 
 		private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs obj)
 		{
-			if (!(obj.NewValue is WindowViewModel viewModel)) return;
+			if (!(obj.NewValue is DialogWindows.DialogWindowBase viewModel)) return;
 			// A null SizeToContent from the view model keeps the window's current sizing mode.
 			SizeToContent = viewModel.SizeToContent ?? SizeToContent;
 			Width = viewModel.WindowWidth;
@@ -26,8 +26,8 @@ namespace App.Shell
 		{
 			// Content is built only on Loaded, so a view model assigned after loading gets no
 			// content.
-			if (!(DataContext is WindowViewModel viewModel)) return;
-			var content = viewModel.HelpfulMessagingCreator?.Invoke();
+			if (!(DataContext is DialogWindows.DialogWindowBase viewModel)) return;
+			var content = viewModel.GetContentFactory()?.Invoke();
 			// A missing creator or null result leaves the existing content in place.
 			if (content != null)
 			{

@@ -29,7 +29,7 @@ namespace App.Startup
         protected override void OnStartupNextInstance(Microsoft.VisualBasic.ApplicationServices.StartupNextInstanceEventArgs eventArgs)
         {
             // bring the app to foreground if executed second time
-            var mainWindow = Application.Current.MainWindow as Shell.MainWindow2;
+            var mainWindow = Application.Current.MainWindow as global::Shell.MainWindow2;
             // No window yet (still starting up) means there is nothing to bring forward.
             if (mainWindow == null) return;
 

@@ -1,5 +1,7 @@
 using System.Windows.Input;
+using App.Commands;
 using App.Shell;
+using Calmedor.GUI.Core;
 using App.Upgrade3;
 using Calmedor.Common.Logging;
 using ResourceLoader;
@@ -22,7 +24,7 @@ namespace App.Upgrade2
 		private readonly ILogger Log
 		= LoggerFactory.Get (nameof (UpgradeViewModel));
 
-		public UpgradeViewModel (INavigationService navigator)
+		public UpgradeViewModel (INavigationService navigator) : base (navigator)
 		{
 			CommandBack = new RelayCommand (obj => {
 				if (!IsBusy)

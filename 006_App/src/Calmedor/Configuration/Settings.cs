@@ -18,7 +18,8 @@ namespace Calmedor.Configuration
 		private ServerDetails serverDetails = new ServerDetails();
 		private EventHandler<ServerDetails> userInfoChanged;
 		private EventHandler vpnTypeChanged;
-		private EventHandler settingsChanged;
+		private EventHandler<App.Branding.AppSettings> settingsChanged;
+		private EventHandler requireNewConnection;
 
 		[JsonProperty("Version")]
 		public string Version { get; set; }
@@ -113,7 +114,7 @@ namespace Calmedor.Configuration
 
 		/// <summary>
 		/// Takes every preference of the edited copy; a changed protocol or sleep choice tells its
-		/// listeners.
+		/// listeners, and AddSettingsChanged's handlers hear of the new settings.
 		/// </summary>
 		public void CopyFrom(App.Branding.AppSettings preferences)
 		{
@@ -125,6 +126,13 @@ namespace Calmedor.Configuration
 				vpnTypeChanged?.Invoke(this, EventArgs.Empty);
 			if (allowSleep != AllowSleepWhenVpnActive)
 				AllowSleepWhenVpnActiveChanged?.Invoke(this, EventArgs.Empty);
+			Apply();
+		}
+
+		/// <summary>Tells AddSettingsChanged's handlers that the settings in force have changed.</summary>
+		public void Apply()
+		{
+			settingsChanged?.Invoke(this, this);
 		}
 
 		/// <summary>True when every preference of the copy equals this one's.</summary>
@@ -134,10 +142,10 @@ namespace Calmedor.Configuration
 			return JObject.FromObject(preferences).Properties().All(p => JToken.DeepEquals(p.Value, mine[p.Name]));
 		}
 
-		/// <summary>Tells AddSettingsChanged's handlers that settings a connection uses have changed.</summary>
+		/// <summary>Tells AddRequireNewConnection's handlers that settings a connection uses have changed.</summary>
 		public void RaiseChanged()
 		{
-			settingsChanged?.Invoke(this, EventArgs.Empty);
+			requireNewConnection?.Invoke(this, EventArgs.Empty);
 		}
 
 		public void AddUserInfoChanged(EventHandler<ServerDetails> handler) { userInfoChanged += handler; }
@@ -148,8 +156,16 @@ namespace Calmedor.Configuration
 
 		public void RemoveVpnTypeChanged(EventHandler handler) { vpnTypeChanged -= handler; }
 
-		public void AddSettingsChanged(EventHandler handler) { settingsChanged += handler; }
+		public void AddSettingsChanged(EventHandler<App.Branding.AppSettings> handler) { settingsChanged += handler; }
 
-		public void RemoveSettingsChanged(EventHandler handler) { settingsChanged -= handler; }
+		public void RemoveSettingsChanged(EventHandler<App.Branding.AppSettings> handler) { settingsChanged -= handler; }
+
+		public void AddRequireNewConnection(EventHandler handler) { requireNewConnection += handler; }
+
+		public void RemoveRequireNewConnection(EventHandler handler) { requireNewConnection -= handler; }
+
+		/// <summary>Checkout tracking state, appended to the checkout link (Shell2.WindowViewModelBase).</summary>
+		[JsonProperty("SauState")]
+		public string xSauState { get; set; }
 	}
 }

@@ -26,27 +26,18 @@ namespace Calmedor.Configuration
 		Admin
 	}
 
-	internal enum ServerIpVersionType
-	{
-		Unspecified,
-		IPv4,
-		v4 = IPv4
-	}
-
 	internal enum BestLocationMode
 	{
 		BestPing,
 		NearestLocation
 	}
 
-	internal enum OpenVpnAdapter
-	{
-		TAP
-	}
-
 	internal class OpenVpnSettings
 	{
-		[JsonProperty("Adapter")] public OpenVpnAdapter Adapter { get; set; }
+		[JsonProperty("Adapter")] public Calmedor.ComLib.OpenVpnAdapter Adapter { get; set; }
+		[JsonProperty("Protocol")] public Calmedor.ComLib.OpenVpnProtocol Protocol { get; set; }
+		[JsonProperty("Port")] public int Port { get; set; }
+		[JsonProperty("ChooseRandomPort")] public bool ChooseRandomPort { get; set; }
 	}
 
 	/// <summary>SoftEther options sent with a connect request, and the driver version last installed.</summary>

@@ -89,7 +89,7 @@ namespace CalmeDor.MainWindow
 			this.Context.AppSettings.Settings.AddUserInfoChanged(new EventHandler<ServerDetails>(this.OnUserConfigurationChanged));
 			this.Context.GetNetworkTracker().AddCurrentNetworkChanged(new EventHandler<NetworkInfo>(this.OnCurrentNetworkChanged));
 			this.Context.AppSettings.Settings.AddVpnTypeChanged(new EventHandler(this.OnVpnTypeChanged));
-			this.Context.AppSettings.Settings.AddSettingsChanged(new EventHandler(this.OnSettingsRequireNewConnection));
+			this.Context.AppSettings.Settings.AddRequireNewConnection(new EventHandler(this.OnSettingsRequireNewConnection));
 			((IBusyNotifier)this.Context.SoftEtherVpnUpdater).AddIsBusyChangedHandler(new EventHandler<bool>(this.OnSoftEtherInstallingChanged));
 			((IIpFetcher)this.Context.IPFetcher).AddStatusChanged(new EventHandler<IpInfo>(this.OnIpInfoChanged));
 			((IConnectionStatusViewModel)this.Context.AccountDataLoader).ConnectionInfoChanged += this.OnConnectionInfoChanged;
@@ -108,7 +108,16 @@ namespace CalmeDor.MainWindow
 
 		public bool HasFaMessage => FaMessageVM != null;
 
-		public IAlertMessage FaMessageVM => this.faMessage;
+		public IAlertMessage FaMessageVM
+		{
+			get => this.faMessage;
+			set
+			{
+				this.faMessage = value;
+				this.RaisePropertyChanged();
+				this.RaisePropertyChanged(nameof(HasFaMessage));
+			}
+		}
 
 		#region Commands
 
@@ -670,7 +679,7 @@ namespace CalmeDor.MainWindow
 			{
 				this.RaisePropertyChanged(StringResources.GetString(11148));
 			});
-			((Calmedor.ViewModels.TrafficIndicatorVM)(object)this.TrafficIndicatorVM).ixn1oijHdl();
+			((Calmedor.ViewModels.TrafficIndicatorVM)(object)this.TrafficIndicatorVM).RefreshTexts();
 		}
 
 		/// <summary>
@@ -772,7 +781,7 @@ namespace CalmeDor.MainWindow
 				return;
 			}
 			TimedNotice notice = (TimedNotice)(object)notificationFactory();
-			notice.pos8ac64Gl(new EventHandler<NoticeEventArgs>(this.OnNoticeStateChanged));
+			notice.StateChanged += this.OnNoticeStateChanged;
 			if (clearAfter)
 			{
 				notice.StartAutoHideTimer(5.0);
@@ -898,7 +907,7 @@ namespace CalmeDor.MainWindow
 		{
 			get
 			{
-				return (string)((audijoC3PM5fXDCYipp)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Plan).WNLOGL3psR;
+				return (string)((r0EPCfCJbTLFiNNnXfa.ExpirationInfo)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Plan).Type;
 			}
 		}
 
@@ -933,7 +942,7 @@ namespace CalmeDor.MainWindow
 		{
 			int result;
 			double speed;
-			((Calmedor.ViewModels.TrafficIndicatorVM)(object)this.TrafficIndicatorVM).H7i1y0F8oj(bandwidth, bandwidthAvailable, out result, out speed);
+			((Calmedor.ViewModels.TrafficIndicatorVM)(object)this.TrafficIndicatorVM).Update(bandwidth, bandwidthAvailable, out result, out speed);
 			this.logger.Debug((traffic == null)
 				? string.Format(StringResources.GetString(12310), speed, bandwidth)
 				: string.Format(StringResources.GetString(12120), new object[]
@@ -955,10 +964,10 @@ namespace CalmeDor.MainWindow
 		private void OnNoticeStateChanged(object sender, NoticeEventArgs args)
 		{
 			TimedNotice notice = (TimedNotice)sender;
-			notice.RemoveStateChanged(new EventHandler<NoticeEventArgs>(this.OnNoticeStateChanged));
-			if (!args.GetIsWarning())
+			notice.StateChanged -= this.OnNoticeStateChanged;
+			if (!args.IsWarning)
 			{
-				this.shownNotifications.Add(notice.GetTitle());
+				this.shownNotifications.Add(notice.Title);
 			}
 			this.CurrentNotificationVM = null;
 		}
@@ -990,7 +999,7 @@ namespace CalmeDor.MainWindow
 			((IConnectionStatusViewModel)this.Context.AccountDataLoader).ConnectionInfoChanged -= this.OnConnectionInfoChanged;
 			this.Context.GetNetworkTracker().RemoveCurrentNetworkChanged(new EventHandler<NetworkInfo>(this.OnCurrentNetworkChanged));
 			this.Context.AppSettings.Settings.RemoveVpnTypeChanged(new EventHandler(this.OnVpnTypeChanged));
-			this.Context.AppSettings.Settings.RemoveSettingsChanged(new EventHandler(this.OnSettingsRequireNewConnection));
+			this.Context.AppSettings.Settings.RemoveRequireNewConnection(new EventHandler(this.OnSettingsRequireNewConnection));
 		}
 
 		#endregion

@@ -14,6 +14,8 @@ using Calmedor.Common.GUI.Helpers;
 using Calmedor.Common.Logging;
 using Calmedor.Localization;
 using ResourceLoader;
+using ApiErrors2;
+using AppConfiguration;
 
 namespace Credentials.Dialogs
 {
@@ -51,6 +53,19 @@ namespace Credentials.Dialogs
 		private readonly Brush titleForeground = null;
 
 		private readonly Brush closeButtonColor = null;
+
+		/// <summary>
+		/// Opens with the inputs shown; the title bar is plain like the other host dialogs'.
+		/// </summary>
+		public SetCredentialsDialog(IClientServices services) : base(services)
+		{
+			logger = LoggerFactory.Get(nameof(SetCredentialsDialog));
+			commandSetCredentials = new App.Commands.RelayCommand(Submit);
+			showInputs = true;
+			titleBackground = new SolidColorBrush(Colors.Transparent);
+			titleForeground = new SolidColorBrush(Colors.Black);
+			closeButtonColor = new SolidColorBrush(Color.FromArgb(byte.MaxValue, 192, 192, 192));
+		}
 
 		public bool IsBusy
 		{

@@ -34,7 +34,7 @@ internal class PremiumTrialPage : WindowViewModelBase, IViewActions
 			return;
 		}
 		// A null trial upgrade action falls back to the renewal dialog.
-		if (GetAppContext().AppSettings.Settings.OWZrr2caDK.UpgradeAction.UpgradeFromTrial == null)
+		if (GetAppContext().AppSettings.Settings.ServerDetails.UpgradeAction.UpgradeFromTrial == null)
 		{
 			ShowHostDialog(() => new RenewPlanDialog(BaseWindowVM, () => new ProfileView()));
 		}
@@ -80,8 +80,8 @@ internal class PremiumTrialPage : WindowViewModelBase, IViewActions
 	/// </summary>
 	private bool HandleCredentialsChanged()
 	{
-		string storedHash = (string) GetAppContext().AppSettings.Settings.Oa1rVOOrvu.Hash;
-		var session = GetAppContext().GetClientSession().t5RSEYCZ32O();
+		string storedHash = (string) GetAppContext().AppSettings.Settings.Credentials.Hash;
+		var session = GetAppContext().GetClientSession().GetNotificationsAsync();
 		if (session.GetResult() != null && (string) session.GetResult().Hash != storedHash)
 		{
 			GetLogger().Info((string) ResourceLoader.StringResources.GetString(4674));

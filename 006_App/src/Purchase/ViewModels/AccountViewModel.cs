@@ -28,6 +28,18 @@ namespace Purchase.ViewModels
         readonly ICommand _commandPrivacyPolicy;
 		#endregion
 
+		/// <summary>
+		/// Loads the plan at once; activate and buy now act on it, back returns.
+		/// </summary>
+		public AccountViewModel(App.Shell.INavigationService navigator, object parameter) : base(navigator)
+		{
+			_logger = LoggerFactory.Get(nameof(AccountViewModel));
+			_commandActivateAccount = new App.Commands.RelayCommand(async o => await ActivateAccountAsync());
+			_commandBuyNow = new App.Commands.RelayCommand(async o => await BuyNowAsync());
+			_commandBack = new App.Commands.RelayCommand(o => navigator.NavigateBack());
+			LoadAccountAsync();
+		}
+
 		#region Public Properties
 
 		public bool IsBusy

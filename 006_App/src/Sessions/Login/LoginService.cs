@@ -22,7 +22,7 @@ namespace Sessions.Login
             Machine.IMachineIdentity   machineIdentity,
             AppConfiguration.IAppConfiguration configuration)
         {
-            _logger          = LoggerFactory.Get(GetType());
+            _logger          = LoggerFactory.Get(GetType().Name);
             _session         = session         ?? throw new ArgumentNullException(nameof(session));
             _machineIdentity = machineIdentity ?? throw new ArgumentNullException(nameof(machineIdentity));
             _configuration   = configuration   ?? throw new ArgumentNullException(nameof(configuration));
@@ -154,7 +154,7 @@ namespace Sessions.Login
                 // gets a token blocks for about 20 s.
                 if (i > 0) Thread.Sleep(5000);
 
-                token = _session.RequestConnection(name, machineId, check, _configuration.Settings.AccessToken);
+                token = _session.PostAndReadHeader(name, machineId, check, _configuration.Settings.AccessToken);
 
                 if (token != null) break;
             }

@@ -9,6 +9,8 @@ namespace App.Login.ViewModels
     using App.Installer;
     using App.Login;
     using App.Shell;
+    using App.Commands;
+    using global::Navigation.Base;
 
     internal class LoginViewModel : BackCommandViewModel, ILoginVM
     {
@@ -25,6 +27,19 @@ namespace App.Login.ViewModels
         private readonly System.Windows.Input.ICommand commandLogin;
 
         private string username;
+
+        /// <summary>
+        /// Log in takes the PasswordBox as its parameter; create account and forgot password open
+        /// their web pages; sign up and back return to the intro.
+        /// </summary>
+        public LoginViewModel(INavigationService navigator) : base(navigator)
+        {
+            var handlers = new NavigationHandlers { owner = this, navigator = navigator };
+            commandLogin = new RelayCommand(handlers.RunNavigationAsync);
+            commandCreateAccount = new RelayCommand(handlers.OpenAccountPage);
+            commandForgotPassword = new RelayCommand(handlers.ShowSecondaryPage);
+            commandSignUp = new RelayCommand(handlers.ShowIntroPage);
+        }
 
         public ICommand CommandSignUp
         {

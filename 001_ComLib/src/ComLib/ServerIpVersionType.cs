@@ -1,0 +1,10 @@
+namespace Calmedor.ComLib
+{
+    /// <summary>Which address family of the server a connection uses (the GUI setting ServerIpVersion).</summary>
+    public enum ServerIpVersionType
+    {
+        Unspecified,
+        IPv4,
+        v4 = IPv4
+    }
+}

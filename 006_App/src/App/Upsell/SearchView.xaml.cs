@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+
+namespace App.Search
+{
+    /// <summary>
+    /// The content of an upsell dialog (Navigation.Pages.PremiumTrialPage opens it): the text and
+    /// the buttons of its view model; each button gets the dialog window to close.
+    /// </summary>
+    public partial class SearchView : UserControl
+    {
+        public SearchView()
+        {
+            InitializeComponent();
+        }
+    }
+}
