@@ -20,6 +20,24 @@ internal class QuickConnectViewModel : DialogWindowBase, IServerEntryVM {
     private readonly Brush closeButtonColor;
     private readonly int windowWidth;
 
+    /// <summary>
+    /// Connect closes the dialog, returns to the main page and connects the location (the
+    /// custom address when the location is the custom entry).
+    /// </summary>
+    public QuickConnectViewModel(NetworkNode location, MultihopLocations.MultihopViewModel parent) : base(parent.Context) {
+        this.location = location;
+        this.parent = parent;
+        titleBackground = new SolidColorBrush(Color.FromArgb(255, 248, 251, 252));
+        titleForeground = new SolidColorBrush(Colors.Black);
+        closeButtonColor = new SolidColorBrush(Color.FromArgb(255, 192, 192, 192));
+        windowWidth = 380;
+        CommandConnect = new App.Commands.RelayCommand(async o => {
+            ((Window)o).DialogResult = false;
+            parent.NavigationVM.CommandMain.Execute(null);
+            await parent.BaseWindowVM.MainFormVM.TryConnectToServerAsync(location.NetworkInfo, true);
+        });
+    }
+
     public string CustomServer {
         // Assumes the location is a NetworkNode; any other ILocationItemViewModel makes this cast
         // throw.
@@ -40,7 +58,7 @@ internal class QuickConnectViewModel : DialogWindowBase, IServerEntryVM {
 
     #region UI Members
 
-    public override string Title { get { return ResourceNames.UI_Tray_Quick_connect; } }
+    public override string Title { get { return ResourceNames.UI_Tray_Quick_connect.ToString(); } }
 
     public override Brush TitleBackground { get { return titleBackground; } }
 

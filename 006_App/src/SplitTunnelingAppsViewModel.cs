@@ -15,6 +15,7 @@ using Projects;
 using SplitTunneling;
 using SplitTunnelingApp;
 using VpnApp.Theme.Contracts.SettingsPage;
+using Calmedor;
 
 internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection2.IAppSelector
 {
@@ -118,7 +119,7 @@ internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection2.
 	{
 		this.IsBusy = true;
 		InstalledAppsLoader splitTunnelingAppsScanner = new InstalledAppsLoader();
-		Task<IReadOnlyCollection<WorkspaceItem>> allowedApplications = splitTunnelingAppsScanner.GetAllowedApplications(this._showWindowsApps);
+		Task<IReadOnlyCollection<WorkspaceItem>> allowedApplications = splitTunnelingAppsScanner.GetInstalledAppsAsync(this._showWindowsApps);
 		// Runs synchronously on whichever thread completes the scan; t.Result rethrows a scan
 		// failure, and then IsBusy stays true and both commands stay disabled.
 		allowedApplications.ContinueWith(delegate(Task<IReadOnlyCollection<WorkspaceItem>> t)

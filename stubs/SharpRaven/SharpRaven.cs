@@ -258,6 +258,36 @@ namespace SharpRaven.Data.Context
     {
         [JsonProperty("device")]
         public Device Device { get; set; } = new Device();
+
+        [JsonProperty("app")]
+        public App App { get; set; } = new App();
+
+        [JsonProperty("os")]
+        public OperatingSystem OperatingSystem { get; set; } = new OperatingSystem();
+
+        [JsonProperty("runtime")]
+        public Runtime Runtime { get; set; } = new Runtime();
+    }
+
+    /// <summary>The running program's version.</summary>
+    public class App
+    {
+        [JsonProperty("app_version")]
+        public string Version { get; set; } = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
+    }
+
+    /// <summary>The operating system the program runs on.</summary>
+    public class OperatingSystem
+    {
+        [JsonProperty("raw_description")]
+        public string RawDescription { get; set; } = System.Environment.OSVersion.VersionString;
+    }
+
+    /// <summary>The .NET runtime the program runs on.</summary>
+    public class Runtime
+    {
+        [JsonProperty("raw_description")]
+        public string RawDescription { get; set; } = System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription;
     }
 
     public class Device

@@ -43,6 +43,18 @@ namespace ContactSupport
 
         #endregion
 
+        /// <summary>
+        /// A ticket of any type with logs attached; submit sends it, cancel stops a running send
+        /// or closes the window it gets.
+        /// </summary>
+        public ContactSupportViewModel(App.Navigation.Context.IClientServices context) : base(context)
+        {
+            _canChangeTicketType = true;
+            _sendLogs = true;
+            _submitCommand = new App.Commands.RelayCommand(o => SubmitRequested());
+            _cancelCommand = new App.Commands.RelayCommand(o => CancelRequested((Window)o));
+        }
+
         #region Events
 
         public event EventHandler SubmittingStarted;
@@ -53,8 +65,17 @@ namespace ContactSupport
         public ICommand CommandSubmit => _submitCommand;
         public ICommand CommandAssistant => _assistantCommand;
         public ICommand CommandCancel => _cancelCommand;
-        public string Email => (string)_email;
-        public string Message => (string)_message;
+        public string Email
+        {
+            get => (string)_email;
+            set => SetProperty(ref _email, value);
+        }
+
+        public string Message
+        {
+            get => (string)_message;
+            set => SetProperty(ref _message, value);
+        }
 
         public string Subject
         {
@@ -79,7 +100,7 @@ namespace ContactSupport
             get
             {
                 // Each read builds a new sequence of all SupportTicketType values.
-                return new EnumValuesExtension(typeof(SupportTicketType)).GetValues();
+                return new EnumValuesExtension(typeof(SupportTicketType)).ProvideValue();
             }
         }
 
@@ -138,7 +159,7 @@ namespace ContactSupport
             {
                 // Diagnostics are offered only when no Subject has been set and the settings allow
                 // connecting.
-                return (Subject == null && Context.AppSettings.Settings.ConnectManager.CanConnect);
+                return (Subject == null && Context.AppSettings.Settings.ServerDetails.CanConnect);
             }
         }
 

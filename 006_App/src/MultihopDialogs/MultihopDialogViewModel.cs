@@ -36,6 +36,23 @@ namespace MultihopDialogs
 
 		private readonly int windowWidth;
 
+		/// <summary>
+		/// Connect closes the dialog, returns to the main page and connects the route; delete
+		/// closes it and runs the delete action the list passes.
+		/// </summary>
+		public MultihopDialogViewModel(MultihopListItem multihop, MultihopViewModel parent, Action delete) : base(parent.Context)
+		{
+			this.parent = parent;
+			this.multihop = multihop;
+			var closure = new ConnectClosure { MainVm = parent, ListItem = multihop, Callback = delete };
+			commandConnect = new App.Commands.RelayCommand(closure.StartConnect);
+			commandDelete = new App.Commands.RelayCommand(closure.CloseDialog);
+			titleBackground = new SolidColorBrush(Color.FromArgb(255, 248, 251, 252));
+			titleForeground = new SolidColorBrush(Colors.Black);
+			closeButtonColor = new SolidColorBrush(Color.FromArgb(255, 192, 192, 192));
+			windowWidth = 380;
+		}
+
         public IServerListVM Parent => parent;
 
 		public IServerLocation Multihop => multihop;

@@ -30,6 +30,12 @@ namespace MultihopLocations
 
         public ICommand CommandChangeModeToMultihop => _commandChangeModeToMultihop;
 
+        public MultihopViewModel(INavigationService navigation, Mode mode) : base(navigation, mode)
+        {
+            _commandChangeModeToMultihop = new App.Commands.RelayCommand(ChangeModeToMultihop);
+            favoriteComparer = new NetworkNameComparer(CultureInfo.CurrentCulture);
+        }
+
         private void ChangeModeToMultihop(object o)
         {
             SetMode(Mode.Multihop);

@@ -162,6 +162,27 @@ namespace ServerSelection2 {
 
 		private readonly bool openEditCustom;
 
+		/// <summary>
+		/// Opens in the given mode (EditCustom opens All with the custom entry's editor); the
+		/// Multihop tab shows only when the account can use multihop.
+		/// </summary>
+		protected LocationsViewModelBase( App.Shell.INavigationService navigation, Mode mode ) : base( navigation ) {
+			this.navigationVM = new Calmedor.ViewModels.NavigationVM( navigation );
+			this.nameComparer = new NameComparer( CultureInfo.CurrentCulture );
+			this.CommandChangeDefaultServer = new App.Commands.RelayCommand( OnCommandChangeDefaultServer );
+			this.CommandUpgradeAccount = new App.Commands.RelayCommand( OnCommandUpgradeAccount );
+			this.CommandChangeModeToAll = new App.Commands.RelayCommand( OnCommandChangeModeToAll );
+			this.CommandChangeModeToStreaming = new App.Commands.RelayCommand( OnCommandChangeModeToStreaming );
+			this.CommandChangeModeToFavorites = new App.Commands.RelayCommand( OnCommandChangeModeToFavorites );
+			this.CommandChangeFavorite = new App.Commands.RelayCommand( OnCommandChangeFavorite );
+			this.CommandShowHideChildren = new App.Commands.RelayCommand( OnCommandShowHideChildren );
+			this.CommandApplySorting = new App.Commands.RelayCommand( OnCommandApplySorting );
+			this.CommandOpenCurrent = new App.Commands.RelayCommand( OnCommandOpenCurrent );
+			this.openEditCustom = mode == Mode.EditCustom;
+			this.showMultihopTab = Context.AppSettings.Settings.ServerDetails.CanUseMultihop;
+			this.mode = mode == Mode.EditCustom ? Mode.All : mode;
+		}
+
 		public bool OpenEditCustom {
 			get { return openEditCustom; }
 		}

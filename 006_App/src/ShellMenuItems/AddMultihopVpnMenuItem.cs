@@ -6,6 +6,7 @@ namespace ShellMenuItems {
     using App.Servers.Items;
     using CommandSource;
     using MultihopSelection;
+using App.Components.Host;
 
     /// <summary>
     /// Menu entry whose command opens the multihop server picker.
@@ -24,10 +25,9 @@ namespace ShellMenuItems {
 
         public AddMultihopVpnMenuItem(
             IClientServices app,
-            Action<int> selected)
+            Action<int> selected) : base(app)
         {
-            this.addCommand = new ManagedCommand(
-                this,
+            this.addCommand = new App.Commands.RelayCommand(
                 arg => {
                     // Assigned inside the factory so the result can be read after the dialog
                     // closes; it stays null if the factory never ran.
@@ -37,11 +37,11 @@ namespace ShellMenuItems {
                         () => {
                             dialog = new MultihopDialogViewModel(
                                 app,
-                                app.AppSettings.Settings.Servers);
+                                app.AppSettings.Settings.Multihops);
                             dialog.SetContentFactory(() => new ComponentHostControl());
                             return dialog;
                         },
-                        Calmedor.Localization.ResourceNames.NewMultihopVpn_Add);
+                        Calmedor.Localization.ResourceNames.NewMultihopVpn_Add.ToString());
 
                     // A null id means the dialog was closed without a pick, so nothing is saved,
                     // raised or reported.
@@ -50,7 +50,7 @@ namespace ShellMenuItems {
 
                     // Save runs before the change is raised, so listeners see persisted settings.
                     app.AppSettings.Save();
-                    app.AppSettings.Settings.RaiseMultihopChanged();
+                    app.AppSettings.Settings.Apply();
 
                     // The callback is optional; when it is null, settings are still saved and the
                     // change is still raised.

@@ -18,6 +18,12 @@ namespace SimpleMenuItems {
 
         public bool IsVisible => true;
 
+        public NamedMenuItem(object item, string name)
+        {
+            this.item = item;
+            this.name = name;
+        }
+
         /// <summary>
         /// Lists that render items as text show the name.
         /// </summary>

@@ -10,6 +10,11 @@ namespace SplitTunneling
         private bool _showBackground;
         private readonly Projects.WorkspaceItem _settings;
 
+        protected SplitTunnelingAppInfoBase(Projects.WorkspaceItem entry)
+        {
+            _settings = entry;
+        }
+
         public Projects.WorkspaceItem GetEntry()
         {
             return _settings;

@@ -37,7 +37,7 @@ using ResourceLoader;
 using SettingsPage.ViewModels;
 using VpnProtocolSettings;
 using Navigation.Base;
-using Calmedor.Model;
+using Calmedor.Services;
 using Calmedor.GUI.Core;
 using Calmedor.ViewModels.Main;
 using App.Login.ViewModels;
@@ -387,7 +387,7 @@ namespace VpnClient
             var csvm = settings.ContactSupportVM;
             csvm.TicketType = SupportTicketType.Crash;
             csvm.CanChangeTicketType = false;
-            csvm.SetSubject(message);
+            ((ContactSupport.ContactSupportViewModel)csvm).Subject = message;
             csvm.Message = ResourceNames.ContactSupport_UnexpectedErrorMsg.ToString();
 
             SetCurrentPage(settings, CalmeDorPages.Settings);

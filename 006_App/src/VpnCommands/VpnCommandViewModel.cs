@@ -8,13 +8,20 @@ namespace VpnCommands
     using Reconnect;
 
     /// <summary>
-    /// Exposes reconnect and firewall commands for binding; both fields are readonly and set
-    /// nowhere in this class.
+    /// Exposes reconnect and firewall commands for binding: reconnecting turns the blocking
+    /// firewall back on and reconnects, re-enabling the internet turns it off.
     /// </summary>
     internal class VpnCommandViewModel : ObservableViewModel, IConnectionRecovery
     {
         private readonly ICommand reconnectVpnCommand;
         private readonly ICommand reenableInternetCommand;
+
+        public VpnCommandViewModel(IVpnClient availability)
+        {
+            var handler = new InternetCommandHandler { availability = availability };
+            reconnectVpnCommand = new App.Commands.RelayCommand(handler.EnableCommand);
+            reenableInternetCommand = new App.Commands.RelayCommand(handler.DisableCommand);
+        }
 
         public ICommand CommandReconnectVpn
         {

@@ -18,6 +18,17 @@ namespace VpnProtocolSettings
 
 		private ProtocolInfo protocolInfo;
 
+		/// <summary>
+		/// Names and describes one protocol; a protocol the plan does not include offers the
+		/// upgrade through the pricing pages.
+		/// </summary>
+		public VpnProtocolViewModel(VpnProtocol protocol, App.Shell.INavigationService navigation) : base(navigation.Context)
+		{
+			this.protocol = protocol;
+			protocolInfo = CreateProtocolInfo(protocol);
+			upgradeToPaidCommand = new App.Commands.RelayCommand(o => navigation.PricingPages.OnPrimaryAction());
+		}
+
 		public ICommand CommandUpgradeToPaid => upgradeToPaidCommand;
 
 		public VpnProtocol Protocol => protocol;

@@ -91,6 +91,35 @@ namespace VpnSettings
 
         #endregion
 
+        #region Constructor
+
+        /// <summary>
+        /// The page edits a copy of the preferences (Settings), which leaving the page saves; it
+        /// follows account and updater changes until it is disposed.
+        /// </summary>
+        protected SettingsViewModel(App.Shell.INavigationService navigation, ILogSession connectionLogVM) : base(navigation)
+        {
+            this._connectionLogVM = connectionLogVM;
+            this._navigationVM = new Calmedor.ViewModels.NavigationVM(navigation);
+            this._contactSupportVM = new ContactSupport.ContactSupportViewModel(this.Context);
+            this._vpnProtocols = this.Context.ConnectManager.GetAvailableProtocols()
+                .Select(p => (IVpnProtocolVM)new VpnProtocolSettings.VpnProtocolViewModel(p, navigation)).ToList();
+            this._version = this.Context.Version.ToString();
+            this._isUpdateAvailable = this.Context.Updater.UpdateAvailable;
+            this._selectedLanguage = XamlLocalization.Languages.FirstOrDefault(l => l.Name == this.Context.AppSettings.Settings.LanguageCodeTwoLetter);
+            this._commandLogout = new App.Commands.RelayCommand(o => this.BaseWindowVM.Logout());
+            this._commandCheckForUpdates = new App.Commands.RelayCommand(async o => await this.Context.Updater.CheckForUpdatesAsync(true, this.Settings));
+
+            this.Settings = this.Context.AppSettings.Settings.GetAppSettings();
+
+            this.Context.AppSettings.Settings.AddUserInfoChanged(this.ApiOnUserInfoChanged);
+            this.Context.Updater.BusyChanged += this.OnUpdaterBusyChanged;
+            DispatcherProvider.Current.ShutdownStarted += this.OnShutdownStarted;
+            this.LoadOpenVpnPortRangeAsync();
+        }
+
+        #endregion
+
         #region Properties
 
         protected abstract List<SettingsTabItem> Tabs { get; }
@@ -778,6 +807,13 @@ namespace VpnSettings
         protected class SettingsTabItem
         {
             private readonly SettingsTab _tab;
+
+            /// <summary>A tab starts visible; the Lab tab is hidden by the page when the account has no lab features.</summary>
+            public SettingsTabItem(SettingsTab tab)
+            {
+                this._tab = tab;
+                this.IsVisible = true;
+            }
 
             public SettingsTab GetTab() => this._tab;
 

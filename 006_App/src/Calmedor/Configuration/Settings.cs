@@ -98,9 +98,10 @@ namespace Calmedor.Configuration
 
 		public event EventHandler AllowSleepWhenVpnActiveChanged;
 
+		/// <summary>A copy of the preferences, to edit or to keep for a later CopyFrom.</summary>
 		public App.Branding.AppSettings GetAppSettings()
 		{
-			return this;
+			return JsonConvert.DeserializeObject<App.Branding.AppSettings>(JsonConvert.SerializeObject(this));
 		}
 
 		/// <summary>Keeps the id in the favourites when isFavorite is true, drops it otherwise.</summary>

@@ -1,5 +1,5 @@
 
-namespace Calmedor.Model
+namespace Calmedor.Services
 {
 	[UtDnY7BYxgqcZYXUO8.Description("SupportTicketType")]
 	internal enum SupportTicketType

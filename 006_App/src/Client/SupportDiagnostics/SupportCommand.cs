@@ -18,7 +18,7 @@ using App.VpnClient;
 using AppConfiguration;
 using AsyncExtensions;
 using Core.Services;
-using NetworkTracking;
+using Networks;
 using ResourceLoader;
 using SupportTickets;
 using Calmedor.ComLib;
@@ -34,6 +34,10 @@ namespace Client.SupportDiagnostics
 {
 	internal class SupportCommand : LoggedServiceBase
 	{
+		public SupportCommand(IClientServices services) : base(services, nameof(SupportCommand))
+		{
+		}
+
 		public Task SendAsync(SupportTicket ticket, CancellationToken cancellationToken, IProgressReporter progress)
 		{
 			SendContext context = new SendContext();
@@ -67,7 +71,7 @@ namespace Client.SupportDiagnostics
 			{
 				// The first protocol the sequence returns is skipped, and every remaining one gets
 				// its own connect-and-measure step.
-				foreach (VpnProtocol protocol in this.ConnectManager.DrCSwjCurSe().Skip(1))
+				foreach (VpnProtocol protocol in this.ConnectManager.GetAvailableProtocols().Skip(1))
 				{
 					plan.steps.Add(new NetworkDiagnosticStep(report, protocol, this.GetAppContext(), this.GetLogger()));
 				}
@@ -335,20 +339,20 @@ namespace Client.SupportDiagnostics
 				this.connectedEvent = new ManualResetEventSlim();
 				this.ConnectManager.SetAutoReconnect(true);
 				this.ConnectManager.ConnectionStateChanged += new EventHandler<ConnectionStateEventArgs>(this.OnConnectionStateChanged);
-				this.ConnectManager.NUFSwd9Ubof(false);
+				this.ConnectManager.SetAutoReconnect(false);
 				string title = string.Format(StringResources.GetString(31326), this.protocol);
 				progress.ProgressChanged(0, title + ResourceNames.UI_ContactSupportWindow_AdvancedDiagnosticsConnectingToVPN?.ToString());
 				Settings settings = this.services.AppSettings.Settings;
 				// The current settings are snapshotted here so the finally block can restore them.
 				// Binding, VPN-only limiting and fallback are switched off only for the duration
 				// of this test.
-				App.Branding.AppSettings savedSettings = settings.lIhkdZLxnN();
+				App.Branding.AppSettings savedSettings = settings.GetAppSettings();
 				settings.BindVpn = false;
 				settings.LimitConnectionToVpn = false;
 				settings.UseFallback = false;
 				this.services.ApplyServiceInterfaceSettings();
 				NetworkInfo networkInfo = this.NetworkTracker.Current;
-				this.ConnectManager.ConnectAsync(networkInfo.xaPgaxavjr, networkInfo.Exit?.xaPgaxavjr, this.protocol, false, 0, default(int?));
+				this.ConnectManager.ConnectAsync(networkInfo.HostName, networkInfo.Exit?.HostName, this.protocol, false, 0, default(int?));
 				try
 				{
 					// The wait ends on either Connected or Disconnected, so the state is checked
@@ -377,7 +381,7 @@ namespace Client.SupportDiagnostics
 					this.ServerProbe.Reconnect();
 					cancellationToken.ThrowIfCancellationRequested();
 					progress.ProgressChanged(20, title + ResourceNames.UI_ContactSupportWindow_AdvancedDiagnosticsTraceroute?.ToString());
-					this.ServerProbe.McUSWL3lctH();
+					this.ServerProbe.CancelConnection();
 					cancellationToken.ThrowIfCancellationRequested();
 					progress.ProgressChanged(30, title + ResourceNames.UI_ContactSupportWindow_AdvancedDiagnosticsPing?.ToString());
 					this.ServerProbe.Ping();
@@ -437,8 +441,8 @@ namespace Client.SupportDiagnostics
 					this.ConnectManager.ConnectionStateChanged -= new EventHandler<ConnectionStateEventArgs>(this.OnConnectionStateChanged);
 					this.ConnectManager.Disconnect(false);
 					this.ConnectManager.SetAutoReconnect(false);
-					this.ConnectManager.NUFSwd9Ubof(true);
-					settings.l9ykjftc8N(savedSettings);
+					this.ConnectManager.SetAutoReconnect(true);
+					settings.CopyFrom(savedSettings);
 					this.services.ApplyServiceInterfaceSettings();
 					cancellationToken.WaitHandle.WaitOne(500);
 				}
@@ -912,7 +916,7 @@ namespace Client.SupportDiagnostics
 				}
 				// A false result becomes a SupportTicketException, which is logged but not sent to
 				// Sentry.
-				if (!this.services.GetDialogService().X52SWgBMwm3(this.ticket.Email, this.ticket.Message, email, this.report.Entries, this.ticket.ny0hodkPos(), this.services.AppSettings.Settings.Oa1rVOOrvu.Uuid))
+				if (!this.services.GetDialogService().Authenticate(this.ticket.Email, this.ticket.Message, email, this.report.Entries, this.ticket.GetSubject(), this.services.AppSettings.Settings.Credentials.Uuid))
 				{
 					throw new SupportTicketException(StringResources.GetString(31874));
 				}

@@ -15,6 +15,7 @@ using App.Routing;
 using ByteConversion;
 using Calmedor.Core.Backend.Api;
 using MultihopSelection;
+using App.Components.Host;
 
 namespace Calmedor.ViewModels.Settings.MultihopVpn
 {
@@ -32,6 +33,21 @@ namespace Calmedor.ViewModels.Settings.MultihopVpn
         private readonly ICommand _commandFeedback;
         private readonly ICommand _commandAdd;
         private readonly ICommand _commandRemove;
+
+        /// <summary>
+        /// Lists the saved routes of the settings copy whose servers are in the current list; add
+        /// opens the route picker, remove drops the selected route from both settings copies, and
+        /// feedback runs the action the page passes (its Support tab).
+        /// </summary>
+        public MultihopVpnVM(IClientServices services, AppSettings settings, Action feedback) : base(services)
+        {
+            var scope = new CommandScope { FeedbackAction = feedback, Services = services, Settings = settings, Owner = this };
+            _commandFeedback = new RelayCommand(scope.ExecuteFeedback);
+            _commandAdd = new RelayCommand(scope.ExecuteAdd);
+            _commandRemove = new RelayCommand(scope.ExecuteRemove, scope.CanRemove);
+            _networkList = NetworkInfoExtensions.FlattenExtensions.Flatten(services.GetNetworkTracker().GetNetworks()).ToList();
+            _connections = new ObservableCollection<IConnectionEntry>(settings.Multihops.Select(ConvertToMvcConnection).Where(c => c != null));
+        }
 
         /// <summary>
         /// Checks if there are any multi-hop connections in the list.
