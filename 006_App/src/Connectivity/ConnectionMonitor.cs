@@ -31,8 +31,13 @@ namespace Connectivity
 
 		public event EventHandler<ServerSnapshot> ConnectionInfoChanged;
 
+		/// <summary>
+		/// Starts the hourly check that reloads the account data once it is a day old.
+		/// </summary>
 		public ConnectionMonitor(IClientServices appContext) : base(appContext, nameof(ConnectionMonitor))
 		{
+			var periodicCheck = new PeriodicCheckContext { appSettings = appContext, monitor = this };
+			Task.Run(periodicCheck.RunPeriodicCheckAsync);
 		}
 
 		/// <summary>
