@@ -87,7 +87,6 @@ namespace VpnClient
             context.AccountDataLoader.NoDataReasonRaised += OnNoData;
             context.GetNetworkTracker().AddNetworksChanged(OnNetworksChanged);
             context.MessageCenter.AddMessageRemovedHandler(OnMessageReceived);
-            RefreshAppIcon(null);
         }
 
         public string Title => Configuration.GlobalConfig.Get(StringResources.GetString(1454));

@@ -274,6 +274,14 @@ namespace App.ServiceClient
 
         #region Service Connections
         /// <summary>
+        /// Every channel's address is the pipe base from GlobalConfig with the channel's suffix.
+        /// </summary>
+        internal EndpointAddress ChannelAddress(string suffix)
+        {
+            return new EndpointAddress(_pipeName + suffix);
+        }
+
+        /// <summary>
         /// Also serves as the Faulted handler. When called from a fault, the sender is the dead
         /// channel, so the handler is unhooked first and the channel closed before a replacement is
         /// built. Otherwise one fault could trigger the reconnect more than once.
@@ -292,7 +300,7 @@ namespace App.ServiceClient
 
             var factory = new DuplexChannelFactory<ILog>(new InstanceContext(serviceCallback),
                                                              new NetNamedPipeBinding(),
-                                                             new EndpointAddress(_pipeName + ".Log"));
+                                                             ChannelAddress(".Log"));
 
             var commClient = factory.CreateChannel();
 
@@ -320,7 +328,7 @@ namespace App.ServiceClient
 
             IConfiguration comClient;
             var factory = new ChannelFactory<IConfiguration>(new NetNamedPipeBinding(),
-                                                                 new EndpointAddress(_pipeName + ".Configuration"));
+                                                                 ChannelAddress(".Configuration"));
             comClient = factory.CreateChannel();
 
             // As with the log channel, a failed open leaves the current session unchanged and
@@ -344,7 +352,7 @@ namespace App.ServiceClient
             }
 
             var comClient = new ChannelFactory<INetwork>(new NetNamedPipeBinding(),
-                                                              new EndpointAddress(_pipeName + ".Network")).CreateChannel();
+                                                              ChannelAddress(".Network")).CreateChannel();
 
             // A failed open keeps the previous writer and installs no fault handler.
             if (((ICommunicationObject)comClient).TryOpen())
@@ -376,7 +384,7 @@ namespace App.ServiceClient
 
             var factory = new DuplexChannelFactory<IConnection>(new InstanceContext(serviceCallback),
                                                                     new NetNamedPipeBinding(),
-                                                                    new EndpointAddress(_pipeName + ".Connection"));
+                                                                    ChannelAddress(".Connection"));
             var commClient = factory.CreateChannel();
 
             if (((ICommunicationObject)commClient).TryOpen())

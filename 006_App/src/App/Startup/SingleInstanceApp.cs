@@ -33,18 +33,26 @@ namespace App.Startup
             // No window yet (still starting up) means there is nothing to bring forward.
             if (mainWindow == null) return;
 
-            // A relaunch carrying /delayedVisible leaves the window exactly as it is.
-            if (eventArgs.CommandLine.Contains("/delayedVisible"))
-            {
-                return;
-            }
-
-            // Only a plain relaunch, without /hide, shows and focuses the window.
-            if (!eventArgs.CommandLine.Contains("/hide"))
+            if (ShowsWindowOnRelaunch(eventArgs.CommandLine))
             {
                 mainWindow.ShowWindow();
                 mainWindow.Activate();
             }
+        }
+
+        /// <summary>
+        /// The relaunch switches, apart from the window so they can be read without WPF.
+        /// </summary>
+        internal static bool ShowsWindowOnRelaunch(System.Collections.Generic.ICollection<string> commandLine)
+        {
+            // A relaunch carrying /delayedVisible leaves the window exactly as it is.
+            if (commandLine.Contains("/delayedVisible"))
+            {
+                return false;
+            }
+
+            // Only a plain relaunch, without /hide, shows and focuses the window.
+            return !commandLine.Contains("/hide");
         }
     }
 }

@@ -1,0 +1,69 @@
+using Activation.Dialogs;
+using App.Login.ViewModels;
+using Calmedor.Configuration;
+using Calmedor.ViewModels;
+using Moq;
+using Xunit;
+using MainWindowViewModel = global::VpnClient.MainWindowViewModel;
+
+namespace Calmedor.Tests.Gui
+{
+    public class NavigationTests
+    {
+        [Fact]
+        public void StartPageIsIntroUntilTheIntroIsDoneAndLoginAfter()
+        {
+            var settings = new Settings();
+            var appSettings = GuiContext.Create(settings, out var services);
+            var window = new MainWindowViewModel(services);
+
+            window.ShowStartPage();
+            var intro = Assert.IsType<TrialStartViewModel>(window.CurrentViewModel);
+
+            intro.CommandHaveAccount.Execute(null);
+            Assert.IsType<LoginViewModel>(window.CurrentViewModel);
+            Assert.True(settings.IntroCompleted);
+            appSettings.Verify(c => c.Save());
+
+            var restarted = new MainWindowViewModel(services);
+            restarted.ShowStartPage();
+            Assert.IsType<LoginViewModel>(restarted.CurrentViewModel);
+        }
+
+        [Fact]
+        public void ShowPagePushesTheBackStackAndNavigateBackReturns()
+        {
+            GuiContext.Create(new Settings(), out var services);
+            var window = new MainWindowViewModel(services);
+
+            window.ShowMainPage(false, false);
+            var main = window.CurrentViewModel;
+            window.ShowPage(CalmeDorPages.Intro);
+            window.ShowPage(CalmeDorPages.Intro);
+            window.ShowPage(CalmeDorPages.Login);
+
+            window.NavigateBack();
+            Assert.IsType<TrialStartViewModel>(window.CurrentViewModel);
+            window.NavigateBack();
+            Assert.Same(main, window.CurrentViewModel);
+            window.NavigateBack();
+            Assert.Same(main, window.CurrentViewModel);
+        }
+
+        [Fact]
+        public void ShowMainPageClearsTheBackStack()
+        {
+            GuiContext.Create(new Settings(), out var services);
+            var window = new MainWindowViewModel(services);
+
+            window.ShowPage(CalmeDorPages.Intro);
+            window.ShowPage(CalmeDorPages.Login);
+            window.ShowMainPage(false, false);
+            var main = window.CurrentViewModel;
+
+            window.NavigateBack();
+            Assert.Same(main, window.CurrentViewModel);
+            Assert.IsType<App.MainForm.StatusBarViewModel>(main);
+        }
+    }
+}
