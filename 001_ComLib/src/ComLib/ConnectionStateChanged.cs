@@ -44,6 +44,14 @@ namespace Calmedor.ComLib
         [DataMember]
         public bool ExternAdapterWatcherRunning { get; set; }
 
+        /// <summary>Whether the connection runs through the fast proxy.</summary>
+        [DataMember]
+        public bool FastActive { get; set; }
+
+        /// <summary>Whether the connection runs over a multihop route; null when the service does not say.</summary>
+        [DataMember]
+        public bool? MultihopActive { get; set; }
+
         /// <summary>
         /// Extra state used by client for error labeling.
         /// </summary>

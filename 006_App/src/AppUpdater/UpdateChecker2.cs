@@ -17,18 +17,21 @@ namespace AppUpdater
     using System.IO;
     using App.Branding;
     using App.Logging.Levels;
-    using App.Models;
-    using App.Sessions;
     using App.Updates;
     using App.Version;
     using Core.Services;
     using Releases;
     using ResourceLoader;
+using Calmedor.GUI.Core;
 
     class UpdateChecker2 : LoggedServiceBase, IUpdateService
     {
         // Properties
         private IClientSession API { get => GetAppContext().GetClientSession(); }
+
+        public UpdateChecker2(App.Navigation.Context.IClientServices appContext) : base(appContext, nameof(UpdateChecker2))
+        {
+        }
 
         bool updateAvailable;
         public bool UpdateAvailable
@@ -91,12 +94,12 @@ namespace AppUpdater
                 {
                     if (settings != null)
                     {
-                        GetAppContext().AppSettings.Settings.updateSettings(settings);
+                        GetAppContext().AppSettings.Settings.CopyFrom(settings);
                         GetAppContext().AppSettings.Save();
                     }
 
                     // Start update process
-                    UpdateGui(GetAppContext().AppSettings.Settings.UpdaterParameter, releaseInfo);
+                    UpdateGui(GetAppContext().AppSettings.Settings.Version, releaseInfo);
                 }
                 else if (versionInfo.IsMandatoryUpdate)
                 {
@@ -113,7 +116,7 @@ namespace AppUpdater
 
             try
             {
-                releaseInfo = API.GetClientVersion();
+                releaseInfo = API.GetReleaseInfo();
                 if (releaseInfo == null)
                 {
                     return versionInfo;

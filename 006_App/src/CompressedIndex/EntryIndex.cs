@@ -1,14 +1,14 @@
     using ResourceLoader;
-    using Startup5;
     using System;
     using System.Collections.Generic;
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
+using Startup5;
 
 namespace CompressedIndex
 {
-    class EntryIndex : Resolution.IHostResolver
+    class EntryIndex : Dns.IHostResolver
     {
         public EntryIndex()
         {

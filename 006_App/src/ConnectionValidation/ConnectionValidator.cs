@@ -9,7 +9,6 @@ using Calmedor.Common;
 using Calmedor.Common.Sentry;
 using Calmedor.ComLib;
 using Calmedor.Localization;
-using TEg1I2oNeMQcasQoqUB;
 
 namespace ConnectionValidation
 {
@@ -44,7 +43,7 @@ namespace ConnectionValidation
 			// A DNS lookup failure must not stop the report, so addresses fall back to null.
 			try
 			{
-				ipAddresses = Dns.GetHostAddresses(e.GetEndpoint().Host).Select(a => a.ToString()).ToArray();
+				ipAddresses = System.Net.Dns.GetHostAddresses(e.GetEndpoint().Host).Select(a => a.ToString()).ToArray();
 			}
 			catch (Exception)
 			{

@@ -15,6 +15,8 @@ using Calmedor.ComLib;
 using Calmedor.Common;
 using Calmedor.Core;
 using Calmedor.Core.Backend.Api;
+using Calmedor.GUI.Core;
+using ResourceLoader;
 
 namespace Connectivity
 {
@@ -28,6 +30,15 @@ namespace Connectivity
 		public event EventHandler<NoDataReason> NoDataReasonRaised;
 
 		public event EventHandler<ServerSnapshot> ConnectionInfoChanged;
+
+		/// <summary>
+		/// Starts the hourly check that reloads the account data once it is a day old.
+		/// </summary>
+		public ConnectionMonitor(IClientServices appContext) : base(appContext, nameof(ConnectionMonitor))
+		{
+			var periodicCheck = new PeriodicCheckContext { appSettings = appContext, monitor = this };
+			Task.Run(periodicCheck.RunPeriodicCheckAsync);
+		}
 
 		/// <summary>
 		/// waitTime is stored as RetryCount and used as the initial delay in milliseconds before
@@ -45,7 +56,7 @@ namespace Connectivity
 			m_forceStopServiceTask = new CancellationTokenSource();
 			if (resetSettings)
 			{
-				GetAppContext().AppSettings.Settings.rMtrLwUB6E.Clear();
+				GetAppContext().AppSettings.Settings.CachedRequests.Clear();
 				GetAppContext().AppSettings.Save();
 			}
 			m_cachedTryAgainActionTask = Task.Run(new Action(state.RunCheckLoop));
@@ -191,8 +202,8 @@ namespace Connectivity
 
 					RaiseNoDataReason(NoDataReason.ReachingApi);
 					IClientSession session = context.GetClientSession();
-					ResponseParser<Credentials2> credentialsResponse = session.GetNotificationsAsync();
-					Credentials2 credentials = credentialsResponse.GetResult();
+					ResponseParser<App.Credentials.Credentials2> credentialsResponse = session.GetNotificationsAsync();
+					App.Credentials.Credentials2 credentials = credentialsResponse.GetResult();
 					if (credentials == null)
 					{
 						if (CheckResponse(credentialsResponse, StringResources.GetString(31030)))
@@ -205,7 +216,7 @@ namespace Connectivity
 					bool changed = false;
 					// A credential hash that differs from the stored one clears any stored
 					// password before the rest of the data is fetched.
-					if (credentials.Hash != context.AppSettings.Settings.Oa1rVOOrvu.Hash
+					if (credentials.Hash != context.AppSettings.Settings.Credentials.Hash
 						&& context.AppSettings.GetConfigStore().ReadStoredPassword() != null)
 					{
 						context.AppSettings.GetConfigStore().StorePassword(null);
@@ -213,17 +224,17 @@ namespace Connectivity
 					}
 					// With SuppressLog set, storedHash is null, so the stored details are never
 					// reused and the details, networks and messages are all fetched again.
-					string storedHash = SuppressLog ? null : context.AppSettings.Settings.Oa1rVOOrvu.Hash;
+					string storedHash = SuppressLog ? null : context.AppSettings.Settings.Credentials.Hash;
 
 					ServerDetails details;
 					if (credentials.Hash == storedHash)
 					{
-						details = (ServerDetails)context.AppSettings.Settings.OWZrr2caDK;
+						details = (ServerDetails)context.AppSettings.Settings.ServerDetails;
 					}
 					else
 					{
 						changed = true;
-						ResponseParser<ServerDetails> detailsResponse = context.GetClientSession().GetAccountDetailsAsync(context.AppSettings.Settings.xUlBBo0lsv);
+						ResponseParser<ServerDetails> detailsResponse = context.GetClientSession().GetAccountDetailsAsync(context.AppSettings.Settings.LanguageCodeTwoLetter);
 						details = detailsResponse.GetResult();
 						if (details == null)
 						{
@@ -249,7 +260,7 @@ namespace Connectivity
 						foreach (LinkInfo link in details.NetworkList)
 						{
 							index++;
-							networkResponse = context.GetClientSession().GetNetworksAsync(link);
+							networkResponse = context.GetClientSession().GetNetworkInfo(link);
 							List<NetworkInfo> result = networkResponse.GetResult();
 							if (result == null)
 							{
@@ -281,8 +292,8 @@ namespace Connectivity
 						sharedLink.IsPrivate = true;
 						// Hyphens in the value are replaced with underscores to build the private
 						// link URL.
-						sharedLink.Url = StringResources.GetString(31080) + context.AppSettings.Settings.xUlBBo0lsv.Replace('-', '_');
-						ResponseParser<List<NetworkInfo>> sharedResponse = linkSession.GetNetworksAsync(sharedLink);
+						sharedLink.Url = StringResources.GetString(31080) + context.AppSettings.Settings.LanguageCodeTwoLetter.Replace('-', '_');
+						ResponseParser<List<NetworkInfo>> sharedResponse = linkSession.GetNetworkInfo(sharedLink);
 						sharedNetworks = sharedResponse.GetResult();
 						if (sharedNetworks == null)
 						{

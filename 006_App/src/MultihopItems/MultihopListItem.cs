@@ -4,7 +4,7 @@ using App.Geo;
 using App.Localization;
 using App.Servers.Items;
 using Calmedor.Core.Backend.Api;
-using Locations2;
+using Routes;
 
 namespace MultihopItems
 {

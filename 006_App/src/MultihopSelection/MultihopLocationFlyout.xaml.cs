@@ -12,7 +12,7 @@ using ByteConversion;
 using DialogWindows;
 using Calmedor.Core.Backend.Api;
 using Calmedor.Localization;
-using LocationSelection;
+using Multihop;
 using NetworkInfoExtensions;
 
 namespace MultihopSelection
@@ -104,11 +104,11 @@ namespace MultihopSelection
             _lastSelectedId = value;
         }
 
-        public INetworkInfo EntryServer { get; private set; }
-        public INetworkInfo ExitServer { get; private set; }
+        public INetworkInfo EntryServer { get; set; }
+        public INetworkInfo ExitServer { get; set; }
 
-        public string LocationsInFilter { get; private set; }
-        public string LocationsOutFilter { get; private set; }
+        public string LocationsInFilter { get; set; }
+        public string LocationsOutFilter { get; set; }
 
         private void SetLocationsFilter(IEnumerable<INetworkInfo> networks, string text)
         {
@@ -122,7 +122,7 @@ namespace MultihopSelection
                 return;
             }
 
-            var matchingCodes = Context.GetHostResolver().FindMatchingCodes(text);
+            var matchingCodes = Context.GetHostResolver().ResolveHostAddresses(text);
             // Holds ids of items already shown, so a child whose ParentId is in the set is shown
             // too. This works only if parents come before their children in the list.
             var already = new HashSet<int>();

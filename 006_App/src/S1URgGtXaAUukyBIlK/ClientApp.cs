@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using Account;
+using IOm9dboRNXYBiX2ebU2;
 using App.Busy;
 using App.ConnectionEvents;
 using App.ConnectionStatus;
@@ -29,19 +29,70 @@ using Calmedor.Common.Logging;
 using Calmedor.Common.Rpc;
 using Calmedor.Configuration;
 using Calmedor.Localization;
-using IpFetching;
-using jF2k3dyfKjsV8G4kmlW;
-using Localization2;
-using NetworkTracking;
-using QH4L6sosePDQgaqkS72;
-using Resolution;
+using IpTracking;
+using Localization;
+using Networks;
+using Dns;
 using VpnSleepControl;
 using WindowDialogs;
+using Calmedor.GUI.Core;
+using App.Authentication;
+using Core.Configuration;
+using App.Events;
 
 namespace S1URgGtXaAUukyBIlK
 {
     class ClientApp : IClientServices, IAppVersionInfo
     {
+        /// <summary>
+        /// Builds every service in the order each one needs the ones before it: settings, web
+        /// pages, language, the service channels and controller, the API client, reports, the
+        /// connect manager and what watches it, login, account data, servers, messages, the
+        /// IP-to-country index, the validators, the driver updater and auto-connect.
+        /// </summary>
+        public ClientApp()
+        {
+            appDataFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Configuration.GlobalConfig.Get("AppDataFolderName"));
+            version = new Version(FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion);
+
+            // The settings file lives in the app data folder, so the folder must exist first.
+            System.IO.Directory.CreateDirectory(GetAppVersion());
+            appSettings = new SettingsManager(System.IO.Path.Combine(GetAppVersion(), ResourceLoader.StringResources.GetString(66)), Version.ToString());
+            installerLauncher = new Configuration.Installer.InstallerUriProvider(AppSettings.Settings);
+            languageProvider = new LanguageSwitching.LanguageSwitcher();
+            serviceInterface = new App.ServiceClient.ServiceConnector();
+            windowsService = new ServiceWatcher.ManagedService();
+            System.Net.ServicePointManager.CheckCertificateRevocationList = true;
+            System.Net.WebRequest.DefaultWebProxy = null;
+            System.Net.ServicePointManager.DefaultConnectionLimit = 50;
+            internetConnectionChecker = new ConnectionMonitoring.ConnectionMonitor();
+            clientSession = new ApiClient.HttpApiClient(this);
+            clientSession.AddSessionChanged(Browser_Closed);
+            ServiceInterface.SetLogLevel(clientSession);
+            serverProbe = new PinnedCertificates.PinnedCertificateClient();
+            authenticationService = new Feedback.ReportSender(new HardwareIdentity.MacAddressProvider(ServiceInterface), this);
+            connectManager = new VpnClientCore.VpnConnectionManager(this);
+            ConnectManager.ConnectionStateChanged += InterfaceStatusChanged;
+            preventSleepOnActiveVpn = new SleepController(ConnectManager, AppSettings.Settings, ServiceInterface);
+            updater = new AppUpdater.UpdateChecker2(this);
+            ipFetcher = new ConnectionWatch.ConnectionWatcher(this);
+            loginManager = new Sessions.Login.LoginService(clientSession, new MachineIdentity2.MachineIdProvider(ServiceInterface), AppSettings);
+            accountDataLoader = new Connectivity.ConnectionMonitor(this);
+            AccountDataLoader.ConnectionInfoChanged += AccountDataLoaded;
+            networkTracker = new App.Servers2.ServerListViewModel(this, () => ResourceNames.NetworkNode_Automatic.ToString());
+            serversPinging = new ServerSelection.ServerListProvider(this);
+            messageCenter = new Calmedor.VpnClient.Services.MessageService(this);
+            hostResolver = new EntryIndex();
+            // The country index loads on a pool thread; look-ups before it ends find nothing.
+            System.Threading.Tasks.Task.Run(LoadCountryCsv);
+            new VpnConnection.ConnectionMonitor(ConnectManager, InternetConnectionChecker).Start();
+            new ConnectionValidation.ConnectionValidator(this, (IStatusEventSource)clientSession, (IStatusEventSource)serverProbe, (IStatusEventSource)authenticationService).SubscribeValidators();
+            softEtherVpnUpdater = new App.Vpn.Controllers.VpnConnectController(this);
+            // Last but one, so Settings_Saved finds every service it uses.
+            ServiceInterface.AddSessionHandler(Settings_Saved);
+            autoConnectManager = new AutoConnect.NetworkChangeHandler(this);
+        }
+
         private object servicesConnectedTitleBarNotChangeTimerStopwatch;
         private bool servicesConnectedTitleBarNotChange;
 
@@ -253,7 +304,7 @@ namespace S1URgGtXaAUukyBIlK
             try
             {
                 ServiceSettings r = new ServiceSettings();
-                r.AutoConnect = settings.AutoConnect.IsActive;
+                r.AutoConnect = settings.AutoConnectSettings.IsActive;
                 r.ClientSettings = AppSettings.GetFilePath();
                 r.BindVpn = settings.BindVpn;
                 r.LimitConnectionToVpn = settings.LimitConnectionToVpn;
@@ -261,19 +312,19 @@ namespace S1URgGtXaAUukyBIlK
                 // A null MTU is sent when custom MTU is off, so the adapter default stays in
                 // place.
                 r.VpnAdapterMtu = settings.UseCustomMtu ? (int?)settings.Mtu : null;
-                r.KillSwitchWhitelist = settings.KillSwitchWhitelist;
+                r.KillSwitchWhitelist = settings.KillswitchWhitelist;
 
                 FirewallParams fp = new FirewallParams();
                 // Each split-tunnel entry can expand to several paths, and the lists are flattened
                 // into one list of paths per category.
-                fp.WhitelistedApps = settings.SplitTunnel.Whitelisted.SelectMany(e => e.EnumeratePaths()).ToList();
-                fp.BlacklistedApps = settings.SplitTunnel.Blacklisted.SelectMany(e => e.EnumeratePaths()).ToList();
-                fp.LimitToVpnApps = settings.SplitTunnel.LimitToVpn.SelectMany(e => e.EnumeratePaths()).ToList();
+                fp.WhitelistedApps = settings.SplitTunneling.Whitelisted.SelectMany(e => e.EnumeratePaths()).ToList();
+                fp.BlacklistedApps = settings.SplitTunneling.Blacklisted.SelectMany(e => e.EnumeratePaths()).ToList();
+                fp.LimitToVpnApps = settings.SplitTunneling.LimitToVpn.SelectMany(e => e.EnumeratePaths()).ToList();
 
-                fp.Mode = settings.SplitTunnel.Mode;
-                fp.LimitConnectivityToVpn = settings.SplitTunnel.LimitConnectivityToVpn;
-                fp.LimitAppsToVpn = settings.SplitTunnel.LimitAppsToVpn;
-                fp.ExcludeIPRanges = settings.SplitTunnel.ExcludeIPRanges;
+                fp.Mode = settings.SplitTunneling.Mode;
+                fp.LimitConnectivityToVpn = settings.SplitTunneling.LimitConnectivityToVpn;
+                fp.LimitAppsToVpn = settings.SplitTunneling.LimitAppsToVpn;
+                fp.ExcludeIPRanges = settings.SplitTunneling.ExcludeIPRanges;
 
                 r.FirewallParams = fp;
 
@@ -335,12 +386,12 @@ namespace S1URgGtXaAUukyBIlK
             settings.DisconnectOnExit = !e.GetAccount().HasLongUsername;
             settings.BandwidthStats = e.GetBandwidthStats();
             settings.Credentials = e.GetAccount();
-            settings.Server = e.GetLocation();
+            settings.ServerDetails = e.GetLocation();
 
             // WireGuard is dropped back to Automatic when the selected location lacks
             // HasQuinaryFlag. This keeps a protocol the location does not allow from being saved.
-            if (!e.GetLocation().HasQuinaryFlag && settings.Protocol == VpnProtocol.WireGuard)
-                settings.Protocol = VpnProtocol.Automatic;
+            if (!e.GetLocation().HasQuinaryFlag && settings.VpnType == VpnProtocol.WireGuard)
+                settings.VpnType = VpnProtocol.Automatic;
 
             // Saving raises the settings-saved handling, which pushes these values to the service.
             AppSettings.Save();

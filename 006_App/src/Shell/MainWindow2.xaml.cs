@@ -13,7 +13,7 @@ using App.Shell;
 using App.TrayIcon;
 using App.UiDispatch;
 using App.Updates;
-using App.Views.Main;
+using Views.Main;
 using App.Views.Status;
 using App.Vpn;
 using App.VpnClient;
@@ -34,7 +34,7 @@ using VpnCommands;
 
 namespace Shell
 {
-    internal partial class MainWindow2 : Window, WindowDialogs.IWindowDialogs, ITrayNotifier, gcjdfS1TOZdUXZP493D.tcHTik1WGNacigUgmwS
+    internal partial class MainWindow2 : Window, WindowDialogs.IWindowDialogs, ITrayNotifier, gcjdfS1TOZdUXZP493D.IMessageBoxService
     {
         private const int WM_SYSCOMMAND = 0x0112;
         private const int SC_MINIMIZE = 0xF020;
@@ -72,7 +72,7 @@ namespace Shell
                         DataContext = new VpnCommandViewModel((IVpnClient)_services.ConnectManager)
                     },
                     ResourceLoader.StringResources.GetString(28964)));
-            services.AutoConnectManager.XViSbK9EiEB(new EventHandler<WifiChangedEventArgs>((sender, args) =>
+            services.AutoConnectManager.AddServerChangedHandler(new EventHandler<WifiChangedEventArgs>((sender, args) =>
                 ShowHostWindowDialog(
                     () =>
                     {
@@ -118,13 +118,13 @@ namespace Shell
             if (AppSettings.HasChanges())
             {
                 _logger.Debug(ResourceLoader.StringResources.GetString(3936));
-                _services.GetClientSession().vcKSE2kHHsW((string)settings.vNLkpY8gnT);
+                _services.GetClientSession().SetSessionToken((string)settings.AccessToken);
                 ((MainWindowViewModel)DataContext).ShowMainPage(true, false);
             }
             else
             {
                 _logger.Debug(ResourceLoader.StringResources.GetString(3978));
-                ((MainWindowViewModel)DataContext).CnjfIuHTrL();
+                ((MainWindowViewModel)DataContext).ShowStartPage();
             }
 
             if (settings.StartMinimized)
@@ -168,13 +168,13 @@ namespace Shell
                 return;
             }
             Calmedor.Configuration.Settings settings = (Calmedor.Configuration.Settings)AppSettings.Settings;
-            if (settings.u5pBPs298B)
+            if (settings.TrayMessageShown)
             {
                 return;
             }
             ShowTrayIconMessage(ResourceNames.UI_trayIcon_BallonTipText.ToString(), "", null, 0);
             _trayHintShown = true;
-            settings.u5pBPs298B = true;
+            settings.TrayMessageShown = true;
             AppSettings.Save();
         }
 
@@ -210,7 +210,7 @@ namespace Shell
             _hostDialogOpen = true;
             bool? result = DispatcherProvider.Current.Invoke<bool?>(() =>
             {
-                aeWSQZ5doWXtHBXiiM.aqDIelbqLS8JUAK44H hostWindow = new aeWSQZ5doWXtHBXiiM.aqDIelbqLS8JUAK44H
+                App.Shell.MainWindow hostWindow = new App.Shell.MainWindow
                 {
                     DataContext = contentFactory()
                 };
@@ -360,13 +360,13 @@ namespace Shell
         {
             ConfirmDialog dialog = new ConfirmDialog
             {
-                DataContext = new XsdLMJ2anSO4TJK8tD3.SplitTunnelingAppsViewModel(title, applications)
+                DataContext = new SplitTunnelingAppsViewModel(title, applications)
             };
             if (ShowDialogCore(dialog, ResourceLoader.StringResources.GetString(4184)).GetValueOrDefault(false))
             {
                 // The selection is filtered lazily, so it reflects the Selected flags at the time
                 // the caller enumerates the result.
-                return ((IEnumerable<AppItems.ISelectableApp>)((XsdLMJ2anSO4TJK8tD3.SplitTunnelingAppsViewModel)dialog.DataContext).Apps)
+                return ((IEnumerable<SplitTunnelingItems.ISelectableApp>)((SplitTunnelingAppsViewModel)dialog.DataContext).Apps)
                     .Where(app => app.Selected);
             }
             // When the dialog is cancelled or closed without a true result, an empty sequence is
@@ -412,19 +412,19 @@ namespace Shell
         public MessageBoxResult ShowMessageBox(ResourceName text, ResourceName caption, MessageBoxButton buttons, MessageBoxImage icon)
         {
             return DispatcherProvider.Current.Invoke<MessageBoxResult>(() =>
-                ufH3fV1NuLI45mtmk3C.gsUiW21l2Kgmm4y9W3F.MlIGMKnUJx(ShowWindow(), text, caption, buttons, icon));
+                MessageDialog.Show(ShowWindow(), text, caption, buttons, icon));
         }
 
         public MessageBoxResult ShowMessageBox(string text, string caption, MessageBoxButton buttons, MessageBoxImage icon)
         {
             return DispatcherProvider.Current.Invoke<MessageBoxResult>(() =>
-                ufH3fV1NuLI45mtmk3C.gsUiW21l2Kgmm4y9W3F.DfQGAyW6FC(ShowWindow(), text, caption, buttons, icon));
+                MessageDialog.Show(ShowWindow(), text, caption, buttons, icon));
         }
 
         public MessageBoxResult ShowMessageBoxDialog(ResourceName text, ResourceName caption, MessageBoxButton buttons, MessageBoxImage icon, bool doNotSetOwner = false, ResourceName yesButtonCaption = null, ResourceName noButtonCaption = null)
         {
             return DispatcherProvider.Current.Invoke<MessageBoxResult>(() =>
-                ufH3fV1NuLI45mtmk3C.gsUiW21l2Kgmm4y9W3F.iT8G6rZVhi(ShowWindow(), text, caption, buttons, icon, doNotSetOwner, yesButtonCaption, noButtonCaption));
+                MessageDialog.ShowCustom(ShowWindow(), text, caption, buttons, icon, doNotSetOwner, yesButtonCaption, noButtonCaption));
         }
 
         /// <summary>

@@ -11,6 +11,9 @@ using Xunit;
 
 namespace Calmedor.Tests.VpnLib
 {
+    // The GUI assembly the tests also load has a namespace named Connection.
+    using Connection = Calmedor.VpnLib.Vpn.Connection;
+
     public class ConnectionTests
     {
         // A phonebook whose IKEv2 entry is named after a network interface of this machine, as Windows

@@ -16,13 +16,13 @@ namespace App.Servers
         public List<string> Flags { get; set; }
 
         [JsonProperty("defaultLocation")]
-        public OYMSHNyTOL2ChvUrrcN.ServerConfig DefaultLocation { get; set; }
+        public ServerConfig DefaultLocation { get; set; }
 
         [JsonProperty("upgradeAction")]
         public App.Upgrades.UpgradeOptions UpgradeAction { get; set; }
 
         [JsonProperty("plan")]
-        public r0EPCfCJbTLFiNNnXfa.audijoC3PM5fXDCYipp Plan { get; set; }
+        public r0EPCfCJbTLFiNNnXfa.ExpirationInfo Plan { get; set; }
 
         [JsonProperty("networkList")]
         public List<App.Sharing.LinkInfo> NetworkList { get; set; }

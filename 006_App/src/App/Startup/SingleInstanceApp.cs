@@ -17,7 +17,7 @@ namespace App.Startup
         protected override bool OnStartup(Microsoft.VisualBasic.ApplicationServices.StartupEventArgs eventArgs)
         {
             // Create the WPF app and launch the main window
-            var app = new AppBootstrapper();
+            var app = new StartupBootstrap.StartupApplication();
             app.Prestart();
             app.Run();
             // Run blocks until the WPF app exits; returning false stops the Visual Basic loader
@@ -29,22 +29,30 @@ namespace App.Startup
         protected override void OnStartupNextInstance(Microsoft.VisualBasic.ApplicationServices.StartupNextInstanceEventArgs eventArgs)
         {
             // bring the app to foreground if executed second time
-            var mainWindow = Application.Current.MainWindow as MainWindowHost;
+            var mainWindow = Application.Current.MainWindow as global::Shell.MainWindow2;
             // No window yet (still starting up) means there is nothing to bring forward.
             if (mainWindow == null) return;
 
-            // A relaunch carrying /delayedVisible leaves the window exactly as it is.
-            if (eventArgs.CommandLine.Contains("/delayedVisible"))
-            {
-                return;
-            }
-
-            // Only a plain relaunch, without /hide, shows and focuses the window.
-            if (!eventArgs.CommandLine.Contains("/hide"))
+            if (ShowsWindowOnRelaunch(eventArgs.CommandLine))
             {
                 mainWindow.ShowWindow();
                 mainWindow.Activate();
             }
+        }
+
+        /// <summary>
+        /// The relaunch switches, apart from the window so they can be read without WPF.
+        /// </summary>
+        internal static bool ShowsWindowOnRelaunch(System.Collections.Generic.ICollection<string> commandLine)
+        {
+            // A relaunch carrying /delayedVisible leaves the window exactly as it is.
+            if (commandLine.Contains("/delayedVisible"))
+            {
+                return false;
+            }
+
+            // Only a plain relaunch, without /hide, shows and focuses the window.
+            return !commandLine.Contains("/hide");
         }
     }
 }

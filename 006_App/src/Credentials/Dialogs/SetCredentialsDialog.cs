@@ -4,18 +4,18 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using App.Api;
 using App.Credentials;
 using App.Errors;
 using App.Logging.Levels;
 using App.Login2;
 using App.Navigation.Context;
-using ApiErrors;
 using DialogWindows;
 using Calmedor.Common.GUI.Helpers;
 using Calmedor.Common.Logging;
 using Calmedor.Localization;
 using ResourceLoader;
+using ApiErrors2;
+using AppConfiguration;
 
 namespace Credentials.Dialogs
 {
@@ -54,6 +54,19 @@ namespace Credentials.Dialogs
 
 		private readonly Brush closeButtonColor = null;
 
+		/// <summary>
+		/// Opens with the inputs shown; the title bar is plain like the other host dialogs'.
+		/// </summary>
+		public SetCredentialsDialog(IClientServices services) : base(services)
+		{
+			logger = LoggerFactory.Get(nameof(SetCredentialsDialog));
+			commandSetCredentials = new App.Commands.RelayCommand(Submit);
+			showInputs = true;
+			titleBackground = new SolidColorBrush(Colors.Transparent);
+			titleForeground = new SolidColorBrush(Colors.Black);
+			closeButtonColor = new SolidColorBrush(Color.FromArgb(byte.MaxValue, 192, 192, 192));
+		}
+
 		public bool IsBusy
 		{
 			get
@@ -66,11 +79,23 @@ namespace Credentials.Dialogs
 			}
 		}
 
-		public string Username => (string)username;
+		public string Username
+		{
+			get => (string)username;
+			set => SetProperty(ref username, value);
+		}
 
 		public bool HasEmail => !string.IsNullOrEmpty(Email);
 
-		public string Email => (string)email;
+		public string Email
+		{
+			get => (string)email;
+			set
+			{
+				SetProperty(ref email, value);
+				RaisePropertyChanged(nameof(HasEmail));
+			}
+		}
 
 		public bool HasUsernameError => !string.IsNullOrEmpty(UsernameError);
 
@@ -110,7 +135,7 @@ namespace Credentials.Dialogs
 			{
 				return (string)passwordError;
 			}
-			private set
+			set
 			{
 				SetProperty(ref passwordError, value, nameof(PasswordError));
 				RaisePropertyChanged(nameof(HasPasswordError));
@@ -254,7 +279,7 @@ namespace Credentials.Dialogs
 			{
 				Calmedor.Configuration.Settings settings = (Calmedor.Configuration.Settings)((IAppConfiguration)((IClientServices)Context).AppSettings).Settings;
 				string token;
-				if (!((IClientSession)((IClientServices)Context).GetClientSession()).TryRefreshToken(((Credentials2)settings.AccountCredentials).Uuid, Username, passwordInput.Password, Email, out token))
+				if (!((IClientSession)((IClientServices)Context).GetClientSession()).TryRefreshToken(((App.Credentials.Credentials2)settings.Credentials).Uuid, Username, passwordInput.Password, Email, out token))
 				{
 					return null;
 				}

@@ -10,19 +10,19 @@ namespace Sessions.Login
     /// lookups. Each public method runs its blocking work on the thread pool and reports failure as
     /// false or null.
     /// </summary>
-    internal class LoginService : Account.ILoginService
+    internal class LoginService : IOm9dboRNXYBiX2ebU2.ILoginManager
     {
         private readonly App.Logging.Levels.IClientSession    _session;
-        private readonly MachineIdentity.IMachineIdentity     _machineIdentity;
+        private readonly Machine.IMachineIdentity     _machineIdentity;
         private readonly AppConfiguration.IAppConfiguration   _configuration;
         private readonly ILogger                              _logger;
 
         public LoginService(
             App.Logging.Levels.IClientSession  session,
-            MachineIdentity.IMachineIdentity   machineIdentity,
+            Machine.IMachineIdentity   machineIdentity,
             AppConfiguration.IAppConfiguration configuration)
         {
-            _logger          = LoggerFactory.Get(GetType());
+            _logger          = LoggerFactory.Get(GetType().Name);
             _session         = session         ?? throw new ArgumentNullException(nameof(session));
             _machineIdentity = machineIdentity ?? throw new ArgumentNullException(nameof(machineIdentity));
             _configuration   = configuration   ?? throw new ArgumentNullException(nameof(configuration));
@@ -129,7 +129,7 @@ namespace Sessions.Login
 
             // The session token is stored before the configuration is saved, so it is only
             // persisted if every following step succeeds.
-            _configuration.Settings.SessionToken = _session.GetSessionToken();
+            _configuration.Settings.AccessToken = _session.GetSessionToken();
 
             var credentials = _configuration.GetConfigStore().LoadCredentials();
 
@@ -154,7 +154,7 @@ namespace Sessions.Login
                 // gets a token blocks for about 20 s.
                 if (i > 0) Thread.Sleep(5000);
 
-                token = _session.RequestConnection(name, machineId, check, _configuration.Settings.StoredToken);
+                token = _session.PostAndReadHeader(name, machineId, check, _configuration.Settings.AccessToken);
 
                 if (token != null) break;
             }

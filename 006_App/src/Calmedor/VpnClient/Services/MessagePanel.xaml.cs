@@ -13,8 +13,8 @@ using Core.Services;
 using Calmedor.Common.Logging;
 using Calmedor.Configuration;
 using Calmedor.Core.Backend.Api;
-using Calmedor.VpnClient.Models;
 using ResourceLoader;
+using Calmedor.GUI.Core;
 
 namespace Calmedor.VpnClient.Services
 {
@@ -35,6 +35,18 @@ namespace Calmedor.VpnClient.Services
         private event EventHandler<ExpiringMessage> MessageDelivered;
 
         public ReadOnlyObservableCollection<ExpiringMessage> Messages => readOnlyMessages;
+
+        /// <summary>
+        /// Takes the messages of each account data load, announces new pop-up messages and marks
+        /// expired ones read once a minute.
+        /// </summary>
+        public MessageService(App.Navigation.Context.IClientServices appContext) : base(appContext, nameof(MessageService))
+        {
+            readOnlyMessages = new ReadOnlyObservableCollection<ExpiringMessage>(messages);
+            messages.CollectionChanged += AccountData_CollectionChanged;
+            appContext.AccountDataLoader.ConnectionInfoChanged += UpdateMessages;
+            Task.Run(PollMessagesAsync);
+        }
 
         public void AddMessageRemovedHandler(EventHandler<ExpiringMessage> handler)
         {
@@ -171,7 +183,7 @@ namespace Calmedor.VpnClient.Services
             {
                 await Task.Run(() =>
                 {
-                    var channel = GetAppContext().GetClientSession().SignInAsync(messageInfo.Message.Id, GetAppContext().AppSettings.Settings.Language);
+                    var channel = GetAppContext().GetClientSession().SignInAsync(messageInfo.Message.Id, GetAppContext().AppSettings.Settings.LanguageCodeTwoLetter);
                     messageInfo.SetChannel(channel);
                 });
             }
@@ -191,7 +203,7 @@ namespace Calmedor.VpnClient.Services
             }
         }
 
-        public async Task InitializeAsync()
+        public async Task ReaquireMessages()
         {
             await Task.Run(() => LoadMessageChannels());
         }
@@ -234,7 +246,7 @@ namespace Calmedor.VpnClient.Services
                     {
                         continue;
                     }
-                    var channel = GetAppContext().GetClientSession().SignInAsync(message.Message.Id, GetAppContext().AppSettings.Settings.Language);
+                    var channel = GetAppContext().GetClientSession().SignInAsync(message.Message.Id, GetAppContext().AppSettings.Settings.LanguageCodeTwoLetter);
                     message.SetChannel(channel);
                 }
             }

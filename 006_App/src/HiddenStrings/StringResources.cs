@@ -1,0 +1,39 @@
+// Stand-in for the hidden-string holders the GUI calls (ResourceLoader.StringResources, ResourceLoader.Resources);
+// the first commit does not hold their string table. They return a placeholder made from the id and decode nothing.
+namespace ResourceLoader
+{
+    internal static class StringResources
+    {
+        internal static string GetString(int id) => "#" + id;
+
+        // There is no table to load.
+        internal static void Initialize() { }
+    }
+
+    internal static class Resources
+    {
+        internal static string TwShOvZccy(int id) => "#" + id;
+    }
+}
+
+// Stand-in for the obfuscator's runtime initialiser (Startup5.Bootstrap2.Run2), which the first commit does not
+// hold either; with no string table there is nothing to set up.
+namespace Startup5
+{
+    internal static class Bootstrap2
+    {
+        internal static void Run2() { }
+    }
+}
+
+// Stand-in for the hidden-string holder Dialogs3.NavigationDialog reads by member (Localization.Resources); it
+// returns a placeholder made from the member's name and decodes nothing.
+namespace Localization
+{
+    internal static class Resources
+    {
+        internal static string DC9iFQvBRx => "#" + nameof(DC9iFQvBRx);
+
+        internal static string PDoJYpK3BS => "#" + nameof(PDoJYpK3BS);
+    }
+}
