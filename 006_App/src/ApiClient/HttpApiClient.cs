@@ -12,8 +12,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using ACeHCHy7GndrMFKTX7S;
-using aE314AXyC77bCxT8MNi;
 using App.Accounts;
 using App.Errors;
 using App.Events;
@@ -28,17 +26,12 @@ using Archives;
 using Certificates;
 using Configuration;
 using Core.Services;
-using dcLomqX9shhfCKbG824;
-using dl8yR1yutene9rU9YH3;
 using Calmedor.Common;
 using Calmedor.Common.Logging;
 using Calmedor.Common.Sentry;
 using Newtonsoft.Json;
 using Notices2;
-using ottMroXJ0qfx9aBjr6x;
-using qxtO70XxGNMv2OvWSWh;
 using Releases;
-using TEg1I2oNeMQcasQoqUB;
 using Templates;
 
 namespace ApiClient
@@ -329,12 +322,12 @@ namespace ApiClient
 			return this.Send<ErrorResponse>(request).GetResult();
 		}
 
-		public ywtpkAXVyT19nZmGoRy.Credentials2 GetServerByName(string operation)
+		public Credentials2 GetServerByName(string operation)
 		{
-			HttpApiClient.ApiRequest<ywtpkAXVyT19nZmGoRy.Credentials2> request = new HttpApiClient.ApiRequest<ywtpkAXVyT19nZmGoRy.Credentials2>(operation, ResourceLoader.StringResources.GetString(24062), false);
+			HttpApiClient.ApiRequest<Credentials2> request = new HttpApiClient.ApiRequest<Credentials2>(operation, ResourceLoader.StringResources.GetString(24062), false);
 			request.SetRetryDisabled(true);
 			request.SetCacheable(false);
-			ResponseParser<ywtpkAXVyT19nZmGoRy.Credentials2> result = this.Send<ywtpkAXVyT19nZmGoRy.Credentials2>(request);
+			ResponseParser<Credentials2> result = this.Send<Credentials2>(request);
 			// Any status other than 201 Created gives null, even if a body was parsed.
 			if (result.GetStatusCode() != HttpStatusCode.Created)
 			{
@@ -345,10 +338,10 @@ namespace ApiClient
 
 		public bool IsEmailRegistered(string operation)
 		{
-			HttpApiClient.ApiRequest<ywtpkAXVyT19nZmGoRy.Credentials2> request = new HttpApiClient.ApiRequest<ywtpkAXVyT19nZmGoRy.Credentials2>(operation, ResourceLoader.StringResources.GetString(24082), false);
+			HttpApiClient.ApiRequest<Credentials2> request = new HttpApiClient.ApiRequest<Credentials2>(operation, ResourceLoader.StringResources.GetString(24082), false);
 			request.SetRetryDisabled(true);
 			request.SetCacheable(false);
-			return this.Send<ywtpkAXVyT19nZmGoRy.Credentials2>(request).GetStatusCode() == HttpStatusCode.Created;
+			return this.Send<Credentials2>(request).GetStatusCode() == HttpStatusCode.Created;
 		}
 
 		public bool IsEmailValid(string operation)
@@ -486,11 +479,11 @@ namespace ApiClient
 			ResponseParser<AuthToken> result = this.Send<AuthToken>(request);
 			AuthToken token = result.GetResult();
 			// Success requires a non-null token field, not just a 2xx status.
-			if (((token == null) ? null : token.DalaBUxIoq) == null)
+			if (((token == null) ? null : token.Token) == null)
 			{
 				return false;
 			}
-			this.SetSessionToken(result.GetResult().DalaBUxIoq);
+			this.SetSessionToken(result.GetResult().Token);
 			return true;
 		}
 
@@ -677,7 +670,7 @@ namespace ApiClient
 					// An auth request whose name has already succeeded once (it is in the
 					// persisted set) uses the default cache policy. A name seen for the first time
 					// must revalidate with the server.
-					httpWebRequest.CachePolicy = (this.GetAppContext().AppSettings.Settings.rMtrLwUB6E.Contains(request.GetName()) ? HttpApiClient.defaultCachePolicy : HttpApiClient.revalidateCachePolicy);
+					httpWebRequest.CachePolicy = (this.GetAppContext().AppSettings.Settings.CachedRequests.Contains(request.GetName()) ? HttpApiClient.defaultCachePolicy : HttpApiClient.revalidateCachePolicy);
 				}
 				else
 				{
@@ -745,7 +738,7 @@ namespace ApiClient
 				}
 				// Add returns true only for a name not yet in the set, so settings are saved once
 				// per new request name, not on every call.
-				if (request.RequiresAuth() && this.GetAppContext().AppSettings.Settings.rMtrLwUB6E.Add(request.GetName()))
+				if (request.RequiresAuth() && this.GetAppContext().AppSettings.Settings.CachedRequests.Add(request.GetName()))
 				{
 					this.GetAppContext().AppSettings.Save();
 				}
@@ -812,11 +805,11 @@ namespace ApiClient
 				// once. Each waiting caller still signs in again after the lock is released.
 				lock (this.reauthLock)
 				{
-					if (this.ValidateCredentials(this.Settings.Settings.Username, this.Settings.GetConfigStore().XMpFFDHQKv()))
+					if (this.ValidateCredentials(this.Settings.Settings.Username, this.Settings.GetConfigStore().ReadStoredPassword()))
 					{
 						reauthenticated = true;
 						// The new token is persisted so later runs start with it.
-						this.Settings.Settings.vNLkpY8gnT = this.GetSessionToken();
+						this.Settings.Settings.AccessToken = this.GetSessionToken();
 						this.Settings.Save();
 					}
 				}
@@ -910,6 +903,15 @@ namespace ApiClient
 				stateHandler(this, new CertificateErrorEventArgs(httpWebRequest.Address, pin, certificate, pins));
 			}
 			return false;
+		}
+
+		public HttpApiClient(IClientServices appContext) : base(appContext, nameof(HttpApiClient))
+		{
+			responseCache = new ConcurrentDictionary<string, object>();
+			requestEndpoints = new ConcurrentDictionary<HttpWebRequest, TaggedText>();
+			requestedUrls = new ConcurrentDictionary<string, byte>();
+			reauthLock = new object();
+			featureToggle = new OfflineMode();
 		}
 
 		/// <summary>

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Input;
 using App.Installer;
 using App.Navigation.Context;
-using aW7j4boOH1XL2xZnjy7;
 using DialogWindows;
 using Calmedor.Localization;
 
@@ -16,6 +15,14 @@ namespace ErrorDialogs
 		private readonly ICommand commandContactSupport;
 
 		#endregion
+
+		/// <summary>The one action starts a repair install and closes the dialog.</summary>
+		public FirewallErrorViewModel(IClientServices services) : base(services)
+		{
+			title = ResourceNames.Common_Error.ToString();
+			var handler = new DialogCloseHandler { owner = services };
+			commandContactSupport = new App.Commands.RelayCommand(handler.OnDialogClose);
+		}
 
 		#region properties
 

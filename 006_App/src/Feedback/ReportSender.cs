@@ -52,12 +52,12 @@ namespace Feedback
             string session, string code)
         {
             // An empty email is sent as JSON null rather than "".
-            var body = JsonConvert.SerializeObject(new ErrorReport { Email = string.IsNullOrEmpty(email) ? null : email, Message = message, Title = title, Payload = requestDiagnostics, Session = code, EventId = session });
+            var body = JsonConvert.SerializeObject(new ErrorReport { Email = string.IsNullOrEmpty(email) ? null : email, Message = message, Title = title, Payload = requestDiagnostics, ID = code, EventId = session });
             // Returns false when the request fails, the body parses to null, or Success is false.
             return this.SendJsonRequest<StatusResponse>(this.usageApiUrl + "heartbeat", "POST", body, 30000).GetResult()?.Success ?? false;
         }
 
-        public void ScheduleSend(Settings settings, Telemetry.ConversionEvent reason, int delayMs = 0)
+        public void ScheduleSend(Settings settings, Usage.ConversionEvent reason, int delayMs = 0)
         {
             // This is fire-and-forget, so the caller never sees exceptions or the outcome. Sleep
             // holds a thread-pool thread for the whole delay.
@@ -72,7 +72,7 @@ namespace Feedback
             });
         }
 
-        public void DispatchReport(Settings settings, Telemetry.ConversionEvent reason)
+        public void DispatchReport(Settings settings, Usage.ConversionEvent reason)
         {
             string uuid = settings.Credentials.Uuid;
             // Without an account uuid nothing is sent, so events raised before login are dropped.
@@ -81,9 +81,9 @@ namespace Feedback
             this.SendReport(reason, uuid);
         }
 
-        private void SendReport(Telemetry.ConversionEvent reason, string uuid)
+        private void SendReport(Usage.ConversionEvent reason, string uuid)
         {
-            var data = new UsageEvent { Uuid = uuid };
+            var data = new Messaging.EventMessage { Uuid = uuid };
             data.Source = "service_app";
             data.Payload = new Dictionary<string, string>();
             data.Payload.Add("version", this.versionInfo.Version.ToString());
@@ -92,25 +92,25 @@ namespace Feedback
             data.Payload.Add("mac", macAddress);
             switch (reason)
             {
-                case Telemetry.ConversionEvent.FreeTrialActivation:
-                    data.Type = "trial_started";
+                case Usage.ConversionEvent.FreeTrialActivation:
+                    data.MessageType = "trial_started";
                     break;
-                case Telemetry.ConversionEvent.FirstVpnConnection:
-                    data.Type = "first_connection";
+                case Usage.ConversionEvent.FirstVpnConnection:
+                    data.MessageType = "first_connection";
                     break;
-                case Telemetry.ConversionEvent.BandwidthLimitReached:
-                    data.Type = "bandwidth_consumption";
+                case Usage.ConversionEvent.BandwidthLimitReached:
+                    data.MessageType = "bandwidth_consumption";
                     break;
-                case Telemetry.ConversionEvent.Purchase:
-                    data.Type = "license_purchased";
+                case Usage.ConversionEvent.Purchase:
+                    data.MessageType = "license_purchased";
                     break;
-                case Telemetry.ConversionEvent.Uninstall:
-                    data.Type = "uninstall";
+                case Usage.ConversionEvent.Uninstall:
+                    data.MessageType = "uninstall";
                     break;
                 default:
                     // Events with no mapped name are sent under their enum name, e.g. "Purchase"
                     // would become "Purchase" if it were unmapped.
-                    data.Type = reason.ToString();
+                    data.MessageType = reason.ToString();
                     break;
             }
 

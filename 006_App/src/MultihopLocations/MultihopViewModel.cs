@@ -17,6 +17,8 @@ using MultihopDialogs;
 using MultihopItems;
 using NetworkTree;
 using ServerSelection2;
+using Routes;
+using Calmedor.GUI.Core;
 
 namespace MultihopLocations
 {
@@ -27,6 +29,12 @@ namespace MultihopLocations
         private readonly ICommand _commandChangeModeToMultihop;
 
         public ICommand CommandChangeModeToMultihop => _commandChangeModeToMultihop;
+
+        public MultihopViewModel(INavigationService navigation, Mode mode) : base(navigation, mode)
+        {
+            _commandChangeModeToMultihop = new App.Commands.RelayCommand(ChangeModeToMultihop);
+            favoriteComparer = new NetworkNameComparer(CultureInfo.CurrentCulture);
+        }
 
         private void ChangeModeToMultihop(object o)
         {
@@ -83,7 +91,7 @@ namespace MultihopLocations
         private void RemoveMultihop(MultihopListItem multihop)
         {
             Context.AppSettings.Settings.Multihops.Remove(multihop.Id);
-            Context.AppSettings.Settings.FavoriteMultihops.Remove(multihop.Id);
+            Context.AppSettings.Settings.MultihopFavorites.Remove(multihop.Id);
             Context.AppSettings.Save();
             Context.AppSettings.Settings.Apply();
 
@@ -120,7 +128,7 @@ namespace MultihopLocations
                     // except Alphabetically sorts by ping.
                     switch (SortMode)
                     {
-                        case SortMode.Alphabetically:
+                        case App.Servers.Sorting.SortMode.ByCountryName:
                             cmp = nameComparer;
                             break;
                         default:

@@ -13,16 +13,16 @@ using App.Servers;
 using App.Servers.Items;
 using App.Servers.Sorting;
 using AppConfiguration;
-using BackCommands;
 using Calmedor.Core.Backend.Api;
 using Calmedor.Localization;
 using Calmedor.ViewModels.Locations;
-using Locations2;
+using Routes;
 using MultihopItems;
 using NetworkTree;
 using ResourceLoader;
 using ShellMenuItems;
 using SimpleMenuItems;
+using Navigation.Base;
 
 namespace ServerSelection2 {
 	/// <summary>
@@ -162,6 +162,27 @@ namespace ServerSelection2 {
 
 		private readonly bool openEditCustom;
 
+		/// <summary>
+		/// Opens in the given mode (EditCustom opens All with the custom entry's editor); the
+		/// Multihop tab shows only when the account can use multihop.
+		/// </summary>
+		protected LocationsViewModelBase( App.Shell.INavigationService navigation, Mode mode ) : base( navigation ) {
+			this.navigationVM = new Calmedor.ViewModels.NavigationVM( navigation );
+			this.nameComparer = new NameComparer( CultureInfo.CurrentCulture );
+			this.CommandChangeDefaultServer = new App.Commands.RelayCommand( OnCommandChangeDefaultServer );
+			this.CommandUpgradeAccount = new App.Commands.RelayCommand( OnCommandUpgradeAccount );
+			this.CommandChangeModeToAll = new App.Commands.RelayCommand( OnCommandChangeModeToAll );
+			this.CommandChangeModeToStreaming = new App.Commands.RelayCommand( OnCommandChangeModeToStreaming );
+			this.CommandChangeModeToFavorites = new App.Commands.RelayCommand( OnCommandChangeModeToFavorites );
+			this.CommandChangeFavorite = new App.Commands.RelayCommand( OnCommandChangeFavorite );
+			this.CommandShowHideChildren = new App.Commands.RelayCommand( OnCommandShowHideChildren );
+			this.CommandApplySorting = new App.Commands.RelayCommand( OnCommandApplySorting );
+			this.CommandOpenCurrent = new App.Commands.RelayCommand( OnCommandOpenCurrent );
+			this.openEditCustom = mode == Mode.EditCustom;
+			this.showMultihopTab = Context.AppSettings.Settings.ServerDetails.CanUseMultihop;
+			this.mode = mode == Mode.EditCustom ? Mode.All : mode;
+		}
+
 		public bool OpenEditCustom {
 			get { return openEditCustom; }
 		}
@@ -199,7 +220,7 @@ namespace ServerSelection2 {
 
 		string RequestLocationUrl
 		{
-			get => (string)((ServerDetails)((IAppConfiguration)Context.AppSettings).Settings.RequestLocationDetails).RequestUrl;
+			get => (string)((ServerDetails)((IAppConfiguration)Context.AppSettings).Settings.ServerDetails).SurveyUrl;
 		}
 
 		IReadOnlyCollection<NetworkInfo> Networks => Context.GetNetworkTracker().GetNetworks();
@@ -250,7 +271,7 @@ namespace ServerSelection2 {
 					AddMultihopVpnMenuItem addItem = null;
 					addItem = new AddMultihopVpnMenuItem( Context, mhId => {
 						var network = Context.GetNetworkTracker().GetNetworks()
-							.First( n => n.Id == mhId && n.IsCustomNetworkInfo );
+							.First( n => n.Id == mhId && n.IsCustom );
 						var item = new MultihopListItem( network, new NetworkNode( network.Entry, null ),
 							new NetworkNode( network.Exit, null ) );
 						lists.GetMultihopLocations().Add( item );
@@ -413,7 +434,7 @@ namespace ServerSelection2 {
 
 				// Hostnames matching the filter text through the host resolver. This lets a search
 				// find a server by service name as well as by display name.
-				var serviceNames = Context.GetHostResolver().FindMatchingHosts(this.serversFilter);
+				var serviceNames = Context.GetHostResolver().ResolveHostAddresses(this.serversFilter);
 
 				foreach (var e1 in elements)
 				{
@@ -431,9 +452,9 @@ namespace ServerSelection2 {
 									serverNames.Contains(info.Id)
 									|| info.DisplayName.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
 									|| info.Keywords.Any(s => s.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0)
-									|| info.Location.City?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
-									|| info.Location.Hostname?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
-									|| info.Location.Hostname != null && serviceNames.Contains(info.Location.Hostname);
+									|| info.Location.CityName?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
+									|| info.HostName?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
+									|| info.HostName != null && serviceNames.Contains(info.HostName);
 
 								if (itemVisible)
 								{
@@ -485,9 +506,9 @@ namespace ServerSelection2 {
 							showedNetworkInfoIds.Contains(info.Id)
 							|| info.DisplayName.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
 							|| info.Keywords.Any(s => s.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0)
-							|| info.Location.City?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
-							|| info.Location.Hostname?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
-							|| info.Location.Hostname != null && serviceNames.Contains(info.Location.Hostname);
+							|| info.Location.CityName?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
+							|| info.HostName?.IndexOf(this.serversFilter, StringComparison.OrdinalIgnoreCase) >= 0
+							|| info.HostName != null && serviceNames.Contains(info.HostName);
 
 						if (itemVisible)
 						{
@@ -789,7 +810,7 @@ namespace ServerSelection2 {
 				if ( !node.IsUpgrade )
 					numValidServers++;
 
-				if ( !node.IsCustomNetworkInfo ) {
+				if ( !node.IsCustom ) {
 					var vm = CreateCountryViewModel( node, parent );
 					NetworkNode pingVm = null;
 					if ( node.IsRecommended || pingParent != null ) {

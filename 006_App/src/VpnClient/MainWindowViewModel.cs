@@ -20,17 +20,13 @@ using App.Shell;
 using App.Startup2;
 using App.UiDispatch;
 using App.Upgrade2;
-using Eh6au71wLXpXHoccvJ2;
 using Calmedor.ComLib;
 using Calmedor.Common.Logging;
 using Calmedor.Core;
-using Calmedor.Core.Backend.Api;
 using Calmedor.Localization;
-using Calmedor.Services;
+using Calmedor.Core.Backend.Api;
 using Calmedor.ViewModels;
-using Calmedor.ViewModels.Main;
 using Calmedor.ViewModels.Settings;
-using lZ6oaEtG6kRRh519EiB;
 using Messages.Images;
 using Messages.Standard;
 using MultihopLocations;
@@ -38,10 +34,15 @@ using NetworkTree;
 using PremiumTrial;
 using Purchase.ViewModels;
 using ResourceLoader;
-using Settings.ViewModels;
-using v6IBqrNw5qFxJCl6DS;
+using SettingsPage.ViewModels;
 using VpnProtocolSettings;
-using WlMqwB2y6dts1GQeUBN;
+using Navigation.Base;
+using Calmedor.Services;
+using Calmedor.GUI.Core;
+using Calmedor.ViewModels.Main;
+using App.Login.ViewModels;
+using Navigation.Pages;
+using App.Navigation.Context;
 using LocationsMode = Calmedor.ViewModels.Locations.Mode;
 
 namespace VpnClient
@@ -59,6 +60,34 @@ namespace VpnClient
         private CalmeDorPages _currentPage;
         private readonly Stack<CalmeDorPages> _navigationStack;
         private Timer _disableLimitToVpnForMinutesTimer;
+
+        /// <summary>
+        /// Builds the tray commands and the pricing pages and follows the services the tray menu,
+        /// the tooltip, the icon and the navigation depend on; no page is shown until
+        /// MainWindow2.ApplyStartupVisibility asks for one.
+        /// </summary>
+        public MainWindowViewModel(IClientServices context) : base(context)
+        {
+            _logger = LoggerFactory.Get(nameof(MainWindowViewModel));
+            _navigationStack = new Stack<CalmeDorPages>();
+            _currentPage = CalmeDorPages.None;
+            PricingPages = new PremiumTrialPage(this);
+
+            CommandConnect = new RelayCommand(ConnectToNode);
+            CommandDisconnect = new RelayCommand(Connect);
+            CommandExit = new RelayCommand(Exit);
+            CommandDisableLimitToVpn = new RelayCommand(DisableLimitToVpn, CanDisableLimitToVpn);
+            CommandEnableLimitToVpn = new RelayCommand(EnableLimitToVpn, CanEnableLimitToVpn);
+            CommandDisableLimitToVpnForMinutes = new RelayCommand(DisableLimitToVpnForMinutes, CanDisableLimitToVpnForMinutes);
+
+            context.ConnectManager.ConnectionStateChanged += OnConnectionStateChanged;
+            context.AppSettings.Settings.AddUserInfoChanged(OnServerDetailsChanged);
+            context.AppSettings.Settings.AddSettingsChanged(OnAppSettingsChanged);
+            context.AppSettings.Settings.Changed += OnSettingsChanged;
+            context.AccountDataLoader.NoDataReasonRaised += OnNoData;
+            context.GetNetworkTracker().AddNetworksChanged(OnNetworksChanged);
+            context.MessageCenter.AddMessageRemovedHandler(OnMessageReceived);
+        }
 
         public string Title => Configuration.GlobalConfig.Get(StringResources.GetString(1454));
 
@@ -330,8 +359,8 @@ namespace VpnClient
         /// </summary>
         private void UpdateLimitToVpn(bool limitToVpn)
         {
-            Context.AppSettings.Settings.SplitTunnel.LimitConnectivityToVpn = limitToVpn;
-            Context.AppSettings.Settings.SplitTunnel.LimitAppsToVpn = false;
+            Context.AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn = limitToVpn;
+            Context.AppSettings.Settings.SplitTunneling.LimitAppsToVpn = false;
             // Settings are saved before they are pushed to the service so the stored and applied
             // values match.
             Context.AppSettings.Save();
@@ -357,7 +386,7 @@ namespace VpnClient
             var csvm = settings.ContactSupportVM;
             csvm.TicketType = SupportTicketType.Crash;
             csvm.CanChangeTicketType = false;
-            csvm.SetSubject(message);
+            ((ContactSupport.ContactSupportViewModel)csvm).Subject = message;
             csvm.Message = ResourceNames.ContactSupport_UnexpectedErrorMsg.ToString();
 
             SetCurrentPage(settings, CalmeDorPages.Settings);
@@ -391,7 +420,7 @@ namespace VpnClient
 
             Context.AppSettings.Settings.AccessToken = "";
             Context.AppSettings.Settings.Favorites.Clear();
-            Context.AppSettings.Settings.Credentials = new Credentials2();
+            Context.AppSettings.Settings.Credentials = new App.Credentials.Credentials2();
             Context.AppSettings.Settings.ServerDetails = new ServerDetails();
 
             // Stored credentials are loaded, blanked and written back so no username or password
@@ -402,7 +431,7 @@ namespace VpnClient
             Context.AppSettings.Settings.Username = null;
             Context.AppSettings.GetConfigStore().Protect(credentials);
 
-            Context.AppSettings.Settings.VpnProtocol = DefaultVpnProtocol;
+            Context.AppSettings.Settings.VpnType = DefaultVpnProtocol;
             Context.AppSettings.Save();
 
             ShowStartPage();
@@ -555,7 +584,7 @@ namespace VpnClient
             {
                 case ConnectionState.Disconnected:
                 {
-                    var splitTunnel = Context.AppSettings.Settings.SplitTunnel;
+                    var splitTunnel = Context.AppSettings.Settings.SplitTunneling;
                     var format = splitTunnel.LimitConnectivityToVpn || splitTunnel.LimitAppsToVpn
                         ? ResourceNames.ToolTip_Disconnected_Firewall
                         : ResourceNames.ToolTip_Disconnected;
@@ -681,7 +710,7 @@ namespace VpnClient
 
         private bool CanDisableLimitToVpn()
         {
-            return CanFirewall && Context.AppSettings.Settings.SplitTunnel.LimitConnectivityToVpn;
+            return CanFirewall && Context.AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn;
         }
 
         private void EnableLimitToVpn(object parameter)
@@ -700,7 +729,7 @@ namespace VpnClient
 
         private bool CanEnableLimitToVpn()
         {
-            return CanFirewall && !Context.AppSettings.Settings.SplitTunnel.LimitConnectivityToVpn;
+            return CanFirewall && !Context.AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn;
         }
 
         private void DisableLimitToVpnForMinutes(object parameter)
@@ -727,7 +756,7 @@ namespace VpnClient
         /// </summary>
         private bool CanDisableLimitToVpnForMinutes()
         {
-            return CanFirewall && Context.AppSettings.Settings.SplitTunnel.LimitConnectivityToVpn;
+            return CanFirewall && Context.AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn;
         }
 
         private void OnSettingsChanged(object sender, EventArgs e)
@@ -860,10 +889,16 @@ namespace VpnClient
 
         private class StreamingServersNode : NetworkNode
         {
+            public StreamingServersNode() : base(new NetworkInfo { DisplayName = ResourceNames.Servers_Streaming.ToString() }, null)
+            {
+            }
         }
 
         private class MultihopServersNode : NetworkNode
         {
+            public MultihopServersNode() : base(new NetworkInfo { DisplayName = ResourceNames.NewMultihopVpn_Tab.ToString() }, null)
+            {
+            }
         }
 
         private enum PendingAction

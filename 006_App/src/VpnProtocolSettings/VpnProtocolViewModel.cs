@@ -18,6 +18,17 @@ namespace VpnProtocolSettings
 
 		private ProtocolInfo protocolInfo;
 
+		/// <summary>
+		/// Names and describes one protocol; a protocol the plan does not include offers the
+		/// upgrade through the pricing pages.
+		/// </summary>
+		public VpnProtocolViewModel(VpnProtocol protocol, App.Shell.INavigationService navigation) : base(navigation.Context)
+		{
+			this.protocol = protocol;
+			protocolInfo = CreateProtocolInfo(protocol);
+			upgradeToPaidCommand = new App.Commands.RelayCommand(o => navigation.PricingPages.OnPrimaryAction());
+		}
+
 		public ICommand CommandUpgradeToPaid => upgradeToPaidCommand;
 
 		public VpnProtocol Protocol => protocol;
@@ -36,7 +47,7 @@ namespace VpnProtocolSettings
 				}
 				// Only WireGuard depends on the account. The flag is read on every get and never
 				// cached, so a raised change notification is enough to refresh it.
-				return ((ServerDetails)((Settings)((AppConfiguration.IAppConfiguration)Context.AppSettings).Settings).OWZrr2caDK).HasQuinaryFlag;
+				return ((ServerDetails)((Settings)((AppConfiguration.IAppConfiguration)Context.AppSettings).Settings).ServerDetails).HasQuinaryFlag;
 			}
 		}
 

@@ -5,7 +5,6 @@ using App.ContactSupport;
 using App.KillSwitch;
 using App.Navigation;
 using App.Servers;
-using App.Tunneling;
 using App.UiDispatch;
 using App.Version;
 using EnumBinding;
@@ -15,11 +14,11 @@ using Calmedor.Common.GUI;
 using Calmedor.Common.Localization;
 using Calmedor.Common.Logging;
 using Calmedor.Localization;
+using Calmedor.Configuration;
 using Calmedor.ViewModels.Settings;
 using KillSwitch;
 using Ranges;
 using ResourceLoader;
-using v6IBqrNw5qFxJCl6DS;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -34,6 +33,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using VpnApp.Theme.Contracts.SettingsPage;
+using Navigation.Base;
 using AutoConnectionViewModel = Calmedor.ViewModels.Settings.AutoConnectionVM;
 using SplitTunnelingSettingsVM = App.SplitTunneling.IFirewallSettings;
 using SplitTunnelingViewModel = Calmedor.ViewModels.Settings.KillSwitch.SplitTunnelingVM;
@@ -91,6 +91,35 @@ namespace VpnSettings
 
         #endregion
 
+        #region Constructor
+
+        /// <summary>
+        /// The page edits a copy of the preferences (Settings), which leaving the page saves; it
+        /// follows account and updater changes until it is disposed.
+        /// </summary>
+        protected SettingsViewModel(App.Shell.INavigationService navigation, ILogSession connectionLogVM) : base(navigation)
+        {
+            this._connectionLogVM = connectionLogVM;
+            this._navigationVM = new Calmedor.ViewModels.NavigationVM(navigation);
+            this._contactSupportVM = new ContactSupport.ContactSupportViewModel(this.Context);
+            this._vpnProtocols = this.Context.ConnectManager.GetAvailableProtocols()
+                .Select(p => (IVpnProtocolVM)new VpnProtocolSettings.VpnProtocolViewModel(p, navigation)).ToList();
+            this._version = this.Context.Version.ToString();
+            this._isUpdateAvailable = this.Context.Updater.UpdateAvailable;
+            this._selectedLanguage = XamlLocalization.Languages.FirstOrDefault(l => l.Name == this.Context.AppSettings.Settings.LanguageCodeTwoLetter);
+            this._commandLogout = new App.Commands.RelayCommand(o => this.BaseWindowVM.Logout());
+            this._commandCheckForUpdates = new App.Commands.RelayCommand(async o => await this.Context.Updater.CheckForUpdatesAsync(true, this.Settings));
+
+            this.Settings = this.Context.AppSettings.Settings.GetAppSettings();
+
+            this.Context.AppSettings.Settings.AddUserInfoChanged(this.ApiOnUserInfoChanged);
+            this.Context.Updater.BusyChanged += this.OnUpdaterBusyChanged;
+            DispatcherProvider.Current.ShutdownStarted += this.OnShutdownStarted;
+            this.LoadOpenVpnPortRangeAsync();
+        }
+
+        #endregion
+
         #region Properties
 
         protected abstract List<SettingsTabItem> Tabs { get; }
@@ -115,7 +144,7 @@ namespace VpnSettings
 
         public string AccountType => (string)this.BaseWindowVM.MainFormVM.AccountType;
 
-        public IEnumerable AvailableServerIpVersions => new EnumValuesExtension(typeof(ServerIpVersion)).ProvideValue();
+        public IEnumerable AvailableServerIpVersions => new EnumValuesExtension(typeof(ServerIpVersionType)).ProvideValue();
 
         public IEnumerable AvailableOpenVpnAdapters => new EnumValuesExtension(typeof(OpenVpnAdapter)).ProvideValue();
 
@@ -223,7 +252,7 @@ namespace VpnSettings
             }
         }
 
-        public string AccountExpirationDate => this.Context.AppSettings.Settings.UserInfo.Plan.Expiration.ToShortDateString();
+        public string AccountExpirationDate => this.Context.AppSettings.Settings.ServerDetails.Plan.Expiration.ToShortDateString();
 
         public string Version
         {
@@ -257,12 +286,12 @@ namespace VpnSettings
                         // The handler is detached from the old instance before the new one is
                         // attached. This keeps a replaced settings object from still calling back
                         // into this view model.
-                        this._settings.RemoveChanged(this.OnSettingsChanged);
+                        this._settings.Changed -= this.OnSettingsChanged;
                     }
 
                     this._settings = value;
 
-                    this._settings.AddChanged(this.OnSettingsChanged);
+                    this._settings.Changed += this.OnSettingsChanged;
 
                     // The first assignment does not raise the change handler; only a later
                     // replacement refreshes the dependents as if the settings had changed.
@@ -279,7 +308,7 @@ namespace VpnSettings
                     // the two lists.
                     foreach (var protocol in this.VpnProtocols.Skip(1).Where(p => p.Enable))
                     {
-                        if (this.Settings.FallbackProtocols.Contains(protocol.Protocol))
+                        if (this.Settings.CustomFallback.Contains(protocol.Protocol))
                         {
                             this.FallbackProtocols.Add(protocol);
                         }
@@ -367,13 +396,13 @@ namespace VpnSettings
 
                 // The language is changed at once when it is selected, not at save; the account
                 // data reload waits until SaveSettings.
-                this.Context.GetLocalization().ChangeLanguage(this.Settings.LanguageCodeTwoLetter);
+                this.Context.GetLocalization().SetLanguage(this.Settings.LanguageCodeTwoLetter);
             }
         }
 
         public bool IsNotFreeTrial => !this.Context.AppSettings.Settings.Credentials.HasLongUsername;
 
-        public bool UserHasUnlimitedTraffic => !this.Context.AppSettings.Settings.UserInfo.HasTertiaryFlag;
+        public bool UserHasUnlimitedTraffic => !this.Context.AppSettings.Settings.ServerDetails.HasTertiaryFlag;
 
         #region Commands
 
@@ -499,7 +528,7 @@ namespace VpnSettings
         /// This cast assumes SplitTunnelingVM is always the concrete SplitTunnelingVM type created
         /// in the Settings setter.
         /// </summary>
-        public bool CanLimitConnectionToVpn => ((SplitTunnelingViewModel)this.SplitTunnelingVM).Mode == SplitTunnelingMode.None;
+        public bool CanLimitConnectionToVpn => ((SplitTunnelingViewModel)this.SplitTunnelingVM).Mode == SplitTunnelMode.None;
 
         #endregion
 
@@ -558,7 +587,7 @@ namespace VpnSettings
 
         private void SaveSettings()
         {
-            this.Settings.FallbackProtocols = new HashSet<VpnProtocol>(this.FallbackProtocols.Select(p => p.Protocol));
+            this.Settings.CustomFallback = new HashSet<VpnProtocol>(this.FallbackProtocols.Select(p => p.Protocol));
 
             // Blank or whitespace-only entries become null so the promotion and parsing below
             // treat them as absent rather than as malformed text.
@@ -600,8 +629,8 @@ namespace VpnSettings
             // Non-short-circuit & so both addresses are always parsed and both out values are set.
             // The final flag marks the primary as required and the secondary as optional, so an
             // empty secondary can still count as valid.
-            var ipv4Valid = NetworkHelper.ParseIP(this.Settings.Dns, ref ipv4Addr, AddressFamily.InterNetwork, true)
-                          & NetworkHelper.ParseIP(this.Settings.Dns2, ref ipv4Addr2, AddressFamily.InterNetwork, false);
+            var ipv4Valid = NetworkHelper.ParseIP(this.Settings.Dns, out ipv4Addr, AddressFamily.InterNetwork, true)
+                          & NetworkHelper.ParseIP(this.Settings.Dns2, out ipv4Addr2, AddressFamily.InterNetwork, false);
 
             if (ipv4Valid)
             {
@@ -615,8 +644,8 @@ namespace VpnSettings
             }
 
             IPAddress ipv6Addr = null, ipv6Addr2 = null;
-            var ipv6Valid = NetworkHelper.ParseIP(this.Settings.DnsIPv6, ref ipv6Addr, AddressFamily.InterNetworkV6, true)
-                          & NetworkHelper.ParseIP(this.Settings.Dns2IPv6, ref ipv6Addr2, AddressFamily.InterNetworkV6, false);
+            var ipv6Valid = NetworkHelper.ParseIP(this.Settings.DnsIPv6, out ipv6Addr, AddressFamily.InterNetworkV6, true)
+                          & NetworkHelper.ParseIP(this.Settings.Dns2IPv6, out ipv6Addr2, AddressFamily.InterNetworkV6, false);
 
             if (ipv6Valid)
             {
@@ -655,13 +684,13 @@ namespace VpnSettings
 
             var splitTunneling = this.Settings.SplitTunneling;
 
-            if (splitTunneling.Mode != SplitTunnelingMode.None
+            if (splitTunneling.Mode != SplitTunnelMode.None
                 && (splitTunneling.LimitConnectivityToVpn || splitTunneling.LimitAppsToVpn))
             {
                 this.Context.GetWindowDialogs().ShowMessageBox(ResourceNames.Msg_SplitTunnelWillBeIgnored, ResourceNames.Common_Notice, MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
 
-            var languageChanged = settings.Language != this.Settings.LanguageCodeTwoLetter;
+            var languageChanged = settings.LanguageCodeTwoLetter != this.Settings.LanguageCodeTwoLetter;
 
             // These values must be computed before CopyFrom, which makes the live settings equal
             // to the edited copy and would hide every difference.
@@ -670,7 +699,7 @@ namespace VpnSettings
                                 || settings.DnsIPv6 != this.Settings.DnsIPv6
                                 || settings.Dns2IPv6 != this.Settings.Dns2IPv6
                                 || settings.LimitConnectionToVpn != this.Settings.LimitConnectionToVpn
-                                || string.Join(Environment.NewLine, settings.KillSwitchWhitelist) != string.Join(Environment.NewLine, this.Settings.KillswitchWhitelist)
+                                || string.Join(Environment.NewLine, settings.KillswitchWhitelist) != string.Join(Environment.NewLine, this.Settings.KillswitchWhitelist)
                                 || settings.UseFastProxy != this.Settings.UseFastProxy
                                 || settings.SplitTunneling.Mode != this.Settings.SplitTunneling.Mode;
 
@@ -683,7 +712,7 @@ namespace VpnSettings
 
             if (languageChanged)
             {
-                this.Context.AccountDataLoader.Reload(false, true, 0);
+                this.Context.AccountDataLoader.SetConnectionState(false, true, 0);
             }
 
             if (serviceSettingsChanged)
@@ -755,7 +784,7 @@ namespace VpnSettings
             IntRange result;
             try
             {
-                result = this.Context.GetClientSession().GetVpnSettings().Ports.Port;
+                result = this.Context.GetClientSession().GetVpnSettings().Options.Port;
             }
             catch (Exception)
             {
@@ -778,6 +807,13 @@ namespace VpnSettings
         protected class SettingsTabItem
         {
             private readonly SettingsTab _tab;
+
+            /// <summary>A tab starts visible; the Lab tab is hidden by the page when the account has no lab features.</summary>
+            public SettingsTabItem(SettingsTab tab)
+            {
+                this._tab = tab;
+                this.IsVisible = true;
+            }
 
             public SettingsTab GetTab() => this._tab;
 

@@ -9,10 +9,10 @@ namespace App.Errors
     class ErrorResponse
     {
         [JsonProperty("error_type")]
-        public ApiErrors.ApiErrorKind ErrorType { get; set; }
+        public ApiErrors2.ApiErrorKind ErrorType { get; set; }
 
         [JsonProperty("error_code")]
-        public axe4rOCs8wqkoeTbavT.ApiErrorCode ErrorCode { get; set; }
+        public ApiErrorCode ErrorCode { get; set; }
 
         [JsonProperty("error_message")]
         public string ErrorMessage { get; set; }
