@@ -9,7 +9,6 @@ namespace AdapterRouting
     using Calmedor.Common.Logging;
     using Calmedor.VpnLib.Settings;
     using IpRanges;
-    using LERv7oDWr3b60HQamj;
     using NetworkAdapters;
     using NetworkLogging;
     using NetworkRoutes;
@@ -100,8 +99,8 @@ namespace AdapterRouting
 
             if (!NetworkHelper.CanConnect(
                 target,
-                ref luid,
-                ref localAddress))
+                out luid,
+                out localAddress))
             {
                 return 0;
             }
@@ -109,8 +108,8 @@ namespace AdapterRouting
             {
                 // Only interfaces that are up are searched for the local address chosen to reach
                 // the target.
-                foreach (NetworkInterface ni in NetworkLogger
-                    .fO3y5cGuhw()
+                foreach (NetworkInterface ni in NetworkInterface
+                    .GetAllNetworkInterfaces()
                     .Where((c) => c.OperationalStatus
                         == OperationalStatus.Up))
                 {
@@ -141,7 +140,7 @@ namespace AdapterRouting
             object sender,
             EventArgs e)
         {
-            this.MpY77FERv7(null, StringResources.hHUYuQ8ZrE(3104));
+            this.InitAdapters(null, StringResources.hHUYuQ8ZrE(3104));
         }
     }
 }

@@ -3,6 +3,7 @@ namespace FirewallStatus
 	internal enum NfStatus
 	{
 		NF_STATUS_SUCCESS = 0,
+		Success = NF_STATUS_SUCCESS,
 		/// <summary>
 		/// Zero is success and every failure is negative, so a less-than-zero test catches them
 		/// all.

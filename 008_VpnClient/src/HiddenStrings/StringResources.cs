@@ -10,11 +10,18 @@ namespace Resources
         internal static string Get(int id) => "#" + id;
 
         internal static string hHUYuQ8ZrE(int id) => "#" + id;
+
+        internal static string C2bkvge8gC(int id) => "#" + id;
     }
 
     internal static class ResourceStrings
     {
         internal static string Get(int id) => "#" + id;
+
+        internal static class StringResolver
+        {
+            internal static string PGcdTeL6wu(int id) => "#" + id;
+        }
     }
 }
 
@@ -28,6 +35,10 @@ namespace Calmedor.VpnLib
     internal static class StringTable
     {
         internal static string Get(int id) => "#" + id;
+
+        internal static string GetString(int id) => "#" + id;
+
+        internal static string qd7eln57XE(int id) => "#" + id;
     }
 }
 

@@ -14,6 +14,8 @@ namespace ItemSelection
         /// </summary>
         [JsonProperty("d4")] public string[] PrimaryCodes { get => _allow; set => _allow = value; }
         [JsonProperty("d6")] public string[] SecondaryCodes { get => _deny; set => _deny = value; }
+        /// <summary>Set when the adapter's IPv6 binding is to be switched on again rather than its IPv6 servers written back.</summary>
+        [JsonProperty("ipv6binding")] public bool RestoreIPv6Binding { get; set; }
 
         public ItemFilter()
         {

@@ -94,8 +94,9 @@ namespace OpenVpnClient
             var firewall = Connection.HideFirewall;
             if (firewall.State == FirewallState.Enabled)
             {
-                firewall.PrepareSafeConnect(null, false, Connection.RemoteAddress);
-                firewall.ApplySettings(null);
+                var remote = Connection.RemoteAddress;
+                firewall.PrepareSafeConnect(() => firewall.GetExternAdapter(remote), null, false);
+                firewall.ApplyFirewallRules();
                 _firewallPrepared = true;
             }
             // Checked after firewall preparation and before any temp file exists, so an early
@@ -562,7 +563,7 @@ namespace OpenVpnClient
                 {
                     GetLogger().Debug(StringResolver.Resolve(22324));
                     reader.Refresh();
-                    Connection.HideFirewall.ApplyAdapterRule((int)reader.GetInterfaceIndex(), reader.HasIPv6(), null);
+                    Connection.HideFirewall.SetPortFilter((int)reader.GetInterfaceIndex(), reader.HasIPv6());
                 }
             }
             catch (Exception error)

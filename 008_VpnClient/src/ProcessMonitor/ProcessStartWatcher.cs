@@ -68,9 +68,8 @@ namespace ProcessMonitor
 				// A property that is missing, a null Value, or a value outside the UInt16 range
 				// throws here; the event is then logged and dropped without raising
 				// ProcessStarted.
-				ushort result = Convert.ToUInt16(((ManagementBaseObject)e.NewEvent.Properties["EventType"].Value)["UNREADABLE_PROPERTY"]);
-				// Events whose type value is 2 are ignored; every other value raises
-				// ProcessStarted.
+				ushort result = Convert.ToUInt16(((ManagementBaseObject)e.NewEvent.Properties["TargetInstance"].Value)["NetConnectionStatus"]);
+				// Status 2 (connected) is ignored; every other status raises ProcessStarted.
 				if (result == 2)
 				{
 					return;

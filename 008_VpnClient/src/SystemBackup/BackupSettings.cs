@@ -16,6 +16,10 @@ namespace SystemBackup
 		[JsonProperty("HideFirewallBackup")]
 		internal RouteCleanupRequest HideFirewallBackup { get; set; }
 
+		/// <summary>The DNS servers DNS leak protection set on the adapters it backed up.</summary>
+		[JsonProperty("SafeDns")]
+		internal Calmedor.ComLib.SafeDns SafeDns { get; set; }
+
         /// <summary>
         /// Starts both members non-null so a fresh backup serializes as an empty list and empty
         /// record, not nulls.

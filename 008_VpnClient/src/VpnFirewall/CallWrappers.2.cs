@@ -1,8 +1,7 @@
-using ComLib;
+using Calmedor.ComLib;
 using Calmedor.Common.Logging;
-using RiffjvCy1XJhogGxG7Q;
-using XCUgGSCQokEpNpp42En;
-using eTyJODC4b36fWxYZGgm;
+using NetworkAdapters;
+using wGYSm2Jy73n0Uo5dqx;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,9 +15,9 @@ using System.Runtime.CompilerServices;
 using System.Net.Sockets;
 
 
-namespace VpnFirewall
+namespace Calmedor.VpnLib
 {
-	internal partial class CallWrappers
+	public partial class HideFirewall
 	{
 		/// <summary>
 		/// Failures are only logged, so the caller cannot tell whether the block-all state was
@@ -41,11 +40,11 @@ namespace VpnFirewall
 
 				AllowLoopbackDhcpAndWhiteLists();
 
-				EnableFirewall(VpnState.ProtectionLevel.BlockAll);
+				SetProtectionLevel(VpnState.ProtectionLevel.BlockAll);
 			}
 			catch (Exception ex)
 			{
-				Log_Exception(ex, (string)GetResourceString(13444));
+				HandleConnectionError(ex, (string)GetResourceString(13444));
 			}
 			finally
 			{
@@ -54,7 +53,7 @@ namespace VpnFirewall
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void PrepareSafeConnect(Func<ItemCollection> externAdapterFactory, VpnAdapter vpnAdapter, bool blockEverythingOnFailure)
+		internal void PrepareSafeConnect(Func<AdapterBinding> externAdapterFactory, NetworkAdapter vpnAdapter, bool blockEverythingOnFailure)
 		{
 			if (externAdapterFactory == null) throw new ArgumentNullException((string)GetResourceString(13492));
 
@@ -69,16 +68,16 @@ namespace VpnFirewall
 
 				if (vpnAdapter != null)
 				{
-					vpnAdapter.b21y7j8wEO();
+					vpnAdapter.Refresh();
 
-					SetPortFilter((int)vpnAdapter.SlgyfiRpJ6(), vpnAdapter.YS0ylGmZuc());
+					SetPortFilter((int)vpnAdapter.GetInterfaceIndex(), vpnAdapter.HasIPv6());
 				}
 
 				// A null DnsGuard yields empty lists, so no DNS rule is added.
 				string[] dnsIPv4 = DnsGuard?.IPv4 ?? new string[0];
 				string[] dnsIPv6 = DnsGuard?.IPv6 ?? new string[0];
 
-				((Firewall)firewall).Protect(() => false, DnsGuard, vpnAdapter?.r0tySNg2tx());
+				((DnsLeakProtection)firewall).Protect(() => false, DnsGuard, false, vpnAdapter?.AdapterGuid());
 
 				foreach (string address in Enumerable.Concat(dnsIPv4, dnsIPv6))
 				{
@@ -96,7 +95,7 @@ namespace VpnFirewall
 				{
 					subLogger.Debug((string)GetResourceString(13620));
 
-					((Firewall)firewall).evWyXL5Dan();
+					((DnsLeakProtection)firewall).Unprotect();
 
 					if (blockEverythingOnFailure)
 						BlockEverything();
@@ -104,17 +103,17 @@ namespace VpnFirewall
 					return;
 				}
 
-				AddAddressFilterRule(localAdapter.XmtM8D3Rao(), null);
+				AddAddressFilterRule(localAdapter.RemoteAddress, null);
 
 				AllowLoopbackDhcpAndWhiteLists();
 
 				ExcludeSplitTunnelIPRanges(localAdapter);
 
-				EnableFirewall(VpnState.ProtectionLevel.SafeConnect);
+				SetProtectionLevel(VpnState.ProtectionLevel.SafeConnect);
 			}
 			catch (Exception ex)
 			{
-				Log_Exception(ex, (string)GetResourceString(13668));
+				HandleConnectionError(ex, (string)GetResourceString(13668));
 				// BlockEverything logs its own exceptions instead of rethrowing, so this catch
 				// never throws.
 				if (blockEverythingOnFailure)
@@ -128,7 +127,7 @@ namespace VpnFirewall
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void ApplySplitTunnelRules(VpnAdapter vpnAdapter, ItemCollection localAdapter)
+		internal void ApplySplitTunnelRules(NetworkAdapter vpnAdapter, AdapterBinding localAdapter)
 		{
 			if (vpnAdapter == null)
 				throw new ArgumentNullException((string)GetResourceString(13072));
@@ -140,7 +139,7 @@ namespace VpnFirewall
 			// is None.
 			ExcludeSplitTunnelIPRanges(localAdapter);
 
-			FirewallParams firewallParams = (FirewallParams)GetFirewallParams(((vpnlib.Configuration)configuration).KZr4A0R6Z7());
+			FirewallParams firewallParams = (FirewallParams)GetFirewallParams(((Settings.Configuration)configuration).GetSettings());
 
 			// This return and anything thrown above it sit outside the try, so those exceptions
 			// reach the caller instead of being logged.
@@ -173,9 +172,9 @@ namespace VpnFirewall
 				TerminateTunnel(vpnAdapter);
 				TerminateTunnel(localAdapter);
 
-				bool hasIPv6 = vpnAdapter.YS0ylGmZuc();
+				bool hasIPv6 = vpnAdapter.HasIPv6();
 
-				ICollection<UnicastIPAddressInformation> addresses = localAdapter.pd3yRPdrCm();
+				ICollection<UnicastIPAddressInformation> addresses = localAdapter.UnicastAddresses();
 
 				UnicastIPAddressInformation ipv4Address = addresses.FirstOrDefault(IP => IP.Address.AddressFamily == AddressFamily.InterNetwork);
 
@@ -192,7 +191,7 @@ namespace VpnFirewall
 
 				// Runs after the default process paths are appended, so those paths are truncated
 				// as well.
-				apps = apps.Select(app => TruncatePath(app)).ToList();
+				apps = apps.Select(app => AddressFilters.Instance.TruncatePath(app)).ToList();
 
 				SplitTunnelMode mode = firewallParams.Mode;
 
@@ -219,17 +218,17 @@ namespace VpnFirewall
 				{
 					((Logger)logger).Debug(!hasIPv6 ? (string)GetResourceString(14132) : (string)GetResourceString(14038));
 
-					AddPortBlockRule((int)vpnAdapter.SlgyfiRpJ6());
-					AddPortBlockRule((int)localAdapter.SlgyfiRpJ6());
+					AddPortBlockRule((int)vpnAdapter.GetInterfaceIndex());
+					AddPortBlockRule((int)localAdapter.GetInterfaceIndex());
 				}
 
-				EnableFirewall(VpnState.ProtectionLevel.Connected);
+				SetProtectionLevel(VpnState.ProtectionLevel.Connected);
 
 				((Logger)logger).Debug((string)GetResourceString(14218));
 			}
 			catch (Exception ex)
 			{
-				Log_Exception(ex, (string)GetResourceString(14290));
+				HandleConnectionError(ex, (string)GetResourceString(14290));
 			}
 
 			return;
@@ -275,7 +274,7 @@ namespace VpnFirewall
 			}
 			catch (Exception ex)
 			{
-				Log_Exception(ex, (string)GetResourceString(14536));
+				HandleConnectionError(ex, (string)GetResourceString(14536));
 			}
 			finally
 			{

@@ -7,33 +7,35 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Calmedor.Common.Logging;
+using Calmedor.VpnLib.NetFilter;
+using nfapinet;
 
-namespace VpnFirewall
+namespace Calmedor.VpnLib
 {
-	internal partial class CallWrappers
+	public partial class HideFirewall
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool ApplyFirewallRules()
 		{
-			ComLib.FirewallParams firewallParams;
+			Calmedor.ComLib.FirewallParams firewallParams;
 			bool flag;
 			List<string> list;
 			bool flag1;
 			List<string> strs;
-			firewallParams = (ComLib.FirewallParams)GetFirewallParams(((vpnlib.Configuration)configuration).GetSettings());
+			firewallParams = (Calmedor.ComLib.FirewallParams)GetFirewallParams(((Settings.Configuration)configuration).GetSettings());
 			// LimitConnectivityToVpn takes precedence over LimitAppsToVpn. In that case the two
 			// default executables get blocking rules (flag false); otherwise the configured apps
 			// get passthrough rules (flag true).
 			if (firewallParams.LimitConnectivityToVpn)
 			{
-				list = CallWrappers.GetDefaultProcessPaths();
+				list = HideFirewall.GetDefaultProcessPaths();
 				flag = false;
 			}
 			else
 			{
 				if (GetLimitAppsToVpn(firewallParams))
 				{
-					strs = ((ComLib.FirewallParams)GetFirewallParams(((vpnlib.Configuration)configuration).GetSettings())).LimitToVpnApps;
+					strs = ((Calmedor.ComLib.FirewallParams)GetFirewallParams(((Settings.Configuration)configuration).GetSettings())).LimitToVpnApps;
 				}
 				else
 				{
@@ -75,7 +77,7 @@ namespace VpnFirewall
 			}
 			catch (Exception exception)
 			{
-				LogError(exception, (string)GetResourceString(14704));
+				LogError(this.logger, GetResourceString(14704), exception);
 				flag1 = false;
 			}
 			return flag1;
@@ -121,15 +123,15 @@ namespace VpnFirewall
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void AddAddressRules(CallWrappers.AdapterHandle handle, byte[] addressBytes)
+		private void AddAddressRules(HideFirewall.AdapterHandle handle, byte[] addressBytes)
 		{
 			// UDP 500 is the IKE key-exchange port and 4500 is IKE over NAT traversal. Each port
 			// gets an inbound and an outbound rule, with the local and remote ranges swapped
 			// between them.
-			this.AddPortRule(IpVersion.Inbound, GetLocalPort(handle), GetRemotePort(handle), (ushort)500, (ushort)500, addressBytes, null);
-			this.AddPortRule(IpVersion.Outbound, (ushort)500, (ushort)500, GetLocalPort(handle), handle.GetLocalPortMin(), addressBytes, null);
-			this.AddPortRule(IpVersion.Inbound, GetMtu(handle), GetBufferSize(handle), (ushort)4500, (ushort)4500, addressBytes, null);
-			this.AddPortRule(IpVersion.Outbound, (ushort)4500, (ushort)4500, GetMtu(handle), GetBufferSize(handle), addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetLocalPort(handle), GetRemotePort(handle), (ushort)500, (ushort)500, addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_OUT, (ushort)500, (ushort)500, GetLocalPort(handle), handle.GetLocalPortMin(), addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetMtu(handle), GetBufferSize(handle), (ushort)4500, (ushort)4500, addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_OUT, (ushort)4500, (ushort)4500, GetMtu(handle), GetBufferSize(handle), addressBytes, null);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -177,7 +179,7 @@ namespace VpnFirewall
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void AddPortRule(IpVersion direction, ushort localPortFrom, ushort localPortTo, ushort remotePortFrom, ushort remotePortTo, byte[] addressBytes, byte[] payload = null)
+		private void AddPortRule(NF_DIRECTION direction, ushort localPortFrom, ushort localPortTo, ushort remotePortFrom, ushort remotePortTo, byte[] addressBytes, byte[] payload = null)
 		{
 			// A null payload falls back to the shared default payload.
 			if (payload == null)
@@ -194,7 +196,7 @@ namespace VpnFirewall
 			// conversion is applied to all four port bounds.
 			rule.Port = (ushort)(ToNetworkOrder(localPortFrom) >> 16);
 			rule.Version = (ushort)(ToNetworkOrder(localPortTo) >> 16);
-			rule.RemotePort = (ushort)(ToNetworkOrder(remotePortFrom) >> 16);
+			rule.SubCode = (ushort)(ToNetworkOrder(remotePortFrom) >> 16);
 			rule.ExtraCode = (ushort)(ToNetworkOrder(remotePortTo) >> 16);
 			((FirewallClient)this.firewall2).AddRule(rule, 0, (string)GetResourceString(14368));
 		}
@@ -221,7 +223,7 @@ namespace VpnFirewall
 		private void AddPassthroughBindingRules(IPAddress address, ICollection<string> processNames)
 		{
 			((Logger)this.logger).Debug(string.Format(StringTable.GetString(14944), address.AddressFamily));
-			nfapinet.NF_BINDING_RULE bindingRule = new nfapinet.NF_BINDING_RULE()
+			NF_BINDING_RULE bindingRule = new NF_BINDING_RULE()
 			{
 				ip_family = (ushort)address.AddressFamily,
 				newLocalIpAddress = address.GetAddressBytes(),
@@ -244,7 +246,7 @@ namespace VpnFirewall
 		private void AddBlockingBindingRules(IPAddress address, ICollection<string> processNames)
 		{
 			((Logger)this.logger).Debug(string.Format(StringTable.GetString(15102), address.AddressFamily));
-			nfapinet.NF_BINDING_RULE bindingRule = new nfapinet.NF_BINDING_RULE()
+			NF_BINDING_RULE bindingRule = new NF_BINDING_RULE()
 			{
 				ip_family = (ushort)address.AddressFamily,
 				filteringFlag = (ulong)0

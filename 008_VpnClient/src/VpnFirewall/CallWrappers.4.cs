@@ -6,13 +6,17 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using ComLib;
+using Calmedor.ComLib;
 using Calmedor.Common.Logging;
-using vpnlib;
+using IpNetworkParsing;
+using NativeInterop;
+using NetworkAdapters;
+using NetworkRoutes;
+using SystemBackup;
 
-namespace VpnFirewall
+namespace Calmedor.VpnLib
 {
-    internal partial class CallWrappers
+    public partial class HideFirewall
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void AddRule_AllowDns(IPAddress address, byte[] mask = null)
@@ -22,7 +26,7 @@ namespace VpnFirewall
             {
                 mask = (byte[])defaultPayload;
             }
-            FilterRule addressBlockIPv = default(FilterRule);
+            Interop.Adapters.AdapterInfo addressBlockIPv = default(Interop.Adapters.AdapterInfo);
             addressBlockIPv.Timestamp = 0u;
             // Keeps the upper 16 bits of the converted value as the port field, here DNS port 53.
             addressBlockIPv.Version = (ushort)(ToNetworkOrder(53) >> 16);
@@ -31,12 +35,12 @@ namespace VpnFirewall
             addressBlockIPv.Reserved = (ushort)address.AddressFamily;
             addressBlockIPv.Token = address.GetAddressBytes();
             addressBlockIPv.Secret = mask;
-            FilterRule rule = addressBlockIPv;
+            Interop.Adapters.AdapterInfo rule = addressBlockIPv;
             AddFirewallRule(firewall2, rule, 1, GetResourceString(15570));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ExcludeSplitTunnelIPRanges(ItemCollection externNetworkAdapter)
+        private void ExcludeSplitTunnelIPRanges(AdapterBinding externNetworkAdapter)
         {
             // Runs once per flag lifetime; the flag is set only after every range is processed, so
             // a failed pass is retried on the next call.
@@ -56,18 +60,18 @@ namespace VpnFirewall
                 TerminateTunnel(externNetworkAdapter);
                 // First throws when the adapter has no IPv4 address; the catch below logs it and
                 // leaves the flag unset.
-                UnicastIPAddressInformation unicastIPAddressInformation = Enumerable.First(externNetworkAdapter.GetUnicastAddresses(), (UnicastIPAddressInformation w) => w.Address.AddressFamily == AddressFamily.InterNetwork);
-                adapterInfo.Id = (int)GetAdapterIndex(externNetworkAdapter);
-                ((ILogger)val).Debug((string)FormatString(GetResourceString(15662), GetUnicastAddress(unicastIPAddressInformation), unicastIPAddressInformation.IPv4Mask, adapterInfo.Id));
-                IPNetwork network = (IPNetwork)ParseIPNetwork(GetUnicastAddress(unicastIPAddressInformation), GetIPv4Mask(unicastIPAddressInformation));
-                List<ConnectionGuard.GuardEntry> obj = ResourceManager.GetEntries().ToList();
+                UnicastIPAddressInformation unicastIPAddressInformation = Enumerable.First(externNetworkAdapter.UnicastAddresses(), (UnicastIPAddressInformation w) => w.Address.AddressFamily == AddressFamily.InterNetwork);
+                adapterInfo.Id = (int)GetInterfaceIndex(externNetworkAdapter);
+                ((ILogger)val).Debug((string)FormatString(GetResourceString(15662), GetAddress(unicastIPAddressInformation), unicastIPAddressInformation.IPv4Mask, adapterInfo.Id));
+                IPNetwork network = (IPNetwork)ParseIPNetwork(GetAddress(unicastIPAddressInformation), GetIPv4Mask(unicastIPAddressInformation));
+                List<IpHelperNative.IpForwardRow> obj = NativeHelpers.GetItems().ToList();
                 // An empty entry list is treated as an error rather than a first-time setup.
                 if (GetListCount(obj) == 0)
                 {
                     throw new Exception(StringTable.GetString(15782));
                 }
                 bool flag = false;
-                foreach (IPNetwork network2 in NetworkListParser.Parse((IEnumerable<string>)GetExcludedIpRanges(GetFirewallParams(((Configuration)configuration).GetSettings()))))
+                foreach (IPNetwork network2 in IpNetworkExtensions.ToIpNetworks((IEnumerable<string>)GetExcludedIpRanges(GetFirewallParams(((Settings.Configuration)configuration).GetSettings()))))
                 {
                     AddressMatcher matcher = new AddressMatcher();
                     matcher.Rule = adapterInfo;
@@ -79,7 +83,7 @@ namespace VpnFirewall
                     int index = obj.FindIndex(matcher.Matches);
                     if (index >= 0)
                     {
-                        ConnectionGuard.GuardEntry existing = obj[index];
+                        IpHelperNative.IpForwardRow existing = obj[index];
                         WriteDebug(val, string.Format((string)GetResourceString(15868), existing));
                     }
                     else if (NetworkContains(network, network2))
@@ -88,9 +92,9 @@ namespace VpnFirewall
                     }
                     else
                     {
-                        ConnectionGuard.GuardEntry item = ResourceManager.CreateEntry(network2.Network, GetNetmask(network2), matcher.Rule.Id, null);
+                        IpHelperNative.IpForwardRow item = NativeHelpers.ResolveAddress(network2.Network, GetNetmask(network2), matcher.Rule.Id, null);
                         WriteDebug(val, FormatString(GetResourceString(16032), item));
-                        ((ConnectionContext)GetConfigValue(configuration)).Filters.Entries.Add(item);
+                        ((BackupSettings)GetConfigValue(configuration)).HideFirewallBackup.RoutesToDelete.Add(item);
                         flag = true;
                     }
                     ((ILogger)val).Debug((string)FormatWithTwoArgs(GetResourceString(16104), GetNetwork(network2), GetNetmask(network2)));
@@ -125,13 +129,13 @@ namespace VpnFirewall
                 if (((ServiceSettings)GetConfigData(configuration)).KillSwitchWhitelist.Length != 0)
                 {
                     WriteDebug(val, GetResourceString(16316));
-                    foreach (IPNetwork item in NetworkListParser.Parse(((Configuration)configuration).GetSettings().KillSwitchWhitelist))
+                    foreach (IPNetwork item in IpNetworkExtensions.ToIpNetworks(((Settings.Configuration)configuration).GetSettings().KillSwitchWhitelist))
                     {
                         AddAddressFilterRule(item.Network, ((IPAddress)GetNetmask(item)).GetAddressBytes());
                         WriteDebug(val, FormatString(GetResourceString(16378), item));
                     }
                 }
-                FilterRule addressBlockIPv = default(FilterRule);
+                Interop.Adapters.AdapterInfo addressBlockIPv = default(Interop.Adapters.AdapterInfo);
                 addressBlockIPv.Timestamp = 0u;
                 // 2 is AddressFamily.InterNetwork and protocol 17 is UDP, so both DHCP rules cover
                 // IPv4 UDP only.
@@ -145,16 +149,16 @@ namespace VpnFirewall
                 // 68 is the DHCP client port and 67 the server port.
                 addressBlockIPv.Port = (ushort)(ToNetworkOrder(68) >> 16);
                 addressBlockIPv.Version = (ushort)(ToNetworkOrder(67) >> 16);
-                FilterRule rule = addressBlockIPv;
-                ((FilterEngine)firewall2).AddRule(rule, 1, (string)GetResourceString(16400));
-                FilterRule addressBlockIPv2 = default(FilterRule);
+                Interop.Adapters.AdapterInfo rule = addressBlockIPv;
+                ((FirewallClient)firewall2).AddRule(rule, 1, (string)GetResourceString(16400));
+                Interop.Adapters.AdapterInfo addressBlockIPv2 = default(Interop.Adapters.AdapterInfo);
                 addressBlockIPv2.Timestamp = 0u;
                 addressBlockIPv2.Kind = 1;
                 addressBlockIPv2.Reserved = 2;
                 addressBlockIPv2.Flags = 17;
                 addressBlockIPv2.Port = (ushort)(ToNetworkOrder(68) >> 16);
                 addressBlockIPv2.Version = (ushort)(ToNetworkOrder(67) >> 16);
-                FilterRule rule2 = addressBlockIPv2;
+                Interop.Adapters.AdapterInfo rule2 = addressBlockIPv2;
                 AddFirewallRule(firewall2, rule2, 1, GetResourceString(16438));
                 // When IPv4 and IPv6 share one loopback interface, it is filtered once, with true.
                 if (GetLoopbackInterfaceIndex() != GetIPv6LoopbackInterfaceIndex())

@@ -1,5 +1,3 @@
-using ibCm5oCuWXnRCGSSS4K;
-using BkEQk2CPeGaev7gHgAB;
 using Calmedor.Common;
 using Calmedor.Common.Logging;
 using System;
@@ -11,20 +9,16 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using RiffjvCy1XJhogGxG7Q;
-using XCUgGSCQokEpNpp42En;
-using ir22PTC36NuTQWGESFW;
 using FirewallStatus;
-using UyG2JVo089K6gKdhkXV;
-using wD2P8gowuN381BPaCKP;
-using nRXlGCXSEOvW0sZLLUa;
-using ComLib;
-using vpnlib;
-using vpnlib.Network;
+using Calmedor.ComLib;
+using NativeInterop;
+using NetworkAdapters;
+using NetworkRoutes;
+using SystemBackup;
 
-namespace VpnFirewall
+namespace Calmedor.VpnLib
 {
-	internal partial class CallWrappers
+	public partial class HideFirewall
 	{
 		/// <summary>
 		/// Starts the filter driver, trying up to three times. If the first factory call fails, the
@@ -54,7 +48,7 @@ namespace VpnFirewall
 				{
 					// The guard is turned off only for the copy. The finally block turns it back
 					// on even when the copy throws.
-					ConnectionGuard.KbJywb6wXL(false);
+					IpHelperNative.Wow64EnableWow64FsRedirection(false);
 					string tempFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.qd7eln57XE(16676), (string)GetResourceString(16640));
 					// Overwrite is true, so an existing driver file in the system folder is
 					// replaced.
@@ -69,9 +63,9 @@ namespace VpnFirewall
 				}
 				finally
 				{
-					ConnectionGuard.KbJywb6wXL(true);
+					IpHelperNative.Wow64EnableWow64FsRedirection(true);
 				}
-				status = ExitCodeParser.JvCojclVKd((string)GetResourceString(16524));
+				status = FirewallClient.RegisterDriver((string)GetResourceString(16524));
 				if (status != NfStatus.Success)
 				{
 					ProcessStartOutput processStartOutput = (ProcessStartOutput)StartProcess(StringTable.qd7eln57XE(16740), GetResourceString(16748), null);
@@ -151,13 +145,10 @@ namespace VpnFirewall
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		static CallWrappers()
+		static HideFirewall()
 		{
-			// Runtime setup runs before the lazy instance is built. Lazy with isThreadSafe true
-			// runs CreateService at most once, on the first Value access.
-			InitializeRuntime();
-			EnsureModuleLoaded();
-			lazyInstance = new Lazy<CallWrappers>(AddressFilters.Instance.CreateService, isThreadSafe: true);
+			// Lazy with isThreadSafe true runs CreateService at most once, on the first Value access.
+			lazyInstance = new Lazy<HideFirewall>(AddressFilters.Instance.CreateService, isThreadSafe: true);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -188,9 +179,9 @@ namespace VpnFirewall
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static CallWrappers GetInstance2()
+		internal static HideFirewall GetInstance2()
 		{
-			return (CallWrappers)currentInstance;
+			return (HideFirewall)currentInstance;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -223,7 +214,7 @@ namespace VpnFirewall
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void AddSettingsChanged(object o, object @as)
 		{
-			((Configuration)o).SettingsChanged += (EventHandler)@as;
+			((Settings.Configuration)o).SettingsChanged += (EventHandler)@as;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -235,7 +226,7 @@ namespace VpnFirewall
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetContext(object o)
 		{
-			return ((ConnectionContext)o).jppCQI63Ml;
+			return ((BackupSettings)o).HideFirewallBackup;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -247,7 +238,7 @@ namespace VpnFirewall
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetConfigValue(object o)
 		{
-			return ((Configuration)o).g7D4wfe2O0();
+			return ((Settings.Configuration)o).Backup;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -257,9 +248,9 @@ namespace VpnFirewall
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ReleaseItem(ConnectionGuard.GuardEntry o)
+		internal static void ReleaseItem(IpHelperNative.IpForwardRow o)
 		{
-			ResourceManager.d8bMhDPC9X(o);
+			NativeHelpers.ReleaseInfo(o);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -271,7 +262,7 @@ namespace VpnFirewall
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void ClearList(object o)
 		{
-			((List<ConnectionGuard.GuardEntry>)o).Clear();
+			((List<IpHelperNative.IpForwardRow>)o).Clear();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -289,31 +280,31 @@ namespace VpnFirewall
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void TerminateTunnel(object o)
 		{
-			((VpnAdapter)o).b21y7j8wEO();
+			((NetworkAdapter)o).Refresh();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static uint GetInterfaceIndex(object o)
 		{
-			return ((VpnAdapter)o).SlgyfiRpJ6();
+			return ((NetworkAdapter)o).GetInterfaceIndex();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetIterator(object o)
 		{
-			return ((ItemCollection)o).XmtM8D3Rao();
+			return ((AdapterBinding)o).RemoteAddress;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool IsActive(object o)
 		{
-			return ((VpnAdapter)o).YS0ylGmZuc();
+			return ((NetworkAdapter)o).HasIPv6();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetTunnelState(object o)
 		{
-			return ((VpnAdapter)o).YkDyWhg5aB();
+			return ((NetworkAdapter)o).GetConnectionStatus();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -430,7 +421,7 @@ namespace VpnFirewall
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static ushort GetMtu(object o)
 		{
-			return ((AdapterHandle)o).jnUbUBJlot();
+			return ((AdapterHandle)o).GetRemotePortMax();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -448,7 +439,7 @@ namespace VpnFirewall
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int GetNetworkStatus()
 		{
-			return NetworkHelper.gCcMvBTQro();
+			return Helpers.NetworkHelper.GetFreePort();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -502,7 +493,7 @@ namespace VpnFirewall
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetConfigData(object o)
 		{
-			return ((Configuration)o).KZr4A0R6Z7();
+			return ((Settings.Configuration)o).GetSettings();
 		}
 	}
 }

@@ -8,14 +8,15 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
-using ComLib;
+using Calmedor.ComLib;
 using FirewallStatus;
+using nfapinet;
 using Calmedor.Common;
 using Calmedor.Common.Logging;
 
-namespace VpnFirewall
+namespace Calmedor.VpnLib
 {
-    internal partial class CallWrappers
+    public partial class HideFirewall
     {
         /// <summary>
         /// These wrappers take object and cast on entry. An argument of the wrong type throws
@@ -47,12 +48,12 @@ namespace VpnFirewall
 
         internal static int GetListCount(object entries)
         {
-            return ((List<ConnectionGuard.GuardEntry>)entries).Count;
+            return ((List<NetworkRoutes.IpHelperNative.IpForwardRow>)entries).Count;
         }
 
         internal static uint ToUInt32Value(object address)
         {
-            return AddressConverter.ToUInt32(address);
+            return IpRanges.IpRangeHelper.ToUInt32Address(address);
         }
 
         internal static object GetNetmask(object network)
@@ -72,7 +73,7 @@ namespace VpnFirewall
 
         internal static void ReloadConfiguration(object configuration)
         {
-            ((vpnlib.Configuration)configuration).Reload();
+            ((Settings.Configuration)configuration).SaveBackup();
         }
 
         internal static int GetLoopbackInterfaceIndex()
@@ -96,7 +97,7 @@ namespace VpnFirewall
 
         internal static NfStatus InvokeFactory(object first, object second)
         {
-            return ExitCodeParser.Parse(first, second);
+            return FirewallClient.Start((string)first, (NF_EventHandler)second);
         }
 
         internal static object GetAssemblyLocation(object assembly)
@@ -228,7 +229,7 @@ namespace VpnFirewall
         /// Worker callbacks that only log the thread's start and end. Every flow, layer, provider,
         /// callout and engine event is ignored.
         /// </summary>
-        private class ConnectState : IWorkerCallbacks
+        private class ConnectState : NF_EventHandler
         {
             private readonly Logger logger;
 
@@ -247,27 +248,27 @@ namespace VpnFirewall
                 LogDebug(logger, LookupString(25378));
             }
 
-            public void OnFlowStateChanged(ulong id, ref FlowContext context) { }
+            public void tcpConnectRequest(ulong id, ref NF_TCP_CONN_INFO context) { }
 
-            public void OnFlowDeleted(ulong id, FlowContext context) { }
+            public void tcpConnected(ulong id, NF_TCP_CONN_INFO context) { }
 
-            public void OnFlowModified(ulong id, FlowContext context) { }
+            public void tcpClosed(ulong id, NF_TCP_CONN_INFO context) { }
 
-            public void OnLayerAdded(ulong id, IntPtr buffer, int length) { }
+            public void tcpReceive(ulong id, IntPtr buffer, int length) { }
 
-            public void OnLayerDeleted(ulong id, IntPtr buffer, int length) { }
+            public void tcpSend(ulong id, IntPtr buffer, int length) { }
 
-            public void OnProviderAdded(ulong id) { }
+            public void tcpCanReceive(ulong id) { }
 
-            public void OnProviderDeleted(ulong id) { }
+            public void tcpCanSend(ulong id) { }
 
-            public void OnSubLayerAdded(ulong id, LayerKind kind) { }
+            public void udpCreated(ulong id, NF_UDP_CONN_INFO kind) { }
 
-            public void OnSubLayerChanged(ulong id, ref FilterData data) { }
+            public void udpConnectRequest(ulong id, ref NF_UDP_CONN_REQUEST data) { }
 
-            public void OnSubLayerDeleted(ulong id, LayerKind kind) { }
+            public void udpClosed(ulong id, NF_UDP_CONN_INFO kind) { }
 
-            public void OnCalloutAdded(
+            public void udpReceive(
                 ulong id,
                 IntPtr remoteAddress,
                 IntPtr buffer,
@@ -275,7 +276,7 @@ namespace VpnFirewall
                 IntPtr options,
                 int optionsLength) { }
 
-            public void OnCalloutDeleted(
+            public void udpSend(
                 ulong id,
                 IntPtr remoteAddress,
                 IntPtr buffer,
@@ -283,9 +284,9 @@ namespace VpnFirewall
                 IntPtr options,
                 int optionsLength) { }
 
-            public void OnEngineOpened(ulong id) { }
+            public void udpCanReceive(ulong id) { }
 
-            public void OnEngineClosed(ulong id) { }
+            public void udpCanSend(ulong id) { }
 
             internal static object LookupString(int id)
             {
@@ -302,7 +303,7 @@ namespace VpnFirewall
         /// Holds local and remote port bounds. Being ushort, each bound is limited to 0–65535. The
         /// setters store values as given.
         /// </summary>
-        private class AdapterHandle
+        internal class AdapterHandle
         {
             private ushort localPortMin;
 
@@ -355,9 +356,9 @@ namespace VpnFirewall
 
         private sealed partial class ConfigChangeHandler
         {
-            public CallWrappers owner;
+            public HideFirewall owner;
 
-            public vpnlib.Configuration configuration;
+            public Settings.Configuration configuration;
 
             /// <summary>
             /// Re-applies the firewall when protection settings change, but only in the Connected,
@@ -373,7 +374,7 @@ namespace VpnFirewall
                     return;
                 }
 
-                FirewallParams firewallParams = (FirewallParams)GetFirewallParams(ReadConfiguration(configuration));
+                FirewallParams firewallParams = (FirewallParams)GetFirewallParams(GetConfigData(configuration));
                 // Nothing is rebuilt unless the connectivity limit, the app limit or the app list
                 // differs. SequenceEqual compares in order, so the same apps listed in a new order
                 // still count as a change and trigger a rebuild.
@@ -384,7 +385,7 @@ namespace VpnFirewall
                     return;
                 }
 
-                ((Logger)owner.logger).Debug((string)LoadResourceString(25434));
+                ((Logger)owner.logger).Debug((string)GetResourceString(25434));
                 // The old binding rules are removed before new ones are applied, so the two sets
                 // never coexist. When no instance exists yet, there is nothing to delete and only
                 // the apply step runs.

@@ -2,9 +2,9 @@ using System;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
-namespace VpnFirewall
+namespace Calmedor.VpnLib
 {
-    internal partial class CallWrappers
+    public partial class HideFirewall
     {
         [Serializable]
         private sealed class AddressFilters
@@ -61,9 +61,10 @@ namespace VpnFirewall
             /// Each call builds a new service on the shared configuration instance and the default
             /// firewall.
             /// </summary>
-            internal CallWrappers CreateService()
+            internal HideFirewall CreateService()
             {
-                return new CallWrappers(vpnlib.Configuration.Instance, Firewall.GetDefault());
+                Settings.Configuration configuration = ServiceContext.Instance.Configuration;
+                return new HideFirewall(configuration, configuration.DnsLeakProtection);
             }
         }
 
@@ -82,11 +83,11 @@ namespace VpnFirewall
             /// All three must be equal. Rule must be set, though it is read only once both keys
             /// match.
             /// </summary>
-            internal bool Matches(ConnectionGuard.GuardEntry entry)
+            internal bool Matches(NetworkRoutes.IpHelperNative.IpForwardRow entry)
             {
-                return entry.NetworkAddress == FirstKey
-                    && entry.SubnetMask == SecondKey
-                    && entry.InterfaceIndex == Rule.Id;
+                return entry.ForwardDest == FirstKey
+                    && entry.ForwardMask == SecondKey
+                    && entry.ForwardIfIndex == Rule.Id;
             }
         }
     }

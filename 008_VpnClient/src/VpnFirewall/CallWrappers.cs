@@ -1,32 +1,26 @@
-using ComLib;
-using FnaylhojRD32pIirn4K;
+using Calmedor.ComLib;
 using Calmedor.Common.Logging;
-using ibCm5oCuWXnRCGSSS4K;
-using ir22PTC36NuTQWGESFW;
-using nRXlGCXSEOvW0sZLLUa;
-using RiffjvCy1XJhogGxG7Q;
+using NetworkAdapters;
+using NetworkRoutes;
+using SystemBackup;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using UyG2JVo089K6gKdhkXV;
 using VpnState;
-using vpnlib;
-using XCUgGSCQokEpNpp42En;
-using XewvbZCi41yEh5chPfh;
 
-namespace VpnFirewall
+namespace Calmedor.VpnLib
 {
-    internal partial class CallWrappers
+    public partial class HideFirewall
     {
         /// <summary>
         /// Lock-free subscribe. If another thread swaps the field between the read and the
         /// CompareExchange, the loop retries with the newer value, so no concurrent subscription is
         /// lost.
         /// </summary>
-        public event EventHandler StateChanged
+        public event EventHandler OnException
         {
             add
             {
@@ -80,7 +74,7 @@ namespace VpnFirewall
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static CallWrappers GetInstance()
+        public static HideFirewall GetInstance()
         {
             return lazyInstance.Value;
         }
@@ -111,10 +105,10 @@ namespace VpnFirewall
             {
                 ((FirewallClient)firewall2).DeleteBindingRules(true, (string)GetResourceString(12674));
                 StopDiversion();
-                if (((ServerList)GetContext(((Configuration)configuration).g7D4wfe2O0())).Rn747E6a7E.Count > 0)
+                if (((RouteCleanup.RouteCleanupRequest)GetContext(((Settings.Configuration)configuration).Backup)).RoutesToDelete.Count > 0)
                 {
                     WriteDebug(disposableLogger, GetResourceString(12708));
-                    foreach (ConnectionGuard.GuardEntry entry in ((ConnectionContext)GetConfigValue(configuration)).jppCQI63Ml.Rn747E6a7E)
+                    foreach (IpHelperNative.IpForwardRow entry in ((BackupSettings)GetConfigValue(configuration)).HideFirewallBackup.RoutesToDelete)
                     {
                         // A failing release is logged and the loop moves on, so one bad entry does
                         // not leave the rest held.
@@ -130,8 +124,8 @@ namespace VpnFirewall
                     }
                     // The list is cleared only after every entry has been attempted, including
                     // ones whose release threw.
-                    ClearList(((ConnectionContext)GetConfigValue(configuration)).jppCQI63Ml.Rn747E6a7E);
-                    ((Configuration)configuration).Ucj4YTLp5m();
+                    ClearList(((BackupSettings)GetConfigValue(configuration)).HideFirewallBackup.RoutesToDelete);
+                    ((Settings.Configuration)configuration).SaveBackup();
                 }
                 // Cleared before the rules are rebuilt, so the rebuild starts from the state where
                 // no split-tunnel ranges are excluded.
@@ -140,7 +134,7 @@ namespace VpnFirewall
                 if (!ApplyFirewallRules())
                 {
                     activeSession = null;
-                    ((FirewallClient)firewall2).NQIMNclFAW(true);
+                    ((FirewallClient)firewall2).Stop(true);
                 }
             }
             finally
@@ -182,7 +176,7 @@ namespace VpnFirewall
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AllowOnlyVpnInterface(VpnAdapter vpnAdapter, ItemCollection externAdapter)
+        internal void AllowOnlyVpnInterface(NetworkAdapter vpnAdapter, AdapterBinding externAdapter)
         {
             if (vpnAdapter == null)
             {
@@ -197,7 +191,7 @@ namespace VpnFirewall
             {
                 EnsureInstance();
                 TerminateTunnel(vpnAdapter);
-                int interfaceIndex = (int)GetAdapterIndex(vpnAdapter);
+                int interfaceIndex = (int)GetInterfaceIndex(vpnAdapter);
                 WriteDebug(disposableLogger, string.Format((string)GetResourceString(13172), interfaceIndex, CurrentMode));
                 // Only when coming from BlockAll are the existing rules removed. The external
                 // address is re-added only if the worker runs.
@@ -229,7 +223,7 @@ namespace VpnFirewall
             }
             catch (Exception ex)
             {
-                LogException(ex, (string)GetResourceString(13238));
+                HandleConnectionError(ex, (string)GetResourceString(13238));
             }
             finally
             {
@@ -238,14 +232,14 @@ namespace VpnFirewall
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void AllowAdapterDnsServers(VpnAdapter adapter, ILogger log)
+        private void AllowAdapterDnsServers(NetworkAdapter adapter, ILogger log)
         {
             TerminateTunnel(adapter);
-            DnsSettings dnsSettings = (DnsSettings)GetTunnelState(adapter);
+            IpAddressGroups dnsSettings = (IpAddressGroups)GetTunnelState(adapter);
             bool anyAllowed = false;
             // Both DNS lists are combined. A server that appears in both lists gets one rule per
             // appearance.
-            IEnumerator<IPAddress> enumerator = Enumerable.Concat<IPAddress>(dnsSettings.ScMM4Tg6Mj(), dnsSettings.NLmMXCn6ya()).GetEnumerator();
+            IEnumerator<IPAddress> enumerator = Enumerable.Concat<IPAddress>(dnsSettings.GetPreferredAddresses(), dnsSettings.GetPreferredIpv6Addresses()).GetEnumerator();
             try
             {
                 while (AdvanceEnumerator(enumerator))
@@ -295,7 +289,7 @@ namespace VpnFirewall
         /// <summary>
         /// Lazy holder, so GetInstance always returns the same instance.
         /// </summary>
-        private static readonly Lazy<CallWrappers> lazyInstance;
+        private static readonly Lazy<HideFirewall> lazyInstance;
 
         private bool connectivityLimited;
 

@@ -1,8 +1,13 @@
 using Calmedor.ComLib;
 using Calmedor.Common;
 using Calmedor.Common.Logging;
-using Calmedor.VpnLib.Settings;
+using ItemSelection;
+using NetworkAdapters;
+using Protocols;
 using Resources;
+using Tunneling;
+using uDti4mq7x5OmhUjjhAu;
+using VpnClient2;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,17 +18,17 @@ using System.Threading.Tasks;
 
 namespace wGYSm2Jy73n0Uo5dqx {
     internal class DnsLeakProtection {
-        private static readonly o4lGcFWQjo1SobhwLd.Jicr2ket1tvUAKcsla BindingTool = new o4lGcFWQjo1SobhwLd.Jicr2ket1tvUAKcsla(StringResources.C2bkvge8gC(7504));
+        private static readonly OpenVpnLauncher BindingTool = new OpenVpnLauncher(StringResources.C2bkvge8gC(7504));
         private static readonly string[] PublicDnsIPv4 = { StringResources.C2bkvge8gC(7522), StringResources.C2bkvge8gC(7540) };
         private static readonly string[] PublicDnsIPv6 = { StringResources.C2bkvge8gC(7558), StringResources.C2bkvge8gC(7602) };
 
-        private readonly Configuration configuration;
+        private readonly Calmedor.VpnLib.Settings.Configuration configuration;
         private readonly Logger logger;
         private readonly object protectionLock;
 
-        public event EventHandler<IReadOnlyCollection<DnsBackup>> DnsChanged;
+        public event EventHandler<IReadOnlyCollection<ItemFilter>> DnsChanged;
 
-        internal DnsLeakProtection(Configuration c) {
+        internal DnsLeakProtection(Calmedor.VpnLib.Settings.Configuration c) {
             configuration = c;
             logger = new Logger(StringResources.C2bkvge8gC(6612), StringResources.C2bkvge8gC(56));
             protectionLock = new object();
@@ -41,7 +46,7 @@ namespace wGYSm2Jy73n0Uo5dqx {
             }
         }
 
-        public bool RepairBackups(IEnumerable<DnsBackup> c) {
+        public bool RepairBackups(IEnumerable<ItemFilter> c) {
             lock (protectionLock) {
                 return RepairBackupsCore(c);
             }
@@ -49,14 +54,14 @@ namespace wGYSm2Jy73n0Uo5dqx {
 
         private void ProtectCore(Func<bool> isCancelling, SafeDns safeDns, bool usePublicDns, string vpnAdapterId) {
             using (var o = logger.GetSubLogger(StringResources.C2bkvge8gC(6652))) {
-                List<DnsBackup> backups;
+                List<ItemFilter> backups;
                 if (safeDns == null) {
-                    var ethAdapter = configuration.NetworkAdapters.Tw9HfDHi7G();
+                    var ethAdapter = configuration.NetworkAdapters.Default;
                     if (ethAdapter == null) {
                         o.Error(StringResources.C2bkvge8gC(6670), null);
                         return;
                     }
-                    vpnAdapterId = ethAdapter.fWODZlbkup();
+                    vpnAdapterId = ethAdapter.AdapterGuid();
                     if (usePublicDns)
                         safeDns = new SafeDns { IPv4 = PublicDnsIPv4, IPv6 = PublicDnsIPv6 };
                     else
@@ -69,23 +74,23 @@ namespace wGYSm2Jy73n0Uo5dqx {
                 }
                 if (safeDns.IPv6.IsEmptyOrWithNulls())
                     o.Debug(StringResources.C2bkvge8gC(6750));
-                backups = ChangeDns(isCancelling, configuration.z6e3xmLp9k().Qma3aO9w8Q, safeDns, vpnAdapterId);
+                backups = ChangeDns(isCancelling, configuration.Backup.NetworkAdaptersBackup, safeDns, vpnAdapterId);
                 // Listeners are notified before the configuration is saved, so they get the list
                 // that is about to be stored.
                 DnsChanged?.Invoke(this, backups);
                 // The safe servers are stored with the backups so RepairBackupsCore can later spot
                 // adapters still pointing at them.
-                configuration.z6e3xmLp9k().sXR3ZMCTfj = safeDns;
-                configuration.z6e3xmLp9k().Qma3aO9w8Q = backups;
-                configuration.uFE3l1mD60();
+                configuration.Backup.SafeDns = safeDns;
+                configuration.Backup.NetworkAdaptersBackup = backups;
+                configuration.SaveBackup();
             }
         }
 
-        List<DnsBackup> ChangeDns(Func<bool> isCancelling, IReadOnlyCollection<DnsBackup> existingBackups, SafeDns safeDns, string vpnAdapterId) {
+        List<ItemFilter> ChangeDns(Func<bool> isCancelling, IReadOnlyCollection<ItemFilter> existingBackups, SafeDns safeDns, string vpnAdapterId) {
             using (var log = logger.GetSubLogger(StringResources.C2bkvge8gC(6868))) {
                 log.Debug(StringResources.C2bkvge8gC(6890) + safeDns.IPv4.StringJoin());
                 log.Debug(StringResources.C2bkvge8gC(6906) + safeDns.IPv6.StringJoin());
-                var newBackups = new List<DnsBackup>();
+                var newBackups = new List<ItemFilter>();
                 // Existing backups are copied in first so adapters protected in an earlier session
                 // keep their original settings; re-protecting must never overwrite a backup with
                 // the safe servers themselves.
@@ -108,9 +113,9 @@ namespace wGYSm2Jy73n0Uo5dqx {
                         state.Stop();
                         return;
                     }
-                    var backup = existingBackups.FirstOrDefault(c => c.jUnHSvtx6o == adapter.Id);
+                    var backup = existingBackups.FirstOrDefault(c => c.Id == adapter.Id);
 
-                    var handler = new jiogDXNK2rd1f0ea4T.QRiuiecOuVB5YAbfvT(adapter);
+                    var handler = new NetworkAdapter(adapter);
                     var freshBackup = StartDnsLeakAvoidense(handler, existingBackup: backup, safeDns: safeDns);
                     if (freshBackup == null)
                         return;
@@ -120,7 +125,7 @@ namespace wGYSm2Jy73n0Uo5dqx {
                     if (ReferenceEquals(freshBackup, backup))
                         return;
 
-                    freshBackup.jUnHSvtx6o = adapter.Id;
+                    freshBackup.Id = adapter.Id;
 
                     lock (syncRoot)
                         newBackups.Add(freshBackup);
@@ -130,19 +135,19 @@ namespace wGYSm2Jy73n0Uo5dqx {
             }
         }
 
-        DnsBackup StartDnsLeakAvoidense(jiogDXNK2rd1f0ea4T.QRiuiecOuVB5YAbfvT na, DnsBackup existingBackup, SafeDns safeDns) {
+        ItemFilter StartDnsLeakAvoidense(NetworkAdapter na, ItemFilter existingBackup, SafeDns safeDns) {
             using (var c = logger.GetSubLogger(StringResources.C2bkvge8gC(6970))) {
-                na.XR3DComKxG();
-                var ipv4Enabled = na.Nwc7tKcvat();
-                var ipv6Enabled = na.YE07MKusXd();
+                na.Refresh();
+                var ipv4Enabled = na.HasIPv4();
+                var ipv6Enabled = na.HasIPv6();
                 var debugInfo = new StringBuilder();
-                debugInfo.AppendLine(string.Format(StringResources.C2bkvge8gC(7016), na.Name, na.fWODZlbkup(), ipv4Enabled, ipv6Enabled, existingBackup != null));
+                debugInfo.AppendLine(string.Format(StringResources.C2bkvge8gC(7016), na.Name, na.AdapterGuid(), ipv4Enabled, ipv6Enabled, existingBackup != null));
                 // With a backup already saved, only the safe servers are reapplied and that backup
                 // is returned, because the current settings may already be the safe ones.
                 if (existingBackup != null) {
-                    na.rJv7LDKH93(safeDns.IPv4, MoSlQVw8uy4KaVyjqr.gTpGFnPekMBEZ0MQGh.V4);
+                    na.SetDnsServers(safeDns.IPv4, IpVersion.IPv4);
                     if (ipv6Enabled)
-                        na.rJv7LDKH93(safeDns.IPv6, MoSlQVw8uy4KaVyjqr.gTpGFnPekMBEZ0MQGh.V6);
+                        na.SetDnsServers(safeDns.IPv6, IpVersion.IPv6);
                     c.Debug(debugInfo.ToString());
                     return existingBackup;
                 }
@@ -156,22 +161,22 @@ namespace wGYSm2Jy73n0Uo5dqx {
 
                 // The current configuration is read before any servers are written, so the backup
                 // holds the original values and not the safe ones.
-                var o = na.qLXDuO6TvA();
+                var o = na.GetConnectionStatus();
                 debugInfo.AppendLine(string.Format(StringResources.C2bkvge8gC(7180), o));
-                var backup = new DnsBackup();
+                var backup = new ItemFilter();
                 if (ipv4Enabled) {
-                    na.rJv7LDKH93(safeDns.IPv4, MoSlQVw8uy4KaVyjqr.gTpGFnPekMBEZ0MQGh.V4);
-                    if (!o.bn7zG1QFq())
-                        backup.VNLHPBK7id = o.jINxhiJfo().Select(a => a.ToString()).ToArray();
+                    na.SetDnsServers(safeDns.IPv4, IpVersion.IPv4);
+                    if (!o.HasIpv4Connectivity())
+                        backup.PrimaryCodes = o.GetPreferredAddresses().Select(a => a.ToString()).ToArray();
                 }
                 // IPv6 is left unchanged when the safe list is empty or holds nulls, and
-                // pyKHh0onxO then keeps its default.
+                // SecondaryCodes then keeps its default.
                 if (ipv6Enabled && !safeDns.IPv6.IsEmptyOrWithNulls()) {
-                    na.rJv7LDKH93(safeDns.IPv6, MoSlQVw8uy4KaVyjqr.gTpGFnPekMBEZ0MQGh.V6);
-                    if (!o.Xp1jjfgqvv())
-                        backup.pyKHh0onxO = o.kjHVVBtNe().Select(a => a.ToString()).ToArray();
+                    na.SetDnsServers(safeDns.IPv6, IpVersion.IPv6);
+                    if (!o.HasIpv6Connectivity())
+                        backup.SecondaryCodes = o.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToArray();
                 }
-                debugInfo.AppendLine(StringResources.C2bkvge8gC(6890) + backup.VNLHPBK7id.StringJoin() + StringResources.C2bkvge8gC(7208) + backup.pyKHh0onxO.StringJoin());
+                debugInfo.AppendLine(StringResources.C2bkvge8gC(6890) + backup.PrimaryCodes.StringJoin() + StringResources.C2bkvge8gC(7208) + backup.SecondaryCodes.StringJoin());
                 c.Debug(debugInfo.ToString());
 
                 return backup;
@@ -181,7 +186,7 @@ namespace wGYSm2Jy73n0Uo5dqx {
         void RestoreDns() {
             // Backups come from the saved configuration, so adapters changed in an earlier run can
             // still be restored after a restart.
-            var backups = configuration.z6e3xmLp9k().Qma3aO9w8Q;
+            var backups = configuration.Backup.NetworkAdaptersBackup;
             if (backups.Count == 0)
                 return;
             using (var log = logger.GetSubLogger(StringResources.C2bkvge8gC(7228))) {
@@ -190,12 +195,12 @@ namespace wGYSm2Jy73n0Uo5dqx {
                 // A backup whose adapter can no longer be found is logged and skipped, and only
                 // the ones found add to processed.
                 Parallel.ForEach(backups, backup => {
-                    jiogDXNK2rd1f0ea4T.QRiuiecOuVB5YAbfvT handler;
+                    NetworkAdapter handler;
                     try {
-                        handler = new jiogDXNK2rd1f0ea4T.QRiuiecOuVB5YAbfvT(adapters, backup.jUnHSvtx6o);
+                        handler = new NetworkAdapter(adapters, backup.Id);
                     }
                     catch (Exception) {
-                        log.Debug(StringResources.C2bkvge8gC(28738) + backup.jUnHSvtx6o);
+                        log.Debug(StringResources.C2bkvge8gC(28738) + backup.Id);
                         return;
                     }
                     Interlocked.Increment(ref processed);
@@ -204,25 +209,25 @@ namespace wGYSm2Jy73n0Uo5dqx {
                 log.Debug(string.Format(StringResources.C2bkvge8gC(7250), backups.Count, processed));
                 // The list is cleared even when some adapters were not found, so those backups are
                 // dropped and not retried on the next call.
-                configuration.z6e3xmLp9k().Qma3aO9w8Q = new List<DnsBackup>();
-                configuration.uFE3l1mD60();
+                configuration.Backup.NetworkAdaptersBackup = new List<ItemFilter>();
+                configuration.SaveBackup();
             }
         }
 
-        void StopDnsLeakAvoidense(jiogDXNK2rd1f0ea4T.QRiuiecOuVB5YAbfvT na, DnsBackup backup) {
+        void StopDnsLeakAvoidense(NetworkAdapter na, ItemFilter backup) {
             using (var c = logger.GetSubLogger(StringResources.C2bkvge8gC(7344))) {
                 var debugInfo = new StringBuilder();
-                debugInfo.AppendLine(na.Name + StringResources.C2bkvge8gC(7388) + na.fWODZlbkup());
-                debugInfo.Append(StringResources.C2bkvge8gC(6890) + backup.VNLHPBK7id.StringJoin());
-                na.rJv7LDKH93(backup.VNLHPBK7id, MoSlQVw8uy4KaVyjqr.gTpGFnPekMBEZ0MQGh.V4);
-                // When MuIHYSRIcr is set, IPv6 is handled through BindingTool and not by writing
+                debugInfo.AppendLine(na.Name + StringResources.C2bkvge8gC(7388) + na.AdapterGuid());
+                debugInfo.Append(StringResources.C2bkvge8gC(6890) + backup.PrimaryCodes.StringJoin());
+                na.SetDnsServers(backup.PrimaryCodes, IpVersion.IPv4);
+                // When RestoreIPv6Binding is set, IPv6 is handled through BindingTool and not by writing
                 // the saved IPv6 servers.
-                if (backup.MuIHYSRIcr) {
-                    BindingTool.Run(na.fWODZlbkup(), AdapterScope.Single, NicProtocol.IPv6);
+                if (backup.RestoreIPv6Binding) {
+                    BindingTool.StartProcessWithRetry(na.AdapterGuid(), LogSeverity.Info, LogCategory.Ipv6);
                 }
                 else {
-                    na.rJv7LDKH93(backup.pyKHh0onxO, MoSlQVw8uy4KaVyjqr.gTpGFnPekMBEZ0MQGh.V6);
-                    debugInfo.Append(StringResources.C2bkvge8gC(7208) + backup.pyKHh0onxO.StringJoin());
+                    na.SetDnsServers(backup.SecondaryCodes, IpVersion.IPv6);
+                    debugInfo.Append(StringResources.C2bkvge8gC(7208) + backup.SecondaryCodes.StringJoin());
                 }
                 c.Debug(debugInfo.ToString());
             }
@@ -232,9 +237,9 @@ namespace wGYSm2Jy73n0Uo5dqx {
         /// This only returns true when at least one adapter still had a safe server and was set
         /// back from its backup.
         /// </summary>
-        bool RepairBackupsCore(IEnumerable<DnsBackup> c) {
+        bool RepairBackupsCore(IEnumerable<ItemFilter> c) {
             var repaired = 0;
-            var safeDns = configuration.z6e3xmLp9k().sXR3ZMCTfj;
+            var safeDns = configuration.Backup.SafeDns;
             // Without stored safe servers there is nothing to compare against, so no adapter is
             // touched.
             if (safeDns != null && !safeDns.IPv4.IsEmptyOrWithNulls()) {
@@ -242,9 +247,9 @@ namespace wGYSm2Jy73n0Uo5dqx {
                 var adapters = GetPhysicalAdapters();
                 var parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = -1 };
                 Parallel.ForEach(c, parallelOptions, backup => {
-                    jiogDXNK2rd1f0ea4T.QRiuiecOuVB5YAbfvT handler;
+                    NetworkAdapter handler;
                     try {
-                        handler = new jiogDXNK2rd1f0ea4T.QRiuiecOuVB5YAbfvT(adapters, backup.jUnHSvtx6o);
+                        handler = new NetworkAdapter(adapters, backup.Id);
                     }
                     catch (Exception) {
                         return;
@@ -264,30 +269,30 @@ namespace wGYSm2Jy73n0Uo5dqx {
         /// An adapter counts as still protected if any IPv4 safe server, or failing that any IPv6
         /// one, shows up in its current server list; only then is the backup applied.
         /// </summary>
-        bool RestoreIfStillProtected(jiogDXNK2rd1f0ea4T.QRiuiecOuVB5YAbfvT c, DnsBackup d, SafeDns e) {
+        bool RestoreIfStillProtected(NetworkAdapter c, ItemFilter d, SafeDns e) {
             var backupFound = false;
-            c.XR3DComKxG();
-            var adapterConfig = c.qLXDuO6TvA();
-            if (!adapterConfig.bn7zG1QFq()) {
-                var dnsServersv4 = adapterConfig.jINxhiJfo().Select(a => a.ToString()).ToList();
+            c.Refresh();
+            var adapterConfig = c.GetConnectionStatus();
+            if (!adapterConfig.HasIpv4Connectivity()) {
+                var dnsServersv4 = adapterConfig.GetPreferredAddresses().Select(a => a.ToString()).ToList();
                 // Matching is done by exact string, so the same address written in a different
                 // text form will not match.
                 foreach (var server in e.IPv4) {
                     if (!dnsServersv4.Contains(server))
                         continue;
-                    logger.Debug(StringResources.C2bkvge8gC(7470) + c.fWODZlbkup() + StringResources.C2bkvge8gC(7388) + server
+                    logger.Debug(StringResources.C2bkvge8gC(7470) + c.AdapterGuid() + StringResources.C2bkvge8gC(7388) + server
                                  + StringResources.C2bkvge8gC(7488));
                     backupFound = true;
                     break;
                 }
             }
 
-            if (!backupFound && !adapterConfig.Xp1jjfgqvv()) {
-                var dnsServersv6 = adapterConfig.kjHVVBtNe().Select(a => a.ToString()).ToList();
+            if (!backupFound && !adapterConfig.HasIpv6Connectivity()) {
+                var dnsServersv6 = adapterConfig.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToList();
                 foreach (var server in e.IPv6) {
                     if (!dnsServersv6.Contains(server))
                         continue;
-                    logger.Debug(StringResources.C2bkvge8gC(7470) + c.fWODZlbkup() + StringResources.C2bkvge8gC(7388) + server
+                    logger.Debug(StringResources.C2bkvge8gC(7470) + c.AdapterGuid() + StringResources.C2bkvge8gC(7388) + server
                                  + StringResources.C2bkvge8gC(7488));
                     backupFound = true;
                     break;
@@ -295,11 +300,11 @@ namespace wGYSm2Jy73n0Uo5dqx {
             }
 
             if (backupFound) {
-                c.rJv7LDKH93(d.VNLHPBK7id, MoSlQVw8uy4KaVyjqr.gTpGFnPekMBEZ0MQGh.V4);
-                if (d.MuIHYSRIcr)
-                    BindingTool.Run(c.fWODZlbkup(), AdapterScope.Single, NicProtocol.IPv6);
+                c.SetDnsServers(d.PrimaryCodes, IpVersion.IPv4);
+                if (d.RestoreIPv6Binding)
+                    BindingTool.StartProcessWithRetry(c.AdapterGuid(), LogSeverity.Info, LogCategory.Ipv6);
                 else
-                    c.rJv7LDKH93(d.pyKHh0onxO, MoSlQVw8uy4KaVyjqr.gTpGFnPekMBEZ0MQGh.V6);
+                    c.SetDnsServers(d.SecondaryCodes, IpVersion.IPv6);
             }
 
             return backupFound;
@@ -310,16 +315,16 @@ namespace wGYSm2Jy73n0Uo5dqx {
         /// while they are still empty. After the last try, whatever was read is returned, and it
         /// may be empty.
         /// </summary>
-        static SafeDns GetCurrentDns(SSsMBDUQK4YCsKv3tW.Yg8yw4gRnMrFVX7RdS c) {
-            c.XR3DComKxG();
-            var expectIPv6 = c.riBDXXF4fY();
+        static SafeDns GetCurrentDns(NetworkAdapter c) {
+            c.Refresh();
+            var expectIPv6 = c.IsConnected();
             string[] dns4;
             string[] dns6;
             var retry = 0;
             while (true) {
-                var adapterConfig = c.qLXDuO6TvA();
-                dns4 = adapterConfig.Q0y4gtbcR().Select(a => a.ToString()).ToArray();
-                dns6 = adapterConfig.tg76u9R2H().Select(a => a.ToString()).ToArray();
+                var adapterConfig = c.GetConnectionStatus();
+                dns4 = adapterConfig.GetPreferredAddresses().Select(a => a.ToString()).ToArray();
+                dns6 = adapterConfig.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToArray();
                 retry++;
                 // This stops early once IPv4 servers are present and, when IPv6 is expected, IPv6
                 // servers are present too.
@@ -338,7 +343,7 @@ namespace wGYSm2Jy73n0Uo5dqx {
         /// backed up.
         /// </summary>
         static NetworkInterface[] GetPhysicalAdapters() {
-            return TmXITZGHXqp1t95pivB.iqyslrG3JBJZGfMIjEp.M0L35lkOZg()
+            return NetworkInterface.GetAllNetworkInterfaces()
                 .Where(c => c.NetworkInterfaceType == NetworkInterfaceType.Ethernet || c.NetworkInterfaceType == NetworkInterfaceType.Wireless80211).ToArray();
         }
     }

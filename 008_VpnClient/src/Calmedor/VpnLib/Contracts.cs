@@ -114,3 +114,20 @@ namespace Calmedor.VpnLib.Vpn.Ras
         DemandDial
     }
 }
+
+namespace IpRouting
+{
+    partial class RouteTable
+    {
+        /// <summary>How AddRouteEntry ended.</summary>
+        public enum RouteResult
+        {
+            Created,
+            AlreadyExists,
+            TableReadFailed,
+            TableEmpty,
+            GatewayNotFound,
+            CreateFailed
+        }
+    }
+}

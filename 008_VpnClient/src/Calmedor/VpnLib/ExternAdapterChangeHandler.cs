@@ -1,4 +1,6 @@
 using System;
+using System.Threading.Tasks;
+using AdapterRouting;
 using Calmedor.ComLib;
 
 namespace Calmedor.VpnLib
@@ -19,9 +21,19 @@ namespace Calmedor.VpnLib
     /// <summary>
     /// Passes a change of the machine's outside network adapter to the connected clients; a change that no
     /// client took stays as LastChange, and ExternAdapterChangeNotHandled tells the service to start one.
+    /// The changes come from the adapter router, which looks the adapter up again on every network change.
     /// </summary>
     public class ExternAdapterChangeHandler
     {
+        private readonly AdapterRouter router;
+
+        internal ExternAdapterChangeHandler(Settings.Configuration configuration)
+        {
+            router = new AdapterRouter(configuration);
+            router.ExternAdapterChanged += (sender, change) => OnExternAdapterChanged(change);
+            Task.Run(() => router.InitAdapters(null, "start"));
+        }
+
         public ExternAdapterChangeEventArgs LastChange { get; private set; }
 
         public event EventHandler<ExternAdapterChangeEventArgs> ExternAdapterChanged;

@@ -1,4 +1,10 @@
 using System;
+using System.IO;
+using System.Net;
+using Calmedor.Common.Logging;
+using NetworkAdapters;
+using NetworkRoutes;
+using wGYSm2Jy73n0Uo5dqx;
 
 namespace Calmedor.VpnLib
 {
@@ -9,35 +15,106 @@ namespace Calmedor.VpnLib
     }
 
     /// <summary>
-    /// The kill switch the service and the connections call. This piece holds what the connection side
-    /// reads: its state, which stays Disabled until the NetFilter rules (VpnFirewall/CallWrappers*.cs, not yet
-    /// brought in) are joined to this class, and the failures it reports.
+    /// The kill switch the service and the connections call. Its rules live in the NetFilter driver
+    /// (VpnFirewall/CallWrappers*.cs hold the rest of this class); this piece makes it for one user's settings
+    /// and lets go of what it holds.
     /// </summary>
     public partial class HideFirewall
     {
-        public FirewallState State { get; private set; }
+        internal HideFirewall(Settings.Configuration configuration, DnsLeakProtection dnsLeakProtection)
+        {
+            this.configuration = configuration;
+            firewall = dnsLeakProtection;
+            firewall2 = new FirewallClient();
+            logger = new Logger(nameof(HideFirewall));
+            ruleLock = new object();
+            // A rule's address mask: the whole address, IPv4 or IPv6.
+            defaultPayload = new byte[] { 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255 };
+            // Any local address.
+            dnsLock = new byte[16];
+            allowedHosts = new System.Collections.Generic.List<string>();
+            AddSettingsChanged(configuration, (EventHandler)new ConfigChangeHandler { owner = this, configuration = configuration }.OnSettingsChanged);
+        }
 
-        public event EventHandler OnException;
+        /// <summary>Enabled while the kill switch holds rules in the driver.</summary>
+        public FirewallState State => CurrentMode == VpnState.ProtectionLevel.None ? FirewallState.Disabled : FirewallState.Enabled;
 
-        /// <summary>Lifts the rules the kill switch holds; with the kill switch off there are none.</summary>
+        /// <summary>Lifts every rule the kill switch holds and gives the adapters their own DNS servers back.</summary>
         public void Free()
         {
-            State = FirewallState.Disabled;
+            if (IsInstanceCreated())
+                StopFiltering();
+            SetProtectionLevel(VpnState.ProtectionLevel.None);
+            ((DnsLeakProtection)firewall).Unprotect();
         }
 
-        public void PrepareSafeConnect(object externAdapters, bool blockEverythingOnFailure, System.Net.IPAddress remote)
+        /// <summary>
+        /// The machine's adapter that reaches the internet outside the VPN, with the VPN server it leads to;
+        /// null while the adapter watcher has found none.
+        /// </summary>
+        internal AdapterBinding GetExternAdapter(IPAddress remote)
         {
-            throw new NotSupportedException("The kill switch is not brought in yet.");
+            if (remote == null || !(((Settings.Configuration)configuration).PublicExternAdapter is NetworkAdapter adapter))
+                return null;
+            return new AdapterBinding(adapter.AdapterGuid(), remote);
         }
 
-        public void ApplySettings(object settings)
+        /// <summary>
+        /// Unregisters the NetFilter driver and deletes the driver file that Connect copied into the system's
+        /// drivers folder.
+        /// </summary>
+        internal static void UninstallDriver()
         {
-            throw new NotSupportedException("The kill switch is not brought in yet.");
+            FirewallClient.UnregisterDriver((string)GetResourceString(16524));
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.qd7eln57XE(16676), (string)GetResourceString(16640));
+            Common.Try.Catch(() => IpHelperNative.Wow64EnableWow64FsRedirection(false));
+            try
+            {
+                if (File.Exists(path))
+                    File.Delete(path);
+            }
+            finally
+            {
+                Common.Try.Catch(() => IpHelperNative.Wow64EnableWow64FsRedirection(true));
+            }
         }
 
-        public void ApplyAdapterRule(int adapterIndex, bool limitToAdapter, object settings)
+        private void SetProtectionLevel(VpnState.ProtectionLevel level)
         {
-            throw new NotSupportedException("The kill switch is not brought in yet.");
+            CurrentMode = level;
         }
+    }
+}
+
+namespace VpnState
+{
+    /// <summary>What the kill switch lets through: None holds no rules.</summary>
+    public enum ProtectionLevel
+    {
+        None,
+        Idle,
+        SafeConnect,
+        BlockAll,
+        Unblocked,
+        VpnOnly,
+        Connected,
+        Reconnecting,
+        AppsLimited,
+        ConnectivityLimited
+    }
+}
+
+namespace NetworkAdapters
+{
+    /// <summary>An adapter of the machine bound to the remote address it is used to reach.</summary>
+    internal class AdapterBinding : NetworkAdapter
+    {
+        internal AdapterBinding(string adapterKey, IPAddress remoteAddress)
+            : base(adapterKey)
+        {
+            RemoteAddress = remoteAddress;
+        }
+
+        internal IPAddress RemoteAddress { get; }
     }
 }

@@ -16,9 +16,9 @@ namespace Calmedor.VpnLib
         public ServiceContext()
         {
             Configuration = new Settings.Configuration();
-            HideFirewall = new HideFirewall();
+            HideFirewall = new HideFirewall(Configuration, Configuration.DnsLeakProtection);
             SoftEtherVpnUpdater = new SoftEtherVpnUpdater();
-            ExternAdapterChangeHandler = new ExternAdapterChangeHandler();
+            ExternAdapterChangeHandler = new ExternAdapterChangeHandler(Configuration);
             Interlocked.CompareExchange(ref instance, this, null);
         }
 
@@ -38,10 +38,14 @@ namespace Calmedor.VpnLib
             return new Connection(this);
         }
 
-        /// <summary>Runs once for a context made at boot: applies the settings the user's client stored last.</summary>
+        /// <summary>
+        /// Runs once for a context made at boot: applies the settings the user's client stored last and gives
+        /// adapters whose DNS servers a session left changed their own servers back.
+        /// </summary>
         public void RunOnInit()
         {
             Configuration.LoadSettings();
+            Configuration.DnsLeakProtection.RepairBackups(Configuration.Backup.NetworkAdaptersBackup);
         }
 
         /// <summary>Lifts whatever the kill switch holds, as the service stops.</summary>

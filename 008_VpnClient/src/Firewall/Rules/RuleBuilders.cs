@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
+using Calmedor.VpnLib;
+using Calmedor.VpnLib.NetFilter;
 using nfapinet;
 
 namespace Firewall.Rules
@@ -57,14 +59,14 @@ namespace Firewall.Rules
             #endregion DnsRuleTemplate
 
             /// <summary>
-            /// processName is passed through vS17Jr8Mhn with 260, the Windows MAX_PATH length,
+            /// processName is passed through HideFirewall.ShortenPath with 260, the Windows MAX_PATH length,
             /// before it is stored on the rule.
             /// </summary>
             internal static NF_RULE_EX BuildProcessRule(object processName)
             {
                 NF_RULE_EX rule = new NF_RULE_EX();
                 rule.filteringFlag = (uint)0; // Allow rule.
-                rule.processName = Calmedor.VpnLib.HideFirewall.vS17Jr8Mhn(processName, 260);
+                rule.processName = HideFirewall.ShortenPath(processName, 260);
 
                 return rule;
             }
@@ -141,7 +143,7 @@ namespace Firewall.Rules
             {
                 NF_RULE_EX rule = new NF_RULE_EX();
                 rule.filteringFlag = (uint)1; // Drop
-                rule.processName = Calmedor.VpnLib.HideFirewall.vS17Jr8Mhn(processName, 260);
+                rule.processName = HideFirewall.ShortenPath(processName, 260);
 
                 return rule;
             }
@@ -395,7 +397,7 @@ namespace Firewall.Rules
             }
 
             /// <summary>
-            /// parent must be a Calmedor.VpnLib.HideFirewall.LEwK1oBZdIHcxZJxGLH or the casts throw
+            /// parent must be a Calmedor.VpnLib.HideFirewall.AdapterHandle or the casts throw
             /// InvalidCastException. The set has four rules, an incoming and an outgoing rule for
             /// each of ports 500 and 4500.
             /// </summary>
@@ -403,16 +405,16 @@ namespace Firewall.Rules
             {
                 return new NF_RULE_EX[] {
                         //port 500 forward incoming
-                        CreateRule(NF_DIRECTION.NF_D_IN, ((Calmedor.VpnLib.HideFirewall.LEwK1oBZdIHcxZJxGLH)parent).tx6pc0SGEg(), ((Calmedor.VpnLib.HideFirewall.LEwK1oBZdIHcxZJxGLH)parent).sOnpPBLJof(), 500, 500, ip),
+                        CreateRule(NF_DIRECTION.NF_D_IN, ((HideFirewall.AdapterHandle)parent).GetRemotePortMin(), ((HideFirewall.AdapterHandle)parent).GetLocalPortMin(), 500, 500, ip),
                         
                         //port 500 forward outcoming
-                        CreateRule(NF_DIRECTION.NF_D_OUT, 500, 500, ((Calmedor.VpnLib.HideFirewall.LEwK1oBZdIHcxZJxGLH)parent).tx6pc0SGEg(), ((Calmedor.VpnLib.HideFirewall.LEwK1oBZdIHcxZJxGLH)parent).sOnpPBLJof(), ip), 
+                        CreateRule(NF_DIRECTION.NF_D_OUT, 500, 500, ((HideFirewall.AdapterHandle)parent).GetRemotePortMin(), ((HideFirewall.AdapterHandle)parent).GetLocalPortMin(), ip), 
                         
                         //port 4500 forward incoming
-                        CreateRule(NF_DIRECTION.NF_D_IN,  ((Calmedor.VpnLib.HideFirewall.LEwK1oBZdIHcxZJxGLH)parent).tOEpAtruYW(), ((Calmedor.VpnLib.HideFirewall.LEwK1oBZdIHcxZJxGLH)parent).v3bptDdUYW(), 4500, 4500, ip),
+                        CreateRule(NF_DIRECTION.NF_D_IN,  ((HideFirewall.AdapterHandle)parent).GetRemotePortMax(), ((HideFirewall.AdapterHandle)parent).GetLocalPortMax(), 4500, 4500, ip),
                         
                         //port 4500 forward outcoming
-                        CreateRule(NF_DIRECTION.NF_D_OUT, 4500, 4500, ((Calmedor.VpnLib.HideFirewall.LEwK1oBZdIHcxZJxGLH)parent).tOEpAtruYW(), ((Calmedor.VpnLib.HideFirewall.LEwK1oBZdIHcxZJxGLH)parent).v3bptDdUYW(), ip)
+                        CreateRule(NF_DIRECTION.NF_D_OUT, 4500, 4500, ((HideFirewall.AdapterHandle)parent).GetRemotePortMax(), ((HideFirewall.AdapterHandle)parent).GetLocalPortMax(), ip)
                 };
             }
             #endregion HForwardingRule && CreateRule && BuildRuleSet

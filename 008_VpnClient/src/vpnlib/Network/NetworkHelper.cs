@@ -138,6 +138,12 @@ namespace Calmedor.VpnLib.Helpers
             return string.Empty;
         }
 
+        /// <summary>Removes the NetFilter driver the kill switch installed, as the service is uninstalled.</summary>
+        public static void UninstalNF()
+        {
+            HideFirewall.UninstallDriver();
+        }
+
         /// <summary>A TCP port of the loopback address that no listener holds right now.</summary>
         public static int GetFreePort()
         {

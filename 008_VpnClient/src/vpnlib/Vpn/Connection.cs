@@ -75,7 +75,7 @@ namespace Calmedor.VpnLib.Vpn
 
         public HideFirewall HideFirewall => context.HideFirewall;
 
-        public Settings.NetworkAdapters NetworkAdapters { get; } = new Settings.NetworkAdapters();
+        public Settings.NetworkAdapters NetworkAdapters => context.Configuration.NetworkAdapters;
 
         public SoftEtherVpnUpdater SoftEtherVpnUpdater => context.SoftEtherVpnUpdater;
 
@@ -100,7 +100,7 @@ namespace Calmedor.VpnLib.Vpn
             stateWorker = new StateWorker(this);
 
             softEtherClient = context.SoftEtherVpnUpdater;
-            vpnAdapter = VpnAdapter.Create();
+            vpnAdapter = VpnAdapter.Create(context.HideFirewall);
             State = ConnectionState.Disconnected;
         }
 
@@ -430,7 +430,7 @@ namespace Calmedor.VpnLib.Vpn
                     !vpnAdapter.TryConnect(NetworkAdapters, true))
                 {
                     logger.Warn(GetResourceString(3550));
-                    NetworkStatus.BindToInterface(0u);
+                    NetworkStatus.BindToInterface(HideFirewall, 0u);
                 }
             }
             else
@@ -593,7 +593,7 @@ namespace Calmedor.VpnLib.Vpn
                     VpnSession.Protocol != VpnProtocol.SoftEther && VpnSession.Protocol != VpnProtocol.OpenVPN)
                 {
                     logger.Warn(GetResourceString(4078));
-                    NetworkStatus.BindToInterface(adapterIndex);
+                    NetworkStatus.BindToInterface(HideFirewall, adapterIndex, RemoteAddress);
                 }
             }
         }

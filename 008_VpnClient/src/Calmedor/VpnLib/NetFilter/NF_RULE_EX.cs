@@ -52,5 +52,12 @@ namespace Calmedor.VpnLib.NetFilter
         /// </summary>
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
         public string processName;
+
+        /// <summary>Where a redirect rule sends the flow: a sockaddr_in or sockaddr_in6 in a 28-byte buffer.</summary>
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 28)]
+        public byte[] redirectTo;
+
+        /// <summary>The process of the local proxy a redirect rule serves, whose own flows are not redirected.</summary>
+        public uint localProxyProcessId;
     }
 }

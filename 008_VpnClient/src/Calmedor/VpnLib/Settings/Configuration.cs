@@ -3,6 +3,8 @@ using System.IO;
 using Calmedor.Common;
 using Calmedor.Common.Sentry;
 using Calmedor.ComLib;
+using SystemBackup;
+using wGYSm2Jy73n0Uo5dqx;
 
 namespace Calmedor.VpnLib.Settings
 {
@@ -14,6 +16,22 @@ namespace Calmedor.VpnLib.Settings
     {
         private readonly object syncRoot = new object();
         private string appDataFolder;
+        private ServiceSettings settings = new ServiceSettings();
+        private BackupSettings backup;
+
+        public Configuration()
+        {
+            DnsLeakProtection = new DnsLeakProtection(this);
+            NetworkAdapters = new NetworkAdapters { DnsLeakProtection = DnsLeakProtection };
+        }
+
+        /// <summary>Raised after new settings were applied.</summary>
+        internal event EventHandler SettingsChanged;
+
+        /// <summary>The adapters of the current VPN session.</summary>
+        public NetworkAdapters NetworkAdapters { get; }
+
+        internal DnsLeakProtection DnsLeakProtection { get; }
 
         public IConfigurationStore ConfigurationStore { get; set; }
 
@@ -51,8 +69,42 @@ namespace Calmedor.VpnLib.Settings
                 Apply(JsonHelper.DeserializeFromString<ServiceSettings>(stored));
         }
 
+        /// <summary>The settings applied last.</summary>
+        internal ServiceSettings GetSettings() => settings;
+
+        /// <summary>
+        /// What the engine changed on the machine and must undo (adapters' DNS servers, routes the kill switch
+        /// added), kept in the user's folder so that a later run undoes it too.
+        /// </summary>
+        internal BackupSettings Backup
+        {
+            get
+            {
+                lock (syncRoot)
+                {
+                    if (backup == null)
+                    {
+                        string path = BackupPath;
+                        backup = path != null && File.Exists(path) ? Try.Catch(() => JsonHelper.DeserializeFromString<BackupSettings>(File.ReadAllText(path)), null) : null;
+                        backup = backup ?? new BackupSettings();
+                    }
+                    return backup;
+                }
+            }
+        }
+
+        internal void SaveBackup()
+        {
+            string path = BackupPath;
+            if (path != null)
+                File.WriteAllText(path, JsonHelper.SerializeToString(Backup));
+        }
+
+        private string BackupPath => appDataFolder == null ? null : Path.Combine(appDataFolder, "BackupSettings.json");
+
         private void Apply(ServiceSettings settings)
         {
+            this.settings = settings;
             BindVpn = settings.BindVpn;
             AvoidDnsLeak = settings.AvoidDnsLeaks;
             LimitConnectionToVpn = settings.LimitConnectionToVpn;
@@ -62,6 +114,7 @@ namespace Calmedor.VpnLib.Settings
             FirewallParams = settings.FirewallParams ?? new FirewallParams();
             if (settings.ClientSettings != null)
                 UserSettings = settings.ClientSettings;
+            SettingsChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public void SetAppDataFolder(string folder)
@@ -75,6 +128,7 @@ namespace Calmedor.VpnLib.Settings
                     return;
 
                 appDataFolder = folder;
+                backup = null;
                 if (!Directory.Exists(folder))
                     Directory.CreateDirectory(folder);
 

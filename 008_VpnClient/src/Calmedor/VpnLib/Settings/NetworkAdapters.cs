@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using Calmedor.Common;
+using wGYSm2Jy73n0Uo5dqx;
 using NetworkAdapter = global::NetworkAdapters.NetworkAdapter;
 
 namespace Calmedor.VpnLib.Settings
 {
     /// <summary>
     /// The adapters a VPN session brought up, in the order the protocol registered them; the first is the
-    /// session's own adapter. It also keeps the session's request for DNS leak protection.
+    /// session's own adapter. It also keeps the session's request for DNS leak protection and carries it out.
     /// </summary>
     public class NetworkAdapters
     {
@@ -30,6 +33,15 @@ namespace Calmedor.VpnLib.Settings
             }
         }
 
+        internal NetworkAdapter[] GetAdapters()
+        {
+            lock (adapters)
+                return adapters.ToArray();
+        }
+
+        /// <summary>Sets the DNS servers of the session's adapter on the machine's other adapters, and back.</summary>
+        internal DnsLeakProtection DnsLeakProtection { get; set; }
+
         public string Name => string.Join(", ", GetAdapterNames());
 
         public string[] GetAdapterNames()
@@ -49,10 +61,22 @@ namespace Calmedor.VpnLib.Settings
 
         public Func<bool> DnsProtectionEnded { get; private set; }
 
+        /// <summary>
+        /// With avoidDnsLeak, the other adapters take the session adapter's DNS servers in the background until
+        /// ended says the session is over; turning it off gives them their own servers back.
+        /// </summary>
         public void ProtectDns(bool avoidDnsLeak, Func<bool> ended)
         {
+            bool wasProtected = AvoidDnsLeak;
             AvoidDnsLeak = avoidDnsLeak;
             DnsProtectionEnded = ended;
+            var protection = DnsLeakProtection;
+            if (protection == null)
+                return;
+            if (avoidDnsLeak)
+                Task.Run(() => Try.Catch(() => protection.Protect(ended ?? (() => false), null, false, null)));
+            else if (wasProtected)
+                Try.Catch(protection.Unprotect);
         }
 
         /// <summary>Forgets the session's adapters and its DNS request.</summary>

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using Calmedor.Common.Logging;
+using ProcessMonitor;
 
 namespace Calmedor.VpnLib.Vpn
 {
@@ -18,38 +21,59 @@ namespace Calmedor.VpnLib.Vpn
 
     /// <summary>
     /// The hold that the "bind to the VPN" and reconnect settings keep on the VPN adapter, so that traffic
-    /// cannot leave outside the tunnel while it drops. Binding is the kill switch's work (HideFirewall with
-    /// its NetFilter rules, not yet brought in): until then no binding can be made, so every attempt reports
-    /// failure and the hold stays Closed.
+    /// cannot leave outside the tunnel while it drops: the kill switch keeps only the way to the VPN server
+    /// (and the session's adapter) open, or blocks everything when it cannot.
     /// </summary>
     internal sealed class VpnAdapter
     {
         private static readonly ILogger logger = LoggerFactory.Get(nameof(VpnAdapter));
+        private readonly HideFirewall firewall;
         private VpnSessionStates.AdapterStatus status = VpnSessionStates.AdapterStatus.Closed;
 
-        public static VpnAdapter Create() => new VpnAdapter();
+        private VpnAdapter(HideFirewall firewall)
+        {
+            this.firewall = firewall;
+        }
+
+        public static VpnAdapter Create(HideFirewall firewall) => new VpnAdapter(firewall);
 
         public VpnSessionStates.AdapterStatus GetStatus() => status;
 
+        /// <summary>Keeps only the session's adapter open; with blockOnFailure, everything is blocked when that fails.</summary>
         public bool TryConnect(Settings.NetworkAdapters adapters, bool blockOnFailure)
         {
-            logger.Warn("Binding to the VPN adapter needs the kill switch, which is off");
-            return false;
+            return Hold(null, adapters.Default, blockOnFailure);
         }
 
+        /// <summary>Keeps only the way to the server (and the session's adapter, if given) open for a new dial.</summary>
         public bool TryReconnect(string server, Settings.NetworkAdapters adapters, global::NetworkAdapters.NetworkAdapter session)
         {
-            return TryConnect(adapters, false);
+            IPAddress remote = Common.Try.Catch(() => IPAddress.TryParse(server, out var ip) ? ip : Dns.GetHostAddresses(server).First(), null);
+            return Hold(remote, session, false);
         }
 
+        /// <summary>True when the kill switch already lets traffic out through that adapter alone.</summary>
         public bool IsReady(int adapterIndex, Settings.NetworkAdapters adapters)
         {
-            return status == VpnSessionStates.AdapterStatus.Open;
+            return status == VpnSessionStates.AdapterStatus.Open && firewall.CurrentMode == VpnState.ProtectionLevel.VpnOnly;
         }
 
+        /// <summary>Lets go of the hold: the kill switch drops what it kept for the session.</summary>
         public void Close()
         {
             status = VpnSessionStates.AdapterStatus.Closed;
+            firewall.VpnDisconnected();
+        }
+
+        private bool Hold(IPAddress remote, global::NetworkAdapters.NetworkAdapter session, bool blockOnFailure)
+        {
+            status = VpnSessionStates.AdapterStatus.Opening;
+            firewall.PrepareSafeConnect(() => firewall.GetExternAdapter(remote), session, blockOnFailure);
+            bool held = firewall.CurrentMode == VpnState.ProtectionLevel.SafeConnect;
+            if (!held)
+                logger.Warn("The kill switch could not keep the way to the VPN open");
+            status = held ? VpnSessionStates.AdapterStatus.Open : VpnSessionStates.AdapterStatus.Closed;
+            return held;
         }
     }
 
@@ -70,17 +94,28 @@ namespace Calmedor.VpnLib.Vpn
             return NetworkInterface.GetAllNetworkInterfaces().Any(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up);
         }
 
-        /// <summary>Binding all traffic to one interface (0: none) is the kill switch's work, which is off.</summary>
-        public static void BindToInterface(uint interfaceIndex)
+        /// <summary>
+        /// Lets traffic out through one interface alone (and to the VPN server outside it); interface 0, or an
+        /// outside adapter not found, blocks everything.
+        /// </summary>
+        public static void BindToInterface(HideFirewall firewall, uint interfaceIndex, IPAddress remote = null)
         {
-            logger.Warn("Cannot bind traffic to interface " + interfaceIndex + ": the kill switch is off");
+            var externAdapter = interfaceIndex == 0 ? null : firewall.GetExternAdapter(remote);
+            if (externAdapter == null)
+            {
+                logger.Warn("Blocking all traffic (interface " + interfaceIndex + ")");
+                firewall.BlockEverything();
+                return;
+            }
+            firewall.AllowOnlyVpnInterface(new global::NetworkAdapters.NetworkAdapter((int)interfaceIndex), externAdapter);
         }
     }
 
-    /// <summary>Reports when one of the session's adapters leaves the machine or goes down.</summary>
+    /// <summary>Reports when one of the session's adapters leaves the machine or goes down (a WMI watcher each).</summary>
     internal sealed class AdapterWatcher
     {
         private readonly Settings.NetworkAdapters adapters;
+        private readonly List<ProcessStartWatcher> watchers = new List<ProcessStartWatcher>();
         private EventHandler changed;
 
         public AdapterWatcher(Settings.NetworkAdapters adapters)
@@ -92,15 +127,22 @@ namespace Calmedor.VpnLib.Vpn
 
         public void RemoveChangedHandler(EventHandler handler) => changed -= handler;
 
-        public void Start() => NetworkChange.NetworkAddressChanged += OnAddressChanged;
-
-        public void Stop() => NetworkChange.NetworkAddressChanged -= OnAddressChanged;
-
-        private void OnAddressChanged(object sender, EventArgs e)
+        public void Start()
         {
-            var up = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up).Select(n => n.Name).ToList();
-            if (adapters.GetAdapterNames().Any(name => !up.Contains(name)))
-                changed?.Invoke(this, EventArgs.Empty);
+            foreach (var adapter in adapters.GetAdapters())
+            {
+                var watcher = new ProcessStartWatcher(adapter);
+                watcher.ProcessStarted += (sender, e) => changed?.Invoke(this, EventArgs.Empty);
+                watchers.Add(watcher);
+                watcher.Start();
+            }
+        }
+
+        public void Stop()
+        {
+            foreach (var watcher in watchers)
+                watcher.Dispose();
+            watchers.Clear();
         }
     }
 }
@@ -127,14 +169,14 @@ namespace Calmedor.VpnLib.Vpn
     }
 
     /// <summary>
-    /// Switches the DNS client's binding to the local addresses off while a tunnel is dialled and on again after.
-    /// The registry tweaks that hold it (RegistryTuning) are not yet brought in, so this reports that it cannot.
+    /// Switches the DNS client's binding to the local addresses off while a tunnel is dialled and on again after:
+    /// a marker key in the registry stands while it is off.
     /// </summary>
     internal static class DiagnosticsWriter
     {
         public static void SetAdapterEnabled(bool enable)
         {
-            throw new NotSupportedException("The registry tweaks are not brought in yet.");
+            RegistryTools.DnsLookup.UpdateMarkerKey(enable);
         }
     }
 }
