@@ -81,9 +81,13 @@ namespace Calmedor.VpnLib
             return NetworkInterface.LoopbackInterfaceIndex;
         }
 
+        /// <summary>
+        /// A machine without IPv6 has no IPv6 loopback (the lookup throws); its IPv4 loopback index is given
+        /// then, so the kill switch filters the one loopback instead of failing as a whole.
+        /// </summary>
         internal static int GetIPv6LoopbackInterfaceIndex()
         {
-            return NetworkInterface.IPv6LoopbackInterfaceIndex;
+            return Try.Catch(() => NetworkInterface.IPv6LoopbackInterfaceIndex, NetworkInterface.LoopbackInterfaceIndex);
         }
 
         /// <summary>

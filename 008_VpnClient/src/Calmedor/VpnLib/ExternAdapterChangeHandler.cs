@@ -31,7 +31,8 @@ namespace Calmedor.VpnLib
         {
             router = new AdapterRouter(configuration);
             router.ExternAdapterChanged += (sender, change) => OnExternAdapterChanged(change);
-            Task.Run(() => router.InitAdapters(null, "start"));
+            // On a thread of its own: the lookup waits on name resolution and on the other routers.
+            Task.Factory.StartNew(() => router.InitAdapters(null, "start"), TaskCreationOptions.LongRunning);
         }
 
         public ExternAdapterChangeEventArgs LastChange { get; private set; }

@@ -8,7 +8,7 @@ namespace Calmedor.VpnLib
 {
     /// <summary>
     /// The kill switch's session with the NetFilter driver: each rule it is given goes to the driver, tagged in
-    /// the log with what it is for. A call the driver refuses throws.
+    /// the log with what it is for. A rule the driver refuses throws; a refused deletion (no session) is only logged.
     /// </summary>
     internal class FirewallClient
     {
@@ -45,14 +45,14 @@ namespace Calmedor.VpnLib
         {
             if (log)
                 logger.Debug("Deleting rules: " + purpose);
-            Check(NFAPI.nf_deleteRules(), purpose);
+            Log(NFAPI.nf_deleteRules(), purpose);
         }
 
         public void DeleteBindingRules(bool log, string purpose)
         {
             if (log)
                 logger.Debug("Deleting binding rules: " + purpose);
-            Check(NFAPI.nf_deleteBindingRules(), purpose);
+            Log(NFAPI.nf_deleteBindingRules(), purpose);
         }
 
         /// <summary>Ends the driver session; with deleteRules, its rules are deleted first.</summary>
@@ -64,6 +64,12 @@ namespace Calmedor.VpnLib
                 NFAPI.nf_deleteBindingRules();
             }
             NFAPI.nf_free();
+        }
+
+        private static void Log(NF_STATUS status, string purpose)
+        {
+            if (status != NF_STATUS.NF_STATUS_SUCCESS)
+                logger.Debug("NetFilter driver: '" + purpose + "': " + status);
         }
 
         private static void Check(NF_STATUS status, string purpose)

@@ -1,0 +1,78 @@
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using Calmedor.ComLib;
+using Calmedor.VpnLib;
+using Calmedor.VpnLib.NetFilter;
+using nfapinet;
+using Xunit;
+using Rule = Interop.Adapters.AdapterInfo;
+
+namespace Calmedor.Tests.VpnLib
+{
+    /// <summary>The kill switch on the NetFilter driver stand-in, whose rules are one per process.</summary>
+    [Collection("NetFilter driver")]
+    public class FirewallTests
+    {
+        private static readonly byte[] FullMask = Enumerable.Repeat((byte)255, 16).ToArray();
+
+        private static bool Allows(Rule rule, string network, string mask)
+        {
+            return rule.Timestamp == 0 && rule.Token != null && rule.Token.SequenceEqual(IPAddress.Parse(network).GetAddressBytes())
+                && rule.Secret.SequenceEqual(mask == null ? FullMask : IPAddress.Parse(mask).GetAddressBytes());
+        }
+
+        [Fact]
+        public void KillSwitchBlocksAllButTheWhitelistAndFreeFirewallLiftsIt()
+        {
+            var context = new ServiceContext();
+            context.Configuration.SetSettings(new ServiceSettings { BindVpn = true, KillSwitchWhitelist = new[] { "10.1.2.0/24", "192.168.7.7" } });
+
+            context.HideFirewall.BlockEverything();
+
+            var rules = NFAPI.Rules.Cast<Rule>().ToList();
+            Assert.Equal(FirewallState.Enabled, context.HideFirewall.State);
+            // The block-all rule went in first at the head, so every allow rule added later stands before it.
+            Rule last = rules.Last();
+            Assert.Equal(1u, last.Timestamp);
+            Assert.Null(last.Token);
+            Assert.Contains(rules, r => Allows(r, "10.1.2.0", "255.255.255.0"));
+            // A single address is read as its classful network.
+            Assert.Contains(rules, r => Allows(r, "192.168.7.0", "255.255.255.0"));
+            // DHCP out and in (UDP 68 to 67) stays open.
+            Assert.Equal(2, rules.Count(r => r.Flags == 17 && r.Port == 0x4400 && r.Version == 0x4300));
+
+            context.FreeFirewall();
+
+            Assert.Empty(NFAPI.Rules);
+            Assert.Equal(FirewallState.Disabled, context.HideFirewall.State);
+        }
+
+        [Fact]
+        public void SplitTunnellingBindsTheExcludedAppsToTheLocalAdapter()
+        {
+            var context = new ServiceContext();
+            var apps = new[] { @"C:\Apps\browser.exe", @"C:\Apps\game.exe" };
+            context.Configuration.SetSettings(new ServiceSettings
+            {
+                FirewallParams = new FirewallParams { Mode = SplitTunnelMode.Exclusive, BlacklistedApps = apps.ToList() }
+            });
+            var loopback = NetworkInterface.GetAllNetworkInterfaces().First(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+            var vpn = new NetworkAdapters.NetworkAdapter(loopback.Id);
+            var local = new NetworkAdapters.AdapterBinding(loopback.Id, IPAddress.Parse("198.51.100.1"));
+
+            context.HideFirewall.ApplySplitTunnelRules(vpn, local);
+
+            var binding = NFAPI.BindingRules.Cast<NF_BINDING_RULE>().ToList();
+            byte[] localAddress = IPAddress.Loopback.GetAddressBytes();
+            // Each excluded app leaves through the local adapter's address; every other process keeps its binding.
+            Assert.Equal(apps, binding.Where(r => r.filteringFlag == 2).Select(r => r.processName));
+            Assert.All(binding.Where(r => r.filteringFlag == 2), r => Assert.Equal(localAddress, r.newLocalIpAddress));
+            Assert.Contains(binding, r => r.filteringFlag == 0 && r.processName == "" && r.newLocalIpAddress == null);
+            Assert.Equal(FirewallState.Enabled, context.HideFirewall.State);
+
+            context.FreeFirewall();
+            Assert.Empty(NFAPI.BindingRules);
+        }
+    }
+}
