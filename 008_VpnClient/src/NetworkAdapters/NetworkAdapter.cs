@@ -286,7 +286,7 @@ namespace NetworkAdapters
 
                     if (addresses.IsEmptyOrWithNulls())
                     {
-                        ProcessExecution.ProcessRunner.RunProcess("IPv4 enabled, removing all DNS servers from " + Name + " network interface", logger);
+                        ProcessExecution.ProcessRunner.RunProcess("interface ipv6 delete dnsservers \"" + Name + "\" all", logger);
                         return;
                     }
 
@@ -294,10 +294,10 @@ namespace NetworkAdapters
                     // "fe80::1" become one entry "fe80::1". Entry 0 is the default and the rest
                     // are numbered from 2.
                     List<string> list = addresses.Select(RemoveZoneIndex).Distinct().ToList();
-                    ProcessExecution.ProcessRunner.RunProcess("IPv4 enabled, removing all DNS servers from " + Name + " default " + list[0] + " network interface", logger);
+                    ProcessExecution.ProcessRunner.RunProcess("interface ipv6 set dnsservers \"" + Name + "\" static " + list[0] + " primary", logger);
                     for (int i = 1; i < list.Count; i++)
                     {
-                        ProcessExecution.ProcessRunner.RunProcess(string.Format("DHCP returned with no dns, applyng dns to IPv4 default {0} {1} ({2})", Name, list[i], i + 1), logger);
+                        ProcessExecution.ProcessRunner.RunProcess(string.Format("interface ipv6 add dnsservers \"{0}\" {1} index={2}", Name, list[i], i + 1), logger);
                     }
                 }
                 finally
@@ -431,7 +431,7 @@ namespace NetworkAdapters
 
         private void ApplyDnsSearchOrder(ManagementObject configuration, string[] addresses)
         {
-            ManagementBaseObject parameters = configuration.GetMethodParameters("GetDNSServerSearchOrder");
+            ManagementBaseObject parameters = configuration.GetMethodParameters("SetDNSServerSearchOrder");
             if (addresses.IsEmptyOrWithNulls())
             {
                 // A null search order clears the list, so an empty or null-holding input removes
@@ -445,7 +445,7 @@ namespace NetworkAdapters
 
             // Only return codes other than 0 and 84 are logged; both of those count as success
             // here, and nothing is thrown either way.
-            uint result = Convert.ToUInt32(configuration.InvokeMethod("GetDNSServerSearchOrder", parameters, null)["DNSServerSearchOrder"]);
+            uint result = Convert.ToUInt32(configuration.InvokeMethod("SetDNSServerSearchOrder", parameters, null)["ReturnValue"]);
             if (result != 0 && result != 84)
             {
                 logger.Warn(string.Format("Get dns servers return code {0} for {1}", Name, result));

@@ -8,7 +8,7 @@ namespace ProcessExecution
 	{
 		public static string RunProcess(string arguments, ILogger logger)
 		{
-			var output = ProcessHelper.Start("", arguments, logger);
+			var output = ProcessHelper.Start("netsh", arguments, logger);
 
 			if (output.ExitCode != 0)
 			{
