@@ -36,7 +36,7 @@ namespace AdapterRouting
                 }
                 catch (Exception ex)
                 {
-                    this.logger.Warn("No adapter found (" + reason + "): " + ex.Message);
+                    this.logger.Debug("No adapter found (" + reason + "): " + ex.Message);
                     return;
                 }
 

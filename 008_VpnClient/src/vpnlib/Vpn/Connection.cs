@@ -126,6 +126,8 @@ namespace Calmedor.VpnLib.Vpn
             NetworkCredential credential = new NetworkCredential(options.Username, options.Password);
             server = options.Server;
             remoteAddress = null;
+            // The client's safe DNS servers stay open through the kill switch while it prepares a connect.
+            HideFirewall.DnsGuard = options.SafeDns;
 
             IVpnConnection session;
 
@@ -135,7 +137,14 @@ namespace Calmedor.VpnLib.Vpn
 
                 // Each branch only captures how to dial; ConnectCore runs it after Connecting is
                 // reported.
-                connectAction = delegate { rasConnection.ApplyCredentials(credential); };
+                // IKEv2 in stealth mode sends its key exchange and IPsec through the ports the client names.
+                IKEv2Configuration ikev2 = options.IKEv2Configuration;
+                connectAction = delegate
+                {
+                    if (options.Protocol == VpnProtocol.IKEv2 && ikev2 != null && !ikev2.DisableStealthMode)
+                        HideFirewall.Diversion(RemoteAddress, (ushort)ikev2.IKE_SA_Port, (ushort)ikev2.IPSec_SA_Port);
+                    rasConnection.ApplyCredentials(credential);
+                };
 
                 session = rasConnection;
             }
@@ -230,20 +239,15 @@ namespace Calmedor.VpnLib.Vpn
 
             set
             {
-                if (value == trafficMonitor)
-                {
-                    return;
-                }
-
                 // Setting null stops and disposes the old monitor; a new one is not subscribed
-                // here, the caller adds its handler.
-                if (trafficMonitor != null)
+                // here, the caller adds its handler. The old one is taken in one step, since a
+                // disconnect and the drop it causes both clear it.
+                TrafficMonitor old = Interlocked.Exchange(ref trafficMonitor, value);
+                if (old != null && old != value)
                 {
-                    trafficMonitor.TrafficInfoUpdated -= OnTrafficUpdated;
-                    trafficMonitor.Dispose();
+                    old.TrafficInfoUpdated -= OnTrafficUpdated;
+                    old.Dispose();
                 }
-
-                trafficMonitor = value;
             }
         }
 
@@ -518,7 +522,7 @@ namespace Calmedor.VpnLib.Vpn
             // the remaining steps.
             if (IsConnected() && workerIdle)
             {
-                Task.Factory.StartNew(ConnectionHooks.OnConnected);
+                Task.Factory.StartNew(() => ConnectionHooks.OnConnected(this));
             }
 
             if (IsConnected())

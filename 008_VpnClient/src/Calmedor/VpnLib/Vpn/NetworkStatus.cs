@@ -163,7 +163,15 @@ namespace Calmedor.VpnLib.Vpn
     /// <summary>What runs beside the state machine when a tunnel comes up or goes down.</summary>
     internal static class ConnectionHooks
     {
-        public static void OnConnected() => Common.Try.Catch(DnsGuard.Run);
+        /// <summary>Flushes the DNS cache and splits the tunnel by app and IP range on the session's adapter and the outside one.</summary>
+        public static void OnConnected(Connection connection)
+        {
+            Common.Try.Catch(DnsGuard.Run);
+            var vpnAdapter = connection.NetworkAdapters.Default;
+            var localAdapter = Common.Try.Catch(() => connection.HideFirewall.GetExternAdapter(connection.RemoteAddress), null);
+            if (vpnAdapter != null && localAdapter != null)
+                Common.Try.Catch(() => connection.HideFirewall.ApplySplitTunnelRules(vpnAdapter, localAdapter));
+        }
 
         public static void OnDisconnected() => Common.Try.Catch(DnsGuard.Run);
     }
