@@ -17,6 +17,10 @@ namespace Calmedor.Tests.VpnLib
     [Collection("Fake tools")]
     public class TrafficAndMtuTests
     {
+        // The tools' output arrives on pool threads, which the other tests' blocking waits can hold up
+        // for seconds on two cores; more threads from the start keep the start timeouts meaningful.
+        static TrafficAndMtuTests() => System.Threading.ThreadPool.SetMinThreads(16, 16);
+
         private sealed class Counters : ITimestampSource
         {
             private readonly Queue<long> values = new Queue<long>(new long[] { 1000, 1500, 1800 });
