@@ -1,5 +1,5 @@
-// Stand-in for the hidden-string holders the engine calls (Resources.StringResources, Resources.ResourceStrings,
-// StringResolver, StringTable, ResourceStore.ResourceStrings and RasEntryManager's Resources); the first commit does not hold their string
+// Stand-in for the hidden-string holders the engine calls (Resources.StringResources, Resources.ResourceStrings and its
+// StringResolver, StringResolver, StringTable, ResourceStore.ResourceStrings and RasEntryManager's Resources); the first commit does not hold their string
 // table. Each returns a placeholder made from the id, "#" + id, and decodes nothing.
 namespace Resources
 {
