@@ -49,6 +49,33 @@ namespace Calmedor.Tests.VpnLib
         }
 
         [Fact]
+        public void SafeConnectOpensTheServerAndSafeDnsAndBacksUpTheAdaptersDns()
+        {
+            var context = new ServiceContext();
+            var loopback = NetworkInterface.GetAllNetworkInterfaces().First(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback);
+            var server = IPAddress.Parse("198.51.100.20");
+            context.HideFirewall.DnsGuard = new SafeDns { IPv4 = new[] { "10.8.0.1" } };
+
+            context.HideFirewall.PrepareSafeConnect(() => new NetworkAdapters.AdapterBinding(loopback.Id, server), null, false);
+
+            var rules = NFAPI.Rules.Cast<Rule>().ToList();
+            Assert.Equal(1u, rules.Last().Timestamp);
+            Assert.Contains(rules, r => Allows(r, "198.51.100.20", null));
+            Assert.Contains(rules, r => Allows(r, "10.8.0.1", null) && r.Version == 0x3500);
+            // Every wired and Wi-Fi adapter took the safe servers and keeps its own in the backup.
+            var physical = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet || n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
+                .Select(n => n.Id).OrderBy(id => id);
+            Assert.Equal(physical, context.Configuration.Backup.NetworkAdaptersBackup.Select(b => b.Id).OrderBy(id => id));
+            Assert.Equal(new[] { "10.8.0.1" }, context.Configuration.Backup.SafeDns.IPv4);
+
+            context.FreeFirewall();
+
+            Assert.Empty(NFAPI.Rules);
+            Assert.Empty(context.Configuration.Backup.NetworkAdaptersBackup);
+        }
+
+        [Fact]
         public void SplitTunnellingBindsTheExcludedAppsToTheLocalAdapter()
         {
             var context = new ServiceContext();
