@@ -55,7 +55,7 @@ namespace Calmedor.VpnLib.Vpn
         /// <summary>True when the kill switch already lets traffic out through that adapter alone.</summary>
         public bool IsReady(int adapterIndex, Settings.NetworkAdapters adapters)
         {
-            return status == VpnSessionStates.AdapterStatus.Open && firewall.CurrentMode == VpnState.ProtectionLevel.VpnOnly;
+            return firewall.CurrentMode == VpnState.ProtectionLevel.VpnOnly;
         }
 
         /// <summary>Lets go of the hold: the kill switch drops what it kept for the session.</summary>
