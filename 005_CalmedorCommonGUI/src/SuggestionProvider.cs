@@ -123,6 +123,14 @@ namespace Calmedor.Common.GUI
             return new SuggestionItem(header ?? Convert.ToString(parent.Tag), null);
         }
 
+        /// <summary>
+        /// Names the item after the control's caption, its content as text.
+        /// </summary>
+        public SuggestionItem(ContentControl element, string prefix = null)
+            : this(Convert.ToString(element.Content), element, prefix)
+        {
+        }
+
         public SuggestionItem(string name, FrameworkElement element, string prefix = null)
         {
             m_element = element;

@@ -6,20 +6,34 @@ namespace Calmedor.Common.GUI.Controls
 {
 	/// <summary>
 	/// A text box (part txtText, which the views read and subscribe to) with a grey hint shown
-	/// while it is empty.
+	/// while it is empty; Text follows the box both ways, for a view model to bind.
 	/// </summary>
 	public class WatermarkTextBox : UserControl
 	{
 		public static readonly DependencyProperty WatermarkProperty =
 			DependencyProperty.Register(nameof(Watermark), typeof(string), typeof(WatermarkTextBox), new PropertyMetadata(null, (o, e) => ((WatermarkTextBox)o).hint.Text = (string)e.NewValue));
 
-		public readonly TextBox txtText = new TextBox();
+		public static readonly DependencyProperty TextProperty =
+			DependencyProperty.Register(nameof(Text), typeof(string), typeof(WatermarkTextBox), new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (o, e) => ((WatermarkTextBox)o).txtText.Text = (string)e.NewValue));
+
 		private readonly TextBlock hint = WatermarkHint.Create();
 
 		public WatermarkTextBox()
 		{
 			Content = new Grid { Children = { txtText, hint } };
-			txtText.TextChanged += (s, e) => hint.Visibility = WatermarkHint.VisibleWhenEmpty(txtText.Text);
+			txtText.TextChanged += (s, e) =>
+			{
+				hint.Visibility = WatermarkHint.VisibleWhenEmpty(txtText.Text);
+				SetCurrentValue(TextProperty, txtText.Text);
+			};
+		}
+
+		public TextBox txtText { get; } = new TextBox();
+
+		public string Text
+		{
+			get => (string)GetValue(TextProperty);
+			set => SetValue(TextProperty, value);
 		}
 
 		public string Watermark
@@ -37,15 +51,14 @@ namespace Calmedor.Common.GUI.Controls
 	}
 
 	/// <summary>
-	/// A password box (part PasswordBox, which the views read and subscribe to) with a grey hint
-	/// shown while it is empty.
+	/// A password box (part PasswordBox, which the views read, subscribe to and pass to commands)
+	/// with a grey hint shown while it is empty.
 	/// </summary>
 	public class WatermarkPasswordBox : UserControl
 	{
 		public static readonly DependencyProperty WatermarkProperty =
 			DependencyProperty.Register(nameof(Watermark), typeof(string), typeof(WatermarkPasswordBox), new PropertyMetadata(null, (o, e) => ((WatermarkPasswordBox)o).hint.Text = (string)e.NewValue));
 
-		public readonly PasswordBox PasswordBox = new PasswordBox();
 		private readonly TextBlock hint = WatermarkHint.Create();
 
 		public WatermarkPasswordBox()
@@ -53,6 +66,8 @@ namespace Calmedor.Common.GUI.Controls
 			Content = new Grid { Children = { PasswordBox, hint } };
 			PasswordBox.PasswordChanged += (s, e) => hint.Visibility = WatermarkHint.VisibleWhenEmpty(PasswordBox.Password);
 		}
+
+		public PasswordBox PasswordBox { get; } = new PasswordBox();
 
 		public string Watermark
 		{

@@ -57,6 +57,14 @@ namespace Configuration.Installer
                     url = string.Format(Configuration.GlobalConfig.Get("me.website.dpi_check.url"), _settings.LanguageCodeTwoLetter);
                     break;
 
+                case App.Installer.InstallOptions.CreateAccount:
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.create_account.url"), _settings.LanguageCodeTwoLetter);
+                    break;
+
+                case App.Installer.InstallOptions.ForgotPassword:
+                    url = string.Format(Configuration.GlobalConfig.Get("me.website.forgot_password.url"), _settings.LanguageCodeTwoLetter);
+                    break;
+
                 default:
                     throw new ArgumentOutOfRangeException("value", e, null);
             }

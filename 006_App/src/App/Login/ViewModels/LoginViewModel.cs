@@ -115,10 +115,10 @@ namespace App.Login.ViewModels
         }
 
         /// <summary>
-        /// Signs in with the name and the password from the box. Returns at once if a sign-in is
-        /// already running, so a second click never starts a parallel request.
+        /// Signs in with the name and the password the login command read from the box. Returns at
+        /// once if a sign-in is already running, so a second click never starts a parallel request.
         /// </summary>
-        private async Task LoginAsync(PasswordBox passwordBox)
+        internal async Task LoginAsync(string password)
         {
             if (IsConnecting)
             {
@@ -130,7 +130,7 @@ namespace App.Login.ViewModels
             // Clears any earlier failure message before the new attempt, so a stale error is not
             // shown beside a running sign-in.
             ErrorText = string.Empty;
-            bool signedIn = await Context.LoginManager.SignInAsync(Username, passwordBox.SecurePassword.ToUnsecureString());
+            bool signedIn = await Context.LoginManager.SignInAsync(Username, password);
             // Reset on both outcomes so the form is usable again after a failure; it is not reset
             // if SignInAsync throws.
             IsConnecting = false;
@@ -172,7 +172,7 @@ namespace App.Login.ViewModels
             /// </summary>
             internal async void RunNavigationAsync(object parameter)
             {
-                await owner.LoginAsync((PasswordBox)parameter);
+                await owner.LoginAsync(((PasswordBox)parameter).SecurePassword.ToUnsecureString());
             }
 
             internal void ShowSecondaryPage(object parameter)

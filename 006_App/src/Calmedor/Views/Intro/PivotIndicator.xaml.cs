@@ -51,7 +51,7 @@ namespace Calmedor.Views.Intro
             {
                 // The window is looked up on Loaded because the control is not yet in a window's
                 // tree when it is constructed.
-                var window = GetWindow(this);
+                var window = Window.GetWindow(this);
                 KeyEventHandler keyHandler = (s, e) =>
                 {
                     switch (e.Key)

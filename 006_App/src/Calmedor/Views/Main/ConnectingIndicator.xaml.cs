@@ -14,8 +14,8 @@ namespace Calmedor.Views.Main
         {
             this.InitializeComponent();
 
-            // When this flag is set no timer exists, so children keep their markup visibility.
-            if (FeatureFlags.w3vCu4Qe4Q())
+            // In the designer no timer exists, so children keep their markup visibility.
+            if (Calmedor.Common.GUI.DesignModeDetector.IsDesignMode)
             {
                 return;
             }
