@@ -16,6 +16,16 @@ namespace ResourceLoader
     }
 }
 
+// Stand-in for the hidden-string holder the flag loader reads (ResourceHost.ResourceLoader); it returns a
+// placeholder made from the id and decodes nothing.
+namespace ResourceHost
+{
+    internal static class ResourceLoader
+    {
+        internal static string h4Iuw3OwFK(int id) => "#" + id;
+    }
+}
+
 // Stand-in for the obfuscator's runtime initialiser (Startup5.Bootstrap2.Run2), which the first commit does not
 // hold either; with no string table there is nothing to set up.
 namespace Startup5

@@ -42,7 +42,7 @@ namespace NetworkTree
             // New nodes start with the separator shown.
             ShowSeparator = true;
             _children = new List<NetworkNode>();
-            Flag = PackUriLoader.ToPackUri(NetworkInfo.Flag);
+            Flag = ResourceLoaders.ResourceLoader.GetUri(NetworkInfo.Flag);
         }
 
         public bool GetIsActive()

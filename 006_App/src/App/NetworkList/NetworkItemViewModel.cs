@@ -68,7 +68,7 @@ internal class NetworkItemViewModel : App.Localization.ObservableViewModel, App.
 
 	internal static object ConvertFlag(object e)
 	{
-		return ResourceLoading.PackUriLoader.ToPackUri(e);
+		return ResourceLoaders.ResourceLoader.GetUri(e);
 	}
 
 	internal static int GetNetworkId(object e)

@@ -228,7 +228,7 @@ namespace CalmeDor.MainWindow
 			get
 			{
 				NetworkInfo networkInfo = this.ResolveSelectedServer();
-				return (Uri)PackUriLoader.ToPackUri((networkInfo != null) ? networkInfo.Flag : null);
+				return ResourceLoaders.ResourceLoader.GetUri((networkInfo != null) ? networkInfo.Flag : null);
 			}
 		}
 
@@ -804,7 +804,7 @@ namespace CalmeDor.MainWindow
 			this.UpdatingIP = false;
 			try
 			{
-				this.CountryFlag = (Uri)PackUriLoader.ToPackUri((ipInfo != null) ? ((string)ipInfo.CountryCode).ToLower() : null);
+				this.CountryFlag = ResourceLoaders.ResourceLoader.GetUri((ipInfo != null) ? ((string)ipInfo.CountryCode).ToLower() : null);
 				this.Country = ipInfo?.CountryName;
 			}
 			catch
