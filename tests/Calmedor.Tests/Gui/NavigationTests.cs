@@ -8,6 +8,7 @@ using MainWindowViewModel = global::VpnClient.MainWindowViewModel;
 
 namespace Calmedor.Tests.Gui
 {
+    [Collection("GUI")]
     public class NavigationTests
     {
         [Fact]

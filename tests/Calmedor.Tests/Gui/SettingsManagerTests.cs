@@ -1,6 +1,4 @@
-using System.Collections;
 using System.IO;
-using System.Reflection;
 using Calmedor.ComLib;
 using Calmedor.Common;
 using Xunit;
@@ -8,24 +6,13 @@ using SettingsManager = global::Core.Configuration.SettingsManager;
 
 namespace Calmedor.Tests.Gui
 {
+    [Collection("GUI")]
     public class SettingsManagerTests
     {
-        /// <summary>
-        /// Mono on Linux has no VerifyVersionInfo, so the loader's Windows version check is answered
-        /// here, as that Windows would answer it.
-        /// </summary>
-        private static void RunOnWindows8OrGreater(bool answer)
-        {
-            var checks = (IDictionary)typeof(OSVersionHelper)
-                .GetField("helpers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var check = checks[OSVersionHelper.KnownOS.Windows8];
-            check.GetType().GetMethod("SetResult").Invoke(check, new object[] { (bool?)answer });
-        }
-
         [Fact]
         public void SavesAndReloadsTheUserSettings()
         {
-            RunOnWindows8OrGreater(true);
+            GuiContext.RunOnWindows8OrGreater(true);
             var path = Path.Combine(TempDir.Create(), "settings.json");
 
             var first = new SettingsManager(path, "3.8.1.0");
@@ -47,7 +34,7 @@ namespace Calmedor.Tests.Gui
         [Fact]
         public void ReloadDropsValuesThatCannotApply()
         {
-            RunOnWindows8OrGreater(false);
+            GuiContext.RunOnWindows8OrGreater(false);
             var path = Path.Combine(TempDir.Create(), "settings.json");
             var first = new SettingsManager(path, "3.8.1.0");
             first.Settings.OpenVpnSettings.Adapter = OpenVpnAdapter.Wintun;
@@ -62,7 +49,7 @@ namespace Calmedor.Tests.Gui
             Assert.False(reloaded.UseFastProxy);
             Assert.False(reloaded.UseCustomDns);
             Assert.Equal(ServerIpVersionType.Unspecified, reloaded.ServerIpVersion);
-            RunOnWindows8OrGreater(true);
+            GuiContext.RunOnWindows8OrGreater(true);
         }
 
         [Fact]
