@@ -55,7 +55,7 @@ namespace Legal {
             Hyperlink termsLink = new Hyperlink(new Run(Calmedor.Localization.ResourceNames.SettingsPage_TermsOfService.ToString())) { Style = linkStyle };
             // DataContext must already be an IFreeAccountState when Loaded fires. A null context
             // throws NullReferenceException, and any other type throws InvalidCastException.
-            SetHyperlinkCommand(termsLink, ((FreeAccount.IFreeAccountState)(this.DataContext)).CommandToS);
+            SetHyperlinkCommand(termsLink, ((FreeAccount2.IFreeAccountState)(this.DataContext)).CommandToS);
             ((System.Windows.Controls.TextBlock)(termsTextBlock)).Inlines.Add(termsLink);
             int privacyIndex = IndexOfText(introText, GetTermsResource(42356), System.StringComparison.OrdinalIgnoreCase);
             // Skips three characters after the terms marker's start. For example, with termsIndex
@@ -66,7 +66,7 @@ namespace Legal {
             SetElementStyle(privacyLink, linkStyle);
             // Reads the same DataContext a second time, so the same type rule applies as for the
             // terms link.
-            SetHyperlinkCommand(privacyLink, GetPrivacyPolicyCommand((FreeAccount.IFreeAccountState)(GetDataContext(this))));
+            SetHyperlinkCommand(privacyLink, GetPrivacyPolicyCommand((FreeAccount2.IFreeAccountState)(GetDataContext(this))));
             ((InlineCollection)(GetTextBlockInlines(termsTextBlock))).Add(privacyLink);
         }
 
@@ -138,7 +138,7 @@ namespace Legal {
         }
 
         internal static object GetPrivacyPolicyCommand(object obj) {
-            return ((FreeAccount.IFreeAccountState)(obj)).CommandPrivacyPolicy;
+            return ((FreeAccount2.IFreeAccountState)(obj)).CommandPrivacyPolicy;
         }
     }
 }

@@ -29,7 +29,8 @@ namespace Purchase.ViewModels
 		#endregion
 
 		/// <summary>
-		/// Loads the plan at once; activate and buy now act on it, back returns.
+		/// Loads the plan at once; activate and buy now act on it, back returns, the two links open
+		/// the terms of service and the privacy policy.
 		/// </summary>
 		public AccountViewModel(App.Shell.INavigationService navigator, object parameter) : base(navigator)
 		{
@@ -37,6 +38,8 @@ namespace Purchase.ViewModels
 			_commandActivateAccount = new App.Commands.RelayCommand(async o => await ActivateAccountAsync());
 			_commandBuyNow = new App.Commands.RelayCommand(async o => await BuyNowAsync());
 			_commandBack = new App.Commands.RelayCommand(o => navigator.NavigateBack());
+			_commandToS = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("TermsOfServiceUrl")));
+			_commandPrivacyPolicy = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("PrivacyPolicyUrl")));
 			LoadAccountAsync();
 		}
 
