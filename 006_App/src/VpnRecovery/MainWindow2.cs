@@ -10,6 +10,15 @@ using StartupBootstrap;
 namespace VpnRecovery {
     public partial class MainWindow2 : Window, IProgressReporter {
         /// <summary>
+        /// Either button closes the window; its command, bound to the recovery view model, does
+        /// the chosen work.
+        /// </summary>
+        public MainWindow2() {
+            InitializeComponent();
+            ((VpnRecovery2.RecoveryWindow)rootGrid).StatusChanged += (sender, e) => DialogResult = true;
+        }
+
+        /// <summary>
         /// Runs once the first frame is drawn, so the dialog is already visible before blocking
         /// settings are applied and buttons enabled.
         /// </summary>
