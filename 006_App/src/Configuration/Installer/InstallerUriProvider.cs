@@ -22,6 +22,11 @@ namespace Configuration.Installer
             string url;
             switch (e)
             {
+                case App.Installer.InstallOptions.Repair:
+                    // The firewall error dialog's repair page; the suffix it passes is the account's id.
+                    url = Configuration.GlobalConfig.Get("me.website.repair.url");
+                    break;
+
                 case App.Installer.InstallOptions.ProductWebsite:
                     // Pages built with string.Format expect a placeholder in the configured URL
                     // for the settings value; Tour, Pricing, Support and Blog are used
