@@ -21,7 +21,15 @@ namespace Calmedor.Common
             // The size is passed in and out as a character count. On return it holds the length
             // that was actually written.
             var bufferLength = (uint)fileNameBuilder.Capacity + 1;
-            return QueryFullProcessImageName(process.Handle, 0, fileNameBuilder, ref bufferLength) ? fileNameBuilder.ToString() : null;
+            try
+            {
+                return QueryFullProcessImageName(process.Handle, 0, fileNameBuilder, ref bufferLength) ? fileNameBuilder.ToString() : null;
+            }
+            catch (TypeLoadException)
+            {
+                // Where kernel32 is not there (Mono on Linux) the runtime reads the path itself.
+                return process.MainModule.FileName;
+            }
         }
     }
 }

@@ -204,11 +204,17 @@ namespace MessagingHostService
         }
 
         /// <summary>
+        /// Resolves the GUI's services hub: the running program's, which its WPF application holds;
+        /// the tests, which run where WPF does not, hand in their own.
+        /// </summary>
+        internal static Func<object> ClientResolver = ResolveClient;
+
+        /// <summary>
         /// Every call resolves the host afresh rather than caching it.
         /// </summary>
         private static IClientServices GetClientServices()
         {
-            return (IClientServices)ResolveClient();
+            return (IClientServices)ClientResolver();
         }
 
         /// <summary>
