@@ -209,7 +209,7 @@ namespace Client.Settings
             {
                 var dialog = new uNvu2EkMRjepErrPyXn.AWGlX6kJcVcB7brgcp1();
 
-                var browser = (System.Windows.Controls.WebBrowser)((Calmedor.Views.Custom.EmbeddedBrowser)dialog.EmbeddedBrowser).Browser;
+                var browser = (System.Windows.Controls.WebBrowser)((Calmedor.Common.GUI.Controls.EmbeddedBrowser)dialog.EmbeddedBrowser).Browser;
 
                 var tracker = new PaY3Fa3OvKXOXAff1ID.KEBG7i3tUSLJ2n9xlAa(browser, (UPVouw1VFUIlZO054nm.i13ANK1Ye7TJOH1w1oP)(object)item);
 
