@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
-using System.Threading;
 using System.Threading.Tasks;
 using App.Checkout2;
 using App.Eventing;
@@ -38,6 +37,7 @@ namespace Calmedor.Tests.Gui
     /// window's commands and the browser messaging service. The upsell dialogs themselves are WPF
     /// windows, so the quota test stops at the pricing pages.
     /// </summary>
+    [Collection("GUI")]
     public class PlansErrorsMessagingTests
     {
         // The account flags the server sends are hidden strings; the holder gives them.
@@ -112,7 +112,7 @@ namespace Calmedor.Tests.Gui
         }
 
         [Fact]
-        public void TheServiceCuttingTheNetworkOpensTheRecoveryWhoseCommandsReachTheService()
+        public async Task TheServiceCuttingTheNetworkOpensTheRecoveryWhoseCommandsReachTheService()
         {
             var settings = new Settings { Username = "user", ServerDetails = Account(new UpgradeOptions()) };
             settings.CustomFallback.Add(VpnProtocol.IKEv2);
@@ -131,7 +131,7 @@ namespace Calmedor.Tests.Gui
             onChannel(null, new ValuePairEventArgs<IVpnConnection>(null, service.Object));
             var recoveryShown = 0;
             manager.AddDisconnectingHandler((sender, e) => recoveryShown++);
-            Assert.True(manager.ConnectAsync("nl1.vpn.test", null, VpnProtocol.IKEv2).Result);
+            Assert.True(await manager.ConnectAsync("nl1.vpn.test", null, VpnProtocol.IKEv2));
 
             // MainWindow2 opens the recovery window on this, once until a choice is made.
             service.Raise(s => s.NetworkDisabled += null, EventArgs.Empty);
@@ -145,7 +145,7 @@ namespace Calmedor.Tests.Gui
             recovery.CommandReconnectVpn.Execute(null);
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while (DateTime.UtcNow < deadline && service.Invocations.Count(i => i.Method.Name == nameof(IConnection.Connect)) < 2)
-                Thread.Sleep(20);
+                await Task.Delay(20);
             service.Verify(s => s.Connect(It.Is<ConnectOptions>(o => o.Server == "nl1.vpn.test" && o.Protocol == VpnProtocol.IKEv2 && o.Password == "secret")), Times.Exactly(2));
         }
 
