@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.Windows;
 
@@ -22,12 +23,24 @@ namespace Calmedor.Common.Localization
 
         public event PropertyChangedEventHandler PropertyChanged;
 
+        /// <summary>
+        /// Reads a full resource key: from the application's resources, where XamlLocalization
+        /// merges the language dictionaries. The tests, which run where WPF does not, read keys
+        /// through their own reader.
+        /// </summary>
+        internal static Func<string, string> Reader = ApplicationResource;
+
         private static string GetResource(string key)
+        {
+            // Resource keys are a fixed prefix joined to the given key.
+            return Reader(string.Concat(YVgjxIjNU1LZmsHpXq.R2BjPrDqxLnTAPycVG.bLDr3NoniT(1998), key));
+        }
+
+        private static string ApplicationResource(string fullKey)
         {
             if (Application.Current == null)
                 return null;
-            // Resource keys are a fixed prefix joined to the given key.
-            return (string) Application.Current.Resources[string.Concat(YVgjxIjNU1LZmsHpXq.R2BjPrDqxLnTAPycVG.bLDr3NoniT(1998), key)];
+            return (string) Application.Current.Resources[fullKey];
         }
     }
 }

@@ -13,7 +13,9 @@ namespace Calmedor.Common.Localization {
     public abstract class XamlLocalization {
 
         private static readonly HashSet<string> _Languages;
-        private static ResourceDictionary _XamlDictionary;
+        // Held as object so the class loads where WPF does not (the tests' Mono); it holds the
+        // merged English dictionary.
+        private static object _XamlDictionary;
         private static readonly DynamicResource _dynamic;
 
         static XamlLocalization()
@@ -86,7 +88,7 @@ namespace Calmedor.Common.Localization {
             }
 
             if(_XamlDictionary != null)
-                Application.Current.Resources.MergedDictionaries.Remove(_XamlDictionary);
+                Application.Current.Resources.MergedDictionaries.Remove((ResourceDictionary)_XamlDictionary);
             _XamlDictionary = null;
 
             Application.Current.Resources.MergedDictionaries.Add(dict);

@@ -1,6 +1,11 @@
+using System.Collections;
 using System.Collections.ObjectModel;
+using System.Reflection;
 using App.Logging.Entries;
 using App.Navigation.Context;
+using App.UiDispatch;
+using Calmedor.Common;
+using Calmedor.Common.Localization;
 using Calmedor.Common.Logging;
 using Calmedor.Configuration;
 using Moq;
@@ -9,14 +14,18 @@ namespace Calmedor.Tests.Gui
 {
     /// <summary>
     /// The services hub the GUI's view models read, faked: the settings are real, every other
-    /// service is an empty mock. Loggers are mocks too, because the GUI's own logger reaches the
-    /// WPF application object, which Mono does not have.
+    /// service is an empty mock. Loggers are mocks too, and texts are read as their keys, because
+    /// the GUI's own logger and the language dictionaries reach the WPF application object, which
+    /// Mono does not have. These hooks are shared, so the classes that set them run one at a time,
+    /// in the collection "GUI".
     /// </summary>
     internal static class GuiContext
     {
         public static Mock<AppConfiguration.IAppConfiguration> Create(Settings settings, out IClientServices services)
         {
             LoggerFactory.Creator = name => Mock.Of<App.Logging2.ILogConfiguration>();
+            // A text is its key: the language dictionaries live in the WPF application's resources.
+            DynamicResource.Reader = key => key;
 
             var appSettings = new Mock<AppConfiguration.IAppConfiguration>();
             appSettings.Setup(c => c.Settings).Returns(settings);
@@ -27,6 +36,41 @@ namespace Calmedor.Tests.Gui
                 new ReadOnlyObservableCollection<ExpiringMessage>(new ObservableCollection<ExpiringMessage>()));
             services = context.Object;
             return appSettings;
+        }
+
+        /// <summary>
+        /// Mono on Linux has no VerifyVersionInfo, so the Windows version check is answered
+        /// here, as that Windows would answer it.
+        /// </summary>
+        public static void RunOnWindows8OrGreater(bool answer)
+        {
+            var checks = (IDictionary)typeof(OSVersionHelper)
+                .GetField("helpers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var check = checks[OSVersionHelper.KnownOS.Windows8];
+            check.GetType().GetMethod("SetResult").Invoke(check, new object[] { (bool?)answer });
+        }
+
+        /// <summary>
+        /// Runs what the view models send to the UI thread at once, on the calling thread.
+        /// </summary>
+        public static void RunUiInline()
+        {
+            DispatcherProvider.SetInstance(new InlineDispatcher());
+        }
+
+        private class InlineDispatcher : App.Dispatch.IUiDispatcher
+        {
+            public event System.EventHandler ShutdownStarted { add { } remove { } }
+
+            public void Shutdown() { }
+
+            public void Invoke(System.Action action) => action();
+
+            public T Invoke<T>(System.Func<T> func) => func();
+
+            public void BeginInvoke(System.Action action) => action();
+
+            public void BeginInvoke<T>(System.Func<T> func) => func();
         }
     }
 }
