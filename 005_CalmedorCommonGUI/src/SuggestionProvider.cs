@@ -123,11 +123,27 @@ namespace Calmedor.Common.GUI
             return new SuggestionItem(header ?? Convert.ToString(parent.Tag), null);
         }
 
+        /// <summary>
+        /// Names the item after the control's caption, its content as text.
+        /// </summary>
+        public SuggestionItem(ContentControl element, string prefix = null)
+            : this(Convert.ToString(element.Content), element, prefix)
+        {
+        }
+
         public SuggestionItem(string name, FrameworkElement element, string prefix = null)
         {
             m_element = element;
             // With prefix "Proxy" and name "Port" the name becomes "Proxy - Port".
             m_name = prefix == null ? name : prefix + " - " + name;
+        }
+
+        /// <summary>
+        /// Names the item after the label's text.
+        /// </summary>
+        public SuggestionItem(TextBlock element, string prefix = null)
+            : this(element.Text, element, prefix)
+        {
         }
 
         public string Name

@@ -1,6 +1,6 @@
 using Core.Services;
 using Calmedor.Common.Sentry;
-using pMCXwP1JY0E1UVSr2Pp;
+using Calmedor.Common.Core;
 using System;
 using System.IO;
 using System.Reflection;
@@ -13,6 +13,10 @@ namespace AutoStart
 	/// </summary>
 	class AutoStartService : LoggedServiceBase
 	{
+		public AutoStartService(App.Navigation.Context.IClientServices appContext) : base(appContext, nameof(AutoStartService))
+		{
+		}
+
 		public void Initialize()
 		{
 			try

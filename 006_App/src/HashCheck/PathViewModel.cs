@@ -66,7 +66,7 @@ namespace HashCheck
             }
             private set
             {
-                SetProperty(ref _hashesNotEquals, value, "msg_hahes_not_equals");
+                SetProperty(ref _hashesNotEquals, value, nameof(HashesNotEquals));
             }
         }
 

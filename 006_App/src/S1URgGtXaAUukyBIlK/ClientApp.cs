@@ -88,6 +88,8 @@ namespace S1URgGtXaAUukyBIlK
             new VpnConnection.ConnectionMonitor(ConnectManager, InternetConnectionChecker).Start();
             new ConnectionValidation.ConnectionValidator(this, (IStatusEventSource)clientSession, (IStatusEventSource)serverProbe, (IStatusEventSource)authenticationService).SubscribeValidators();
             softEtherVpnUpdater = new App.Vpn.Controllers.VpnConnectController(this);
+            // The start-up folder shortcut follows the start-with-Windows setting.
+            new AutoStart.AutoStartService(this).Initialize();
             // Last but one, so Settings_Saved finds every service it uses.
             ServiceInterface.AddSessionHandler(Settings_Saved);
             autoConnectManager = new AutoConnect.NetworkChangeHandler(this);
@@ -307,6 +309,7 @@ namespace S1URgGtXaAUukyBIlK
                 r.AutoConnect = settings.AutoConnectSettings.IsActive;
                 r.ClientSettings = AppSettings.GetFilePath();
                 r.BindVpn = settings.BindVpn;
+                r.AvoidDnsLeaks = settings.AvoidDnsLeaks;
                 r.LimitConnectionToVpn = settings.LimitConnectionToVpn;
                 r.ReconnectIfConnectionDrops = settings.ReconnectIfConnectionDrops;
                 // A null MTU is sent when custom MTU is off, so the adapter default stays in

@@ -149,7 +149,7 @@ namespace StartupBootstrap
 		/// <summary>
 		/// Runs on a pool thread: fonts and language on the UI thread, then the Windows service
 		/// (started on request), the four service channels and the service monitor, and last the
-		/// main window, which decides itself whether it shows.
+		/// main window, which decides itself whether it shows, and the update check.
 		/// </summary>
 		private void InitApp(StartupEventArgs startupEventArgs)
 		{
@@ -196,6 +196,9 @@ namespace StartupBootstrap
 						MainWindow = window;
 						window.ApplyStartupVisibility();
 					}
+					// The start-up update check, once the window listens for an offer; it says
+					// nothing when there is no update.
+					_ = ourMain.Updater.CheckForUpdatesAsync(false);
 				});
 			}
 			catch (Exception ex)

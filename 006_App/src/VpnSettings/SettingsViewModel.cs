@@ -15,6 +15,7 @@ using Calmedor.Common.Localization;
 using Calmedor.Common.Logging;
 using Calmedor.Localization;
 using Calmedor.Configuration;
+using Calmedor.GUI.Core;
 using Calmedor.ViewModels.Settings;
 using KillSwitch;
 using Ranges;
@@ -109,6 +110,15 @@ namespace VpnSettings
             this._selectedLanguage = XamlLocalization.Languages.FirstOrDefault(l => l.Name == this.Context.AppSettings.Settings.LanguageCodeTwoLetter);
             this._commandLogout = new App.Commands.RelayCommand(o => this.BaseWindowVM.Logout());
             this._commandCheckForUpdates = new App.Commands.RelayCommand(async o => await this.Context.Updater.CheckForUpdatesAsync(true, this.Settings));
+            this._commandTermsOfService = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("me.website.terms.url")));
+            this._commandPrivacyPolicy = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("me.website.privacy.url")));
+            this._commandTrademarks = new App.Commands.RelayCommand(o => this.Context.GetWindowDialogs().ShowMessageBox(ResourceNames.Trademarks_Text, ResourceNames.Common_Trademarks, MessageBoxButton.OK, MessageBoxImage.Asterisk));
+            this._commandMoveProtocolToFallback = new App.Commands.RelayCommand(this.MoveProtocolToFallback);
+            this._commandRemoveProtocolFromFallback = new App.Commands.RelayCommand(this.RemoveProtocolFromFallback);
+            this._commandFallbackUp = new App.Commands.RelayCommand(o => this.MoveFallback((IVpnProtocolVM)o, -1));
+            this._commandFallbackDown = new App.Commands.RelayCommand(o => this.MoveFallback((IVpnProtocolVM)o, 1));
+            this._commandRestoreDefaultFallback = new App.Commands.RelayCommand(this.RestoreDefaultFallback);
+            this._commandResetSettings = new App.Commands.RelayCommand(this.ResetSettings);
 
             this.Settings = this.Context.AppSettings.Settings.GetAppSettings();
 
@@ -663,7 +673,7 @@ namespace VpnSettings
             if (!(ipv4Valid & ipv6Valid) && this.Settings.UseCustomDns)
             {
                 this.Settings.UseCustomDns = false;
-                this.Context.GetWindowDialogs().ShowMessageBox(ResourceNames.Msg_CustomDNSDisabled, ResourceNames.Common_Notice, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                this.ShowNotice(ResourceNames.Msg_CustomDNSDisabled);
             }
 
             // Whitelist lines are trimmed and blank lines removed, so a trailing newline in the
@@ -687,7 +697,7 @@ namespace VpnSettings
             if (splitTunneling.Mode != SplitTunnelMode.None
                 && (splitTunneling.LimitConnectivityToVpn || splitTunneling.LimitAppsToVpn))
             {
-                this.Context.GetWindowDialogs().ShowMessageBox(ResourceNames.Msg_SplitTunnelWillBeIgnored, ResourceNames.Common_Notice, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                this.ShowNotice(ResourceNames.Msg_SplitTunnelWillBeIgnored);
             }
 
             var languageChanged = settings.LanguageCodeTwoLetter != this.Settings.LanguageCodeTwoLetter;
@@ -722,6 +732,63 @@ namespace VpnSettings
 
             this.Context.ApplyServiceInterfaceSettings();
             this.Context.AppSettings.Save();
+        }
+
+        /// <summary>
+        /// Saving tells its notices through this method, so that SaveSettings itself names no
+        /// message-box type.
+        /// </summary>
+        private void ShowNotice(ResourceName message)
+        {
+            this.Context.GetWindowDialogs().ShowMessageBox(message, ResourceNames.Common_Notice, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+        }
+
+        private void MoveProtocolToFallback(object protocol)
+        {
+            this.AvailableProtocols.Remove((IVpnProtocolVM)protocol);
+            this.FallbackProtocols.Add((IVpnProtocolVM)protocol);
+        }
+
+        private void RemoveProtocolFromFallback(object protocol)
+        {
+            this.FallbackProtocols.Remove((IVpnProtocolVM)protocol);
+            this.AvailableProtocols.Add((IVpnProtocolVM)protocol);
+        }
+
+        /// <summary>Moves a fallback protocol one place up (-1) or down (1); the ends stay where they are.</summary>
+        private void MoveFallback(IVpnProtocolVM protocol, int step)
+        {
+            var index = this.FallbackProtocols.IndexOf(protocol);
+            if (index >= 0 && index + step >= 0 && index + step < this.FallbackProtocols.Count)
+            {
+                this.FallbackProtocols.Move(index, index + step);
+            }
+        }
+
+        /// <summary>
+        /// The default is the Settings setter's: every enabled protocol but the first is available
+        /// and the fallback list is empty.
+        /// </summary>
+        private void RestoreDefaultFallback(object parameter)
+        {
+            this.AvailableProtocols.Clear();
+            foreach (var protocol in this.VpnProtocols.Skip(1).Where(p => p.Enable))
+            {
+                this.AvailableProtocols.Add(protocol);
+            }
+
+            this.FallbackProtocols.Clear();
+        }
+
+        /// <summary>
+        /// Every preference goes back to its default except the language; the Settings setter
+        /// rebuilds the protocol lists and the tabs' view models.
+        /// </summary>
+        private void ResetSettings(object parameter)
+        {
+            var defaults = new AppSettings();
+            defaults.LanguageCodeTwoLetter = this.Settings.LanguageCodeTwoLetter;
+            this.Settings = defaults;
         }
 
         private void OnShutdownStarted(object s, EventArgs e)

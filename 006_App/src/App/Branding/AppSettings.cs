@@ -37,6 +37,8 @@ namespace App.Branding
 
         private bool bindVpn;
 
+        private bool avoidDnsLeaks;
+
         private bool limitConnectionToVpn;
 
         private string[] killswitchWhitelist;
@@ -205,6 +207,23 @@ namespace App.Branding
             set
             {
                 bindVpn = value;
+            }
+        }
+
+        /// <summary>
+        /// The kill switch's "avoid DNS leaks" choice, which the service applies
+        /// (ServiceSettings.AvoidDnsLeaks).
+        /// </summary>
+        [JsonProperty("AvoidDnsLeaks")]
+        public bool AvoidDnsLeaks
+        {
+            get
+            {
+                return avoidDnsLeaks;
+            }
+            set
+            {
+                avoidDnsLeaks = value;
             }
         }
 

@@ -98,6 +98,9 @@ namespace Calmedor.Configuration
 
 		public event EventHandler AllowSleepWhenVpnActiveChanged;
 
+		/// <summary>Tells the start-with-Windows choice when CopyFrom changes it.</summary>
+		public event EventHandler<bool> AutoStartChanged;
+
 		/// <summary>A copy of the preferences, to edit or to keep for a later CopyFrom.</summary>
 		public App.Branding.AppSettings GetAppSettings()
 		{
@@ -114,19 +117,22 @@ namespace Calmedor.Configuration
 		}
 
 		/// <summary>
-		/// Takes every preference of the edited copy; a changed protocol or sleep choice tells its
-		/// listeners, and AddSettingsChanged's handlers hear of the new settings.
+		/// Takes every preference of the edited copy; a changed protocol, sleep or start-with-Windows
+		/// choice tells its listeners, and AddSettingsChanged's handlers hear of the new settings.
 		/// </summary>
 		public void CopyFrom(App.Branding.AppSettings preferences)
 		{
 			var vpnType = VpnType;
 			var allowSleep = AllowSleepWhenVpnActive;
+			var autoStart = AutoStart;
 			JsonConvert.PopulateObject(JsonConvert.SerializeObject(preferences), this,
 				new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
 			if (vpnType != VpnType)
 				vpnTypeChanged?.Invoke(this, EventArgs.Empty);
 			if (allowSleep != AllowSleepWhenVpnActive)
 				AllowSleepWhenVpnActiveChanged?.Invoke(this, EventArgs.Empty);
+			if (autoStart != AutoStart)
+				AutoStartChanged?.Invoke(this, AutoStart);
 			Apply();
 		}
 

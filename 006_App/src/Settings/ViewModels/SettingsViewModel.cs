@@ -158,7 +158,7 @@ namespace SettingsPage.ViewModels
             ((WindowDialogs.IWindowDialogs)((IClientServices)Context).GetWindowDialogs()).ShowHostWindowDialog(() =>
             {
                 setCredentialsDialog = new SetCredentialsDialog(Context);
-                setCredentialsDialog.SetContentFactory(() => new LoginView());
+                setCredentialsDialog.SetContentFactory(CreateLoginView);
                 return setCredentialsDialog;
             }, "SettingsWithTabsVM.SetMySubscriptionText");
 
@@ -170,6 +170,12 @@ namespace SettingsPage.ViewModels
                 return;
             ((INavigationService)this.BaseWindowVM).ShowMainPage(true, true);
         }
+
+        /// <summary>
+        /// A method rather than a lambda: the compiler keeps a lambda's delegate beside the
+        /// constructor's, which would make building the page load the view types.
+        /// </summary>
+        private static System.Windows.Controls.ContentControl CreateLoginView() => new LoginView();
 
         private void OpenSupportTab(object e)
         {
