@@ -169,13 +169,30 @@ namespace Calmedor.Tests.Gui
             settings.AutoStart = false;
             settings.Mtu = 1200;
             var page = OpenPage();
+            bool? autoStart = null;
+            settings.AutoStartChanged += (sender, value) => autoStart = value;
 
             page.CommandResetSettings.Execute(null);
             page.Dispose();
 
             Assert.True(settings.AutoStart);
+            // AutoStartService writes the start-up shortcut on this event.
+            Assert.True(autoStart);
             Assert.Equal(1400, settings.Mtu);
             Assert.Equal("de-DE", settings.LanguageCodeTwoLetter);
+        }
+
+        [Fact]
+        public void ALanguagePickedIsAppliedAtOnceAndTheAccountDataReloadedOnSave()
+        {
+            var page = OpenPage();
+
+            page.SelectedLanguage = new System.Globalization.CultureInfo("de-DE");
+
+            context.Verify(c => c.GetLocalization().SetLanguage("de-DE"));
+            page.Dispose();
+            Assert.Equal("de-DE", settings.LanguageCodeTwoLetter);
+            context.Verify(c => c.AccountDataLoader.SetConnectionState(false, true, 0));
         }
 
         /// <summary>A message link or the side menu names the tab; a hidden tab (Lab without lab features) is not opened.</summary>
