@@ -110,8 +110,8 @@ namespace VpnSettings
             this._selectedLanguage = XamlLocalization.Languages.FirstOrDefault(l => l.Name == this.Context.AppSettings.Settings.LanguageCodeTwoLetter);
             this._commandLogout = new App.Commands.RelayCommand(o => this.BaseWindowVM.Logout());
             this._commandCheckForUpdates = new App.Commands.RelayCommand(async o => await this.Context.Updater.CheckForUpdatesAsync(true, this.Settings));
-            this._commandTermsOfService = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("me.website.terms.url")));
-            this._commandPrivacyPolicy = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("me.website.privacy.url")));
+            this._commandTermsOfService = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("TermsOfServiceUrl")));
+            this._commandPrivacyPolicy = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("PrivacyPolicyUrl")));
             this._commandTrademarks = new App.Commands.RelayCommand(o => this.Context.GetWindowDialogs().ShowMessageBox(ResourceNames.Trademarks_Text, ResourceNames.Common_Trademarks, MessageBoxButton.OK, MessageBoxImage.Asterisk));
             this._commandMoveProtocolToFallback = new App.Commands.RelayCommand(this.MoveProtocolToFallback);
             this._commandRemoveProtocolFromFallback = new App.Commands.RelayCommand(this.RemoveProtocolFromFallback);
