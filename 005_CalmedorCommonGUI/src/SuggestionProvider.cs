@@ -138,6 +138,14 @@ namespace Calmedor.Common.GUI
             m_name = prefix == null ? name : prefix + " - " + name;
         }
 
+        /// <summary>
+        /// Names the item after the label's text.
+        /// </summary>
+        public SuggestionItem(TextBlock element, string prefix = null)
+            : this(element.Text, element, prefix)
+        {
+        }
+
         public string Name
         {
             get { return m_name; }
