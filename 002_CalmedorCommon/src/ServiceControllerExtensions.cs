@@ -6,9 +6,9 @@ using Microsoft.Win32;
 namespace Calmedor.Common
 {
     /// <summary>
-    /// The Service Control Manager look-ups ManagedService and the start-up checks call.
+    /// The Service Control Manager look-ups the GUI's service checks and the engine's SoftEther client call.
     /// </summary>
-    internal static class ServiceControllerExtensions
+    public static class ServiceControllerExtensions
     {
         public static bool IsServiceInstalled(this string serviceName)
         {
@@ -34,18 +34,23 @@ namespace Calmedor.Common
             return service.Status == ServiceControllerStatus.Running;
         }
 
-        /// <summary>False when the service is not running within the given milliseconds.</summary>
-        public static bool WaitForRunning(this ServiceController service, int timeoutMilliseconds)
+        /// <summary>False when the status was not reached within the given milliseconds.</summary>
+        public static bool WaitForStatusEx(this ServiceController service, ServiceControllerStatus status, int timeoutMilliseconds)
         {
             try
             {
-                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(timeoutMilliseconds));
+                service.WaitForStatus(status, TimeSpan.FromMilliseconds(timeoutMilliseconds));
                 return true;
             }
             catch (System.ServiceProcess.TimeoutException)
             {
                 return false;
             }
+        }
+
+        public static bool WaitForRunning(this ServiceController service, int timeoutMilliseconds)
+        {
+            return service.WaitForStatusEx(ServiceControllerStatus.Running, timeoutMilliseconds);
         }
     }
 }
