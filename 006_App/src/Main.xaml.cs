@@ -1,5 +1,7 @@
 using System.Windows.Controls;
 
+namespace KNYJCOaITYXP14LT3vJ;
+
 /// <summary>
 /// Interaction logic for Main.xaml
 /// </summary>

@@ -43,7 +43,8 @@ namespace MultihopLocations
 
         protected override void OnCommandOpenCurrent()
         {
-            var entry = Current;
+            // Opened to edit the custom address (Mode.EditCustom), the page opens the custom entry.
+            var entry = Current ?? (OpenEditCustom ? Servers.OfType<NetworkNode>().FirstOrDefault(n => n.IsCustomNetworkInfo) : null);
             if (entry == null)
                 return;
             // Checks run in this order: an entry whose Item is a Uri opens as a link before any

@@ -104,11 +104,36 @@ namespace MultihopSelection
             _lastSelectedId = value;
         }
 
-        public INetworkInfo EntryServer { get; set; }
-        public INetworkInfo ExitServer { get; set; }
+        private INetworkInfo _entryServer;
+        private INetworkInfo _exitServer;
+        private string _locationsInFilter;
+        private string _locationsOutFilter;
 
-        public string LocationsInFilter { get; set; }
-        public string LocationsOutFilter { get; set; }
+        /// <summary>Choosing a server asks Add to check again whether both ends are set.</summary>
+        public INetworkInfo EntryServer
+        {
+            get => _entryServer;
+            set { _entryServer = value; ((RelayCommand)CommandAdd)?.InvalidateOnDispatcher(); }
+        }
+
+        public INetworkInfo ExitServer
+        {
+            get => _exitServer;
+            set { _exitServer = value; ((RelayCommand)CommandAdd)?.InvalidateOnDispatcher(); }
+        }
+
+        /// <summary>Typing in a filter shows only the matching locations of that list.</summary>
+        public string LocationsInFilter
+        {
+            get => _locationsInFilter;
+            set { _locationsInFilter = value; SetLocationsFilter(LocationsIn, value); }
+        }
+
+        public string LocationsOutFilter
+        {
+            get => _locationsOutFilter;
+            set { _locationsOutFilter = value; SetLocationsFilter(LocationsOut, value); }
+        }
 
         private void SetLocationsFilter(IEnumerable<INetworkInfo> networks, string text)
         {

@@ -271,7 +271,7 @@ namespace ServerSelection2 {
 					AddMultihopVpnMenuItem addItem = null;
 					addItem = new AddMultihopVpnMenuItem( Context, mhId => {
 						var network = Context.GetNetworkTracker().GetNetworks()
-							.First( n => n.Id == mhId && n.IsCustom );
+							.First( n => n.Id == mhId && n.IsMultihop );
 						var item = new MultihopListItem( network, new NetworkNode( network.Entry, null ),
 							new NetworkNode( network.Exit, null ) );
 						lists.GetMultihopLocations().Add( item );
@@ -810,7 +810,7 @@ namespace ServerSelection2 {
 				if ( !node.IsUpgrade )
 					numValidServers++;
 
-				if ( !node.IsCustom ) {
+				if ( !node.IsMultihop ) {
 					var vm = CreateCountryViewModel( node, parent );
 					NetworkNode pingVm = null;
 					if ( node.IsRecommended || pingParent != null ) {
@@ -854,7 +854,7 @@ namespace ServerSelection2 {
 					}
 				}
 				else {
-					// Custom networks are entry and exit pairs. They go to the multihop lists and
+					// Multihop networks are entry and exit pairs. They go to the multihop lists and
 					// are never placed in the country tree.
 					var cp = new MultihopListItem( node, new NetworkNode( node.Entry, null),
 						new NetworkNode( node.Exit, null) );

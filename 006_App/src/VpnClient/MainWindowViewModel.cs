@@ -848,9 +848,9 @@ namespace VpnClient
             object vmParameter = null;
             try
             {
-                // The remainder after the one-character prefix is a page name, optionally followed
-                // by '#' and a Locations mode or Settings tab name, matched ignoring case.
-                var parts = link.Remove(0, 1).Split('#');
+                // The remainder after the marker prefix is a page name, optionally followed by '#'
+                // and a Locations mode or Settings tab name, matched ignoring case.
+                var parts = link.Remove(0, StringResources.GetString(29182).Length).Split('#');
                 page = (CalmeDorPages)Enum.Parse(typeof(CalmeDorPages), parts[0], true);
                 if (parts.Length > 1)
                 {

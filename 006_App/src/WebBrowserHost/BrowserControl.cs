@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using Eh6au71wLXpXHoccvJ2;
+using Calmedor.GUI.Core;
 using Messages.Formatted;
 
 namespace WebBrowserHost

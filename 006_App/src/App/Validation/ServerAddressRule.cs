@@ -12,17 +12,33 @@ namespace App.Validation
 	/// </summary>
 	internal class ServerAddressRule : System.Windows.Controls.ValidationRule
 	{
-		static readonly Regex regex = new Regex(ResourceLoader.StringResources.GetString(45436));
-
-		static List<string> _invalidDomainEndings = new List<string> { ".calmedor", ".hide.ru" };
-
 		public override System.Windows.Controls.ValidationResult Validate(object value, System.Globalization.CultureInfo cultureInfo)
 		{
 			var serverName = value as string;
 
+			if (ServerAddressCheck.IsValid(serverName))
+			{
+				return System.Windows.Controls.ValidationResult.ValidResult;
+			}
+
+			return new System.Windows.Controls.ValidationResult(false, ResourceNames.UI_settingsForm_InvalidServer.ToString());
+		}
+	}
+
+	/// <summary>
+	/// The check of ServerAddressRule, apart from the WPF rule so it can be read without WPF.
+	/// </summary>
+	internal static class ServerAddressCheck
+	{
+		static readonly Regex regex = new Regex(ResourceLoader.StringResources.GetString(45436));
+
+		static List<string> _invalidDomainEndings = new List<string> { ".calmedor", ".hide.ru" };
+
+		internal static bool IsValid(string serverName)
+		{
 			if (string.IsNullOrEmpty(serverName))
 			{
-				return new System.Windows.Controls.ValidationResult(false, ResourceNames.UI_settingsForm_InvalidServer.ToString());
+				return false;
 			}
 
 			// Lowercased once so the stripped text and the pattern match work on the same casing.
@@ -39,12 +55,7 @@ namespace App.Validation
 				}
 			}
 			var match = regex.Match(lowerCaseServerName);
-			if (match.Success)
-			{
-				return System.Windows.Controls.ValidationResult.ValidResult;
-			}
-
-			return new System.Windows.Controls.ValidationResult(false, ResourceNames.UI_settingsForm_InvalidServer.ToString());
+			return match.Success;
 		}
 	}
 }

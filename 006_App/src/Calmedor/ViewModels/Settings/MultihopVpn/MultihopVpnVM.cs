@@ -65,7 +65,12 @@ namespace Calmedor.ViewModels.Settings.MultihopVpn
         public IConnectionEntry SelectedConnection
         {
             get => (IConnectionEntry)_changedEvent;
-            set => SetProperty(ref _changedEvent, value);
+            set
+            {
+                // Remove is offered only with a route selected.
+                if (SetProperty(ref _changedEvent, value))
+                    ((RelayCommand)CommandRemove).InvalidateOnDispatcher();
+            }
         }
 
         /// <summary>

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace MessageCenter.Views
+{
+    /// <summary>
+    /// The message centre page (App.Startup2.StartupViewModel); everything it shows is bound in the XAML.
+    /// </summary>
+    public partial class MessageCenterView : UserControl
+    {
+        public MessageCenterView()
+        {
+            InitializeComponent();
+        }
+    }
+}
