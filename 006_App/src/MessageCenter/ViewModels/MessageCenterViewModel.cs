@@ -132,7 +132,7 @@ namespace MessageCenter.ViewModels
                         item = new MessageItem(message, BaseWindowVM.Context);
                         break;
                     case MessageStatus.Image:
-                        item = new ImagePreviewItem(message, SendCommand, BaseWindowVM.Context);
+                        item = CreateImagePreviewItem(message);
                         break;
                     case MessageStatus.BbCode:
                     case MessageStatus.Rich:
@@ -164,6 +164,15 @@ namespace MessageCenter.ViewModels
             // Selection is set only after all items are added, so an id with no matching item
             // leaves SelectedMessage null and the list is shown.
             this.SelectedMessage = Messages.OfType<MessageItemBase>().FirstOrDefault(x => x.GetMessage().Message.Id == messageId);
+        }
+
+        /// <summary>
+        /// Apart from the load, so that the load's code does not name the image item, whose WPF
+        /// bitmap the tests' runtime (Mono) cannot load.
+        /// </summary>
+        private MessageItemBase CreateImagePreviewItem(ExpiringMessage message)
+        {
+            return new ImagePreviewItem(message, SendCommand, BaseWindowVM.Context);
         }
 
         protected virtual void OnMessagePropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
