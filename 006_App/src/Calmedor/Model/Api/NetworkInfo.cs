@@ -122,10 +122,11 @@ namespace Calmedor.Core.Backend.Api
 		public bool IsLabelPreferred { get; set; }
 
 		/// <summary>
-		/// The address the user typed for the custom entry (Id -2).
+		/// The host name under the name the tray menu's copies and the custom entry (Id -2, whose
+		/// address the user types) use; a connect goes to HostName.
 		/// </summary>
-		[JsonProperty("serverAddress")]
-		public string ServerAddress { get; set; }
+		[JsonIgnore]
+		public string ServerAddress { get => HostName; set => HostName = value; }
 
 		/// <summary>
 		/// Round-trip time in milliseconds of the last probe, null when the server did not answer.
