@@ -146,7 +146,7 @@ namespace Calmedor.Tests.Gui
         }
 
         [Fact]
-        public void ACustomAddressThatFailsTheRuleIsRefused()
+        public async System.Threading.Tasks.Task ACustomAddressThatFailsTheRuleIsRefusedAndOneItTakesIsWhereAConnectGoes()
         {
             Assert.False(App.Validation.ServerAddressCheck.IsValid(null));
             Assert.False(App.Validation.ServerAddressCheck.IsValid(""));
@@ -154,10 +154,19 @@ namespace Calmedor.Tests.Gui
             // real address matches.
             Assert.False(App.Validation.ServerAddressCheck.IsValid("vpn.example.test"));
             Assert.True(App.Validation.ServerAddressCheck.IsValid(ResourceLoader.StringResources.GetString(45436)));
+
+            // The quick-connect dialog writes the address into the custom entry, which it connects.
+            var settings = new Settings { ServerDetails = new ServerDetails { Flags = new List<string> { ResourceLoader.StringResources.GetString(28580) }, UpgradeAction = new App.Upgrades.UpgradeOptions() } };
+            GuiContext.Create(settings, out var services);
+            var custom = new NetworkInfo { Id = -2, ServerAddress = "my.vpn.test" };
+            Mock.Get(services.GetNetworkTracker()).Setup(t => t.ContainsNetwork(custom)).Returns(true);
+            var page = new StatusBarViewModel(Mock.Of<INavigationService>(n => n.Context == services));
+            await page.TryConnectToServerAsync(custom, true);
+            Mock.Get(services.ConnectManager).Verify(v => v.ConnectAsync("my.vpn.test", null, It.IsAny<VpnProtocol>(), false, 0, null));
         }
 
         [Fact]
-        public void ASavedMultihopRouteIsListedOnTheMultihopTabAndInTheLabAndRemovingItDropsItFromTheSettings()
+        public async System.Threading.Tasks.Task ASavedMultihopRouteIsListedConnectedAndRemovedInTheLab()
         {
             RegisterPackScheme();
             GuiContext.RunUiInline();
@@ -177,6 +186,12 @@ namespace Calmedor.Tests.Gui
             var listed = Assert.Single(page.Servers.OfType<MultihopListItem>());
             Assert.Equal(route, listed.Id);
             Assert.Equal("Austria", listed.Entry.NetworkInfoDisplayName);
+
+            // The route's dialog connects it: through its entry to its exit.
+            settings.ServerDetails.Flags.Add(ResourceLoader.StringResources.GetString(28580));
+            settings.ServerDetails.UpgradeAction = new App.Upgrades.UpgradeOptions();
+            await new StatusBarViewModel(navigation).TryConnectToServerAsync(listed.NetworkInfo, listed.IsDefault);
+            Mock.Get(services.ConnectManager).Verify(v => v.ConnectAsync("austria.vpn.test", "belgium.vpn.test", It.IsAny<VpnProtocol>(), false, 0, null));
 
             // The Lab tab edits a copy of the settings, which the settings page applies on leaving.
             var labSettings = settings.GetAppSettings();

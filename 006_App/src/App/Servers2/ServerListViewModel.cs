@@ -210,6 +210,8 @@ namespace App.Servers2
                 NetworkInfo multihop = new NetworkInfo();
                 multihop.Entry = entry;
                 multihop.Exit = exit;
+                // A connect goes to the route's host name, its entry, and on to its exit.
+                multihop.HostName = entry.HostName;
                 multihop.Description = entry.Description;
                 multihop.DisplayName = ResourceNames.NewMultihopVpn_Tab.ToString();
                 // The multihop Id is the same packed entry/exit value, so it matches the stored
