@@ -30,6 +30,11 @@ namespace WifiConnectUi
             : base(managerOwner)
         {
             wifiInfo = selectedWifi.WifiInfo;
+            // The title bar and the size are the dialog host's defaults.
+            titleBackground = base.TitleBackground;
+            titleForeground = base.TitleForeground;
+            windowHeight = base.WindowHeight;
+            windowWidth = base.WindowWidth;
             // Remembering the choice is on unless the user clears it.
             rememberMyChoice = true;
             // The command parameter must be the hosting Window. Setting DialogResult on a modal
@@ -40,13 +45,13 @@ namespace WifiConnectUi
 
                     // The property is read when the command runs, not when it is built, so the
                     // remember setting at the moment of the click is what gets passed.
-                    managerOwner.AutoConnectManager.SetServerHidden(selectedWifi, RememberMyChoice);
+                    managerOwner.AutoConnectManager.SetServerFavorite(selectedWifi, RememberMyChoice);
                 });
             commandEnableVpn = new RelayCommand(o =>
                 {
                     ((Window)o).DialogResult = true;
 
-                    managerOwner.AutoConnectManager.SetServerFavorite(selectedWifi, RememberMyChoice);
+                    managerOwner.AutoConnectManager.SetServerHidden(selectedWifi, RememberMyChoice);
                 });
         }
 
