@@ -37,8 +37,7 @@ namespace Dialogs
                 return;
             }
             contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/kitn3y_39064wp_2025_09_28;component/4ukpg_39064wp_2025_09_28/nwpIBr_390" +
-                    "64wp_2025_09_28/CN3v3nbQ3TgWfjm3Qu3Q.xaml", System.UriKind.Relative);
+            System.Uri resourceLocater = new System.Uri("/Calmedor;component/src/dialogs/cn3v3nbq3tgwfjm3qu3q.xaml", System.UriKind.Relative);
 
             #line 1 "CN3v3nbQ3TgWfjm3Qu3Q.xaml"
             System.Windows.Application.LoadComponent(this, resourceLocater);

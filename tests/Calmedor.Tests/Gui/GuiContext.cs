@@ -1,9 +1,12 @@
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.Reflection;
+using System.Runtime.Serialization;
 using App.Logging.Entries;
 using App.Navigation.Context;
+using App.ServiceClient;
 using App.UiDispatch;
+using Calmedor.ComLib;
 using Calmedor.Common;
 using Calmedor.Common.Localization;
 using Calmedor.Common.Logging;
@@ -48,6 +51,34 @@ namespace Calmedor.Tests.Gui
                 .GetField("helpers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             var check = checks[OSVersionHelper.KnownOS.Windows8];
             check.GetType().GetMethod("SetResult").Invoke(check, new object[] { (bool?)answer });
+        }
+
+        /// <summary>
+        /// ClientApp with only what ApplyServiceInterfaceSettings reads: the settings and a service
+        /// channel that hands on what it is sent (Mono opens no named pipe).
+        /// </summary>
+        public static S1URgGtXaAUukyBIlK.ClientApp ServiceSideOfClientApp(AppConfiguration.IAppConfiguration configuration, System.Action<ServiceSettings> sent)
+        {
+            var channel = new Mock<ConnectionStateInfo>();
+            channel.Setup(c => c.SetServiceSettings(It.IsAny<ServiceSettings>())).Callback(sent);
+            var connector = new Mock<App.Logging.ILogService>();
+            connector.Setup(c => c.GetSession()).Returns(channel.Object);
+
+            var app = (S1URgGtXaAUukyBIlK.ClientApp)FormatterServices.GetUninitializedObject(typeof(S1URgGtXaAUukyBIlK.ClientApp));
+            typeof(S1URgGtXaAUukyBIlK.ClientApp).GetField("appSettings", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, configuration);
+            typeof(S1URgGtXaAUukyBIlK.ClientApp).GetField("serviceInterface", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, connector.Object);
+            return app;
+        }
+
+        /// <summary>
+        /// The settings page under a stand-in main window: the real one draws the tray icon for saved
+        /// settings, from hidden-string names. Leaving the page is its Dispose.
+        /// </summary>
+        public static SettingsPage.ViewModels.SettingsViewModel OpenSettingsPage(IClientServices services)
+        {
+            var navigation = new Mock<App.Shell.INavigationService> { DefaultValue = DefaultValue.Mock };
+            navigation.Setup(n => n.Context).Returns(services);
+            return new SettingsPage.ViewModels.SettingsViewModel(navigation.Object);
         }
 
         /// <summary>

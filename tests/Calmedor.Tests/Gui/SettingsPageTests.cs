@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using App.Navigation.Context;
 using App.ServiceClient;
@@ -43,26 +42,9 @@ namespace Calmedor.Tests.Gui
             context.Setup(c => c.ConnectManager.GetAvailableProtocols()).Returns(Protocols);
             // The dialogs' interface names WPF types, which Mono lacks: no dialog is faked.
             context.Setup(c => c.GetWindowDialogs()).Returns((WindowDialogs.IWindowDialogs)null);
-            context.Setup(c => c.ApplyServiceInterfaceSettings()).Callback(ServiceSideOfClientApp(appSettings.Object).ApplyServiceInterfaceSettings);
+            context.Setup(c => c.ApplyServiceInterfaceSettings()).Callback(GuiContext.ServiceSideOfClientApp(appSettings.Object, s => sent = s).ApplyServiceInterfaceSettings);
 
             GuiContext.RunUiInline();
-        }
-
-        /// <summary>
-        /// ClientApp with only what ApplyServiceInterfaceSettings reads: the settings and a service
-        /// channel that keeps what it is sent (Mono opens no named pipe).
-        /// </summary>
-        private S1URgGtXaAUukyBIlK.ClientApp ServiceSideOfClientApp(AppConfiguration.IAppConfiguration configuration)
-        {
-            var channel = new Mock<ConnectionStateInfo>();
-            channel.Setup(c => c.SetServiceSettings(It.IsAny<ServiceSettings>())).Callback<ServiceSettings>(s => sent = s);
-            var connector = new Mock<App.Logging.ILogService>();
-            connector.Setup(c => c.GetSession()).Returns(channel.Object);
-
-            var app = (S1URgGtXaAUukyBIlK.ClientApp)FormatterServices.GetUninitializedObject(typeof(S1URgGtXaAUukyBIlK.ClientApp));
-            typeof(S1URgGtXaAUukyBIlK.ClientApp).GetField("appSettings", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(app, configuration);
-            typeof(S1URgGtXaAUukyBIlK.ClientApp).GetField("serviceInterface", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(app, connector.Object);
-            return app;
         }
 
         private SettingsViewModel OpenSettings(object tab)
@@ -72,16 +54,7 @@ namespace Calmedor.Tests.Gui
             return Assert.IsType<SettingsViewModel>(window.CurrentViewModel);
         }
 
-        /// <summary>
-        /// The page under a stand-in main window: the real one draws the tray icon for saved
-        /// settings, from hidden-string names. Leaving the page is its Dispose.
-        /// </summary>
-        private SettingsViewModel OpenPage()
-        {
-            var navigation = new Mock<App.Shell.INavigationService> { DefaultValue = DefaultValue.Mock };
-            navigation.Setup(n => n.Context).Returns(context.Object);
-            return new SettingsViewModel(navigation.Object);
-        }
+        private SettingsViewModel OpenPage() => GuiContext.OpenSettingsPage(context.Object);
 
         [Fact]
         public void ChangesAreSavedWhenThePageIsLeftAndTheServiceGetsThem()

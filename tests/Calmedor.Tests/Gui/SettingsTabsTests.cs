@@ -1,10 +1,13 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net.NetworkInformation;
 using App.Eventing;
 using App.Navigation.Context;
 using App.Servers.Events;
 using App.Vpn;
 using Calmedor.ComLib;
+using Calmedor.Common.GUI.Helpers;
 using Calmedor.Configuration;
 using Calmedor.Core.Backend.Api;
 using Moq;
@@ -26,13 +29,20 @@ namespace Calmedor.Tests.Gui
         };
         private readonly Mock<AppConfiguration.IAppConfiguration> appSettings;
         private readonly Mock<IClientServices> context;
+        private ServiceSettings sent;
 
         public SettingsTabsTests()
         {
             appSettings = GuiContext.Create(settings, out var services);
             context = Mock.Get(services);
+            context.Setup(c => c.Version).Returns(new Version(3, 8, 1, 0));
+            context.Setup(c => c.ConnectManager.GetAvailableProtocols()).Returns(new[] { VpnProtocol.Automatic, VpnProtocol.IKEv2 });
+            context.Setup(c => c.GetWindowDialogs()).Returns((WindowDialogs.IWindowDialogs)null);
+            context.Setup(c => c.ApplyServiceInterfaceSettings()).Callback(GuiContext.ServiceSideOfClientApp(appSettings.Object, s => sent = s).ApplyServiceInterfaceSettings);
             GuiContext.RunUiInline();
         }
+
+        private static Projects.WorkspaceItem App(string name) => new Projects.WorkspaceItem { Name = name, Path = Path.Combine(Path.GetTempPath(), name + ".exe") };
 
         /// <summary>
         /// A joined network gets the action the auto-connect tab set for it: a known network its own, else
@@ -71,6 +81,48 @@ namespace Calmedor.Tests.Gui
             Join("Home", true);
             context.Verify(c => c.ConnectManager.DisconnectAsync(false));
             context.Verify(c => c.ConnectManager.ConnectAsync(It.IsAny<string>(), It.IsAny<string>(), It.IsAny<VpnProtocol>(), It.IsAny<bool>(), It.IsAny<int>(), It.IsAny<int?>()), Times.Once());
+        }
+
+        /// <summary>
+        /// The split tunnelling tab's mode and the page's app lists go to the service in FirewallParams when
+        /// the page is left. The lists are filled as the app picker leaves them: an app row names WPF's
+        /// ImageSource, which Mono cannot load, so no row is shown here.
+        /// </summary>
+        [Fact]
+        public void SplitTunnellingModeAndAppListsReachTheService()
+        {
+            var page = GuiContext.OpenSettingsPage(context.Object);
+            var refreshed = new System.Collections.Generic.List<string>();
+            page.PropertyChanged += (sender, e) => refreshed.Add(e.PropertyName);
+            var tab = page.SplitTunnelingVM;
+
+            tab.IsModeBlacklistedChecked = true;
+            Assert.True(tab.IsAppsVisible);
+            Assert.True(tab.IsEmptyBlacklistedVisible);
+            page.Settings.SplitTunneling.Blacklisted.Add(App("game"));
+            page.Settings.SplitTunneling.Whitelisted.Add(App("mail"));
+            tab.ExcludeIPRangesRaw = "10.0.0.0/8" + Environment.NewLine + " 192.168.1.1-192.168.1.9 " + Environment.NewLine;
+            // Limit to VPN, offered only without split tunnelling, is refreshed.
+            Assert.Contains(string.Empty, refreshed);
+            Assert.False(page.CanLimitConnectionToVpn);
+            page.Dispose();
+
+            var firewall = sent.FirewallParams;
+            Assert.Equal(SplitTunnelMode.Blacklisted, firewall.Mode);
+            Assert.Equal(new[] { App("game").Path }, firewall.BlacklistedApps);
+            Assert.Equal(new[] { App("mail").Path }, firewall.WhitelistedApps);
+            Assert.Equal(new[] { "10.0.0.0/8", "192.168.1.1-192.168.1.9" }, firewall.ExcludeIPRanges);
+        }
+
+        /// <summary>The excluded ranges box takes a list only when every line is an address, a network or a range of two addresses (IpAddressRule).</summary>
+        [Fact]
+        public void AnInvalidIpRangeIsRefused()
+        {
+            var nl = Environment.NewLine;
+            Assert.True(IPAddressesListValidatorHelper.Validate("10.0.0.1" + nl + "10.0.0.0/8" + nl + "10.1.0.1 - 10.1.0.9"));
+            Assert.False(IPAddressesListValidatorHelper.Validate("10.0.0.1" + nl + "10.1.0.1-gateway"));
+            Assert.False(IPAddressesListValidatorHelper.Validate("10.0.0.0/33"));
+            Assert.False(IPAddressesListValidatorHelper.Validate("10.0.0.1-10.0.0.5-10.0.0.9"));
         }
     }
 }

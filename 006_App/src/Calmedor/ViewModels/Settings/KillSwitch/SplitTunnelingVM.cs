@@ -38,6 +38,8 @@ namespace Calmedor.ViewModels.Settings.KillSwitch
                     return;
                 rules.Mode = value;
                 list = CreateList();
+                // The page refreshes what depends on the mode (limit to VPN) on this name.
+                RaisePropertyChanged(nameof(Mode));
                 RaisePropertyChanged(string.Empty);
             }
         }
