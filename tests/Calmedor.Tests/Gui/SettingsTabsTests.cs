@@ -114,6 +114,34 @@ namespace Calmedor.Tests.Gui
             Assert.Equal(new[] { "10.0.0.0/8", "192.168.1.1-192.168.1.9" }, firewall.ExcludeIPRanges);
         }
 
+        /// <summary>
+        /// Stealth Guard's three choices are the two limits of the split tunnelling settings; a radio button
+        /// cleared by another choice changes nothing. The choice reaches the service when the page is left.
+        /// </summary>
+        [Fact]
+        public void StealthGuardChoicesMapToTheirSettings()
+        {
+            var page = GuiContext.OpenSettingsPage(context.Object);
+            var stealthGuard = page.StealthGuardSettingsVM;
+            var rules = page.Settings.SplitTunneling;
+            Assert.True(stealthGuard.DisableStealthGuard);
+
+            stealthGuard.FirewallOn = true;
+            Assert.Equal((true, false), (rules.LimitConnectivityToVpn, rules.LimitAppsToVpn));
+            stealthGuard.LimitAppsToVpn = true;
+            stealthGuard.FirewallOn = false;
+            Assert.Equal((false, true), (rules.LimitConnectivityToVpn, rules.LimitAppsToVpn));
+            Assert.True(stealthGuard.LimitAppsToVpnVM.IsEmptyList);
+            stealthGuard.DisableStealthGuard = true;
+            Assert.Equal((false, false), (rules.LimitConnectivityToVpn, rules.LimitAppsToVpn));
+
+            stealthGuard.LimitAppsToVpn = true;
+            page.Dispose();
+            Assert.True(sent.FirewallParams.LimitAppsToVpn);
+            Assert.False(sent.FirewallParams.LimitConnectivityToVpn);
+            Assert.True(settings.SplitTunneling.LimitAppsToVpn);
+        }
+
         /// <summary>The excluded ranges box takes a list only when every line is an address, a network or a range of two addresses (IpAddressRule).</summary>
         [Fact]
         public void AnInvalidIpRangeIsRefused()

@@ -28,16 +28,28 @@ namespace Calmedor.ViewModels.Settings
             }
         }
 
+        /// <summary>
+        /// Like the other two choices, only choosing it counts: the radio button that another choice
+        /// clears changes nothing.
+        /// </summary>
         public bool FirewallOn
         {
             get => rules.LimitConnectivityToVpn;
-            set => Choose(value, false);
+            set
+            {
+                if (value)
+                    Choose(true, false);
+            }
         }
 
         public bool LimitAppsToVpn
         {
             get => rules.LimitAppsToVpn;
-            set => Choose(false, value);
+            set
+            {
+                if (value)
+                    Choose(false, true);
+            }
         }
 
         public IListScreen LimitAppsToVpnVM { get; }
