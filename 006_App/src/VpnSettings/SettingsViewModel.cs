@@ -119,6 +119,8 @@ namespace VpnSettings
             this._commandFallbackDown = new App.Commands.RelayCommand(o => this.MoveFallback((IVpnProtocolVM)o, 1));
             this._commandRestoreDefaultFallback = new App.Commands.RelayCommand(this.RestoreDefaultFallback);
             this._commandResetSettings = new App.Commands.RelayCommand(this.ResetSettings);
+            this._commandChromeExtension = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.ChromeExtension));
+            this._commandFirefoxExtension = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.FirefoxExtension));
 
             this.Settings = this.Context.AppSettings.Settings.GetAppSettings();
 

@@ -42,7 +42,7 @@ namespace Calmedor.Tests.Gui
             GuiContext.RunUiInline();
         }
 
-        private static Projects.WorkspaceItem App(string name) => new Projects.WorkspaceItem { Name = name, Path = Path.Combine(Path.GetTempPath(), name + ".exe") };
+        private static Projects.WorkspaceItem AppEntry(string name) => new Projects.WorkspaceItem { Name = name, Path = Path.Combine(Path.GetTempPath(), name + ".exe") };
 
         /// <summary>
         /// A joined network gets the action the auto-connect tab set for it: a known network its own, else
@@ -99,8 +99,8 @@ namespace Calmedor.Tests.Gui
             tab.IsModeBlacklistedChecked = true;
             Assert.True(tab.IsAppsVisible);
             Assert.True(tab.IsEmptyBlacklistedVisible);
-            page.Settings.SplitTunneling.Blacklisted.Add(App("game"));
-            page.Settings.SplitTunneling.Whitelisted.Add(App("mail"));
+            page.Settings.SplitTunneling.Blacklisted.Add(AppEntry("game"));
+            page.Settings.SplitTunneling.Whitelisted.Add(AppEntry("mail"));
             tab.ExcludeIPRangesRaw = "10.0.0.0/8" + Environment.NewLine + " 192.168.1.1-192.168.1.9 " + Environment.NewLine;
             // Limit to VPN, offered only without split tunnelling, is refreshed.
             Assert.Contains(string.Empty, refreshed);
@@ -109,8 +109,8 @@ namespace Calmedor.Tests.Gui
 
             var firewall = sent.FirewallParams;
             Assert.Equal(SplitTunnelMode.Blacklisted, firewall.Mode);
-            Assert.Equal(new[] { App("game").Path }, firewall.BlacklistedApps);
-            Assert.Equal(new[] { App("mail").Path }, firewall.WhitelistedApps);
+            Assert.Equal(new[] { AppEntry("game").Path }, firewall.BlacklistedApps);
+            Assert.Equal(new[] { AppEntry("mail").Path }, firewall.WhitelistedApps);
             Assert.Equal(new[] { "10.0.0.0/8", "192.168.1.1-192.168.1.9" }, firewall.ExcludeIPRanges);
         }
 
@@ -140,6 +140,21 @@ namespace Calmedor.Tests.Gui
             Assert.True(sent.FirewallParams.LimitAppsToVpn);
             Assert.False(sent.FirewallParams.LimitConnectivityToVpn);
             Assert.True(settings.SplitTunneling.LimitAppsToVpn);
+        }
+
+        /// <summary>The Lab tab's feedback opens the Support tab; the Browsers tab opens the extension pages.</summary>
+        [Fact]
+        public void LabFeedbackOpensSupportAndTheBrowserLinksOpenTheExtensionPages()
+        {
+            var page = GuiContext.OpenSettingsPage(context.Object);
+
+            page.CommandFastProxyFeedback.Execute(null);
+            page.CommandChromeExtension.Execute(null);
+            page.CommandFirefoxExtension.Execute(null);
+
+            Assert.Equal(8, page.SelectedTab);
+            context.Verify(c => c.GetAddressResolver().Install(global::App.Installer.InstallOptions.ChromeExtension, null));
+            context.Verify(c => c.GetAddressResolver().Install(global::App.Installer.InstallOptions.FirefoxExtension, null));
         }
 
         /// <summary>The excluded ranges box takes a list only when every line is an address, a network or a range of two addresses (IpAddressRule).</summary>

@@ -16,6 +16,8 @@ namespace App.Installer
         DpiCheck,
         CreateAccount,
         ForgotPassword,
-        Repair
+        Repair,
+        ChromeExtension,
+        FirefoxExtension
     }
 }

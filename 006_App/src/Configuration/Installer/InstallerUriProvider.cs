@@ -70,6 +70,14 @@ namespace Configuration.Installer
                     url = string.Format(Configuration.GlobalConfig.Get("me.website.forgot_password.url"), _settings.LanguageCodeTwoLetter);
                     break;
 
+                case App.Installer.InstallOptions.ChromeExtension:
+                    url = Configuration.GlobalConfig.Get("me.website.chrome_extension.url");
+                    break;
+
+                case App.Installer.InstallOptions.FirefoxExtension:
+                    url = Configuration.GlobalConfig.Get("me.website.firefox_extension.url");
+                    break;
+
                 default:
                     throw new ArgumentOutOfRangeException("value", e, null);
             }

@@ -6,6 +6,11 @@ namespace App.Views.Browsers
 {
 	public partial class BrowserSuggestionsView : UserControl, ISuggestionContainer
 	{
+		public BrowserSuggestionsView()
+		{
+			InitializeComponent();
+		}
+
 		/// <summary>
 		/// Yields one suggestion built from the tab item holding this view, so the suggestion list
 		/// mirrors that tab.
