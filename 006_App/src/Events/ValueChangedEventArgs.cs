@@ -10,6 +10,12 @@ namespace Events
         private readonly string label;
         private readonly bool isEnabled;
 
+        public ValueChangedEventArgs(string label, bool isEnabled)
+        {
+            this.label = label;
+            this.isEnabled = isEnabled;
+        }
+
         public string Label
         {
             get { return label; }

@@ -47,3 +47,13 @@ namespace Localization
         internal static string PDoJYpK3BS => "#" + nameof(PDoJYpK3BS);
     }
 }
+
+// Stand-in for the hidden-string holder the connection log reads the service log's file name from
+// (Resources.ResourceLookup); it returns a placeholder made from the id and decodes nothing.
+namespace Resources
+{
+    internal static class ResourceLookup
+    {
+        internal static string GetString(int id) => "#" + id;
+    }
+}

@@ -20,7 +20,16 @@ namespace SettingsPanel
 			if (!DesignModeDetector.IsDesignMode)
 			{
 				Loaded += OnLoaded;
+				Unloaded += OnUnloaded;
 			}
+		}
+
+		/// <summary>
+		/// Leaving the page stops the connection log's following of the service log.
+		/// </summary>
+		private void OnUnloaded(object sender, RoutedEventArgs e)
+		{
+			ConnectionLog.SubscribeToLog();
 		}
 
 		private void OnLoaded(object sender, RoutedEventArgs e)
@@ -63,6 +72,7 @@ namespace SettingsPanel
 				}
 			}
 			AutoCompleteTextBox.Provider = new SuggestionProvider(collector.Holders);
+			ConnectionLog.StartTailing();
 		}
 
 		public SuggestionItem SelectedSuggestion

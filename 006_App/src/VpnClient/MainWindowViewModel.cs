@@ -380,7 +380,7 @@ namespace VpnClient
 
         public void ShowFailureContactSupportPage(string message)
         {
-            var settings = new SettingsViewModel(this, null);
+            var settings = new SettingsViewModel(this, new Calmedor.ViewModels.Settings.ConnectionLogVM(Context));
             settings.ChangeSelectedTab(SettingsTab.Support);
 
             var csvm = settings.ContactSupportVM;
@@ -462,7 +462,7 @@ namespace VpnClient
                     break;
                 case CalmeDorPages.Settings:
                 {
-                    var settings = new SettingsViewModel(this, null);
+                    var settings = new SettingsViewModel(this, new Calmedor.ViewModels.Settings.ConnectionLogVM(Context));
                     newVm = settings;
                     // The settings tab may come as a SettingsTab value or as its name; names are
                     // matched ignoring case, and an unknown name leaves the default tab.

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Threading.Tasks;
 using App.Eventing;
 using App.Navigation.Context;
 using App.Servers.Events;
@@ -155,6 +156,35 @@ namespace Calmedor.Tests.Gui
             Assert.Equal(8, page.SelectedTab);
             context.Verify(c => c.GetAddressResolver().Install(global::App.Installer.InstallOptions.ChromeExtension, null));
             context.Verify(c => c.GetAddressResolver().Install(global::App.Installer.InstallOptions.FirefoxExtension, null));
+        }
+
+        /// <summary>
+        /// The Support tab's connection log, as the main window hands it to the settings page: the service
+        /// log file from the line that opened this logging session, then each entry of the log channel as it
+        /// comes, until the page is left.
+        /// </summary>
+        [Fact]
+        public async Task TheConnectionLogShowsNewLinesAsTheyArrive()
+        {
+            var folder = TempDir.Create();
+            File.WriteAllLines(Path.Combine(folder, "#2616"), new[] { "earlier session", "Started new logging session with id: S1", "service ready" });
+            context.Setup(c => c.GetAppVersion()).Returns(folder);
+            context.Setup(c => c.ServiceInterface.GetLogFolder()).Returns("S1");
+            var channel = new global::Calmedor.Service.Log();
+            context.Setup(c => c.ServiceInterface.Log).Returns(channel);
+            var window = new global::VpnClient.MainWindowViewModel(context.Object);
+            window.ShowPage(Calmedor.ViewModels.CalmeDorPages.Settings);
+            var log = ((App.Settings.ISettingsVM)window.CurrentViewModel).ConnectionLogVM;
+            var lines = new System.Collections.Generic.List<(string, bool)>();
+            log.OnAddLine += (sender, e) => lines.Add((e.Label, e.IsEnabled));
+
+            await log.EnableLogOutputAsync();
+            var connected = new LogEntry { Message = "connected", Level = Calmedor.ComLib.LogLevel.Info, LoggerName = "Connection" };
+            ((ILogCallback)channel).MessagesLogged(new[] { connected, new LogEntry { Message = "id: S1" } });
+            log.DisableLogOutput();
+            ((ILogCallback)channel).MessagesLogged(new[] { new LogEntry { Message = "after the page" } });
+
+            Assert.Equal(new[] { ("Started new logging session with id: S1", false), ("service ready", false), (connected.ToString(), true) }, lines);
         }
 
         /// <summary>The excluded ranges box takes a list only when every line is an address, a network or a range of two addresses (IpAddressRule).</summary>

@@ -1,25 +1,22 @@
 using System.Collections.Generic;
-using System.IO;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
-using Calmedor.Common;
-
-using ComLib;
-using ConfigurationAccess;
-using Resources;
+using App.ConnectionLog;
+using Calmedor.Common.GUI;
+using Events;
 
 namespace Calmedor.Views.Settings.Support {
     /// <summary>
     /// Interaction logic for ConnectionLog.xaml
     /// </summary>
-    public partial class ConnectionLog: UserControl, IAppPage {
-        private readonly LogSource m_Log;
+    public partial class ConnectionLog: UserControl, ISuggestionContainer {
+        /// <summary>
+        /// The settings page's ConnectionLogVM, which the page hands this view as its data context.
+        /// </summary>
+        private ILogSession m_Log => (ILogSession)DataContext;
 
         public ConnectionLog() {
-            m_Log = AppEnvironment.GetInstance().ServiceInterface;
-
             InitializeComponent();
 
             Loaded += (e, o) => {
@@ -46,7 +43,7 @@ namespace Calmedor.Views.Settings.Support {
         }
 
         private void RefreshLog_Click(object e, RoutedEventArgs o) {
-            m_Log.RefreshLog();
+            m_Log.StartNewLoggingSession();
             Log.Clear();
         }
 
@@ -73,83 +70,37 @@ namespace Calmedor.Views.Settings.Support {
         }
 
         /// <summary>
-        /// Method to handle the incoming log events.
+        /// Method to handle the incoming log lines: a line that came live is focused and scrolled to.
         /// </summary>
         /// <param name="sender">The sender.</param>
-        /// <param name="logs">The logs.</param>
-        private void LogEventHandler(object sender, LogEntry[] logs) {
-            foreach (var l in logs) {
-                // Live entries that contain the logging prefix are skipped here. Only entries
-                // without it are appended, and each one scrolls the box to the end.
-                if (l.Message.Contains(m_Log.GetLoggingPrefix())) {
-                    continue;
-                }
-
-                AppendLogMessage(l.ToString(), true);
-            }
+        /// <param name="line">The line, and whether it came live.</param>
+        private void LogEventHandler(object sender, ValueChangedEventArgs line) {
+            AppendLogMessage(line.Label, line.IsEnabled);
         }
 
         /// <summary>
-        /// Runs a task that will read the log of the helper service and
-        /// display the output in our local log.
+        /// Shows the log of the helper service in our local log: what the log session reads from its
+        /// file, then what the service logs.
         /// </summary>
         public void StartTailing() {
-            Task.Run(() => {
-                var logPath = Path.Combine(AppEnvironment.GetInstance().GetLogFolder(), ResourceLookup.GetString(2616));
-
-                bool serviceInLog = false;
-                // Fallback lines, sized for 10, shown only when no service line is found.
-                var lastLog = new FixedSizedQueue<string>(10);
-                // FileShare.ReadWrite lets the file open while another process still holds it open
-                // for writing. Without it the open fails with an IOException.
-                using (var fs = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
-                    using (var sr = new StreamReader(fs)) {
-                        string currentLine;
-
-                        // read all lines which are already in the log
-                        while ((currentLine = sr.ReadLine()) != null) {
-                            // once a service log line was found, add every following line
-                            if (serviceInLog) {
-                                AppendLogMessage(currentLine);
-                            }
-                            // if it is a service log line, add it and set an indicator for future addings
-                            else if (currentLine.Contains(m_Log.GetLoggingPrefix())) {
-                                AppendLogMessage(currentLine);
-                                serviceInLog = true;
-                            }
-
-                            // add every line to our fail-over cache.
-                            lastLog.Enqueue(currentLine);
-                        }
-
-                        // if in the previously logged data were not entries from the service found,
-                        // show the fail over data.
-                        if (!serviceInLog) {
-                            foreach (var l in lastLog) {
-                                AppendLogMessage(l);
-                            }
-                        }
-
-                        // subscribe to the log for new changes
-                        m_Log.Log.Register(LogEventHandler);
-                    }
-                }
-            });
+            m_Log.OnAddLine += LogEventHandler;
+            m_Log.EnableLogOutputAsync();
         }
 
         /// <summary>
-        /// Subscribes to the log events of the service.
+        /// Stops following the log events of the service, as the page is left.
         /// </summary>
         public void SubscribeToLog() {
-            m_Log.Log.Subscribe(LogEventHandler);
+            m_Log.OnAddLine -= LogEventHandler;
+            m_Log.DisableLogOutput();
         }
 
         /// <summary>
         /// Gets the items to store in the settings.
         /// </summary>
         /// <returns></returns>
-        public IEnumerable<AppItem> GetItems() {
-            yield return AppItem.Create(this);
+        public IEnumerable<SuggestionItem> GetItems() {
+            yield return SuggestionItem.FromParentTabItem(this);
         }
     }
 }
