@@ -37,7 +37,7 @@ namespace Feedback
 
         public ReportSender(HardwareIdentity.IMacAddressProvider macAddressProvider, IAppVersionInfo versionInfo)
         {
-            this.usageApiUrl = "hosted_service_host" + GlobalConfig.Get("hosted_service_api_url") + "usage/";
+            this.usageApiUrl = GlobalConfig.Get("hosted_service_host") + GlobalConfig.Get("hosted_service_api_url") + "usage/";
 
             if (versionInfo == null) throw new ArgumentNullException("cacheClearer");
             this.versionInfo = versionInfo;

@@ -187,6 +187,36 @@ namespace Calmedor.Tests.Gui
             Assert.Equal(new[] { ("Started new logging session with id: S1", false), ("service ready", false), (connected.ToString(), true) }, lines);
         }
 
+        /// <summary>
+        /// The Support tab's ticket: the form's e-mail rule (EmailRule) keeps a ticket without an address
+        /// from being sent; a good one goes through the report sender with the log files attached. The form's
+        /// submit names WPF's message box types, which Mono cannot load: the ticket is handed to
+        /// SupportCommand as ContactSupportViewModel fills it.
+        /// </summary>
+        [Fact]
+        public async Task ASupportTicketNeedsAnEmailAndIsSentWithItsLogs()
+        {
+            Assert.False(EmailValidatorHelper.Validate(string.Empty));
+            Assert.True(EmailValidatorHelper.Validate("me@example.com"));
+            // The log folder's and the log files' names are hidden strings, given by the holder.
+            var folder = TempDir.Create();
+            Directory.CreateDirectory(Path.Combine(folder, "#2844"));
+            File.WriteAllText(Path.Combine(folder, "#2844", "#6628"), "service started");
+            context.Setup(c => c.GetAppVersion()).Returns(folder);
+            appSettings.Setup(c => c.GetFilePath()).Returns("settings.json");
+            System.Collections.Generic.IDictionary<string, string> attached = null;
+            context.Setup(c => c.GetDialogService().Authenticate("me@example.com", "It does not connect.", "#31826",
+                    It.IsAny<System.Collections.Generic.IDictionary<string, string>>(), null, It.IsAny<string>()))
+                .Callback<string, string, string, System.Collections.Generic.IDictionary<string, string>, string, string>((e, m, t, files, s, u) => attached = files)
+                .Returns(true);
+            var ticket = new SupportTickets.SupportTicket { Email = "me@example.com", Message = "It does not connect.", TicketType = Calmedor.Services.SupportTicketType.Issue };
+            ticket.SetUrgent(true);
+
+            await new Client.SupportDiagnostics.SupportCommand(context.Object).SendAsync(ticket, System.Threading.CancellationToken.None, Mock.Of<App.Reporting.IProgressReporter>());
+
+            Assert.Equal("service started", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(attached["#32014"])));
+        }
+
         /// <summary>The excluded ranges box takes a list only when every line is an address, a network or a range of two addresses (IpAddressRule).</summary>
         [Fact]
         public void AnInvalidIpRangeIsRefused()
