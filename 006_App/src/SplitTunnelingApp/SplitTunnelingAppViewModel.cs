@@ -23,7 +23,7 @@ namespace SplitTunnelingApp
             }
             set
             {
-                SetProperty(ref _selected, value, "Auyi1hLyNL");
+                SetProperty(ref _selected, value, nameof(Selected));
             }
         }
     }
