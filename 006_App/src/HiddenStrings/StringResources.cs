@@ -16,13 +16,19 @@ namespace ResourceLoader
     }
 }
 
-// Stand-in for the hidden-string holder the flag loader reads (ResourceHost.ResourceLoader); it returns a
-// placeholder made from the id and decodes nothing.
+// Stand-in for the hidden-string holders the flag loader and App.Network.ServerEndpoint read
+// (ResourceHost.ResourceLoader, ResourceHost.ResourceStrings); they return a placeholder made from the id and
+// decode nothing.
 namespace ResourceHost
 {
     internal static class ResourceLoader
     {
         internal static string h4Iuw3OwFK(int id) => "#" + id;
+    }
+
+    internal static class ResourceStrings
+    {
+        internal static string qoHncRmNvC(int id) => "#" + id;
     }
 }
 

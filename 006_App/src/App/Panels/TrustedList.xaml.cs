@@ -1,26 +1,25 @@
 using System.Collections.Generic;
 using System.Windows.Controls;
-using oXdcDbT5UR6Ui5NMv0;
-using b0FoJCQY5ijhhKNuqq;
+using Calmedor.Common.GUI;
 
 namespace App.Panels
 {
 	/// <summary>
 	/// Interaction logic for TrustedList.xaml
 	/// </summary>
-	public partial class PanelView : UserControl, IAppPage
+	public partial class PanelView : UserControl, ISuggestionContainer
 	{
 		public PanelView()
 		{
 			InitializeComponent();
 		}
 		/// <summary>
-		/// Deferred: each enumeration calls PVr8GCiYfJ again, yielding exactly one item for this
-		/// view.
+		/// Deferred: each enumeration calls FromParentTabItem again, yielding exactly one item for
+		/// this view.
 		/// </summary>
-		public IEnumerable<AppItem> GetItems()
+		public IEnumerable<SuggestionItem> GetItems()
 		{
-			yield return AppItem.PVr8GCiYfJ(this);
+			yield return SuggestionItem.FromParentTabItem(this);
 		}
 	}
 }
