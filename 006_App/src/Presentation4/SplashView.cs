@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using ComLib;
 using System.Windows.Shapes;
 using Line = System.Windows.Shapes.Line;
 
