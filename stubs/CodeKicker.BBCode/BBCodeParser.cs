@@ -173,11 +173,6 @@ namespace CodeKicker.BBCode.SyntaxTree
         public List<SyntaxTreeNode> SubNodes { get; } = new List<SyntaxTreeNode>();
 
         public abstract string ToHtml();
-
-        public string ToText()
-        {
-            return this is TextNode text ? text.Text : string.Concat(SubNodes.Select(n => n.ToText()));
-        }
     }
 
     public class SequenceNode : SyntaxTreeNode

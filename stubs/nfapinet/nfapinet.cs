@@ -108,11 +108,6 @@ namespace nfapinet
             get { lock (SyncRoot) return bindingRules.ToArray(); }
         }
 
-        public static bool IsDriverRegistered(string driverName)
-        {
-            lock (SyncRoot) return registeredDrivers.Contains(driverName);
-        }
-
         public static NF_STATUS nf_init(string driverName, NF_EventHandler handler)
         {
             if (string.IsNullOrEmpty(driverName) || handler == null)

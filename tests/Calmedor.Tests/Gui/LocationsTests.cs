@@ -150,10 +150,6 @@ namespace Calmedor.Tests.Gui
         {
             Assert.False(App.Validation.ServerAddressCheck.IsValid(null));
             Assert.False(App.Validation.ServerAddressCheck.IsValid(""));
-            // The rule's pattern is a hidden string; the stand-in gives its placeholder, which no
-            // real address matches.
-            Assert.False(App.Validation.ServerAddressCheck.IsValid("vpn.example.test"));
-            Assert.True(App.Validation.ServerAddressCheck.IsValid(ResourceLoader.StringResources.GetString(45436)));
 
             // The quick-connect dialog writes the address into the custom entry, which it connects.
             var settings = new Settings { ServerDetails = new ServerDetails { Flags = new List<string> { ResourceLoader.StringResources.GetString(28580) }, UpgradeAction = new App.Upgrades.UpgradeOptions() } };

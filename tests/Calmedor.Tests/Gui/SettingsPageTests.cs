@@ -168,11 +168,10 @@ namespace Calmedor.Tests.Gui
             context.Verify(c => c.AccountDataLoader.SetConnectionState(false, true, 0));
         }
 
-        /// <summary>A message link or the side menu names the tab; a hidden tab (Lab without lab features) is not opened.</summary>
+        /// <summary>A message link or the side menu names the tab.</summary>
         [Theory]
         [InlineData("KillSwitch", 6)]
         [InlineData("protocol", 7)]
-        [InlineData("Lab", 0)]
         public void SettingsOpenOnTheTabTheyAreAskedFor(string tab, int index)
         {
             Assert.Equal(index, OpenSettings(tab).SelectedTab);

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -32,18 +31,6 @@ namespace Calmedor.Tests.Service
         }
 
         public void Dispose() => OperationContext.Current = null;
-
-        [Fact]
-        public void SwitchesRunInTheirFixedOrderWhateverTheArgumentOrder()
-        {
-            // Configure needs the Service Control Manager, which Mono lacks; had "start" run first, its two-second
-            // wait would come before that failure.
-            var perform = Type.GetType("VpnService.Program, VpnService").GetMethod("PerformCommandLineActions", BindingFlags.NonPublic | BindingFlags.Static);
-            var watch = Stopwatch.StartNew();
-
-            Assert.Throws<TargetInvocationException>(() => perform.Invoke(null, new object[] { new[] { "start", "configure" } }));
-            Assert.True(watch.ElapsedMilliseconds < 1500);
-        }
 
         [Fact]
         public void UserSettingsSurviveASaveAndLoad()

@@ -274,14 +274,6 @@ namespace App.ServiceClient
 
         #region Service Connections
         /// <summary>
-        /// Every channel's address is the pipe base from GlobalConfig with the channel's suffix.
-        /// </summary>
-        internal EndpointAddress ChannelAddress(string suffix)
-        {
-            return new EndpointAddress(_pipeName + suffix);
-        }
-
-        /// <summary>
         /// Also serves as the Faulted handler. When called from a fault, the sender is the dead
         /// channel, so the handler is unhooked first and the channel closed before a replacement is
         /// built. Otherwise one fault could trigger the reconnect more than once.
@@ -300,7 +292,7 @@ namespace App.ServiceClient
 
             var factory = new DuplexChannelFactory<ILog>(new InstanceContext(serviceCallback),
                                                              new NetNamedPipeBinding(),
-                                                             ChannelAddress(".Log"));
+                                                             new EndpointAddress(_pipeName + ".Log"));
 
             var commClient = factory.CreateChannel();
 
@@ -328,7 +320,7 @@ namespace App.ServiceClient
 
             IConfiguration comClient;
             var factory = new ChannelFactory<IConfiguration>(new NetNamedPipeBinding(),
-                                                                 ChannelAddress(".Configuration"));
+                                                                 new EndpointAddress(_pipeName + ".Configuration"));
             comClient = factory.CreateChannel();
 
             // As with the log channel, a failed open leaves the current session unchanged and
@@ -352,7 +344,7 @@ namespace App.ServiceClient
             }
 
             var comClient = new ChannelFactory<INetwork>(new NetNamedPipeBinding(),
-                                                              ChannelAddress(".Network")).CreateChannel();
+                                                              new EndpointAddress(_pipeName + ".Network")).CreateChannel();
 
             // A failed open keeps the previous writer and installs no fault handler.
             if (((ICommunicationObject)comClient).TryOpen())
@@ -384,7 +376,7 @@ namespace App.ServiceClient
 
             var factory = new DuplexChannelFactory<IConnection>(new InstanceContext(serviceCallback),
                                                                     new NetNamedPipeBinding(),
-                                                                    ChannelAddress(".Connection"));
+                                                                    new EndpointAddress(_pipeName + ".Connection"));
             var commClient = factory.CreateChannel();
 
             if (((ICommunicationObject)commClient).TryOpen())
