@@ -64,7 +64,8 @@ namespace Calmedor.Tests.Gui
         {
             window.ShowPage(CalmeDorPages.MessageCenter, messageId);
             var centre = Assert.IsType<StartupViewModel>(window.CurrentViewModel);
-            Assert.True(SpinWait.SpinUntil(() => !centre.IsBusy, 5000));
+            // The load clears IsBusy before it selects the message it was opened at.
+            Assert.True(SpinWait.SpinUntil(() => !centre.IsBusy && (messageId == null || centre.SelectedMessage != null), 5000));
             return centre;
         }
 
