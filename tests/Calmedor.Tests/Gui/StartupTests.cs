@@ -1,3 +1,4 @@
+using System;
 using App.ServiceClient;
 using App.Startup;
 using Calmedor.Common.Logging;
@@ -33,6 +34,31 @@ namespace Calmedor.Tests.Gui
                 var address = connector.ChannelAddress(channel).Uri;
                 Assert.Equal("net.pipe", address.Scheme);
                 Assert.Equal(pipeBase + channel, address.OriginalString);
+            }
+        }
+
+        /// <summary>
+        /// Every API request goes to the endpoint ClientApp hands the API client: the address its text
+        /// prefixes, the Host header and the certificate pins of GlobalConfig's API host keys. ClientApp
+        /// keeps its settings in the user's application data folder, here a new one.
+        /// </summary>
+        [Fact]
+        public void ClientAppHandsTheApiClientItsEndpointFromGlobalConfig()
+        {
+            var appData = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TempDir.Create());
+            try
+            {
+                LoggerFactory.Creator = name => Mock.Of<App.Logging2.ILogConfiguration>();
+                var endpoint = new S1URgGtXaAUukyBIlK.ClientApp().GetClientSession().GetSessionInfo();
+
+                Assert.Equal(ResourceLoader.StringResources.GetString(16580) + GlobalConfig.Get("calmedor.hostname"), endpoint.ToString());
+                Assert.Equal(GlobalConfig.Get("calmedor.hostname"), endpoint.GetLabel());
+                Assert.Equal(GlobalConfig.Get<string[]>("calmedor.whitelisted_server_certs_hash"), endpoint.GetTags());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
             }
         }
     }
