@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using App.MainForm;
@@ -17,6 +18,7 @@ using Moq;
 using MultihopItems;
 using NetworkTree;
 using Xunit;
+using SettingsManager = global::Core.Configuration.SettingsManager;
 using LocationsMode = Calmedor.ViewModels.Locations.Mode;
 using MultihopViewModel = global::MultihopLocations.MultihopViewModel;
 
@@ -126,6 +128,33 @@ namespace Calmedor.Tests.Gui
             Mock.Get(services.GetNetworkTracker()).VerifySet(t => t.Current = It.Is<NetworkInfo>(n => n.Id == 2));
             Assert.Equal(2, settings.SelectedServerId);
             Assert.Equal("Belgium", settings.SelectedServerDisplayName);
+        }
+
+        /// <summary>A route marked favourite is kept with the route favourites, where the list reads it after a reload.</summary>
+        [Fact]
+        public void AFavouriteMultihopRouteIsStillAFavouriteAfterTheSettingsReload()
+        {
+            RegisterPackScheme();
+            GuiContext.RunUiInline();
+            GuiContext.RunOnWindows8OrGreater(true);
+            var path = Path.Combine(TempDir.Create(), "settings.json");
+            var manager = new SettingsManager(path, "3.8.1.0");
+            var settings = manager.Settings;
+            settings.ServerDetails = new ServerDetails { Flags = new List<string> { ResourceLoader.StringResources.GetString(28764) } };
+            settings.Multihops.Add(ByteConversion.ByteConverter.CombineToInt32(1, 2));
+            var appSettings = GuiContext.Create(settings, out var services);
+            appSettings.Setup(c => c.Save()).Callback(manager.Save);
+            var tracker = new App.Servers2.ServerListViewModel(services, () => "Fastest");
+            Mock.Get(services).Setup(c => c.GetNetworkTracker()).Returns(tracker);
+            var data = new ServerSnapshot(null, null, null, new List<NetworkInfo> { Server(1, "Austria"), Server(2, "Belgium") }, null, null);
+            Mock.Get(services.AccountDataLoader).Raise(a => a.ConnectionInfoChanged += null, this, data);
+            var page = new MultihopViewModel(Mock.Of<INavigationService>(n => n.Context == services), LocationsMode.Multihop);
+
+            page.CommandChangeFavorite.Execute(Assert.Single(page.Servers.OfType<MultihopListItem>()));
+            appSettings.Setup(c => c.Settings).Returns(new SettingsManager(path, "3.8.1.0").Settings);
+            Mock.Get(services.AccountDataLoader).Raise(a => a.ConnectionInfoChanged += null, this, data);
+
+            Assert.True(tracker.GetNetworks().Single(n => n.IsMultihop).IsFavorite);
         }
 
         [Fact]

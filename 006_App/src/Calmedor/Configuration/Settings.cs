@@ -107,13 +107,17 @@ namespace Calmedor.Configuration
 			return JsonConvert.DeserializeObject<App.Branding.AppSettings>(JsonConvert.SerializeObject(this));
 		}
 
-		/// <summary>Keeps the id in the favourites when isFavorite is true, drops it otherwise.</summary>
+		/// <summary>
+		/// Keeps the id in the favourites when isFavorite is true, drops it otherwise; a saved multihop
+		/// route's id (its packed entry and exit) goes to the multihop favourites.
+		/// </summary>
 		public void SetFavorite(int id, bool isFavorite)
 		{
+			var favorites = Multihops.Contains(id) ? MultihopFavorites : Favorites;
 			if (isFavorite)
-				Favorites.Add(id);
+				favorites.Add(id);
 			else
-				Favorites.Remove(id);
+				favorites.Remove(id);
 		}
 
 		/// <summary>
