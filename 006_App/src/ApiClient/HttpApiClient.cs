@@ -805,7 +805,8 @@ namespace ApiClient
 				// once. Each waiting caller still signs in again after the lock is released.
 				lock (this.reauthLock)
 				{
-					if (this.ValidateCredentials(this.Settings.Settings.Username, this.Settings.GetConfigStore().ReadStoredPassword()))
+					// LoginService keeps the password in the protected record's Username field.
+					if (this.ValidateCredentials(this.Settings.Settings.Username, this.Settings.GetConfigStore().ReadUsername()))
 					{
 						reauthenticated = true;
 						// The new token is persisted so later runs start with it.
