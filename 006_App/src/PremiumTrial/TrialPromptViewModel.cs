@@ -16,8 +16,8 @@ namespace PremiumTrial
 		private readonly ICommand commandBack;
 
 		/// <summary>
-		/// The parameter is the trial offer (a Subscription) whose action "start now" validates;
-		/// back returns unless a validation is running.
+		/// The parameter is the trial offer (a Subscription) whose action "start now" validates, else
+		/// the one the login manager loads; back returns unless a validation is running.
 		/// </summary>
 		public TrialPromptViewModel(INavigationService navigator, object parameter) : base(navigator)
 		{
@@ -79,7 +79,9 @@ namespace PremiumTrial
 			// IsBusy is raised before the await so bindings and the back command see the busy
 			// state during validation.
 			IsBusy = true;
-			bool validated = await Context.LoginManager.ValidateTokenAsync(actionRequest.Action);
+			// Opened from its message link, the page is handed no offer: the account's trial offer is loaded.
+			var offer = actionRequest ?? await Context.LoginManager.LoadPlanAsync();
+			bool validated = offer != null && await Context.LoginManager.ValidateTokenAsync(offer.Action);
 			IsBusy = false;
 			// On a failed validation the screen stays open and idle.
 			if (validated)

@@ -89,6 +89,27 @@ namespace Calmedor.Tests.Gui
             VerifyNoConnect(vpn);
         }
 
+        /// <summary>
+        /// A message link opens the premium-trial page with no offer; "start now" validates the account's
+        /// trial offer, which the login manager loads (IClientSession.GetTrialStatusAsync).
+        /// </summary>
+        [Fact]
+        public void TheTrialPageOpenedFromItsLinkValidatesTheAccountsTrialOffer()
+        {
+            GuiContext.Create(new Settings { ServerDetails = Account(new UpgradeOptions()) }, out var services);
+            var login = Mock.Get(services.LoginManager);
+            login.Setup(l => l.LoadPlanAsync()).ReturnsAsync(new Subscription { Action = "trial-offer" });
+            login.Setup(l => l.ValidateTokenAsync("trial-offer")).ReturnsAsync(true);
+            var window = new MainWindowViewModel(services);
+            typeof(MainWindowViewModel).GetMethod("OnMessageLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(window, new object[] { null, StringResources.GetString(29182) + "PremiumTrial" });
+
+            Assert.IsType<PremiumTrial.TrialPromptViewModel>(window.CurrentViewModel).CommandStartNow.Execute(null);
+
+            login.Verify(l => l.ValidateTokenAsync("trial-offer"));
+            Assert.IsType<StatusBarViewModel>(window.CurrentViewModel);
+        }
+
         [Fact]
         public async Task SpentDataOffersTheQuotaDialogAndItsReconnectGoesPastTheQuotaCheck()
         {
