@@ -34,9 +34,9 @@ internal abstract class ScriptRunner
 			return null;
 		}
 		using (HashAlgorithm i = (HashAlgorithm)CreateSha256())
+		using (Stream stream = (Stream)OpenFileStream(e))
 		{
-			// The stream from OpenFileStream is not disposed here; only the hash algorithm is.
-			return (string)HashStream(i, OpenFileStream(e));
+			return (string)HashStream(i, stream);
 		}
 	}
 

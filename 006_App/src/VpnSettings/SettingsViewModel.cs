@@ -685,12 +685,17 @@ namespace VpnSettings
                 .Select(x => x.Trim()).ToArray();
 
             var settings = this.Context.AppSettings.Settings;
+            // A confirmed script's new hash is stored even when nothing else changed.
+            var storedHashes = settings.ProtectedCredentials;
+            ((KillSwitchViewModel)this.KillSwitchScriptsVM).ApplyKillSwitches();
 
-            // Nothing is applied, raised or written when the edited copy matches the live
+            // Nothing else is applied, raised or written when the edited copy matches the live
             // settings. The early return also skips the split-tunnelling notice.
             if (settings.IsSameAs(this.Settings))
             {
                 this._logger.Debug(StringResources.GetString(8808));
+                if (settings.ProtectedCredentials != storedHashes)
+                    this.Context.AppSettings.Save();
                 return;
             }
 
@@ -716,11 +721,9 @@ namespace VpnSettings
                                 || settings.SplitTunneling.Mode != this.Settings.SplitTunneling.Mode;
 
             // Order matters from here on: the live settings take the edited values first, and only
-            // then are kill switches applied, the account data reloaded, listeners notified, the
-            // service updated and the settings saved.
+            // then is the account data reloaded, listeners notified, the service updated and the
+            // settings saved.
             settings.CopyFrom(this.Settings);
-
-            ((KillSwitchViewModel)this.KillSwitchScriptsVM).ApplyKillSwitches();
 
             if (languageChanged)
             {

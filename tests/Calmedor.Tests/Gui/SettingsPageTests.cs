@@ -224,5 +224,39 @@ namespace Calmedor.Tests.Gui
             Assert.Equal(KillSwitchScripts.ScriptRunner.ComputeFileHash(path), store.LoadCredentials().Server);
             Assert.NotEqual(chosen, store.LoadCredentials().Server);
         }
+
+        /// <summary>
+        /// A script confirmed on the page is kept when it is left, with nothing else changed, and the
+        /// kill switch runs it. Its file is closed once hashed, so it can be changed at once.
+        /// </summary>
+        [Fact]
+        public void AScriptConfirmedOnThePageIsKeptWithNothingElseChangedAndRuns()
+        {
+            // A first visit puts the page's own values in (the OpenVPN port's range), so the second changes nothing else.
+            OpenPage().Dispose();
+            appSettings.Invocations.Clear();
+            var store = new SettingsProtection.SettingsProtector(settings);
+            appSettings.Setup(c => c.GetConfigStore()).Returns(store);
+            var path = Path.Combine(TempDir.Create(), "on.cmd");
+            File.WriteAllText(path, "echo chosen");
+            var credentials = store.LoadCredentials();
+            credentials.Server = KillSwitchScripts.ScriptRunner.ComputeFileHash(path);
+            store.Protect(credentials);
+            File.WriteAllText(path, "echo changed");
+            settings.CustomScripts.KillSwitchOn.Path = path;
+            settings.CustomScripts.KillSwitchOn.Enable = true;
+
+            var page = OpenPage();
+            page.KillSwitchScriptsVM.KillSwitchOnVM.CommandConfirmRecalculateHashes.Execute(null);
+            page.Dispose();
+
+            Assert.Equal(KillSwitchScripts.ScriptRunner.ComputeFileHash(path), store.LoadCredentials().Server);
+            appSettings.Verify(c => c.Save());
+            var progress = new Mock<App.Reporting.IProgressReporter>();
+            KillSwitchScripts.ScriptRunner.EnableKillSwitch(appSettings.Object, progress.Object);
+            // Past the hash check; the file types the launcher takes are hidden strings, so the launch
+            // itself ends in its error here.
+            progress.Verify(p => p.ProgressChanged(100, "#14614"));
+        }
     }
 }
