@@ -158,6 +158,22 @@ namespace Calmedor.Tests.Gui
             context.Verify(c => c.GetAddressResolver().Install(global::App.Installer.InstallOptions.FirefoxExtension, null));
         }
 
+        /// <summary>The connection log the main window hands the settings page, over the service's log channel.</summary>
+        private App.ConnectionLog.ILogSession OpenConnectionLog(string folder, out ILogCallback channel, out System.Collections.Generic.List<(string, bool)> lines)
+        {
+            context.Setup(c => c.GetAppVersion()).Returns(folder);
+            context.Setup(c => c.ServiceInterface.GetLogFolder()).Returns("S1");
+            var log = new global::Calmedor.Service.Log();
+            channel = log;
+            context.Setup(c => c.ServiceInterface.Log).Returns(log);
+            var window = new global::VpnClient.MainWindowViewModel(context.Object);
+            window.ShowPage(Calmedor.ViewModels.CalmeDorPages.Settings);
+            var session = ((App.Settings.ISettingsVM)window.CurrentViewModel).ConnectionLogVM;
+            var shown = lines = new System.Collections.Generic.List<(string, bool)>();
+            session.OnAddLine += (sender, e) => shown.Add((e.Label, e.IsEnabled));
+            return session;
+        }
+
         /// <summary>
         /// The Support tab's connection log, as the main window hands it to the settings page: the service
         /// log file from the line that opened this logging session, then each entry of the log channel as it
@@ -168,23 +184,28 @@ namespace Calmedor.Tests.Gui
         {
             var folder = TempDir.Create();
             File.WriteAllLines(Path.Combine(folder, "#2616"), new[] { "earlier session", "Started new logging session with id: S1", "service ready" });
-            context.Setup(c => c.GetAppVersion()).Returns(folder);
-            context.Setup(c => c.ServiceInterface.GetLogFolder()).Returns("S1");
-            var channel = new global::Calmedor.Service.Log();
-            context.Setup(c => c.ServiceInterface.Log).Returns(channel);
-            var window = new global::VpnClient.MainWindowViewModel(context.Object);
-            window.ShowPage(Calmedor.ViewModels.CalmeDorPages.Settings);
-            var log = ((App.Settings.ISettingsVM)window.CurrentViewModel).ConnectionLogVM;
-            var lines = new System.Collections.Generic.List<(string, bool)>();
-            log.OnAddLine += (sender, e) => lines.Add((e.Label, e.IsEnabled));
+            var log = OpenConnectionLog(folder, out var channel, out var lines);
 
             await log.EnableLogOutputAsync();
             var connected = new LogEntry { Message = "connected", Level = Calmedor.ComLib.LogLevel.Info, LoggerName = "Connection" };
-            ((ILogCallback)channel).MessagesLogged(new[] { connected, new LogEntry { Message = "id: S1" } });
+            channel.MessagesLogged(new[] { connected, new LogEntry { Message = "id: S1" } });
             log.DisableLogOutput();
-            ((ILogCallback)channel).MessagesLogged(new[] { new LogEntry { Message = "after the page" } });
+            channel.MessagesLogged(new[] { new LogEntry { Message = "after the page" } });
 
             Assert.Equal(new[] { ("Started new logging session with id: S1", false), ("service ready", false), (connected.ToString(), true) }, lines);
+        }
+
+        /// <summary>Without the service's log file, the entries of the log channel still show.</summary>
+        [Fact]
+        public async Task WithoutTheServiceLogFileTheConnectionLogStillShowsLiveEntries()
+        {
+            var log = OpenConnectionLog(TempDir.Create(), out var channel, out var lines);
+
+            await log.EnableLogOutputAsync();
+            var connected = new LogEntry { Message = "connected", Level = Calmedor.ComLib.LogLevel.Info, LoggerName = "Connection" };
+            channel.MessagesLogged(new[] { connected });
+
+            Assert.Equal(new[] { (connected.ToString(), true) }, lines);
         }
 
         /// <summary>

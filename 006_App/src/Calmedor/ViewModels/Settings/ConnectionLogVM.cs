@@ -41,14 +41,18 @@ namespace Calmedor.ViewModels.Settings
                 var lastLines = new FixedSizedQueue<string>(10);
                 bool inSession = false;
                 string path = Path.Combine(services.GetAppVersion(), ResourceLookup.GetString(2616));
-                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                // Without the service's log file only the live entries show.
+                if (File.Exists(path))
                 {
-                    for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                    using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
-                        inSession = inSession || line.Contains(session);
-                        if (inSession)
-                            AddLine(line, false);
-                        lastLines.Enqueue(line);
+                        for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                        {
+                            inSession = inSession || line.Contains(session);
+                            if (inSession)
+                                AddLine(line, false);
+                            lastLines.Enqueue(line);
+                        }
                     }
                 }
 
