@@ -6,7 +6,9 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using Calmedor.ComLib;
 using Calmedor.VpnLib;
+using Calmedor.VpnLib.NetFilter;
 using Calmedor.VpnLib.Vpn;
+using nfapinet;
 using Xunit;
 
 namespace Calmedor.Tests.VpnLib
@@ -14,6 +16,7 @@ namespace Calmedor.Tests.VpnLib
     // The GUI assembly the tests also load has a namespace named Connection.
     using Connection = Calmedor.VpnLib.Vpn.Connection;
 
+    [Collection("NetFilter driver")]
     public class ConnectionTests
     {
         // A phonebook whose IKEv2 entry is named after a network interface of this machine, as Windows
@@ -67,6 +70,37 @@ namespace Calmedor.Tests.VpnLib
 
             WaitFor(changes, ConnectionState.Disconnected);
             Assert.DoesNotContain(DotRas.RasConnection.GetActiveConnections(), c => c.PhoneBookPath == book);
+        }
+
+        // The outside adapter; its ARP flush is an IP Helper call, which Linux lacks.
+        private sealed class OutsideAdapter : NetworkAdapters.NetworkAdapter, IPublicNetworkAdapter
+        {
+            public OutsideAdapter(string id) : base(id) { }
+
+            public new void FlushArpCache() { }
+        }
+
+        [Fact]
+        public void SplitTunnelRulesStandWhileConnectedAndGoAtEachDisconnect()
+        {
+            string book = WritePhoneBook();
+            var context = new ServiceContext();
+            var app = @"C:\Apps\browser.exe";
+            context.Configuration.SetSettings(new ServiceSettings { FirewallParams = new FirewallParams { Mode = SplitTunnelMode.Exclusive, BlacklistedApps = { app } } });
+            context.Configuration.PublicExternAdapter = new OutsideAdapter(NetworkInterface.GetAllNetworkInterfaces().First(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback).Id);
+            var connection = context.CreateConnection();
+            var changes = Watch(connection);
+
+            for (int dial = 0; dial < 2; dial++)
+            {
+                connection.Connect(new ConnectOptions { Protocol = VpnProtocol.IKEv2, Server = "127.0.0.1", Username = "user", Password = "secret" }, book);
+                WaitFor(changes, ConnectionState.Connected);
+                Assert.True(SpinWait.SpinUntil(() => NFAPI.BindingRules.Cast<NF_BINDING_RULE>().Any(r => r.processName == app), 10000));
+
+                connection.Disconnect(false);
+                WaitFor(changes, ConnectionState.Disconnected);
+                Assert.Empty(NFAPI.BindingRules);
+            }
         }
 
         [Fact]

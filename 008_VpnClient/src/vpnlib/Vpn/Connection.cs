@@ -446,7 +446,8 @@ namespace Calmedor.VpnLib.Vpn
                 }
 
                 // When a reconnect follows, the adapter stays as it is for the retry.
-                if (vpnAdapter.GetStatus() != VpnSessionStates.AdapterStatus.Closed && !reconnect)
+                // Otherwise, held or not, closing it lifts what the connect set up (HideFirewall.VpnDisconnected).
+                if (!reconnect)
                 {
                     vpnAdapter.Close();
                 }
