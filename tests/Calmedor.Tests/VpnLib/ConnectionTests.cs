@@ -95,7 +95,9 @@ namespace Calmedor.Tests.VpnLib
             {
                 connection.Connect(new ConnectOptions { Protocol = VpnProtocol.IKEv2, Server = "127.0.0.1", Username = "user", Password = "secret" }, book);
                 WaitFor(changes, ConnectionState.Connected);
-                Assert.True(SpinWait.SpinUntil(() => NFAPI.BindingRules.Cast<NF_BINDING_RULE>().Any(r => r.processName == app), 10000));
+                // The rules go in on a task of their own once connected; the mode tells when they are all in.
+                Assert.True(SpinWait.SpinUntil(() => context.HideFirewall.CurrentMode == VpnState.ProtectionLevel.Connected, 10000));
+                Assert.Contains(NFAPI.BindingRules.Cast<NF_BINDING_RULE>(), r => r.processName == app);
 
                 connection.Disconnect(false);
                 WaitFor(changes, ConnectionState.Disconnected);
