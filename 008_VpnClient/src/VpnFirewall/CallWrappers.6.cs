@@ -365,15 +365,17 @@ namespace Calmedor.VpnLib
             public Settings.Configuration configuration;
 
             /// <summary>
-            /// Re-applies the firewall when protection settings change, but only in the Connected,
-            /// Reconnecting or Idle states. In any other state it leaves the rules untouched.
+            /// Re-applies the firewall when protection settings change, but only in the Connected state
+            /// or while no kill switch holds (None, or the AppsLimited and ConnectivityLimited states
+            /// that ApplyFirewallRules sets). In any other state it leaves the rules untouched.
             /// </summary>
             internal void OnSettingsChanged(object sender, EventArgs e)
             {
                 VpnState.ProtectionLevel mode = owner.CurrentMode;
                 if (mode != VpnState.ProtectionLevel.Connected
-                    && mode != VpnState.ProtectionLevel.Reconnecting
-                    && mode != VpnState.ProtectionLevel.Idle)
+                    && mode != VpnState.ProtectionLevel.None
+                    && mode != VpnState.ProtectionLevel.AppsLimited
+                    && mode != VpnState.ProtectionLevel.ConnectivityLimited)
                 {
                     return;
                 }

@@ -76,6 +76,24 @@ namespace Calmedor.Tests.VpnLib
         }
 
         [Fact]
+        public void StealthGuardSetWhileDisconnectedPutsItsRulesInAndClearedTakesThemOut()
+        {
+            var context = new ServiceContext();
+            var app = @"C:\Apps\mail.exe";
+
+            context.Configuration.SetSettings(new ServiceSettings { FirewallParams = new FirewallParams { LimitAppsToVpn = true, LimitToVpnApps = { app } } });
+
+            // The listed app is bound to the loopback.
+            Assert.Contains(NFAPI.BindingRules.Cast<NF_BINDING_RULE>(), r => r.processName == app && r.newLocalIpAddress.SequenceEqual(IPAddress.Loopback.GetAddressBytes()));
+            Assert.Equal(FirewallState.Enabled, context.HideFirewall.State);
+
+            context.Configuration.SetSettings(new ServiceSettings());
+
+            Assert.Empty(NFAPI.BindingRules);
+            Assert.Equal(FirewallState.Disabled, context.HideFirewall.State);
+        }
+
+        [Fact]
         public void SplitTunnellingBindsTheExcludedAppsToTheLocalAdapter()
         {
             var context = new ServiceContext();

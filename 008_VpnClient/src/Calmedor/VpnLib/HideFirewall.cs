@@ -92,13 +92,11 @@ namespace VpnState
     public enum ProtectionLevel
     {
         None,
-        Idle,
         SafeConnect,
         BlockAll,
         Unblocked,
         VpnOnly,
         Connected,
-        Reconnecting,
         AppsLimited,
         ConnectivityLimited
     }
