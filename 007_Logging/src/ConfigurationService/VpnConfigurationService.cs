@@ -59,13 +59,14 @@ namespace ConfigurationService
 
       private static void InitializeUserContext(string userName, string appDataFolder)
       {
-         bool created;
-         ServiceContext context = ServiceContextRegistry.GetOrCreateContext(userName, out created);
+         ServiceContext context = ServiceContextRegistry.GetOrCreateContext(userName, out _);
+         // A service made for the caller may have made the context; it runs its init once its folder is first known.
+         bool firstFolder = context.Configuration.AppDataFolder == null;
 
          context.Configuration.ConfigurationStore = new SettingsStore(userName);
          context.Configuration.SetAppDataFolder(appDataFolder);
 
-         if (created)
+         if (firstFolder)
             Task.Run(() => context.RunOnInit());
 
          LoggerWorkers.DefaultKey = userName;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.ServiceModel;
+using System.Threading;
 using System.Threading.Tasks;
 using Calmedor.ComLib;
 using Calmedor.Common.Logging;
@@ -83,6 +84,25 @@ namespace Calmedor.Tests.Service
             var context = ServiceContextRegistry.GetOrCreateContext(null, out _);
             Assert.True(context.Configuration.BindVpn);
             Assert.Equal(1300, context.Configuration.VpnAdapaterMtu);
+        }
+
+        [Fact]
+        public void AContextAServiceMadeForTheCallerAppliesTheStoredSettingsOnceItsFolderIsKnown()
+        {
+            FakeChannel.Enter();
+            new VpnConfigurationService();
+            var context = ServiceContextRegistry.GetOrCreateContext(null, out _);
+            var settings = AppSettings.Load();
+            settings.Users.RemoveAll(u => u.User == "");
+            settings.Users.Add(new UserAccessSettings { User = "", Data = "{\"VpnAdapterMtu\":1234}" });
+            AppSettings.Save(settings);
+
+            // Mono's WCF gives SetAppDataFolder no caller name (ServiceSecurityContext.WindowsIdentity is not
+            // implemented), so the test runs what it runs for the caller, under the name such a caller has here ("").
+            typeof(VpnConfigurationService).GetMethod("InitializeUserContext", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { "", TempDir.Create() });
+
+            Assert.True(SpinWait.SpinUntil(() => context.Configuration.VpnAdapaterMtu == 1234, 10000));
         }
 
         [Fact]

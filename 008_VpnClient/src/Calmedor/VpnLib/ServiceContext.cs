@@ -39,8 +39,8 @@ namespace Calmedor.VpnLib
         }
 
         /// <summary>
-        /// Runs once for a context made at boot: applies the settings the user's client stored last and gives
-        /// adapters whose DNS servers a session left changed their own servers back.
+        /// Runs once for each user's context, when its settings folder is known: applies the settings the user's
+        /// client stored last and gives adapters whose DNS servers a session left changed their own servers back.
         /// </summary>
         public void RunOnInit()
         {
