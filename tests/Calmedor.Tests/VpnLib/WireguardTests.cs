@@ -1,7 +1,17 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using Calmedor.ComLib;
+using Calmedor.VpnLib;
+using Calmedor.VpnLib.Helpers;
 using Calmedor.VpnLib.Vpn.Wireguard;
 using Newtonsoft.Json;
+using SplitTunneling;
 using Xunit;
 
 namespace Calmedor.Tests.VpnLib
@@ -24,6 +34,50 @@ namespace Calmedor.Tests.VpnLib
             Assert.Equal(new[] { "10.0.0.1" }, response.DNS);
             Assert.True(response.StaleAccessToken);
             Assert.Equal("s1", response.SessionToken);
+        }
+
+        // Sends the API's requests for this machine to a plain HTTP listener, where the test reads them.
+        private sealed class ToListener : IWebRequestCreate
+        {
+            public int Port;
+
+            public WebRequest Create(Uri uri) => WebRequest.CreateHttp("http://127.0.0.1:" + Port + uri.AbsolutePath);
+        }
+
+        [Fact]
+        public void AConnectGivesTheTunnelTheChosenDnsAndTheApiTheAccessToken()
+        {
+            var connection = new ServiceContext().CreateConnection();
+            var dns = new[] { IPAddress.Parse("10.0.0.53") };
+            var dnsV6 = new[] { IPAddress.Parse("fd00::53") };
+
+            // The connect stops at the native curve25519.dll; the configuration its dial hands on is read from the dial.
+            Assert.Throws<DllNotFoundException>(() => connection.Connect(new ConnectOptions
+            {
+                Protocol = VpnProtocol.WireGuard, Server = "127.0.0.1", Username = "user", Password = "secret", AccessToken = "token-1", DnsAddresses = dns, DnsAddressesV6 = dnsV6
+            }, null));
+            var dial = (Delegate)typeof(Calmedor.VpnLib.Vpn.Connection).GetField("connectAction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
+            var config = dial.Target.GetType().GetFields().Select(f => f.GetValue(dial.Target)).OfType<SplitTunnelConfig>().Single();
+            Assert.Equal(dns, config.IncludedAddresses);
+            Assert.Equal(dnsV6, config.ExcludedAddresses);
+
+            var redirect = new ToListener { Port = NetworkHelper.GetFreePort() };
+            WebRequest.RegisterPrefix("https://127.0.0.1:432/", redirect);
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + redirect.Port + "/");
+            listener.Start();
+            var body = Task.Run(() =>
+            {
+                var call = listener.GetContext();
+                string text = new StreamReader(call.Request.InputStream).ReadToEnd();
+                call.Response.Close(Encoding.UTF8.GetBytes("{}"), false);
+                return text;
+            });
+
+            connection.VpnApi.DoConnect("public-key");
+
+            Assert.Equal("token-1", JsonConvert.DeserializeObject<Dictionary<string, string>>(body.Result)["accessToken"]);
+            listener.Stop();
         }
 
         [Fact]

@@ -181,11 +181,13 @@ namespace Calmedor.VpnLib.Vpn
             else if (options.Protocol == VpnProtocol.WireGuard)
             {
                 WireguardConnection wireguardConnection = new WireguardConnection(logger, this);
-                VpnApi = new VpnServerApi { Username = options.Username, Password = options.Password, Hostname = options.Server, Server = options.Server };
+                VpnApi = new VpnServerApi { Username = options.Username, Password = options.Password, Hostname = options.Server, Server = options.Server, AccessToken = options.AccessToken };
+                // WireguardConnection takes the included and excluded addresses as the tunnel's DNS servers.
+                SplitTunnelConfig splitTunnel = new SplitTunnelConfig { TunnelMode = Configuration.FirewallParams.Mode, IncludedAddresses = options.DnsAddresses, ExcludedAddresses = options.DnsAddressesV6 };
 
                 connectAction = delegate
                 {
-                    wireguardConnection.StartConnection(new SplitTunnelConfig { TunnelMode = Configuration.FirewallParams.Mode });
+                    wireguardConnection.StartConnection(splitTunnel);
                 };
 
                 session = wireguardConnection;
