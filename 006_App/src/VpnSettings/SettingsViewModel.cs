@@ -15,7 +15,6 @@ using Calmedor.Common.Localization;
 using Calmedor.Common.Logging;
 using Calmedor.Localization;
 using Calmedor.Configuration;
-using Calmedor.GUI.Core;
 using Calmedor.ViewModels.Settings;
 using KillSwitch;
 using Ranges;
@@ -110,8 +109,8 @@ namespace VpnSettings
             this._selectedLanguage = XamlLocalization.Languages.FirstOrDefault(l => l.Name == this.Context.AppSettings.Settings.LanguageCodeTwoLetter);
             this._commandLogout = new App.Commands.RelayCommand(o => this.BaseWindowVM.Logout());
             this._commandCheckForUpdates = new App.Commands.RelayCommand(async o => await this.Context.Updater.CheckForUpdatesAsync(true, this.Settings));
-            this._commandTermsOfService = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("TermsOfServiceUrl")));
-            this._commandPrivacyPolicy = new App.Commands.RelayCommand(o => SafeUrlOpener.TryOpenUrl(Configuration.GlobalConfig.Get("PrivacyPolicyUrl")));
+            this._commandTermsOfService = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.TermsOfService));
+            this._commandPrivacyPolicy = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.PrivacyPolicy));
             this._commandTrademarks = new App.Commands.RelayCommand(o => this.Context.GetWindowDialogs().ShowMessageBox(ResourceNames.Trademarks_Text, ResourceNames.Common_Trademarks, MessageBoxButton.OK, MessageBoxImage.Asterisk));
             this._commandMoveProtocolToFallback = new App.Commands.RelayCommand(this.MoveProtocolToFallback);
             this._commandRemoveProtocolFromFallback = new App.Commands.RelayCommand(this.RemoveProtocolFromFallback);

@@ -18,6 +18,8 @@ namespace App.Installer
         ForgotPassword,
         Repair,
         ChromeExtension,
-        FirefoxExtension
+        FirefoxExtension,
+        TermsOfService,
+        PrivacyPolicy
     }
 }

@@ -78,6 +78,14 @@ namespace Configuration.Installer
                     url = Configuration.GlobalConfig.Get("me.website.firefox_extension.url");
                     break;
 
+                case App.Installer.InstallOptions.TermsOfService:
+                    url = Configuration.GlobalConfig.Get("TermsOfServiceUrl");
+                    break;
+
+                case App.Installer.InstallOptions.PrivacyPolicy:
+                    url = Configuration.GlobalConfig.Get("PrivacyPolicyUrl");
+                    break;
+
                 default:
                     throw new ArgumentOutOfRangeException("value", e, null);
             }
