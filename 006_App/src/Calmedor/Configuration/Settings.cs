@@ -169,8 +169,6 @@ namespace Calmedor.Configuration
 
 		public void AddSettingsChanged(EventHandler<App.Branding.AppSettings> handler) { settingsChanged += handler; }
 
-		public void RemoveSettingsChanged(EventHandler<App.Branding.AppSettings> handler) { settingsChanged -= handler; }
-
 		public void AddRequireNewConnection(EventHandler handler) { requireNewConnection += handler; }
 
 		public void RemoveRequireNewConnection(EventHandler handler) { requireNewConnection -= handler; }

@@ -41,13 +41,6 @@ namespace Calmedor.Views.Custom.Quicoly
 			set => SetValue(SelectedItemProperty, value);
 		}
 
-		/// <summary>The member of a suggestion that the list shows (Name by default).</summary>
-		public string DisplayMember
-		{
-			get => list.DisplayMemberPath;
-			set => list.DisplayMemberPath = value;
-		}
-
 		private void ShowSuggestions()
 		{
 			var items = Provider?.GetSuggestions(text.Text)?.Cast<object>().ToList();
