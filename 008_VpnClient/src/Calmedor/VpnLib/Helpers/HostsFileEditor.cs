@@ -9,7 +9,7 @@ namespace Calmedor.VpnLib.Helpers
     {
         private const string Marker = "# vpn-service";
 
-        internal string Path { get; set; } = System.IO.Path.Combine(Environment.SystemDirectory, "drivers", "etc", "hosts");
+        private static readonly string Path = System.IO.Path.Combine(Environment.SystemDirectory, "drivers", "etc", "hosts");
 
         public void Add(string ip, string host)
         {

@@ -40,7 +40,6 @@ namespace Calmedor.VpnLib.Settings
         public bool ReconnectIfConnectionDrops { get; private set; }
         public bool AvoidDnsLeak { get; private set; }
         public int? VpnAdapaterMtu { get; private set; }
-        public string[] KillSwitchWhitelist { get; private set; } = new string[0];
         public FirewallParams FirewallParams { get; private set; } = new FirewallParams();
 
         /// <summary>The client's own settings, sent with crash reports.</summary>
@@ -110,7 +109,6 @@ namespace Calmedor.VpnLib.Settings
             LimitConnectionToVpn = settings.LimitConnectionToVpn;
             ReconnectIfConnectionDrops = settings.ReconnectIfConnectionDrops;
             VpnAdapaterMtu = settings.VpnAdapterMtu;
-            KillSwitchWhitelist = settings.KillSwitchWhitelist ?? new string[0];
             FirewallParams = settings.FirewallParams ?? new FirewallParams();
             if (settings.ClientSettings != null)
                 UserSettings = settings.ClientSettings;

@@ -15,6 +15,7 @@ namespace Calmedor.VpnLib.Settings
     public class NetworkAdapters
     {
         private readonly List<NetworkAdapter> adapters = new List<NetworkAdapter>();
+        private bool dnsProtected;
 
         internal void Add(NetworkAdapter adapter)
         {
@@ -56,20 +57,14 @@ namespace Calmedor.VpnLib.Settings
                 return adapters.SelectMany(a => a.UnicastAddresses()).Select(a => a.Address.ToString()).ToArray();
         }
 
-        /// <summary>Whether DNS queries must stay inside the tunnel, and the check that ends that wish.</summary>
-        public bool AvoidDnsLeak { get; private set; }
-
-        public Func<bool> DnsProtectionEnded { get; private set; }
-
         /// <summary>
         /// With avoidDnsLeak, the other adapters take the session adapter's DNS servers in the background until
         /// ended says the session is over; turning it off gives them their own servers back.
         /// </summary>
         public void ProtectDns(bool avoidDnsLeak, Func<bool> ended)
         {
-            bool wasProtected = AvoidDnsLeak;
-            AvoidDnsLeak = avoidDnsLeak;
-            DnsProtectionEnded = ended;
+            bool wasProtected = dnsProtected;
+            dnsProtected = avoidDnsLeak;
             var protection = DnsLeakProtection;
             if (protection == null)
                 return;
