@@ -12,7 +12,7 @@ namespace Calmedor.VpnLib.Helpers
     /// <summary>
     ///     Static class that helps for retrieving information about the VPN.
     /// </summary>
-    public static partial class NetworkHelper
+    public static class NetworkHelper
     {
         /// <summary>
         /// MethodImplOptions.NoInlining - Specifies that the method cannot be inlined.
