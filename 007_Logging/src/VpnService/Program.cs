@@ -26,13 +26,14 @@ namespace VpnService
 {
     internal class Program
     {
+        // The service's loggers write through Calmedor.Common.Logging.Logger. Set here, before the logger
+        // below is made: the type's field initializers may run before Main does.
+        private static readonly Func<string, ILogger> LoggerCreator = LoggerFactory.Creator = name => new Logger(name);
         private static readonly ILogger Logger = LoggerFactory.Get("Calmedor.CalmeDorService");
         private static readonly string ServiceName = GlobalConfig.Get(ConfigConsts.ServiceName);
 
         private static int Main(string[] args)
         {
-            LoggerFactory.Creator = name => new Logger(name);
-
             AppDomain.CurrentDomain.UnhandledException += (sender, eventArgs) =>
                 Logger.ErrorWithSentry("Unhandled exception", (Exception) eventArgs.ExceptionObject, null, null);
 
