@@ -42,6 +42,23 @@ namespace Calmedor.Tests.Gui
         }
 
         /// <summary>
+        /// The hub as the settings page and its tabs see it: the given protocols offered, no dialog (their
+        /// interface names WPF types, which Mono lacks), and ClientApp.ApplyServiceInterfaceSettings handing
+        /// what it would send the service to <paramref name="sent"/>; the UI thread's work runs inline.
+        /// </summary>
+        public static Mock<AppConfiguration.IAppConfiguration> CreateForSettings(Settings settings, VpnProtocol[] protocols, System.Action<ServiceSettings> sent, out Mock<IClientServices> context)
+        {
+            var appSettings = Create(settings, out var services);
+            context = Mock.Get(services);
+            context.Setup(c => c.Version).Returns(new System.Version(3, 8, 1, 0));
+            context.Setup(c => c.ConnectManager.GetAvailableProtocols()).Returns(protocols);
+            context.Setup(c => c.GetWindowDialogs()).Returns((WindowDialogs.IWindowDialogs)null);
+            context.Setup(c => c.ApplyServiceInterfaceSettings()).Callback(ServiceSideOfClientApp(appSettings.Object, sent).ApplyServiceInterfaceSettings);
+            RunUiInline();
+            return appSettings;
+        }
+
+        /// <summary>
         /// Mono on Linux has no VerifyVersionInfo, so the Windows version check is answered
         /// here, as that Windows would answer it.
         /// </summary>

@@ -35,16 +35,8 @@ namespace Calmedor.Tests.Gui
 
         public SettingsPageTests()
         {
-            appSettings = GuiContext.Create(settings, out var services);
+            appSettings = GuiContext.CreateForSettings(settings, Protocols, s => sent = s, out context);
             appSettings.Setup(c => c.GetFilePath()).Returns("settings.json");
-            context = Mock.Get(services);
-            context.Setup(c => c.Version).Returns(new Version(3, 8, 1, 0));
-            context.Setup(c => c.ConnectManager.GetAvailableProtocols()).Returns(Protocols);
-            // The dialogs' interface names WPF types, which Mono lacks: no dialog is faked.
-            context.Setup(c => c.GetWindowDialogs()).Returns((WindowDialogs.IWindowDialogs)null);
-            context.Setup(c => c.ApplyServiceInterfaceSettings()).Callback(GuiContext.ServiceSideOfClientApp(appSettings.Object, s => sent = s).ApplyServiceInterfaceSettings);
-
-            GuiContext.RunUiInline();
         }
 
         private SettingsViewModel OpenSettings(object tab)

@@ -34,13 +34,7 @@ namespace Calmedor.Tests.Gui
 
         public SettingsTabsTests()
         {
-            appSettings = GuiContext.Create(settings, out var services);
-            context = Mock.Get(services);
-            context.Setup(c => c.Version).Returns(new Version(3, 8, 1, 0));
-            context.Setup(c => c.ConnectManager.GetAvailableProtocols()).Returns(new[] { VpnProtocol.Automatic, VpnProtocol.IKEv2 });
-            context.Setup(c => c.GetWindowDialogs()).Returns((WindowDialogs.IWindowDialogs)null);
-            context.Setup(c => c.ApplyServiceInterfaceSettings()).Callback(GuiContext.ServiceSideOfClientApp(appSettings.Object, s => sent = s).ApplyServiceInterfaceSettings);
-            GuiContext.RunUiInline();
+            appSettings = GuiContext.CreateForSettings(settings, new[] { VpnProtocol.Automatic, VpnProtocol.IKEv2 }, s => sent = s, out context);
         }
 
         private static Projects.WorkspaceItem AppEntry(string name) => new Projects.WorkspaceItem { Name = name, Path = Path.Combine(Path.GetTempPath(), name + ".exe") };
