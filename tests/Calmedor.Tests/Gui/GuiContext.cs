@@ -24,6 +24,17 @@ namespace Calmedor.Tests.Gui
     /// </summary>
     internal static class GuiContext
     {
+        // The account flags the server sends are hidden strings; the holder gives them.
+        public static readonly string CanConnect = global::ResourceLoader.StringResources.GetString(28580);
+
+        /// <summary>
+        /// The account the server describes: its upgrade offers and flags.
+        /// </summary>
+        public static App.Servers.ServerDetails Account(App.Upgrades.UpgradeOptions offers, params string[] flags)
+        {
+            return new App.Servers.ServerDetails { Flags = new System.Collections.Generic.List<string>(flags), UpgradeAction = offers };
+        }
+
         public static Mock<AppConfiguration.IAppConfiguration> Create(Settings settings, out IClientServices services)
         {
             LoggerFactory.Creator = name => Mock.Of<App.Logging2.ILogConfiguration>();

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using App.ConnectionEvents;
 using App.Eventing;
@@ -28,20 +27,14 @@ namespace Calmedor.Tests.Gui
     public class MainPageTests
     {
         // The account flags the server sends are hidden strings; the holder gives them.
-        private static readonly string CanConnect = StringResources.GetString(28580);
         private static readonly string MetersTraffic = StringResources.GetString(28604);
-
-        private static ServerDetails Account(params string[] flags)
-        {
-            return new ServerDetails { Flags = new List<string>(flags), UpgradeAction = new UpgradeOptions() };
-        }
 
         [Fact]
         public async Task AConnectReachesTheServiceAndItsStateCallbackReachesTheMainPage()
         {
             GuiContext.RunUiInline();
             GuiContext.RunOnWindows8OrGreater(true);
-            var settings = new Settings { Username = "user", VpnType = VpnProtocol.IKEv2, ServerDetails = Account(CanConnect) };
+            var settings = new Settings { Username = "user", VpnType = VpnProtocol.IKEv2, ServerDetails = GuiContext.Account(new UpgradeOptions(), GuiContext.CanConnect) };
             var appSettings = GuiContext.Create(settings, out var services);
             // The protected store's first field holds the password a connect sends.
             var store = new SettingsProtector(settings);
@@ -80,7 +73,7 @@ namespace Calmedor.Tests.Gui
         public void LogoutWhileConnectedWaitsForTheDisconnect()
         {
             GuiContext.RunUiInline();
-            var settings = new Settings { AccessToken = "token", Username = "user", IntroCompleted = true, ServerDetails = Account(CanConnect) };
+            var settings = new Settings { AccessToken = "token", Username = "user", IntroCompleted = true, ServerDetails = GuiContext.Account(new UpgradeOptions(), GuiContext.CanConnect) };
             settings.Favorites.Add(7);
             var appSettings = GuiContext.Create(settings, out var services);
             appSettings.Setup(c => c.GetConfigStore()).Returns(new SettingsProtector(settings));
@@ -124,7 +117,7 @@ namespace Calmedor.Tests.Gui
         [Fact]
         public void TrafficFillsTheMeterAndNearlyUsedUpDataOffersMoreOncePerConnection()
         {
-            var settings = new Settings { ServerDetails = Account(CanConnect, MetersTraffic) };
+            var settings = new Settings { ServerDetails = GuiContext.Account(new UpgradeOptions(), GuiContext.CanConnect, MetersTraffic) };
             settings.BandwidthStats.BandwidthAvailable = 200;
             var vpn = new Mock<IVpnClient>();
             GuiContext.Create(settings, out var services);
@@ -147,7 +140,7 @@ namespace Calmedor.Tests.Gui
         [Fact]
         public async Task AnUpgradeOnlyServerOpensPricingInsteadOfConnecting()
         {
-            var settings = new Settings { ServerDetails = Account(CanConnect) };
+            var settings = new Settings { ServerDetails = GuiContext.Account(new UpgradeOptions(), GuiContext.CanConnect) };
             GuiContext.Create(settings, out var services);
             var page = MainPage(services, out var pricing);
             var upgradeOnly = new NetworkInfo { Id = 9, HostName = "pro.vpn.test" };

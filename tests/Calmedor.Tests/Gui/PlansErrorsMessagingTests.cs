@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -41,13 +40,7 @@ namespace Calmedor.Tests.Gui
     public class PlansErrorsMessagingTests
     {
         // The account flags the server sends are hidden strings; the holder gives them.
-        private static readonly string CanConnect = StringResources.GetString(28580);
         private static readonly string DataSpent = StringResources.GetString(28628);
-
-        private static ServerDetails Account(UpgradeOptions offers, params string[] flags)
-        {
-            return new ServerDetails { Flags = new List<string>(flags), UpgradeAction = offers };
-        }
 
         private static Mock<IVpnClient> Disconnected(IClientServices services)
         {
@@ -67,7 +60,7 @@ namespace Calmedor.Tests.Gui
         public async Task AnExpiredTrialLeadsToTheUpgradePageAndNothingConnectsPastIt()
         {
             var trialOffer = new UpgradeOptions { UpgradeFromTrial = new Checkout3 { CheckoutUrl = "http://127.0.0.1/checkout" } };
-            var settings = new Settings { ServerDetails = Account(trialOffer) };
+            var settings = new Settings { ServerDetails = GuiContext.Account(trialOffer) };
             GuiContext.Create(settings, out var services);
             var vpn = Disconnected(services);
             var login = Mock.Get(services.LoginManager);
@@ -96,7 +89,7 @@ namespace Calmedor.Tests.Gui
         [Fact]
         public void TheTrialPageOpenedFromItsLinkValidatesTheAccountsTrialOffer()
         {
-            GuiContext.Create(new Settings { ServerDetails = Account(new UpgradeOptions()) }, out var services);
+            GuiContext.Create(new Settings { ServerDetails = GuiContext.Account(new UpgradeOptions()) }, out var services);
             var login = Mock.Get(services.LoginManager);
             login.Setup(l => l.LoadPlanAsync()).ReturnsAsync(new Subscription { Action = "trial-offer" });
             login.Setup(l => l.ValidateTokenAsync("trial-offer")).ReturnsAsync(true);
@@ -113,7 +106,7 @@ namespace Calmedor.Tests.Gui
         [Fact]
         public async Task SpentDataOffersTheQuotaDialogAndItsReconnectGoesPastTheQuotaCheck()
         {
-            var settings = new Settings { ServerDetails = Account(new UpgradeOptions(), CanConnect, DataSpent) };
+            var settings = new Settings { ServerDetails = GuiContext.Account(new UpgradeOptions(), GuiContext.CanConnect, DataSpent) };
             GuiContext.Create(settings, out var services);
             var vpn = Disconnected(services);
             var pricing = new Mock<IViewActions>();
@@ -135,7 +128,7 @@ namespace Calmedor.Tests.Gui
         [Fact]
         public async Task TheServiceCuttingTheNetworkOpensTheRecoveryWhoseCommandsReachTheService()
         {
-            var settings = new Settings { Username = "user", ServerDetails = Account(new UpgradeOptions()) };
+            var settings = new Settings { Username = "user", ServerDetails = GuiContext.Account(new UpgradeOptions()) };
             settings.CustomFallback.Add(VpnProtocol.IKEv2);
             var appSettings = GuiContext.Create(settings, out var services);
             var store = new SettingsProtector(settings);

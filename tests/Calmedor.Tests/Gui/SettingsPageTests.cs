@@ -27,7 +27,7 @@ namespace Calmedor.Tests.Gui
         private readonly Settings settings = new Settings
         {
             VpnType = VpnProtocol.Automatic,
-            ServerDetails = new App.Servers.ServerDetails { Flags = new System.Collections.Generic.List<string>() }
+            ServerDetails = GuiContext.Account(null)
         };
         private readonly Mock<AppConfiguration.IAppConfiguration> appSettings;
         private readonly Mock<IClientServices> context;
