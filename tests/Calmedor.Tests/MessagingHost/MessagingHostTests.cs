@@ -72,30 +72,6 @@ namespace Calmedor.Tests.MessagingHost
             Assert.Equal(new[] { "disconnect" }, service.Calls);
         }
 
-        private class FaultingChannel : ICommunicationObject
-        {
-            public bool Closed;
-            public CommunicationState State => CommunicationState.Faulted;
-            public event EventHandler Faulted;
-            public bool Hooked => Faulted != null;
-            public void Fault() => Faulted?.Invoke(this, EventArgs.Empty);
-            public void Close() => Closed = true;
-            public void Abort() => Closed = true;
-            public void Close(TimeSpan timeout) => Close();
-            public void Open() { }
-            public void Open(TimeSpan timeout) { }
-            public IAsyncResult BeginClose(AsyncCallback callback, object state) => throw new NotSupportedException();
-            public IAsyncResult BeginClose(TimeSpan timeout, AsyncCallback callback, object state) => throw new NotSupportedException();
-            public IAsyncResult BeginOpen(AsyncCallback callback, object state) => throw new NotSupportedException();
-            public IAsyncResult BeginOpen(TimeSpan timeout, AsyncCallback callback, object state) => throw new NotSupportedException();
-            public void EndClose(IAsyncResult result) { }
-            public void EndOpen(IAsyncResult result) { }
-            event EventHandler ICommunicationObject.Closed { add { } remove { } }
-            public event EventHandler Closing { add { } remove { } }
-            public event EventHandler Opened { add { } remove { } }
-            public event EventHandler Opening { add { } remove { } }
-        }
-
         [Fact]
         public void AFaultedChannelMakesTheLauncherStartTheHostAndConnectAgain()
         {
@@ -108,7 +84,7 @@ namespace Calmedor.Tests.MessagingHost
             System.Diagnostics.Process.Start("chmod", "+x \"" + host + "\"").WaitForExit();
             File.Delete(started);
             var launcher = new HostLauncher();
-            var faulted = new FaultingChannel();
+            var faulted = new FakeCommunicationObject { State = CommunicationState.Faulted };
             faulted.Faulted += launcher.Connect;
 
             // Mono cannot make a named-pipe channel, so under Mono the new channel itself fails after the restart.

@@ -12,7 +12,7 @@ namespace Calmedor.Tests.Service
     /// The client end a service sees through OperationContext: under Mono, GetCallbackChannel hands back the
     /// context's channel, so this one records what the service calls back.
     /// </summary>
-    internal sealed class FakeChannel : IContextChannel, ILogCallback, IConnectionCallback
+    internal sealed class FakeChannel : FakeCommunicationObject, IContextChannel, ILogCallback, IConnectionCallback
     {
         public readonly BlockingCollection<LogEntry> Logged = new BlockingCollection<LogEntry>();
         public readonly BlockingCollection<ConnectionStateChanged> States = new BlockingCollection<ConnectionStateChanged>();
@@ -41,23 +41,6 @@ namespace Calmedor.Tests.Service
         public IInputSession InputSession => null;
         public IOutputSession OutputSession => null;
         public IExtensionCollection<IContextChannel> Extensions => null;
-        public CommunicationState State => CommunicationState.Opened;
-        public event EventHandler Closed { add { } remove { } }
-        public event EventHandler Closing { add { } remove { } }
-        public event EventHandler Faulted { add { } remove { } }
-        public event EventHandler Opened { add { } remove { } }
-        public event EventHandler Opening { add { } remove { } }
-        public void Abort() { }
-        public void Close() { }
-        public void Close(TimeSpan timeout) { }
-        public void Open() { }
-        public void Open(TimeSpan timeout) { }
-        public IAsyncResult BeginClose(AsyncCallback callback, object state) => throw new NotSupportedException();
-        public IAsyncResult BeginClose(TimeSpan timeout, AsyncCallback callback, object state) => throw new NotSupportedException();
-        public IAsyncResult BeginOpen(AsyncCallback callback, object state) => throw new NotSupportedException();
-        public IAsyncResult BeginOpen(TimeSpan timeout, AsyncCallback callback, object state) => throw new NotSupportedException();
-        public void EndClose(IAsyncResult result) { }
-        public void EndOpen(IAsyncResult result) { }
         public T GetProperty<T>() where T : class => null;
     }
 }
