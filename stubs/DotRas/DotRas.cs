@@ -321,15 +321,13 @@ namespace DotRas
 
     public sealed class DialCompletedEventArgs : EventArgs
     {
-        public DialCompletedEventArgs(RasHandle handle, Exception error, bool connected)
+        public DialCompletedEventArgs(RasHandle handle, bool connected)
         {
             Handle = handle;
-            Error = error;
             Connected = connected;
         }
 
         public RasHandle Handle { get; }
-        public Exception Error { get; }
         public bool Connected { get; }
     }
 
@@ -379,13 +377,13 @@ namespace DotRas
                 return;
             var connection = RasConnection.Open(entry, PhoneBookPath, handle);
             Report(RasConnectionState.Connected, 0, null);
-            DialCompleted?.Invoke(this, new DialCompletedEventArgs(connection.Handle, null, true));
+            DialCompleted?.Invoke(this, new DialCompletedEventArgs(connection.Handle, true));
         }
 
         private void Fail(RasHandle handle, RasConnectionState state, int code, string message)
         {
             Report(state, code, message);
-            DialCompleted?.Invoke(this, new DialCompletedEventArgs(handle, new InvalidOperationException(message), false));
+            DialCompleted?.Invoke(this, new DialCompletedEventArgs(handle, false));
         }
 
         private void Report(RasConnectionState state, int code, string message)

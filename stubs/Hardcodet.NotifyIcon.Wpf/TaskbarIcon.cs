@@ -15,12 +15,10 @@ using Forms = System.Windows.Forms;
 
 namespace Hardcodet.Wpf.TaskbarNotification
 {
+    /// <summary>Numbered as Windows Forms' ToolTipIcon, which ShowBalloonTip hands it on as.</summary>
     public enum BalloonIcon
     {
-        None,
-        Info,
-        Warning,
-        Error
+        Info = 1
     }
 
     public class TaskbarIcon : FrameworkElement, IDisposable

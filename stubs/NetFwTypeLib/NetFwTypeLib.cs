@@ -9,20 +9,16 @@ namespace NetFwTypeLib
 {
     public enum NET_FW_RULE_DIRECTION_
     {
-        NET_FW_RULE_DIR_IN = 1,
-        NET_FW_RULE_DIR_OUT = 2
+        NET_FW_RULE_DIR_IN = 1
     }
 
     public enum NET_FW_IP_PROTOCOL_
     {
-        NET_FW_IP_PROTOCOL_TCP = 6,
-        NET_FW_IP_PROTOCOL_UDP = 17,
-        NET_FW_IP_PROTOCOL_ANY = 256
+        NET_FW_IP_PROTOCOL_UDP = 17
     }
 
     public enum NET_FW_ACTION_
     {
-        NET_FW_ACTION_BLOCK = 0,
         NET_FW_ACTION_ALLOW = 1
     }
 

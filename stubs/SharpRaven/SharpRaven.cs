@@ -112,7 +112,6 @@ namespace SharpRaven.Data
     [JsonConverter(typeof(StringEnumConverter), true)]
     public enum ErrorLevel
     {
-        Fatal,
         Error,
         Warning,
         Info,

@@ -18,8 +18,7 @@ namespace nfapinet
     public enum NF_DIRECTION
     {
         NF_D_IN = 1,
-        NF_D_OUT = 2,
-        NF_D_BOTH = 3
+        NF_D_OUT = 2
     }
 
     public struct NF_TCP_CONN_INFO
