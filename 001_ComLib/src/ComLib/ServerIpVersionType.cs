@@ -4,7 +4,6 @@ namespace Calmedor.ComLib
     public enum ServerIpVersionType
     {
         Unspecified,
-        IPv4,
-        v4 = IPv4
+        IPv4
     }
 }
