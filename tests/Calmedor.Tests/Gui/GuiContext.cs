@@ -24,6 +24,17 @@ namespace Calmedor.Tests.Gui
     /// </summary>
     internal static class GuiContext
     {
+        // The account flags the server sends are hidden strings; the holder gives them.
+        public static readonly string CanConnect = global::ResourceLoader.StringResources.GetString(28580);
+
+        /// <summary>
+        /// The account the server describes: its upgrade offers and flags.
+        /// </summary>
+        public static App.Servers.ServerDetails Account(App.Upgrades.UpgradeOptions offers, params string[] flags)
+        {
+            return new App.Servers.ServerDetails { Flags = new System.Collections.Generic.List<string>(flags), UpgradeAction = offers };
+        }
+
         public static Mock<AppConfiguration.IAppConfiguration> Create(Settings settings, out IClientServices services)
         {
             LoggerFactory.Creator = name => Mock.Of<App.Logging2.ILogConfiguration>();
@@ -38,6 +49,23 @@ namespace Calmedor.Tests.Gui
             context.Setup(c => c.MessageCenter.Messages).Returns(
                 new ReadOnlyObservableCollection<ExpiringMessage>(new ObservableCollection<ExpiringMessage>()));
             services = context.Object;
+            return appSettings;
+        }
+
+        /// <summary>
+        /// The hub as the settings page and its tabs see it: the given protocols offered, no dialog (their
+        /// interface names WPF types, which Mono lacks), and ClientApp.ApplyServiceInterfaceSettings handing
+        /// what it would send the service to <paramref name="sent"/>; the UI thread's work runs inline.
+        /// </summary>
+        public static Mock<AppConfiguration.IAppConfiguration> CreateForSettings(Settings settings, VpnProtocol[] protocols, System.Action<ServiceSettings> sent, out Mock<IClientServices> context)
+        {
+            var appSettings = Create(settings, out var services);
+            context = Mock.Get(services);
+            context.Setup(c => c.Version).Returns(new System.Version(3, 8, 1, 0));
+            context.Setup(c => c.ConnectManager.GetAvailableProtocols()).Returns(protocols);
+            context.Setup(c => c.GetWindowDialogs()).Returns((WindowDialogs.IWindowDialogs)null);
+            context.Setup(c => c.ApplyServiceInterfaceSettings()).Callback(ServiceSideOfClientApp(appSettings.Object, sent).ApplyServiceInterfaceSettings);
+            RunUiInline();
             return appSettings;
         }
 
