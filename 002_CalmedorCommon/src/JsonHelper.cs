@@ -46,7 +46,7 @@ namespace Calmedor.Common
             if (path == null)
                 throw new ArgumentNullException("path");
 
-            using (FileStream fileStream = new FileStream(path, FileMode.Open))
+            using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
                 return DeserializeFromStream<T>(fileStream, false, converters);
         }
 
