@@ -59,7 +59,7 @@ namespace Calmedor.Common
                 throw new ArgumentNullException("path");
             }
             
-            using (var stream = new FileStream(path, FileMode.Open))
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 return DeserializeFromStream<T>(stream, converters);
             }
