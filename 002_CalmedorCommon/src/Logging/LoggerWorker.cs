@@ -20,6 +20,11 @@ namespace Calmedor.Common.Logging
         private StreamWriter _writer;
 
         /// <summary>
+        /// Background task that writes queued messages.
+        /// </summary>
+        private Task _task;
+
+        /// <summary>
         /// Queue of messages that should be logged.
         /// </summary>
         private readonly ConcurrentQueue<LogEntry> _messages;
@@ -152,14 +157,14 @@ namespace Calmedor.Common.Logging
 
                     break;
                 }
-                catch (IOException)
+                catch (IOException) when (File.Exists(filePath))
                 {
                 }
             }
 
             // LongRunning asks for a dedicated thread, since this loop blocks for the lifetime of
             // the worker.
-            Task.Factory.StartNew(LogMessagesTask, _cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            _task = Task.Factory.StartNew(LogMessagesTask, _cancellationTokenSource.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
 
         /// <summary>
@@ -268,8 +273,9 @@ namespace Calmedor.Common.Logging
             _disposed = true;
             // Cancelling releases the task from Wait, so it returns instead of blocking.
             _cancellationTokenSource.Cancel();
-            _writer.Flush();
-            _writer.Dispose();
+            Try.Catch(() => _task?.Wait());
+            _writer?.Flush();
+            _writer?.Dispose();
             _messagesReady.Dispose();
             _cancellationTokenSource.Dispose();
         }
