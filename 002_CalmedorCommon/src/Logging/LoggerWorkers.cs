@@ -35,22 +35,28 @@ namespace Calmedor.Common.Logging
     public static LoggerWorker Get()
     {
       LoggerWorker loggerWorker;
-      // The dictionary is a plain Dictionary without locking, so concurrent registration and
-      // lookup are not coordinated here.
-      if (!LoggerWorkers.workers.TryGetValue(LoggerWorkers.GetKey(), out loggerWorker))
-        return (LoggerWorker) null;
+      // The dictionary is a plain Dictionary, so registration and lookup lock on it.
+      lock (LoggerWorkers.workers)
+      {
+        if (!LoggerWorkers.workers.TryGetValue(LoggerWorkers.GetKey(), out loggerWorker))
+          return (LoggerWorker) null;
+      }
       return loggerWorker;
     }
 
     public static LoggerWorker GetOrAdd(Func<LoggerWorker> factory)
     {
-      LoggerWorker loggerWorker = LoggerWorkers.Get();
-      if (loggerWorker == null)
+      LoggerWorker loggerWorker;
+      lock (LoggerWorkers.workers)
       {
-        loggerWorker = factory();
-        // Key is computed again here; it matches the lookup only while DefaultKey and the call
-        // context are unchanged.
-        LoggerWorkers.workers[LoggerWorkers.GetKey()] = loggerWorker;
+        loggerWorker = LoggerWorkers.Get();
+        if (loggerWorker == null)
+        {
+          loggerWorker = factory();
+          // Key is computed again here; it matches the lookup only while DefaultKey and the call
+          // context are unchanged.
+          LoggerWorkers.workers[LoggerWorkers.GetKey()] = loggerWorker;
+        }
       }
       return loggerWorker;
     }
