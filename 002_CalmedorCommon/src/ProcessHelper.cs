@@ -40,9 +40,10 @@ namespace Calmedor.Common
                     }
                     
                     process.Start();
-                    // The output stream is read to its end before stderr. Both are read before
-                    // WaitForExit, so the call does not hang on a full output pipe.
-                    output.Output = (process.StandardOutput.ReadToEnd() + Environment.NewLine + process.StandardError.ReadToEnd()).Trim();
+                    // Stderr is read in the background while the output stream is read to its end.
+                    // Both are read before WaitForExit, so the call does not hang on a full pipe.
+                    var errorTask = process.StandardError.ReadToEndAsync();
+                    output.Output = (process.StandardOutput.ReadToEnd() + Environment.NewLine + errorTask.Result).Trim();
                     
                     process.WaitForExit();
                     
