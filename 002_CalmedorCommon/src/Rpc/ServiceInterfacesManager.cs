@@ -15,6 +15,8 @@ namespace Calmedor.Common.Rpc
 
 		private bool _running;
 
+		private Func<ServiceDesc, ServiceHost> _createHost;
+
 		protected ServiceInterfacesManager(string baseAddress)
 		{
 			if (baseAddress == null)
@@ -84,6 +86,7 @@ namespace Calmedor.Common.Rpc
 				this._hosts.Add(new Tuple<ServiceHost, ServiceDesc>(host, service));
 				return host;
 			};
+			this._createHost = createHost;
 			foreach (ServiceDesc serviceDesc in this.GetServices())
 			{
 				createHost(serviceDesc);
@@ -100,11 +103,16 @@ namespace Calmedor.Common.Rpc
 			try
 			{
 				Monitor.Enter(hostsLock, ref flag);
-				using (List<Tuple<ServiceHost, ServiceDesc>>.Enumerator enumerator = this._hosts.GetEnumerator())
+				using (List<Tuple<ServiceHost, ServiceDesc>>.Enumerator enumerator = new List<Tuple<ServiceHost, ServiceDesc>>(this._hosts).GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
 						ServiceHost item = enumerator.Current.Item1;
+						if (item.State == CommunicationState.Closed)
+						{
+							this._hosts.Remove(enumerator.Current);
+							item = this._createHost(enumerator.Current.Item2);
+						}
 						item.Open();
 					}
 				}
