@@ -53,6 +53,7 @@ namespace Calmedor.Common.GUI.Controls
 				else
 				{
 					Browser.Visibility = Visibility.Visible;
+					failureText.Visibility = Visibility.Collapsed;
 				}
 			}
 
