@@ -34,7 +34,16 @@ namespace Calmedor.Common.GUI.Helpers
         {
             // Convert.ToInt32 throws on non-numeric text and rounds fractional values, so "7.6" is
             // checked as 8.
-            var input = Convert.ToInt32(value);
+            int input;
+            try
+            {
+                input = Convert.ToInt32(value);
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                return new ValidationResult(false, string.Format(@"{0} value must be between {1} and {2}.",
+                                                                 ObjectName, Min, Max));
+            }
             // Both bounds are inclusive: with Min 1 and Max 10, both 1 and 10 pass.
             if (input < Min || input > Max)
                 return new ValidationResult(false, string.Format(@"{0} value must be between {1} and {2}.",
