@@ -478,9 +478,11 @@ namespace ApiClient
                     }
                 }
 
-                var response = (HttpWebResponse) hr.GetResponse();
-                retVal.FxjSDcR84m(request.GetResponseParser()(response, () => P7qmirBDft().GetSubLogger(request.GetResourcePath())));
-                retVal.Q9pSVvbcCN(response.StatusCode);
+                using (var response = (HttpWebResponse) hr.GetResponse())
+                {
+                    retVal.FxjSDcR84m(request.GetResponseParser()(response, () => P7qmirBDft().GetSubLogger(request.GetResourcePath())));
+                    retVal.Q9pSVvbcCN(response.StatusCode);
+                }
                 // A body equal to default(T), for example null, false or an empty DateTime?, is
                 // logged as empty. It is replaced by a new T only when the request allows that and
                 // the status is 204.
