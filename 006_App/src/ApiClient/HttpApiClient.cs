@@ -710,9 +710,8 @@ namespace ApiClient
 				httpWebRequest.Timeout = request.GetTimeout();
 				if (request.GetBody() != null)
 				{
-					// The body is encoded as ASCII, so any character outside ASCII is sent as '?'.
-					// Callers must put only ASCII text in bodies.
-					byte[] bytes = Encoding.ASCII.GetBytes(request.GetBody());
+					// The body is encoded as UTF-8, so characters outside ASCII are sent intact.
+					byte[] bytes = Encoding.UTF8.GetBytes(request.GetBody());
 					using (Stream requestStream = httpWebRequest.GetRequestStream())
 					{
 						requestStream.Write(bytes, 0, bytes.Length);
@@ -755,6 +754,7 @@ namespace ApiClient
 				result.SetWebException(ex);
 				HttpWebResponse errorResponse = ex.Response as HttpWebResponse;
 				result.SetStatusCode((errorResponse != null) ? new HttpStatusCode?(errorResponse.StatusCode) : null);
+				ex.Response?.Close();
 				// 410 Gone raises the same session-changed event as Notify, letting listeners
 				// react to a session the server no longer accepts.
 				if (result.GetStatusCode() == HttpStatusCode.Gone)
