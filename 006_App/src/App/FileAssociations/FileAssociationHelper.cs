@@ -28,7 +28,7 @@ namespace App.FileAssociations
                 d = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey((string)e + ".exe");
                 // The key's default value is read as a command line and reduced to an executable
                 // path.
-                return d == null ? null : d.GetValue("").ToString().ResolveAppPath();
+                return d == null || d.GetValue("") == null ? null : d.GetValue("").ToString().ResolveAppPath();
             }
             finally
             {
@@ -59,13 +59,12 @@ namespace App.FileAssociations
             // character before it.
             var firstMatch = Regex.Match((string)e, "((\\\\?\\\\)|(\\w+:\\\\))");
             if ( firstMatch.Success){
-                    e = ((String)e).Substring(firstMatch.Index - 1);
+                    e = ((String)e).Substring(Math.Max(0, firstMatch.Index - 1));
             }
-            // An extension of one to seven word characters at the end is cut to its dot and two
-            // more characters.
+            // An extension of one to seven word characters at the end is kept whole.
             var lastMatch = Regex.Match((string)e, "\\.\\w{1,7}$");
             if(lastMatch.Success){
-                e = ((String)e).Substring(0, lastMatch.Index + 3);
+                e = ((String)e).Substring(0, lastMatch.Index + lastMatch.Length);
             }
                 return (String)e;
         }
