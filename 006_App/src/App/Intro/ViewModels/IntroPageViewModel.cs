@@ -53,6 +53,7 @@ namespace App.Intro.ViewModels
         if (SetProperty(ref _introItems, value))
         {
           // An empty list also sets the index to 0, which leaves SelectedIntroItem null.
+          _selectedIntroItemIndex = -1;
           SelectedIntroItemIndex = 0;
         }
       }
