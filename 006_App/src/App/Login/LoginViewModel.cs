@@ -34,9 +34,14 @@ namespace App.Login {
             // Clears the previous failure message so it is not shown during the new attempt.
             ErrorText = "";
 
-            bool loggedIn = await ((IAuthService)Context.LoginManager).E31zYLaSeH(Username, pb.SecurePassword.ToUnsecureString());
-            // Reset before branching so the flag is cleared on both success and failure; if the
-            // awaited call throws, this line is skipped and the flag stays set.
+            bool loggedIn;
+            try {
+                loggedIn = await ((IAuthService)Context.LoginManager).E31zYLaSeH(Username, pb.SecurePassword.ToUnsecureString());
+            } catch(Exception) {
+                loggedIn = false;
+            }
+            // Reset before branching so the flag is cleared on both success and failure; a thrown
+            // sign-in call is treated as a failure.
             IsConnecting = false;
 
             if(loggedIn) {
@@ -116,8 +121,8 @@ namespace App.Login {
             }
 
             /// <summary>
-            /// async void because command handlers return void; an exception thrown by LoginAsync
-            /// escapes here unobserved by any caller.
+            /// async void because command handlers return void; a failing sign-in call is handled
+            /// inside LoginAsync.
             /// </summary>
             internal async void OnLoginClicked(object passwordBox) {
                 await owner.LoginAsync((PasswordBox)passwordBox);
