@@ -183,6 +183,7 @@ namespace App.ServiceClient
 			{
 				return;
 			}
+			ReplaceChannel(ref this.logChannelObject, (ICommunicationObject) logChannel, this.OpenLogChannel);
 			((ICommunicationObject) logChannel).Faulted += this.OpenLogChannel;
 			// The callback gets its channel before it is published, so logChanged listeners never
 			// receive one without a channel.
@@ -206,6 +207,7 @@ namespace App.ServiceClient
 			// nothing reopens the channel on its own.
 			if (((ICommunicationObject) iNetWork).TryOpen())
 			{
+				ReplaceChannel(ref this.networkChannelObject, (ICommunicationObject) iNetWork, this.OpenNetworkChannel);
 				((ICommunicationObject) iNetWork).Faulted += this.OpenNetworkChannel;
 				this.SetCurrentState(new NetworkWatcher(iNetWork));
 			}
@@ -226,6 +228,7 @@ namespace App.ServiceClient
 					.CreateChannel();
 			if (((ICommunicationObject) iconfiguration).TryOpen())
 			{
+				ReplaceChannel(ref this.configurationChannelObject, (ICommunicationObject) iconfiguration, this.OpenConfigurationChannel);
 				((ICommunicationObject) iconfiguration).Faulted += this.OpenConfigurationChannel;
 				this.SetCurrentItem(new ConfigurationWatcher(iconfiguration));
 			}
@@ -250,10 +253,21 @@ namespace App.ServiceClient
 			{
 				return;
 			}
+			ReplaceChannel(ref this.connectionChannelObject, (ICommunicationObject) connectionChannel, this.OpenConnectionChannel);
 			((ICommunicationObject) connectionChannel).Faulted += this.OpenConnectionChannel;
 			// Same order as the log channel: wire the callback first, then publish it.
 			con.SetConnection(connectionChannel);
 			this.Connection = con;
+		}
+
+		private static void ReplaceChannel(ref ICommunicationObject current, ICommunicationObject next, EventHandler handler)
+		{
+			if (current != null)
+			{
+				current.Faulted -= handler;
+				current.SafeClose();
+			}
+			current = next;
 		}
 
 		public VpnServiceClient()
@@ -273,6 +287,11 @@ namespace App.ServiceClient
 		private IConfigurationChange currentState;
 		private ISessionState currentItem;
 		private ConnectionInfo connection;
+
+		private ICommunicationObject logChannelObject;
+		private ICommunicationObject networkChannelObject;
+		private ICommunicationObject configurationChannelObject;
+		private ICommunicationObject connectionChannelObject;
 
 		private readonly string pipeAddress;
 
