@@ -31,7 +31,7 @@ namespace App.Views {
         /// <summary>
         /// Null is rejected before SetProperty, so a null list never replaces the current one.
         /// </summary>
-        public List<IntroItem> IntroItems { get => introItems; set { if (value == null) { throw new ArgumentNullException(Resources.TwShOvZccy(7268)); }if(SetProperty(ref introItems, value, Resources.TwShOvZccy(12280), null)) { { SelectedIntroItemIndex = 0; } } } }
+        public List<IntroItem> IntroItems { get => introItems; set { if (value == null) { throw new ArgumentNullException(Resources.TwShOvZccy(7268)); }if(SetProperty(ref introItems, value, Resources.TwShOvZccy(12280), null)) { { SelectedIntroItemIndex = 0; SelectedIntroItem = introItems[0]; } } } }
 
         internal static void EnsureRuntimeInitialized() {
             Resources.J2BhwMHw6A();
