@@ -139,10 +139,18 @@ namespace App.Vpn.Controllers
 						return;
 					}
 					GetLogger().Debug((string)ResourceLoader.StringResources.GetString(33054));
-					// Busy stays true until the service raises the updated event; a throwing call
-					// after this leaves it set.
+					// Busy stays true until the service raises the updated event, or is cleared
+					// again when the call that begins the update throws.
 					IsBusy = true;
-					((IConnection)((ILogService)GetAppContext().ServiceInterface).Connection).BeginUpdateSoftEtherVpn(archiveInfo.Archive, archiveInfo.Sha256);
+					try
+					{
+						((IConnection)((ILogService)GetAppContext().ServiceInterface).Connection).BeginUpdateSoftEtherVpn(archiveInfo.Archive, archiveInfo.Sha256);
+					}
+					catch
+					{
+						IsBusy = false;
+						throw;
+					}
 					// Reconnects only when the update was forced by a failed connect and the
 					// client is still disconnected.
 					if (reconnect && ((IVpnClient)GetAppContext().ConnectManager).GetConnectionState() == ConnectionState.Disconnected)
