@@ -99,10 +99,10 @@ namespace AutoCompleteViews
 				// Tab
 				var containerHolder = (SuggestionContainerHolder)value.ContainerHolder;
 				rootTabControl.SelectedItem = containerHolder.OuterTab;
-				// A non-null inner tab means the outer tab's content is itself the TabControl
-				// holding it, so the cast below depends on that layout.
+				// A non-null inner tab is selected through the TabControl that owns it, whether that
+				// control is the outer tab's content or sits inside a Grid on the outer tab.
 				if (containerHolder.InnerTab != null)
-					((TabControl)((TabItem)rootTabControl.SelectedItem).Content).SelectedItem = containerHolder.InnerTab;
+					((TabControl)ItemsControl.ItemsControlFromItemContainer((DependencyObject)containerHolder.InnerTab)).SelectedItem = containerHolder.InnerTab;
 
 				if (value.Element == null)
 				{
