@@ -24,8 +24,8 @@ namespace BBCodeMessages
                 new BBTag("u", "<u>", "</u>"),
                 new BBTag("strike", "<span style=\"text-decoration: line-through;\">", "</span>"),
                 new BBTag("center", "<div align=\"center\">", "</div>", false, true),
-                new BBTag("size", "<span style=\"font-size:${size}px;\">", "</span>"),
-                new BBTag("color", "<span style=\"color:${color};\">", "</span>"),
+                new BBTag("size", "<span style=\"font-size:${size}px;\">", "</span>", new BBAttribute("size", string.Empty), new BBAttribute("size", "size")),
+                new BBTag("color", "<span style=\"color:${color};\">", "</span>", new BBAttribute("color", string.Empty), new BBAttribute("color", "color")),
                 new BBTag("noparse", string.Empty, string.Empty, true, false),
                 new BBTag("align", "<div align=\"${align}\">", "</div>", new BBAttribute("align", string.Empty), new BBAttribute("align", "align"))
             });
