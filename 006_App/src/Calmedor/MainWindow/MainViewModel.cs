@@ -405,7 +405,10 @@ namespace CalmeDor.MainWindow
 			}
 			private set
 			{
-				this.SetProperty<string>(ref this.ipAddress, value, nameof(IPAddress), null);
+				if (this.SetProperty<string>(ref this.ipAddress, value, nameof(IPAddress), null))
+				{
+					this.RaisePropertyChanged(nameof(ShowIP));
+				}
 			}
 		}
 
