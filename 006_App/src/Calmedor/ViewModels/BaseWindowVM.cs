@@ -734,9 +734,16 @@ namespace Calmedor.ViewModels
 
 			internal void OnDisableLimitForMinutesTimeout(object state)
 			{
-				Owner.SetLimitToVpn(true);
-				Owner._limitToVpnTimer.Dispose();
-				Owner._limitToVpnTimer = null;
+				DispatcherProvider.Current.Invoke(() =>
+				{
+					var timer = Owner._limitToVpnTimer;
+					if (timer == null)
+						return;
+
+					Owner.SetLimitToVpn(true);
+					timer.Dispose();
+					Owner._limitToVpnTimer = null;
+				});
 			}
 
 			internal bool CanDisableLimitToVpnForMinutes()
