@@ -107,16 +107,17 @@ namespace Connection.Management
 			// Any running monitor is cancelled before the source is replaced, so only the newest
 			// monitor keeps running.
 			this.cancellationSource.CancelSafe();
-			this.cancellationSource = new CancellationTokenSource();
-			Task.Factory.StartNew(this.RunMonitor).ContinueWith(this.OnMonitorFinished);
+			CancellationTokenSource source = new CancellationTokenSource();
+			this.cancellationSource = source;
+			Task.Factory.StartNew(s => this.RunMonitor((CancellationTokenSource)s), source).ContinueWith(this.OnMonitorFinished);
 		}
 
-		private void RunMonitor()
+		private void RunMonitor(CancellationTokenSource source)
 		{
 			try
 			{
 				this.logger.Debug("Starting ConnectionStateHook Killswitch Monitor");
-				this.MonitorKillSwitch(this.cancellationSource);
+				this.MonitorKillSwitch(source);
 			}
 			finally
 			{
@@ -126,9 +127,8 @@ namespace Connection.Management
 
 		private void OnMonitorFinished(Task task)
 		{
-			// This disposes whatever source the field holds when the task ends, which may be one a
-			// newer Connected event created.
-			this.cancellationSource.Dispose();
+			// This disposes the source that was created together with the finished task.
+			((CancellationTokenSource)task.AsyncState).Dispose();
 		}
 
 		private readonly Logger logger;
