@@ -109,7 +109,12 @@ namespace ConnectionManagement {
 
                 GetLogger().Debug("Updating SoftEther VPN...");
                 IsBusy = true;
-                GetServices().ServiceInterface.Connection.BeginUpdateSoftEtherVpn(package.ArchiveLink, package.Sha256Hash);
+                try {
+                    GetServices().ServiceInterface.Connection.BeginUpdateSoftEtherVpn(package.ArchiveLink, package.Sha256Hash);
+                } catch {
+                    IsBusy = false;
+                    throw;
+                }
 
                 // A forced check comes from a service disconnect, so the client reconnects once
                 // the install has been started.
