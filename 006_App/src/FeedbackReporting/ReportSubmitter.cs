@@ -194,9 +194,9 @@ namespace FeedbackReporting
                 httpWebRequest.Timeout = timeOut;
                 if (strData != null)
                 {
-                    // The body is encoded as ASCII, so any non-ASCII character in the serialized
-                    // JSON is sent as a question mark.
-                    byte[] bytes = Encoding.ASCII.GetBytes(strData);
+                    // The body is encoded as UTF-8, so non-ASCII characters in the serialized
+                    // JSON are sent intact.
+                    byte[] bytes = Encoding.UTF8.GetBytes(strData);
                     using (Stream requestStream = httpWebRequest.GetRequestStream())
                     {
                         requestStream.Write(bytes, 0, bytes.Length);
