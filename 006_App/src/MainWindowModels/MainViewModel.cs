@@ -161,9 +161,8 @@ namespace MainWindowModels
 		public Uri IconSource
 		{
 			get { return this.iconSource as Uri; }
-			// The setter raises no change notification, so bindings see a new icon only through
-			// other notifications.
-			private set { this.iconSource = value; }
+			// The setter raises a change notification so bindings see each new icon.
+			private set { this.iconSource = value; this.RaisePropertyChanged(nameof(IconSource)); }
 		}
 
 		#region TrayMenu
@@ -603,8 +602,8 @@ namespace MainWindowModels
         private void SetCurrentPageAsBackPage(IVpnRecoveryCommands settingVM, CalmeDorPages page)
         {
             // The page being left is pushed first; nothing is pushed from None, as after
-            // NavigateBack or at startup.
-            if (this.defaultPage != CalmeDorPages.None)
+            // NavigateBack or at startup, or from a popup message, which cannot be shown again.
+            if (this.defaultPage != CalmeDorPages.None && this.defaultPage != CalmeDorPages.SimplePopupMessage)
             {
                 this.backPages.Push(this.defaultPage);
             }
