@@ -115,6 +115,8 @@ namespace MessageCenterViewModels
 		{
 			// The list is filled only after the feed has loaded, so the constructor returns with
 			// IsBusy still true and the items arrive later on the UI context.
+			try
+			{
 			await MessageFeed.LoadMessagesAsync();
 
 			var appContext = (AppContext)((IConnectionViewModel)BaseWindowVM).Context;
@@ -152,9 +154,9 @@ namespace MessageCenterViewModels
 						newMessage = new SpecialMessageItem(message, appContext);
 						break;
 					default:
-						// A status outside the handled values stops the load with an exception
-						// instead of silently skipping the message.
-						throw new ArgumentOutOfRangeException();
+						// A status outside the handled values is left out of the list so the
+						// remaining messages are still listed.
+						continue;
 				}
 
 				((NpcObject)newMessage).PropertyChanged += OnItemPropertyChanged;
@@ -163,8 +165,11 @@ namespace MessageCenterViewModels
 			}
 
 			RaisePropertyChanged(nameof(ShowMarkAllRead));
-
-			IsBusy = false;
+			}
+			finally
+			{
+				IsBusy = false;
+			}
 
 			if (!string.IsNullOrEmpty(navigateMessageId))
 			{
