@@ -117,8 +117,9 @@ namespace PinnedCertificates
             {
                 wrapper.SetResponse((HttpWebResponse)request.GetResponse());
             }
-            catch (WebException)
+            catch (WebException ex)
             {
+                ex.Response?.Dispose();
             }
             return wrapper;
         }
@@ -137,7 +138,8 @@ namespace PinnedCertificates
                 // hash equals the embedded pinned certificate's hash. A chain error on any other
                 // grounds is rejected.
                 var rootElement = chain.ChainElements[chain.ChainElements.Count - 1];
-                if (rootElement.ChainElementStatus.Any(x => x.Status.HasFlag(X509ChainStatusFlags.UntrustedRoot)))
+                if (rootElement.ChainElementStatus.Any(x => x.Status.HasFlag(X509ChainStatusFlags.UntrustedRoot))
+                    && chain.ChainStatus.All(x => (x.Status & ~X509ChainStatusFlags.UntrustedRoot) == X509ChainStatusFlags.NoError))
                 {
                     if (rootElement.Certificate.GetCertHashString() != _infoServicePinnedCertificatePin)
                     {
