@@ -100,9 +100,9 @@ namespace ScriptLauncher
                 case ".ps1":
                     launchMode = LaunchMode.PowerShell;
                     startInfo.FileName = "powershell.exe";
-                    // PowerShell gets a relative .\ path in quotes, so paths with spaces stay one
+                    // PowerShell gets the full path in quotes, so paths with spaces stay one
                     // argument; the working directory is set to the script's folder.
-                    startInfo.Arguments = ".\\\"" + script.Path + "\"";
+                    startInfo.Arguments = "-File \"" + script.Path + "\"";
                     break;
                 default:
                     throw new Exception("File type not supported: " + extension);
