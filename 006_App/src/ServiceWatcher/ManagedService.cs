@@ -34,7 +34,11 @@ internal class ManagedService : IWindowsService
         // Image paths with spaces are stored quoted, so quotes are stripped first;
         // FileInfo.FullName normalises the path so a relative or differently formed path still
         // matches, and case is ignored because Windows paths are case-insensitive.
-        return string.Equals(new FileInfo(fileName).FullName, _toolPath,
+        // A starting service counts as running: the caller waits for Stopped with no timeout.
+        service.Refresh();
+        return service.Status != ServiceControllerStatus.Stopped &&
+               service.Status != ServiceControllerStatus.StopPending &&
+               string.Equals(new FileInfo(fileName).FullName, _toolPath,
                              StringComparison.OrdinalIgnoreCase);
     }
 
