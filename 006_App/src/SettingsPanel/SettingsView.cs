@@ -103,7 +103,7 @@ namespace SettingsPanel
 				rootTabControl.SelectedItem = containerHolder.OuterTab;
 				if (containerHolder.InnerTab != null)
 				{
-					((TabControl)((ContentControl)rootTabControl.SelectedItem).Content).SelectedItem = containerHolder.InnerTab;
+					((TabControl)ItemsControl.ItemsControlFromItemContainer((DependencyObject)containerHolder.InnerTab)).SelectedItem = containerHolder.InnerTab;
 				}
 				if (value.Element == null)
 				{
