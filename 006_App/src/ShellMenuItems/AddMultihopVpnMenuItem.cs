@@ -19,7 +19,7 @@ using App.Components.Host;
 
         public object Item => this;
 
-        public string Name => Calmedor.Localization.ResourceNames.NewMultihopVpn_Add + Calmedor.Localization.ResourceNames.NewMultihopVpn_Add?.ToString();
+        public string Name => Calmedor.Localization.ResourceNames.NewMultihopVpn_Add?.ToString();
 
         public bool IsVisible => true;
 
