@@ -84,8 +84,9 @@ namespace SleepManagement
 		{
 			// The previous loop is cancelled first so only one loop keeps re-asserting the block.
 			this.cancellationTokenSource.CancelSafe();
-			this.cancellationTokenSource = new CancellationTokenSource();
-			Task.Factory.StartNew(new Action(this.PreventSleepLoop)).ContinueWith(new Action<Task>(this.OnPreventSleepLoopCompleted));
+			CancellationTokenSource source = new CancellationTokenSource();
+			this.cancellationTokenSource = source;
+			Task.Factory.StartNew(() => this.PreventSleepLoop(source)).ContinueWith(t => source.Dispose());
 		}
 
 		private void StopPreventingSleep()
@@ -97,14 +98,19 @@ namespace SleepManagement
 
 		private void PreventSleepLoop()
 		{
+			this.PreventSleepLoop(this.cancellationTokenSource);
+		}
+
+		private void PreventSleepLoop(CancellationTokenSource source)
+		{
 			// The block is re-applied every 30000 ms (30 s); cancelling wakes the wait at once
 			// instead of after the full interval.
-			while (!this.cancellationTokenSource.IsCancellationRequested)
+			while (!source.IsCancellationRequested)
 			{
 				NativeMethods.PreventSleep();
 				try
 				{
-					CancellationToken token = this.cancellationTokenSource.Token;
+					CancellationToken token = source.Token;
 					token.WaitHandle.WaitOne(30000);
 				}
 				catch (ObjectDisposedException)
