@@ -242,7 +242,11 @@ namespace VpnClient
         public Uri IconSource
         {
             get => _icon;
-            private set => _icon = value;
+            private set
+            {
+                _icon = value;
+                RaisePropertyChanged(nameof(IconSource));
+            }
         }
 
         public string DisableLimitForMinutesText => string.Format(ResourceNames.UI_Tray_DisableLimitToVpnForMinutes.ToString(), 15);
