@@ -64,8 +64,10 @@ namespace VpnConnectivity
         }
 
         private object updateTask;
+        private readonly object updateTaskLock = new object();
         private void ScheduleUpdate(bool reconnect)
         {
+            lock (updateTaskLock) {
             if(updateTask != null) {
                 return;
             }
@@ -95,7 +97,12 @@ namespace VpnConnectivity
                     // Busy is raised before the request and cleared only by OnSoftEtherVpnUpdated,
                     // which the service connection raises, not this task.
                     IsBusy = true;
-                    GetAppContext().ServiceInterface.Connection.BeginUpdateSoftEtherVpn(serviceInterface.UWXSot1Da4, serviceInterface.r5SSQ1Fis7);
+                    try {
+                        GetAppContext().ServiceInterface.Connection.BeginUpdateSoftEtherVpn(serviceInterface.UWXSot1Da4, serviceInterface.r5SSQ1Fis7);
+                    } catch {
+                        IsBusy = false;
+                        throw;
+                    }
 
                     // Reconnects only when the caller asked for it and a connection is currently
                     // up.
@@ -109,9 +116,12 @@ namespace VpnConnectivity
                     GetLogger().Error("Could not update SoftEtherVpn after connecting", exc);
                 }
                 finally {
-                    updateTask = null;
+                    lock (updateTaskLock) {
+                        updateTask = null;
+                    }
                 }
             });
+            }
         }
 
         private object lastUpdateStopwatch;
