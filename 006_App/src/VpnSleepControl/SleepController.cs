@@ -97,7 +97,7 @@ namespace VpnSleepControl
             _cancellationTokenSource = new CancellationTokenSource();
 
             Task.Factory
-            .StartNew(PreventSleepTask)
+            .StartNew(state => PreventSleepTask((CancellationTokenSource)state), _cancellationTokenSource)
             .ContinueWith(PreventSleepFinished);
         }
 
@@ -109,16 +109,16 @@ namespace VpnSleepControl
             NativeMethods.AllowSleep();
         }
 
-        private void PreventSleepTask()
+        private void PreventSleepTask(CancellationTokenSource cancellationTokenSource)
         {
             // The sleep prevention is renewed in regular intervals until the task is cancelled.
-            while (!_cancellationTokenSource.IsCancellationRequested)
+            while (!cancellationTokenSource.IsCancellationRequested)
             {
                 NativeMethods.PreventSleep();
 
                 try
                 {
-                    var cancellationToken = _cancellationTokenSource.Token;
+                    var cancellationToken = cancellationTokenSource.Token;
                     // Waits up to 30000 ms (30 seconds) but wakes as soon as cancellation is
                     // requested, so the loop stops without sitting out the full interval.
                     cancellationToken.WaitHandle.WaitOne(PreventSleepTaskIterationDelay);
@@ -133,7 +133,7 @@ namespace VpnSleepControl
 
         private void PreventSleepFinished(Task e)
         {
-            _cancellationTokenSource.Dispose();
+            ((CancellationTokenSource)e.AsyncState).Dispose();
         }
     }
 }
