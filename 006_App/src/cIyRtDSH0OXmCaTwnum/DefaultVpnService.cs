@@ -214,11 +214,12 @@ namespace cIyRtDSH0OXmCaTwnum
 			if (ConnectionState == state.State)
 				return;
 
-			// Disconnect handling runs before ConnectionState is updated, because the fallback and
+			// Disconnect handling starts before ConnectionState is updated, because the fallback and
 			// token checks compare the old Connecting state with the new Disconnected one.
+			Task disconnectHandling = null;
 			if (state.State == ConnectionState.Disconnected)
 			{
-				await OnConnectionStateChanged(state);
+				disconnectHandling = OnConnectionStateChanged(state);
 			}
 
 			GetLogger().Debug(string.Format(GetStringResource(27058), ConnectionState, state.State, state.ForceMode));
@@ -234,6 +235,11 @@ namespace cIyRtDSH0OXmCaTwnum
 				newState.IsConnected = state.ExternAdapterWatcherRunning;
 				newState.DisconnectReason = state.DisconnectReason;
 				handler(this, newState);
+			}
+
+			if (disconnectHandling != null)
+			{
+				await disconnectHandling;
 			}
 		}
 
