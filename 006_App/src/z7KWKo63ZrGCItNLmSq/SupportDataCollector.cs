@@ -343,26 +343,25 @@ namespace z7KWKo63ZrGCItNLmSq
                 // A new event for each run. OnConnectionStateChanged sets it only on Connected or
                 // Disconnected.
                 connectionChanged = new ManualResetEventSlim();
-                ConnectManager.SetDiagnosticMode(true);
-                ConnectManager.ConnectionStateChanged += OnConnectionStateChanged;
-                // Auto-reconnect is turned off while the test connection runs and turned back on
-                // in the finally block.
-                ConnectManager.SetAutoReconnect(false);
-                string prefix = string.Format("{0}: ", protocol);
-                progress.ProgressChanged(0, prefix + ResourceNames.UI_ContactSupportWindow_AdvancedDiagnosticsConnectingToVPN?.ToString());
                 Settings settings = host.AppSettings.Settings;
                 var snapshot = settings.CreateSnapshot();
-                settings.BindVpn = false;
-                settings.LimitConnectionToVpn = false;
-                settings.UseFallback = false;
-                host.ApplyServiceInterfaceSettings();
-                NetworkInfo network = NetworkInfoMonitor.Current;
-                // The settings above are overridden before this connect and restored in the
-                // finally block. The connect call sits outside the try, so any failure before the
-                // try is entered skips that restore.
-                ConnectManager.Connect(network.Ip, network.Exit?.Ip, protocol, false, 0, null);
                 try
                 {
+                    ConnectManager.SetDiagnosticMode(true);
+                    ConnectManager.ConnectionStateChanged += OnConnectionStateChanged;
+                    // Auto-reconnect is turned off while the test connection runs and turned back on
+                    // in the finally block.
+                    ConnectManager.SetAutoReconnect(false);
+                    string prefix = string.Format("{0}: ", protocol);
+                    progress.ProgressChanged(0, prefix + ResourceNames.UI_ContactSupportWindow_AdvancedDiagnosticsConnectingToVPN?.ToString());
+                    settings.BindVpn = false;
+                    settings.LimitConnectionToVpn = false;
+                    settings.UseFallback = false;
+                    host.ApplyServiceInterfaceSettings();
+                    NetworkInfo network = NetworkInfoMonitor.Current;
+                    // The settings above are overridden before this connect and restored in the
+                    // finally block.
+                    ConnectManager.Connect(network.Ip, network.Exit?.Ip, protocol, false, 0, null);
                     // Blocks until the first Connected or Disconnected state, or until
                     // cancellation throws. There is no timeout.
                     connectionChanged.Wait(token);
@@ -626,10 +625,10 @@ namespace z7KWKo63ZrGCItNLmSq
                 // result stays 0.
                 if (startIndex > 0)
                 {
-                    // The result is in bytes per sampling interval: the growth after startIndex,
-                    // divided by the number of samples from startIndex on. In the example this is
-                    // (500000 - 500000) / (5 - 3) = 0.
-                    speed = (samples[samples.Count - 1] - samples[startIndex]) * 1f / (samples.Count - startIndex);
+                    // The result is in bytes per sampling interval: the growth up to startIndex,
+                    // divided by startIndex. In the example this is
+                    // (500000 - 0) / 3 = 166666.
+                    speed = (samples[startIndex] - samples[0]) * 1f / startIndex;
                 }
 
                 return speed;
