@@ -43,6 +43,7 @@ namespace ServiceEngine
                     var host = (ServiceHost)sender;
                     Tuple<ServiceHost, IService> kvp = serviceHosts.Find(tuple => tuple.Item1 == host);
                     serviceHosts.Remove(kvp);
+                    host.Abort();
                     // createHost adds the replacement to serviceHosts, so after the faulted entry
                     // is removed each service still has exactly one host.
                     host = createHost(kvp.Item2);
