@@ -179,18 +179,24 @@ namespace ServiceHostApp
     [MethodImpl(MethodImplOptions.NoInlining), Conditional("DEBUG")] static void RunConsoleHost()
     {
       Console.WriteLine(GetResourceString(0));
-      EventHandler onServiceFaulted = delegate(object sender, EventArgs e)
+      List<ServiceHost> list = new List<ServiceHost>();
+      EventHandler onServiceFaulted = null;
+      onServiceFaulted = delegate(object sender, EventArgs e)
       {
         var s = (ServiceHost)sender;
         if(s.State == CommunicationState.Faulted)
         {
           s.Abort();
-          s.Open();
+          var host = new ServiceHost(s.Description.ServiceType, s.BaseAddresses.ToArray());
+          foreach (var ep in s.Description.Endpoints)
+            host.AddServiceEndpoint(ep.Contract.ContractType, ep.Binding, ep.Address.Uri);
+          host.Faulted += onServiceFaulted;
+          list[list.IndexOf(s)] = host;
+          host.Open();
         }
       };
       // All endpoints share this one binding instance.
       var addr = (Binding)ServiceCatalog.tocr05VT8();
-      List<ServiceHost> list = new List<ServiceHost>();
 
       foreach (var i in ServiceCatalog.XMNGELk0F())
       {
