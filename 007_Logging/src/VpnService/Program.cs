@@ -108,10 +108,14 @@ namespace VpnService
             if (serviceHost.State != CommunicationState.Faulted)
                 return;
 
-            // A faulted host cannot be reopened in place, so it is aborted first to release its
-            // channels before Open is tried.
+            // A faulted host cannot be reopened in place, so it is aborted to release its
+            // channels and a new host with the same endpoints is opened.
             serviceHost.Abort();
-            serviceHost.Open();
+            var newHost = new ServiceHost(serviceHost.Description.ServiceType, serviceHost.BaseAddresses.ToArray());
+            foreach (var endpoint in serviceHost.Description.Endpoints)
+                newHost.AddServiceEndpoint(endpoint.Contract.ContractType, endpoint.Binding, endpoint.Address.Uri);
+            newHost.Faulted += ServiceHostOnFaulted;
+            newHost.Open();
         }
 
         /// <summary>
@@ -166,7 +170,7 @@ namespace VpnService
             }
             catch (Exception)
             {
-                //ignore
+                throw;
             }
         }
 
