@@ -75,6 +75,7 @@ internal class VpnService2 : ServiceBase {
 						// The frame title is appended, unquoted, after one space.
 						if (RuntimeOperators.EEXuByc36(executablePath + " " + frameTitle, sessionHandle) > 0)
 							return;
+						Thread.Sleep(500);
 					}
 				}
 			} catch (Exception e) {
