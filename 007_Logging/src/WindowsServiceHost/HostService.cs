@@ -85,8 +85,8 @@ namespace WindowsServiceHost
                         List<UserEntry> users = StateRegistry.GetCurrent().Users;
                         string agentDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UserAgent");
                         // Leaves when the user is not registered, the profile folder is missing,
-                        // or RunAsUser returns a positive value. Zero or less retries at once with
-                        // a fresh token and no delay.
+                        // or RunAsUser returns a positive value. Zero or less retries after 500 ms
+                        // with a fresh token.
                         while (true)
                         {
                             using (SessionToken token = UserSessions.GetActiveUserToken())
@@ -121,6 +121,8 @@ namespace WindowsServiceHost
 
                                 if (UserSessions.RunAsUser(agentDirectory + "\\UserAgent.exe", token) > 0)
                                     break;
+
+                                Thread.Sleep(500);
                             }
                         }
                     }
