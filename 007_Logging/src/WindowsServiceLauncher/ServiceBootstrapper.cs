@@ -22,7 +22,7 @@ namespace WindowsServiceLauncher
     internal class ServiceBootstrapper
     {
         private static readonly ILogger Logger = Log.Create("main");
-        private static readonly string ServiceName;
+        private static readonly string ServiceName = new ProjectInstaller().Installers.OfType<ServiceInstaller>().Select(i => i.ServiceName).FirstOrDefault();
 
         private static int Main(string[] args)
         {
