@@ -219,7 +219,7 @@ namespace Calmedor.VpnLib.Vpn.Wireguard
         }
         private T API<T>(string path, ushort port, byte[] content, bool convertResult = true)
         {
-            var sni = Port == 443 ? sniHost.Split('.')[0] : sniHost;
+            var sni = port == 443 ? sniHost.Split('.')[0] : sniHost;
 
             var result = string.Empty;
             try
