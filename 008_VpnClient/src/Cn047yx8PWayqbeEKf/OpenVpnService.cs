@@ -55,12 +55,11 @@ namespace Cn047yx8PWayqbeEKf
                 {
                     StartInteractiveOpenVpn();
                 }
-                catch (Exception)
+                catch (Exception interactiveEx)
                 {
+                    Log.Warn(string.Format("Could not run OpenVpn interactive: {0}", interactiveEx.Message));
                     StartWindowService();
-                    // Even when the service start succeeds, the interactive failure is rethrown.
-                    // If the service start fails, its exception propagates instead.
-                    throw;
+                    // If the service start fails, its exception propagates.
                 }
             }
         }
@@ -68,7 +67,7 @@ namespace Cn047yx8PWayqbeEKf
         public CommandLineParams BuildCommandLineParams()
         {
             CommandLineParams cmd = new CommandLineParams();
-            cmd.FileName = servicePath;
+            cmd.FileName = binaryPath;
             // The config path is quoted so a path containing spaces reaches OpenVPN as a single
             // argument.
             cmd.Args = "--config \"" + configPath + "\"";
@@ -132,9 +131,10 @@ namespace Cn047yx8PWayqbeEKf
 
                 process.Start();
 
-                process.WaitForExit();
+                var stdErrorTask = process.StandardError.ReadToEndAsync();
                 process.StandardOutput.ReadToEnd();
-                string stdError = process.StandardError.ReadToEnd();
+                string stdError = stdErrorTask.Result;
+                process.WaitForExit();
 
                 if (process.ExitCode != 0)
                 {
