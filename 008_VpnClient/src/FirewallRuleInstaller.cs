@@ -44,9 +44,8 @@ internal abstract class FirewallRuleInstaller
 		firewallRule.RemoteAddresses = arr[0];
 		firewallRule.RemotePorts = arr[1];
 		firewallRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
-		// Uses the profiles active at install time, so profiles that become active later are not
-		// covered.
-		firewallRule.Profiles = CurrentProfiles;
+		// Applies to all profiles, so profiles that become active later are also covered.
+		firewallRule.Profiles = (int) NetFwTypeLib.NET_FW_PROFILE_TYPE2_.NET_FW_PROFILE2_ALL;
 		firewallRule.Name = cmd;
 		firewallRule.Description = GlobalConfig.Get("$CONST_IH_DESCRIPTION") as string;
 

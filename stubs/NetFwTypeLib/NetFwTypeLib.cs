@@ -22,6 +22,11 @@ namespace NetFwTypeLib
         NET_FW_ACTION_ALLOW = 1
     }
 
+    public enum NET_FW_PROFILE_TYPE2_
+    {
+        NET_FW_PROFILE2_ALL = 0x7FFFFFFF
+    }
+
     [ComImport, Guid("98325047-C671-4174-8D81-DEFCD3F03186"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface INetFwPolicy2
     {
