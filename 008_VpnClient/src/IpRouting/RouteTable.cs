@@ -105,6 +105,9 @@ namespace IpRouting
 
         [DllImport("Iphlpapi.dll", EntryPoint = "DeleteIpForwardEntry2")]
         private static extern uint DeleteIpForwardEntry2(ref RouteRow row);
+
+        [DllImport("Iphlpapi.dll", EntryPoint = "FreeMibTable")]
+        private static extern void FreeMibTable(IntPtr table);
         #endregion
         #region Helper functions
         /// <summary>
@@ -193,9 +196,13 @@ namespace IpRouting
             error = status;
             if (result != 0)
                 return RouteTable.RouteResult.TableReadFailed;
+            IntPtr table = cursor;
             header = Marshal.PtrToStructure<RouteTable.RouteTableHeader>(cursor);
             if (header.EntryCount < 1)
+            {
+                FreeMibTable(table);
                 return RouteTable.RouteResult.TableEmpty;
+            }
             // Advance past the header to the first row. After that, step by the marshalled row
             // size on each pass.
             cursor = (IntPtr)(cursor) + Marshal.SizeOf<RouteTable.RouteTableHeader>();
@@ -228,7 +235,10 @@ namespace IpRouting
                     // A row with the same destination and a full-length prefix is already a host
                     // route to the target, so no second one is added.
                     if (RouteTable.BytesEqual(destination, target) && row.Prefix.PrefixLength == prefixLength)
+                    {
+                        FreeMibTable(table);
                         return RouteTable.RouteResult.AlreadyExists;
+                    }
 
                     // A default route is one with an all-zero destination and prefix length 0 on
                     // the requested interface. Among several, the row with the smallest Age is
@@ -242,6 +252,7 @@ namespace IpRouting
                 }
                 index++;
             }
+            FreeMibTable(table);
 
             // Without a default route on that interface there is no next hop to route through.
             if (gateway == null)
