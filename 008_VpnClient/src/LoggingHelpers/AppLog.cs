@@ -46,7 +46,7 @@ namespace LoggingHelpers {
                     } catch (Exception ex) { LOG.Warn(ex); }
                     Thread.Sleep(1111);
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
     }
 }
