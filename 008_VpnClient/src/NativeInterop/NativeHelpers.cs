@@ -55,7 +55,7 @@ namespace NativeInterop
             row.Family = 2u;
             row.InterfaceIndex = (uint)interfaceIndex;
             ThrowIfFailed(IpHelperNative.GetIpInterfaceEntry(ref row));
-            return row.MulticastCacheLimit;
+            return row.Metric;
         }
 
         public static IpHelperNative.IpForwardRow ResolveAddress(object destination, object mask, int interfaceIndex, IPAddress gateway = null)
