@@ -19,8 +19,13 @@ namespace NetworkRoutes
 		/// p0 is the destination IPv4 address in network byte order. It returns 0 on success and
 		/// writes the interface index to p1.
 		/// </summary>
-		[DllImport("Iphlpapi.dll")]
-		public static extern int GetBestInterface(ref uint p0, out int p1);
+		public static int GetBestInterface(ref uint p0, out int p1)
+		{
+			return GetBestInterfaceByValue(p0, out p1);
+		}
+
+		[DllImport("Iphlpapi.dll", EntryPoint = "GetBestInterface")]
+		private static extern int GetBestInterfaceByValue(uint p0, out int p1);
 
 		[DllImport("Iphlpapi.dll")]
 		public static extern uint FlushIpNetTable(uint p0);
@@ -119,6 +124,7 @@ namespace NetworkRoutes
         /// Field order and sizes decide where the native call writes each value. Any change to them
         /// shifts every later field.
         /// </summary>
+        [StructLayout(LayoutKind.Sequential)]
         internal struct IpInterfaceRow
         {
             public uint Family;
@@ -133,44 +139,30 @@ namespace NetworkRoutes
             public byte WeakHostSendEnabled;
             public byte WeakHostReceiveEnabled;
             public byte UseAutomaticMetric;
-            public byte UseNeutralInterfaceMetric;
-            public byte IgnoreDefaultRoutes;
-            public byte ConnectionState;
-            public byte IsConnected;
-            public uint Metric;
-            public uint LinkSpeed;
-            public uint SitePrefixLength;
+            public byte UseNeighborUnreachabilityDetection;
+            public byte ManagedAddressConfigurationSupported;
+            public byte OtherStatefulConfigurationSupported;
+            public byte AdvertiseDefaultRoute;
+            public uint RouterDiscoveryBehavior;
+            public uint DadTransmits;
             public uint BaseReachableTime;
-            public uint ReachableTime;
             public uint RetransmitTime;
             public uint PathMtuDiscoveryTimeout;
-            public uint DadTransmits;
-            public uint RouterDiscoveryBehavior;
-            public uint RouterDiscoveryEnabled;
-            public uint ManagedAddressConfigFlag;
-            public uint OtherStatefulConfigFlag;
-            public uint NeighborUnreachabilityDetection;
-            public uint RouterAdvertisementCount;
-            public uint SitePrefixMetric;
-            public uint InterfaceMetricOverride;
-            public uint InterfaceMtuOverride;
-            public uint DuplicateAddressDetectionCount;
-            public uint ZoneIndexCount;
-            public uint NeighborCacheLimit;
-            public uint RouterCacheLimit;
-            public uint PrefixCacheLimit;
-            public uint AddressCacheLimit;
-            public uint RouteCacheLimit;
-            public uint MulticastCacheLimit;
-            public uint ConnectionCacheLimit;
-            public byte ChecksumOffloadEnabled;
-            public byte TrackedStateFlag;
-            public byte ReservedFlagA;
-            public byte ReservedFlagB;
-            public uint ReservedValue;
-            public byte ExtraFlagA;
-            public byte ExtraFlagB;
-            public byte ExtraFlagC;
+            public uint LinkLocalAddressBehavior;
+            public uint LinkLocalAddressTimeout;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            public uint[] ZoneIndices;
+            public uint SitePrefixLength;
+            public uint Metric;
+            public uint NlMtu;
+            public byte IsConnected;
+            public byte SupportsWakeUpPatterns;
+            public byte SupportsNeighborDiscovery;
+            public byte SupportsRouterDiscovery;
+            public uint ReachableTime;
+            public byte TransmitOffload;
+            public byte ReceiveOffload;
+            public byte DisableDefaultRoutes;
         }
     }
 }
