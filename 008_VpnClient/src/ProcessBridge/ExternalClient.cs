@@ -16,7 +16,7 @@ namespace ProcessBridge
 		private readonly string executablePath;
 		private readonly string baseArguments;
 		private readonly ManualResetEventSlim responseReady;
-		private readonly CancellationTokenSource cancellation;
+		private CancellationTokenSource cancellation;
 		private readonly ILogger logger;
 		private Process process;
 		private ConnectionState state;
@@ -55,6 +55,12 @@ namespace ProcessBridge
 				throw new InvalidOperationException(GetResourceString(16168));
 			}
 			logger.Debug(GetResourceString(16222));
+			if (cancellation.IsCancellationRequested)
+			{
+				cancellation.Dispose();
+				cancellation = new CancellationTokenSource();
+			}
+			responseReady.Reset();
 			state = ConnectionState.Starting;
 			var startInfo = new ProcessStartInfo(executablePath, string.IsNullOrEmpty(arguments) ? baseArguments + GetResourceString(16282) : baseArguments + GetResourceString(16240) + arguments)
 			{
@@ -85,7 +91,7 @@ namespace ProcessBridge
 				newProcess.Dispose();
 				// Cancelling releases any thread blocked in StartProcess or SendCommand, so none
 				// hangs waiting for a reply from a dead process.
-				cancellation.Cancel();
+				Try.Catch(() => cancellation.Cancel());
 				state = ConnectionState.Stopped;
 				Exited?.Invoke(this, EventArgs.Empty);
 			};
@@ -116,7 +122,7 @@ namespace ProcessBridge
 
 		public void PasswordSet(string password)
 		{
-			SendCommand(GetResourceString(16414), password ?? "", true);
+			SendCommand(GetResourceString(16414), password ?? "", false);
 		}
 
 		public void Stop()
@@ -363,8 +369,8 @@ namespace ProcessBridge
 				process.StandardInput.WriteLine(command + GetResourceString(9892) + arguments?.Replace("\r", "").Replace("\n", ""));
 				try
 				{
-					// The token is never renewed. After Stop, an exit or a failure marker, every
-					// later wait returns at once with cancellation.
+					// The token is renewed only by StartProcess. After Stop, an exit or a failure
+					// marker, every later wait returns at once with cancellation until then.
 					responseReady.Wait(cancellation.Token);
 					return lastResponse;
 				}
