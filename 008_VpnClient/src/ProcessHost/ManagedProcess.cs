@@ -17,7 +17,7 @@ namespace ProcessHost {
     private readonly string path;
     private readonly string args;
     private readonly ManualResetEventSlim signal;
-    private readonly CancellationTokenSource cancelSource;
+    private CancellationTokenSource cancelSource;
     private static readonly Logger logger = new Logger("OvpnProcessRunner", "C:\\ProgramData\\CalmeDor-VPN\\ovpn-log.txt");
     private Process process;
     private ProcessState state;
@@ -163,6 +163,10 @@ namespace ProcessHost {
         throw new InvalidOperationException(ResourceLookup.SwsjsN254q(1812));
       }
       ManagedProcess.logger.Debug(ResourceLookup.SwsjsN254q(1866));
+      if(this.cancelSource.IsCancellationRequested) {
+        this.cancelSource = new CancellationTokenSource();
+      }
+      this.signal.Reset();
       this.state = ProcessState.Starting;
       Process proc = new Process();
       // The management interface is bound to loopback with port 0, in addition to the caller's
