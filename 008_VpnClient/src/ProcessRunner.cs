@@ -110,7 +110,7 @@ internal class ProcessRunner
         }
 
         args.Add(GetString(644));
-        args.Add(_mtuTempFile);
+        args.Add("\"" + _mtuTempFile + "\"");
         string[] extraArgs = Configuration.GlobalConfig.Get<string[]>(GetString(654));
         // Each configured extra value is added after its own switch, so three values add six
         // arguments.
@@ -234,10 +234,10 @@ internal class ProcessRunner
         _logger.Debug("Stopping MTU detection...");
         try
         {
-            // Kill throws if the process has already exited; the catch also skips Dispose in that
-            // case.
+            // Kill throws if the process has already exited; the catch also skips the wait in that
+            // case. The Exited handler cleans up and disposes the process.
             _mtuProc.Kill();
-            _mtuProc.Dispose();
+            _mtuResetEvent.WaitOne(stopTimeout);
         }
         catch { }
     }
