@@ -29,7 +29,7 @@ namespace TelnetClient
 
 		public bool SendLine(string line)
 		{
-			string text = line + "\r\n";
+			string text = line + "\n";
 			return Write(text);
 		}
 
