@@ -262,12 +262,12 @@ namespace VpnClient
         }
 
         /// <summary>
-        /// The placeholders take noTrack before disableUdp, so -disableUDP gets the noTrack flag
-        /// and -disableTracking gets disableUdp.
+        /// The placeholders take disableUdp before noTrack, so -disableUDP gets the disableUdp flag
+        /// and -disableTracking gets noTrack.
         /// </summary>
         public void AccountDetailSet(string accountName, uint maxTCP, uint interval, bool half, bool disableUdp, bool noTrack)
         {
-            WriteLine("AccountDetailSet", string.Format("{0} -maxTCP {1} -interval {2} -useHalfForAny {3} -disableUDP {4} -disableTracking {5}", accountName, maxTCP, interval, UmBool(half), UmBool(noTrack), UmBool(disableUdp)));
+            WriteLine("AccountDetailSet", string.Format("{0} -maxTCP {1} -interval {2} -useHalfForAny {3} -disableUDP {4} -disableTracking {5}", accountName, maxTCP, interval, UmBool(half), UmBool(disableUdp), UmBool(noTrack)));
         }
 
         private static string UmBool(bool flag)
