@@ -99,7 +99,7 @@ namespace VpnClient
                     }
                 }
                 Thread.Sleep(100);
-                installer.Kill();
+                Try.Catch(() => installer.Kill());
             }
 
             using (ServiceController service = ServiceControllerExtensions.GetService(StringResources.Get(19298)))
