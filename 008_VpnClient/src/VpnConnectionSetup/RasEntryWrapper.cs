@@ -168,9 +168,9 @@ namespace VpnConnectionSetup
 		internal void ApplyDialSettings(Networking.ConnectionSettings c)
 		{
 			this.entry.Options.ReconnectIfDropped = false;
-			// Redial count is taken from Timeout and redial pause from RetryCount.
-			this.entry.RedialCount = c.Timeout();
-			this.entry.RedialPause = c.RetryCount();
+			// Redial count is taken from RetryCount and redial pause from Timeout.
+			this.entry.RedialCount = c.RetryCount();
+			this.entry.RedialPause = c.Timeout();
 			this.entry.VpnStrategy = RasEntryWrapper.ToRasStrategy(c.Protocol());
 			// Order matters: ApplyDeviceSettings runs last because its Update call saves
 			// everything set before it.
