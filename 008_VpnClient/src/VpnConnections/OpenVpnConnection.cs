@@ -234,10 +234,27 @@ namespace VpnConnections
             // If a stop was requested before launch, the process is never started. processStarted
             // stays false, so Disconnect reports Disconnected itself.
             if (AbortIfRequested())
+            {
+                process.Dispose();
+                IOHelper.SafeDelete(configFilePath);
+                IOHelper.SafeDelete(authFilePath);
+                IOHelper.SafeDelete(connectionName);
                 return;
+            }
 
             GetLogger().Debug(StringResources.GetString(26364) + process.StartInfo.FileName);
-            process.Start();
+            try
+            {
+                process.Start();
+            }
+            catch
+            {
+                process.Dispose();
+                IOHelper.SafeDelete(configFilePath);
+                IOHelper.SafeDelete(authFilePath);
+                IOHelper.SafeDelete(connectionName);
+                throw;
+            }
             // Kept so CloseConnection can kill the process when the management channel cannot
             // close it.
             state = process;
