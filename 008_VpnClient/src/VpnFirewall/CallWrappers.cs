@@ -214,7 +214,7 @@ namespace Calmedor.VpnLib
                 {
                     AddAddressFilterRule((IPAddress)GetIterator(externAdapter), null);
                 }
-                AllowAdapterDnsServers(externAdapter, disposableLogger);
+                AllowAdapterDnsServers(vpnAdapter, disposableLogger);
                 AllowLoopbackDhcpAndWhiteLists();
                 ExcludeSplitTunnelIPRanges(externAdapter);
                 // Reached only if every step succeeded. Exceptions are logged and swallowed, so a
