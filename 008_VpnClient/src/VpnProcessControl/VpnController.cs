@@ -20,7 +20,7 @@ namespace VpnProcessControl
         readonly ManualResetEventSlim wait4Ready = new ManualResetEventSlim ();
         Process p;
         ProcessState processState;
-        readonly CancellationTokenSource stopReadingTokenSource = new CancellationTokenSource ();
+        CancellationTokenSource stopReadingTokenSource = new CancellationTokenSource ();
         string currentQuery;
         StringBuilder dump;
         Result result;
@@ -51,6 +51,12 @@ namespace VpnProcessControl
                 throw new InvalidOperationException ( "Cannot run due to wrong state" );
             }
 
+            if ( stopReadingTokenSource.IsCancellationRequested )
+            {
+                stopReadingTokenSource = new CancellationTokenSource ();
+            }
+            wait4Ready.Reset ();
+
             logger.Debug ( "starting process" );
             // The state is set before Start so the handler can recognise the ready line even if it
             // is printed right away.
@@ -75,7 +81,7 @@ namespace VpnProcessControl
             process.EnableRaisingEvents = true;
 
             // This handler does nothing if the state is already NotReady. Otherwise it detaches
-            // the readers, cancels pending waits for good, and raises Exited.
+            // the readers, cancels pending waits until the next Connect, and raises Exited.
             process.Exited += ( sender , args ) =>
             {
                 if ( processState == ProcessState.NotReady )
@@ -410,8 +416,9 @@ namespace VpnProcessControl
                 try
                 {
                     // This returns null instead of a Result if the process exits, a disconnect
-                    // event arrives, or Disconnect runs. The token source is never recreated, so
-                    // after one cancellation every later wait is cancelled immediately.
+                    // event arrives, or Disconnect runs. The token source is recreated only by
+                    // Connect, so after one cancellation every later wait is cancelled immediately
+                    // until the next Connect.
                     wait4Ready.Wait ( stopReadingTokenSource.Token );
                 }
                 catch ( OperationCanceledException )
