@@ -424,15 +424,14 @@ namespace WireguardClient
           {
             string[] split = line.Split(new[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
 
-            if (split.Length == 0) continue;
+            if (split.Length < 2) continue;
 
             List<string> items;
             if (!message.TryGetValue(split[0], out items))
             {
               message.Add(split[0], items = new List<string>());
             }
-            // A line with no '=' yields one element, so split[1] throws IndexOutOfRangeException;
-            // repeated keys accumulate their values in order.
+            // Lines with no '=' are skipped above; repeated keys accumulate their values in order.
             items.Add(split[1]);
           }
         }
