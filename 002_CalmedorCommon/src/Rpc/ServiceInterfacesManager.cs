@@ -62,6 +62,7 @@ namespace Calmedor.Common.Rpc
 					// The faulted host must leave the list before createHost adds its replacement,
 					// so each ServiceDesc keeps exactly one entry.
 					this._hosts.Remove(tuple2);
+					faultedHost.Abort();
 					ServiceHost newHost = createHost(tuple2.Item2);
 					if (this._running)
 					{
