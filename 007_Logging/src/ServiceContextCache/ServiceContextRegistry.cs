@@ -25,30 +25,35 @@ namespace ServiceContextCache {
             ServiceContext context;
             // Keyed by GetUser, not id directly, so a caller with a Windows identity ignores the
             // id passed in.
-            return s_Store.TryGetValue(GetUser(id), out context) ? context : null;
+            lock (s_Store)
+                return s_Store.TryGetValue(GetUser(id), out context) ? context : null;
         }
 
         public static ServiceContext GetOrCreateContext(string id, out bool create) {
             create = false;
-            var context = GetOrDefault(id);
+            lock (s_Store) {
+                var context = GetOrDefault(id);
 
-            if (context == null) {
-                s_logger.Debug($"new context for {id}");
-                create = true;
-                // The factory must be set before the first miss; its result is stored as-is, even
-                // if null, so a null result is created again on every later call.
-                context = ContextFactory();
-                s_Store[GetUser(id)] = context;
+                if (context == null) {
+                    s_logger.Debug($"new context for {id}");
+                    create = true;
+                    // The factory must be set before the first miss; its result is stored as-is, even
+                    // if null, so a null result is created again on every later call.
+                    context = ContextFactory();
+                    s_Store[GetUser(id)] = context;
+                }
+
+                return context;
             }
-
-            return context;
         }
 
         public static ServiceContext FindAnyContext() {
             // Returns whichever entry the dictionary enumerates first; null when the store is
             // empty.
-            foreach (var context in s_Store) {
-                return context.Value;
+            lock (s_Store) {
+                foreach (var context in s_Store) {
+                    return context.Value;
+                }
             }
             return null;
         }
