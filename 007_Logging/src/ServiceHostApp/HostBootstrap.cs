@@ -123,6 +123,7 @@ namespace ServiceHostApp
         }
         catch (Exception)
         {
+          throw;
         }
       }
     }

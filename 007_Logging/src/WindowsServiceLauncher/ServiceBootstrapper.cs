@@ -127,7 +127,7 @@ namespace WindowsServiceLauncher
             var assemblyPath = Assembly.GetExecutingAssembly().Location;
             Try.Catch(() => ManagedInstallerClass.InstallHelper(new[] { assemblyPath }));
             // If the installer utility registered the service, the direct ProjectInstaller path is
-            // skipped. Otherwise it serves as a second attempt, and its failures are swallowed.
+            // skipped. Otherwise it serves as a second attempt, and its failures propagate.
             if (IsServiceInstalled())
             {
                 return;
@@ -141,6 +141,7 @@ namespace WindowsServiceLauncher
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
