@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using System.Threading.Tasks;
 using Calmedor.ComLib;
 using Calmedor.Common;
 using Calmedor.Common.Rpc;
@@ -47,6 +48,10 @@ namespace Calmedor.Tests.Common
             Assert.Equal(3, output.ExitCode);
 
             Assert.NotNull(ProcessHelper.Start("/no/such/program", "").Exception);
+
+            var loudErrors = Task.Run(() => ProcessHelper.Start("/bin/sh", "-c \"yes err | head -c 300000 1>&2; echo out\""));
+            Assert.True(loudErrors.Wait(15000));
+            Assert.StartsWith("out", loudErrors.Result.Output);
         }
     }
 }

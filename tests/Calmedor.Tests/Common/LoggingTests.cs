@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Calmedor.ComLib;
 using Calmedor.Common.Logging;
 using Xunit;
@@ -44,6 +45,11 @@ namespace Calmedor.Tests.Common
             Assert.DoesNotContain("old08.txt", names);
             Assert.Contains("old09.txt", names);
             Assert.Single(names, name => name.StartsWith("log-"));
+
+            var nameTooLong = new LoggerWorker(dir, new string('n', 300), LogLevel.Debug);
+            var start = Task.Run(() => nameTooLong.Start());
+            Assert.Same(start, Task.WhenAny(start, Task.Delay(5000)).Result);
+            Assert.IsAssignableFrom<IOException>(start.Exception.InnerException);
         }
 
         [Fact]
