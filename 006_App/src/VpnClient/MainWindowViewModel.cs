@@ -546,8 +546,9 @@ namespace VpnClient
 
         private void SetCurrentPage(ObservableViewModel vm, CalmeDorPages page)
         {
-            // None means no page to return to, so it is never pushed.
-            if (_currentPage != CalmeDorPages.None)
+            // None means no page to return to, so it is never pushed; nor is a popup message,
+            // which ShowPage cannot show again.
+            if (_currentPage != CalmeDorPages.None && _currentPage != CalmeDorPages.SimplePopupMessage)
             {
                 _navigationStack.Push(_currentPage);
             }
