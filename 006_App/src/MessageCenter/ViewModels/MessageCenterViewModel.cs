@@ -117,6 +117,8 @@ namespace MessageCenter.ViewModels
 
         private async Task NavigateMessageId(string messageId)
         {
+            try
+            {
             await Context.MessageCenter.ReaquireMessages();
 
             foreach (var message in Context.MessageCenter.Messages)
@@ -142,9 +144,9 @@ namespace MessageCenter.ViewModels
                         item = new BbCodeMessageItem(message, BaseWindowVM.Context);
                         break;
                     default:
-                        // Any status outside the four handled ones stops the whole load, and the
-                        // items after it are not added.
-                        throw new ArgumentOutOfRangeException();
+                        // A status outside the four handled ones is left out, so the items after
+                        // it are still listed.
+                        continue;
                 }
 
                 // Handlers are attached here and detached in RemoveMessage, so a deleted item no
@@ -156,7 +158,11 @@ namespace MessageCenter.ViewModels
             // An empty property name refreshes every binding at once, since the loaded items
             // change ShowMarkAllRead, ShowBackPanel and the other derived flags together.
             RaisePropertyChanged("");
-            IsBusy = false;
+            }
+            finally
+            {
+                IsBusy = false;
+            }
 
             if (string.IsNullOrEmpty(messageId))
                 return;
