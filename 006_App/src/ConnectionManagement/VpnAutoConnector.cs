@@ -10,6 +10,7 @@ namespace ConnectionManagement {
     /// </summary>
     class VpnAutoConnector : ServiceBase, IBusyNotifier {
         object _checkTask;
+        readonly object _checkLock = new object();
         Stopwatch _stopwatch;
 
         bool _isBusy;
@@ -59,9 +60,11 @@ namespace ConnectionManagement {
         void Check(bool forced) {
             // Only one check runs at a time, and none starts while an install is still pending;
             // IsBusy clears only when the service reports the result.
-            if (_checkTask != null || IsBusy) return;
+            lock (_checkLock) {
+                if (_checkTask != null || IsBusy) return;
 
-            _checkTask = Task.Run(() => UpdateSoftEtherVpn(forced));
+                _checkTask = Task.Run(() => UpdateSoftEtherVpn(forced));
+            }
         }
 
         void Settings_AccountInfoChanged(object sender, AccountApi.AccountInfo accountInfo) {
@@ -126,7 +129,7 @@ namespace ConnectionManagement {
                 GetLogger().Error("TrialExpirationChecker.AppSettings_Loaded", ex);
             } finally {
                 // Cleared in finally so a failed or empty fetch does not block later checks.
-                _checkTask = null;
+                lock (_checkLock) _checkTask = null;
             }
         }
 

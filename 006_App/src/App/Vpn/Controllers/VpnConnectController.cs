@@ -26,6 +26,8 @@ namespace App.Vpn.Controllers
 	{
 		private Task SoftEtherUpdateTask;
 
+		private readonly object softEtherUpdateLock = new object();
+
 		private bool isBusy;
 
 		private Stopwatch IsBusyElapsedStopwatch;
@@ -113,7 +115,10 @@ namespace App.Vpn.Controllers
 		private void StartSoftEtherUpdate(bool reconnect)
 		{
 			// Only one update task may run at a time; the field is cleared in the finally block,
-			// including after a failure.
+			// including after a failure. The lock makes that finally wait until the field holds
+			// the task.
+			lock (softEtherUpdateLock)
+			{
 			if (SoftEtherUpdateTask != null)
 			{
 				return;
@@ -166,9 +171,13 @@ namespace App.Vpn.Controllers
 				}
 				finally
 				{
-					SoftEtherUpdateTask = null;
+					lock (softEtherUpdateLock)
+					{
+						SoftEtherUpdateTask = null;
+					}
 				}
 			});
+			}
 		}
 
 		private void OnServerDetailsChanged(object sender, ServerDetails serverDetails)
