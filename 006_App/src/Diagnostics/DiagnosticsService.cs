@@ -295,22 +295,22 @@ namespace Diagnostics
 			public void Run(CancellationToken cancellationToken, IProgressReporter progress)
 			{
 				stateChanged = new ManualResetEventSlim();
-				ConnectManager.FWjb6DFIJCT(true);
-				ConnectManager.ConnectionStateChanged += new EventHandler<emSotDpkbYv1nDqUAb8.ConnectionStateEventArgs>(OnConnectionStateChanged);
-				ConnectManager.SetAutoReconnect(false);
-				string prefix = string.Format(ResourceStrings.ResourceLoader.iNKVrUsGS8(28622), protocol);
-				progress.ProgressChanged(0, prefix + ResourceNames.UI_ContactSupportWindow_AdvancedDiagnosticsConnectingToVPN.ToString());
 				Calmedor.Configuration.Settings settings = configuration.AppSettings.Settings;
 				jVAd0btokoGYeCQJOmj.xZoggitiLQmhro8ESa9 snapshot = settings.muCywRUPv7();
-				// These connection options are switched off only for the test. The finally block
-				// restores them from the snapshot taken just above and reapplies them.
-				settings.BindVpn = false;
-				settings.LimitConnectionToVpn = false;
-				settings.UseFallback = false;
-				configuration.ApplyServiceInterfaceSettings();
-				ConnectManager.ConnectAsync(((Calmedor.Core.Backend.Api.NetworkInfo)NetworkInfos.Current).YxO5JfUb2g, protocol, false, 0, default(int?));
 				try
 				{
+					ConnectManager.FWjb6DFIJCT(true);
+					ConnectManager.ConnectionStateChanged += new EventHandler<emSotDpkbYv1nDqUAb8.ConnectionStateEventArgs>(OnConnectionStateChanged);
+					ConnectManager.SetAutoReconnect(false);
+					string prefix = string.Format(ResourceStrings.ResourceLoader.iNKVrUsGS8(28622), protocol);
+					progress.ProgressChanged(0, prefix + ResourceNames.UI_ContactSupportWindow_AdvancedDiagnosticsConnectingToVPN.ToString());
+					// These connection options are switched off only for the test. The finally block
+					// restores them from the snapshot taken just above and reapplies them.
+					settings.BindVpn = false;
+					settings.LimitConnectionToVpn = false;
+					settings.UseFallback = false;
+					configuration.ApplyServiceInterfaceSettings();
+					ConnectManager.ConnectAsync(((Calmedor.Core.Backend.Api.NetworkInfo)NetworkInfos.Current).YxO5JfUb2g, protocol, false, 0, default(int?));
 					// Returns once the state becomes Connected or Disconnected. Cancellation
 					// throws here, and the finally block still disconnects and restores the
 					// settings.
@@ -480,11 +480,11 @@ namespace Diagnostics
 				}
 				float speed = 0f;
 				// If no drop is found (start stays -1) or the drop comes at the first interval
-				// (start 0), the result is 0. Otherwise it is bytes per sample from start to the
-				// last sample: with the numbers above, (510k-500k)/(5-3)=5k.
+				// (start 0), the result is 0. Otherwise it is bytes per sample from the first sample
+				// to start: with the numbers above, (500k-0)/3=166k.
 				if (start > 0)
 				{
-					speed = (float)(state.Samples[state.Samples.Count - 1] - state.Samples[start]) * 1f / (float)(state.Samples.Count - start);
+					speed = (float)(state.Samples[start] - state.Samples[0]) * 1f / (float)start;
 				}
 				return speed;
 			}

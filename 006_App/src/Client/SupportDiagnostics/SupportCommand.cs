@@ -337,24 +337,24 @@ namespace Client.SupportDiagnostics
 				// The event is created and the handler attached before ConnectAsync, so an early
 				// state change still releases the wait below.
 				this.connectedEvent = new ManualResetEventSlim();
-				this.ConnectManager.SetAutoReconnect(true);
-				this.ConnectManager.ConnectionStateChanged += new EventHandler<ConnectionStateEventArgs>(this.OnConnectionStateChanged);
-				this.ConnectManager.SetAutoReconnect(false);
-				string title = string.Format(StringResources.GetString(31326), this.protocol);
-				progress.ProgressChanged(0, title + ResourceNames.UI_ContactSupportWindow_AdvancedDiagnosticsConnectingToVPN?.ToString());
 				Settings settings = this.services.AppSettings.Settings;
 				// The current settings are snapshotted here so the finally block can restore them.
 				// Binding, VPN-only limiting and fallback are switched off only for the duration
 				// of this test.
 				App.Branding.AppSettings savedSettings = settings.GetAppSettings();
-				settings.BindVpn = false;
-				settings.LimitConnectionToVpn = false;
-				settings.UseFallback = false;
-				this.services.ApplyServiceInterfaceSettings();
-				NetworkInfo networkInfo = this.NetworkTracker.Current;
-				this.ConnectManager.ConnectAsync(networkInfo.HostName, networkInfo.Exit?.HostName, this.protocol, false, 0, default(int?));
 				try
 				{
+					this.ConnectManager.SetAutoReconnect(true);
+					this.ConnectManager.ConnectionStateChanged += new EventHandler<ConnectionStateEventArgs>(this.OnConnectionStateChanged);
+					this.ConnectManager.SetAutoReconnect(false);
+					string title = string.Format(StringResources.GetString(31326), this.protocol);
+					progress.ProgressChanged(0, title + ResourceNames.UI_ContactSupportWindow_AdvancedDiagnosticsConnectingToVPN?.ToString());
+					settings.BindVpn = false;
+					settings.LimitConnectionToVpn = false;
+					settings.UseFallback = false;
+					this.services.ApplyServiceInterfaceSettings();
+					NetworkInfo networkInfo = this.NetworkTracker.Current;
+					this.ConnectManager.ConnectAsync(networkInfo.HostName, networkInfo.Exit?.HostName, this.protocol, false, 0, default(int?));
 					// The wait ends on either Connected or Disconnected, so the state is checked
 					// right after it. If cancellation is requested, Wait throws, and the finally
 					// block still disconnects and restores the settings.
@@ -524,13 +524,13 @@ namespace Client.SupportDiagnostics
 					}
 					previousDelta = delta;
 				}
-				// The speed is the bytes per sample interval after the ramp. In the example above
-				// it is (12000−9000)/(5−3) = 1500. If no drop is found, or the drop sits at index
-				// 0, the result stays 0.
+				// The speed is the bytes per sample interval up to the drop. In the example above
+				// it is (9000−0)/3 = 3000. If no drop is found, or the drop sits at index 0, the
+				// result stays 0.
 				float speed = 0f;
 				if (rampEnd > 0)
 				{
-					speed = (float)(state.samples[state.samples.Count - 1] - state.samples[rampEnd]) * 1f / (float)(state.samples.Count - rampEnd);
+					speed = (float)(state.samples[rampEnd] - state.samples[0]) * 1f / (float)rampEnd;
 				}
 				return speed;
 			}
