@@ -227,6 +227,7 @@ namespace ServerAuthentication
             }
             catch (WebException we)
             {
+                we.Response?.Close();
 				switch (we.Status)
                 {
                     case WebExceptionStatus.ConnectFailure:

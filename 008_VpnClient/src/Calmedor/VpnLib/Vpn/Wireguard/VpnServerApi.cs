@@ -262,6 +262,7 @@ namespace Calmedor.VpnLib.Vpn.Wireguard
                 // A WebException without an HTTP response (timeout, DNS, TLS) leaves statusCode
                 // null. That null is what the caller checks.
                 statusCode = ((HttpWebResponse)ex.Response)?.StatusCode;
+                ex.Response?.Close();
 
                 return default;
             }
