@@ -24,6 +24,10 @@ namespace ServiceControl
         return false;
       using (ServiceController serviceController = this.GetController())
       {
+        // A starting service counts as running: the caller waits for Stopped with no timeout.
+        serviceController.Refresh();
+        if (serviceController.Status == ServiceControllerStatus.Stopped || serviceController.Status == ServiceControllerStatus.StopPending)
+          return false;
         string imagePath = ServiceControllerExtensions.GetImagePath(serviceController)?.Trim('"');
         // The service counts as running only when its registered executable resolves to the helper
         // beside this assembly; path comparison ignores case and surrounding quotes are trimmed
