@@ -93,6 +93,15 @@ namespace Calmedor.Tests.Gui
         }
 
         [Fact]
+        public void AMessageOfAnUnknownKindIsLeftOutAndTheRestAreListed()
+        {
+            var window = Window(out _, Item("u", "no-such-kind"), Item("a", Inbox));
+            var centre = Open(window, null);
+
+            Assert.Equal(new[] { "A" }, centre.Messages.Select(m => m.Title));
+        }
+
+        [Fact]
         public void AFormattedMessageShowsItsBBCodeAsHtml()
         {
             // The tags are the ones the message item defines, named by hidden strings: a plain

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Activation.Dialogs;
 using App.Login.ViewModels;
 using Calmedor.Configuration;
@@ -47,6 +48,14 @@ namespace Calmedor.Tests.Gui
             Assert.IsType<TrialStartViewModel>(window.CurrentViewModel);
             window.NavigateBack();
             Assert.Same(main, window.CurrentViewModel);
+            window.NavigateBack();
+            Assert.Same(main, window.CurrentViewModel);
+
+            // A popup message (its page view model needs a WPF bitmap, so it is set directly)
+            // is not a page to go back to.
+            typeof(MainWindowViewModel).GetMethod("SetCurrentPage", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(window, new object[] { main, CalmeDorPages.SimplePopupMessage });
+            window.ShowPage(CalmeDorPages.Login);
             window.NavigateBack();
             Assert.Same(main, window.CurrentViewModel);
         }
