@@ -469,9 +469,8 @@ namespace ApiClient
                 hr.Timeout = request.GetTimeout();
                 if (request.GetBody() != null)
                 {
-                    // The body is encoded as ASCII, so any non-ASCII character in a username,
-                    // password or value is sent as '?'.
-                    var bytes = Encoding.ASCII.GetBytes(request.GetBody());
+                    // The body is encoded as UTF-8, so non-ASCII characters are sent intact.
+                    var bytes = Encoding.UTF8.GetBytes(request.GetBody());
                     using (var ostream = hr.GetRequestStream())
                     {
                         ostream.Write(bytes, 0, bytes.Length);
@@ -514,6 +513,7 @@ namespace ApiClient
             {
                 retVal.LOfS7YovJv(e);
                 retVal.Q9pSVvbcCN((e.Response as HttpWebResponse)?.StatusCode);
+                e.Response?.Close();
                 if (retVal.OCrbm6AP3lN() == HttpStatusCode.Gone)
                 {
                     P7qmirBDft().Warn(ResourceLoader.iNKVrUsGS8(23092));
