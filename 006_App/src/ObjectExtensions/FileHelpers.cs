@@ -40,11 +40,10 @@ namespace ObjectExtensions
             try
             {
                 object obj;
-                if (registryKey != null)
+                if (registryKey != null && GetRegistryValue(registryKey, "") != null)
                 {
-                    // Reads the key's default value; a key with no default value makes ToString
-                    // throw NullReferenceException, and the key is still disposed by the finally
-                    // block.
+                    // Reads the key's default value; a key with no default value yields a null
+                    // entry, and the key is still disposed by the finally block.
                     obj = WrapFileEntry(GetRegistryValue(registryKey, "").ToString());
                 }
                 else
@@ -97,17 +96,16 @@ namespace ObjectExtensions
             if (match.Success)
             {
                 int start = match.Index;
-                // Starts one character before the match, so the match index must be at least 1 or
-                // Substring throws ArgumentOutOfRangeException.
-                command = SubstringFrom(command, start - 1);
+                // Starts one character before the match, or at the match when it opens the
+                // command.
+                command = SubstringFrom(command, Math.Max(0, start - 1));
             }
             var endMatch = (System.Text.RegularExpressions.Match)MatchPattern(command, LookupString(27728));
             if (IsGroupSuccess(endMatch))
             {
                 int end = GetCaptureIndex(endMatch);
-                // Keeps everything up to three characters past the end match's index; if the
-                // command is shorter than that, Substring throws.
-                command = SubstringRange(command, 0, end + 3);
+                // Keeps everything up to the end of the end match.
+                command = SubstringRange(command, 0, end + endMatch.Length);
             }
             return (string)command;
         }
