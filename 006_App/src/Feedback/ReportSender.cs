@@ -143,15 +143,17 @@ namespace Feedback
                     using (var dataStream = webRequest.GetRequestStream())
                         dataStream.Write(bytes, 0, bytes.Length);
                 }
-                HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse();
-                result.SetResult(ResponseParser<T>.parserFactory(response, () => this.logger.GetSubLogger(requestName)));
+                using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse())
+                {
+                    result.SetResult(ResponseParser<T>.parserFactory(response, () => this.logger.GetSubLogger(requestName)));
+                    result.SetStatusCode(response.StatusCode);
+                }
                 // For reference types this warns when parsing produced null. For value types it
                 // also warns on a parsed value equal to default, such as 0 or false.
                 if (EqualityComparer<T>.Default.Equals(result.GetResult(), default(T)))
                 {
                     this.logger.Warn("request result is null: " + requestName);
                 }
-                result.SetStatusCode(response.StatusCode);
             }
             catch (System.Net.WebException ex)
             {

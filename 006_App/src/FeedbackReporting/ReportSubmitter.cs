@@ -202,15 +202,17 @@ namespace FeedbackReporting
                         requestStream.Write(bytes, 0, bytes.Length);
                     }
                 }
-                HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                response.SetData(ApiResponse<T>.Parse(httpWebResponse, () => this.logger.GetSubLogger(method)));
+                using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                {
+                    response.SetData(ApiResponse<T>.Parse(httpWebResponse, () => this.logger.GetSubLogger(method)));
+                    response.SetStatusCode(new HttpStatusCode?(httpWebResponse.StatusCode));
+                }
                 // A body that parses to the default value is logged as a warning but is still
                 // kept, so callers must treat a null result as failure.
                 if (EqualityComparer<T>.Default.Equals(response.GetData(), default(T)))
                 {
                     this.logger.Warn(ResourceLoader.GetString(23040) + method);
                 }
-                response.SetStatusCode(new HttpStatusCode?(httpWebResponse.StatusCode));
             }
             catch (WebException webError)
             {
