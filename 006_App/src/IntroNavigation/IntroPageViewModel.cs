@@ -55,7 +55,10 @@ namespace IntroNavigation
                 // Replacing the list moves the selection to its first entry, so an empty list
                 // throws here; assigning an equal list keeps the current selection.
                 if (SetProperty(ref introItems, value, ResourceStrings.c4FyyTWpyJ(13368), null))
+                {
+                    selectedIntroItemIndex = -1;
                     SelectedIntroItemIndex = 0;
+                }
             }
         }
 
