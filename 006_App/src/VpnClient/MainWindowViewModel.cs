@@ -746,14 +746,21 @@ namespace VpnClient
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread, not the UI thread, and turns the limit back on after the
+        /// Runs on a thread-pool thread and turns the limit back on, on the UI thread, after the
         /// 15 minutes.
         /// </summary>
         private void OnDisableLimitToVpnTimerElapsed(object state)
         {
-            UpdateLimitToVpn(true);
-            _disableLimitToVpnForMinutesTimer.Dispose();
-            _disableLimitToVpnForMinutesTimer = null;
+            DispatcherProvider.Current.Invoke(() =>
+            {
+                var timer = _disableLimitToVpnForMinutesTimer;
+                if (timer == null)
+                    return;
+
+                UpdateLimitToVpn(true);
+                timer.Dispose();
+                _disableLimitToVpnForMinutesTimer = null;
+            });
         }
 
         /// <summary>
