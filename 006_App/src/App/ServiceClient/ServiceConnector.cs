@@ -39,6 +39,7 @@ namespace App.ServiceClient
         private EventHandler<ValuePairEventArgs<ConnectionStateInfo>> _sessionChanged;
         private EventHandler<ValuePairEventArgs<ChannelInfo>> _writerChanged;
         private EventHandler<ValuePairEventArgs<ILogSource>> _logChanged;
+        private ICommunicationObject _logChannel, _networkChannel, _configurationChannel, _connectionChannel;
         #endregion
 
         /// <summary>
@@ -300,6 +301,7 @@ namespace App.ServiceClient
             // Nothing retries until this method is called again, for example from FlushLogs.
             if (((ICommunicationObject)commClient).TryOpen())
             {
+                ReplaceChannel(ref _logChannel, (ICommunicationObject)commClient, ConnectLogger);
                 ((ICommunicationObject)commClient).Faulted += ConnectLogger;
                 // The callback object is registered with its channel before it is published
                 // through Log, so subscribers never see a source without a channel.
@@ -327,6 +329,7 @@ namespace App.ServiceClient
             // installs no fault handler.
             if (((ICommunicationObject)comClient).TryOpen())
             {
+                ReplaceChannel(ref _configurationChannel, (ICommunicationObject)comClient, ConfigServicesConnection);
                 ((ICommunicationObject)comClient).Faulted += ConfigServicesConnection;
                 SetSession(new ConfigurationProxy(comClient));
             }
@@ -349,6 +352,7 @@ namespace App.ServiceClient
             // A failed open keeps the previous writer and installs no fault handler.
             if (((ICommunicationObject)comClient).TryOpen())
             {
+                ReplaceChannel(ref _networkChannel, (ICommunicationObject)comClient, GetNetworkProxy);
                 ((ICommunicationObject)comClient).Faulted += GetNetworkProxy;
                 SetWriter(new NetworkAddressService(comClient));
             }
@@ -381,10 +385,25 @@ namespace App.ServiceClient
 
             if (((ICommunicationObject)commClient).TryOpen())
             {
+                ReplaceChannel(ref _connectionChannel, (ICommunicationObject)commClient, ConfigureLogServerConnection);
                 ((ICommunicationObject)commClient).Faulted += ConfigureLogServerConnection;
                 serviceCallback.SetInner(commClient);
                 Connection = serviceCallback;
             }
+        }
+
+        /// <summary>
+        /// Closes the channel a reopen replaces, so repeated FlushLogs calls do not leave old
+        /// channels open with their Faulted handlers attached.
+        /// </summary>
+        private static void ReplaceChannel(ref ICommunicationObject current, ICommunicationObject next, EventHandler handler)
+        {
+            if (current != null && current != next)
+            {
+                current.Faulted -= handler;
+                current.SafeClose();
+            }
+            current = next;
         }
         #endregion
     }
