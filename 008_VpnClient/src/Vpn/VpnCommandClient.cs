@@ -101,7 +101,7 @@ namespace Vpn
 				process.Dispose();
 				// Cancelling wakes any Connect or ExecuteCommand wait, which then returns without
 				// a result.
-				_cancel.Cancel();
+				Try.Catch(() => _cancel.Cancel());
 				_status = ConnectionState2.Idle;
 				EventHandler handler = Exited;
 				handler?.Invoke(this, EventArgs.Empty);
@@ -137,7 +137,7 @@ namespace Vpn
 
 		public void PasswordSet(String password)
 		{
-			this.ExecuteCommand(DecodeString(21586), password ?? "");
+			this.ExecuteCommand(DecodeString(21586), password ?? "", false);
 		}
 
 		/// <summary>
@@ -198,7 +198,7 @@ namespace Vpn
 
 		public void AccountPasswordSet(String accountName, String password)
 		{
-			this.ExecuteCommand(DecodeString(22046), String.Concat(accountName, DecodeString(22086), password, DecodeString(22112)));
+			this.ExecuteCommand(DecodeString(22046), String.Concat(accountName, DecodeString(22086), password, DecodeString(22112)), false);
 		}
 
 		public void AccountUsernameSet(String accountName, String username)
