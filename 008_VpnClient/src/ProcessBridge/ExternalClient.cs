@@ -170,7 +170,7 @@ namespace ProcessBridge
 
 		public void SetAuthPassword(string password)
 		{
-			SendCommand(GetResourceString(16754), password ?? "", true);
+			SendCommand(GetResourceString(16754), password ?? "", false);
 		}
 
 		public void AccountKeySet(string accountName, string key)
@@ -180,7 +180,7 @@ namespace ProcessBridge
 
 		public void AccountPasswordSet(string accountName, string password)
 		{
-			SendCommand(GetResourceString(16886), string.Concat(accountName, GetResourceString(16926), password, GetResourceString(16952)), true);
+			SendCommand(GetResourceString(16886), string.Concat(accountName, GetResourceString(16926), password, GetResourceString(16952)), false);
 		}
 
 		public void AccountUsernameSet(string accountName, string username)
