@@ -165,7 +165,7 @@ namespace OpenVpnClient
             File.WriteAllLines(tempConfigPath, filteredConfigLines);
 
             var vpnProcess = new Process();
-            var startInfo = new ProcessStartInfo(_openVpnPath, Path.GetFullPath(tempConfigPath))
+            var startInfo = new ProcessStartInfo(_openVpnPath, "\"" + Path.GetFullPath(tempConfigPath) + "\"")
             {
                 CreateNoWindow = true,
                 UseShellExecute = false,
@@ -417,7 +417,18 @@ namespace OpenVpnClient
                 return;
             }
             GetLogger().Debug(StringResolver.Resolve(21510) + vpnProcess.StartInfo.FileName);
-            vpnProcess.Start();
+            try
+            {
+                vpnProcess.Start();
+            }
+            catch
+            {
+                vpnProcess.Dispose();
+                IOHelper.SafeDelete(tempConfigPath);
+                IOHelper.SafeDelete(tempAuthPath);
+                IOHelper.SafeDelete(tempOutputPath);
+                throw;
+            }
             // Set only after Start so StopOpenVpn never tries to kill a process that was not
             // started.
             _openVpnProcess = vpnProcess;
