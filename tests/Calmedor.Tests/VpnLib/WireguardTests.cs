@@ -81,6 +81,31 @@ namespace Calmedor.Tests.VpnLib
         }
 
         [Fact]
+        public void WhenOnlyPort443AnswersTheApiAsksForTheShortServerName()
+        {
+            var api = new VpnServerApi { Hostname = "edge.example.net", Server = "127.0.0.3", AccessToken = "t" };
+            typeof(VpnServerApi).GetField("sniHost", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(api, "edge.example.net");
+            WebRequest.RegisterPrefix("https://127.0.0.3:432/", new ToListener { Port = 1 });
+            var redirect = new ToListener { Port = NetworkHelper.GetFreePort() };
+            WebRequest.RegisterPrefix("https://127.0.0.3:443/", redirect);
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://*:" + redirect.Port + "/");
+            listener.Start();
+            var path = Task.Run(() =>
+            {
+                var call = listener.GetContext();
+                call.Response.Close(Encoding.UTF8.GetBytes("{}"), false);
+                return call.Request.Url.AbsolutePath;
+            });
+
+            api.DoConnect("public-key");
+
+            Assert.Equal(443, api.Port);
+            Assert.StartsWith("/edge/api/v2/", path.Result);
+            listener.Stop();
+        }
+
+        [Fact]
         public void ApiFailuresBecomeDisconnectReasons()
         {
             var api = new VpnServerApi();
