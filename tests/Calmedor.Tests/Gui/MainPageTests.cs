@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.Threading;
 using System.Threading.Tasks;
 using App.ConnectionEvents;
 using App.Eventing;
@@ -55,6 +58,8 @@ namespace Calmedor.Tests.Gui
             context.Setup(c => c.ConnectManager).Returns(manager);
             onChannel(null, new ValuePairEventArgs<IVpnConnection>(null, channel));
             context.Setup(c => c.GetNetworkTracker().Current).Returns(new NetworkInfo { Id = 3, HostName = "nl1.vpn.test" });
+            EventHandler<IpInfo> onIp = null;
+            context.Setup(c => c.IPFetcher.AddStatusChanged(It.IsAny<EventHandler<IpInfo>>())).Callback<EventHandler<IpInfo>>(h => onIp = h);
 
             var page = new StatusBarViewModel(Mock.Of<INavigationService>(n => n.Context == services));
             await page.ConnectInternalAsync(true);
@@ -67,6 +72,13 @@ namespace Calmedor.Tests.Gui
             ((IConnectionCallback)channel).ConnectionStateChanged(new ConnectionStateChanged(ConnectionState.Connected));
             Assert.True(page.IsConnected);
             Assert.Equal(ConnectionState.Connected, manager.GetConnectionState());
+
+            // The connect refetches the public address; once it arrives, it shows.
+            var raised = new List<string>();
+            page.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+            onIp(null, new IpInfo { Ip = "203.0.113.7" });
+            Assert.True(page.ShowIP);
+            Assert.Equal(new[] { "IPAddress", "ShowIP" }, raised.FindAll(n => n == "IPAddress" || n == "ShowIP"));
         }
 
         [Fact]
@@ -99,6 +111,26 @@ namespace Calmedor.Tests.Gui
             Assert.Empty(settings.Favorites);
             Assert.Null(settings.Username);
             Assert.IsType<LoginViewModel>(window.CurrentViewModel);
+        }
+
+        [Fact]
+        public void AnUpdateWhoseStartThrowsLeavesTheUpdaterFreeForTheNextOne()
+        {
+            var settings = new Settings();
+            GuiContext.Create(settings, out var services);
+            var context = Mock.Get(services);
+            context.Setup(c => c.GetClientSession().GetConnectionInfo()).Returns(new Archives.ArchiveInfo { Archive = "a", Sha256 = "h" });
+            var calls = 0;
+            var connection = new Mock<IVpnConnection>();
+            connection.Setup(c => c.BeginUpdateSoftEtherVpn("a", "h")).Callback(() => Interlocked.Increment(ref calls)).Throws(new CommunicationException());
+            context.Setup(c => c.ServiceInterface.Connection).Returns(connection.Object);
+            var updater = new App.Vpn.Controllers.VpnConnectController(services);
+
+            settings.ServerDetails = GuiContext.Account(new UpgradeOptions(), GuiContext.CanConnect);
+            Assert.True(SpinWait.SpinUntil(() => calls == 1 && !updater.IsBusy, 5000));
+
+            // The first update's task may still be ending: the account is resent until a second call arrives.
+            Assert.True(SpinWait.SpinUntil(() => { settings.ServerDetails = GuiContext.Account(new UpgradeOptions(), GuiContext.CanConnect); return calls >= 2; }, 5000));
         }
 
         /// <summary>
