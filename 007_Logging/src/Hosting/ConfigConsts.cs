@@ -1,4 +1,4 @@
-namespace bi5sgP1Hnk6SnM0lN5
+namespace Hosting
 {
     /// <summary>
     /// The service's command-line switches; Context is the installer parameter that names the executable.

@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using NativeHandles;
 
-namespace mTBKiqrVAICKTkqd9G
+namespace Hosting
 {
     /// <summary>
     /// The Windows session calls the service makes: the token of the user at the console, and starting a

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using bi5sgP1Hnk6SnM0lN5;
+using Hosting;
 using Calmedor.ComLib;
 using Calmedor.Common.Rpc;
 using Configuration;

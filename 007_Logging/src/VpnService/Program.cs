@@ -9,7 +9,7 @@ using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
-using bi5sgP1Hnk6SnM0lN5;
+using Hosting;
 using Configuration;
 using Calmedor.Common;
 using Calmedor.Common.Logging;

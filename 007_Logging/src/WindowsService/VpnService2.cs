@@ -11,7 +11,7 @@ using ConfigurationService;
 using Calmedor.Common.Logging;
 using Calmedor.Common.Rpc;
 using Calmedor.VpnLib;
-using mTBKiqrVAICKTkqd9G;
+using Hosting;
 using NativeHandles;
 using ServiceContextCache;
 using Services;
@@ -27,7 +27,7 @@ internal class VpnService2 : ServiceBase {
 
 	public VpnService2() {
 		InitializeComponent();
-		_svcHosts = new ServiceRegistry(GlobalConfig.Get(bi5sgP1Hnk6SnM0lN5.ConfigConsts.ServicePipeBaseAddr));
+		_svcHosts = new ServiceRegistry(GlobalConfig.Get(Hosting.ConfigConsts.ServicePipeBaseAddr));
 		ServiceContextRegistry.ContextFactory = ServiceContextAlloc;
 	}
 
