@@ -13,7 +13,7 @@ namespace Hosting
         /// <summary>
         /// The primary token of the user logged on at the console; an empty handle while nobody is.
         /// </summary>
-        public static SafeNativeHandle n467IZJ5O()
+        public static SafeNativeHandle GetConsoleUserToken()
         {
             return WTSQueryUserToken(WTSGetActiveConsoleSessionId(), out var token)
                 ? new SafeNativeHandle(token)
@@ -24,7 +24,7 @@ namespace Hosting
         /// Starts the command line as the token's user on the interactive desktop; returns the process id, or
         /// 0 when the start failed.
         /// </summary>
-        public static int EEXuByc36(string commandLine, SafeNativeHandle userToken)
+        public static int StartProcessAsUser(string commandLine, SafeNativeHandle userToken)
         {
             if (!CreateEnvironmentBlock(out var environment, userToken.Handle, false))
                 environment = IntPtr.Zero;

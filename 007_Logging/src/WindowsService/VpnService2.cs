@@ -50,7 +50,7 @@ internal class VpnService2 : ServiceBase {
 				var executablePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GlobalConfig.Get("ClientExecutable"));
 				while (true) {
 					// The handle is disposed on every pass, including the retry paths.
-					using (SafeNativeHandle sessionHandle = RuntimeOperators.n467IZJ5O()) {
+					using (SafeNativeHandle sessionHandle = RuntimeOperators.GetConsoleUserToken()) {
 						if (sessionHandle.IsInvalid()) {
 							Thread.Sleep(500);
 							continue;
@@ -73,7 +73,7 @@ internal class VpnService2 : ServiceBase {
 							return;
 
 						// The frame title is appended, unquoted, after one space.
-						if (RuntimeOperators.EEXuByc36(executablePath + " " + frameTitle, sessionHandle) > 0)
+						if (RuntimeOperators.StartProcessAsUser(executablePath + " " + frameTitle, sessionHandle) > 0)
 							return;
 						Thread.Sleep(500);
 					}
@@ -139,7 +139,7 @@ internal class VpnService2 : ServiceBase {
 		SafeNativeHandle sessionHandle;
 		do {
 			Thread.Sleep(100);
-			sessionHandle = RuntimeOperators.n467IZJ5O();
+			sessionHandle = RuntimeOperators.GetConsoleUserToken();
 		} while (sessionHandle.IsInvalid());
 
 		// The handle is released after applying the settings, whether or not that throws.
