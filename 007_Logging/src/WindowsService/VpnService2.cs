@@ -42,7 +42,7 @@ internal class VpnService2 : ServiceBase {
 	/// valid session handle resolves to a user name, then stops when that user is unknown, has no
 	/// app-data folder, or the launch returns a positive result.
 	/// </summary>
-	private void LogStackWithDelay(string frameTitle, int delay = 4000) {
+	private void LaunchClientWithDelay(string arguments, int delay = 4000) {
 		Task.Run(delegate {
 			try {
 				Thread.Sleep(delay);
@@ -72,8 +72,8 @@ internal class VpnService2 : ServiceBase {
 						if (user == null || !Directory.Exists(user.AppDataFolder))
 							return;
 
-						// The frame title is appended, unquoted, after one space.
-						if (RuntimeOperators.StartProcessAsUser(executablePath + " " + frameTitle, sessionHandle) > 0)
+						// The arguments are appended, unquoted, after one space.
+						if (RuntimeOperators.StartProcessAsUser(executablePath + " " + arguments, sessionHandle) > 0)
 							return;
 						Thread.Sleep(500);
 					}
@@ -95,7 +95,7 @@ internal class VpnService2 : ServiceBase {
 		logger.Debug($"OnPowerEvent: {powerStatus}");
 		if (powerStatus == PowerBroadcastStatus.ResumeSuspend) {
 			// Uses the default 4000 ms delay before the first session check.
-			LogStackWithDelay("Operating system resume from suspend (delay)");
+			LaunchClientWithDelay("Operating system resume from suspend (delay)");
 		}
 		return base.OnPowerEvent(powerStatus);
 	}
@@ -128,7 +128,7 @@ internal class VpnService2 : ServiceBase {
 
 	private void onExternAdapterChangeNotHandled(object sender, EventArgs e) {
 		// A delay of zero means the launch is tried at once.
-		LogStackWithDelay("External adapter change determination not handled (delay)", 0);
+		LaunchClientWithDelay("External adapter change determination not handled (delay)", 0);
 	}
 
 	/// <summary>
