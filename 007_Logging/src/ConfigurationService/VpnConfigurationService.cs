@@ -14,7 +14,6 @@ using Calmedor.VpnLib;
 using Calmedor.VpnLib.Helpers;
 using Calmedor.VpnLib.Settings;
 using Lifecycle;
-using oOF71lWynTx1mr0wQJ;
 using ServiceContextCache;
 using SettingsStorage;
 using ComLibServiceSettings = Calmedor.ComLib.ServiceSettings;

@@ -11,15 +11,15 @@ internal class AppSettings
 {
 	private static readonly string SettingsFilePath;
 
-	private List<oOF71lWynTx1mr0wQJ.UserAccessSettings> users;
+	private List<UserAccessSettings> users;
 
 	public AppSettings()
 	{
-		Users = new List<oOF71lWynTx1mr0wQJ.UserAccessSettings>();
+		Users = new List<UserAccessSettings>();
 	}
 
 	[JsonProperty("UserSpecific")]
-	public List<oOF71lWynTx1mr0wQJ.UserAccessSettings> Users
+	public List<UserAccessSettings> Users
 	{
 		get
 		{

@@ -13,7 +13,6 @@ using Calmedor.VpnLib;
 using Configuration;
 using ConfigurationService;
 using LoggingService;
-using oOF71lWynTx1mr0wQJ;
 using ServiceContextCache;
 using Services;
 using SettingsStorage;

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace oOF71lWynTx1mr0wQJ;
+namespace SettingsStorage;
 
 /// <summary>
 /// One user's entry in the settings file; the JSON property names must match the stored file.
