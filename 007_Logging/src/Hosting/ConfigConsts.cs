@@ -16,7 +16,7 @@ namespace Hosting
     /// </summary>
     internal static class ConfigConsts
     {
-        public static readonly string ServiceName = i8PCKJPRtcPNHOR8Ujd.Resources.K3WP2mFDs3(242);
+        public static readonly string ServiceName = HiddenStrings.Resources.GetString(242);
         public const string ServicePipeBaseAddr = "IpcIdentifier";
     }
 }

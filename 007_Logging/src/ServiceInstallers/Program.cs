@@ -44,10 +44,10 @@ namespace ServiceInstallers
             SetUsername(serviceProcessInstaller, null);
             SetDescription(serviceInstaller, ConcatStrings(GetText(270), GetConfigValue(GetText(334))));
             SetDisplayName(serviceInstaller, ConcatStrings(GetConfigValue(GetText(334)), GetText(354)));
-            ((ServiceInstaller) serviceInstaller).ServiceName = Configuration.GlobalConfig.Get(i8PCKJPRtcPNHOR8Ujd.Resources.K3WP2mFDs3(242));
+            ((ServiceInstaller) serviceInstaller).ServiceName = Configuration.GlobalConfig.Get(HiddenStrings.Resources.GetString(242));
             SetDependencies(serviceInstaller, new string[]
             {
-                i8PCKJPRtcPNHOR8Ujd.Resources.K3WP2mFDs3(374)
+                HiddenStrings.Resources.GetString(374)
             });
             SetStartType(serviceInstaller, ServiceStartMode.Automatic);
             AddInstallers(GetInstallers(this), new Installer[]
@@ -83,7 +83,7 @@ namespace ServiceInstallers
 
         internal static object GetText(int e)
         {
-            return i8PCKJPRtcPNHOR8Ujd.Resources.K3WP2mFDs3(e);
+            return HiddenStrings.Resources.GetString(e);
         }
 
         internal static object GetConfigValue(object e)

@@ -97,7 +97,7 @@ namespace VpnServiceHost
         {
             if (rasBookPath == null)
             {
-                throw new InvalidOperationException(Resources.K3WP2mFDs3(1452));
+                throw new InvalidOperationException(Resources.GetString(1452));
             }
         }
 
@@ -122,7 +122,7 @@ namespace VpnServiceHost
             }
             catch (Exception ex)
             {
-                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.K3WP2mFDs3(1508), ex, true);
+                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.GetString(1508), ex, true);
             }
         }
 
@@ -138,7 +138,7 @@ namespace VpnServiceHost
                 }
                 catch (Exception ex)
                 {
-                    GetLogger().Error(Resources.K3WP2mFDs3(1538), ex);
+                    GetLogger().Error(Resources.GetString(1538), ex);
                     // The temp file failure is already logged here with its own message, so the
                     // outer handler raises the fault without logging it again.
                     logFault = false;
@@ -152,7 +152,7 @@ namespace VpnServiceHost
             }
             catch (Exception ex)
             {
-                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.K3WP2mFDs3(1622), ex, logFault);
+                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.GetString(1622), ex, logFault);
             }
         }
 
@@ -165,7 +165,7 @@ namespace VpnServiceHost
         {
             if (options == null)
             {
-                throw new ArgumentNullException(Resources.K3WP2mFDs3(1654));
+                throw new ArgumentNullException(Resources.GetString(1654));
             }
 
             // Raised before the connect work is queued, so the client sees Connecting before any
@@ -187,8 +187,8 @@ namespace VpnServiceHost
                 // Reports whatever state the connection is left in, tagged as an error, so the
                 // client stops waiting on Connecting.
                 RaiseConnectionState(GetCurrentConnectionState(), DisconnectReason.Error);
-                string detail = Resources.K3WP2mFDs3(2548);
-                string message = Resources.K3WP2mFDs3(2566) + detail;
+                string detail = Resources.GetString(2548);
+                string message = Resources.GetString(2566) + detail;
                 // VpnConnectException failures go to the plain log only; any other exception is
                 // also sent to Sentry.
                 if (ex is VpnConnectException)
@@ -212,7 +212,7 @@ namespace VpnServiceHost
             }
             catch (Exception ex)
             {
-                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.K3WP2mFDs3(1672), ex, true);
+                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.GetString(1672), ex, true);
             }
         }
 
@@ -226,7 +226,7 @@ namespace VpnServiceHost
             {
                 // A failed state read is logged and reported as Disconnected, so callers never see
                 // an exception from here.
-                GetLogger().ErrorWithSentry(Resources.K3WP2mFDs3(1736), ex);
+                GetLogger().ErrorWithSentry(Resources.GetString(1736), ex);
                 // Reporting Disconnected keeps the error paths in ConnectCore and Disconnect able
                 // to raise a state even when the read fails.
                 return ConnectionState.Disconnected;
@@ -248,7 +248,7 @@ namespace VpnServiceHost
             catch (Exception ex)
             {
                 RaiseConnectionState(GetCurrentConnectionState(), DisconnectReason.Error);
-                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.K3WP2mFDs3(1808), ex, true);
+                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.GetString(1808), ex, true);
             }
         }
 
@@ -260,7 +260,7 @@ namespace VpnServiceHost
             }
             catch (Exception ex)
             {
-                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.K3WP2mFDs3(1832), ex, true);
+                throw ExceptionHelper.LogErrorAndRaiseFault(GetLogger(), Resources.GetString(1832), ex, true);
             }
         }
 
@@ -296,7 +296,7 @@ namespace VpnServiceHost
             }
             catch (Exception ex)
             {
-                GetLogger().ErrorWithSentry(Resources.K3WP2mFDs3(1882), ex);
+                GetLogger().ErrorWithSentry(Resources.GetString(1882), ex);
                 return null;
             }
         }
@@ -322,7 +322,7 @@ namespace VpnServiceHost
                 }
                 catch (Exception ex)
                 {
-                    GetLogger().ErrorWithSentry(Resources.K3WP2mFDs3(1964), ex);
+                    GetLogger().ErrorWithSentry(Resources.GetString(1964), ex);
                 }
 
                 CommunicationObjectExtensions.SafeClose((ICommunicationObject)callback);
