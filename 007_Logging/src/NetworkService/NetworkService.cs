@@ -5,7 +5,7 @@ using Calmedor.ComLib;
 using Calmedor.VpnLib;
 using kq71yJ2SKIgXWXw13eW;
 using s0FYfZ7DOpiFQI5Hd9;
-namespace yVE9PtR0JNtmxaktxn
+namespace NetworkService
 {
 	/// <summary>
 	/// One instance per client session; Multiple concurrency lets that session's calls run in

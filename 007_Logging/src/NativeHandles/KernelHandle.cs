@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace R5EBsUEEtrqVnVkZHY
+namespace NativeHandles
 {
 	/// <summary>
 	/// Owns one OS handle and closes it on Dispose unless it is zero; Dispose has no guard, so a
