@@ -1,6 +1,6 @@
 using Calmedor.MessagingHost.Contracts;
 
-namespace GntopS0Bx5V96SAjdh
+namespace Channels
 {
     /// <summary>
     /// An opened channel to the GUI's messaging-host service, as HostLauncher hands it out.

@@ -5,7 +5,7 @@ using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using Configuration;
-using GntopS0Bx5V96SAjdh;
+using Channels;
 using Calmedor.Common;
 using Calmedor.MessagingHost.Contracts;
 

@@ -2,7 +2,7 @@ using MessagingHost;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
-namespace hkphNsgAt8SHGDMJWf
+namespace Reports
 {
     /// <summary>
     /// An answer to the extension that carries an outcome, written as "success" or "error".

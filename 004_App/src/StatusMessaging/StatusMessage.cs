@@ -1,4 +1,4 @@
-using hkphNsgAt8SHGDMJWf;
+using Reports;
 using ConnectionStatus = MessagingHost.ResultStatus;
 using Newtonsoft.Json;
 
