@@ -33,7 +33,7 @@ namespace Calmedor.Common.Localization
         private static string GetResource(string key)
         {
             // Resource keys are a fixed prefix joined to the given key.
-            return Reader(string.Concat(YVgjxIjNU1LZmsHpXq.R2BjPrDqxLnTAPycVG.bLDr3NoniT(1998), key));
+            return Reader(string.Concat(HiddenStrings.StringResources.GetString(1998), key));
         }
 
         private static string ApplicationResource(string fullKey)

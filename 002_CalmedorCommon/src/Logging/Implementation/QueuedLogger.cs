@@ -32,7 +32,7 @@ namespace Calmedor.Common.Logging.Implementation
 
       public QueuedLogger(string name)
     {
-      this.name = name != null ? name : throw new ArgumentNullException(YVgjxIjNU1LZmsHpXq.R2BjPrDqxLnTAPycVG.bLDr3NoniT(1854));
+      this.name = name != null ? name : throw new ArgumentNullException(HiddenStrings.StringResources.GetString(1854));
       this.worker = (object) LoggerWorkers.Get();
     }
 
@@ -60,9 +60,9 @@ namespace Calmedor.Common.Logging.Implementation
         stringBuilder.AppendLine(exception.ToString());
         if (exception.Data.Count > 0)
         {
-          stringBuilder.AppendLine(YVgjxIjNU1LZmsHpXq.R2BjPrDqxLnTAPycVG.bLDr3NoniT(1866));
+          stringBuilder.AppendLine(HiddenStrings.StringResources.GetString(1866));
           foreach (DictionaryEntry current in exception.Data)
-            stringBuilder.AppendLine(string.Format(YVgjxIjNU1LZmsHpXq.R2BjPrDqxLnTAPycVG.bLDr3NoniT(1914), current.Key, current.Value));
+            stringBuilder.AppendLine(string.Format(HiddenStrings.StringResources.GetString(1914), current.Key, current.Value));
         }
       }
       this.Log(stringBuilder.ToString(), LogLevel.Error);
@@ -72,7 +72,7 @@ namespace Calmedor.Common.Logging.Implementation
     /// The static counter makes each sub-logger name distinct even when the same name is requested
     /// twice.
     /// </summary>
-    public IDisposableLogger GetSubLogger(string name) => (IDisposableLogger) new SubLogger(string.Format(YVgjxIjNU1LZmsHpXq.R2BjPrDqxLnTAPycVG.bLDr3NoniT(1934), (object) this.Name, (object) Interlocked.Increment(ref QueuedLogger.subLoggerCount), (object) name));
+    public IDisposableLogger GetSubLogger(string name) => (IDisposableLogger) new SubLogger(string.Format(HiddenStrings.StringResources.GetString(1934), (object) this.Name, (object) Interlocked.Increment(ref QueuedLogger.subLoggerCount), (object) name));
 
     private void Log(string message, LogLevel level)
     {

@@ -16,12 +16,12 @@ namespace Calmedor.Common.Logging.Implementation
     public SubLogger(string name)
       : base(name)
     {
-      this.Debug(YVgjxIjNU1LZmsHpXq.R2BjPrDqxLnTAPycVG.bLDr3NoniT(1960));
+      this.Debug(HiddenStrings.StringResources.GetString(1960));
     }
 
     /// <summary>
     /// Marks the end of the scope; calling it again logs the end entry again.
     /// </summary>
-    public void Dispose() => this.Debug(YVgjxIjNU1LZmsHpXq.R2BjPrDqxLnTAPycVG.bLDr3NoniT(1978));
+    public void Dispose() => this.Debug(HiddenStrings.StringResources.GetString(1978));
   }
 }

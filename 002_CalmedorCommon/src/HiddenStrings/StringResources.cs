@@ -1,9 +1,9 @@
 // Stand-in for a hidden-string holder that Calmedor.Common calls; the first commit does not hold its string
 // table. It returns a placeholder made from the id and decodes nothing.
-namespace YVgjxIjNU1LZmsHpXq
+namespace Calmedor.Common.HiddenStrings
 {
-    internal static class R2BjPrDqxLnTAPycVG
+    internal static class StringResources
     {
-        internal static string bLDr3NoniT(int id) => "#" + id;
+        internal static string GetString(int id) => "#" + id;
     }
 }
