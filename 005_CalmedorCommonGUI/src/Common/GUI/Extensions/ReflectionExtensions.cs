@@ -7,13 +7,13 @@ namespace Common.GUI.Extensions
     {
         public static void EnableInternalFlag(this object e)
         {
-            FieldInfo field = Type.GetTypeFromHandle(Calmedor.Common.GUI.Metadata.ModuleTokenResolver.GetTypeHandle(16777332)).GetField(nHPy0KRFhlCYtN6o8b.P895FqEtmfcBX5AmsT.iiDV80ofF6(326), BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo field = Type.GetTypeFromHandle(Calmedor.Common.GUI.Metadata.ModuleTokenResolver.GetTypeHandle(16777332)).GetField(Calmedor.Common.GUI.HiddenStrings.StringResources.GetString(326), BindingFlags.NonPublic | BindingFlags.Instance);
             // Without that non-public instance field, return silently.
             if (field == null) return;
             object system = field.GetValue(e);
             // The property is set late-bound on the value's runtime type, so a missing property
             // throws.
-            if (system != null) system.GetType().InvokeMember((string)nHPy0KRFhlCYtN6o8b.P895FqEtmfcBX5AmsT.iiDV80ofF6(360), BindingFlags.SetProperty, null, system, new object[] { true });
+            if (system != null) system.GetType().InvokeMember(Calmedor.Common.GUI.HiddenStrings.StringResources.GetString(360), BindingFlags.SetProperty, null, system, new object[] { true });
         }
     }
 }

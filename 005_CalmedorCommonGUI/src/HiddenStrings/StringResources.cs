@@ -1,9 +1,9 @@
 // Stand-in for a hidden-string holder that Common.GUI calls; the first commit does not hold its string
 // table. It returns a placeholder made from the id and decodes nothing.
-namespace nHPy0KRFhlCYtN6o8b
+namespace Calmedor.Common.GUI.HiddenStrings
 {
-    internal static class P895FqEtmfcBX5AmsT
+    internal static class StringResources
     {
-        internal static string iiDV80ofF6(int id) => "#" + id;
+        internal static string GetString(int id) => "#" + id;
     }
 }
