@@ -46,7 +46,7 @@ namespace MessagingHostLauncher
             var hostRunning = false;
 
             // Process names carry no extension, so ".exe" is stripped from the configured path.
-            var processes = Process.GetProcessesByName(((string) Configuration.GlobalConfig.Get("MessagingHostExecutablePath")).Replace(".exe", ""));
+            var processes = Process.GetProcessesByName(Configuration.GlobalConfig.Get("MessagingHostExecutablePath").Replace(".exe", ""));
 
             for (var index = 0; index < processes.Length; index++)
             {
@@ -69,7 +69,7 @@ namespace MessagingHostLauncher
 
             if (!hostRunning)
             {
-                Process.Start(Path.Combine(this._executableDirectory, (string) GlobalConfig.Get("MessagingHostExecutablePath")), "enableFileLog");
+                Process.Start(Path.Combine(this._executableDirectory, GlobalConfig.Get("MessagingHostExecutablePath")), "enableFileLog");
                 // Gives the new host time to open its pipe before we connect.
                 Thread.Sleep(2000);
             }
@@ -83,7 +83,7 @@ namespace MessagingHostLauncher
             }
 
             var service = new ChannelFactory<IMessagingHostService>(new NetNamedPipeBinding(),
-                string.Concat((string) GlobalConfig.Get("MessagingHost"), "/MessagingHostBusId")).CreateChannel();
+                string.Concat(GlobalConfig.Get("MessagingHost"), "/MessagingHostBusId")).CreateChannel();
 
             // Handler is attached only after a successful open.
             if (!CommunicationObjectExtensions.TryOpen((ICommunicationObject) service))
