@@ -1,5 +1,5 @@
 using Reports;
-using ConnectionStatus = MessagingHost.ResultStatus;
+using MessagingHost;
 using Newtonsoft.Json;
 
 namespace StatusMessaging
@@ -12,7 +12,7 @@ namespace StatusMessaging
         public StatusMessage()
         {
             // Every status message starts as an error report.
-            Status = ConnectionStatus.Error;
+            Status = ResultStatus.Error;
         }
 
         /// <summary>
