@@ -57,81 +57,81 @@ namespace ServiceInstallers
             });
         }
 
-        internal static void DisposeComponent(object e)
+        internal static void DisposeComponent(object component)
         {
-            ((IDisposable) e).Dispose();
+            ((IDisposable) component).Dispose();
         }
 
-        internal static void SetAccount(object e, ServiceAccount o)
+        internal static void SetAccount(object installer, ServiceAccount account)
         {
-            ((ServiceProcessInstaller) e).Account = o;
+            ((ServiceProcessInstaller) installer).Account = account;
         }
 
         /// <summary>
         /// With LocalSystem, the null password and username are not used and no credentials prompt
         /// appears.
         /// </summary>
-        internal static void SetPassword(object e, object o)
+        internal static void SetPassword(object installer, object password)
         {
-            ((ServiceProcessInstaller) e).Password = (string) o;
+            ((ServiceProcessInstaller) installer).Password = (string) password;
         }
 
-        internal static void SetUsername(object e, object o)
+        internal static void SetUsername(object installer, object username)
         {
-            ((ServiceProcessInstaller) e).Username = (string) o;
+            ((ServiceProcessInstaller) installer).Username = (string) username;
         }
 
-        internal static object GetText(int e)
+        internal static object GetText(int id)
         {
-            return HiddenStrings.Resources.GetString(e);
+            return HiddenStrings.Resources.GetString(id);
         }
 
-        internal static object GetConfigValue(object e)
+        internal static object GetConfigValue(object key)
         {
-            return Configuration.GlobalConfig.Get((string) e);
+            return Configuration.GlobalConfig.Get((string) key);
         }
 
         /// <summary>
         /// string.Concat treats a null argument as empty, so a missing config value leaves just the
         /// resource text.
         /// </summary>
-        internal static object ConcatStrings(object e, object o)
+        internal static object ConcatStrings(object first, object second)
         {
-            return string.Concat((string) e, (string) o);
+            return string.Concat((string) first, (string) second);
         }
 
-        internal static void SetDescription(object e, object o)
+        internal static void SetDescription(object installer, object description)
         {
-            ((ServiceInstaller) e).Description = (string) o;
+            ((ServiceInstaller) installer).Description = (string) description;
         }
 
-        internal static void SetDisplayName(object e, object o)
+        internal static void SetDisplayName(object installer, object displayName)
         {
-            ((ServiceInstaller) e).DisplayName = (string) o;
+            ((ServiceInstaller) installer).DisplayName = (string) displayName;
         }
 
         /// <summary>
         /// Windows starts each listed service before this one and will not start this one if a
         /// listed service is missing.
         /// </summary>
-        internal static void SetDependencies(object e, object o)
+        internal static void SetDependencies(object installer, object services)
         {
-            ((ServiceInstaller) e).ServicesDependedOn = (string[]) o;
+            ((ServiceInstaller) installer).ServicesDependedOn = (string[]) services;
         }
 
-        internal static void SetStartType(object e, ServiceStartMode o)
+        internal static void SetStartType(object installer, ServiceStartMode startType)
         {
-            ((ServiceInstaller) e).StartType = o;
+            ((ServiceInstaller) installer).StartType = startType;
         }
 
-        internal static object GetInstallers(object e)
+        internal static object GetInstallers(object installer)
         {
-            return ((Installer) e).Installers;
+            return ((Installer) installer).Installers;
         }
 
-        internal static void AddInstallers(object e, object o)
+        internal static void AddInstallers(object installers, object added)
         {
-            ((InstallerCollection) e).AddRange((Installer[]) o);
+            ((InstallerCollection) installers).AddRange((Installer[]) added);
         }
     }
 }

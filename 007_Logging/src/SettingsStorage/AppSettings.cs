@@ -45,15 +45,15 @@ internal class AppSettings
 		}
 	}
 
-	public static void Save(object e)
+	public static void Save(object settings)
 	{
-		if (e != null)
+		if (settings != null)
 		{
 			try
 			{
 				// Write failures are swallowed, so a failed save leaves the previous file and is
 				// not reported to the caller.
-				JsonHelper.SerializeToFile(e, SettingsFilePath);
+				JsonHelper.SerializeToFile(settings, SettingsFilePath);
 			}
 			catch (Exception)
 			{
