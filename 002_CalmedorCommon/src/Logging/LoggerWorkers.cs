@@ -6,7 +6,7 @@ namespace Calmedor.Common.Logging
 {
   public abstract class LoggerWorkers
   {
-    private static readonly IDictionary<string, LoggerWorker> workers = (IDictionary<string, LoggerWorker>) new Dictionary<string, LoggerWorker>();
+    private static readonly IDictionary<string, LoggerWorker> workers = new Dictionary<string, LoggerWorker>();
     private static string defaultKey = string.Empty;
 
     /// <summary>
@@ -17,7 +17,7 @@ namespace Calmedor.Common.Logging
     {
       // Any exception while reading the caller's identity yields null and falls through to the
       // default key.
-      string key = Try.Catch<string>(() => OperationContext.Current?.ServiceSecurityContext?.WindowsIdentity.Name, (string) null);
+      string key = Try.Catch<string>(() => OperationContext.Current?.ServiceSecurityContext?.WindowsIdentity.Name, null);
       if (key != null)
         return key;
       key = LoggerWorkers.DefaultKey;
@@ -39,7 +39,7 @@ namespace Calmedor.Common.Logging
       lock (LoggerWorkers.workers)
       {
         if (!LoggerWorkers.workers.TryGetValue(LoggerWorkers.GetKey(), out loggerWorker))
-          return (LoggerWorker) null;
+          return null;
       }
       return loggerWorker;
     }

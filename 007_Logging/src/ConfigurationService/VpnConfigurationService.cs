@@ -154,7 +154,7 @@ namespace ConfigurationService
          string uniqueUserIdHash = null;
          try
          {
-            var user = (WindowsIdentity)(OperationContext.Current.ServiceSecurityContext.WindowsIdentity);
+            var user = OperationContext.Current.ServiceSecurityContext.WindowsIdentity;
             string uniqueUserId = user.User.Value;
             uniqueUserIdHash = MachineId.Generate(uniqueUserId);
          }

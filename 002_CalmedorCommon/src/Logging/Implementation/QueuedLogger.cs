@@ -33,7 +33,7 @@ namespace Calmedor.Common.Logging.Implementation
       public QueuedLogger(string name)
     {
       this.name = name != null ? name : throw new ArgumentNullException(HiddenStrings.StringResources.GetString(1854));
-      this.worker = (object) LoggerWorkers.Get();
+      this.worker = LoggerWorkers.Get();
     }
 
     public void Debug(string message)
@@ -72,7 +72,7 @@ namespace Calmedor.Common.Logging.Implementation
     /// The static counter makes each sub-logger name distinct even when the same name is requested
     /// twice.
     /// </summary>
-    public IDisposableLogger GetSubLogger(string name) => (IDisposableLogger) new SubLogger(string.Format(HiddenStrings.StringResources.GetString(1934), (object) this.Name, (object) Interlocked.Increment(ref QueuedLogger.subLoggerCount), (object) name));
+    public IDisposableLogger GetSubLogger(string name) => new SubLogger(string.Format(HiddenStrings.StringResources.GetString(1934), this.Name, Interlocked.Increment(ref QueuedLogger.subLoggerCount), name));
 
     private void Log(string message, LogLevel level)
     {
@@ -81,7 +81,7 @@ namespace Calmedor.Common.Logging.Implementation
       logEntry.Level = level;
       logEntry.LoggerName = this.Name;
       if (this.worker == null)
-        this.worker = (object) LoggerWorkers.Get();
+        this.worker = LoggerWorkers.Get();
       LoggerWorker currentWorker = (LoggerWorker) this.worker;
       if (currentWorker == null)
       {
