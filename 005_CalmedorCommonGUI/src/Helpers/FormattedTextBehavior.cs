@@ -18,21 +18,21 @@ namespace Calmedor.Common.GUI.Helpers
         /// <summary>
         /// Gets the text.
         /// </summary>
-        /// <param name="e">Dependency object.</param>
+        /// <param name="element">Dependency object.</param>
         /// <returns>Returns the formatted text.</returns>
-        public static string GetFormattedText(DependencyObject e)
+        public static string GetFormattedText(DependencyObject element)
         {
-            return (string)e.GetValue(FormattedTextProperty);
+            return (string)element.GetValue(FormattedTextProperty);
         }
 
         /// <summary>
         /// Sets the text.
         /// </summary>
-        /// <param name="e">Dependency object.</param>
-        /// <param name="o">Formatted text.</param>
-        public static void SetFormattedText(DependencyObject e, string o)
+        /// <param name="element">Dependency object.</param>
+        /// <param name="value">Formatted text.</param>
+        public static void SetFormattedText(DependencyObject element, string value)
         {
-            e.SetValue(FormattedTextProperty, o);
+            element.SetValue(FormattedTextProperty, value);
         }
 
         /// <summary>

@@ -3,9 +3,9 @@ using System.Runtime.InteropServices;
 namespace Calmedor.Common.GUI.Interop {
     public abstract class NativeMethods {
         [DllImport("Shell32.dll", EntryPoint = "SHGetStockIconInfo")]
-        internal static extern int SHGetStockIconInfo(StockIconId p0, StockIconOptions p1, ref StockIconInfo p2);
+        internal static extern int SHGetStockIconInfo(StockIconId iconId, StockIconOptions options, ref StockIconInfo info);
         [DllImport("kernel32.dll", EntryPoint = "SetThreadExecutionState", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern ExecutionState SetThreadExecutionState(ExecutionState p0);
+        private static extern ExecutionState SetThreadExecutionState(ExecutionState state);
         /// <summary>
         /// EsContinuous keeps the request in force until changed, so this lasts until AllowSleep is
         /// called on the same thread.

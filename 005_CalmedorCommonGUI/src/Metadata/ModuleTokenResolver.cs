@@ -43,12 +43,12 @@ namespace Calmedor.Common.GUI.Metadata {
             return (ModuleTokenResolver) instance;
         }
 
-        internal static Type GetTypeFromHandle(RuntimeTypeHandle e) {
-            return Type.GetTypeFromHandle(e);
+        internal static Type GetTypeFromHandle(RuntimeTypeHandle handle) {
+            return Type.GetTypeFromHandle(handle);
         }
 
-        internal static object GetModules(object e) {
-            return ((Assembly) e).GetModules();
+        internal static object GetModules(object assembly) {
+            return ((Assembly) assembly).GetModules();
         }
     }
 }
