@@ -129,10 +129,10 @@ namespace Calmedor.Common
             return new[] {primaryIp, secondaryIp};
         }
 
-        public static bool CanConnect(IPAddress ip, out long? ms, out IPAddress veip)
+        public static bool CanConnect(IPAddress ip, out long? ms, out IPAddress localAddress)
         {
             ms = null;
-            veip = IPAddress.None;
+            localAddress = IPAddress.None;
             try
             {
                 using (var completedEvent = new ManualResetEventSlim())
@@ -162,7 +162,7 @@ namespace Calmedor.Common
                         // The elapsed time covers the whole connect attempt, including any wait.
                         ms = watch.ElapsedMilliseconds;
                         // This is the local address the system picked to reach the server.
-                        veip = ((IPEndPoint)socket.LocalEndPoint).Address;
+                        localAddress = ((IPEndPoint)socket.LocalEndPoint).Address;
                         return true;
                     }
                 }
