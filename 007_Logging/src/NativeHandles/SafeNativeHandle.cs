@@ -18,9 +18,9 @@ internal class SafeNativeHandle : IDisposable
 		return new SafeNativeHandle(IntPtr.Zero);
 	}
 
-	public SafeNativeHandle(IntPtr e)
+	public SafeNativeHandle(IntPtr handle)
 	{
-		handle = e;
+		this.handle = handle;
 	}
 
 	public IntPtr Handle => handle;
