@@ -83,15 +83,15 @@ namespace Calmedor.Common.GUI.Helpers
 
         private void OnDataResourceChanged(object sender, EventArgs args)
         {
-            object s; 
+            object value; 
 
             // targeting a dependency property
 
             if (_targetProperty is DependencyProperty d) 
             { 
-                s = ChangeType(((DataResource)sender).BindingTarget, d.PropertyType);
+                value = ChangeType(((DataResource)sender).BindingTarget, d.PropertyType);
 
-                ((DependencyObject)_targetObject).SetValue(d, s); 
+                ((DependencyObject)_targetObject).SetValue(d, value); 
 
                 return; 
             } 
@@ -101,31 +101,31 @@ namespace Calmedor.Common.GUI.Helpers
 
             if (!(_targetProperty is PropertyInfo p)) return; 
 
-            s = ChangeType(((DataResource)sender).BindingTarget, p.PropertyType); 
+            value = ChangeType(((DataResource)sender).BindingTarget, p.PropertyType); 
 
             p.SetValue( 
                         _targetObject, 
-                        s,
+                        value,
                         new object[0] 
                       ); 
         }
 
         private object ChangeType(object value, Type type)
         {
-            object s = null;
+            object result = null;
 
             try
             {
                 // Only InvalidCastException falls back to the raw value; FormatException or
                 // OverflowException propagate to the caller.
-                s = Convert.ChangeType(value, type);
+                result = Convert.ChangeType(value, type);
             }
             catch (InvalidCastException)
             {
-                s = value;
+                result = value;
             }
 
-            return s;
+            return result;
         }
     }
 }
