@@ -34,7 +34,7 @@ namespace Calmedor.Common.GUI.Controls
 		/// </summary>
 		private void SetVisibility(bool visible)
 		{
-			PG.IsActive = visible;
+			progressRing.IsActive = visible;
 
 			Visibility = visible
 				? Visibility.Visible
