@@ -91,7 +91,7 @@ namespace Calmedor.Common.Sentry
                 }
             }
 
-            SaveTasks();
+            DeleteEmptyBackupFolder();
 
             // Wakes the worker so that the reloaded items are sent now instead of on the next
             // enqueue.
@@ -123,7 +123,7 @@ namespace Calmedor.Common.Sentry
                 TaskScheduler.Default);
         }        
 
-        private void SaveTasks()
+        private void DeleteEmptyBackupFolder()
         {
 				var folder = _backupLocation;
 
@@ -148,9 +148,9 @@ namespace Calmedor.Common.Sentry
 
                     while (_queue.TryDequeue(out var item))
                     {
-                        var filePath = SendJsonPacket(item);
+                        var eventId = SendJsonPacket(item);
 
-                        if (filePath != null)
+                        if (eventId != null)
                             continue;
 
                         // Failed items go to the timer's queue, not back into _queue, so this loop
@@ -245,7 +245,7 @@ namespace Calmedor.Common.Sentry
 
             IOHelper.SafeDelete(item.GetFilePath());
             // Removes the backup folder once its last file is gone.
-            SaveTasks();
+            DeleteEmptyBackupFolder();
 
             return eventId;
         }
