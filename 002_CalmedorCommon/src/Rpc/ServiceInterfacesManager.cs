@@ -50,20 +50,20 @@ namespace Calmedor.Common.Rpc
 			// Replaces a faulted host with a fresh one built from the same ServiceDesc. The new
 			// host is opened only while running, so faults after StopHosts leave it closed until
 			// StartHosts.
-			EventHandler eventHandler = delegate(object sender, EventArgs e)
+			EventHandler onHostFaulted = delegate(object sender, EventArgs e)
 			{
 				object hostsLock = this._hostsLock;
-				bool flag = false;
+				bool lockTaken = false;
 				try
 				{
-					Monitor.Enter(hostsLock, ref flag);
+					Monitor.Enter(hostsLock, ref lockTaken);
 					ServiceHost faultedHost = (ServiceHost)sender;
-					Tuple<ServiceHost, ServiceDesc> tuple2 = this._hosts.Find((Tuple<ServiceHost, ServiceDesc> t) => t.Item1 == faultedHost);
+					Tuple<ServiceHost, ServiceDesc> faultedEntry = this._hosts.Find((Tuple<ServiceHost, ServiceDesc> t) => t.Item1 == faultedHost);
 					// The faulted host must leave the list before createHost adds its replacement,
 					// so each ServiceDesc keeps exactly one entry.
-					this._hosts.Remove(tuple2);
+					this._hosts.Remove(faultedEntry);
 					faultedHost.Abort();
-					ServiceHost newHost = createHost(tuple2.Item2);
+					ServiceHost newHost = createHost(faultedEntry.Item2);
 					if (this._running)
 					{
 						newHost.Open();
@@ -71,7 +71,7 @@ namespace Calmedor.Common.Rpc
 				}
 				finally
 				{
-					if (flag)
+					if (lockTaken)
 					{
 						Monitor.Exit(hostsLock);
 					}
@@ -83,7 +83,7 @@ namespace Calmedor.Common.Rpc
 			{
 				ServiceHost host = new ServiceHost(service.ServiceType, new Uri[] { this._addressBase });
 				host.AddServiceEndpoint(service.Contract, binding, service.Address);
-				host.Faulted += eventHandler;
+				host.Faulted += onHostFaulted;
 				this._hosts.Add(new Tuple<ServiceHost, ServiceDesc>(host, service));
 				return host;
 			};
@@ -100,10 +100,10 @@ namespace Calmedor.Common.Rpc
 			// replacement.
 			this._running = true;
 			object hostsLock = this._hostsLock;
-			bool flag = false;
+			bool lockTaken = false;
 			try
 			{
-				Monitor.Enter(hostsLock, ref flag);
+				Monitor.Enter(hostsLock, ref lockTaken);
 				using (List<Tuple<ServiceHost, ServiceDesc>>.Enumerator enumerator = new List<Tuple<ServiceHost, ServiceDesc>>(this._hosts).GetEnumerator())
 				{
 					while (enumerator.MoveNext())
@@ -120,7 +120,7 @@ namespace Calmedor.Common.Rpc
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(hostsLock);
 				}
@@ -132,10 +132,10 @@ namespace Calmedor.Common.Rpc
 			// Cleared first, so replacements for hosts that fault while stopping stay closed.
 			this._running = false;
 			object hostsLock = this._hostsLock;
-			bool flag = false;
+			bool lockTaken = false;
 			try
 			{
-				Monitor.Enter(hostsLock, ref flag);
+				Monitor.Enter(hostsLock, ref lockTaken);
 				using (List<Tuple<ServiceHost, ServiceDesc>>.Enumerator enumerator = this._hosts.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
@@ -151,7 +151,7 @@ namespace Calmedor.Common.Rpc
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(hostsLock);
 				}
@@ -163,9 +163,9 @@ namespace Calmedor.Common.Rpc
 			this.Dispose(true);
 		}
 
-		protected virtual void Dispose(bool _)
+		protected virtual void Dispose(bool disposing)
 		{
-			if (!_)
+			if (!disposing)
 			{
 				return;
 			}
