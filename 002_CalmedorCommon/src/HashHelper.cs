@@ -34,9 +34,9 @@ namespace Calmedor.Common
         /// </summary>
         public static string ComputeHash(this HashAlgorithm algorithm, string text)
         {
-            byte[] array = Encoding.UTF8.GetBytes(text);
+            byte[] bytes = Encoding.UTF8.GetBytes(text);
 
-            return ToHexString(algorithm.ComputeHash(array));
+            return ToHexString(algorithm.ComputeHash(bytes));
         }
 
         /// <summary>

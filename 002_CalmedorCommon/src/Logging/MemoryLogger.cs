@@ -82,8 +82,8 @@ namespace Calmedor.Common.Logging
         {
             // Shared counter across all loggers, so two sub-loggers with the same subname still
             // get distinct names, e.g. "Main/3/Net".
-            int num = Interlocked.Increment(ref _subLoggerIndex);
-            return new MemorySubLogger(string.Format("{0}/{1}/{2}", Name, num, subname));
+            int index = Interlocked.Increment(ref _subLoggerIndex);
+            return new MemorySubLogger(string.Format("{0}/{1}/{2}", Name, index, subname));
         }
 
         private void Log(string message, LogLevel level)
