@@ -29,14 +29,14 @@ namespace ServiceContextCache {
                 return s_Store.TryGetValue(GetUser(id), out context) ? context : null;
         }
 
-        public static ServiceContext GetOrCreateContext(string id, out bool create) {
-            create = false;
+        public static ServiceContext GetOrCreateContext(string id, out bool created) {
+            created = false;
             lock (s_Store) {
                 var context = GetOrDefault(id);
 
                 if (context == null) {
                     s_logger.Debug($"new context for {id}");
-                    create = true;
+                    created = true;
                     // The factory must be set before the first miss; its result is stored as-is, even
                     // if null, so a null result is created again on every later call.
                     context = ContextFactory();
