@@ -14,7 +14,6 @@ using Calmedor.VpnLib;
 using Calmedor.VpnLib.Helpers;
 using Calmedor.VpnLib.Settings;
 using Lifecycle;
-using oOF71lWynTx1mr0wQJ;
 using ServiceContextCache;
 using SettingsStorage;
 using ComLibServiceSettings = Calmedor.ComLib.ServiceSettings;
@@ -155,7 +154,7 @@ namespace ConfigurationService
          string uniqueUserIdHash = null;
          try
          {
-            var user = (WindowsIdentity)(OperationContext.Current.ServiceSecurityContext.WindowsIdentity);
+            var user = OperationContext.Current.ServiceSecurityContext.WindowsIdentity;
             string uniqueUserId = user.User.Value;
             uniqueUserIdHash = MachineId.Generate(uniqueUserId);
          }

@@ -1,4 +1,4 @@
-namespace bi5sgP1Hnk6SnM0lN5
+namespace Hosting
 {
     /// <summary>
     /// The service's command-line switches; Context is the installer parameter that names the executable.
@@ -16,7 +16,7 @@ namespace bi5sgP1Hnk6SnM0lN5
     /// </summary>
     internal static class ConfigConsts
     {
-        public static readonly string ServiceName = i8PCKJPRtcPNHOR8Ujd.Resources.K3WP2mFDs3(242);
+        public static readonly string ServiceName = HiddenStrings.Resources.GetString(242);
         public const string ServicePipeBaseAddr = "IpcIdentifier";
     }
 }

@@ -11,15 +11,15 @@ internal class AppSettings
 {
 	private static readonly string SettingsFilePath;
 
-	private List<oOF71lWynTx1mr0wQJ.UserAccessSettings> users;
+	private List<UserAccessSettings> users;
 
 	public AppSettings()
 	{
-		Users = new List<oOF71lWynTx1mr0wQJ.UserAccessSettings>();
+		Users = new List<UserAccessSettings>();
 	}
 
 	[JsonProperty("UserSpecific")]
-	public List<oOF71lWynTx1mr0wQJ.UserAccessSettings> Users
+	public List<UserAccessSettings> Users
 	{
 		get
 		{
@@ -45,15 +45,15 @@ internal class AppSettings
 		}
 	}
 
-	public static void Save(object e)
+	public static void Save(object settings)
 	{
-		if (e != null)
+		if (settings != null)
 		{
 			try
 			{
 				// Write failures are swallowed, so a failed save leaves the previous file and is
 				// not reported to the caller.
-				JsonHelper.SerializeToFile(e, SettingsFilePath);
+				JsonHelper.SerializeToFile(settings, SettingsFilePath);
 			}
 			catch (Exception)
 			{

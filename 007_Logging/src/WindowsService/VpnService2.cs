@@ -11,7 +11,7 @@ using ConfigurationService;
 using Calmedor.Common.Logging;
 using Calmedor.Common.Rpc;
 using Calmedor.VpnLib;
-using mTBKiqrVAICKTkqd9G;
+using Hosting;
 using NativeHandles;
 using ServiceContextCache;
 using Services;
@@ -27,7 +27,7 @@ internal class VpnService2 : ServiceBase {
 
 	public VpnService2() {
 		InitializeComponent();
-		_svcHosts = new ServiceRegistry(GlobalConfig.Get(bi5sgP1Hnk6SnM0lN5.ConfigConsts.ServicePipeBaseAddr));
+		_svcHosts = new ServiceRegistry(GlobalConfig.Get(Hosting.ConfigConsts.ServicePipeBaseAddr));
 		ServiceContextRegistry.ContextFactory = ServiceContextAlloc;
 	}
 
@@ -42,7 +42,7 @@ internal class VpnService2 : ServiceBase {
 	/// valid session handle resolves to a user name, then stops when that user is unknown, has no
 	/// app-data folder, or the launch returns a positive result.
 	/// </summary>
-	private void LogStackWithDelay(string frameTitle, int delay = 4000) {
+	private void LaunchClientWithDelay(string arguments, int delay = 4000) {
 		Task.Run(delegate {
 			try {
 				Thread.Sleep(delay);
@@ -50,7 +50,7 @@ internal class VpnService2 : ServiceBase {
 				var executablePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GlobalConfig.Get("ClientExecutable"));
 				while (true) {
 					// The handle is disposed on every pass, including the retry paths.
-					using (SafeNativeHandle sessionHandle = RuntimeOperators.n467IZJ5O()) {
+					using (SafeNativeHandle sessionHandle = RuntimeOperators.GetConsoleUserToken()) {
 						if (sessionHandle.IsInvalid()) {
 							Thread.Sleep(500);
 							continue;
@@ -72,8 +72,8 @@ internal class VpnService2 : ServiceBase {
 						if (user == null || !Directory.Exists(user.AppDataFolder))
 							return;
 
-						// The frame title is appended, unquoted, after one space.
-						if (RuntimeOperators.EEXuByc36(executablePath + " " + frameTitle, sessionHandle) > 0)
+						// The arguments are appended, unquoted, after one space.
+						if (RuntimeOperators.StartProcessAsUser(executablePath + " " + arguments, sessionHandle) > 0)
 							return;
 						Thread.Sleep(500);
 					}
@@ -95,7 +95,7 @@ internal class VpnService2 : ServiceBase {
 		logger.Debug($"OnPowerEvent: {powerStatus}");
 		if (powerStatus == PowerBroadcastStatus.ResumeSuspend) {
 			// Uses the default 4000 ms delay before the first session check.
-			LogStackWithDelay("Operating system resume from suspend (delay)");
+			LaunchClientWithDelay("Operating system resume from suspend (delay)");
 		}
 		return base.OnPowerEvent(powerStatus);
 	}
@@ -128,7 +128,7 @@ internal class VpnService2 : ServiceBase {
 
 	private void onExternAdapterChangeNotHandled(object sender, EventArgs e) {
 		// A delay of zero means the launch is tried at once.
-		LogStackWithDelay("External adapter change determination not handled (delay)", 0);
+		LaunchClientWithDelay("External adapter change determination not handled (delay)", 0);
 	}
 
 	/// <summary>
@@ -139,7 +139,7 @@ internal class VpnService2 : ServiceBase {
 		SafeNativeHandle sessionHandle;
 		do {
 			Thread.Sleep(100);
-			sessionHandle = RuntimeOperators.n467IZJ5O();
+			sessionHandle = RuntimeOperators.GetConsoleUserToken();
 		} while (sessionHandle.IsInvalid());
 
 		// The handle is released after applying the settings, whether or not that throws.
