@@ -25,7 +25,7 @@ using App.Shell;
 using App.UiDispatch;
 using FallbackLogging;
 using ResourceLoader;
-using S1URgGtXaAUukyBIlK;
+using ClientServices;
 
 namespace StartupBootstrap
 {

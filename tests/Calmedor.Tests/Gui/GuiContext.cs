@@ -85,16 +85,16 @@ namespace Calmedor.Tests.Gui
         /// ClientApp with only what ApplyServiceInterfaceSettings reads: the settings and a service
         /// channel that hands on what it is sent (Mono opens no named pipe).
         /// </summary>
-        public static S1URgGtXaAUukyBIlK.ClientApp ServiceSideOfClientApp(AppConfiguration.IAppConfiguration configuration, System.Action<ServiceSettings> sent)
+        public static ClientServices.ClientApp ServiceSideOfClientApp(AppConfiguration.IAppConfiguration configuration, System.Action<ServiceSettings> sent)
         {
             var channel = new Mock<ConnectionStateInfo>();
             channel.Setup(c => c.SetServiceSettings(It.IsAny<ServiceSettings>())).Callback(sent);
             var connector = new Mock<App.Logging.ILogService>();
             connector.Setup(c => c.GetSession()).Returns(channel.Object);
 
-            var app = (S1URgGtXaAUukyBIlK.ClientApp)FormatterServices.GetUninitializedObject(typeof(S1URgGtXaAUukyBIlK.ClientApp));
-            typeof(S1URgGtXaAUukyBIlK.ClientApp).GetField("appSettings", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, configuration);
-            typeof(S1URgGtXaAUukyBIlK.ClientApp).GetField("serviceInterface", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, connector.Object);
+            var app = (ClientServices.ClientApp)FormatterServices.GetUninitializedObject(typeof(ClientServices.ClientApp));
+            typeof(ClientServices.ClientApp).GetField("appSettings", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, configuration);
+            typeof(ClientServices.ClientApp).GetField("serviceInterface", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, connector.Object);
             return app;
         }
 

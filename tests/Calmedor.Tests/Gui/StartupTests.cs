@@ -31,7 +31,7 @@ namespace Calmedor.Tests.Gui
             try
             {
                 LoggerFactory.Creator = name => Mock.Of<App.Logging2.ILogConfiguration>();
-                var endpoint = new S1URgGtXaAUukyBIlK.ClientApp().GetClientSession().GetSessionInfo();
+                var endpoint = new ClientServices.ClientApp().GetClientSession().GetSessionInfo();
 
                 Assert.Equal(ResourceLoader.StringResources.GetString(16580) + GlobalConfig.Get("calmedor.hostname"), endpoint.ToString());
                 Assert.Equal(GlobalConfig.Get("calmedor.hostname"), endpoint.GetLabel());

@@ -40,7 +40,7 @@ using App.Authentication;
 using Core.Configuration;
 using App.Events;
 
-namespace S1URgGtXaAUukyBIlK
+namespace ClientServices
 {
     class ClientApp : IClientServices, IAppVersionInfo
     {
