@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using IOm9dboRNXYBiX2ebU2;
+using Sessions.Login;
 using App.Busy;
 using App.ConnectionEvents;
 using App.ConnectionStatus;

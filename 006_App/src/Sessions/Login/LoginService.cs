@@ -10,7 +10,7 @@ namespace Sessions.Login
     /// lookups. Each public method runs its blocking work on the thread pool and reports failure as
     /// false or null.
     /// </summary>
-    internal class LoginService : IOm9dboRNXYBiX2ebU2.ILoginManager
+    internal class LoginService : ILoginManager
     {
         private readonly App.Logging.Levels.IClientSession    _session;
         private readonly Machine.IMachineIdentity     _machineIdentity;

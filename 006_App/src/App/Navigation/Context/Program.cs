@@ -47,7 +47,7 @@ namespace App.Navigation.Context
 
 		App.Installer.IInstallerLauncher GetAddressResolver();
 
-		IOm9dboRNXYBiX2ebU2.ILoginManager LoginManager { get; }
+		Sessions.Login.ILoginManager LoginManager { get; }
 
 		App.ConnectionStatus.IConnectionStatusViewModel AccountDataLoader { get; }
 
@@ -336,7 +336,7 @@ namespace Calmedor.ViewModels.Settings
 	}
 }
 
-namespace IOm9dboRNXYBiX2ebU2
+namespace Sessions.Login
 {
 	internal interface ILoginManager
 	{
