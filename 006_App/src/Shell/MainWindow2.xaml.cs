@@ -34,7 +34,7 @@ using VpnCommands;
 
 namespace Shell
 {
-    internal partial class MainWindow2 : Window, WindowDialogs.IWindowDialogs, ITrayNotifier, gcjdfS1TOZdUXZP493D.IMessageBoxService
+    internal partial class MainWindow2 : Window, WindowDialogs.IWindowDialogs, ITrayNotifier, WindowDialogs.IMessageBoxService
     {
         private const int WM_SYSCOMMAND = 0x0112;
         private const int SC_MINIMIZE = 0xF020;

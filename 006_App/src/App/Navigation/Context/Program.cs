@@ -85,7 +85,7 @@ namespace AppConfiguration
 
 namespace WindowDialogs
 {
-	internal interface IWindowDialogs : App.TrayIcon.ITrayNotifier, gcjdfS1TOZdUXZP493D.IMessageBoxService
+	internal interface IWindowDialogs : App.TrayIcon.ITrayNotifier, IMessageBoxService
 	{
 		/// <summary>
 		/// The window is passed as a factory, so the dialog service decides when the window is

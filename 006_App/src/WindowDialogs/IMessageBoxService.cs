@@ -1,7 +1,7 @@
 using System.Windows;
 using Calmedor.Common.Localization;
 
-namespace gcjdfS1TOZdUXZP493D
+namespace WindowDialogs
 {
     /// <summary>
     /// Shows message boxes from either resource names or plain strings.
