@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace AVDi7Qb7dWhaxECAtWM {
+namespace Notifications {
     enum NotificationEventSourceType
     {
         /// <summary>
