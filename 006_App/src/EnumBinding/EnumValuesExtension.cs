@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Markup;
 using EnumDisplay;
-using UtDnY7BYxgqcZYXUO8;
 
 namespace EnumBinding
 {

@@ -1,7 +1,7 @@
 
 namespace Calmedor.Services
 {
-	[UtDnY7BYxgqcZYXUO8.Description("SupportTicketType")]
+	[EnumBinding.Description("SupportTicketType")]
 	internal enum SupportTicketType
 	{
 		/// <summary>

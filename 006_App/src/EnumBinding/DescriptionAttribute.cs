@@ -1,6 +1,6 @@
 using System;
 
-namespace UtDnY7BYxgqcZYXUO8
+namespace EnumBinding
 {
 	/// <summary>
 	/// Attribute to describe an <see cref="System.Enum"/> type. Its name is the prefix of the localization keys
