@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 
-namespace ITCyY3i0NxQZPN9wNos
+namespace SplitTunneling
 {
     /// <summary>
     /// Interaction logic for AppRules.xaml
