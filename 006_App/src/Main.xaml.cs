@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace KNYJCOaITYXP14LT3vJ;
+namespace Sorting.Views;
 
 /// <summary>
 /// Interaction logic for Main.xaml
