@@ -283,7 +283,7 @@ namespace Authentication
 
 		private static string GetString(int id)
 		{
-			return ResourceHost.ResourceLoader.h4Iuw3OwFK(id);
+			return ResourceHost.ResourceLoader.GetString(id);
 		}
 	}
 }

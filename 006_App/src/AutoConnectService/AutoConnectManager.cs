@@ -277,7 +277,7 @@ namespace AutoConnectService
 
         internal static string LookupString(int id)
         {
-            return (string)ResourceLoader.Resources.TwShOvZccy(id);
+            return (string)ResourceLoader.Resources.GetString(id);
         }
     }
 }

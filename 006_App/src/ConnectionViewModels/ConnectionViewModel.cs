@@ -780,7 +780,7 @@ namespace ConnectionViewModels
 
         internal static string GetResourceString(int id)
         {
-            return ResourceLoader.Resources.TwShOvZccy(id);
+            return ResourceLoader.Resources.GetString(id);
         }
     }
 }

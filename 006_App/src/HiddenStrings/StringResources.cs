@@ -12,7 +12,7 @@ namespace ResourceLoader
 
     internal static class Resources
     {
-        internal static string TwShOvZccy(int id) => "#" + id;
+        internal static string GetString(int id) => "#" + id;
     }
 }
 
@@ -23,7 +23,7 @@ namespace ResourceHost
 {
     internal static class ResourceLoader
     {
-        internal static string h4Iuw3OwFK(int id) => "#" + id;
+        internal static string GetString(int id) => "#" + id;
     }
 
     internal static class ResourceStrings

@@ -29,7 +29,7 @@ namespace KeyStore
       }
       catch (System.Exception ex)
       {
-        throw new System.Exception(ResourceLoader.Resources.TwShOvZccy(24156), ex);
+        throw new System.Exception(ResourceLoader.Resources.GetString(24156), ex);
       }
       // Parsing and signature handling errors here are not wrapped.
       return qMOLtb4gJgYReCqtcm0.SZkgqN42KhElRshsxnF.REuSs34LAG(str, this.resource, this.key);

@@ -11,7 +11,7 @@ namespace MacAddress
         {
             if (network == null)
             {
-                throw new ArgumentNullException(ResourceLoader.Resources.TwShOvZccy(20392));
+                throw new ArgumentNullException(ResourceLoader.Resources.GetString(20392));
             }
             this.network = network;
         }

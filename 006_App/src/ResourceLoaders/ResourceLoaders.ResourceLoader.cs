@@ -21,7 +21,7 @@ namespace ResourceLoaders
             }
             // The name is cast to string, so a non-string argument throws InvalidCastException
             // instead of falling back.
-            return SelectUri(new Uri(string.Concat(ResourceHost.ResourceLoader.h4Iuw3OwFK(5320), (string) name, ResourceHost.ResourceLoader.h4Iuw3OwFK(5438))), missingFlagUri);
+            return SelectUri(new Uri(string.Concat(ResourceHost.ResourceLoader.GetString(5320), (string) name, ResourceHost.ResourceLoader.GetString(5438))), missingFlagUri);
         }
 
         private static Uri SelectUri(Uri uri, Uri fallback)

@@ -99,7 +99,7 @@ namespace ServiceControl
           {
             try
             {
-              var psi = new ProcessStartInfo(ServiceHandler.HelperPath, ResourceLoader.Resources.TwShOvZccy(20712));
+              var psi = new ProcessStartInfo(ServiceHandler.HelperPath, ResourceLoader.Resources.GetString(20712));
               // The runas verb requires UseShellExecute; the user may decline the elevation
               // prompt, which throws and is ignored.
               psi.Verb = "runas";
@@ -125,7 +125,7 @@ namespace ServiceControl
       {
         // Same elevated helper launch as above, but with a different argument and without checking
         // the service afterwards.
-        var psi = new ProcessStartInfo(ServiceHandler.HelperPath, ResourceLoader.Resources.TwShOvZccy(20728));
+        var psi = new ProcessStartInfo(ServiceHandler.HelperPath, ResourceLoader.Resources.GetString(20728));
         psi.Verb = "runas";
         psi.UseShellExecute = true;
         psi.WindowStyle = ProcessWindowStyle.Hidden;
@@ -136,7 +136,7 @@ namespace ServiceControl
       }
     }
 
-    public ServiceHandler() => this.name = Configuration.GlobalConfig.Get(ResourceLoader.Resources.TwShOvZccy(20750));
+    public ServiceHandler() => this.name = Configuration.GlobalConfig.Get(ResourceLoader.Resources.GetString(20750));
 
     static ServiceHandler()
     {

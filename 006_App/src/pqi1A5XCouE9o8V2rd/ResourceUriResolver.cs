@@ -5,7 +5,7 @@ namespace pqi1A5XCouE9o8V2rd;
 
 internal abstract class ResourceUriResolver
 {
-	private static readonly Uri fallbackUri = new Uri(ResourceLoader.Resources.TwShOvZccy(5974));
+	private static readonly Uri fallbackUri = new Uri(ResourceLoader.Resources.GetString(5974));
 
 	/// <summary>
 	/// A null name yields the fallback without probing any resource.
@@ -16,7 +16,7 @@ internal abstract class ResourceUriResolver
 		{
 			return fallbackUri;
 		}
-		return SelectAvailableUri(new Uri(ResourceLoader.Resources.TwShOvZccy(5844) + resourceName + ResourceLoader.Resources.TwShOvZccy(5962)), fallbackUri);
+		return SelectAvailableUri(new Uri(ResourceLoader.Resources.GetString(5844) + resourceName + ResourceLoader.Resources.GetString(5962)), fallbackUri);
 	}
 
 	/// <summary>

@@ -39,7 +39,7 @@ namespace App.Localization {
             Resources.J2BhwMHw6A();
         }
         internal static object GetLocalizedString(int id) {
-            return Resources.TwShOvZccy(id);
+            return Resources.GetString(id);
         }
         internal static object GetNativeContext(object componentContext) {
             return ((ComponentContext)componentContext).rjwrib1lf2();

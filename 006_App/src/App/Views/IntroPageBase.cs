@@ -27,11 +27,11 @@ namespace App.Views {
         /// IntroItems throws from the list indexer, and an empty list throws when IntroItems is
         /// set.
         /// </summary>
-        public int SelectedIntroItemIndex { get => selectedIntroItemIndex; set { if (SetProperty(ref selectedIntroItemIndex, value, Resources.TwShOvZccy(12232), null)) { SelectedIntroItem = IntroItems[value]; } } }
+        public int SelectedIntroItemIndex { get => selectedIntroItemIndex; set { if (SetProperty(ref selectedIntroItemIndex, value, Resources.GetString(12232), null)) { SelectedIntroItem = IntroItems[value]; } } }
         /// <summary>
         /// Null is rejected before SetProperty, so a null list never replaces the current one.
         /// </summary>
-        public List<IntroItem> IntroItems { get => introItems; set { if (value == null) { throw new ArgumentNullException(Resources.TwShOvZccy(7268)); }if(SetProperty(ref introItems, value, Resources.TwShOvZccy(12280), null)) { { SelectedIntroItemIndex = 0; SelectedIntroItem = introItems[0]; } } } }
+        public List<IntroItem> IntroItems { get => introItems; set { if (value == null) { throw new ArgumentNullException(Resources.GetString(7268)); }if(SetProperty(ref introItems, value, Resources.GetString(12280), null)) { { SelectedIntroItemIndex = 0; SelectedIntroItem = introItems[0]; } } } }
 
         internal static void EnsureRuntimeInitialized() {
             Resources.J2BhwMHw6A();

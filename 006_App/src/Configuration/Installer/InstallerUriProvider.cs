@@ -43,7 +43,7 @@ namespace Configuration.Installer
                     break;
 
                 case App.Installer.InstallOptions.Support:
-                    url = Configuration.GlobalConfig.Get(ResourceLoader.Resources.TwShOvZccy(19130));
+                    url = Configuration.GlobalConfig.Get(ResourceLoader.Resources.GetString(19130));
                     break;
 
                 case App.Installer.InstallOptions.Blog:

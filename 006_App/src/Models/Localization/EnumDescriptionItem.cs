@@ -18,7 +18,7 @@ internal class EnumDescriptionItem : IDescribable
 			{
 				// Looks up a translation keyed by prefix, separator and enum value, read fresh on
 				// every access so a language switch shows at once.
-				string text = XamlLocalization.Dynamic[(string)keyPrefix + ResourceLoader.Resources.TwShOvZccy(4666) + Value];
+				string text = XamlLocalization.Dynamic[(string)keyPrefix + ResourceLoader.Resources.GetString(4666) + Value];
 				if (text != null)
 				{
 					return text;
@@ -46,7 +46,7 @@ internal class EnumDescriptionItem : IDescribable
 	private void OnLanguageChanged(object sender, EventArgs e)
 	{
 		// Tells bindings to re-read the description after the language changes.
-		RaisePropertyChanged(ResourceLoader.Resources.TwShOvZccy(4640));
+		RaisePropertyChanged(ResourceLoader.Resources.GetString(4640));
 	}
 
 	public override string ToString()

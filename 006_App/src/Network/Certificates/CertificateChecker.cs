@@ -55,14 +55,14 @@ namespace Network.Certificates
             Calmedor.Common.Sentry.SentryLogger.Me.EnqueueSentryMessage(new Calmedor.Common.Sentry.SentryMessage
             {
                 Level = Calmedor.ComLib.LogLevel.Warn,
-                Message = ResourceLoader.Resources.TwShOvZccy(17570),
+                Message = ResourceLoader.Resources.GetString(17570),
                 Extra = new Dictionary<string, string>
                 {
                     { "HttpStatus", e.BOYl9dQZOL().ToString() },
                     { "IPs", Calmedor.Common.CollectionExtensions.StringJoin(iPv4AndIpv6Addresses) },
-                    { ResourceLoader.Resources.TwShOvZccy(17654), e.kfMlCoiOKL() },
-                    { ResourceLoader.Resources.TwShOvZccy(17664), string.Join("; ", e.yXLl1Poe9S()) },
-                    { ResourceLoader.Resources.TwShOvZccy(17676), e.dualrIf6yZ() },
+                    { ResourceLoader.Resources.GetString(17654), e.kfMlCoiOKL() },
+                    { ResourceLoader.Resources.GetString(17664), string.Join("; ", e.yXLl1Poe9S()) },
+                    { ResourceLoader.Resources.GetString(17676), e.dualrIf6yZ() },
                 }
             });
 

@@ -30,7 +30,7 @@ namespace Tray.Notifications
                 return;
 
             // Updates matching this resource value are skipped and show no tray message.
-            if (i.IPAddress == ResourceLoader.Resources.TwShOvZccy(10154))
+            if (i.IPAddress == ResourceLoader.Resources.GetString(10154))
                 return;
 
             string p = string.Format(Resources.Notification_Connected.ToString(), UlSFaZZ5og().ConnectManager.IxKznMcIX8(), i.IPAddress);

@@ -39,13 +39,13 @@ internal abstract partial class BaseWindowViewModel : fRKJSlvkX9qiV4hoKVd.mi6fbf
 		if (text == null)
 		{
 			// A source exists but has no address, so log an error instead of opening a page.
-			zIWFxjuIy5().Error(ResourceLoader.Resources.TwShOvZccy(6312), null);
+			zIWFxjuIy5().Error(ResourceLoader.Resources.GetString(6312), null);
 			return;
 		}
 		string text2 = GetExtraParameters();
 		if (!string.IsNullOrEmpty(text2))
 		{
-			text = text + ResourceLoader.Resources.TwShOvZccy(6358) + text2;
+			text = text + ResourceLoader.Resources.GetString(6358) + text2;
 		}
 		It2Q1s4kqxbjqn9nj6U.wZbb0p45iWk3tWiJwih.GpLTZl4OUh(text);
 	}
@@ -59,11 +59,11 @@ internal abstract partial class BaseWindowViewModel : fRKJSlvkX9qiV4hoKVd.mi6fbf
 			{
 				// Reads one JSON object nested under a fixed key; a missing key, non-object value
 				// or malformed JSON falls into the catch.
-				Dictionary<string, object> dictionary = JsonConvert.DeserializeObject<Dictionary<string, object>>(((JObject)JsonConvert.DeserializeObject<Dictionary<string, object>>(value)[ResourceLoader.Resources.TwShOvZccy(6364)]).ToString());
+				Dictionary<string, object> dictionary = JsonConvert.DeserializeObject<Dictionary<string, object>>(((JObject)JsonConvert.DeserializeObject<Dictionary<string, object>>(value)[ResourceLoader.Resources.GetString(6364)]).ToString());
 				StringBuilder stringBuilder = new StringBuilder();
 				foreach (KeyValuePair<string, object> item in dictionary)
 				{
-					stringBuilder.Append(string.Format(ResourceLoader.Resources.TwShOvZccy(6376), item.Key, item.Value));
+					stringBuilder.Append(string.Format(ResourceLoader.Resources.GetString(6376), item.Key, item.Value));
 				}
 				if (stringBuilder.Length > 0)
 				{
@@ -74,7 +74,7 @@ internal abstract partial class BaseWindowViewModel : fRKJSlvkX9qiV4hoKVd.mi6fbf
 			catch (Exception)
 			{
 				// Malformed settings are logged with the raw value and treated as no parameters.
-				zIWFxjuIy5().Warn(ResourceLoader.Resources.TwShOvZccy(6396) + value);
+				zIWFxjuIy5().Warn(ResourceLoader.Resources.GetString(6396) + value);
 				return "";
 			}
 		}
@@ -83,6 +83,6 @@ internal abstract partial class BaseWindowViewModel : fRKJSlvkX9qiV4hoKVd.mi6fbf
 
 	protected void ShowHostDialog(Func<DialogWindowBase> e)
 	{
-		UlSFaZZ5og().HYor59gs3S().ShowHostWindowDialog(e, ResourceLoader.Resources.TwShOvZccy(6442));
+		UlSFaZZ5og().HYor59gs3S().ShowHostWindowDialog(e, ResourceLoader.Resources.GetString(6442));
 	}
 }
