@@ -32,14 +32,14 @@ namespace ServerSelection2 {
 	/// </summary>
 	internal abstract class LocationsViewModelBase : BackCommandViewModel {
 		private class NameComparer : LocationComparerBase {
-			private readonly CultureInfo l3BnZ3lSWb;
+			private readonly CultureInfo culture;
 
 			public NameComparer( CultureInfo cultureInfo ) {
-				this.l3BnZ3lSWb = cultureInfo;
+				this.culture = cultureInfo;
 			}
 
 			protected override int CompareInternal( NetworkNode e, NetworkNode i ) {
-				return string.Compare( e.NetworkInfo.DisplayName, i.NetworkInfo.DisplayName, this.l3BnZ3lSWb, CompareOptions.StringSort );
+				return string.Compare( e.NetworkInfo.DisplayName, i.NetworkInfo.DisplayName, this.culture, CompareOptions.StringSort );
 			}
 		}
 

@@ -10,13 +10,13 @@ namespace App.Messaging2
     internal class ServerMessage
     {
         /// <summary>
-        /// Backing fields keep their names as they stand; JSON names come from the JsonProperty
+        /// Backing fields of the properties below; JSON names come from the JsonProperty
         /// attributes on the properties, not from these fields.
         /// </summary>
-        private string TuZg8NFtet;
-        private string iPdgx4BvgV;
-        private string eWVgHjY3yO;
-        private Dictionary<string, string> SEGg0aypIk;
+        private string id;
+        private string type;
+        private string title;
+        private Dictionary<string, string> payload;
 
         public ServerMessage()
         {
@@ -34,8 +34,8 @@ namespace App.Messaging2
         [JsonProperty("id")]
         public string Id
         {
-            get { return TuZg8NFtet; }
-            set { TuZg8NFtet = value; }
+            get { return id; }
+            set { id = value; }
         }
 
         /// <summary>
@@ -44,8 +44,8 @@ namespace App.Messaging2
         [JsonProperty("type")]
         public string Type
         {
-            get { return iPdgx4BvgV; }
-            set { iPdgx4BvgV = value; }
+            get { return type; }
+            set { type = value; }
         }
 
         /// <summary>
@@ -54,8 +54,8 @@ namespace App.Messaging2
         [JsonProperty("title")]
         public string Title
         {
-            get { return eWVgHjY3yO; }
-            set { eWVgHjY3yO = value; }
+            get { return title; }
+            set { title = value; }
         }
 
         /// <summary>
@@ -64,8 +64,8 @@ namespace App.Messaging2
         [JsonProperty("payload")]
         public Dictionary<string, string> Payload
         {
-            get { return SEGg0aypIk; }
-            set { SEGg0aypIk = value; }
+            get { return payload; }
+            set { payload = value; }
         }
 
         [JsonIgnore]

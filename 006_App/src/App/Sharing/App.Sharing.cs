@@ -7,21 +7,21 @@ namespace App.Sharing
     /// </summary>
     internal class LinkInfo
     {
-        private string nZx9OdOO1Y;
-        private bool N6c9LZAHDv;
+        private string url;
+        private bool isPrivate;
 
         [JsonProperty("url")]
         public string Url
         {
-            get { return nZx9OdOO1Y; }
-            set { nZx9OdOO1Y = value; }
+            get { return url; }
+            set { url = value; }
         }
 
         [JsonProperty("private")]
         public bool IsPrivate
         {
-            get { return N6c9LZAHDv; }
-            set { N6c9LZAHDv = value; }
+            get { return isPrivate; }
+            set { isPrivate = value; }
         }
     }
 }
