@@ -156,7 +156,7 @@ namespace ServerSelection
         }
 
         /// <summary>
-        /// Counts only servers that are neither free nor upgrade and that pass the n9e9fJLNpj
+        /// Counts only servers that are neither free nor upgrade and that pass the IsEnabled
         /// check.
         /// </summary>
         private static bool HasAvailableServers(IEnumerable<NetworkInfo> networkInfos)

@@ -197,7 +197,7 @@ namespace CalmeDor.MainWindow
 					return networkInfo.DisplayName;
 				}
 				// With no resolved server, this falls back to the saved display name. The
-				// tracker's name provider is used only when there is no saved name and O3oBSi4qbW
+				// tracker's name provider is used only when there is no saved name and SelectedServerId
 				// is -1.
 				string text = this.Context.AppSettings.Settings.SelectedServerDisplayName;
 				if (text == null && this.Context.AppSettings.Settings.SelectedServerId == -1)

@@ -115,7 +115,7 @@ namespace SettingsPage.ViewModels
         protected override List<SettingsTabItem> Tabs => tabs;
 
         /// <summary>
-        /// Opening the Lab tab clears the tJmkw0ALhe setting.
+        /// Opening the Lab tab clears the HasLabExclamation setting.
         /// </summary>
         protected override void OnSelectedTabInternalChanged(SettingsTab e)
         {
