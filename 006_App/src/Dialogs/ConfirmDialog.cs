@@ -37,9 +37,9 @@ namespace Dialogs
                 return;
             }
             contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/Calmedor;component/src/dialogs/cn3v3nbq3tgwfjm3qu3q.xaml", System.UriKind.Relative);
+            System.Uri resourceLocater = new System.Uri("/Calmedor;component/src/dialogs/confirmdialog.xaml", System.UriKind.Relative);
 
-            #line 1 "CN3v3nbQ3TgWfjm3Qu3Q.xaml"
+            #line 1 "ConfirmDialog.xaml"
             System.Windows.Application.LoadComponent(this, resourceLocater);
 
             #line default
@@ -56,7 +56,7 @@ namespace Dialogs
             {
             case 1:
 
-            #line 33 "CN3v3nbQ3TgWfjm3Qu3Q.xaml"
+            #line 33 "ConfirmDialog.xaml"
             this.tbSubTitle = ((System.Windows.Controls.TextBlock)(target));
 
             #line default
@@ -64,7 +64,7 @@ namespace Dialogs
             return;
             case 2:
 
-            #line 43 "CN3v3nbQ3TgWfjm3Qu3Q.xaml"
+            #line 43 "ConfirmDialog.xaml"
             this.optionCheckBox = ((System.Windows.Controls.CheckBox)(target));
 
             #line default
@@ -74,7 +74,7 @@ namespace Dialogs
             // OkButton_Click.
             case 3:
 
-            #line 61 "CN3v3nbQ3TgWfjm3Qu3Q.xaml"
+            #line 61 "ConfirmDialog.xaml"
             ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.OkButton_Click);
 
             #line default
