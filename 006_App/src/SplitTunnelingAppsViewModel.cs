@@ -171,8 +171,8 @@ internal class SplitTunnelingAppsViewModel : ObservableViewModel, AppSelection2.
 		if (flag.GetValueOrDefault())
 		{
 			// A picked file is added selected even if it is already listed.
-			WorkspaceItem fileInfo = (WorkspaceItem)FileHelpers.BuildFileEntry(openFileDialog.FileName);
-			fileInfo.Name = (string)FileHelpers.GetFileDescription(fileInfo.Path);
+			WorkspaceItem fileInfo = FileHelpers.BuildFileEntry(openFileDialog.FileName);
+			fileInfo.Name = FileHelpers.GetFileDescription(fileInfo.Path);
 			// Apps is null until the first scan completes, so adding here would throw before then.
 			this.Apps.Add(new SplitTunnelingAppViewModel(fileInfo)
 			{

@@ -45,7 +45,7 @@ namespace ApiClient
 		{
 			get
 			{
-				return (AppConfiguration.IAppConfiguration)((IClientServices)this.GetAppContext()).AppSettings;
+				return this.GetAppContext().AppSettings;
 			}
 		}
 

@@ -123,7 +123,7 @@ using Calmedor.GUI.Core;
                 }
 
                 Version newVersion = new Version(releaseInfo.Version);
-                Version currentVersion = ((IAppVersionInfo)GetAppContext()).Version;
+                Version currentVersion = GetAppContext().Version;
 
                 versionInfo.ChangeLogUrl = releaseInfo.ChangeLogUrl;
                 versionInfo.NewVersion = newVersion;

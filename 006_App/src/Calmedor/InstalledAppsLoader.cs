@@ -104,7 +104,7 @@ namespace Calmedor {
 							// the file description of the first executable is used instead.
 							if (displayName.StartsWith(StringResources.GetString(17430))) {
 								string resolvedName = replaceXmlAttrs(displayName);
-								displayName = resolvedName != string.Empty ? resolvedName : (string)FileHelpers.GetFileDescription(exeFiles[0]);
+								displayName = resolvedName != string.Empty ? resolvedName : FileHelpers.GetFileDescription(exeFiles[0]);
 							}
 						}
 
@@ -167,7 +167,7 @@ namespace Calmedor {
 								// The default value of the command key holds the command line to
 								// build the entry from.
 								WorkspaceItem swInfo = FileHelpers.BuildFileEntry(commandKey.GetValue("").ToString());
-								swInfo.Name = (string)FileHelpers.GetFileDescription(swInfo.Path);
+								swInfo.Name = FileHelpers.GetFileDescription(swInfo.Path);
 
 								if (swInfo.Path.EndsWith(StringResources.GetString(18338), StringComparison.OrdinalIgnoreCase)) {
 									swInfo.Paths = new string[] { StringResources.GetString(18380) };
@@ -206,7 +206,7 @@ namespace Calmedor {
 			WorkspaceItem swInfo = new WorkspaceItem();
 			swInfo.Path = path;
 			swInfo.Paths = new string[] { StringResources.GetString(18696) };
-			swInfo.Name = (string)FileHelpers.GetFileDescription(swInfo.Path);
+			swInfo.Name = FileHelpers.GetFileDescription(swInfo.Path);
 
 			installedPrograms.Add(swInfo);
 		}
@@ -285,7 +285,7 @@ namespace Calmedor {
 					return;
 
 				WorkspaceItem ii = FileHelpers.BuildFileEntry(companionPath);
-				ii.Name = (string)FileHelpers.GetFileDescription(ii.Path);
+				ii.Name = FileHelpers.GetFileDescription(ii.Path);
 
 				installedPrograms.Add(ii);
 			} catch (Exception e) {
@@ -294,7 +294,7 @@ namespace Calmedor {
 		}
 
 		private static WorkspaceItem CreateProgramEntry(string path) {
-			return (WorkspaceItem)FileHelpers.ToFileEntry(path);
+			return FileHelpers.ToFileEntry(path);
 		}
 
 		/// <summary>

@@ -88,7 +88,7 @@ namespace ClientServices
             // The country index loads on a pool thread; look-ups before it ends find nothing.
             System.Threading.Tasks.Task.Run(LoadCountryCsv);
             new VpnConnection.ConnectionMonitor(ConnectManager, InternetConnectionChecker).Start();
-            new ConnectionValidation.ConnectionValidator(this, (IStatusEventSource)clientSession, (IStatusEventSource)serverProbe, (IStatusEventSource)authenticationService).SubscribeValidators();
+            new ConnectionValidation.ConnectionValidator(this, clientSession, serverProbe, authenticationService).SubscribeValidators();
             softEtherVpnUpdater = new App.Vpn.Controllers.VpnConnectController(this);
             // The start-up folder shortcut follows the start-with-Windows setting.
             new AutoStart.AutoStartService(this).Initialize();
@@ -316,7 +316,7 @@ namespace ClientServices
                 r.ReconnectIfConnectionDrops = settings.ReconnectIfConnectionDrops;
                 // A null MTU is sent when custom MTU is off, so the adapter default stays in
                 // place.
-                r.VpnAdapterMtu = settings.UseCustomMtu ? (int?)settings.Mtu : null;
+                r.VpnAdapterMtu = settings.UseCustomMtu ? settings.Mtu : null;
                 r.KillSwitchWhitelist = settings.KillswitchWhitelist;
 
                 FirewallParams fp = new FirewallParams();

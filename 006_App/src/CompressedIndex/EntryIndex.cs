@@ -119,7 +119,7 @@ namespace CompressedIndex
             return addresses;
         }
 
-        private static string GetResourceString(int id) => (string)StringResources.GetString(id);
+        private static string GetResourceString(int id) => StringResources.GetString(id);
 
         private class IndexEntry : IComparable<IndexEntry>
         {

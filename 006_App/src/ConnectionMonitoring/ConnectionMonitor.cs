@@ -36,7 +36,7 @@ namespace ConnectionMonitoring
                 new EndpointInfo("http://g.cn/generate_204", "EXPECTED_CONTENT", false, null),
                 new EndpointInfo("http://captive.apple.com/hotspot-detect.html", null, false, 204),
                 new EndpointInfo("http://www.apple.com/library/test/success.html", null, false, 204),
-                new EndpointInfo(string.Concat("http://www.msftconnecttest.com/", (string) GlobalConfig.Get("REST.API.3"), "REST.API.4"), null, false, 204)
+                new EndpointInfo(string.Concat("http://www.msftconnecttest.com/", GlobalConfig.Get("REST.API.3"), "REST.API.4"), null, false, 204)
             };
             // Configured endpoints pass only on HTTP 200, with no content check.
             urls.AddRange(GlobalConfig.Get<string[]>("VPNSTATUSMONITOR.URLS").Select(url => new EndpointInfo(url, null, false, 200)));

@@ -56,7 +56,7 @@ namespace ExecutableInfo
 				byte[] x = new byte[2];
 				Array.Copy(o, t + u - 2, x, 0, 2);
 				ushort s = ExeStringReader.ReadUInt16At(x, 0);
-				byte[] array = new byte[(int)s];
+				byte[] array = new byte[s];
 				// A tag length larger than the whole area is rejected.
 				if (s > u)
 				{

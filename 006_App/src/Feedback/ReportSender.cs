@@ -114,7 +114,7 @@ namespace Feedback
                     break;
             }
 
-            var body = (string)JsonConvert.SerializeObject(data);
+            var body = JsonConvert.SerializeObject(data);
             // The response is discarded; a failed usage report is only logged at debug level.
             this.SendJsonRequest<object>(this.usageApiUrl + "active", "POST", body, 30000);
         }

@@ -13,10 +13,10 @@ namespace KillSwitchOptions {
 		/// they sit on the panel.
 		/// </summary>
 		public IEnumerable<SuggestionItem> GetItems() {
-			yield return new SuggestionItem((ContentControl) chbBindInternetToVPN);
-			yield return new SuggestionItem((ContentControl) chbLimitConnectionToVPN);
-			yield return new SuggestionItem((ContentControl) chbReconnectIfConnectionDrops);
-			yield return new SuggestionItem((ContentControl) chbAvoidDnsLeaks);
+			yield return new SuggestionItem(chbBindInternetToVPN);
+			yield return new SuggestionItem(chbLimitConnectionToVPN);
+			yield return new SuggestionItem(chbReconnectIfConnectionDrops);
+			yield return new SuggestionItem(chbAvoidDnsLeaks);
 			yield return new SuggestionItem(tbKillSwitchWhitelist);
 		}
 	}

@@ -97,7 +97,7 @@ internal abstract class ScriptRunner
 		}
 		// The script runs only if its current SHA-256 equals the value from p(); a hashing failure
 		// yields null, which never matches a non-null expected value, so the script is skipped.
-		if (Try.Catch<string>(new Func<string>(s.ComputeScriptHash), (string)null) != p())
+		if (Try.Catch<string>(new Func<string>(s.ComputeScriptHash), null) != p())
 		{
 			((IProgressReporter)i).ProgressChanged(100, string.Concat(ResourceLoader.StringResources.GetString(14424), (string)o, ResourceLoader.StringResources.GetString(14462)));
 			return;
@@ -112,7 +112,7 @@ internal abstract class ScriptRunner
 			((IProgressReporter)i).ProgressChanged(100, ResourceLoader.StringResources.GetString(14614));
 			// Failures are reported to progress as finished (100) and logged with the exception,
 			// so the kill switch change itself never sees a script exception.
-			LoggerExtensions.ErrorWithSentry((ILogger)Logger, string.Concat(ResourceLoader.StringResources.GetString(14690), (string)o, ResourceLoader.StringResources.GetString(14720)), t, (Dictionary<string, string>)null, (IList<string>)null);
+			LoggerExtensions.ErrorWithSentry((ILogger)Logger, string.Concat(ResourceLoader.StringResources.GetString(14690), (string)o, ResourceLoader.StringResources.GetString(14720)), t, null, null);
 		}
 	}
 

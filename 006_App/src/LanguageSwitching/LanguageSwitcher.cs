@@ -52,7 +52,7 @@ namespace LanguageSwitching
 		public LanguageSwitcher()
 		{
 			XamlLocalization.InitLanguages(typeof(XamlLocalization).Assembly);
-			((DynamicResource)XamlLocalization.Dynamic).PropertyChanged += delegate(object sender, PropertyChangedEventArgs args)
+			XamlLocalization.Dynamic.PropertyChanged += delegate(object sender, PropertyChangedEventArgs args)
 			{
 				// A null property name signals that all resources changed, which is taken as a
 				// language switch; notifications for single properties are ignored.

@@ -95,7 +95,7 @@ namespace Legal {
         }
 
         internal static object CreateTermsDelegate(System.Type type, object obj, object name) {
-            return System.Delegate.CreateDelegate(type, ((object)(obj)), ((string)(name)));
+            return System.Delegate.CreateDelegate(type, obj, ((string)(name)));
         }
 
         internal static object GetTextBlockInlines(object obj) {
@@ -114,7 +114,7 @@ namespace Legal {
         /// This helper returns -1 when the text is absent, and callers do not check for that.
         /// </summary>
         internal static int IndexOfText(object obj, object obj0, System.StringComparison type) {
-            return ((string)(obj)).IndexOf(((string)(obj0)), ((System.StringComparison)(type)));
+            return ((string)(obj)).IndexOf(((string)(obj0)), type);
         }
 
         internal static void SetHyperlinkCommand(object obj, object obj0) {

@@ -52,7 +52,7 @@ namespace MultihopItems
         /// </summary>
         public IServerLocation Clone()
 		{
-			return new MultihopListItem(NetworkInfo, (ILocationItemViewModel)Entry.Clone(), (ILocationItemViewModel)Exit.Clone());
+			return new MultihopListItem(NetworkInfo, Entry.Clone(), Exit.Clone());
 		}
 
 		public bool IsDefault

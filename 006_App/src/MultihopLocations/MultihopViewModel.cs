@@ -98,17 +98,17 @@ namespace MultihopLocations
 
             // Settings are saved and applied before the cached lists are touched, so the stored
             // route and favourite entries are gone even if the cached lookups below find nothing.
-            var route = ((LocationLists)cachedLocationLists).GetMultihopLocations().OfType<IServerLocation>().FirstOrDefault(x => x.Id == multihop.Id);
+            var route = cachedLocationLists.GetMultihopLocations().OfType<IServerLocation>().FirstOrDefault(x => x.Id == multihop.Id);
             if (route != null)
-                ((LocationLists)cachedLocationLists).GetMultihopLocations().Remove((INamedItem)route);
+                cachedLocationLists.GetMultihopLocations().Remove(route);
 
-            var favorite = ((LocationLists)cachedLocationLists).GetFavoriteMultihops().FirstOrDefault(x => x.Id == multihop.Id);
+            var favorite = cachedLocationLists.GetFavoriteMultihops().FirstOrDefault(x => x.Id == multihop.Id);
             // A refresh runs unless the favourite was actually removed from the cached list. If
             // the route was not a favourite, or the removal fails, the whole server list is
             // rebuilt so the deleted route still disappears from view.
             var needsRefresh = true;
             if (favorite != null)
-                needsRefresh = !((LocationLists)cachedLocationLists).GetFavoriteMultihops().Remove(favorite);
+                needsRefresh = !cachedLocationLists.GetFavoriteMultihops().Remove(favorite);
             if (needsRefresh)
                 RefreshServers();
         }
@@ -136,15 +136,15 @@ namespace MultihopLocations
                             cmp = pingComparer;
                             break;
                     }
-                    SortedListExtensions.InsertSorted<NetworkNode>(((LocationLists)cachedLocationLists).GetFavoriteNodes(), entry, cmp);
+                    SortedListExtensions.InsertSorted<NetworkNode>(cachedLocationLists.GetFavoriteNodes(), entry, cmp);
                 }
                 else
                 {
                     // First throws if the node is flagged as a favourite but has no match in the
                     // cached favourites, so that list must stay in step with IsFavorite. Matching
                     // is by NetworkInfo.Id, not by reference.
-                    var favorite = ((LocationLists)cachedLocationLists).GetFavoriteNodes().First(x => x.NetworkInfo.Id == entry.NetworkInfo.Id);
-                    ((LocationLists)cachedLocationLists).GetFavoriteNodes().Remove(favorite);
+                    var favorite = cachedLocationLists.GetFavoriteNodes().First(x => x.NetworkInfo.Id == entry.NetworkInfo.Id);
+                    cachedLocationLists.GetFavoriteNodes().Remove(favorite);
                 }
                 SaveFavoriteState(entry);
             }
@@ -156,14 +156,14 @@ namespace MultihopLocations
                     multihop.IsFavorite = !multihop.IsFavorite;
                     if (multihop.IsFavorite)
                     {
-                        SortedListExtensions.InsertSorted<IServerLocation>(((LocationLists)cachedLocationLists).GetFavoriteMultihops(), multihop, favoriteComparer);
+                        SortedListExtensions.InsertSorted<IServerLocation>(cachedLocationLists.GetFavoriteMultihops(), multihop, favoriteComparer);
                     }
                     else
                     {
                         // First throws when no cached favourite route has this Id. Matching is by
                         // Id, not by reference.
-                        var favorite = ((LocationLists)cachedLocationLists).GetFavoriteMultihops().First(x => x.Id == multihop.Id);
-                        ((LocationLists)cachedLocationLists).GetFavoriteMultihops().Remove(favorite);
+                        var favorite = cachedLocationLists.GetFavoriteMultihops().First(x => x.Id == multihop.Id);
+                        cachedLocationLists.GetFavoriteMultihops().Remove(favorite);
                     }
                     Context.AppSettings.Settings.SetFavorite(multihop.Id, multihop.IsFavorite);
                     Context.AppSettings.Save();
@@ -202,7 +202,7 @@ namespace MultihopLocations
                     return 1;
                 // Names are compared with the given culture and CompareOptions.StringSort, so the
                 // order can differ between cultures.
-                return string.Compare(((ILocationItemViewModel)x.Entry).NetworkInfoDisplayName, ((ILocationItemViewModel)y.Entry).NetworkInfoDisplayName, _culture, CompareOptions.StringSort);
+                return string.Compare(x.Entry.NetworkInfoDisplayName, y.Entry.NetworkInfoDisplayName, _culture, CompareOptions.StringSort);
             }
         }
     }

@@ -28,10 +28,10 @@ namespace PinnedCertificates
         /// </summary>
         public PinnedCertificateClient()
         {
-            _baseAddress = (string)GlobalConfig.Get(ResourceLoader.StringResources.GetString(26168));
+            _baseAddress = GlobalConfig.Get(ResourceLoader.StringResources.GetString(26168));
             _infoServiceCertificatePinBypasses = GlobalConfig.Get<string[]>(ConstantConfigValues.InfoServiceCertificatePins);
             var certificate =
-                new X509Certificate2((byte[])GlobalConfig.Get(ConstantConfigValues.InfoServicePinnedCertificate, Configuration.From.Embedded));
+                new X509Certificate2(GlobalConfig.Get(ConstantConfigValues.InfoServicePinnedCertificate, Configuration.From.Embedded));
             _infoServicePinnedCertificatePin = certificate.GetCertHashString();
         }
 

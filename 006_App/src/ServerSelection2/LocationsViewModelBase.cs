@@ -196,7 +196,7 @@ namespace ServerSelection2 {
 		}
 
 		protected void SaveFavoriteState( NetworkNode e ) {
-			var appSettings = (IAppConfiguration)Context.AppSettings;
+			var appSettings = Context.AppSettings;
 			appSettings.Settings.SetFavorite( e.NetworkInfo.Id, e.IsFavorite );
 			appSettings.Save();
 		}
@@ -207,11 +207,11 @@ namespace ServerSelection2 {
 		/// </summary>
 		NetworkInfo SelectedNetwork
 		{
-			get => (NetworkInfo)Context.GetNetworkTracker().Current;
+			get => Context.GetNetworkTracker().Current;
 			set
 			{
 				Context.GetNetworkTracker().Current = value;
-				var appSettings = (IAppConfiguration)Context.AppSettings;
+				var appSettings = Context.AppSettings;
 				appSettings.Settings.SelectedServerId = value.Id;
 				appSettings.Settings.SelectedServerDisplayName = value.DisplayName;
 				appSettings.Save();
@@ -220,7 +220,7 @@ namespace ServerSelection2 {
 
 		string RequestLocationUrl
 		{
-			get => (string)((ServerDetails)((IAppConfiguration)Context.AppSettings).Settings.ServerDetails).SurveyUrl;
+			get => Context.AppSettings.Settings.ServerDetails.SurveyUrl;
 		}
 
 		IReadOnlyCollection<NetworkInfo> Networks => Context.GetNetworkTracker().GetNetworks();
@@ -264,7 +264,7 @@ namespace ServerSelection2 {
 					lists.GetFavoriteMultihops().CollectionChanged += this.OnServerItemChanged;
 
 					lists.SetMultihopLocations( new List<INamedItem>(
-						(IEnumerable<INamedItem>)SortMultihopList( lists.GetMultihopLocations().OfType<IServerLocation>() ) ) );
+						SortMultihopList( lists.GetMultihopLocations().OfType<IServerLocation>() ) ) );
 
 					// Declared before it is assigned so the callback can add this same item back
 					// to the end of the list after re-sorting. That keeps the "add" entry last.
@@ -276,7 +276,7 @@ namespace ServerSelection2 {
 							new NetworkNode( network.Exit, null ) );
 						lists.GetMultihopLocations().Add( item );
 						lists.SetMultihopLocations( new List<INamedItem>(
-							(IEnumerable<INamedItem>)SortMultihopList( lists.GetMultihopLocations().OfType<IServerLocation>() ) ) );
+							SortMultihopList( lists.GetMultihopLocations().OfType<IServerLocation>() ) ) );
 						lists.GetMultihopLocations().Add( addItem );
 						RefreshServers();
 					} );

@@ -85,7 +85,7 @@ namespace SettingsPanel
 			{
 				// Picking the same suggestion again does nothing, so the mark is not restored and
 				// reapplied.
-				if ((object)value == selectedSuggestion)
+				if (value == selectedSuggestion)
 				{
 					return;
 				}
@@ -99,11 +99,11 @@ namespace SettingsPanel
 				}
 				// The holder records the outer tab and, for nested tabs, the inner tab; both are
 				// selected so the setting becomes visible.
-				SuggestionContainerHolder containerHolder = (SuggestionContainerHolder)value.ContainerHolder;
+				SuggestionContainerHolder containerHolder = value.ContainerHolder;
 				rootTabControl.SelectedItem = containerHolder.OuterTab;
 				if (containerHolder.InnerTab != null)
 				{
-					((TabControl)ItemsControl.ItemsControlFromItemContainer((DependencyObject)containerHolder.InnerTab)).SelectedItem = containerHolder.InnerTab;
+					((TabControl)ItemsControl.ItemsControlFromItemContainer(containerHolder.InnerTab)).SelectedItem = containerHolder.InnerTab;
 				}
 				if (value.Element == null)
 				{
@@ -112,7 +112,7 @@ namespace SettingsPanel
 				// Each pick gets its own context, so the restore action keeps the element and
 				// brush of that pick only.
 				HighlightContext context = new HighlightContext();
-				FrameworkElement frameworkElement = (FrameworkElement)value.Element;
+				FrameworkElement frameworkElement = value.Element;
 				// Buttons are checked before Control because Button is a Control; a button is
 				// marked by its text colour, not its background.
 				context.actionButton = frameworkElement as Button;

@@ -15,18 +15,18 @@ namespace SettingsViews
     public IEnumerable<SuggestionItem> GetItems()
     {
       // Every entry passes null as the second argument.
-      yield return new SuggestionItem((ContentControl) this.chbAutoStart, (string) null);
-      yield return new SuggestionItem((ContentControl) this.chbConnectAfterStart, (string) null);
-      yield return new SuggestionItem((ContentControl) this.chbStartMinimized, (string) null);
-      yield return new SuggestionItem((ContentControl) this.chbRememberLocation, (string) null);
-      yield return new SuggestionItem((ContentControl) this.chbUseFallback, (string) null);
-      yield return new SuggestionItem((ContentControl) this.chbUseColoredIcons, (string) null);
-      yield return new SuggestionItem((ContentControl) this.chbShowNotifications, (string) null);
-      yield return new SuggestionItem((ContentControl) this.chbShowRateNotifications, (string) null);
+      yield return new SuggestionItem(this.chbAutoStart, null);
+      yield return new SuggestionItem(this.chbConnectAfterStart, null);
+      yield return new SuggestionItem(this.chbStartMinimized, null);
+      yield return new SuggestionItem(this.chbRememberLocation, null);
+      yield return new SuggestionItem(this.chbUseFallback, null);
+      yield return new SuggestionItem(this.chbUseColoredIcons, null);
+      yield return new SuggestionItem(this.chbShowNotifications, null);
+      yield return new SuggestionItem(this.chbShowRateNotifications, null);
       // tbLanguage is a TextBlock, not a ContentControl, so this uses a different SuggestionItem
       // constructor than the others.
-      yield return new SuggestionItem((TextBlock) this.tbLanguage, (string) null);
-      yield return new SuggestionItem((ContentControl) this.btnResetSettings, (string) null);
+      yield return new SuggestionItem(this.tbLanguage, null);
+      yield return new SuggestionItem(this.btnResetSettings, null);
     }
   }
 }

@@ -48,7 +48,7 @@ namespace Shell
 
         private AppConfiguration.IAppConfiguration AppSettings
         {
-            get { return (AppConfiguration.IAppConfiguration)_services.AppSettings; }
+            get { return _services.AppSettings; }
         }
 
         internal MainWindow2(IClientServices services)
@@ -65,11 +65,11 @@ namespace Shell
                 trayIcon.Dispose();
             };
             DataContext = new MainWindowViewModel(services);
-            ((IVpnClient)services.ConnectManager).AddDisconnectingHandler((sender, args) =>
+            services.ConnectManager.AddDisconnectingHandler((sender, args) =>
                 BeginShowDialog(
                     () => new VpnRecovery.MainWindow2
                     {
-                        DataContext = new VpnCommandViewModel((IVpnClient)_services.ConnectManager)
+                        DataContext = new VpnCommandViewModel(_services.ConnectManager)
                     },
                     ResourceLoader.StringResources.GetString(28964)));
             services.AutoConnectManager.AddServerChangedHandler(new EventHandler<WifiChangedEventArgs>((sender, args) =>
@@ -81,7 +81,7 @@ namespace Shell
                         return dialog;
                     },
                     ResourceLoader.StringResources.GetString(29008))));
-            ((IUpdateService)services.Updater).StatusChanged += (sender, args) =>
+            services.Updater.StatusChanged += (sender, args) =>
             {
                 // This runs synchronously on the dispatcher, so the update event is marked handled
                 // only after the user closes the dialog with a true result.
@@ -98,7 +98,7 @@ namespace Shell
                     args.SetHandled(true);
                 }
             };
-            ((IVpnConnection)((App.Logging.ILogService)services.ServiceInterface).Connection).HideFirewallException += (sender, args) =>
+            services.ServiceInterface.Connection.HideFirewallException += (sender, args) =>
                 ShowHostWindowDialog(
                     () =>
                     {
@@ -112,13 +112,13 @@ namespace Shell
 
         internal void ApplyStartupVisibility()
         {
-            Calmedor.Configuration.Settings settings = (Calmedor.Configuration.Settings)AppSettings.Settings;
+            Calmedor.Configuration.Settings settings = AppSettings.Settings;
             // Which startup page is chosen depends on whether the settings report changes. After
             // that, StartMinimized decides between hiding the window and showing it.
             if (AppSettings.HasChanges())
             {
                 _logger.Debug(ResourceLoader.StringResources.GetString(3936));
-                _services.GetClientSession().SetSessionToken((string)settings.AccessToken);
+                _services.GetClientSession().SetSessionToken(settings.AccessToken);
                 ((MainWindowViewModel)DataContext).ShowMainPage(true, false);
             }
             else
@@ -167,7 +167,7 @@ namespace Shell
             {
                 return;
             }
-            Calmedor.Configuration.Settings settings = (Calmedor.Configuration.Settings)AppSettings.Settings;
+            Calmedor.Configuration.Settings settings = AppSettings.Settings;
             if (settings.TrayMessageShown)
             {
                 return;
@@ -366,7 +366,7 @@ namespace Shell
             {
                 // The selection is filtered lazily, so it reflects the Selected flags at the time
                 // the caller enumerates the result.
-                return ((IEnumerable<SplitTunnelingItems.ISelectableApp>)((SplitTunnelingAppsViewModel)dialog.DataContext).Apps)
+                return ((SplitTunnelingAppsViewModel)dialog.DataContext).Apps
                     .Where(app => app.Selected);
             }
             // When the dialog is cancelled or closed without a true result, an empty sequence is

@@ -52,7 +52,7 @@ namespace SplitTunneling
 
         public string AppName
         {
-            get { return (string)GetEntry().Name; }
+            get { return GetEntry().Name; }
         }
 
         public string AppPath

@@ -23,7 +23,7 @@ namespace TrayNotifications
             // split-tunnel limit is set.
             if (GetAppContext().AppSettings.Settings.ShowNotifications &&
                 (GetAppContext().AppSettings.Settings.SplitTunneling.LimitConnectivityToVpn || GetAppContext().AppSettings.Settings.SplitTunneling.LimitAppsToVpn))
-                ((ITrayNotifier)GetAppContext().GetWindowDialogs()).ShowTrayIconMessage((Calmedor.Localization.ResourceNames.Notification_FirewallActive).ToString(), "", null, 250);
+                GetAppContext().GetWindowDialogs().ShowTrayIconMessage((Calmedor.Localization.ResourceNames.Notification_FirewallActive).ToString(), "", null, 250);
 
             GetAppContext().IPFetcher.AddStatusChanged(StoreExternalIP);
             GetAppContext().ConnectManager.ConnectionStateChanged += ConnectManager_ConnectionStateChanged;
@@ -43,7 +43,7 @@ namespace TrayNotifications
                 return;
 
             string message = string.Format((Calmedor.Localization.ResourceNames.Notification_Connected).ToString(), GetAppContext().ConnectManager.GetConnectedServer(), args.Ip);
-            ((ITrayNotifier)GetAppContext().GetWindowDialogs()).ShowTrayIconMessage(message, "", null, 250);
+            GetAppContext().GetWindowDialogs().ShowTrayIconMessage(message, "", null, 250);
         }
         void ConnectManager_ConnectionStateChanged(object sender, ConnectionStateEventArgs e)
         {
@@ -58,7 +58,7 @@ namespace TrayNotifications
                 newStateTextKey = (Calmedor.Localization.ResourceNames.Notification_Disconnected);
 
             if (newStateTextKey != null)
-                ((ITrayNotifier)GetAppContext().GetWindowDialogs()).ShowTrayIconMessage(newStateTextKey.ToString(), "", null, 250);
+                GetAppContext().GetWindowDialogs().ShowTrayIconMessage(newStateTextKey.ToString(), "", null, 250);
         }
     }
 }

@@ -20,9 +20,9 @@ namespace UpdateChecker
         public UpdateNotifier(UpdateInfo result, IClientServices services)
         {
             if (services == null)
-                throw new ArgumentNullException((string)(ResourceLoader.StringResources.GetString(6462)));
+                throw new ArgumentNullException(ResourceLoader.StringResources.GetString(6462));
             if (result == null)
-                throw new ArgumentNullException((string)(ResourceLoader.StringResources.GetString(6486)));
+                throw new ArgumentNullException(ResourceLoader.StringResources.GetString(6486));
 
             _services = services;
             _result = result;
@@ -38,7 +38,7 @@ namespace UpdateChecker
         /// Assumes the services object also implements IAppVersionInfo; otherwise the cast throws
         /// on read.
         /// </summary>
-        public Version YourVersion => ((IAppVersionInfo)_services).Version;
+        public Version YourVersion => _services.Version;
 
         public UpdateInfo Result => _result;
 
@@ -56,11 +56,11 @@ namespace UpdateChecker
 
         public ICommand CommandOpenUrl => _commandOpenUrl;
 
-        public string Title => string.Format((string)(ResourceLoader.StringResources.GetString(6502)), Configuration.GlobalConfig.Get((string)(ResourceLoader.StringResources.GetString(1454))), ResourceNames.Common_Updater);
+        public string Title => string.Format(ResourceLoader.StringResources.GetString(6502), Configuration.GlobalConfig.Get(ResourceLoader.StringResources.GetString(1454)), ResourceNames.Common_Updater);
 
         /// <summary>
         /// Assumes the address resolver implements IInstallerLauncher; otherwise the cast throws.
         /// </summary>
-        public Uri InstallerUri => ((IInstallerLauncher)_services.GetAddressResolver()).InstallerUri;
+        public Uri InstallerUri => _services.GetAddressResolver().InstallerUri;
     }
 }

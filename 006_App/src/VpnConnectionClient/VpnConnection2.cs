@@ -147,7 +147,7 @@ namespace VpnConnectionClient {
 			// IPAddress.None is returned if the service call completes without assigning.
 			IPAddress remoteAddress = IPAddress.None;
 			ServiceMethod.Run(delegate {
-				remoteAddress = (IPAddress)this.inner.RemoteAddress();
+				remoteAddress = this.inner.RemoteAddress();
 			});
 			return remoteAddress;
 		}
@@ -228,7 +228,7 @@ namespace VpnConnectionClient {
 			NetworkChangeInfo lastChange = null;
 			try {
 				ServiceMethod.Run(delegate {
-					lastChange = (NetworkChangeInfo)this.inner.GetLastNonHandledNetworkChange();
+					lastChange = this.inner.GetLastNonHandledNetworkChange();
 				});
 			} catch (Exception) {
 				// Failure to reach the service reads as "no pending change".

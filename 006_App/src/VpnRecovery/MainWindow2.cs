@@ -15,7 +15,7 @@ namespace VpnRecovery {
         /// </summary>
         public MainWindow2() {
             InitializeComponent();
-            ((VpnRecovery2.RecoveryWindow)rootGrid).StatusChanged += (sender, e) => DialogResult = true;
+            rootGrid.StatusChanged += (sender, e) => DialogResult = true;
         }
 
         /// <summary>
@@ -32,15 +32,15 @@ namespace VpnRecovery {
             Focus();
             Topmost = false;
 
-            ScriptRunner.EnableKillSwitch(((IClientServices)StartupApplication.GetAppHost()).AppSettings, this);
+            ScriptRunner.EnableKillSwitch(StartupApplication.GetAppHost().AppSettings, this);
 
-            var rootGrid = (VpnRecovery2.RecoveryWindow)(this.rootGrid);
+            var rootGrid = this.rootGrid;
             rootGrid.btnReconnectToVPN.IsEnabled = true;
             rootGrid.btnReenableInternet.IsEnabled = true;
         }
 
         public void ProgressChanged(int percentage, string message) {
-            var rootGrid = (VpnRecovery2.RecoveryWindow)this.rootGrid;
+            var rootGrid = this.rootGrid;
             rootGrid.txtOutput.Visibility = Visibility.Visible;
             rootGrid.txtOutput.AppendText(message + Environment.NewLine);
         }

@@ -584,7 +584,7 @@ namespace VpnSettings
 
         private void OnUpdaterBusyChanged(object s, EventArgs e)
         {
-            var version = ((IAppVersionInfo)this.Context).Version.ToString();
+            var version = this.Context.Version.ToString();
 
             // This produces text such as "1.2.3  (…)", where the part in brackets depends on
             // whether an update is available.
@@ -822,7 +822,7 @@ namespace VpnSettings
             // implement it or disposal throws.
             foreach (var protocol in this.VpnProtocols)
             {
-                ((IDisposable)protocol).Dispose();
+                protocol.Dispose();
             }
 
             this.Context.AppSettings.Settings.RemoveUserInfoChanged(this.ApiOnUserInfoChanged);

@@ -102,7 +102,7 @@ namespace App.Messaging2
 
         internal static string Lookup(int id)
         {
-            return (string)ResourceLoader.StringResources.GetString(id);
+            return ResourceLoader.StringResources.GetString(id);
         }
     }
 }

@@ -327,7 +327,7 @@ namespace App.Servers2
             {
                 // Reference comparison: an equal location held in a new instance still replaces
                 // Current and raises the event.
-                if ((object)value == currentNetwork)
+                if (value == currentNetwork)
                 {
                     return;
                 }

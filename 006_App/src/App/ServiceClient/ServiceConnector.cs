@@ -49,8 +49,8 @@ namespace App.ServiceClient
         {
             // The pipe name is the base for every endpoint, with ".Log", ".Network",
             // ".Configuration" or ".Connection" appended.
-            _pipeName = (string)GlobalConfig.Get("IpcIdentifier");
-            _logger = (ILogger)LoggerFactory.Get("Log2Sentry");
+            _pipeName = GlobalConfig.Get("IpcIdentifier");
+            _logger = LoggerFactory.Get("Log2Sentry");
             ((ILogConfiguration)_logger).LogToSentryOnNullLog = false;
         }
 
@@ -265,7 +265,7 @@ namespace App.ServiceClient
                 GetNetworkProxy(null, null);
                 ConfigServicesConnection(null, null);
                 ConfigureLogServerConnection(null, null);
-                ((ILog)Log).Ping();
+                Log.Ping();
                 // The new logging id is created only after all channels have been rebuilt, so
                 // every message under the new id goes out over fresh channels.
                 StartNewLoggingSession();

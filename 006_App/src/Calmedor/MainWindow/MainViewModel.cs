@@ -81,7 +81,7 @@ namespace CalmeDor.MainWindow
 		{
 			this.shownNotifications = new HashSet<string>();
 			this.updatingIP = true;
-			this.logger = (ILogger)LoggerFactory.Get(StringResources.GetString(11020));
+			this.logger = LoggerFactory.Get(StringResources.GetString(11020));
 			this.connectionTimer = new DispatcherTimer();
 			this.connectionStopwatch = new Stopwatch();
 			this.Context.ConnectManager.ConnectionStateChanged += new EventHandler<ConnectionStateEventArgs>(this.OnConnectManagerOnConnectionStateChanged);
@@ -90,9 +90,9 @@ namespace CalmeDor.MainWindow
 			this.Context.GetNetworkTracker().AddCurrentNetworkChanged(new EventHandler<NetworkInfo>(this.OnCurrentNetworkChanged));
 			this.Context.AppSettings.Settings.AddVpnTypeChanged(new EventHandler(this.OnVpnTypeChanged));
 			this.Context.AppSettings.Settings.AddRequireNewConnection(new EventHandler(this.OnSettingsRequireNewConnection));
-			((IBusyNotifier)this.Context.SoftEtherVpnUpdater).AddIsBusyChangedHandler(new EventHandler<bool>(this.OnSoftEtherInstallingChanged));
-			((IIpFetcher)this.Context.IPFetcher).AddStatusChanged(new EventHandler<IpInfo>(this.OnIpInfoChanged));
-			((IConnectionStatusViewModel)this.Context.AccountDataLoader).ConnectionInfoChanged += this.OnConnectionInfoChanged;
+			this.Context.SoftEtherVpnUpdater.AddIsBusyChangedHandler(new EventHandler<bool>(this.OnSoftEtherInstallingChanged));
+			this.Context.IPFetcher.AddStatusChanged(new EventHandler<IpInfo>(this.OnIpInfoChanged));
+			this.Context.AccountDataLoader.ConnectionInfoChanged += this.OnConnectionInfoChanged;
 			this.Context.MessageCenter.AddMessageAddedHandler(new EventHandler<ExpiringMessage>(this.OnMessageAdded));
 			((INotifyCollectionChanged)this.Context.MessageCenter.Messages).CollectionChanged += new NotifyCollectionChangedEventHandler(this.OnMessagesCollectionChanged);
 			this.trafficIndicatorVM = new Calmedor.ViewModels.TrafficIndicatorVM();
@@ -336,7 +336,7 @@ namespace CalmeDor.MainWindow
 			case ConnectionState.Disconnected:
 				return ResourceNames.MainForm_ConnectionState_Disconnected;
 			case ConnectionState.Connecting:
-				if (this.Context.ConnectManager.GetProtocol() == VpnProtocol.SoftEther && ((IBusyNotifier)this.Context.SoftEtherVpnUpdater).IsBusy)
+				if (this.Context.ConnectManager.GetProtocol() == VpnProtocol.SoftEther && this.Context.SoftEtherVpnUpdater.IsBusy)
 				{
 					return ResourceNames.MainForm_ConnectionState_ConnectingInstallingSoftEther;
 				}
@@ -495,7 +495,7 @@ namespace CalmeDor.MainWindow
 							timer.Stop();
 							if (this.noDataReason == Calmedor.Core.NoDataReason.ReachingApi)
 							{
-								this.CurrentNotificationVM = (IDialogViewModel)this.NotificationFactory().CreateReachingApiNotice();
+								this.CurrentNotificationVM = this.NotificationFactory().CreateReachingApiNotice();
 							}
 						};
 						timer.Start();
@@ -651,7 +651,7 @@ namespace CalmeDor.MainWindow
 
 		private void UpdateBandwidth()
 		{
-			this.UpdateTrafficIndicator(((BandwidthStats)this.Context.AppSettings.Settings.BandwidthStats).Bandwidth, ((BandwidthStats)this.Context.AppSettings.Settings.BandwidthStats).BandwidthAvailable, null);
+			this.UpdateTrafficIndicator(this.Context.AppSettings.Settings.BandwidthStats.Bandwidth, this.Context.AppSettings.Settings.BandwidthStats.BandwidthAvailable, null);
 		}
 
 		protected virtual void OnUserConfigurationChanged(object sender, ServerDetails details)
@@ -668,7 +668,7 @@ namespace CalmeDor.MainWindow
 		/// </summary>
 		private void OnSoftEtherInstallingChanged(object sender, bool isInstalling)
 		{
-			((IUiDispatcher)DispatcherProvider.Current).Invoke(delegate()
+			DispatcherProvider.Current.Invoke(delegate()
 			{
 				this.RaisePropertyChanged(StringResources.GetString(11148));
 			});
@@ -678,7 +678,7 @@ namespace CalmeDor.MainWindow
 		protected override void OnLanguageChanged(object sender, EventArgs e)
 		{
 			base.OnLanguageChanged(sender, e);
-			((IUiDispatcher)DispatcherProvider.Current).Invoke(delegate()
+			DispatcherProvider.Current.Invoke(delegate()
 			{
 				this.RaisePropertyChanged(StringResources.GetString(11148));
 			});
@@ -704,7 +704,7 @@ namespace CalmeDor.MainWindow
 		protected virtual async void OnConnectManagerOnConnectionStateChanged(object sender, ConnectionStateEventArgs args)
 		{
 			ConnectionState state = args.GetState();
-			((IUiDispatcher)DispatcherProvider.Current).Invoke<ConnectionState>(() => this.ConnectionState = state);
+			DispatcherProvider.Current.Invoke<ConnectionState>(() => this.ConnectionState = state);
 			// FastActive is true only while connected. Any other state clears it, whatever the
 			// event args say.
 			this.FastActive = state == ConnectionState.Connected && args.FastActive;
@@ -807,7 +807,7 @@ namespace CalmeDor.MainWindow
 			this.UpdatingIP = false;
 			try
 			{
-				this.CountryFlag = ResourceLoaders.ResourceLoader.GetUri((ipInfo != null) ? ((string)ipInfo.CountryCode).ToLower() : null);
+				this.CountryFlag = ResourceLoaders.ResourceLoader.GetUri((ipInfo != null) ? ipInfo.CountryCode.ToLower() : null);
 				this.Country = ipInfo?.CountryName;
 			}
 			catch
@@ -825,7 +825,7 @@ namespace CalmeDor.MainWindow
 		private void RefreshPublicIPAddress(int delay = 1000)
 		{
 			this.UpdatingIP = true;
-			Task.Run(() => ((IIpFetcher)this.Context.IPFetcher).SetRefreshInterval(delay));
+			Task.Run(() => this.Context.IPFetcher.SetRefreshInterval(delay));
 		}
 
 		/// <summary>
@@ -994,12 +994,12 @@ namespace CalmeDor.MainWindow
 			this.CurrentNotificationVM = null;
 			this.Context.ConnectManager.ConnectionStateChanged -= new EventHandler<ConnectionStateEventArgs>(this.OnConnectManagerOnConnectionStateChanged);
 			this.Context.ConnectManager.RemoveReconnectStateHandler(new EventHandler<bool>(this.OnReconnectStateChanged));
-			((IIpFetcher)this.Context.IPFetcher).RemoveStatusChanged(new EventHandler<IpInfo>(this.OnIpInfoChanged));
+			this.Context.IPFetcher.RemoveStatusChanged(new EventHandler<IpInfo>(this.OnIpInfoChanged));
 			this.Context.MessageCenter.RemoveMessageAddedHandler(new EventHandler<ExpiringMessage>(this.OnMessageAdded));
 			((INotifyCollectionChanged)this.Context.MessageCenter.Messages).CollectionChanged -= new NotifyCollectionChangedEventHandler(this.OnMessagesCollectionChanged);
-			((IBusyNotifier)this.Context.SoftEtherVpnUpdater).RemoveIsBusyChangedHandler(new EventHandler<bool>(this.OnSoftEtherInstallingChanged));
+			this.Context.SoftEtherVpnUpdater.RemoveIsBusyChangedHandler(new EventHandler<bool>(this.OnSoftEtherInstallingChanged));
 			this.Context.AppSettings.Settings.RemoveUserInfoChanged(new EventHandler<ServerDetails>(this.OnUserConfigurationChanged));
-			((IConnectionStatusViewModel)this.Context.AccountDataLoader).ConnectionInfoChanged -= this.OnConnectionInfoChanged;
+			this.Context.AccountDataLoader.ConnectionInfoChanged -= this.OnConnectionInfoChanged;
 			this.Context.GetNetworkTracker().RemoveCurrentNetworkChanged(new EventHandler<NetworkInfo>(this.OnCurrentNetworkChanged));
 			this.Context.AppSettings.Settings.RemoveVpnTypeChanged(new EventHandler(this.OnVpnTypeChanged));
 			this.Context.AppSettings.Settings.RemoveRequireNewConnection(new EventHandler(this.OnSettingsRequireNewConnection));
@@ -1029,7 +1029,7 @@ namespace CalmeDor.MainWindow
 
 		private void OnRateShowFeedback(object parameter)
 		{
-			SafeUrlOpener.TryOpenUrl(((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Rating).Feedback);
+			SafeUrlOpener.TryOpenUrl(this.Context.AppSettings.Settings.ServerDetails.Rating.Feedback);
 		}
 
 		/// <summary>
@@ -1037,17 +1037,17 @@ namespace CalmeDor.MainWindow
 		/// </summary>
 		private bool CanRateShowFeedback()
 		{
-			return !string.IsNullOrEmpty((string)((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Rating).Feedback);
+			return !string.IsNullOrEmpty(this.Context.AppSettings.Settings.ServerDetails.Rating.Feedback);
 		}
 
 		private void OnRateShowReview(object parameter)
 		{
-			SafeUrlOpener.TryOpenUrl(((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Rating).Review);
+			SafeUrlOpener.TryOpenUrl(this.Context.AppSettings.Settings.ServerDetails.Rating.Review);
 		}
 
 		private bool CanRateShowReview()
 		{
-			return !string.IsNullOrEmpty((string)((ReviewForm)((ServerDetails)this.Context.AppSettings.Settings.ServerDetails).Rating).Review);
+			return !string.IsNullOrEmpty(this.Context.AppSettings.Settings.ServerDetails.Rating.Review);
 		}
 	}
 }

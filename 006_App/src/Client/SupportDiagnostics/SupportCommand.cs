@@ -91,7 +91,7 @@ namespace Client.SupportDiagnostics
 				// Integer division truncates each share, so the total can stop short of 100. With
 				// two protocols the weights are 0, 10, 10, 2 and 1, giving a total of 23. The
 				// shares are 0, 43, 43, 8 and 4, and the bar ends at 98.
-				int share = (int)((double)step.Weight * 100.0 / (double)totalWeight);
+				int share = (int)(step.Weight * 100.0 / totalWeight);
 				ScaledProgress stepProgress = new ScaledProgress(progressValue, progressValue + share, progress);
 				cancellationToken.ThrowIfCancellationRequested();
 				step.Run(cancellationToken, stepProgress);
@@ -254,7 +254,7 @@ namespace Client.SupportDiagnostics
 				InfoBuilder infoBuilder = new InfoBuilder();
 				infoBuilder.report = new StringBuilder();
 				Action<string, string> addLine = new Action<string, string>(infoBuilder.AddLine);
-				SharpRaven.Data.Context.Contexts contexts = (SharpRaven.Data.Context.Contexts)SentryLogger.GetContexts();
+				SharpRaven.Data.Context.Contexts contexts = SentryLogger.GetContexts();
 				addLine(StringResources.GetString(8152), contexts.App.Version);
 				addLine(StringResources.GetString(31198), contexts.OperatingSystem.RawDescription);
 				addLine(StringResources.GetString(31220), contexts.Runtime.RawDescription);
@@ -292,7 +292,7 @@ namespace Client.SupportDiagnostics
 			{
 				get
 				{
-					return (IVpnClient)this.services.ConnectManager;
+					return this.services.ConnectManager;
 				}
 			}
 
@@ -530,7 +530,7 @@ namespace Client.SupportDiagnostics
 				float speed = 0f;
 				if (rampEnd > 0)
 				{
-					speed = (float)(state.samples[rampEnd] - state.samples[0]) * 1f / (float)rampEnd;
+					speed = (state.samples[rampEnd] - state.samples[0]) * 1f / rampEnd;
 				}
 				return speed;
 			}
@@ -689,7 +689,7 @@ namespace Client.SupportDiagnostics
 								transferred += count;
 								// The shared total is updated with Interlocked because 10 workers
 								// add to it at once.
-								Interlocked.Add(ref this.state.totalBytes, (long)count);
+								Interlocked.Add(ref this.state.totalBytes, count);
 							}
 							catch (Exception)
 							{
@@ -838,7 +838,7 @@ namespace Client.SupportDiagnostics
 						// The counter is advanced in finally, so a failed or skipped collection
 						// still counts toward completion.
 						int completed = Interlocked.Increment(ref this.state.completed);
-						this.state.progress.ProgressChanged((int)((double)completed * 100.0 / (double)this.state.total), null);
+						this.state.progress.ProgressChanged((int)(completed * 100.0 / this.state.total), null);
 					}
 				}
 
@@ -853,7 +853,7 @@ namespace Client.SupportDiagnostics
 				{
 					try
 					{
-						ProcessStartOutput processStartOutput = ProcessHelper.Start(this.spec.FileName, this.spec.Arguments, (ILogger)null);
+						ProcessStartOutput processStartOutput = ProcessHelper.Start(this.spec.FileName, this.spec.Arguments, null);
 						if (processStartOutput.Exception == null)
 						{
 							this.state.step.report.AddEntry(this.spec.FileName + StringResources.GetString(34582), processStartOutput.Output, false);
@@ -868,7 +868,7 @@ namespace Client.SupportDiagnostics
 						// Interlocked is used here because the file tasks and process tasks finish
 						// concurrently.
 						int completed = Interlocked.Increment(ref this.state.completed);
-						this.state.progress.ProgressChanged((int)((double)completed * 100.0 / (double)this.state.total), null);
+						this.state.progress.ProgressChanged((int)(completed * 100.0 / this.state.total), null);
 					}
 				}
 
@@ -964,7 +964,7 @@ namespace Client.SupportDiagnostics
 				{
 					return true;
 				}
-				SentryLogger.Me.EnqueueException(exception, StringResources.GetString(31972), (Dictionary<string, string>)null, (IList<string>)null);
+				SentryLogger.Me.EnqueueException(exception, StringResources.GetString(31972), null, null);
 				return true;
 			}
 

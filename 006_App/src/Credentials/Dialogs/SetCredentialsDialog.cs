@@ -277,16 +277,16 @@ namespace Credentials.Dialogs
 			// read on the background thread.
 			ErrorResponse SendCredentialsRequest()
 			{
-				Calmedor.Configuration.Settings settings = (Calmedor.Configuration.Settings)((IAppConfiguration)((IClientServices)Context).AppSettings).Settings;
+				Calmedor.Configuration.Settings settings = Context.AppSettings.Settings;
 				string token;
-				if (!((IClientSession)((IClientServices)Context).GetClientSession()).TryRefreshToken(((App.Credentials.Credentials2)settings.Credentials).Uuid, Username, passwordInput.Password, Email, out token))
+				if (!Context.GetClientSession().TryRefreshToken(settings.Credentials.Uuid, Username, passwordInput.Password, Email, out token))
 				{
 					return null;
 				}
 				// This result, not the result of the e-mail check that follows, decides what the
 				// dialog shows.
-				ErrorResponse result = ((IClientSession)((IClientServices)Context).GetClientSession()).GetLocations(token);
-				((IClientSession)((IClientServices)Context).GetClientSession()).IsEmailValid(token);
+				ErrorResponse result = Context.GetClientSession().GetLocations(token);
+				Context.GetClientSession().IsEmailValid(token);
 				return result;
 			}
 

@@ -26,7 +26,7 @@ namespace ProtocolSelection.Views
 		public ProtocolSelectionView()
 		{
 			InitializeComponent();
-			(sourceList as FrameworkElement).SizeChanged += sourceList_SizeChanged;
+			sourceList.SizeChanged += sourceList_SizeChanged;
 		}
 
 		private void sourceList_SizeChanged(object sender, SizeChangedEventArgs arg)
@@ -38,7 +38,7 @@ namespace ProtocolSelection.Views
 				{
 					var count = targetList.Items.Count + sourceList.Items.Count;
 					var list = (ListBox)sender;
-					(sourceList as FrameworkElement).SizeChanged -= sourceList_SizeChanged;
+					sourceList.SizeChanged -= sourceList_SizeChanged;
 					// Height fits both lists' entries combined at 26 px each plus 4, so 5 entries
 					// give 134. The handler was just detached, so this runs only once and later
 					// size changes keep this height.
@@ -65,7 +65,7 @@ namespace ProtocolSelection.Views
 
 			if (null == element) return;
 
-			(((ISettingsVM)DataContext).CommandMoveProtocolToFallback as ICommand).Execute(element);
+			((ISettingsVM)DataContext).CommandMoveProtocolToFallback.Execute(element);
 		}
 
 		private void OnPreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -87,7 +87,7 @@ namespace ProtocolSelection.Views
 
 			if (null == element) return;
 
-			(((ISettingsVM)DataContext).CommandRemoveProtocolFromFallback as ICommand).Execute(element);
+			((ISettingsVM)DataContext).CommandRemoveProtocolFromFallback.Execute(element);
 		}
 
 		private void targetList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)

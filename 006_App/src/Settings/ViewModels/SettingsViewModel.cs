@@ -48,7 +48,7 @@ namespace SettingsPage.ViewModels
 
             // ShowSupportTab is passed so the multi-hop view can switch this screen to the Support
             // tab.
-            this.multihopVpnVM = new MultihopVpnVM((IClientServices)context.Context, Settings, ShowSupportTab);
+            this.multihopVpnVM = new MultihopVpnVM(context.Context, Settings, ShowSupportTab);
 
             // Lab must stay in this list, because UpdateLabTabVisibility uses First and would
             // throw if no Lab item were present.
@@ -155,7 +155,7 @@ namespace SettingsPage.ViewModels
         {
             SetCredentialsDialog setCredentialsDialog = null;
 
-            ((WindowDialogs.IWindowDialogs)((IClientServices)Context).GetWindowDialogs()).ShowHostWindowDialog(() =>
+            Context.GetWindowDialogs().ShowHostWindowDialog(() =>
             {
                 setCredentialsDialog = new SetCredentialsDialog(Context);
                 setCredentialsDialog.SetContentFactory(CreateLoginView);
@@ -168,7 +168,7 @@ namespace SettingsPage.ViewModels
             // Congratulations; a cancelled or failed dialog leaves the settings screen open.
             if (!setCredentialsDialog.Congratulations)
                 return;
-            ((INavigationService)this.BaseWindowVM).ShowMainPage(true, true);
+            this.BaseWindowVM.ShowMainPage(true, true);
         }
 
         /// <summary>

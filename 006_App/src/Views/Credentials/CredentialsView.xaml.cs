@@ -12,7 +12,7 @@ namespace Views.Credentials {
         /// the set-credentials button alone.
         /// </summary>
         public IEnumerable<SuggestionItem> GetItems() {
-            yield return new SuggestionItem((ContentControl)btnSetCredentials);
+            yield return new SuggestionItem(btnSetCredentials);
         }
     }
 }

@@ -32,9 +32,9 @@ namespace Views.Links
       var raw = vm.Body;
 
       // URL.
-      var linkBeginTag = (string)StringResources.GetString(42812);
-      var linkTextTag = (string)StringResources.GetString(42828);
-      var linkEndTag = (string)StringResources.GetString(42834);
+      var linkBeginTag = StringResources.GetString(42812);
+      var linkTextTag = StringResources.GetString(42828);
+      var linkEndTag = StringResources.GetString(42834);
 
       // Tags are matched ignoring case, and only the first link in the body is rendered.
       var linkIndex = raw.IndexOf(linkBeginTag, StringComparison.OrdinalIgnoreCase);

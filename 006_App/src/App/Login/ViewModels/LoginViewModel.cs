@@ -151,7 +151,7 @@ namespace App.Login.ViewModels
 
             internal void OpenAccountPage(object parameter)
             {
-                ((IInstallerLauncher)owner.Context.GetAddressResolver()).Install(InstallOptions.CreateAccount, null);
+                owner.Context.GetAddressResolver().Install(InstallOptions.CreateAccount, null);
             }
 
             /// <summary>
@@ -177,7 +177,7 @@ namespace App.Login.ViewModels
 
             internal void ShowSecondaryPage(object parameter)
             {
-                ((IInstallerLauncher)owner.Context.GetAddressResolver()).Install(InstallOptions.ForgotPassword, null);
+                owner.Context.GetAddressResolver().Install(InstallOptions.ForgotPassword, null);
             }
         }
     }

@@ -57,7 +57,7 @@ namespace App.Views.Login
 		{
 			// Hidden rather than Collapsed keeps the layout from shifting when the message
 			// appears.
-			if (String.IsNullOrEmpty ((String)this.tbError.Text ))
+			if (String.IsNullOrEmpty (this.tbError.Text ))
 				this.tbError.Visibility = Visibility.Hidden;
 			else
 				this.tbError.Visibility = Visibility.Visible;

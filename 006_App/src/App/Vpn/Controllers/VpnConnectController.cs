@@ -94,8 +94,8 @@ namespace App.Vpn.Controllers
 			DisconnectReason? disconnectReason = args.GetDisconnectReason();
 			if (disconnectReason == DisconnectReason.NoWorkingMethods)
 			{
-				((Calmedor.Configuration.Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings.SavedUpdateVersion = null;
-				((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Save();
+				GetAppContext().AppSettings.Settings.SoftEtherVpnSettings.SavedUpdateVersion = null;
+				GetAppContext().AppSettings.Save();
 				// Clearing the saved version first makes the hash comparison below always fail, so
 				// the update is forced and a reconnect follows.
 				StartSoftEtherUpdate(true);
@@ -105,9 +105,9 @@ namespace App.Vpn.Controllers
 			{
 				return;
 			}
-			if (((Calmedor.Configuration.Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings.SavedUpdateVersion == null)
+			if (GetAppContext().AppSettings.Settings.SoftEtherVpnSettings.SavedUpdateVersion == null)
 			{
-				GetLogger().Info(string.Format((string)ResourceLoader.StringResources.GetString(22834), 3));
+				GetLogger().Info(string.Format(ResourceLoader.StringResources.GetString(22834), 3));
 				Task.Run(() => UpdateWhenStillConnectedAsync());
 			}
 		}
@@ -127,29 +127,29 @@ namespace App.Vpn.Controllers
 			{
 				return;
 			}
-			SoftEtherUpdateTask = Task.Run((Action)delegate
+			SoftEtherUpdateTask = Task.Run(delegate
 			{
 				try
 				{
-					ArchiveInfo archiveInfo = ((IClientSession)GetAppContext().GetClientSession()).GetConnectionInfo();
+					ArchiveInfo archiveInfo = GetAppContext().GetClientSession().GetConnectionInfo();
 					if (archiveInfo == null)
 					{
 						return;
 					}
-					if (archiveInfo.Sha256 == ((SoftEtherVpnSettings)((Calmedor.Configuration.Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings).SavedUpdateVersion)
+					if (archiveInfo.Sha256 == GetAppContext().AppSettings.Settings.SoftEtherVpnSettings.SavedUpdateVersion)
 					{
 						// Installed hash matches the published archive, so only the 8 hour recheck
 						// timer restarts and the busy state stays untouched.
 						IsBusyElapsedStopwatch = Stopwatch.StartNew();
 						return;
 					}
-					GetLogger().Debug((string)ResourceLoader.StringResources.GetString(33054));
+					GetLogger().Debug(ResourceLoader.StringResources.GetString(33054));
 					// Busy stays true until the service raises the updated event, or is cleared
 					// again when the call that begins the update throws.
 					IsBusy = true;
 					try
 					{
-						((IConnection)((ILogService)GetAppContext().ServiceInterface).Connection).BeginUpdateSoftEtherVpn(archiveInfo.Archive, archiveInfo.Sha256);
+						GetAppContext().ServiceInterface.Connection.BeginUpdateSoftEtherVpn(archiveInfo.Archive, archiveInfo.Sha256);
 					}
 					catch
 					{
@@ -158,16 +158,16 @@ namespace App.Vpn.Controllers
 					}
 					// Reconnects only when the update was forced by a failed connect and the
 					// client is still disconnected.
-					if (reconnect && ((IVpnClient)GetAppContext().ConnectManager).GetConnectionState() == ConnectionState.Disconnected)
+					if (reconnect && GetAppContext().ConnectManager.GetConnectionState() == ConnectionState.Disconnected)
 					{
-						IVpnClient vpnClient = (IVpnClient)GetAppContext().ConnectManager;
+						IVpnClient vpnClient = GetAppContext().ConnectManager;
 						vpnClient.ConnectAsync(vpnClient.GetConnectedServer(), vpnClient.GetVpnIpAddress(), VpnProtocol.SoftEther, false, 200, 0);
 					}
-					GetLogger().Debug((string)ResourceLoader.StringResources.GetString(33108));
+					GetLogger().Debug(ResourceLoader.StringResources.GetString(33108));
 				}
 				catch (Exception ex)
 				{
-					GetLogger().Error((string)ResourceLoader.StringResources.GetString(33162), ex);
+					GetLogger().Error(ResourceLoader.StringResources.GetString(33162), ex);
 				}
 				finally
 				{
@@ -211,11 +211,11 @@ namespace App.Vpn.Controllers
 
 		private void OnSoftEtherVpnUpdated(object sender, string version)
 		{
-			GetLogger().Debug((string)ResourceLoader.StringResources.GetString(22926) + (version ?? (string)ResourceLoader.StringResources.GetString(22990)));
+			GetLogger().Debug(ResourceLoader.StringResources.GetString(22926) + (version ?? ResourceLoader.StringResources.GetString(22990)));
 			if (version != null)
 			{
-				((SoftEtherVpnSettings)((Calmedor.Configuration.Settings)((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Settings).SoftEtherVpnSettings).SavedUpdateVersion = version;
-				((AppConfiguration.IAppConfiguration)GetAppContext().AppSettings).Save();
+				GetAppContext().AppSettings.Settings.SoftEtherVpnSettings.SavedUpdateVersion = version;
+				GetAppContext().AppSettings.Save();
 				// Only a reported version counts as success; a null version clears the busy state
 				// without recording anything.
 				IsBusyElapsedStopwatch = Stopwatch.StartNew();
@@ -227,7 +227,7 @@ namespace App.Vpn.Controllers
 		{
 			// Waits 3 minutes so a short lived connection does not trigger an update.
 			await Task.Delay(TimeSpan.FromMinutes(3.0));
-			if (((IVpnClient)GetAppContext().ConnectManager).GetConnectionState() == ConnectionState.Connected)
+			if (GetAppContext().ConnectManager.GetConnectionState() == ConnectionState.Connected)
 			{
 				StartSoftEtherUpdate(false);
 			}

@@ -25,12 +25,12 @@ namespace Calmedor.Views.Main
 
             int znakom = 0;
             // Needs at least one child in grid, else indexing throws.
-            var widgetSlot = (UIElement)this.grid.Children[0];
+            var widgetSlot = this.grid.Children[0];
 
             timer.Tick += new System.EventHandler((object sender, System.EventArgs e) =>
             {
                 // With three children, ticks show 0, 1, 2, 0, each for 360 ms.
-                var currSlot = (UIElement)this.grid.Children[znakom % this.grid.Children.Count];
+                var currSlot = this.grid.Children[znakom % this.grid.Children.Count];
 
                 currSlot.Visibility = Visibility.Visible;
 
