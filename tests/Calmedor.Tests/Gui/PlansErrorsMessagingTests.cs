@@ -32,7 +32,7 @@ using StringResources = global::ResourceLoader.StringResources;
 namespace Calmedor.Tests.Gui
 {
     /// <summary>
-    /// Issue 12's jobs where no WPF type runs: the trial-expired page, the quota offer, the recovery
+    /// The plan, error and messaging jobs where no WPF type runs: the trial-expired page, the quota offer, the recovery
     /// window's commands and the browser messaging service. The upsell dialogs themselves are WPF
     /// windows, so the quota test stops at the pricing pages.
     /// </summary>
