@@ -17,7 +17,6 @@ using App.Errors;
 using App.Events;
 using App.Features;
 using App.Firewall;
-using App.Logging.Levels;
 using App.Messaging2;
 using App.Navigation.Context;
 using App.Servers;

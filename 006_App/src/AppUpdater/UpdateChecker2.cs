@@ -16,7 +16,7 @@ namespace AppUpdater
     using Configuration;
     using System.IO;
     using App.Branding;
-    using App.Logging.Levels;
+    using ApiClient;
     using App.Updates;
     using App.Version;
     using Core.Services;

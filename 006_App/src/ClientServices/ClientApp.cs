@@ -11,7 +11,7 @@ using App.Eventing;
 using App.Firewall;
 using App.Installer;
 using App.Logging;
-using App.Logging.Levels;
+using ApiClient;
 using App.Messaging;
 using App.Navigation.Context;
 using App.Network;

@@ -35,7 +35,7 @@ namespace ConnectionWatch
 			}
 		}
 
-		private App.Logging.Levels.IClientSession API
+		private ApiClient.IClientSession API
 		{
 			get
 			{

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using App.ConnectionStatus;
 using App.Credentials;
 using App.Http;
-using App.Logging.Levels;
+using ApiClient;
 using App.Navigation.Context;
 using App.Servers;
 using App.Sharing;

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using App.Login.ViewModels;
-using App.Logging.Levels;
+using ApiClient;
 using App.MainForm;
 using Calmedor.Common.Logging;
 using Calmedor.Configuration;

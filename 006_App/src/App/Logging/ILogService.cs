@@ -1,7 +1,7 @@
 using System;
 using App.Eventing;
 using App.LogEvents;
-using App.Logging.Levels;
+using ApiClient;
 using App.Vpn;
 
 namespace App.Logging

@@ -8,7 +8,7 @@ using Calmedor.Service;
 using Configuration;
 using App.Eventing;
 using App.Logging;
-using App.Logging.Levels;
+using ApiClient;
 using App.Logging2;
 using App.LogEvents;
 using App.Vpn;

@@ -6,7 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using App.Credentials;
 using App.Errors;
-using App.Logging.Levels;
+using ApiClient;
 using App.Login2;
 using App.Navigation.Context;
 using DialogWindows;

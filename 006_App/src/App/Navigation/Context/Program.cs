@@ -25,7 +25,7 @@ namespace App.Navigation.Context
 
 		App.Logging.ILogService ServiceInterface { get; }
 
-		App.Logging.Levels.IClientSession GetClientSession();
+		ApiClient.IClientSession GetClientSession();
 
 		App.Diagnostics.IServerProbe GetNotifier();
 
@@ -581,7 +581,7 @@ namespace Usage
 	}
 }
 
-namespace App.Logging.Levels
+namespace ApiClient
 {
 	internal interface IClientSession : App.Events.IStatusEventSource
 	{
