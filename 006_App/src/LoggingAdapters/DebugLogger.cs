@@ -13,14 +13,14 @@ namespace LoggingAdapters
         public DebugLogger(string via)
             : base(via)
         {
-            WriteDebug(this, GetResourceString5(13880));
+            WriteDebug(this, GetResourceString(13880));
         }
 
         public void Dispose()
         {
             WriteDebug(this, ResourceLoader.StringResources.GetString(13898));
         }
-        internal static object GetResourceString5(int id)
+        internal static object GetResourceString(int id)
         {
             return ResourceLoader.StringResources.GetString(id);
         }

@@ -23,14 +23,14 @@ namespace Calmedor.Views.Main
             DispatcherTimer timer = new System.Windows.Threading.DispatcherTimer();
             timer.Interval = System.TimeSpan.FromMilliseconds(360);
 
-            int znakom = 0;
+            int tick = 0;
             // Needs at least one child in grid, else indexing throws.
             var widgetSlot = this.grid.Children[0];
 
             timer.Tick += new System.EventHandler((object sender, System.EventArgs e) =>
             {
                 // With three children, ticks show 0, 1, 2, 0, each for 360 ms.
-                var currSlot = this.grid.Children[znakom % this.grid.Children.Count];
+                var currSlot = this.grid.Children[tick % this.grid.Children.Count];
 
                 currSlot.Visibility = Visibility.Visible;
 
@@ -41,7 +41,7 @@ namespace Calmedor.Views.Main
 
                 widgetSlot = currSlot;
 
-                znakom++;
+                tick++;
             });
 
             this.IsVisibleChanged += new DependencyPropertyChangedEventHandler((object sender, DependencyPropertyChangedEventArgs e) =>
