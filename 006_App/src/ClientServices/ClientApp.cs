@@ -70,7 +70,7 @@ namespace ClientServices
             // The API's address, its Host header and its certificate pins, from the API host keys.
             clientSession.SetSessionInfo(new TaggedText(Configuration.GlobalConfig.Get("calmedor.hostname"), Configuration.GlobalConfig.Get("calmedor.hostname"), Configuration.GlobalConfig.Get<string[]>("calmedor.whitelisted_server_certs_hash")));
             clientSession.AddSessionChanged(Browser_Closed);
-            ServiceInterface.SetLogLevel(clientSession);
+            ServiceInterface.SetClientSession(clientSession);
             serverProbe = new PinnedCertificates.PinnedCertificateClient();
             authenticationService = new Feedback.ReportSender(new HardwareIdentity.MacAddressProvider(ServiceInterface), this);
             connectManager = new VpnClientCore.VpnConnectionManager(this);

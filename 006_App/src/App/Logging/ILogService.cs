@@ -13,11 +13,11 @@ namespace App.Logging
     internal interface ILogService
     {
         /// <summary>
-        /// Despite the name, this returns an IClientSession rather than a level value.
+        /// The API session the service callback resolves server names through.
         /// </summary>
-        IClientSession GetLogLevel();
+        IClientSession GetClientSession();
 
-        void SetLogLevel(IClientSession level);
+        void SetClientSession(IClientSession clientSession);
 
         ILogSource Log { get; }
 

@@ -33,7 +33,7 @@ namespace App.ServiceClient
         private ConnectionStateInfo _session;
         private ChannelInfo _writer;
         private ILogSource _log;
-        private IClientSession _logLevel;
+        private IClientSession _clientSession;
         private string _logMessageSessionId;
         private EventHandler<ValuePairEventArgs<IVpnConnection>> _connectionChanged;
         private EventHandler<ValuePairEventArgs<ConnectionStateInfo>> _sessionChanged;
@@ -132,14 +132,14 @@ namespace App.ServiceClient
                 handler(this, new ValuePairEventArgs<ChannelInfo>(previous, writer));
         }
 
-        public IClientSession GetLogLevel()
+        public IClientSession GetClientSession()
         {
-            return _logLevel;
+            return _clientSession;
         }
 
-        public void SetLogLevel(IClientSession logLevel)
+        public void SetClientSession(IClientSession clientSession)
         {
-            _logLevel = logLevel;
+            _clientSession = clientSession;
         }
 
         /// <summary>
@@ -373,10 +373,10 @@ namespace App.ServiceClient
                 commObject.SafeClose();
             }
 
-            // GetLogLevel() must already have been set through SetLogLevel. A null value would
+            // GetClientSession() must already have been set through SetClientSession. A null value would
             // fail here, before any channel is created.
             var serviceCallback = new VpnConnection2(null);
-            serviceCallback.Resolver = new Func<string, Notice>(GetLogLevel().FindServer);
+            serviceCallback.Resolver = new Func<string, Notice>(GetClientSession().FindServer);
 
             var factory = new DuplexChannelFactory<IConnection>(new InstanceContext(serviceCallback),
                                                                     new NetNamedPipeBinding(),
