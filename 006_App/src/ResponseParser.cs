@@ -46,9 +46,9 @@ internal class ResponseParser<T> : IHttpStatusProvider
     }
 
     /// <summary>
-    /// Returns the failure flag set through SetIsFailed, despite the name.
+    /// Returns the failure flag set through SetIsFailed.
     /// </summary>
-    public bool IsStatusAvailable() => _is_failed;
+    public bool IsFailed() => _is_failed;
 
     public void SetIsFailed(bool value)
     {

@@ -146,7 +146,7 @@ namespace Connectivity
 					RaiseNoDataReason(NoDataReason.TokenError);
 					return true;
 				}
-				if (responseObject.IsStatusAvailable())
+				if (responseObject.IsFailed())
 				{
 					RaiseNoDataReason(NoDataReason.Internet);
 					return false;

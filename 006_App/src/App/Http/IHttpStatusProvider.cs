@@ -5,10 +5,10 @@ namespace App.Http
     internal interface IHttpStatusProvider
     {
         /// <summary>
-        /// Returns null when there is no status code; IsStatusAvailable lets callers check first.
+        /// Returns null when there is no status code; IsFailed flags a connection that failed without one.
         /// </summary>
         HttpStatusCode? GetStatusCode();
 
-        bool IsStatusAvailable();
+        bool IsFailed();
     }
 }
