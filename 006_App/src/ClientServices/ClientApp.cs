@@ -56,8 +56,8 @@ namespace ClientServices
             version = new Version(FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion);
 
             // The settings file lives in the app data folder, so the folder must exist first.
-            System.IO.Directory.CreateDirectory(GetAppVersion());
-            appSettings = new SettingsManager(System.IO.Path.Combine(GetAppVersion(), ResourceLoader.StringResources.GetString(66)), Version.ToString());
+            System.IO.Directory.CreateDirectory(GetAppDataFolder());
+            appSettings = new SettingsManager(System.IO.Path.Combine(GetAppDataFolder(), ResourceLoader.StringResources.GetString(66)), Version.ToString());
             installerLauncher = new Configuration.Installer.InstallerUriProvider(AppSettings.Settings);
             languageProvider = new LanguageSwitching.LanguageSwitcher();
             serviceInterface = new App.ServiceClient.ServiceConnector();
@@ -105,7 +105,7 @@ namespace ClientServices
         /// Returns the app data folder path, not a version string. Settings_Saved passes it on as
         /// the app data folder.
         /// </summary>
-        public string GetAppVersion()
+        public string GetAppDataFolder()
         {
             return appDataFolder;
         }
@@ -117,7 +117,7 @@ namespace ClientServices
         }
 
         private readonly IWindowsService windowsService;
-        public IWindowsService GetNetworkState()
+        public IWindowsService GetWindowsService()
         {
             return windowsService;
         }
@@ -178,13 +178,13 @@ namespace ClientServices
         }
 
         private readonly IServerProbe serverProbe;
-        public IServerProbe GetNotifier()
+        public IServerProbe GetServerProbe()
         {
             return serverProbe;
         }
 
         private readonly IAuthenticationService authenticationService;
-        public IAuthenticationService GetDialogService()
+        public IAuthenticationService GetAuthenticationService()
         {
             return authenticationService;
         }
@@ -221,7 +221,7 @@ namespace ClientServices
         }
 
         private readonly IInstallerLauncher installerLauncher;
-        public IInstallerLauncher GetAddressResolver()
+        public IInstallerLauncher GetInstallerLauncher()
         {
             return installerLauncher;
         }
@@ -367,7 +367,7 @@ namespace ClientServices
         private void Settings_Saved(object sender, ValuePairEventArgs<ConnectionStateInfo> e)
         {
             if (e.GetSecond() == null) return;
-            e.GetSecond().SetAppDataFolder(GetAppVersion());
+            e.GetSecond().SetAppDataFolder(GetAppDataFolder());
 
             PreventSleepOnActiveVpn.Start();
 

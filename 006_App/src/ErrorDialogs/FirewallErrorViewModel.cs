@@ -56,7 +56,7 @@ namespace ErrorDialogs
 			{
 				// Needs owner to be set and the stored credentials to be present; otherwise this
 				// call throws before the dialog result is set.
-				owner.GetAddressResolver().Install(InstallOptions.Repair, owner.AppSettings.Settings.Credentials.Uuid);
+				owner.GetInstallerLauncher().Install(InstallOptions.Repair, owner.AppSettings.Settings.Credentials.Uuid);
 				((Window)window).DialogResult = false;
 			}
 		}

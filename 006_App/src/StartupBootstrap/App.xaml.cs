@@ -161,9 +161,9 @@ namespace StartupBootstrap
 					ourMain.GetLocalization().SetLanguage(ourMain.AppSettings.Settings.LanguageCodeTwoLetter ?? "en-US");
 				});
 
-				if (!ourMain.GetNetworkState().IsServiceRunning())
+				if (!ourMain.GetWindowsService().IsServiceRunning())
 				{
-					ourMain.GetNetworkState().SetServiceStatus(ServiceControllerStatus.Stopped);
+					ourMain.GetWindowsService().SetServiceStatus(ServiceControllerStatus.Stopped);
 					if (!DispatcherProvider.Current.Invoke<bool>(TryRestartService))
 					{
 						return;
@@ -213,12 +213,12 @@ namespace StartupBootstrap
 
 			MessageDialog.Show(ResourceNames.ERROR_Could_Not_Start_Service_Text, ResourceNames.Common_Error, MessageBoxButton.OK, MessageBoxImage.Error);
 
-			ServiceController service = ourMain.GetNetworkState().GetController();
+			ServiceController service = ourMain.GetWindowsService().GetController();
 			try
 			{
 				if (service == null)
 				{
-					statusText = string.Concat(StringResources.GetString(2436), ourMain.GetNetworkState().Name, StringResources.GetString(2546));
+					statusText = string.Concat(StringResources.GetString(2436), ourMain.GetWindowsService().Name, StringResources.GetString(2546));
 				}
 				else
 				{
@@ -284,7 +284,7 @@ namespace StartupBootstrap
 					}
 					else
 					{
-						statusText = StringResources.GetString(2436) + ourMain.GetNetworkState().Name + StringResources.GetString(2780);
+						statusText = StringResources.GetString(2436) + ourMain.GetWindowsService().Name + StringResources.GetString(2780);
 					}
 				}
 			}
@@ -304,7 +304,7 @@ namespace StartupBootstrap
 
 		private static void WriteStatusFile(string text)
 		{
-			var folder = Path.Combine(ourMain.GetAppVersion(), StringResources.GetString(2844));
+			var folder = Path.Combine(ourMain.GetAppDataFolder(), StringResources.GetString(2844));
 			var directory = new DirectoryInfo(folder);
 			if (!directory.Exists)
 			{
@@ -326,7 +326,7 @@ namespace StartupBootstrap
 				return false;
 			}
 
-			if (!ourMain.GetNetworkState().StartService(true, false))
+			if (!ourMain.GetWindowsService().StartService(true, false))
 			{
 				ReportServiceStartFailure();
 				return false;
@@ -447,7 +447,7 @@ namespace StartupBootstrap
 				// Stopped before asking the user so other code sees the state change.
 				if (!myLogService.Log.Ping())
 				{
-					ourMain.GetNetworkState().SetServiceStatus(ServiceControllerStatus.Stopped);
+					ourMain.GetWindowsService().SetServiceStatus(ServiceControllerStatus.Stopped);
 
 					// TryRestartService shows dialogs, so it runs on the UI thread; returning
 					// false ends the monitor loop for good.

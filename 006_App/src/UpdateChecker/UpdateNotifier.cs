@@ -61,6 +61,6 @@ namespace UpdateChecker
         /// <summary>
         /// Assumes the address resolver implements IInstallerLauncher; otherwise the cast throws.
         /// </summary>
-        public Uri InstallerUri => _services.GetAddressResolver().InstallerUri;
+        public Uri InstallerUri => _services.GetInstallerLauncher().InstallerUri;
     }
 }

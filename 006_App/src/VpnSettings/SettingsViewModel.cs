@@ -109,8 +109,8 @@ namespace VpnSettings
             this._selectedLanguage = XamlLocalization.Languages.FirstOrDefault(l => l.Name == this.Context.AppSettings.Settings.LanguageCodeTwoLetter);
             this._commandLogout = new App.Commands.RelayCommand(o => this.BaseWindowVM.Logout());
             this._commandCheckForUpdates = new App.Commands.RelayCommand(async o => await this.Context.Updater.CheckForUpdatesAsync(true, this.Settings));
-            this._commandTermsOfService = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.TermsOfService));
-            this._commandPrivacyPolicy = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.PrivacyPolicy));
+            this._commandTermsOfService = new App.Commands.RelayCommand(o => this.Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.TermsOfService));
+            this._commandPrivacyPolicy = new App.Commands.RelayCommand(o => this.Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.PrivacyPolicy));
             this._commandTrademarks = new App.Commands.RelayCommand(o => this.Context.GetWindowDialogs().ShowMessageBox(ResourceNames.Trademarks_Text, ResourceNames.Common_Trademarks, MessageBoxButton.OK, MessageBoxImage.Asterisk));
             this._commandMoveProtocolToFallback = new App.Commands.RelayCommand(this.MoveProtocolToFallback);
             this._commandRemoveProtocolFromFallback = new App.Commands.RelayCommand(this.RemoveProtocolFromFallback);
@@ -118,8 +118,8 @@ namespace VpnSettings
             this._commandFallbackDown = new App.Commands.RelayCommand(o => this.MoveFallback((IVpnProtocolVM)o, 1));
             this._commandRestoreDefaultFallback = new App.Commands.RelayCommand(this.RestoreDefaultFallback);
             this._commandResetSettings = new App.Commands.RelayCommand(this.ResetSettings);
-            this._commandChromeExtension = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.ChromeExtension));
-            this._commandFirefoxExtension = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.FirefoxExtension));
+            this._commandChromeExtension = new App.Commands.RelayCommand(o => this.Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.ChromeExtension));
+            this._commandFirefoxExtension = new App.Commands.RelayCommand(o => this.Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.FirefoxExtension));
 
             this.Settings = this.Context.AppSettings.Settings.GetAppSettings();
 

@@ -148,14 +148,14 @@ namespace Calmedor.Tests.Gui
             page.CommandFirefoxExtension.Execute(null);
 
             Assert.Equal(8, page.SelectedTab);
-            context.Verify(c => c.GetAddressResolver().Install(global::App.Installer.InstallOptions.ChromeExtension, null));
-            context.Verify(c => c.GetAddressResolver().Install(global::App.Installer.InstallOptions.FirefoxExtension, null));
+            context.Verify(c => c.GetInstallerLauncher().Install(global::App.Installer.InstallOptions.ChromeExtension, null));
+            context.Verify(c => c.GetInstallerLauncher().Install(global::App.Installer.InstallOptions.FirefoxExtension, null));
         }
 
         /// <summary>The connection log the main window hands the settings page, over the service's log channel.</summary>
         private App.ConnectionLog.ILogSession OpenConnectionLog(string folder, out ILogCallback channel, out System.Collections.Generic.List<(string, bool)> lines)
         {
-            context.Setup(c => c.GetAppVersion()).Returns(folder);
+            context.Setup(c => c.GetAppDataFolder()).Returns(folder);
             context.Setup(c => c.ServiceInterface.GetLogFolder()).Returns("S1");
             var log = new global::Calmedor.Service.Log();
             channel = log;
@@ -217,10 +217,10 @@ namespace Calmedor.Tests.Gui
             var folder = TempDir.Create();
             Directory.CreateDirectory(Path.Combine(folder, "#2844"));
             File.WriteAllText(Path.Combine(folder, "#2844", "#6628"), "service started");
-            context.Setup(c => c.GetAppVersion()).Returns(folder);
+            context.Setup(c => c.GetAppDataFolder()).Returns(folder);
             appSettings.Setup(c => c.GetFilePath()).Returns("settings.json");
             System.Collections.Generic.IDictionary<string, string> attached = null;
-            context.Setup(c => c.GetDialogService().Authenticate("me@example.com", "It does not connect.", "#31826",
+            context.Setup(c => c.GetAuthenticationService().Authenticate("me@example.com", "It does not connect.", "#31826",
                     It.IsAny<System.Collections.Generic.IDictionary<string, string>>(), null, It.IsAny<string>()))
                 .Callback<string, string, string, System.Collections.Generic.IDictionary<string, string>, string, string>((e, m, t, files, s, u) => attached = files)
                 .Returns(true);

@@ -18,7 +18,7 @@ namespace Calmedor.ViewModels
             CommandSettings = new RelayCommand(o => navigation.ShowPage(CalmeDorPages.Settings, o));
             CommandMain = new RelayCommand(o => navigation.ShowMainPage(false, false));
             CommandMessageCenter = new RelayCommand(o => navigation.ShowPage(CalmeDorPages.MessageCenter, o));
-            CommandIPCheck = new RelayCommand(o => navigation.Context.GetAddressResolver().Install(InstallOptions.IPCheck));
+            CommandIPCheck = new RelayCommand(o => navigation.Context.GetInstallerLauncher().Install(InstallOptions.IPCheck));
             CommandUpgrade = new RelayCommand(o => navigation.PricingPages.OnPrimaryAction());
         }
 

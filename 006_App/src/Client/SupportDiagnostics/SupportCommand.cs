@@ -78,7 +78,7 @@ namespace Client.SupportDiagnostics
 			}
 			// The log step gets live delegates rather than values, because it has to see the
 			// IsCancelled flags that the network steps set while they run.
-			plan.steps.Add(new LogCollectionStep(report, this.GetLogger(), new Func<bool>(plan.HasPendingSteps), new Func<bool>(plan.HasRunnableSteps), this.GetAppContext().GetAppVersion()));
+			plan.steps.Add(new LogCollectionStep(report, this.GetLogger(), new Func<bool>(plan.HasPendingSteps), new Func<bool>(plan.HasRunnableSteps), this.GetAppContext().GetAppDataFolder()));
 			plan.steps.Add(new TicketSubmitStep(this.GetAppContext(), plan.ticket, report));
 			// Step weights split the 0–100 range. AppInfoStep weighs 0, so it gets no share, and
 			// each network step weighs 10. If no step had weight the total would be 0, but the
@@ -308,7 +308,7 @@ namespace Client.SupportDiagnostics
 			{
 				get
 				{
-					return this.services.GetNotifier();
+					return this.services.GetServerProbe();
 				}
 			}
 
@@ -916,7 +916,7 @@ namespace Client.SupportDiagnostics
 				}
 				// A false result becomes a SupportTicketException, which is logged but not sent to
 				// Sentry.
-				if (!this.services.GetDialogService().Authenticate(this.ticket.Email, this.ticket.Message, email, this.report.Entries, this.ticket.GetSubject(), this.services.AppSettings.Settings.Credentials.Uuid))
+				if (!this.services.GetAuthenticationService().Authenticate(this.ticket.Email, this.ticket.Message, email, this.report.Entries, this.ticket.GetSubject(), this.services.AppSettings.Settings.Credentials.Uuid))
 				{
 					throw new SupportTicketException(StringResources.GetString(31874));
 				}

@@ -38,8 +38,8 @@ namespace Purchase.ViewModels
 			_commandActivateAccount = new App.Commands.RelayCommand(async o => await ActivateAccountAsync());
 			_commandBuyNow = new App.Commands.RelayCommand(async o => await BuyNowAsync());
 			_commandBack = new App.Commands.RelayCommand(o => navigator.NavigateBack());
-			_commandToS = new App.Commands.RelayCommand(o => Context.GetAddressResolver().Install(App.Installer.InstallOptions.TermsOfService));
-			_commandPrivacyPolicy = new App.Commands.RelayCommand(o => Context.GetAddressResolver().Install(App.Installer.InstallOptions.PrivacyPolicy));
+			_commandToS = new App.Commands.RelayCommand(o => Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.TermsOfService));
+			_commandPrivacyPolicy = new App.Commands.RelayCommand(o => Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.PrivacyPolicy));
 			LoadAccountAsync();
 		}
 

@@ -151,7 +151,7 @@ namespace App.Login.ViewModels
 
             internal void OpenAccountPage(object parameter)
             {
-                owner.Context.GetAddressResolver().Install(InstallOptions.CreateAccount, null);
+                owner.Context.GetInstallerLauncher().Install(InstallOptions.CreateAccount, null);
             }
 
             /// <summary>
@@ -177,7 +177,7 @@ namespace App.Login.ViewModels
 
             internal void ShowSecondaryPage(object parameter)
             {
-                owner.Context.GetAddressResolver().Install(InstallOptions.ForgotPassword, null);
+                owner.Context.GetInstallerLauncher().Install(InstallOptions.ForgotPassword, null);
             }
         }
     }

@@ -15,9 +15,9 @@ namespace App.Navigation.Context
 	/// </summary>
 	internal interface IClientServices : App.Version.IAppVersionInfo
 	{
-		string GetAppVersion();
+		string GetAppDataFolder();
 
-		App.Services.IWindowsService GetNetworkState();
+		App.Services.IWindowsService GetWindowsService();
 
 		AppConfiguration.IAppConfiguration AppSettings { get; }
 
@@ -27,9 +27,9 @@ namespace App.Navigation.Context
 
 		ApiClient.IClientSession GetClientSession();
 
-		App.Diagnostics.IServerProbe GetNotifier();
+		App.Diagnostics.IServerProbe GetServerProbe();
 
-		App.Authentication.IAuthenticationService GetDialogService();
+		App.Authentication.IAuthenticationService GetAuthenticationService();
 
 		App.VpnClient.IVpnClient ConnectManager { get; }
 
@@ -45,7 +45,7 @@ namespace App.Navigation.Context
 
 		IpTracking.IIpFetcher IPFetcher { get; }
 
-		App.Installer.IInstallerLauncher GetAddressResolver();
+		App.Installer.IInstallerLauncher GetInstallerLauncher();
 
 		Sessions.Login.ILoginManager LoginManager { get; }
 

@@ -40,7 +40,7 @@ namespace Calmedor.ViewModels.Settings
                 string session = services.ServiceInterface.GetLogFolder();
                 var lastLines = new FixedSizedQueue<string>(10);
                 bool inSession = false;
-                string path = Path.Combine(services.GetAppVersion(), ResourceLookup.GetString(2616));
+                string path = Path.Combine(services.GetAppDataFolder(), ResourceLookup.GetString(2616));
                 // Without the service's log file only the live entries show.
                 if (File.Exists(path))
                 {
