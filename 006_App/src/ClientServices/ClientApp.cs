@@ -102,7 +102,7 @@ namespace ClientServices
 
         private readonly string appDataFolder;
         /// <summary>
-        /// Returns the app data folder path, not a version string. Settings_Saved passes it on as
+        /// Returns the app data folder path. Settings_Saved passes it on as
         /// the app data folder.
         /// </summary>
         public string GetAppDataFolder()
