@@ -93,7 +93,7 @@ namespace ClientServices
             // The start-up folder shortcut follows the start-with-Windows setting.
             new AutoStart.AutoStartService(this).Initialize();
             // Last but one, so Settings_Saved finds every service it uses.
-            ServiceInterface.AddSessionHandler(Settings_Saved);
+            ServiceInterface.AddConfigurationHandler(Settings_Saved);
             autoConnectManager = new AutoConnect.NetworkChangeHandler(this);
         }
 
@@ -337,7 +337,7 @@ namespace ClientServices
 
                 // Everything is built first and sent in one call, so the service never receives a
                 // half-filled settings object.
-                ServiceInterface.GetSession().SetServiceSettings(r);
+                ServiceInterface.GetConfiguration().SetServiceSettings(r);
             }
             catch (Exception e)
             {

@@ -109,7 +109,7 @@ namespace ConnectionWatch
 					try
 					{
 						this.GetLogger().Debug(StringResources.GetString(19862));
-						this.ServiceInterface.GetWriter().FlushArpCache();
+						this.ServiceInterface.GetNetwork().FlushArpCache();
 					}
 					catch (Exception ex)
 					{

@@ -16,7 +16,7 @@ namespace MachineIdentity2
 		/// </summary>
 		public string GetMachineId()
 		{
-			return _logService.GetSession().GetMachineId();
+			return _logService.GetConfiguration().GetMachineId();
 		}
 	}
 }

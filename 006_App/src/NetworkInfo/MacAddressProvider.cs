@@ -10,5 +10,5 @@ internal class MacAddressProvider(App.Logging.ILogService e) : HardwareIdentity.
     /// <summary>
     /// May return null; the result passes through unchanged.
     /// </summary>
-    public string? GetMacAddress() => e.GetWriter().GetMacAddress();
+    public string? GetMacAddress() => e.GetNetwork().GetMacAddress();
 }

@@ -196,10 +196,10 @@ namespace VpnClientCore
                 // in ulong.
                 parameters.CurrentTrafficIn = (ulong)AppSettings.Settings.BandwidthStats.Bandwidth * 1024ul * 1024ul;
                 parameters.Interval = 30000;
-                ServiceInterface.GetSession().SetTrafficMonitorParams(parameters);
+                ServiceInterface.GetConfiguration().SetTrafficMonitorParams(parameters);
                 return;
             }
-            ServiceInterface.GetSession().SetTrafficMonitorParams(null);
+            ServiceInterface.GetConfiguration().SetTrafficMonitorParams(null);
         }
 
         public virtual IEnumerable<VpnProtocol> GetAvailableProtocols()

@@ -59,7 +59,7 @@ namespace VpnSleepControl
                 // The service is told the setting on every change, whether or not sleep is
                 // currently being blocked; a failure is only logged so local handling still takes
                 // effect.
-                _logService.GetSession().SetAllowSleepWhenRasManActive(allowSleep);
+                _logService.GetConfiguration().SetAllowSleepWhenRasManActive(allowSleep);
             }
             catch (Exception ex)
             {

@@ -90,7 +90,7 @@ namespace Calmedor.Tests.Gui
             var channel = new Mock<ConnectionStateInfo>();
             channel.Setup(c => c.SetServiceSettings(It.IsAny<ServiceSettings>())).Callback(sent);
             var connector = new Mock<App.Logging.ILogService>();
-            connector.Setup(c => c.GetSession()).Returns(channel.Object);
+            connector.Setup(c => c.GetConfiguration()).Returns(channel.Object);
 
             var app = (ClientServices.ClientApp)FormatterServices.GetUninitializedObject(typeof(ClientServices.ClientApp));
             typeof(ClientServices.ClientApp).GetField("appSettings", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, configuration);

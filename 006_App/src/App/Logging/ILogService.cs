@@ -21,9 +21,9 @@ namespace App.Logging
 
         ILogSource Log { get; }
 
-        ConnectionStateInfo GetSession();
+        ConnectionStateInfo GetConfiguration();
 
-        ChannelInfo GetWriter();
+        ChannelInfo GetNetwork();
 
         IVpnConnection Connection { get; }
 
@@ -37,11 +37,11 @@ namespace App.Logging
         void RemoveConnectionHandler(EventHandler<ValuePairEventArgs<IVpnConnection>> handler);
 
         /// <summary>
-        /// Session changes arrive as a ValuePairEventArgs pair of ConnectionStateInfo.
+        /// Configuration channel changes arrive as a ValuePairEventArgs pair of ConnectionStateInfo.
         /// </summary>
-        void AddSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
+        void AddConfigurationHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
 
-        void RemoveSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
+        void RemoveConfigurationHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
 
         void FlushLogs();
 

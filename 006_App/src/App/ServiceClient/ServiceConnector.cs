@@ -30,14 +30,14 @@ namespace App.ServiceClient
         private readonly string _pipeName;
         private readonly ILogger _logger;
         private IVpnConnection _connection;
-        private ConnectionStateInfo _session;
-        private ChannelInfo _writer;
+        private ConnectionStateInfo _configuration;
+        private ChannelInfo _network;
         private ILogSource _log;
         private IClientSession _clientSession;
         private string _logMessageSessionId;
         private EventHandler<ValuePairEventArgs<IVpnConnection>> _connectionChanged;
-        private EventHandler<ValuePairEventArgs<ConnectionStateInfo>> _sessionChanged;
-        private EventHandler<ValuePairEventArgs<ChannelInfo>> _writerChanged;
+        private EventHandler<ValuePairEventArgs<ConnectionStateInfo>> _configurationChanged;
+        private EventHandler<ValuePairEventArgs<ChannelInfo>> _networkChanged;
         private EventHandler<ValuePairEventArgs<ILogSource>> _logChanged;
         private ICommunicationObject _logChannel, _networkChannel, _configurationChannel, _connectionChannel;
         #endregion
@@ -94,42 +94,42 @@ namespace App.ServiceClient
             }
         }
 
-        public ConnectionStateInfo GetSession()
+        public ConnectionStateInfo GetConfiguration()
         {
-            return _session;
+            return _configuration;
         }
 
-        private void SetSession(ConnectionStateInfo session)
+        private void SetConfiguration(ConnectionStateInfo configuration)
         {
-            if (ReferenceEquals(session, _session))
+            if (ReferenceEquals(configuration, _configuration))
                 return;
 
-            var previous = _session;
-            _session = session;
+            var previous = _configuration;
+            _configuration = configuration;
 
             // Same snapshot pattern as the Connection setter, protecting against a concurrent
             // removal.
-            var handler = _sessionChanged;
+            var handler = _configurationChanged;
             if (handler != null)
-                handler(this, new ValuePairEventArgs<ConnectionStateInfo>(previous, session));
+                handler(this, new ValuePairEventArgs<ConnectionStateInfo>(previous, configuration));
         }
 
-        public ChannelInfo GetWriter()
+        public ChannelInfo GetNetwork()
         {
-            return _writer;
+            return _network;
         }
 
-        private void SetWriter(ChannelInfo writer)
+        private void SetNetwork(ChannelInfo network)
         {
-            if (ReferenceEquals(writer, _writer))
+            if (ReferenceEquals(network, _network))
                 return;
 
-            var previous = _writer;
-            _writer = writer;
+            var previous = _network;
+            _network = network;
 
-            var handler = _writerChanged;
+            var handler = _networkChanged;
             if (handler != null)
-                handler(this, new ValuePairEventArgs<ChannelInfo>(previous, writer));
+                handler(this, new ValuePairEventArgs<ChannelInfo>(previous, network));
         }
 
         public IClientSession GetClientSession()
@@ -164,24 +164,24 @@ namespace App.ServiceClient
             RemoveHandler(ref _connectionChanged, handler);
         }
 
-        public void AddSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler)
+        public void AddConfigurationHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler)
         {
-            AddHandler(ref _sessionChanged, handler);
+            AddHandler(ref _configurationChanged, handler);
         }
 
-        public void RemoveSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler)
+        public void RemoveConfigurationHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler)
         {
-            RemoveHandler(ref _sessionChanged, handler);
+            RemoveHandler(ref _configurationChanged, handler);
         }
 
-        public void AddWriterHandler(EventHandler<ValuePairEventArgs<ChannelInfo>> handler)
+        public void AddNetworkHandler(EventHandler<ValuePairEventArgs<ChannelInfo>> handler)
         {
-            AddHandler(ref _writerChanged, handler);
+            AddHandler(ref _networkChanged, handler);
         }
 
-        public void RemoveWriterHandler(EventHandler<ValuePairEventArgs<ChannelInfo>> handler)
+        public void RemoveNetworkHandler(EventHandler<ValuePairEventArgs<ChannelInfo>> handler)
         {
-            RemoveHandler(ref _writerChanged, handler);
+            RemoveHandler(ref _networkChanged, handler);
         }
 
         public void AddLogHandler(EventHandler<ValuePairEventArgs<ILogSource>> handler)
@@ -325,13 +325,13 @@ namespace App.ServiceClient
                                                                  new EndpointAddress(_pipeName + ".Configuration"));
             comClient = factory.CreateChannel();
 
-            // As with the log channel, a failed open leaves the current session unchanged and
+            // As with the log channel, a failed open leaves the current configuration channel unchanged and
             // installs no fault handler.
             if (((ICommunicationObject)comClient).TryOpen())
             {
                 ReplaceChannel(ref _configurationChannel, (ICommunicationObject)comClient, ConfigServicesConnection);
                 ((ICommunicationObject)comClient).Faulted += ConfigServicesConnection;
-                SetSession(new ConfigurationProxy(comClient));
+                SetConfiguration(new ConfigurationProxy(comClient));
             }
 
         }
@@ -349,12 +349,12 @@ namespace App.ServiceClient
             var comClient = new ChannelFactory<INetwork>(new NetNamedPipeBinding(),
                                                               new EndpointAddress(_pipeName + ".Network")).CreateChannel();
 
-            // A failed open keeps the previous writer and installs no fault handler.
+            // A failed open keeps the previous network channel and installs no fault handler.
             if (((ICommunicationObject)comClient).TryOpen())
             {
                 ReplaceChannel(ref _networkChannel, (ICommunicationObject)comClient, GetNetworkProxy);
                 ((ICommunicationObject)comClient).Faulted += GetNetworkProxy;
-                SetWriter(new NetworkAddressService(comClient));
+                SetNetwork(new NetworkAddressService(comClient));
             }
         }
 
