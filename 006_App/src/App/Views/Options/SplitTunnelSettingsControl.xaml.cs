@@ -16,17 +16,17 @@ namespace App.Views.Options
         {
             InitializeComponent();
         }
-        void OnRbClick(object sender, MouseButtonEventArgs e)
+        void OnDisableStealthGuardMouseDown(object sender, MouseButtonEventArgs e)
         {
             HandleRadioButtonClick(e, rbDisableStealthGuard);
         }
 
-        void OnRbClick2(object sender, MouseButtonEventArgs e)
+        void OnLimitAllConnectionsToVpnMouseDown(object sender, MouseButtonEventArgs e)
         {
             HandleRadioButtonClick(e, rbLimitAllConnectionsToVpn);
         }
 
-        void OnRbClick3(object sender, MouseButtonEventArgs e)
+        void OnLimitAppsToVpnMouseDown(object sender, MouseButtonEventArgs e)
         {
             HandleRadioButtonClick(e, rbLimitAppsToVpn);
         }
