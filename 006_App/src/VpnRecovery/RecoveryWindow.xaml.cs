@@ -1,11 +1,11 @@
-namespace VpnRecovery2
+namespace VpnRecovery
 {
     using System;
     using System.Windows;
     using System.Windows.Controls;
 
     /// <summary>
-    /// Interaction logic for PingAdapterControl.xaml
+    /// Interaction logic for RecoveryWindow.xaml
     /// </summary>
     public partial class RecoveryWindow : UserControl
     {
