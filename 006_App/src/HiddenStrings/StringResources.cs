@@ -42,7 +42,7 @@ namespace Startup5
     }
 }
 
-// Stand-in for the hidden-string holder Dialogs3.NavigationDialog reads by member (Localization.Resources); it
+// Stand-in for the hidden-string holder UpdateChecker.NavigationDialog reads by member (Localization.Resources); it
 // returns a placeholder made from the member's name and decodes nothing.
 namespace Localization
 {

@@ -88,7 +88,7 @@ namespace Shell
                 bool? result = InvokeDialog(
                     () =>
                     {
-                        Dialogs3.NavigationDialog dialog = new Dialogs3.NavigationDialog();
+                        UpdateChecker.NavigationDialog dialog = new UpdateChecker.NavigationDialog();
                         dialog.DataContext = new UpdateNotifier(args.GetSender(), services);
                         return dialog;
                     },

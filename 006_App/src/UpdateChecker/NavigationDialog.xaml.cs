@@ -4,10 +4,10 @@ using System.Windows.Navigation;
 using Calmedor.Common.Logging;
 using Localization;
 
-namespace Dialogs3
+namespace UpdateChecker
 {
     /// <summary>
-    ///     Interaction logic for WhitelistHostExclusions.xaml
+    ///     Interaction logic for NavigationDialog.xaml
     /// </summary>
     public partial class NavigationDialog
     {
