@@ -16,7 +16,7 @@ using Loading.Views;
 using MultihopDialogs;
 using MultihopItems;
 using NetworkTree;
-using ServerSelection2;
+using ServerSelection;
 using Routes;
 using Calmedor.GUI.Core;
 

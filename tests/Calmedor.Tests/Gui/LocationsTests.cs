@@ -100,7 +100,7 @@ namespace Calmedor.Tests.Gui
             // The sort panel's apply command also collapses the WPF panel it is given, which Mono
             // cannot load; the pending choice is taken as that command takes it.
             page.SortModeTemp = SortMode.ByPing;
-            typeof(ServerSelection2.LocationsViewModelBase).GetProperty(nameof(page.SortMode)).SetValue(page, page.SortModeTemp);
+            typeof(ServerSelection.LocationsViewModelBase).GetProperty(nameof(page.SortMode)).SetValue(page, page.SortModeTemp);
 
             // A server that did not answer the ping goes last.
             Assert.Equal(new[] { "Belgium", "Austria", "Chile" }, Shown(page));

@@ -24,7 +24,7 @@ using ShellMenuItems;
 using SimpleMenuItems;
 using Navigation.Base;
 
-namespace ServerSelection2 {
+namespace ServerSelection {
 	/// <summary>
 	/// Base for the server-location screen. Builds and caches the location lists and filters them
 	/// by mode and search text. It also tracks the default server and saves favourites and the
