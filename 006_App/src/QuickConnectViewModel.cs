@@ -3,7 +3,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using App.Geo;
 using App.ServerEntries;
-using App.Servers3;
+using App.Servers;
 using DialogWindows;
 using Calmedor.Localization;
 using NetworkTree;

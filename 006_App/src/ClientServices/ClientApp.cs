@@ -81,7 +81,7 @@ namespace ClientServices
             loginManager = new Sessions.Login.LoginService(clientSession, new MachineIdentity2.MachineIdProvider(ServiceInterface), AppSettings);
             accountDataLoader = new Connectivity.ConnectionMonitor(this);
             AccountDataLoader.ConnectionInfoChanged += AccountDataLoaded;
-            networkTracker = new App.Servers2.ServerListViewModel(this, () => ResourceNames.NetworkNode_Automatic.ToString());
+            networkTracker = new App.Servers.ServerListViewModel(this, () => ResourceNames.NetworkNode_Automatic.ToString());
             serversPinging = new ServerSelection.ServerListProvider(this);
             messageCenter = new Calmedor.VpnClient.Services.MessageService(this);
             hostResolver = new EntryIndex();

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using App.Servers3;
+using App.Servers;
 using DialogWindows;
 using Calmedor.Localization;
 using Routes;

@@ -8,7 +8,7 @@ using System.Windows.Input;
 using App.Geo;
 using App.Pricing;
 using App.Servers.Items;
-using App.Servers3;
+using App.Servers;
 using App.Shell;
 using Connection.Views;
 using ListExtensions;

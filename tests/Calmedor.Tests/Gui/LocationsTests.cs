@@ -144,7 +144,7 @@ namespace Calmedor.Tests.Gui
             settings.Multihops.Add(ByteConversion.ByteConverter.CombineToInt32(1, 2));
             var appSettings = GuiContext.Create(settings, out var services);
             appSettings.Setup(c => c.Save()).Callback(manager.Save);
-            var tracker = new App.Servers2.ServerListViewModel(services, () => "Fastest");
+            var tracker = new App.Servers.ServerListViewModel(services, () => "Fastest");
             Mock.Get(services).Setup(c => c.GetNetworkTracker()).Returns(tracker);
             var data = new ServerSnapshot(null, null, null, new List<NetworkInfo> { Server(1, "Austria"), Server(2, "Belgium") }, null, null);
             Mock.Get(services.AccountDataLoader).Raise(a => a.ConnectionInfoChanged += null, this, data);
@@ -200,7 +200,7 @@ namespace Calmedor.Tests.Gui
             var route = ByteConversion.ByteConverter.CombineToInt32(1, 2);
             settings.Multihops.Add(route);
             GuiContext.Create(settings, out var services);
-            var tracker = new App.Servers2.ServerListViewModel(services, () => "Fastest");
+            var tracker = new App.Servers.ServerListViewModel(services, () => "Fastest");
             Mock.Get(services).Setup(c => c.GetNetworkTracker()).Returns(tracker);
             Mock.Get(services.AccountDataLoader).Raise(a => a.ConnectionInfoChanged += null, this,
                 new ServerSnapshot(null, null, null, new List<NetworkInfo> { Server(1, "Austria"), Server(2, "Belgium") }, null, null));

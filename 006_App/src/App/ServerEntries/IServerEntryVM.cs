@@ -1,6 +1,6 @@
 using System.Windows.Input;
 using App.Geo;
-using App.Servers3;
+using App.Servers;
 
 namespace App.ServerEntries
 {

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using App.Servers.Items;
-using App.Servers3;
+using App.Servers;
 
 namespace Sorting.Views
 {

@@ -680,7 +680,7 @@ namespace LocationItems
 
         System.Windows.Input.ICommand CommandDelete { get; }
 
-        App.Servers3.IServerListVM Parent { get; }
+        App.Servers.IServerListVM Parent { get; }
 
         string DisplayName { get; }
     }

@@ -13,7 +13,7 @@ using ResourceLoader;
 using Calmedor.GUI.Core;
 using Startup5;
 
-namespace App.Servers2
+namespace App.Servers
 {
     internal class ServerListViewModel : LoggedServiceBase, INetworkTracker
     {

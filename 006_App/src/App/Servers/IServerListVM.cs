@@ -4,7 +4,7 @@ using App.Navigation;
 using App.Servers.Items;
 using App.Servers.Sorting;
 
-namespace App.Servers3
+namespace App.Servers
 {
     /// <summary>
     /// Server list view model with All, Streaming, Favorites and Multihop tabs, filtering, sorting
