@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using App.Common;
-using App.SplitTunneling2;
+using App.SplitTunneling;
 
 /// <summary>
 /// Split tunnelling list screen with add and remove commands and an empty-list flag.

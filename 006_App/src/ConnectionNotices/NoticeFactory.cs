@@ -1,6 +1,6 @@
 using System;
 using App.Commands;
-using App.Dialogs2;
+using App.Dialogs;
 using App.Shell;
 using ConnectionPrompts;
 using Calmedor.Localization;

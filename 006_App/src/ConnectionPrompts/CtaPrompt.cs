@@ -1,5 +1,5 @@
 using System.Windows.Input;
-using App.Dialogs2;
+using App.Dialogs;
 using App.Navigation.Context;
 using App.Promotion;
 using Notices;

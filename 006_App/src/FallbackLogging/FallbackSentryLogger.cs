@@ -3,7 +3,7 @@ using System.Collections;
 using System.Text;
 using System.Threading;
 using App.LogEvents;
-using App.Logging2;
+using App.Logging;
 using App.Navigation.Context;
 using Calmedor.Common.Logging;
 using Calmedor.Common.Sentry;

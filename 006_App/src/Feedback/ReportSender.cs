@@ -11,7 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using App.Authentication;
 using App.Events;
-using App.Logging2;
+using App.Logging;
 using App.Version;
 using Calmedor.Common;
 using Calmedor.Common.Logging;

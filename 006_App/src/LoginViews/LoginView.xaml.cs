@@ -1,4 +1,4 @@
-using App.Login2;
+using App.Login;
 using Calmedor.Common.GUI.Controls;
 using System;
 using System.ComponentModel;

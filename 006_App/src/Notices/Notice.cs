@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Input;
-using App.Dialogs2;
+using App.Dialogs;
 using App.Localization.Components;
 using App.Navigation.Context;
 

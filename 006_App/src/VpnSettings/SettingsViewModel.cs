@@ -37,7 +37,7 @@ using Navigation.Base;
 using AutoConnectionViewModel = Calmedor.ViewModels.Settings.AutoConnectionVM;
 using SplitTunnelingSettingsVM = App.SplitTunneling.IFirewallSettings;
 using SplitTunnelingViewModel = Calmedor.ViewModels.Settings.KillSwitch.SplitTunnelingVM;
-using StealthGuardSettings = App.Firewall2.IFirewallSettings;
+using StealthGuardSettings = App.Firewall.IFirewallSettings;
 using StealthGuardSettingsViewModel = Calmedor.ViewModels.Settings.StealthGuardSettingsVM;
 
 namespace VpnSettings

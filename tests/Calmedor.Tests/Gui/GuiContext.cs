@@ -37,7 +37,7 @@ namespace Calmedor.Tests.Gui
 
         public static Mock<AppConfiguration.IAppConfiguration> Create(Settings settings, out IClientServices services)
         {
-            LoggerFactory.Creator = name => Mock.Of<App.Logging2.ILogConfiguration>();
+            LoggerFactory.Creator = name => Mock.Of<App.Logging.ILogConfiguration>();
             // A text is its key: the language dictionaries live in the WPF application's resources.
             DynamicResource.Reader = key => key;
 

@@ -24,7 +24,7 @@ namespace Calmedor.Tests.Gui
         private static LoginViewModel OpenLogin(Settings settings, IClientSession session, ILogger logger, out MainWindowViewModel window, out Mock<AppConfiguration.IAppConfiguration> appSettings)
         {
             appSettings = GuiContext.Create(settings, out var services);
-            if (logger != null) LoggerFactory.Creator = name => name == nameof(LoginService) ? logger : Mock.Of<App.Logging2.ILogConfiguration>();
+            if (logger != null) LoggerFactory.Creator = name => name == nameof(LoginService) ? logger : Mock.Of<App.Logging.ILogConfiguration>();
             appSettings.Setup(c => c.GetConfigStore()).Returns(new SettingsProtector(settings));
             Mock.Get(services).Setup(c => c.LoginManager)
                 .Returns(new LoginService(session ?? new ApiClient.HttpApiClient(services), Mock.Of<Machine.IMachineIdentity>(), appSettings.Object));
@@ -39,7 +39,7 @@ namespace Calmedor.Tests.Gui
             var settings = new Settings();
             // The real API client refuses a blank field before it builds a request, so the sign-in
             // logs no failed request.
-            var logger = new Mock<App.Logging2.ILogConfiguration>();
+            var logger = new Mock<App.Logging.ILogConfiguration>();
             var login = OpenLogin(settings, null, logger.Object, out var window, out _);
 
             login.Username = "user";

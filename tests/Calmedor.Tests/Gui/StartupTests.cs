@@ -30,7 +30,7 @@ namespace Calmedor.Tests.Gui
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TempDir.Create());
             try
             {
-                LoggerFactory.Creator = name => Mock.Of<App.Logging2.ILogConfiguration>();
+                LoggerFactory.Creator = name => Mock.Of<App.Logging.ILogConfiguration>();
                 var endpoint = new ClientServices.ClientApp().GetClientSession().GetSessionInfo();
 
                 Assert.Equal(ResourceLoader.StringResources.GetString(16580) + GlobalConfig.Get("calmedor.hostname"), endpoint.ToString());

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Input;
-using App.Dialogs2;
+using App.Dialogs;
 using App.Navigation;
 using App.Progress;
 using App.Support;

@@ -9,7 +9,6 @@ using Configuration;
 using App.Eventing;
 using App.Logging;
 using ApiClient;
-using App.Logging2;
 using App.LogEvents;
 using App.Vpn;
 using Notices2;

@@ -106,7 +106,7 @@ namespace App.Settings
         IAutoConnectionVM AutoConnectionVM { get; }
 
         App.SplitTunneling.IFirewallSettings SplitTunnelingVM { get; }
-        App.Firewall2.IFirewallSettings StealthGuardSettingsVM { get; }
+        App.Firewall.IFirewallSettings StealthGuardSettingsVM { get; }
 
         ISupportTicket ContactSupportVM { get; }
         IKillSwitch KillSwitchScriptsVM { get; }

@@ -10,7 +10,7 @@ using System.Windows.Media.Imaging;
 using App.Branding;
 using App.Common;
 using App.Defaults;
-using App.Dialogs2;
+using App.Dialogs;
 using App.Events;
 using App.Favorites;
 using App.Navigation.Context;
@@ -51,7 +51,7 @@ namespace App.Version
     }
 }
 
-namespace App.Logging2
+namespace App.Logging
 {
     internal interface ILogConfiguration : ILogger
     {
@@ -140,7 +140,7 @@ namespace App.Messages
     }
 }
 
-namespace App.Login2
+namespace App.Login
 {
     public interface ILoginViewModel
     {
@@ -176,7 +176,7 @@ namespace App.Login2
     }
 }
 
-namespace App.Firewall2
+namespace App.Firewall
 {
     public interface IFirewallSettings
     {
@@ -190,7 +190,7 @@ namespace App.Firewall2
     }
 }
 
-namespace App.Dialogs2
+namespace App.Dialogs
 {
     public interface IDialogViewModel
     {
@@ -230,7 +230,7 @@ namespace App.Diagnostics
     }
 }
 
-namespace App.Upgrade3
+namespace App.Upgrade
 {
     public interface IUpgradePromptViewModel
     {
@@ -330,7 +330,7 @@ namespace App.Advertising
     }
 }
 
-namespace App.SplitTunneling2
+namespace App.SplitTunneling
 {
     public interface ISplitTunnelingViewModel : INotifyPropertyChanged, IAddRemoveCommands
     {

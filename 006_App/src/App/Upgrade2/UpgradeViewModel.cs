@@ -2,7 +2,7 @@ using System.Windows.Input;
 using App.Commands;
 using App.Shell;
 using Calmedor.GUI.Core;
-using App.Upgrade3;
+using App.Upgrade;
 using Calmedor.Common.Logging;
 using ResourceLoader;
 using ViewModels;

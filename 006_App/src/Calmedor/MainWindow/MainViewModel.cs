@@ -11,7 +11,7 @@ using App.Busy;
 using App.Commands;
 using App.ConnectionEvents;
 using App.ConnectionStatus;
-using App.Dialogs2;
+using App.Dialogs;
 using App.Dispatch;
 using App.Feedback;
 using App.Logging.Entries;

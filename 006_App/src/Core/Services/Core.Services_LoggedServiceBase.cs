@@ -1,7 +1,7 @@
 #region
 
 using Calmedor.Common.Logging;
-using App.Logging2;
+using App.Logging;
 using App.Navigation.Context;
 
 #endregion

@@ -7,7 +7,7 @@ using System.Windows.Media;
 using App.Credentials;
 using App.Errors;
 using ApiClient;
-using App.Login2;
+using App.Login;
 using App.Navigation.Context;
 using DialogWindows;
 using Calmedor.Common.GUI.Helpers;

@@ -209,7 +209,7 @@ namespace App.SplitTunneling
 	/// The three mode flags are separate settable properties. Nothing in this contract forces
 	/// exactly one to be true, so callers must not assume it.
 	/// </summary>
-	public interface IFirewallSettings : App.SplitTunneling2.ISplitTunnelingViewModel, INotifyPropertyChanged, App.Common.IAddRemoveCommands
+	public interface IFirewallSettings : App.SplitTunneling.ISplitTunnelingViewModel, INotifyPropertyChanged, App.Common.IAddRemoveCommands
 	{
 		/// <summary>
 		/// Ranges are held as one raw string. Parsing and validation are outside this contract.

@@ -8,7 +8,7 @@ namespace Calmedor.ViewModels.Settings
     /// The Stealth Guard (firewall) tab: one of three choices, off, every connection limited to the
     /// VPN, or only the listed apps limited to it, with that app list.
     /// </summary>
-    internal class StealthGuardSettingsVM : ObservableViewModel, App.Firewall2.IFirewallSettings
+    internal class StealthGuardSettingsVM : ObservableViewModel, App.Firewall.IFirewallSettings
     {
         private readonly SplitTunnelRules rules;
 
