@@ -17,7 +17,7 @@ using App.Errors;
 using App.Events;
 using App.Features;
 using App.Firewall;
-using App.Messaging2;
+using App.Messaging;
 using App.Navigation.Context;
 using App.Servers;
 using App.Sharing;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using App.Logging.Entries;
-using App.Messaging2;
+using App.Messaging;
 using App.Navigation.Context;
 using App.Servers;
 using App.Startup2;

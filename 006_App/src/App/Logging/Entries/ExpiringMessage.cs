@@ -1,6 +1,6 @@
 using System;
 using Calmedor.Core.Backend.Api;
-using App.Messaging2;
+using App.Messaging;
 
 namespace App.Logging.Entries
 {

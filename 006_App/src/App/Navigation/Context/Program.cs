@@ -624,7 +624,7 @@ namespace ApiClient
 
 		ResponseParser<List<Message>> GetMessagesAsync();
 
-		App.Messaging2.ServerMessage SignInAsync(string username, string password);
+		App.Messaging.ServerMessage SignInAsync(string username, string password);
 
 		void SelectServer(string server);
 

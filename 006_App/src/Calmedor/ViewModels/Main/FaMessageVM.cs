@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Input;
 using App.Commands;
-using App.Messaging2;
+using App.Messaging;
 using App.Support;
 
 namespace Calmedor.ViewModels.Main

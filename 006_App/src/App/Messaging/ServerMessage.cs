@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;   // needed for the class
 
-namespace App.Messaging2
+namespace App.Messaging
 {
     /// <summary>
     /// A message exchanged over the JSON API.

@@ -1,5 +1,5 @@
 /// <summary>
-/// The kind of a message, from its "type" (App.Messaging2.ServerMessage.State). Each kind goes by
+/// The kind of a message, from its "type" (App.Messaging.ServerMessage.State). Each kind goes by
 /// the names its callers use: a popup carries an image, an inbox message is plain text in the
 /// message centre, a notification is a formatted (BBCode) banner.
 /// </summary>
