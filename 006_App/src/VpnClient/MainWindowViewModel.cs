@@ -17,7 +17,7 @@ using App.MainForm;
 using App.Pricing;
 using App.Servers;
 using App.Shell;
-using App.Startup2;
+using MessageCenter.ViewModels;
 using App.UiDispatch;
 using App.Upgrade2;
 using Calmedor.ComLib;

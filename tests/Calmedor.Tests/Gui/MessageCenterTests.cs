@@ -6,7 +6,7 @@ using App.Logging.Entries;
 using App.Messaging;
 using App.Navigation.Context;
 using App.Servers;
-using App.Startup2;
+using MessageCenter.ViewModels;
 using Calmedor.Configuration;
 using Calmedor.Core.Backend.Api;
 using Calmedor.GUI.Core;

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 namespace MessageCenter.Views
 {
     /// <summary>
-    /// The message centre page (App.Startup2.StartupViewModel); everything it shows is bound in the XAML.
+    /// The message centre page (MessageCenter.ViewModels.StartupViewModel); everything it shows is bound in the XAML.
     /// </summary>
     public partial class MessageCenterView : UserControl
     {

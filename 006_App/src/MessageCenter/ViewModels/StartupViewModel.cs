@@ -2,7 +2,7 @@ using App.MessageCenter;
 using App.Shell;
 using MessageCenter.ViewModels;
 
-namespace App.Startup2
+namespace MessageCenter.ViewModels
 {
 	/// <summary>
 	/// Adds nothing to the base view model; it exists so startup navigation can resolve its own
