@@ -3,7 +3,7 @@ using System.Windows.Controls;
 namespace App.Views.Startup
 {
     /// <summary>
-    /// Interaction logic for IntroPage.xaml
+    /// Interaction logic for LoadablePanel.xaml
     /// </summary>
     public partial class LoadablePanel : UserControl
     {

@@ -4,7 +4,7 @@ namespace PanelView
     using System.Windows.Controls;
 
     /// <summary>
-    /// Interaction logic for StatusWindowControl.xaml
+    /// Interaction logic for ChildPanelView.xaml
     /// </summary>
     public partial class ChildPanelView : UserControl
     {

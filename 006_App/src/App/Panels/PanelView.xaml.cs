@@ -5,7 +5,7 @@ using Calmedor.Common.GUI;
 namespace App.Panels
 {
 	/// <summary>
-	/// Interaction logic for TrustedList.xaml
+	/// Interaction logic for PanelView.xaml
 	/// </summary>
 	public partial class PanelView : UserControl, ISuggestionContainer
 	{

@@ -8,7 +8,7 @@ using System.Windows.Input;
 namespace App.Views.Options
 {
     /// <summary>
-    /// Interaction logic for SplitTunnelSettingsControl.xaml
+    /// Interaction logic for VpnOptionsView.xaml
     /// </summary>
     public partial class VpnOptionsView : UserControl, ISuggestionContainer
     {

@@ -12,7 +12,7 @@ using Point = System.Windows.Point;
 namespace ProtocolSelection.Views
 {
 	/// <summary>
-	/// Interaction logic for OvpnVpnProtocolsView.xaml
+	/// Interaction logic for ProtocolSelectionView.xaml
 	/// </summary>
 	public partial class ProtocolSelectionView : UserControl, ISuggestionContainer
 	{

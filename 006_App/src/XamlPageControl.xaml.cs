@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 /// <summary>
-/// Interaction logic for Status.xaml
+/// Interaction logic for XamlPageControl.xaml
 /// </summary>
 public partial class XamlPageControl : UserControl
 {

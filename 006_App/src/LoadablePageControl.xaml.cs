@@ -1,7 +1,7 @@
 using System.Windows.Controls;
 
 /// <summary>
-/// Interaction logic for NewPage.xaml
+/// Interaction logic for LoadablePageControl.xaml
 /// </summary>
 public partial class LoadablePageControl : UserControl
 {
