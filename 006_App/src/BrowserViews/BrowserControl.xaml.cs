@@ -87,21 +87,21 @@ namespace BrowserViews
         /// Any button press darkens the label; only the left-button release raises the click
         /// notice.
         /// </summary>
-        private void OnLabelPreviewMouseDown(object e, MouseButtonEventArgs i)
+        private void OnLabelPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            ((TextBlock) e).Foreground = System.Windows.Media.Brushes.Black;
+            ((TextBlock) sender).Foreground = System.Windows.Media.Brushes.Black;
         }
 
         /// <summary>
         /// Leaving the label restores the white foreground set in the markup, so a press that is
         /// dragged away reverts.
         /// </summary>
-        private void OnLabelMouseLeave(object e, MouseEventArgs i)
+        private void OnLabelMouseLeave(object sender, MouseEventArgs e)
         {
-            ((TextBlock) e).Foreground = System.Windows.Media.Brushes.White;
+            ((TextBlock) sender).Foreground = System.Windows.Media.Brushes.White;
         }
 
-        private void OnLabelPreviewMouseLeftButtonUp(object e, MouseButtonEventArgs i)
+        private void OnLabelPreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             RaiseClicked();
         }
@@ -111,18 +111,18 @@ namespace BrowserViews
             Clicked?.Invoke();
         }
 
-        public void NavigateTo(string e)
+        public void NavigateTo(string url)
         {
             // Throws UriFormatException for a relative or malformed address, since the string must
             // parse as an absolute URI.
-            eBrowser.Browser.Navigate(new Uri(e));
+            eBrowser.Browser.Navigate(new Uri(url));
         }
 
-        private void OnBrowserLoadCompleted(object e, System.Windows.Navigation.NavigationEventArgs i)
+        private void OnBrowserLoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
         {
             // Re-raised with this control as sender, so subscribers see the tab rather than the
             // inner browser.
-            LoadCompleted?.Invoke(this, i);
+            LoadCompleted?.Invoke(this, e);
         }
     }
 }

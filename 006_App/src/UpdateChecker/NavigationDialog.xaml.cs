@@ -19,19 +19,19 @@ namespace UpdateChecker
             InitializeComponent();
         }
 
-        private void OnCloseButtonClick(object e, RoutedEventArgs i)
+        private void OnCloseButtonClick(object sender, RoutedEventArgs e)
         {
             // Setting DialogResult closes the dialog, so no explicit Close call is needed.
             DialogResult = true;
         }
 
 
-        private void OnFrameNavigationFailed(object e, NavigationFailedEventArgs i)
+        private void OnFrameNavigationFailed(object sender, NavigationFailedEventArgs e)
         {
-            _logger.Warn(string.Format(Localization.Resources.PDoJYpK3BS, i.Uri));
+            _logger.Warn(string.Format(Localization.Resources.PDoJYpK3BS, e.Uri));
             // Marks the failure handled so WPF does not raise it as an unhandled exception; the
             // dialog stays open after logging.
-            i.Handled = true;
+            e.Handled = true;
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Calmedor.Views.Settings.Support {
             };
         }
 
-        private void CopyLogToClipboard_Click(object e, RoutedEventArgs o) {
+        private void CopyLogToClipboard_Click(object sender, RoutedEventArgs e) {
             // copy log to clipboard
             var text = Log.Text;
             // An empty log leaves the clipboard as it was.
@@ -42,7 +42,7 @@ namespace Calmedor.Views.Settings.Support {
             }
         }
 
-        private void RefreshLog_Click(object e, RoutedEventArgs o) {
+        private void RefreshLog_Click(object sender, RoutedEventArgs e) {
             m_Log.StartNewLoggingSession();
             Log.Clear();
         }
