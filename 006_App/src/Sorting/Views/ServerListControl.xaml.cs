@@ -3,7 +3,7 @@ using System.Windows.Controls;
 namespace Sorting.Views;
 
 /// <summary>
-/// Interaction logic for Main.xaml
+/// Interaction logic for ServerListControl.xaml
 /// </summary>
 public partial class ServerListControl : UserControl
 {
