@@ -153,7 +153,7 @@ namespace ApiClient
 			}
 		}
 
-		public IFeatureToggle GetUserProfile()
+		public IFeatureToggle GetFeatureToggle()
 		{
 			return this.featureToggle;
 		}
@@ -217,17 +217,17 @@ namespace ApiClient
 			return result.GetResult();
 		}
 
-		public TaggedText GetSessionInfo()
+		public TaggedText GetApiEndpoint()
 		{
 			return this.sessionInfo;
 		}
 
-		public void SetSessionInfo(TaggedText info)
+		public void SetApiEndpoint(TaggedText info)
 		{
 			this.sessionInfo = info;
 		}
 
-		public ArchiveInfo GetConnectionInfo()
+		public ArchiveInfo GetSoftEtherArchive()
 		{
 			// The architecture string is picked from the OS bitness, not the process bitness, so a
 			// 32-bit process on 64-bit Windows still asks for the 64-bit package.
@@ -431,7 +431,7 @@ namespace ApiClient
 			return notice;
 		}
 
-		public IpInfo GetErrorInfo()
+		public IpInfo GetIpInfo()
 		{
 			HttpApiClient.ApiRequest<IpInfo> request = new HttpApiClient.ApiRequest<IpInfo>(ResourceLoader.StringResources.GetString(24264), ResourceLoader.StringResources.GetString(24286), false);
 			request.SetCacheable(false);
@@ -653,7 +653,7 @@ namespace ApiClient
 				// An endpoint set on the request wins over the session endpoint. Neither is
 				// null-checked, so a missing session endpoint fails here as an unhandled exception
 				// rather than as a WebException.
-				TaggedText endpoint = request.GetEndpoint() ?? this.GetSessionInfo();
+				TaggedText endpoint = request.GetEndpoint() ?? this.GetApiEndpoint();
 				string url = endpoint.ToString() + request.Operation;
 				httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
 				httpWebRequest.AutomaticDecompression = (DecompressionMethods.GZip | DecompressionMethods.Deflate);
@@ -838,7 +838,7 @@ namespace ApiClient
 					// flagged as failed.
 					if (this.InternetConnectionChecker.IsFirewallActive())
 					{
-						if (this.GetUserProfile().Enable())
+						if (this.GetFeatureToggle().Enable())
 						{
 							// Disabling retry before re-sending bounds this path to a single extra
 							// attempt.

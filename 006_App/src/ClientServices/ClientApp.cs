@@ -68,7 +68,7 @@ namespace ClientServices
             internetConnectionChecker = new ConnectionMonitoring.ConnectionMonitor();
             clientSession = new ApiClient.HttpApiClient(this);
             // The API's address, its Host header and its certificate pins, from the API host keys.
-            clientSession.SetSessionInfo(new TaggedText(Configuration.GlobalConfig.Get("calmedor.hostname"), Configuration.GlobalConfig.Get("calmedor.hostname"), Configuration.GlobalConfig.Get<string[]>("calmedor.whitelisted_server_certs_hash")));
+            clientSession.SetApiEndpoint(new TaggedText(Configuration.GlobalConfig.Get("calmedor.hostname"), Configuration.GlobalConfig.Get("calmedor.hostname"), Configuration.GlobalConfig.Get<string[]>("calmedor.whitelisted_server_certs_hash")));
             clientSession.AddSessionChanged(Browser_Closed);
             ServiceInterface.SetClientSession(clientSession);
             serverProbe = new PinnedCertificates.PinnedCertificateClient();

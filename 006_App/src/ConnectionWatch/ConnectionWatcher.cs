@@ -96,7 +96,7 @@ namespace ConnectionWatch
 				{
 					return;
 				}
-				ipInfo = this.API.GetErrorInfo();
+				ipInfo = this.API.GetIpInfo();
 				// A non-null result ends the retries; when every try returns null, subscribers
 				// still get StatusChanged with null and no disconnect follows.
 				if (ipInfo != null)

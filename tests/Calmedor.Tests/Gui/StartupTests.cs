@@ -31,7 +31,7 @@ namespace Calmedor.Tests.Gui
             try
             {
                 LoggerFactory.Creator = name => Mock.Of<App.Logging.ILogConfiguration>();
-                var endpoint = new ClientServices.ClientApp().GetClientSession().GetSessionInfo();
+                var endpoint = new ClientServices.ClientApp().GetClientSession().GetApiEndpoint();
 
                 Assert.Equal(ResourceLoader.StringResources.GetString(16580) + GlobalConfig.Get("calmedor.hostname"), endpoint.ToString());
                 Assert.Equal(GlobalConfig.Get("calmedor.hostname"), endpoint.GetLabel());

@@ -597,11 +597,11 @@ namespace ApiClient
 
 		void SetSessionToken(string token);
 
-		App.Features.IFeatureToggle GetUserProfile();
+		App.Features.IFeatureToggle GetFeatureToggle();
 
-		TaggedText GetSessionInfo();
+		TaggedText GetApiEndpoint();
 
-		void SetSessionInfo(TaggedText info);
+		void SetApiEndpoint(TaggedText info);
 
 		/// <summary>
 		/// The argument is a nullable struct, so null is an accepted input here.
@@ -610,7 +610,7 @@ namespace ApiClient
 
 		Notices2.Notice FindServer(string name);
 
-		IpInfo GetErrorInfo();
+		IpInfo GetIpInfo();
 
 		bool ValidateCredentials(string username, string password);
 
@@ -642,7 +642,7 @@ namespace ApiClient
 
 		Certificates.CertificateConfig GetLicenseInfo();
 
-		Archives.ArchiveInfo GetConnectionInfo();
+		Archives.ArchiveInfo GetSoftEtherArchive();
 
 		string PostAndReadHeader(string first, string second, bool flag, string third);
 

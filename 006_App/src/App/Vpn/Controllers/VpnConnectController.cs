@@ -131,7 +131,7 @@ namespace App.Vpn.Controllers
 			{
 				try
 				{
-					ArchiveInfo archiveInfo = GetAppContext().GetClientSession().GetConnectionInfo();
+					ArchiveInfo archiveInfo = GetAppContext().GetClientSession().GetSoftEtherArchive();
 					if (archiveInfo == null)
 					{
 						return;
