@@ -5,15 +5,15 @@ using System.Security.Cryptography.X509Certificates;
 internal class CertificateErrorEventArgs : EventArgs
 {
     private readonly Uri _url;
-    private readonly string _message_body;
+    private readonly string _pin;
     private readonly ICollection<string> _messages;
     private readonly string _certificate;
 
-    public CertificateErrorEventArgs(Uri uri, string message_body, X509Certificate certificate,
+    public CertificateErrorEventArgs(Uri uri, string pin, X509Certificate certificate,
         ICollection<string> messages)
     {
         _url = uri;
-        _message_body = message_body;
+        _pin = pin;
         _messages = messages;
 
         // Throws if certificate is null. Trimming and folding double line breaks into single ones
@@ -24,9 +24,9 @@ internal class CertificateErrorEventArgs : EventArgs
 
     public Uri GetEndpoint() => _url;
     /// <summary>
-    /// Returns the message body passed to the constructor, not a value derived from the endpoint.
+    /// Returns the pin of the certificate that failed, as passed to the constructor.
     /// </summary>
-    public string GetHost() => _message_body;
+    public string GetCertificatePin() => _pin;
     public ICollection<string> GetErrors() => _messages;
     public string GetCertificateDetails() => _certificate;
 }

@@ -58,7 +58,7 @@ namespace ConnectionValidation
 				{
 					{"Host", e.GetEndpoint().ToString()},
 					{"IPAddresses", ipAddresses.StringJoin()},
-					{"FailingCertificate", e.GetHost()},
+					{"FailingCertificate", e.GetCertificatePin()},
 					{"Chain", String.Join(", ", e.GetErrors())},
 					{"_Template:Minified", e.GetCertificateDetails()}
 				}
