@@ -119,7 +119,7 @@ namespace Calmedor.Tests.Gui
             var settings = new Settings();
             GuiContext.Create(settings, out var services);
             var context = Mock.Get(services);
-            context.Setup(c => c.GetClientSession().GetConnectionInfo()).Returns(new Archives.ArchiveInfo { Archive = "a", Sha256 = "h" });
+            context.Setup(c => c.GetClientSession().GetSoftEtherArchive()).Returns(new Archives.ArchiveInfo { Archive = "a", Sha256 = "h" });
             var calls = 0;
             var connection = new Mock<IVpnConnection>();
             connection.Setup(c => c.BeginUpdateSoftEtherVpn("a", "h")).Callback(() => Interlocked.Increment(ref calls)).Throws(new CommunicationException());
