@@ -17,6 +17,7 @@ using App.Errors;
 using App.Events;
 using App.Features;
 using App.Firewall;
+using App.Logging.Levels;
 using App.Messaging;
 using App.Navigation.Context;
 using App.Servers;

@@ -16,7 +16,7 @@ namespace AppUpdater
     using Configuration;
     using System.IO;
     using App.Branding;
-    using ApiClient;
+    using App.Logging.Levels;
     using App.Updates;
     using App.Version;
     using Core.Services;

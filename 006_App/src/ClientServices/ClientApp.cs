@@ -11,7 +11,7 @@ using App.Eventing;
 using App.Firewall;
 using App.Installer;
 using App.Logging;
-using ApiClient;
+using App.Logging.Levels;
 using App.Messaging;
 using App.Navigation.Context;
 using App.Network;

@@ -35,7 +35,7 @@ namespace ConnectionWatch
 			}
 		}
 
-		private ApiClient.IClientSession API
+		private App.Logging.Levels.IClientSession API
 		{
 			get
 			{

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using App.ConnectionStatus;
 using App.Credentials;
 using App.Http;
-using ApiClient;
+using App.Logging.Levels;
 using App.Navigation.Context;
 using App.Servers;
 using App.Sharing;

@@ -8,7 +8,7 @@ using System.Windows;
 using App.ConnectionEvents;
 using App.Eventing;
 using App.Logging;
-using ApiClient;
+using App.Logging.Levels;
 using App.UiDispatch;
 using App.Vpn;
 using App.VpnClient;

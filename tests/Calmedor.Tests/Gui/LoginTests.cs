@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using App.Login.ViewModels;
-using ApiClient;
+using App.Logging.Levels;
 using App.MainForm;
 using Calmedor.Common.Logging;
 using Calmedor.Configuration;

@@ -1,7 +1,7 @@
 using System;
 using App.Eventing;
 using App.LogEvents;
-using ApiClient;
+using App.Logging.Levels;
 using App.Vpn;
 
 namespace App.Logging

@@ -8,7 +8,7 @@ using Calmedor.Service;
 using Configuration;
 using App.Eventing;
 using App.Logging;
-using ApiClient;
+using App.Logging.Levels;
 using App.LogEvents;
 using App.Vpn;
 using Notices2;

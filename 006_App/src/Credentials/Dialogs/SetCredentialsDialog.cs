@@ -6,7 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using App.Credentials;
 using App.Errors;
-using ApiClient;
+using App.Logging.Levels;
 using App.Login;
 using App.Navigation.Context;
 using DialogWindows;

@@ -12,13 +12,13 @@ namespace Sessions.Login
     /// </summary>
     internal class LoginService : ILoginManager
     {
-        private readonly ApiClient.IClientSession             _session;
+        private readonly App.Logging.Levels.IClientSession    _session;
         private readonly Machine.IMachineIdentity     _machineIdentity;
         private readonly AppConfiguration.IAppConfiguration   _configuration;
         private readonly ILogger                              _logger;
 
         public LoginService(
-            ApiClient.IClientSession           session,
+            App.Logging.Levels.IClientSession  session,
             Machine.IMachineIdentity   machineIdentity,
             AppConfiguration.IAppConfiguration configuration)
         {

@@ -25,7 +25,7 @@ namespace App.Navigation.Context
 
 		App.Logging.ILogService ServiceInterface { get; }
 
-		ApiClient.IClientSession GetClientSession();
+		App.Logging.Levels.IClientSession GetClientSession();
 
 		App.Diagnostics.IServerProbe GetServerProbe();
 
@@ -581,7 +581,7 @@ namespace Usage
 	}
 }
 
-namespace ApiClient
+namespace App.Logging.Levels
 {
 	internal interface IClientSession : App.Events.IStatusEventSource
 	{

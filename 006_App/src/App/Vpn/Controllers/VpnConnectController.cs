@@ -6,7 +6,7 @@ using App.Busy;
 using App.ConnectionEvents;
 using App.Eventing;
 using App.Logging;
-using ApiClient;
+using App.Logging.Levels;
 using App.Navigation.Context;
 using App.Servers;
 using App.Vpn;
