@@ -96,7 +96,7 @@ namespace ConnectionWatch
 				{
 					return;
 				}
-				ipInfo = this.API.GetErrorInfo();
+				ipInfo = this.API.GetIpInfo();
 				// A non-null result ends the retries; when every try returns null, subscribers
 				// still get StatusChanged with null and no disconnect follows.
 				if (ipInfo != null)
@@ -109,7 +109,7 @@ namespace ConnectionWatch
 					try
 					{
 						this.GetLogger().Debug(StringResources.GetString(19862));
-						this.ServiceInterface.GetWriter().FlushArpCache();
+						this.ServiceInterface.GetNetwork().FlushArpCache();
 					}
 					catch (Exception ex)
 					{

@@ -11,7 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using App.Authentication;
 using App.Events;
-using App.Logging2;
+using App.Logging;
 using App.Version;
 using Calmedor.Common;
 using Calmedor.Common.Logging;
@@ -114,7 +114,7 @@ namespace Feedback
                     break;
             }
 
-            var body = (string)JsonConvert.SerializeObject(data);
+            var body = JsonConvert.SerializeObject(data);
             // The response is discarded; a failed usage report is only logged at debug level.
             this.SendJsonRequest<object>(this.usageApiUrl + "active", "POST", body, 30000);
         }

@@ -12,7 +12,7 @@ namespace ResourceLoader
 
     internal static class Resources
     {
-        internal static string TwShOvZccy(int id) => "#" + id;
+        internal static string GetString(int id) => "#" + id;
     }
 }
 
@@ -23,7 +23,7 @@ namespace ResourceHost
 {
     internal static class ResourceLoader
     {
-        internal static string h4Iuw3OwFK(int id) => "#" + id;
+        internal static string GetString(int id) => "#" + id;
     }
 
     internal static class ResourceStrings
@@ -42,7 +42,7 @@ namespace Startup5
     }
 }
 
-// Stand-in for the hidden-string holder Dialogs3.NavigationDialog reads by member (Localization.Resources); it
+// Stand-in for the hidden-string holder UpdateChecker.NavigationDialog reads by member (Localization.Resources); it
 // returns a placeholder made from the member's name and decodes nothing.
 namespace Localization
 {

@@ -37,7 +37,7 @@ using Navigation.Base;
 using AutoConnectionViewModel = Calmedor.ViewModels.Settings.AutoConnectionVM;
 using SplitTunnelingSettingsVM = App.SplitTunneling.IFirewallSettings;
 using SplitTunnelingViewModel = Calmedor.ViewModels.Settings.KillSwitch.SplitTunnelingVM;
-using StealthGuardSettings = App.Firewall2.IFirewallSettings;
+using StealthGuardSettings = App.Firewall.IFirewallSettings;
 using StealthGuardSettingsViewModel = Calmedor.ViewModels.Settings.StealthGuardSettingsVM;
 
 namespace VpnSettings
@@ -109,8 +109,8 @@ namespace VpnSettings
             this._selectedLanguage = XamlLocalization.Languages.FirstOrDefault(l => l.Name == this.Context.AppSettings.Settings.LanguageCodeTwoLetter);
             this._commandLogout = new App.Commands.RelayCommand(o => this.BaseWindowVM.Logout());
             this._commandCheckForUpdates = new App.Commands.RelayCommand(async o => await this.Context.Updater.CheckForUpdatesAsync(true, this.Settings));
-            this._commandTermsOfService = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.TermsOfService));
-            this._commandPrivacyPolicy = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.PrivacyPolicy));
+            this._commandTermsOfService = new App.Commands.RelayCommand(o => this.Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.TermsOfService));
+            this._commandPrivacyPolicy = new App.Commands.RelayCommand(o => this.Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.PrivacyPolicy));
             this._commandTrademarks = new App.Commands.RelayCommand(o => this.Context.GetWindowDialogs().ShowMessageBox(ResourceNames.Trademarks_Text, ResourceNames.Common_Trademarks, MessageBoxButton.OK, MessageBoxImage.Asterisk));
             this._commandMoveProtocolToFallback = new App.Commands.RelayCommand(this.MoveProtocolToFallback);
             this._commandRemoveProtocolFromFallback = new App.Commands.RelayCommand(this.RemoveProtocolFromFallback);
@@ -118,8 +118,8 @@ namespace VpnSettings
             this._commandFallbackDown = new App.Commands.RelayCommand(o => this.MoveFallback((IVpnProtocolVM)o, 1));
             this._commandRestoreDefaultFallback = new App.Commands.RelayCommand(this.RestoreDefaultFallback);
             this._commandResetSettings = new App.Commands.RelayCommand(this.ResetSettings);
-            this._commandChromeExtension = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.ChromeExtension));
-            this._commandFirefoxExtension = new App.Commands.RelayCommand(o => this.Context.GetAddressResolver().Install(App.Installer.InstallOptions.FirefoxExtension));
+            this._commandChromeExtension = new App.Commands.RelayCommand(o => this.Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.ChromeExtension));
+            this._commandFirefoxExtension = new App.Commands.RelayCommand(o => this.Context.GetInstallerLauncher().Install(App.Installer.InstallOptions.FirefoxExtension));
 
             this.Settings = this.Context.AppSettings.Settings.GetAppSettings();
 
@@ -584,7 +584,7 @@ namespace VpnSettings
 
         private void OnUpdaterBusyChanged(object s, EventArgs e)
         {
-            var version = ((IAppVersionInfo)this.Context).Version.ToString();
+            var version = this.Context.Version.ToString();
 
             // This produces text such as "1.2.3  (…)", where the part in brackets depends on
             // whether an update is available.
@@ -822,7 +822,7 @@ namespace VpnSettings
             // implement it or disposal throws.
             foreach (var protocol in this.VpnProtocols)
             {
-                ((IDisposable)protocol).Dispose();
+                protocol.Dispose();
             }
 
             this.Context.AppSettings.Settings.RemoveUserInfoChanged(this.ApiOnUserInfoChanged);

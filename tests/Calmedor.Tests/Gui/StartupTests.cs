@@ -30,8 +30,8 @@ namespace Calmedor.Tests.Gui
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TempDir.Create());
             try
             {
-                LoggerFactory.Creator = name => Mock.Of<App.Logging2.ILogConfiguration>();
-                var endpoint = new S1URgGtXaAUukyBIlK.ClientApp().GetClientSession().GetSessionInfo();
+                LoggerFactory.Creator = name => Mock.Of<App.Logging.ILogConfiguration>();
+                var endpoint = new ClientServices.ClientApp().GetClientSession().GetApiEndpoint();
 
                 Assert.Equal(ResourceLoader.StringResources.GetString(16580) + GlobalConfig.Get("calmedor.hostname"), endpoint.ToString());
                 Assert.Equal(GlobalConfig.Get("calmedor.hostname"), endpoint.GetLabel());

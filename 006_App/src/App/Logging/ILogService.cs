@@ -13,17 +13,17 @@ namespace App.Logging
     internal interface ILogService
     {
         /// <summary>
-        /// Despite the name, this returns an IClientSession rather than a level value.
+        /// The API session the service callback resolves server names through.
         /// </summary>
-        IClientSession GetLogLevel();
+        IClientSession GetClientSession();
 
-        void SetLogLevel(IClientSession level);
+        void SetClientSession(IClientSession clientSession);
 
         ILogSource Log { get; }
 
-        ConnectionStateInfo GetSession();
+        ConnectionStateInfo GetConfiguration();
 
-        ChannelInfo GetWriter();
+        ChannelInfo GetNetwork();
 
         IVpnConnection Connection { get; }
 
@@ -37,11 +37,11 @@ namespace App.Logging
         void RemoveConnectionHandler(EventHandler<ValuePairEventArgs<IVpnConnection>> handler);
 
         /// <summary>
-        /// Session changes arrive as a ValuePairEventArgs pair of ConnectionStateInfo.
+        /// Configuration channel changes arrive as a ValuePairEventArgs pair of ConnectionStateInfo.
         /// </summary>
-        void AddSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
+        void AddConfigurationHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
 
-        void RemoveSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
+        void RemoveConfigurationHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler);
 
         void FlushLogs();
 

@@ -9,7 +9,6 @@ using Configuration;
 using App.Eventing;
 using App.Logging;
 using App.Logging.Levels;
-using App.Logging2;
 using App.LogEvents;
 using App.Vpn;
 using Notices2;
@@ -30,14 +29,14 @@ namespace App.ServiceClient
         private readonly string _pipeName;
         private readonly ILogger _logger;
         private IVpnConnection _connection;
-        private ConnectionStateInfo _session;
-        private ChannelInfo _writer;
+        private ConnectionStateInfo _configuration;
+        private ChannelInfo _network;
         private ILogSource _log;
-        private IClientSession _logLevel;
+        private IClientSession _clientSession;
         private string _logMessageSessionId;
         private EventHandler<ValuePairEventArgs<IVpnConnection>> _connectionChanged;
-        private EventHandler<ValuePairEventArgs<ConnectionStateInfo>> _sessionChanged;
-        private EventHandler<ValuePairEventArgs<ChannelInfo>> _writerChanged;
+        private EventHandler<ValuePairEventArgs<ConnectionStateInfo>> _configurationChanged;
+        private EventHandler<ValuePairEventArgs<ChannelInfo>> _networkChanged;
         private EventHandler<ValuePairEventArgs<ILogSource>> _logChanged;
         private ICommunicationObject _logChannel, _networkChannel, _configurationChannel, _connectionChannel;
         #endregion
@@ -49,8 +48,8 @@ namespace App.ServiceClient
         {
             // The pipe name is the base for every endpoint, with ".Log", ".Network",
             // ".Configuration" or ".Connection" appended.
-            _pipeName = (string)GlobalConfig.Get("IpcIdentifier");
-            _logger = (ILogger)LoggerFactory.Get("Log2Sentry");
+            _pipeName = GlobalConfig.Get("IpcIdentifier");
+            _logger = LoggerFactory.Get("Log2Sentry");
             ((ILogConfiguration)_logger).LogToSentryOnNullLog = false;
         }
 
@@ -94,52 +93,52 @@ namespace App.ServiceClient
             }
         }
 
-        public ConnectionStateInfo GetSession()
+        public ConnectionStateInfo GetConfiguration()
         {
-            return _session;
+            return _configuration;
         }
 
-        private void SetSession(ConnectionStateInfo session)
+        private void SetConfiguration(ConnectionStateInfo configuration)
         {
-            if (ReferenceEquals(session, _session))
+            if (ReferenceEquals(configuration, _configuration))
                 return;
 
-            var previous = _session;
-            _session = session;
+            var previous = _configuration;
+            _configuration = configuration;
 
             // Same snapshot pattern as the Connection setter, protecting against a concurrent
             // removal.
-            var handler = _sessionChanged;
+            var handler = _configurationChanged;
             if (handler != null)
-                handler(this, new ValuePairEventArgs<ConnectionStateInfo>(previous, session));
+                handler(this, new ValuePairEventArgs<ConnectionStateInfo>(previous, configuration));
         }
 
-        public ChannelInfo GetWriter()
+        public ChannelInfo GetNetwork()
         {
-            return _writer;
+            return _network;
         }
 
-        private void SetWriter(ChannelInfo writer)
+        private void SetNetwork(ChannelInfo network)
         {
-            if (ReferenceEquals(writer, _writer))
+            if (ReferenceEquals(network, _network))
                 return;
 
-            var previous = _writer;
-            _writer = writer;
+            var previous = _network;
+            _network = network;
 
-            var handler = _writerChanged;
+            var handler = _networkChanged;
             if (handler != null)
-                handler(this, new ValuePairEventArgs<ChannelInfo>(previous, writer));
+                handler(this, new ValuePairEventArgs<ChannelInfo>(previous, network));
         }
 
-        public IClientSession GetLogLevel()
+        public IClientSession GetClientSession()
         {
-            return _logLevel;
+            return _clientSession;
         }
 
-        public void SetLogLevel(IClientSession logLevel)
+        public void SetClientSession(IClientSession clientSession)
         {
-            _logLevel = logLevel;
+            _clientSession = clientSession;
         }
 
         /// <summary>
@@ -164,24 +163,24 @@ namespace App.ServiceClient
             RemoveHandler(ref _connectionChanged, handler);
         }
 
-        public void AddSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler)
+        public void AddConfigurationHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler)
         {
-            AddHandler(ref _sessionChanged, handler);
+            AddHandler(ref _configurationChanged, handler);
         }
 
-        public void RemoveSessionHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler)
+        public void RemoveConfigurationHandler(EventHandler<ValuePairEventArgs<ConnectionStateInfo>> handler)
         {
-            RemoveHandler(ref _sessionChanged, handler);
+            RemoveHandler(ref _configurationChanged, handler);
         }
 
-        public void AddWriterHandler(EventHandler<ValuePairEventArgs<ChannelInfo>> handler)
+        public void AddNetworkHandler(EventHandler<ValuePairEventArgs<ChannelInfo>> handler)
         {
-            AddHandler(ref _writerChanged, handler);
+            AddHandler(ref _networkChanged, handler);
         }
 
-        public void RemoveWriterHandler(EventHandler<ValuePairEventArgs<ChannelInfo>> handler)
+        public void RemoveNetworkHandler(EventHandler<ValuePairEventArgs<ChannelInfo>> handler)
         {
-            RemoveHandler(ref _writerChanged, handler);
+            RemoveHandler(ref _networkChanged, handler);
         }
 
         public void AddLogHandler(EventHandler<ValuePairEventArgs<ILogSource>> handler)
@@ -265,7 +264,7 @@ namespace App.ServiceClient
                 GetNetworkProxy(null, null);
                 ConfigServicesConnection(null, null);
                 ConfigureLogServerConnection(null, null);
-                ((ILog)Log).Ping();
+                Log.Ping();
                 // The new logging id is created only after all channels have been rebuilt, so
                 // every message under the new id goes out over fresh channels.
                 StartNewLoggingSession();
@@ -325,13 +324,13 @@ namespace App.ServiceClient
                                                                  new EndpointAddress(_pipeName + ".Configuration"));
             comClient = factory.CreateChannel();
 
-            // As with the log channel, a failed open leaves the current session unchanged and
+            // As with the log channel, a failed open leaves the current configuration channel unchanged and
             // installs no fault handler.
             if (((ICommunicationObject)comClient).TryOpen())
             {
                 ReplaceChannel(ref _configurationChannel, (ICommunicationObject)comClient, ConfigServicesConnection);
                 ((ICommunicationObject)comClient).Faulted += ConfigServicesConnection;
-                SetSession(new ConfigurationProxy(comClient));
+                SetConfiguration(new ConfigurationProxy(comClient));
             }
 
         }
@@ -349,12 +348,12 @@ namespace App.ServiceClient
             var comClient = new ChannelFactory<INetwork>(new NetNamedPipeBinding(),
                                                               new EndpointAddress(_pipeName + ".Network")).CreateChannel();
 
-            // A failed open keeps the previous writer and installs no fault handler.
+            // A failed open keeps the previous network channel and installs no fault handler.
             if (((ICommunicationObject)comClient).TryOpen())
             {
                 ReplaceChannel(ref _networkChannel, (ICommunicationObject)comClient, GetNetworkProxy);
                 ((ICommunicationObject)comClient).Faulted += GetNetworkProxy;
-                SetWriter(new NetworkAddressService(comClient));
+                SetNetwork(new NetworkAddressService(comClient));
             }
         }
 
@@ -373,10 +372,10 @@ namespace App.ServiceClient
                 commObject.SafeClose();
             }
 
-            // GetLogLevel() must already have been set through SetLogLevel. A null value would
+            // GetClientSession() must already have been set through SetClientSession. A null value would
             // fail here, before any channel is created.
             var serviceCallback = new VpnConnection2(null);
-            serviceCallback.Resolver = new Func<string, Notice>(GetLogLevel().FindServer);
+            serviceCallback.Resolver = new Func<string, Notice>(GetClientSession().FindServer);
 
             var factory = new DuplexChannelFactory<IConnection>(new InstanceContext(serviceCallback),
                                                                     new NetNamedPipeBinding(),
