@@ -8,7 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 
-namespace Cn047yx8PWayqbeEKf
+namespace OpenVpnClient
 {
     /// <summary>
     /// Starts OpenVPN in three stages, stopping at the first that succeeds: check the adapters, run
