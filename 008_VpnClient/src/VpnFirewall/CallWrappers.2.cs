@@ -1,7 +1,7 @@
 using Calmedor.ComLib;
 using Calmedor.Common.Logging;
 using NetworkAdapters;
-using wGYSm2Jy73n0Uo5dqx;
+using DnsProtection;
 using System;
 using System.Collections.Generic;
 using System.Linq;

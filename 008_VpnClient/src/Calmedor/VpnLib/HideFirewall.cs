@@ -4,7 +4,7 @@ using System.Net;
 using Calmedor.Common.Logging;
 using NetworkAdapters;
 using NetworkRoutes;
-using wGYSm2Jy73n0Uo5dqx;
+using DnsProtection;
 
 namespace Calmedor.VpnLib
 {

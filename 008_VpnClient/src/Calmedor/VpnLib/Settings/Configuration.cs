@@ -4,7 +4,7 @@ using Calmedor.Common;
 using Calmedor.Common.Sentry;
 using Calmedor.ComLib;
 using SystemBackup;
-using wGYSm2Jy73n0Uo5dqx;
+using DnsProtection;
 
 namespace Calmedor.VpnLib.Settings
 {

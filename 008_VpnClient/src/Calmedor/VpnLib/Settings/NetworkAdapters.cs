@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Calmedor.Common;
-using wGYSm2Jy73n0Uo5dqx;
+using DnsProtection;
 using NetworkAdapter = global::NetworkAdapters.NetworkAdapter;
 
 namespace Calmedor.VpnLib.Settings

@@ -16,7 +16,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace wGYSm2Jy73n0Uo5dqx {
+namespace DnsProtection {
     internal class DnsLeakProtection {
         private static readonly OpenVpnLauncher BindingTool = new OpenVpnLauncher(StringResources.C2bkvge8gC(7504));
         private static readonly string[] PublicDnsIPv4 = { StringResources.C2bkvge8gC(7522), StringResources.C2bkvge8gC(7540) };
