@@ -6,7 +6,6 @@ using NetworkAdapters;
 using Protocols;
 using Resources;
 using Tunneling;
-using uDti4mq7x5OmhUjjhAu;
 using VpnClient2;
 using System;
 using System.Collections.Generic;

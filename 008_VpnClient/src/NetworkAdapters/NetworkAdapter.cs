@@ -14,7 +14,6 @@ using Calmedor.VpnLib;
 using NetworkInterfaces;
 using NetworkLogging;
 using NetworkRoutes;
-using uDti4mq7x5OmhUjjhAu;
 using ProcessExecution;
 using Protocols;
 using Resources;

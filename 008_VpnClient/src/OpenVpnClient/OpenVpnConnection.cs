@@ -22,7 +22,6 @@ using NetworkAdapters;
 using Protocols;
 using RelayClient;
 using Tunneling;
-using uDti4mq7x5OmhUjjhAu;
 using VpnClient2;
 using VpnContext;
 using VpnSettings;

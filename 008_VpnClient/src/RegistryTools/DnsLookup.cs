@@ -3,7 +3,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using uDti4mq7x5OmhUjjhAu;
+using NetworkAdapters;
 
 namespace RegistryTools
 {

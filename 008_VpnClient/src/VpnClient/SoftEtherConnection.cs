@@ -18,7 +18,6 @@ using Paths;
 using Resources;
 using Runtime.Exceptions;
 using Tunnel.Settings;
-using uDti4mq7x5OmhUjjhAu;
 using Vpn;
 using VpnClient2;
 

@@ -9,7 +9,6 @@ using DotRas;
 using NetworkAdapters;
 using RasConnectionManagement;
 using System.Threading;
-using uDti4mq7x5OmhUjjhAu;
 using VpnConnectionSetup;
 using Adapters = Calmedor.VpnLib.Settings.NetworkAdapters;
 

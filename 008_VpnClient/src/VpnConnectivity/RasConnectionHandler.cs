@@ -9,7 +9,6 @@ using System.Threading;
 using Connections2;
 using NativeInterop;
 using NetworkAdapters;
-using uDti4mq7x5OmhUjjhAu;
 using VpnClient.Configuration;
 using VpnConnectionSetup;
 using VpnContext;

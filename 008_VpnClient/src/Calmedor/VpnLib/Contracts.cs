@@ -45,7 +45,7 @@ namespace Timing
     }
 }
 
-namespace uDti4mq7x5OmhUjjhAu
+namespace NetworkAdapters
 {
     internal enum IpVersion
     {
