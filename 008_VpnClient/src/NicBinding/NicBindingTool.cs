@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Calmedor.Common;
 
-namespace o4lGcFWQjo1SobhwLd
+namespace NicBinding
 {
     internal class NicBindingTool
     {
