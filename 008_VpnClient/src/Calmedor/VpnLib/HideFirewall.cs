@@ -16,7 +16,7 @@ namespace Calmedor.VpnLib
 
     /// <summary>
     /// The kill switch the service and the connections call. Its rules live in the NetFilter driver
-    /// (VpnFirewall/CallWrappers*.cs hold the rest of this class); this piece makes it for one user's settings
+    /// (VpnFirewall/HideFirewall.*.cs hold the rest of this class); this piece makes it for one user's settings
     /// and lets go of what it holds.
     /// </summary>
     public partial class HideFirewall
