@@ -344,6 +344,6 @@ internal class ProcessRunner
 
     private static string GetString(int id)
     {
-        return Resources.StringResources.hHUYuQ8ZrE(id);
+        return Resources.StringResources.GetString(id);
     }
 }

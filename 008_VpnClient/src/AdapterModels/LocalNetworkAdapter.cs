@@ -20,14 +20,14 @@ namespace AdapterModels
             // The id is always built from Guid.Empty, so every instance reports the same adapter
             // GUID.
             Guid guid = Guid.Empty;
-            this.id = guid.ToString(StringResources.hHUYuQ8ZrE(2508));
+            this.id = guid.ToString(StringResources.GetString(2508));
             // Empty list rather than null, so callers can enumerate the unicast addresses without
             // a null check.
             this.adapterIpAddressInformation
                 = new List<UnicastIPAddressInformation>();
         }
 
-        public string Name => StringResources.hHUYuQ8ZrE(2490);
+        public string Name => StringResources.GetString(2490);
 
         public IpAddressGroups GetConnectionStatus()
         {

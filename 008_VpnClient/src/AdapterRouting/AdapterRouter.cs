@@ -32,7 +32,7 @@ namespace AdapterRouting
             Configuration c)
         {
             this.ic = c;
-            this.logger = LoggerFactory.Get(StringResources.hHUYuQ8ZrE(2536));
+            this.logger = LoggerFactory.Get(StringResources.GetString(2536));
             // The notifier is held only by the event subscription, and its NetworkChanged handler
             // runs on this router.
             NetworkChangeNotifier notifier = new NetworkChangeNotifier();
@@ -64,24 +64,24 @@ namespace AdapterRouting
                 return new NetworkAdapter(result);
             }
 
-            using (var log = this.logger.GetSubLogger(StringResources.hHUYuQ8ZrE(2650)))
+            using (var log = this.logger.GetSubLogger(StringResources.GetString(2650)))
             {
                 log.Error(string.Format(
-                    StringResources.hHUYuQ8ZrE(2692),
+                    StringResources.GetString(2692),
                     r), null);
 
                 // Any other error skips the fallback and is thrown below as a Win32Exception
                 // carrying the same code.
                 if (r == ErrorNetworkUnreachable)
                 {
-                    log.Debug(StringResources.hHUYuQ8ZrE(2782));
+                    log.Debug(StringResources.GetString(2782));
                     result = AdapterRouter.FindInterfaceIndex(address);
 
                     // The fallback signals failure with zero, so only a positive index is used.
                     if (result > 0)
                     {
                         log.Debug(string.Format(
-                            StringResources.hHUYuQ8ZrE(2852),
+                            StringResources.GetString(2852),
                             result));
 
                         return new NetworkAdapter(result);
@@ -140,7 +140,7 @@ namespace AdapterRouting
             object sender,
             EventArgs e)
         {
-            this.InitAdapters(null, StringResources.hHUYuQ8ZrE(3104));
+            this.InitAdapters(null, StringResources.GetString(3104));
         }
     }
 }

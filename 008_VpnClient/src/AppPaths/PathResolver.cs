@@ -14,13 +14,13 @@ namespace AppPaths
         /// Computed once on first use and cached, so the location is read only a single time per
         /// process.
         /// </summary>
-        private static readonly Lazy<string> baseDirectory = new Lazy<string>(() => System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), Resources.StringResources.C2bkvge8gC(29608)));
+        private static readonly Lazy<string> baseDirectory = new Lazy<string>(() => System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), Resources.StringResources.GetString(29608)));
 
         public static string GetBaseDirectory() => PathResolver.baseDirectory.Value;
 
         public static string GetArchitectureDirectory() => System.IO.Path.Combine(PathResolver.GetBaseDirectory(), PathResolver.GetArchitectureFolder());
 
-        public static string GetBaseDirectoryPath() => System.IO.Path.Combine((System.String)PathResolver.GetBaseDirectoryObject(), Resources.StringResources.C2bkvge8gC(12892));
+        public static string GetBaseDirectoryPath() => System.IO.Path.Combine((System.String)PathResolver.GetBaseDirectoryObject(), Resources.StringResources.GetString(12892));
 
         public static System.Collections.Generic.IEnumerable<string> EnumeratePaths()
         {
@@ -37,7 +37,7 @@ namespace AppPaths
 
         internal static System.Boolean IsOperatingSystem64Bit() => System.Environment.Is64BitOperatingSystem;
 
-        internal static System.Object LookupStringById(System.Int32 c) => Resources.StringResources.C2bkvge8gC(c);
+        internal static System.Object LookupStringById(System.Int32 c) => Resources.StringResources.GetString(c);
 
         /// <summary>
         /// The "as" casts turn non-string arguments into null, which Concat treats as empty.
@@ -46,7 +46,7 @@ namespace AppPaths
 
         private static System.String GetArchitectureFolder()
         {
-            System.String c = Resources.StringResources.C2bkvge8gC(12846);
+            System.String c = Resources.StringResources.GetString(12846);
             System.Object d;
             // On a 64-bit OS an extra part goes between the prefix and suffix; otherwise the empty
             // string leaves just prefix plus suffix.

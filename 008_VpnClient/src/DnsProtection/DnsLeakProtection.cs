@@ -17,9 +17,9 @@ using System.Threading.Tasks;
 
 namespace DnsProtection {
     internal class DnsLeakProtection {
-        private static readonly OpenVpnLauncher BindingTool = new OpenVpnLauncher(StringResources.C2bkvge8gC(7504));
-        private static readonly string[] PublicDnsIPv4 = { StringResources.C2bkvge8gC(7522), StringResources.C2bkvge8gC(7540) };
-        private static readonly string[] PublicDnsIPv6 = { StringResources.C2bkvge8gC(7558), StringResources.C2bkvge8gC(7602) };
+        private static readonly OpenVpnLauncher BindingTool = new OpenVpnLauncher(StringResources.GetString(7504));
+        private static readonly string[] PublicDnsIPv4 = { StringResources.GetString(7522), StringResources.GetString(7540) };
+        private static readonly string[] PublicDnsIPv6 = { StringResources.GetString(7558), StringResources.GetString(7602) };
 
         private readonly Calmedor.VpnLib.Settings.Configuration configuration;
         private readonly Logger logger;
@@ -29,7 +29,7 @@ namespace DnsProtection {
 
         internal DnsLeakProtection(Calmedor.VpnLib.Settings.Configuration c) {
             configuration = c;
-            logger = new Logger(StringResources.C2bkvge8gC(6612), StringResources.C2bkvge8gC(56));
+            logger = new Logger(StringResources.GetString(6612), StringResources.GetString(56));
             protectionLock = new object();
         }
 
@@ -52,12 +52,12 @@ namespace DnsProtection {
         }
 
         private void ProtectCore(Func<bool> isCancelling, SafeDns safeDns, bool usePublicDns, string vpnAdapterId) {
-            using (var o = logger.GetSubLogger(StringResources.C2bkvge8gC(6652))) {
+            using (var o = logger.GetSubLogger(StringResources.GetString(6652))) {
                 List<ItemFilter> backups;
                 if (safeDns == null) {
                     var ethAdapter = configuration.NetworkAdapters.Default;
                     if (ethAdapter == null) {
-                        o.Error(StringResources.C2bkvge8gC(6670), null);
+                        o.Error(StringResources.GetString(6670), null);
                         return;
                     }
                     vpnAdapterId = ethAdapter.AdapterGuid();
@@ -68,11 +68,11 @@ namespace DnsProtection {
                 }
                 // Without IPv4 safe servers nothing is changed and no backups are written.
                 if (safeDns.IPv4.Length == 0) {
-                    o.Warn(StringResources.C2bkvge8gC(6712));
+                    o.Warn(StringResources.GetString(6712));
                     return;
                 }
                 if (safeDns.IPv6.IsEmptyOrWithNulls())
-                    o.Debug(StringResources.C2bkvge8gC(6750));
+                    o.Debug(StringResources.GetString(6750));
                 backups = ChangeDns(isCancelling, configuration.Backup.NetworkAdaptersBackup, safeDns, vpnAdapterId);
                 // Listeners are notified before the configuration is saved, so they get the list
                 // that is about to be stored.
@@ -86,9 +86,9 @@ namespace DnsProtection {
         }
 
         List<ItemFilter> ChangeDns(Func<bool> isCancelling, IReadOnlyCollection<ItemFilter> existingBackups, SafeDns safeDns, string vpnAdapterId) {
-            using (var log = logger.GetSubLogger(StringResources.C2bkvge8gC(6868))) {
-                log.Debug(StringResources.C2bkvge8gC(6890) + safeDns.IPv4.StringJoin());
-                log.Debug(StringResources.C2bkvge8gC(6906) + safeDns.IPv6.StringJoin());
+            using (var log = logger.GetSubLogger(StringResources.GetString(6868))) {
+                log.Debug(StringResources.GetString(6890) + safeDns.IPv4.StringJoin());
+                log.Debug(StringResources.GetString(6906) + safeDns.IPv6.StringJoin());
                 var newBackups = new List<ItemFilter>();
                 // Existing backups are copied in first so adapters protected in an earlier session
                 // keep their original settings; re-protecting must never overwrite a backup with
@@ -108,7 +108,7 @@ namespace DnsProtection {
                     if (state.IsStopped)
                         return;
                     if (isCancelling()) {
-                        log.Debug(StringResources.C2bkvge8gC(28670));
+                        log.Debug(StringResources.GetString(28670));
                         state.Stop();
                         return;
                     }
@@ -129,18 +129,18 @@ namespace DnsProtection {
                     lock (syncRoot)
                         newBackups.Add(freshBackup);
                 });
-                log.Debug(string.Format(StringResources.C2bkvge8gC(6922), newBackups.Count));
+                log.Debug(string.Format(StringResources.GetString(6922), newBackups.Count));
                 return newBackups;
             }
         }
 
         ItemFilter StartDnsLeakAvoidense(NetworkAdapter na, ItemFilter existingBackup, SafeDns safeDns) {
-            using (var c = logger.GetSubLogger(StringResources.C2bkvge8gC(6970))) {
+            using (var c = logger.GetSubLogger(StringResources.GetString(6970))) {
                 na.Refresh();
                 var ipv4Enabled = na.HasIPv4();
                 var ipv6Enabled = na.HasIPv6();
                 var debugInfo = new StringBuilder();
-                debugInfo.AppendLine(string.Format(StringResources.C2bkvge8gC(7016), na.Name, na.AdapterGuid(), ipv4Enabled, ipv6Enabled, existingBackup != null));
+                debugInfo.AppendLine(string.Format(StringResources.GetString(7016), na.Name, na.AdapterGuid(), ipv4Enabled, ipv6Enabled, existingBackup != null));
                 // With a backup already saved, only the safe servers are reapplied and that backup
                 // is returned, because the current settings may already be the safe ones.
                 if (existingBackup != null) {
@@ -153,7 +153,7 @@ namespace DnsProtection {
                 // An adapter with neither protocol enabled gets no backup, so RestoreDns has
                 // nothing to restore on it later.
                 if (!ipv4Enabled && !ipv6Enabled) {
-                    debugInfo.AppendLine(StringResources.C2bkvge8gC(7122));
+                    debugInfo.AppendLine(StringResources.GetString(7122));
                     c.Warn(debugInfo.ToString());
                     return null;
                 }
@@ -161,7 +161,7 @@ namespace DnsProtection {
                 // The current configuration is read before any servers are written, so the backup
                 // holds the original values and not the safe ones.
                 var o = na.GetConnectionStatus();
-                debugInfo.AppendLine(string.Format(StringResources.C2bkvge8gC(7180), o));
+                debugInfo.AppendLine(string.Format(StringResources.GetString(7180), o));
                 var backup = new ItemFilter();
                 if (ipv4Enabled) {
                     na.SetDnsServers(safeDns.IPv4, IpVersion.IPv4);
@@ -175,7 +175,7 @@ namespace DnsProtection {
                     if (!o.HasIpv6Connectivity())
                         backup.SecondaryCodes = o.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToArray();
                 }
-                debugInfo.AppendLine(StringResources.C2bkvge8gC(6890) + backup.PrimaryCodes.StringJoin() + StringResources.C2bkvge8gC(7208) + backup.SecondaryCodes.StringJoin());
+                debugInfo.AppendLine(StringResources.GetString(6890) + backup.PrimaryCodes.StringJoin() + StringResources.GetString(7208) + backup.SecondaryCodes.StringJoin());
                 c.Debug(debugInfo.ToString());
 
                 return backup;
@@ -188,7 +188,7 @@ namespace DnsProtection {
             var backups = configuration.Backup.NetworkAdaptersBackup;
             if (backups.Count == 0)
                 return;
-            using (var log = logger.GetSubLogger(StringResources.C2bkvge8gC(7228))) {
+            using (var log = logger.GetSubLogger(StringResources.GetString(7228))) {
                 var processed = 0;
                 var adapters = GetPhysicalAdapters();
                 // A backup whose adapter can no longer be found is logged and skipped, and only
@@ -199,13 +199,13 @@ namespace DnsProtection {
                         handler = new NetworkAdapter(adapters, backup.Id);
                     }
                     catch (Exception) {
-                        log.Debug(StringResources.C2bkvge8gC(28738) + backup.Id);
+                        log.Debug(StringResources.GetString(28738) + backup.Id);
                         return;
                     }
                     Interlocked.Increment(ref processed);
                     StopDnsLeakAvoidense(handler, backup);
                 });
-                log.Debug(string.Format(StringResources.C2bkvge8gC(7250), backups.Count, processed));
+                log.Debug(string.Format(StringResources.GetString(7250), backups.Count, processed));
                 // The list is cleared even when some adapters were not found, so those backups are
                 // dropped and not retried on the next call.
                 configuration.Backup.NetworkAdaptersBackup = new List<ItemFilter>();
@@ -214,10 +214,10 @@ namespace DnsProtection {
         }
 
         void StopDnsLeakAvoidense(NetworkAdapter na, ItemFilter backup) {
-            using (var c = logger.GetSubLogger(StringResources.C2bkvge8gC(7344))) {
+            using (var c = logger.GetSubLogger(StringResources.GetString(7344))) {
                 var debugInfo = new StringBuilder();
-                debugInfo.AppendLine(na.Name + StringResources.C2bkvge8gC(7388) + na.AdapterGuid());
-                debugInfo.Append(StringResources.C2bkvge8gC(6890) + backup.PrimaryCodes.StringJoin());
+                debugInfo.AppendLine(na.Name + StringResources.GetString(7388) + na.AdapterGuid());
+                debugInfo.Append(StringResources.GetString(6890) + backup.PrimaryCodes.StringJoin());
                 na.SetDnsServers(backup.PrimaryCodes, IpVersion.IPv4);
                 // When RestoreIPv6Binding is set, IPv6 is handled through BindingTool and not by writing
                 // the saved IPv6 servers.
@@ -226,7 +226,7 @@ namespace DnsProtection {
                 }
                 else {
                     na.SetDnsServers(backup.SecondaryCodes, IpVersion.IPv6);
-                    debugInfo.Append(StringResources.C2bkvge8gC(7208) + backup.SecondaryCodes.StringJoin());
+                    debugInfo.Append(StringResources.GetString(7208) + backup.SecondaryCodes.StringJoin());
                 }
                 c.Debug(debugInfo.ToString());
             }
@@ -259,7 +259,7 @@ namespace DnsProtection {
                         Interlocked.Increment(ref repaired);
                 });
                 if (repaired > 0)
-                    logger.Debug(string.Format(StringResources.C2bkvge8gC(7396), counter, repaired));
+                    logger.Debug(string.Format(StringResources.GetString(7396), counter, repaired));
             }
             return repaired > 0;
         }
@@ -279,8 +279,8 @@ namespace DnsProtection {
                 foreach (var server in e.IPv4) {
                     if (!dnsServersv4.Contains(server))
                         continue;
-                    logger.Debug(StringResources.C2bkvge8gC(7470) + c.AdapterGuid() + StringResources.C2bkvge8gC(7388) + server
-                                 + StringResources.C2bkvge8gC(7488));
+                    logger.Debug(StringResources.GetString(7470) + c.AdapterGuid() + StringResources.GetString(7388) + server
+                                 + StringResources.GetString(7488));
                     backupFound = true;
                     break;
                 }
@@ -291,8 +291,8 @@ namespace DnsProtection {
                 foreach (var server in e.IPv6) {
                     if (!dnsServersv6.Contains(server))
                         continue;
-                    logger.Debug(StringResources.C2bkvge8gC(7470) + c.AdapterGuid() + StringResources.C2bkvge8gC(7388) + server
-                                 + StringResources.C2bkvge8gC(7488));
+                    logger.Debug(StringResources.GetString(7470) + c.AdapterGuid() + StringResources.GetString(7388) + server
+                                 + StringResources.GetString(7488));
                     backupFound = true;
                     break;
                 }

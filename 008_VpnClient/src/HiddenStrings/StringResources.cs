@@ -8,10 +8,6 @@ namespace Resources
         internal static string GetString(int id) => "#" + id;
 
         internal static string Get(int id) => "#" + id;
-
-        internal static string hHUYuQ8ZrE(int id) => "#" + id;
-
-        internal static string C2bkvge8gC(int id) => "#" + id;
     }
 
     internal static class ResourceStrings
@@ -20,7 +16,7 @@ namespace Resources
 
         internal static class StringResolver
         {
-            internal static string PGcdTeL6wu(int id) => "#" + id;
+            internal static string GetString(int id) => "#" + id;
         }
     }
 }
@@ -37,8 +33,6 @@ namespace Calmedor.VpnLib
         internal static string Get(int id) => "#" + id;
 
         internal static string GetString(int id) => "#" + id;
-
-        internal static string qd7eln57XE(int id) => "#" + id;
     }
 }
 
@@ -56,7 +50,7 @@ namespace Logging
     {
         internal static class ResourceStrings
         {
-            internal static string rRSxbGKPVw(int id) => "#" + id;
+            internal static string GetString(int id) => "#" + id;
         }
     }
 }

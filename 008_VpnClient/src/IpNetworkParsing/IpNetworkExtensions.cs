@@ -17,7 +17,7 @@ namespace IpNetworkParsing
             foreach (var entry in source)
                 foreach (var item in entry.Split(new[] {',', ';', '\r', '\n'}, StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()))
                 {
-                    if (item.Contains(ResourceStrings.StringResolver.PGcdTeL6wu(4 << 14 & 0x77FF5 | 0x72c31 | 16)))
+                    if (item.Contains(ResourceStrings.StringResolver.GetString(4 << 14 & 0x77FF5 | 0x72c31 | 16)))
                     {
                         var parts = item.Split('/');
                         // Throws if the text after '/' is missing, non-numeric or above 255.

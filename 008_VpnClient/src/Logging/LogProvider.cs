@@ -49,7 +49,7 @@ namespace Logging
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object GetResource(int id)
         {
-            return ResourceStore.ResourceStrings.rRSxbGKPVw(id);
+            return ResourceStore.ResourceStrings.GetString(id);
         }
 
         /// <summary>

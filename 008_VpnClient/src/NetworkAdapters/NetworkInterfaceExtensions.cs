@@ -57,7 +57,7 @@ namespace NetworkAdapters
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object GetResource(int id)
         {
-            return ResourceStore.ResourceStrings.rRSxbGKPVw(id);
+            return ResourceStore.ResourceStrings.GetString(id);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -145,7 +145,7 @@ namespace NicBinding
 
         internal static object LookupString(int id)
         {
-            return Resources.StringResources.C2bkvge8gC(id);
+            return Resources.StringResources.GetString(id);
         }
 
         internal static object ResolveProtocolName(dAvfkoaTUYLo8NYevB.AdapterScope scope)

@@ -151,7 +151,7 @@ namespace ProcessMonitoring
 
         internal static string GetResourceString(int id)
         {
-            return (string)StringResources.hHUYuQ8ZrE(id);
+            return (string)StringResources.GetString(id);
         }
 
         private sealed class InterfaceFilter

@@ -13,22 +13,22 @@ namespace RegistryTools
 
         public static void UpdateMarkerKey(bool removeMarker)
         {
-            using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(Resources.StringResources.hHUYuQ8ZrE(12668), true))
+            using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(Resources.StringResources.GetString(12668), true))
             {
                 if (registryKey == null)
                 {
-                    throw new Exception(Resources.StringResources.hHUYuQ8ZrE(12752));
+                    throw new Exception(Resources.StringResources.GetString(12752));
                 }
                 // The lock serializes callers within this process only.
                 lock (SyncRoot)
                 {
                     if (!removeMarker)
                     {
-                        registryKey.CreateSubKey(Resources.StringResources.hHUYuQ8ZrE(12850));
+                        registryKey.CreateSubKey(Resources.StringResources.GetString(12850));
                     }
-                    else if (registryKey.GetSubKeyNames().Contains(Resources.StringResources.hHUYuQ8ZrE(12850)))
+                    else if (registryKey.GetSubKeyNames().Contains(Resources.StringResources.GetString(12850)))
                     {
-                        registryKey.DeleteSubKey(Resources.StringResources.hHUYuQ8ZrE(12850));
+                        registryKey.DeleteSubKey(Resources.StringResources.GetString(12850));
                     }
                 }
             }
@@ -40,8 +40,8 @@ namespace RegistryTools
             {
                 // values must be a string array. An empty collection, or one holding a null, is
                 // written as an empty string, which the readers return as no entries.
-                string text = ((ICollection<string>)values).IsEmptyOrWithNulls() ? "" : string.Join(Resources.StringResources.hHUYuQ8ZrE(782), (string[])values);
-                registryKey.SetValue(Resources.StringResources.hHUYuQ8ZrE(12892), text, RegistryValueKind.String);
+                string text = ((ICollection<string>)values).IsEmptyOrWithNulls() ? "" : string.Join(Resources.StringResources.GetString(782), (string[])values);
+                registryKey.SetValue(Resources.StringResources.GetString(12892), text, RegistryValueKind.String);
             }
         }
 
@@ -51,7 +51,7 @@ namespace RegistryTools
             using (RegistryKey registryKey = OpenScopedKey(interfaceId, version, false))
             {
                 // A missing interface key and a blank value both give an empty array.
-                text = (string)((registryKey == null) ? null : registryKey.GetValue(Resources.StringResources.hHUYuQ8ZrE(12892), ""));
+                text = (string)((registryKey == null) ? null : registryKey.GetValue(Resources.StringResources.GetString(12892), ""));
             }
             if (string.IsNullOrWhiteSpace(text))
             {
@@ -70,7 +70,7 @@ namespace RegistryTools
             string text;
             using (RegistryKey registryKey = OpenScopedKey(interfaceId, version, false))
             {
-                text = (string)((registryKey == null) ? null : registryKey.GetValue(Resources.StringResources.hHUYuQ8ZrE(12916), ""));
+                text = (string)((registryKey == null) ? null : registryKey.GetValue(Resources.StringResources.GetString(12916), ""));
             }
             if (string.IsNullOrWhiteSpace(text))
             {
@@ -99,7 +99,7 @@ namespace RegistryTools
                 try
                 {
                     using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                    using (RegistryKey profilesKey = baseKey.OpenSubKey(Resources.StringResources.hHUYuQ8ZrE(12948), true))
+                    using (RegistryKey profilesKey = baseKey.OpenSubKey(Resources.StringResources.GetString(12948), true))
                     {
                         if (profilesKey == null)
                         {
@@ -116,13 +116,13 @@ namespace RegistryTools
                                     // The match is a case-sensitive substring test on the
                                     // description. A missing description reads as an empty string.
                                     // The profile key is closed before its deletion below.
-                                    if (!Convert.ToString(profileKey.GetValue(Resources.StringResources.hHUYuQ8ZrE(13082))).Contains((string)profileName))
+                                    if (!Convert.ToString(profileKey.GetValue(Resources.StringResources.GetString(13082))).Contains((string)profileName))
                                     {
                                         continue;
                                     }
                                 }
                                 profilesKey.DeleteSubKey(profileKeyName);
-                                using (RegistryKey signaturesKey = baseKey.OpenSubKey(Resources.StringResources.hHUYuQ8ZrE(13108), true))
+                                using (RegistryKey signaturesKey = baseKey.OpenSubKey(Resources.StringResources.GetString(13108), true))
                                 {
                                     if (signaturesKey == null)
                                     {
@@ -135,7 +135,7 @@ namespace RegistryTools
                                     {
                                         using (RegistryKey signatureKey = signaturesKey.OpenSubKey(signatureKeyName))
                                         {
-                                            if (Convert.ToString(signatureKey.GetValue(Resources.StringResources.hHUYuQ8ZrE(13266))) != profileKeyName)
+                                            if (Convert.ToString(signatureKey.GetValue(Resources.StringResources.GetString(13266))) != profileKeyName)
                                             {
                                                 continue;
                                             }
@@ -161,7 +161,7 @@ namespace RegistryTools
         {
             // Every version other than IPv6 uses the second prefix. The result is null when the
             // key does not exist.
-            string prefix = (version == IpVersion.IPv6) ? Resources.StringResources.hHUYuQ8ZrE(13420) : Resources.StringResources.hHUYuQ8ZrE(13292);
+            string prefix = (version == IpVersion.IPv6) ? Resources.StringResources.GetString(13420) : Resources.StringResources.GetString(13292);
             return Registry.LocalMachine.OpenSubKey(string.Concat(prefix, (string)interfaceId), writable);
         }
     }

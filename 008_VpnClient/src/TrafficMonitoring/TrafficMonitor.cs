@@ -22,7 +22,7 @@ namespace TrafficMonitoring
 
         private TrafficMonitor(ITimestampSource source, TrafficMonitorParams monitorParams)
         {
-            logger = LoggerFactory.Get(StringResources.hHUYuQ8ZrE(11860));
+            logger = LoggerFactory.Get(StringResources.GetString(11860));
             cancellationSource = new CancellationTokenSource();
             timestampSource = source;
 
@@ -40,16 +40,16 @@ namespace TrafficMonitoring
         {
             if (source == null)
             {
-                throw new ArgumentNullException(StringResources.hHUYuQ8ZrE(11892));
+                throw new ArgumentNullException(StringResources.GetString(11892));
             }
             if (monitorParams == null)
             {
-                throw new ArgumentNullException(StringResources.hHUYuQ8ZrE(11910));
+                throw new ArgumentNullException(StringResources.GetString(11910));
             }
 
             var monitor = new TrafficMonitor(source, monitorParams);
 
-            monitor.logger.Debug(string.Format(StringResources.hHUYuQ8ZrE(11918), monitorParams.Interval, monitorParams.CurrentTrafficIn));
+            monitor.logger.Debug(string.Format(StringResources.GetString(11918), monitorParams.Interval, monitorParams.CurrentTrafficIn));
 
             // LongRunning gives the loop its own thread, because it blocks for its whole lifetime.
             var monitorTask = Task.Factory.StartNew(monitor.MonitorLoop, TaskCreationOptions.LongRunning);
@@ -59,7 +59,7 @@ namespace TrafficMonitoring
             {
                 if (o.IsFaulted)
                 {
-                    monitor.logger.ErrorWithSentry(StringResources.hHUYuQ8ZrE(30144), o.Exception.GetBaseException());
+                    monitor.logger.ErrorWithSentry(StringResources.GetString(30144), o.Exception.GetBaseException());
                 }
             });
 

@@ -49,7 +49,7 @@ namespace Calmedor.VpnLib
 					// The guard is turned off only for the copy. The finally block turns it back
 					// on even when the copy throws.
 					IpHelperNative.Wow64EnableWow64FsRedirection(false);
-					string tempFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.qd7eln57XE(16676), (string)GetResourceString(16640));
+					string tempFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.GetString(16676), (string)GetResourceString(16640));
 					// Overwrite is true, so an existing driver file in the system folder is
 					// replaced.
 					CopyFile(sourcePath, tempFileName, true);
@@ -59,7 +59,7 @@ namespace Calmedor.VpnLib
 				{
 					// A failed copy is logged but not rethrown. The status check below still runs
 					// and decides the outcome.
-					LoggerExtensions.ErrorWithSentry((ILogger)logger, StringTable.qd7eln57XE(16694), ex, null, null);
+					LoggerExtensions.ErrorWithSentry((ILogger)logger, StringTable.GetString(16694), ex, null, null);
 				}
 				finally
 				{
@@ -68,13 +68,13 @@ namespace Calmedor.VpnLib
 				status = FirewallClient.RegisterDriver((string)GetResourceString(16524));
 				if (status != NfStatus.Success)
 				{
-					ProcessStartOutput processStartOutput = (ProcessStartOutput)StartProcess(StringTable.qd7eln57XE(16740), GetResourceString(16748), null);
+					ProcessStartOutput processStartOutput = (ProcessStartOutput)StartProcess(StringTable.GetString(16740), GetResourceString(16748), null);
 					// Only exit code 1056 gets one more factory attempt. If that attempt succeeds,
 					// the method returns early with the same state object.
 					if (GetProcessExitCode(processStartOutput) == 1056)
 					{
-						WriteLoggerDebug(logger, StringTable.qd7eln57XE(16788));
-						if (InvokeFactory(StringTable.qd7eln57XE(16524), state) == NfStatus.Success)
+						WriteLoggerDebug(logger, StringTable.GetString(16788));
+						if (InvokeFactory(StringTable.GetString(16524), state) == NfStatus.Success)
 						{
 							WriteLoggerDebug(logger, GetResourceString(17344));
 							return state;
@@ -91,11 +91,11 @@ namespace Calmedor.VpnLib
 					// data keys appear only when they carry a value.
 					if (!IsNullOrEmptyString(processStartOutput.Output))
 					{
-						AddDictionaryEntry(GetExceptionData(connectionException), StringTable.qd7eln57XE(17088), GetProcessOutput(processStartOutput));
+						AddDictionaryEntry(GetExceptionData(connectionException), StringTable.GetString(17088), GetProcessOutput(processStartOutput));
 					}
 					if (GetProcessException(processStartOutput) != null)
 					{
-						connectionException.Data.Add(StringTable.qd7eln57XE(17110), GetProcessException(processStartOutput).ToString());
+						connectionException.Data.Add(StringTable.GetString(17110), GetProcessException(processStartOutput).ToString());
 					}
 					throw connectionException;
 				}
@@ -103,7 +103,7 @@ namespace Calmedor.VpnLib
 				// The third attempt runs only after the parser reported success. Its failure
 				// throws a plain Exception, so HandleConnectionError logs it through the
 				// non-ConnectionException branch.
-				status = InvokeFactory(StringTable.qd7eln57XE(16524), state);
+				status = InvokeFactory(StringTable.GetString(16524), state);
 				if (status != NfStatus.Success)
 				{
 					throw new Exception(string.Concat(GetResourceString(17250), status));
@@ -126,7 +126,7 @@ namespace Calmedor.VpnLib
 			}
 			else if (GetStopFlag(connectionException))
 			{
-				LoggerExtensions.ErrorWithSentry((ILogger)logger, message, error, null, new List<string> { StringTable.qd7eln57XE(17388) });
+				LoggerExtensions.ErrorWithSentry((ILogger)logger, message, error, null, new List<string> { StringTable.GetString(17388) });
 			}
 			else
 			{
@@ -208,7 +208,7 @@ namespace Calmedor.VpnLib
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetResourceString(int o)
 		{
-			return StringTable.qd7eln57XE(o);
+			return StringTable.GetString(o);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

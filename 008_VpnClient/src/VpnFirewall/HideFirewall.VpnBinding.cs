@@ -100,7 +100,7 @@ namespace Calmedor.VpnLib
             }
             // Order matters here: binding rules and diversion are removed before guard entries are
             // released and the rules are rebuilt.
-            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.qd7eln57XE(12674));
+            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.GetString(12674));
             try
             {
                 ((FirewallClient)firewall2).DeleteBindingRules(true, (string)GetResourceString(12674));
@@ -151,7 +151,7 @@ namespace Calmedor.VpnLib
         {
             if (remoteIp == null)
             {
-                throw new ArgumentNullException(StringTable.qd7eln57XE(12874));
+                throw new ArgumentNullException(StringTable.GetString(12874));
             }
             // With no worker running there is nothing to divert to. Filtering is stopped and the
             // mode is left unchanged.
@@ -165,12 +165,12 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            ((Logger)logger).Debug(string.Format(StringTable.qd7eln57XE(12894), CurrentMode));
-            ((FirewallClient)firewall2).DeleteRules(false, StringTable.qd7eln57XE(12976));
+            ((Logger)logger).Debug(string.Format(StringTable.GetString(12894), CurrentMode));
+            ((FirewallClient)firewall2).DeleteRules(false, StringTable.GetString(12976));
             // Added after the delete, so the remote address rules are the only ones this call
             // leaves in place.
             AddAddressRules((AdapterHandle)adapterHandle, remoteIp.GetAddressBytes());
-            WriteLoggerDebug(logger, StringTable.qd7eln57XE(13032));
+            WriteLoggerDebug(logger, StringTable.GetString(13032));
             // Set last, so an exception in the rule calls above leaves the previous mode.
             CurrentMode = ProtectionLevel.Unblocked;
         }
@@ -184,9 +184,9 @@ namespace Calmedor.VpnLib
             }
             if (externAdapter == null)
             {
-                throw new ArgumentNullException(StringTable.qd7eln57XE(13096));
+                throw new ArgumentNullException(StringTable.GetString(13096));
             }
-            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.qd7eln57XE(13126));
+            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.GetString(13126));
             try
             {
                 EnsureInstance();
@@ -260,7 +260,7 @@ namespace Calmedor.VpnLib
             // Empty lists add no DNS rule. A warning is logged instead of throwing.
             if (!anyAllowed)
             {
-                WriteWarning(log, ConcatStrings(StringTable.qd7eln57XE(13348), adapter.Name));
+                WriteWarning(log, ConcatStrings(StringTable.GetString(13348), adapter.Name));
             }
         }
 

@@ -32,13 +32,13 @@ namespace WmiEventMonitoring
             ushort status;
             try
             {
-                status = System.Convert.ToUInt16(((ManagementBaseObject) e.NewEvent.Properties[ResourceStrings.StringResolver.PGcdTeL6wu(10254)].Value)[ResourceStrings.StringResolver.PGcdTeL6wu(10286)]);
+                status = System.Convert.ToUInt16(((ManagementBaseObject) e.NewEvent.Properties[ResourceStrings.StringResolver.GetString(10254)].Value)[ResourceStrings.StringResolver.GetString(10286)]);
             }
             catch (Exception ex)
             {
                 // An event whose status cannot be read is logged and dropped, so Changed is not
                 // raised for it.
-                Logger.ErrorWithSentry(ResourceStrings.StringResolver.PGcdTeL6wu(10328), ex, null, null);
+                Logger.ErrorWithSentry(ResourceStrings.StringResolver.GetString(10328), ex, null, null);
                 return;
             }
 
@@ -68,7 +68,7 @@ namespace WmiEventMonitoring
             syncRoot = new object();
             if (adapter == null)
             {
-                throw new ArgumentNullException(ResourceStrings.StringResolver.PGcdTeL6wu(9734));
+                throw new ArgumentNullException(ResourceStrings.StringResolver.GetString(9734));
             }
             this.adapter = adapter;
         }

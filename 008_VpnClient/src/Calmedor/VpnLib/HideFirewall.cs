@@ -66,7 +66,7 @@ namespace Calmedor.VpnLib
         internal static void UninstallDriver()
         {
             FirewallClient.UnregisterDriver((string)GetResourceString(16524));
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.qd7eln57XE(16676), (string)GetResourceString(16640));
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.GetString(16676), (string)GetResourceString(16640));
             Common.Try.Catch(() => IpHelperNative.Wow64EnableWow64FsRedirection(false));
             try
             {

@@ -65,11 +65,11 @@ namespace Calmedor.VpnLib.Vpn.Wireguard
 
         public VpnServerApi()
         {
-            sniHost = Resources.StringResources.hHUYuQ8ZrE(28278);
-            certificatePins = Configuration.GlobalConfig.Get<string[]>(Resources.StringResources.hHUYuQ8ZrE(28294));
+            sniHost = Resources.StringResources.GetString(28278);
+            certificatePins = Configuration.GlobalConfig.Get<string[]>(Resources.StringResources.GetString(28294));
             ports = new ushort[] { 432, 443 };
             timeout = 5000;
-            clientVersion = Configuration.GlobalConfig.Get(Resources.StringResources.hHUYuQ8ZrE(28320));
+            clientVersion = Configuration.GlobalConfig.Get(Resources.StringResources.GetString(28320));
         }
 
         public string DoAccessToken()
@@ -84,7 +84,7 @@ namespace Calmedor.VpnLib.Vpn.Wireguard
         }
         public ConnectResponse DoConnect(string publicKey)
         {
-            ConnectResponse response = API<ConnectResponse>(Resources.StringResources.hHUYuQ8ZrE(27734), new Dictionary<string, string>() { { Resources.StringResources.hHUYuQ8ZrE(27754), publicKey } });
+            ConnectResponse response = API<ConnectResponse>(Resources.StringResources.GetString(27734), new Dictionary<string, string>() { { Resources.StringResources.GetString(27754), publicKey } });
             // Keeps the server's stale-token flag and the session token, so the caller can refresh
             // the access token and DoDisconnect can end this session.
             IsTokenStale = response.StaleAccessToken;
@@ -214,7 +214,7 @@ namespace Calmedor.VpnLib.Vpn.Wireguard
                     else
                         throw new Exception("Connect failed");
                 default:
-                    throw new Exception(string.Format(Resources.StringResources.hHUYuQ8ZrE(28128), (int)statusCode.Value));
+                    throw new Exception(string.Format(Resources.StringResources.GetString(28128), (int)statusCode.Value));
             }
         }
         private T API<T>(string path, ushort port, byte[] content, bool convertResult = true)
