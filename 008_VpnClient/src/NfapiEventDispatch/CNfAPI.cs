@@ -55,7 +55,7 @@ namespace NfapiEventDispatch
         /// <summary>
         /// Passes received TCP data to tcpReceive with buf and len unchanged.
         /// </summary>
-        public static void Crhy8y82w(UInt64 id, IntPtr buf, int len)
+        public static void OnTcpReceive(UInt64 id, IntPtr buf, int len)
         {
             ((nfapinet.NF_EventHandler)Handler).tcpReceive(id, buf, len);
         }
