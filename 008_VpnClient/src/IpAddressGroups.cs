@@ -7,61 +7,61 @@ internal class IpAddressGroups
 	/// <summary>
 	/// The lists are readonly and never null, so the Count checks below cannot throw.
 	/// </summary>
-	private readonly List<IPAddress> _ipv4Addresses = new List<IPAddress>();
-	private readonly List<IPAddress> _ipv4Gateways = new List<IPAddress>();
-	private readonly List<IPAddress> _ipv6Addresses = new List<IPAddress>();
-	private readonly List<IPAddress> _ipv6Gateways = new List<IPAddress>();
+	private readonly List<IPAddress> _storedIpv4DnsServers = new List<IPAddress>();
+	private readonly List<IPAddress> _namedIpv4DnsServers = new List<IPAddress>();
+	private readonly List<IPAddress> _storedIpv6DnsServers = new List<IPAddress>();
+	private readonly List<IPAddress> _namedIpv6DnsServers = new List<IPAddress>();
 
 	/// <summary>
 	/// The getters return the live lists, not copies. A caller that adds or removes items changes
 	/// this instance.
 	/// </summary>
-	public List<IPAddress> GetIpv4Gateways()
+	public List<IPAddress> GetNamedIpv4DnsServers()
 	{
-		return _ipv4Gateways;
+		return _namedIpv4DnsServers;
 	}
 
-	public List<IPAddress> GetLinkLocalAddresses()
+	public List<IPAddress> GetNamedIpv6DnsServers()
 	{
-		return _ipv6Gateways;
+		return _namedIpv6DnsServers;
 	}
 
-	public List<IPAddress> GetAllAddresses()
+	public List<IPAddress> GetStoredIpv4DnsServers()
 	{
-		return _ipv4Addresses;
+		return _storedIpv4DnsServers;
 	}
 
-	public List<IPAddress> GetIpv6Addresses()
+	public List<IPAddress> GetStoredIpv6DnsServers()
 	{
-		return _ipv6Addresses;
+		return _storedIpv6DnsServers;
 	}
 
-	public bool HasIpv4Connectivity()
+	public bool HasOnlyNamedIpv4DnsServers()
 	{
-		if (GetAllAddresses().Count != 0)
+		if (GetStoredIpv4DnsServers().Count != 0)
 			return false;
-		return GetIpv4Gateways().Count > 0;
+		return GetNamedIpv4DnsServers().Count > 0;
 	}
 
-	public bool HasIpv6Connectivity()
+	public bool HasOnlyNamedIpv6DnsServers()
 	{
-		if (GetIpv6Addresses().Count != 0)
+		if (GetStoredIpv6DnsServers().Count != 0)
 			return false;
-		return GetLinkLocalAddresses().Count > 0;
+		return GetNamedIpv6DnsServers().Count > 0;
 	}
 
-	public List<IPAddress> GetPreferredAddresses()
+	public List<IPAddress> GetPreferredIpv4DnsServers()
 	{
-		if (!HasIpv4Connectivity())
-			return GetAllAddresses();
-		return GetIpv4Gateways();
+		if (!HasOnlyNamedIpv4DnsServers())
+			return GetStoredIpv4DnsServers();
+		return GetNamedIpv4DnsServers();
 	}
 
-	public List<IPAddress> GetPreferredIpv6Addresses()
+	public List<IPAddress> GetPreferredIpv6DnsServers()
 	{
-		if (!HasIpv6Connectivity())
-			return GetIpv6Addresses();
-		return GetLinkLocalAddresses();
+		if (!HasOnlyNamedIpv6DnsServers())
+			return GetStoredIpv6DnsServers();
+		return GetNamedIpv6DnsServers();
 	}
 
 	/// <summary>
@@ -71,7 +71,7 @@ internal class IpAddressGroups
 	public override string ToString()
 	{
 		return string.Format("IPv4: '{0}' / '{1}' | IPv6: '{2}' / '{3}'",
-			HasIpv4Connectivity(), GetPreferredAddresses().StringJoin(),
-			HasIpv6Connectivity(), GetPreferredIpv6Addresses().StringJoin());
+			HasOnlyNamedIpv4DnsServers(), GetPreferredIpv4DnsServers().StringJoin(),
+			HasOnlyNamedIpv6DnsServers(), GetPreferredIpv6DnsServers().StringJoin());
 	}
 }

@@ -160,20 +160,20 @@ namespace DnsProtection {
 
                 // The current configuration is read before any servers are written, so the backup
                 // holds the original values and not the safe ones.
-                var o = na.GetConnectionStatus();
+                var o = na.GetDnsServerLists();
                 debugInfo.AppendLine(string.Format(StringResources.GetString(7180), o));
                 var backup = new ItemFilter();
                 if (ipv4Enabled) {
                     na.SetDnsServers(safeDns.IPv4, IpVersion.IPv4);
-                    if (!o.HasIpv4Connectivity())
-                        backup.PrimaryCodes = o.GetPreferredAddresses().Select(a => a.ToString()).ToArray();
+                    if (!o.HasOnlyNamedIpv4DnsServers())
+                        backup.PrimaryCodes = o.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToArray();
                 }
                 // IPv6 is left unchanged when the safe list is empty or holds nulls, and
                 // SecondaryCodes then keeps its default.
                 if (ipv6Enabled && !safeDns.IPv6.IsEmptyOrWithNulls()) {
                     na.SetDnsServers(safeDns.IPv6, IpVersion.IPv6);
-                    if (!o.HasIpv6Connectivity())
-                        backup.SecondaryCodes = o.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToArray();
+                    if (!o.HasOnlyNamedIpv6DnsServers())
+                        backup.SecondaryCodes = o.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToArray();
                 }
                 debugInfo.AppendLine(StringResources.GetString(6890) + backup.PrimaryCodes.StringJoin() + StringResources.GetString(7208) + backup.SecondaryCodes.StringJoin());
                 c.Debug(debugInfo.ToString());
@@ -271,9 +271,9 @@ namespace DnsProtection {
         bool RestoreIfStillProtected(NetworkAdapter c, ItemFilter d, SafeDns e) {
             var backupFound = false;
             c.Refresh();
-            var adapterConfig = c.GetConnectionStatus();
-            if (!adapterConfig.HasIpv4Connectivity()) {
-                var dnsServersv4 = adapterConfig.GetPreferredAddresses().Select(a => a.ToString()).ToList();
+            var adapterConfig = c.GetDnsServerLists();
+            if (!adapterConfig.HasOnlyNamedIpv4DnsServers()) {
+                var dnsServersv4 = adapterConfig.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToList();
                 // Matching is done by exact string, so the same address written in a different
                 // text form will not match.
                 foreach (var server in e.IPv4) {
@@ -286,8 +286,8 @@ namespace DnsProtection {
                 }
             }
 
-            if (!backupFound && !adapterConfig.HasIpv6Connectivity()) {
-                var dnsServersv6 = adapterConfig.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToList();
+            if (!backupFound && !adapterConfig.HasOnlyNamedIpv6DnsServers()) {
+                var dnsServersv6 = adapterConfig.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToList();
                 foreach (var server in e.IPv6) {
                     if (!dnsServersv6.Contains(server))
                         continue;
@@ -321,9 +321,9 @@ namespace DnsProtection {
             string[] dns6;
             var retry = 0;
             while (true) {
-                var adapterConfig = c.GetConnectionStatus();
-                dns4 = adapterConfig.GetPreferredAddresses().Select(a => a.ToString()).ToArray();
-                dns6 = adapterConfig.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToArray();
+                var adapterConfig = c.GetDnsServerLists();
+                dns4 = adapterConfig.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToArray();
+                dns6 = adapterConfig.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToArray();
                 retry++;
                 // This stops early once IPv4 servers are present and, when IPv6 is expected, IPv6
                 // servers are present too.

@@ -220,13 +220,13 @@ namespace NetworkAdapters
         /// <summary>
         /// The four groups are filled independently; a group whose lookup fails stays empty.
         /// </summary>
-        public IpAddressGroups GetConnectionStatus()
+        public IpAddressGroups GetDnsServerLists()
         {
             IpAddressGroups groups = new IpAddressGroups();
-            groups.GetAllAddresses().AddRange(GetAddresses(IpVersion.IPv4));
-            groups.GetIpv4Gateways().AddRange(GetLinkLocalAddresses(IpVersion.IPv4));
-            groups.GetIpv6Addresses().AddRange(GetAddresses(IpVersion.IPv6));
-            groups.GetLinkLocalAddresses().AddRange(GetLinkLocalAddresses(IpVersion.IPv6));
+            groups.GetStoredIpv4DnsServers().AddRange(GetStoredDnsServers(IpVersion.IPv4));
+            groups.GetNamedIpv4DnsServers().AddRange(GetNamedDnsServers(IpVersion.IPv4));
+            groups.GetStoredIpv6DnsServers().AddRange(GetStoredDnsServers(IpVersion.IPv6));
+            groups.GetNamedIpv6DnsServers().AddRange(GetNamedDnsServers(IpVersion.IPv6));
             return groups;
         }
 
@@ -418,12 +418,12 @@ namespace NetworkAdapters
         /// <summary>
         /// Any failure, including an address string that fails to parse, yields an empty list.
         /// </summary>
-        private List<IPAddress> GetAddresses(IpVersion version)
+        private List<IPAddress> GetStoredDnsServers(IpVersion version)
         {
             return Try.Catch((Func<List<IPAddress>>)(() => DnsLookup.ReadStoredItems(AdapterGuid(), version).Select(IPAddress.Parse).ToList()), new List<IPAddress>());
         }
 
-        private List<IPAddress> GetLinkLocalAddresses(IpVersion version)
+        private List<IPAddress> GetNamedDnsServers(IpVersion version)
         {
             return Try.Catch((Func<List<IPAddress>>)(() => DnsLookup.ReadNamedItems(AdapterGuid(), version).Select(IPAddress.Parse).ToList()), new List<IPAddress>());
         }

@@ -304,7 +304,7 @@ namespace Calmedor.VpnLib
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object GetTunnelState(object o)
 		{
-			return ((NetworkAdapter)o).GetConnectionStatus();
+			return ((NetworkAdapter)o).GetDnsServerLists();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

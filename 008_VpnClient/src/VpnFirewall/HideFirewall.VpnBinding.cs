@@ -239,7 +239,7 @@ namespace Calmedor.VpnLib
             bool anyAllowed = false;
             // Both DNS lists are combined. A server that appears in both lists gets one rule per
             // appearance.
-            IEnumerator<IPAddress> enumerator = Enumerable.Concat<IPAddress>(dnsSettings.GetPreferredAddresses(), dnsSettings.GetPreferredIpv6Addresses()).GetEnumerator();
+            IEnumerator<IPAddress> enumerator = Enumerable.Concat<IPAddress>(dnsSettings.GetPreferredIpv4DnsServers(), dnsSettings.GetPreferredIpv6DnsServers()).GetEnumerator();
             try
             {
                 while (AdvanceEnumerator(enumerator))

@@ -19,14 +19,14 @@ namespace Calmedor.Tests.VpnLib
         public void AddressGroupsPreferTheFallbackListOnlyWhenThePrimaryIsEmpty()
         {
             var groups = new IpAddressGroups();
-            groups.GetIpv4Gateways().Add(IPAddress.Parse("192.168.0.1"));
-            Assert.True(groups.HasIpv4Connectivity());
-            Assert.Equal(groups.GetIpv4Gateways(), groups.GetPreferredAddresses());
+            groups.GetNamedIpv4DnsServers().Add(IPAddress.Parse("192.168.0.1"));
+            Assert.True(groups.HasOnlyNamedIpv4DnsServers());
+            Assert.Equal(groups.GetNamedIpv4DnsServers(), groups.GetPreferredIpv4DnsServers());
 
-            groups.GetAllAddresses().Add(IPAddress.Parse("9.9.9.9"));
-            Assert.False(groups.HasIpv4Connectivity());
-            Assert.Equal(new[] { IPAddress.Parse("9.9.9.9") }, groups.GetPreferredAddresses());
-            Assert.Empty(groups.GetPreferredIpv6Addresses());
+            groups.GetStoredIpv4DnsServers().Add(IPAddress.Parse("9.9.9.9"));
+            Assert.False(groups.HasOnlyNamedIpv4DnsServers());
+            Assert.Equal(new[] { IPAddress.Parse("9.9.9.9") }, groups.GetPreferredIpv4DnsServers());
+            Assert.Empty(groups.GetPreferredIpv6DnsServers());
         }
     }
 }
