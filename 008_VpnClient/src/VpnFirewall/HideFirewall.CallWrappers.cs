@@ -397,7 +397,7 @@ namespace Calmedor.VpnLib
                 // the apply step runs.
                 if (owner.IsInstanceCreated())
                 {
-                    ((FirewallClient)owner.firewall2).DeleteBindingRules(true, StringTable.GetString(25492));
+                    ((FirewallClient)owner.firewallClient).DeleteBindingRules(true, StringTable.GetString(25492));
                 }
 
                 owner.ApplyFirewallRules();

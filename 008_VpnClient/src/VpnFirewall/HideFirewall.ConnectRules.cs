@@ -77,7 +77,7 @@ namespace Calmedor.VpnLib
 				string[] dnsIPv4 = DnsGuard?.IPv4 ?? new string[0];
 				string[] dnsIPv6 = DnsGuard?.IPv6 ?? new string[0];
 
-				((DnsLeakProtection)firewall).Protect(() => false, DnsGuard, false, vpnAdapter?.AdapterGuid());
+				((DnsLeakProtection)dnsLeakProtection).Protect(() => false, DnsGuard, false, vpnAdapter?.AdapterGuid());
 
 				foreach (string address in Enumerable.Concat(dnsIPv4, dnsIPv6))
 				{
@@ -95,7 +95,7 @@ namespace Calmedor.VpnLib
 				{
 					subLogger.Debug((string)GetResourceString(13620));
 
-					((DnsLeakProtection)firewall).Unprotect();
+					((DnsLeakProtection)dnsLeakProtection).Unprotect();
 
 					if (blockEverythingOnFailure)
 						BlockEverything();
@@ -253,8 +253,8 @@ namespace Calmedor.VpnLib
 					ipSecSaRemotePort = 443;
 				}
 
-				cachedAdapter = CreateUdpClient(out PortForwardType outBoundIkeSaTunnelRouteRemotePort);
-				ipSecSaHandle = CreateUdpClient(out PortForwardType outBoundIpSecSaTunnelRouteRemotePort);
+				ikeSaClient = CreateUdpClient(out PortForwardType outBoundIkeSaTunnelRouteRemotePort);
+				ipSecSaClient = CreateUdpClient(out PortForwardType outBoundIpSecSaTunnelRouteRemotePort);
 
 				subLogger.Debug(string.Format((string)GetResourceString(14390), new object[] { outBoundIkeSaTunnelRouteRemotePort, outBoundIpSecSaTunnelRouteRemotePort, ikeSaRemotePort, ipSecSaRemotePort }));
 

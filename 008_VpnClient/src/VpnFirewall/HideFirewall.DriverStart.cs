@@ -137,7 +137,7 @@ namespace Calmedor.VpnLib
 			StopFiltering();
 			// The handler is copied to a local first, so an unsubscribe between the null check and
 			// the call cannot leave a null to invoke.
-			EventHandler eventHandler = disconnectedHandler;
+			EventHandler eventHandler = exceptionHandler;
 			if (eventHandler != null)
 			{
 				RaiseEvent(eventHandler, this, EventArgs.Empty);
@@ -154,13 +154,13 @@ namespace Calmedor.VpnLib
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void CloseUdpClient()
 		{
-			((UdpClient)cachedAdapter).Close();
+			((UdpClient)ikeSaClient).Close();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void ReleaseHandle()
 		{
-			CloseUdpClient(ipSecSaHandle);
+			CloseUdpClient(ipSecSaClient);
 		}
 
 		/// <summary>

@@ -100,14 +100,14 @@ namespace Calmedor.VpnLib
 			// The session is cleared before the workers are disposed and the firewall is stopped.
 			this.activeSession = null;
 			this.DisposeWorkers();
-			((FirewallClient)this.firewall2).Stop(true);
+			((FirewallClient)this.firewallClient).Stop(true);
 			SetProtectionLevel(VpnState.ProtectionLevel.None);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void DeleteAllBindingRules()
 		{
-			((FirewallClient)this.firewall2).DeleteBindingRules(true, (string)GetResourceString(14834));
+			((FirewallClient)this.firewallClient).DeleteBindingRules(true, (string)GetResourceString(14834));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -115,11 +115,11 @@ namespace Calmedor.VpnLib
 		private bool IsWorkerRunning()
 		{
 			// Both the handle and the adapter must be present for the worker to count as running.
-			if (this.ipSecSaHandle == null)
+			if (this.ipSecSaClient == null)
 			{
 				return false;
 			}
-			return this.cachedAdapter != null;
+			return this.ikeSaClient != null;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -137,17 +137,17 @@ namespace Calmedor.VpnLib
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void DisposeWorkers()
 		{
-			if (this.cachedAdapter != null)
+			if (this.ikeSaClient != null)
 			{
 				// Close failures are swallowed. The field is cleared anyway, so IsWorkerRunning
 				// reports false afterward.
 				Calmedor.Common.Try.Catch(this.CloseUdpClient);
-				this.cachedAdapter = null;
+				this.ikeSaClient = null;
 			}
-			if (this.ipSecSaHandle != null)
+			if (this.ipSecSaClient != null)
 			{
 				RunSafely(new Action(this.ReleaseHandle));
-				this.ipSecSaHandle = null;
+				this.ipSecSaClient = null;
 			}
 		}
 
@@ -198,7 +198,7 @@ namespace Calmedor.VpnLib
 			rule.Version = (ushort)(ToNetworkOrder(localPortTo) >> 16);
 			rule.SubCode = (ushort)(ToNetworkOrder(remotePortFrom) >> 16);
 			rule.ExtraCode = (ushort)(ToNetworkOrder(remotePortTo) >> 16);
-			((FirewallClient)this.firewall2).AddRule(rule, 0, (string)GetResourceString(14368));
+			((FirewallClient)this.firewallClient).AddRule(rule, 0, (string)GetResourceString(14368));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -232,14 +232,14 @@ namespace Calmedor.VpnLib
 			foreach (string str in processNames)
 			{
 				bindingRule.processName = str;
-				((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15008));
+				((FirewallClient)this.firewallClient).AddBindingRule(bindingRule, 0, StringTable.GetString(15008));
 			}
 			// The catch-all rule is added after the per-process rules. It has an empty process
 			// name, no address and the opposite flag, so it covers every process not listed.
 			bindingRule.filteringFlag = (ulong)0;
 			bindingRule.processName = "";
 			bindingRule.newLocalIpAddress = null;
-			((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15058));
+			((FirewallClient)this.firewallClient).AddBindingRule(bindingRule, 0, StringTable.GetString(15058));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -254,14 +254,14 @@ namespace Calmedor.VpnLib
 			foreach (string str in processNames)
 			{
 				bindingRule.processName = str;
-				((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15166));
+				((FirewallClient)this.firewallClient).AddBindingRule(bindingRule, 0, StringTable.GetString(15166));
 			}
 			// This is the inverse of the passthrough rules: listed processes get flag 0 and
 			// everything else is bound to the given address with flag 2.
 			bindingRule.filteringFlag = (ulong)2;
 			bindingRule.processName = "";
 			bindingRule.newLocalIpAddress = address.GetAddressBytes();
-			((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15214));
+			((FirewallClient)this.firewallClient).AddBindingRule(bindingRule, 0, StringTable.GetString(15214));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -269,7 +269,7 @@ namespace Calmedor.VpnLib
 		{
 			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
 			rule.Timestamp = 1u;
-			((FirewallClient)this.firewall2).AddRule(rule, position, (string)GetResourceString(15260));
+			((FirewallClient)this.firewallClient).AddRule(rule, position, (string)GetResourceString(15260));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -280,7 +280,7 @@ namespace Calmedor.VpnLib
 			rule.Timestamp = 1u;
 			rule.Reserved = 23;
 			rule.Result = port;
-			AddFirewallRule(this.firewall2, rule, 1, GetResourceString(15350));
+			AddFirewallRule(this.firewallClient, rule, 1, GetResourceString(15350));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -291,13 +291,13 @@ namespace Calmedor.VpnLib
 			rule.Timestamp = 0u;
 			rule.Reserved = 2;
 			rule.Result = port;
-			AddFirewallRule(this.firewall2, rule, 1, GetResourceString(15484));
+			AddFirewallRule(this.firewallClient, rule, 1, GetResourceString(15484));
 			// The Reserved=2 rule is always added. When b is true, a second rule for the same port
 			// with Reserved=23 follows it.
 			if (b)
 			{
 				rule.Reserved = 23;
-				((FirewallClient)this.firewall2).AddRule(rule, 1, (string)GetResourceString(15516));
+				((FirewallClient)this.firewallClient).AddRule(rule, 1, (string)GetResourceString(15516));
 			}
 		}
 
@@ -314,7 +314,7 @@ namespace Calmedor.VpnLib
 			rule.Reserved = (ushort)address.AddressFamily;
 			rule.Token = (byte[])GetAddressBytes2(address);
 			rule.Secret = payload;
-			((FirewallClient)this.firewall2).AddRule(rule, 1, StringTable.GetString(15552));
+			((FirewallClient)this.firewallClient).AddRule(rule, 1, StringTable.GetString(15552));
 		}
 	}
 }

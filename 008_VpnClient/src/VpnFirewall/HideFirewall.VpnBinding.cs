@@ -24,26 +24,26 @@ namespace Calmedor.VpnLib
         {
             add
             {
-                EventHandler current = disconnectedHandler;
+                EventHandler current = exceptionHandler;
                 EventHandler previous;
                 do
                 {
                     previous = current;
                     EventHandler combined = (EventHandler)CombineDelegates(previous, value);
-                    current = Interlocked.CompareExchange(ref disconnectedHandler, combined, previous);
+                    current = Interlocked.CompareExchange(ref exceptionHandler, combined, previous);
                 }
                 while (current != previous);
             }
             // Same retry loop as add, so a concurrent add or remove is never overwritten.
             remove
             {
-                EventHandler current = disconnectedHandler;
+                EventHandler current = exceptionHandler;
                 EventHandler previous;
                 do
                 {
                     previous = current;
                     EventHandler remaining = (EventHandler)RemoveDelegate(previous, value);
-                    current = Interlocked.CompareExchange(ref disconnectedHandler, remaining, previous);
+                    current = Interlocked.CompareExchange(ref exceptionHandler, remaining, previous);
                 }
                 while (current != previous);
             }
@@ -87,7 +87,7 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            ((FirewallClient)firewall2).DeleteRules(true, (string)GetResourceString(12644));
+            ((FirewallClient)firewallClient).DeleteRules(true, (string)GetResourceString(12644));
             DisposeWorkers();
         }
 
@@ -103,7 +103,7 @@ namespace Calmedor.VpnLib
             IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.GetString(12674));
             try
             {
-                ((FirewallClient)firewall2).DeleteBindingRules(true, (string)GetResourceString(12674));
+                ((FirewallClient)firewallClient).DeleteBindingRules(true, (string)GetResourceString(12674));
                 StopDiversion();
                 if (((RouteCleanup.RouteCleanupRequest)GetContext(((Settings.Configuration)configuration).Backup)).RoutesToDelete.Count > 0)
                 {
@@ -134,7 +134,7 @@ namespace Calmedor.VpnLib
                 if (!ApplyFirewallRules())
                 {
                     activeSession = null;
-                    ((FirewallClient)firewall2).Stop(true);
+                    ((FirewallClient)firewallClient).Stop(true);
                 }
             }
             finally
@@ -166,7 +166,7 @@ namespace Calmedor.VpnLib
                 return;
             }
             ((Logger)logger).Debug(string.Format(StringTable.GetString(12894), CurrentMode));
-            ((FirewallClient)firewall2).DeleteRules(false, StringTable.GetString(12976));
+            ((FirewallClient)firewallClient).DeleteRules(false, StringTable.GetString(12976));
             // Added after the delete, so the remote address rules are the only ones this call
             // leaves in place.
             AddAddressRules((AdapterHandle)adapterHandle, remoteIp.GetAddressBytes());
@@ -197,7 +197,7 @@ namespace Calmedor.VpnLib
                 // address is re-added only if the worker runs.
                 if (CurrentMode == ProtectionLevel.BlockAll)
                 {
-                    ((FirewallClient)firewall2).DeleteRules(false, (string)GetResourceString(13126));
+                    ((FirewallClient)firewallClient).DeleteRules(false, (string)GetResourceString(13126));
                     if (IsWorkerRunning())
                     {
                         AddAddressRules((AdapterHandle)adapterHandle, ((IPAddress)GetIterator(externAdapter)).GetAddressBytes());
@@ -266,7 +266,7 @@ namespace Calmedor.VpnLib
 
         private readonly object configuration;
 
-        private readonly object firewall;
+        private readonly object dnsLeakProtection;
 
         private readonly object logger;
 
@@ -276,11 +276,11 @@ namespace Calmedor.VpnLib
 
         private readonly object defaultPayload;
 
-        private readonly object dnsLock;
+        private readonly object anyAddress;
 
-        private object cachedAdapter;
+        private object ikeSaClient;
 
-        private object ipSecSaHandle;
+        private object ipSecSaClient;
 
         private object adapterHandle;
 
@@ -297,9 +297,9 @@ namespace Calmedor.VpnLib
 
         private bool ipRangesExcluded;
 
-        private readonly object firewall2;
+        private readonly object firewallClient;
 
-        private EventHandler disconnectedHandler;
+        private EventHandler exceptionHandler;
 
         private ProtectionLevel currentMode;
 

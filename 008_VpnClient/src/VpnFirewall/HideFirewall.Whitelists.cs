@@ -36,7 +36,7 @@ namespace Calmedor.VpnLib
             addressBlockIPv.Token = address.GetAddressBytes();
             addressBlockIPv.Secret = mask;
             Interop.Adapters.AdapterInfo rule = addressBlockIPv;
-            AddFirewallRule(firewall2, rule, 1, GetResourceString(15570));
+            AddFirewallRule(firewallClient, rule, 1, GetResourceString(15570));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -142,7 +142,7 @@ namespace Calmedor.VpnLib
                 addressBlockIPv.Reserved = 2;
                 addressBlockIPv.Kind = 2;
                 addressBlockIPv.Flags = 17;
-                addressBlockIPv.Key1 = (byte[])dnsLock;
+                addressBlockIPv.Key1 = (byte[])anyAddress;
                 addressBlockIPv.Key2 = (byte[])defaultPayload;
                 addressBlockIPv.Token = (byte[])defaultPayload;
                 addressBlockIPv.Secret = (byte[])defaultPayload;
@@ -150,7 +150,7 @@ namespace Calmedor.VpnLib
                 addressBlockIPv.Port = (ushort)(ToNetworkOrder(68) >> 16);
                 addressBlockIPv.Version = (ushort)(ToNetworkOrder(67) >> 16);
                 Interop.Adapters.AdapterInfo rule = addressBlockIPv;
-                ((FirewallClient)firewall2).AddRule(rule, 1, (string)GetResourceString(16400));
+                ((FirewallClient)firewallClient).AddRule(rule, 1, (string)GetResourceString(16400));
                 Interop.Adapters.AdapterInfo addressBlockIPv2 = default(Interop.Adapters.AdapterInfo);
                 addressBlockIPv2.Timestamp = 0u;
                 addressBlockIPv2.Kind = 1;
@@ -159,7 +159,7 @@ namespace Calmedor.VpnLib
                 addressBlockIPv2.Port = (ushort)(ToNetworkOrder(68) >> 16);
                 addressBlockIPv2.Version = (ushort)(ToNetworkOrder(67) >> 16);
                 Interop.Adapters.AdapterInfo rule2 = addressBlockIPv2;
-                AddFirewallRule(firewall2, rule2, 1, GetResourceString(16438));
+                AddFirewallRule(firewallClient, rule2, 1, GetResourceString(16438));
                 // When IPv4 and IPv6 share one loopback interface, it is filtered once, with true.
                 if (GetLoopbackInterfaceIndex() != GetIPv6LoopbackInterfaceIndex())
                 {

@@ -24,14 +24,14 @@ namespace Calmedor.VpnLib
         internal HideFirewall(Settings.Configuration configuration, DnsLeakProtection dnsLeakProtection)
         {
             this.configuration = configuration;
-            firewall = dnsLeakProtection;
-            firewall2 = new FirewallClient();
+            this.dnsLeakProtection = dnsLeakProtection;
+            firewallClient = new FirewallClient();
             logger = new Logger(nameof(HideFirewall));
             ruleLock = new object();
             // A rule's address mask: the whole address, IPv4 or IPv6.
             defaultPayload = new byte[] { 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255 };
             // Any local address.
-            dnsLock = new byte[16];
+            anyAddress = new byte[16];
             allowedHosts = new System.Collections.Generic.List<string>();
             AddSettingsChanged(configuration, (EventHandler)new ConfigChangeHandler { owner = this, configuration = configuration }.OnSettingsChanged);
         }
@@ -45,7 +45,7 @@ namespace Calmedor.VpnLib
             if (IsInstanceCreated())
                 StopFiltering();
             SetProtectionLevel(VpnState.ProtectionLevel.None);
-            ((DnsLeakProtection)firewall).Unprotect();
+            ((DnsLeakProtection)dnsLeakProtection).Unprotect();
         }
 
         /// <summary>
