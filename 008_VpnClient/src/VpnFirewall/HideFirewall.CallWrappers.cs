@@ -380,7 +380,7 @@ namespace Calmedor.VpnLib
                     return;
                 }
 
-                FirewallParams firewallParams = (FirewallParams)GetFirewallParams(GetConfigData(configuration));
+                FirewallParams firewallParams = (FirewallParams)GetFirewallParams(GetSettings(configuration));
                 // Nothing is rebuilt unless the connectivity limit, the app limit or the app list
                 // differs. SequenceEqual compares in order, so the same apps listed in a new order
                 // still count as a change and trigger a rebuild.

@@ -169,8 +169,8 @@ namespace Calmedor.VpnLib
 
 				((Logger)logger).Info(string.Format((string)GetResourceString(13848), firewallParams.Mode) + (apps.Any() ? Environment.NewLine + string.Join(Environment.NewLine, apps) : (string)GetResourceString(13924)));
 
-				TerminateTunnel(vpnAdapter);
-				TerminateTunnel(localAdapter);
+				RefreshAdapter(vpnAdapter);
+				RefreshAdapter(localAdapter);
 
 				bool hasIPv6 = vpnAdapter.HasIPv6();
 
@@ -260,10 +260,10 @@ namespace Calmedor.VpnLib
 
 				var handle = new AdapterHandle();
 
-				SetLocalPort(handle, outBoundIkeSaTunnelRouteRemotePort);
-				SetRemotePort(handle, outBoundIpSecSaTunnelRouteRemotePort);
-				SetMtu(handle, ikeSaRemotePort);
-				SetBufferSize(handle, ipSecSaRemotePort);
+				SetRemotePortMin(handle, outBoundIkeSaTunnelRouteRemotePort);
+				SetRemotePortMax(handle, outBoundIpSecSaTunnelRouteRemotePort);
+				SetLocalPortMin(handle, ikeSaRemotePort);
+				SetLocalPortMax(handle, ipSecSaRemotePort);
 
 				// The handle is published only after all four setters have run; if one throws,
 				// adapterHandle keeps its previous value.

@@ -224,7 +224,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetContext(object o)
+		internal static object GetHideFirewallBackup(object o)
 		{
 			return ((BackupSettings)o).HideFirewallBackup;
 		}
@@ -236,7 +236,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetConfigValue(object o)
+		internal static object GetBackup(object o)
 		{
 			return ((Settings.Configuration)o).Backup;
 		}
@@ -278,7 +278,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void TerminateTunnel(object o)
+		internal static void RefreshAdapter(object o)
 		{
 			((NetworkAdapter)o).Refresh();
 		}
@@ -290,19 +290,19 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetIterator(object o)
+		internal static object GetRemoteAddress(object o)
 		{
 			return ((AdapterBinding)o).RemoteAddress;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool IsActive(object o)
+		internal static bool HasIPv6(object o)
 		{
 			return ((NetworkAdapter)o).HasIPv6();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetTunnelState(object o)
+		internal static object GetDnsServerLists(object o)
 		{
 			return ((NetworkAdapter)o).GetDnsServerLists();
 		}
@@ -365,25 +365,25 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetLocalPort(object o, ushort @as)
+		internal static void SetRemotePortMin(object o, ushort @as)
 		{
 			((AdapterHandle)o).SetRemotePortMin((ushort)@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetRemotePort(object o, ushort @as)
+		internal static void SetRemotePortMax(object o, ushort @as)
 		{
 			((AdapterHandle)o).SetRemotePortMax((ushort)@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetMtu(object o, ushort @as)
+		internal static void SetLocalPortMin(object o, ushort @as)
 		{
 			((AdapterHandle)o).SetLocalPortMin((ushort)@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetBufferSize(object o, ushort @as)
+		internal static void SetLocalPortMax(object o, ushort @as)
 		{
 			((AdapterHandle)o).SetLocalPortMax((ushort)@as);
 		}
@@ -407,25 +407,25 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort GetLocalPort(object o)
+		internal static ushort GetRemotePortMin(object o)
 		{
 			return ((AdapterHandle)o).GetRemotePortMin();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort GetRemotePort(object o)
+		internal static ushort GetLocalPortMin(object o)
 		{
 			return ((AdapterHandle)o).GetLocalPortMin();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort GetMtu(object o)
+		internal static ushort GetRemotePortMax(object o)
 		{
 			return ((AdapterHandle)o).GetRemotePortMax();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort GetBufferSize(object o)
+		internal static ushort GetLocalPortMax(object o)
 		{
 			return ((AdapterHandle)o).GetLocalPortMax();
 		}
@@ -437,7 +437,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetNetworkStatus()
+		internal static int GetFreePort()
 		{
 			return Helpers.NetworkHelper.GetFreePort();
 		}
@@ -491,7 +491,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetConfigData(object o)
+		internal static object GetSettings(object o)
 		{
 			return ((Settings.Configuration)o).GetSettings();
 		}

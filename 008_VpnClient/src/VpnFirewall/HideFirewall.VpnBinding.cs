@@ -105,10 +105,10 @@ namespace Calmedor.VpnLib
             {
                 ((FirewallClient)firewallClient).DeleteBindingRules(true, (string)GetResourceString(12674));
                 StopDiversion();
-                if (((RouteCleanup.RouteCleanupRequest)GetContext(((Settings.Configuration)configuration).Backup)).RoutesToDelete.Count > 0)
+                if (((RouteCleanup.RouteCleanupRequest)GetHideFirewallBackup(((Settings.Configuration)configuration).Backup)).RoutesToDelete.Count > 0)
                 {
                     WriteDebug(disposableLogger, GetResourceString(12708));
-                    foreach (IpHelperNative.IpForwardRow entry in ((BackupSettings)GetConfigValue(configuration)).HideFirewallBackup.RoutesToDelete)
+                    foreach (IpHelperNative.IpForwardRow entry in ((BackupSettings)GetBackup(configuration)).HideFirewallBackup.RoutesToDelete)
                     {
                         // A failing release is logged and the loop moves on, so one bad entry does
                         // not leave the rest held.
@@ -124,7 +124,7 @@ namespace Calmedor.VpnLib
                     }
                     // The list is cleared only after every entry has been attempted, including
                     // ones whose release threw.
-                    ClearList(((BackupSettings)GetConfigValue(configuration)).HideFirewallBackup.RoutesToDelete);
+                    ClearList(((BackupSettings)GetBackup(configuration)).HideFirewallBackup.RoutesToDelete);
                     ((Settings.Configuration)configuration).SaveBackup();
                 }
                 // Cleared before the rules are rebuilt, so the rebuild starts from the state where
@@ -190,7 +190,7 @@ namespace Calmedor.VpnLib
             try
             {
                 EnsureInstance();
-                TerminateTunnel(vpnAdapter);
+                RefreshAdapter(vpnAdapter);
                 int interfaceIndex = (int)GetInterfaceIndex(vpnAdapter);
                 WriteDebug(disposableLogger, string.Format((string)GetResourceString(13172), interfaceIndex, CurrentMode));
                 // Only when coming from BlockAll are the existing rules removed. The external
@@ -200,19 +200,19 @@ namespace Calmedor.VpnLib
                     ((FirewallClient)firewallClient).DeleteRules(false, (string)GetResourceString(13126));
                     if (IsWorkerRunning())
                     {
-                        AddAddressRules((AdapterHandle)adapterHandle, ((IPAddress)GetIterator(externAdapter)).GetAddressBytes());
+                        AddAddressRules((AdapterHandle)adapterHandle, ((IPAddress)GetRemoteAddress(externAdapter)).GetAddressBytes());
                     }
                 }
                 // Old binding rules are removed before the default rule and the port filter are
                 // added, so no binding from an earlier state remains.
                 DeleteAllBindingRules();
                 AddDefaultRule(0);
-                SetPortFilter(interfaceIndex, IsActive(vpnAdapter));
+                SetPortFilter(interfaceIndex, HasIPv6(vpnAdapter));
                 // This is the same address-rule path as in the BlockAll branch above. Here it runs
                 // only when no worker is running.
                 if (!IsWorkerRunning())
                 {
-                    AddAddressFilterRule((IPAddress)GetIterator(externAdapter), null);
+                    AddAddressFilterRule((IPAddress)GetRemoteAddress(externAdapter), null);
                 }
                 AllowAdapterDnsServers(vpnAdapter, disposableLogger);
                 AllowLoopbackDhcpAndWhiteLists();
@@ -234,8 +234,8 @@ namespace Calmedor.VpnLib
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void AllowAdapterDnsServers(NetworkAdapter adapter, ILogger log)
         {
-            TerminateTunnel(adapter);
-            IpAddressGroups dnsSettings = (IpAddressGroups)GetTunnelState(adapter);
+            RefreshAdapter(adapter);
+            IpAddressGroups dnsSettings = (IpAddressGroups)GetDnsServerLists(adapter);
             bool anyAllowed = false;
             // Both DNS lists are combined. A server that appears in both lists gets one rule per
             // appearance.

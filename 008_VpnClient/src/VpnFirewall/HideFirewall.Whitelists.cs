@@ -48,7 +48,7 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            if (((Array)GetExcludedIpRanges(GetFirewallParams(GetConfigData(configuration)))).Length == 0)
+            if (((Array)GetExcludedIpRanges(GetFirewallParams(GetSettings(configuration)))).Length == 0)
             {
                 return;
             }
@@ -57,7 +57,7 @@ namespace Calmedor.VpnLib
             {
                 AdapterInfo adapterInfo = new AdapterInfo();
                 EnsureInstance();
-                TerminateTunnel(externNetworkAdapter);
+                RefreshAdapter(externNetworkAdapter);
                 // First throws when the adapter has no IPv4 address; the catch below logs it and
                 // leaves the flag unset.
                 UnicastIPAddressInformation unicastIPAddressInformation = Enumerable.First(externNetworkAdapter.UnicastAddresses(), (UnicastIPAddressInformation w) => w.Address.AddressFamily == AddressFamily.InterNetwork);
@@ -94,7 +94,7 @@ namespace Calmedor.VpnLib
                     {
                         IpHelperNative.IpForwardRow item = NativeHelpers.ResolveAddress(network2.Network, GetNetmask(network2), matcher.Rule.Id, null);
                         WriteDebug(val, FormatString(GetResourceString(16032), item));
-                        ((BackupSettings)GetConfigValue(configuration)).HideFirewallBackup.RoutesToDelete.Add(item);
+                        ((BackupSettings)GetBackup(configuration)).HideFirewallBackup.RoutesToDelete.Add(item);
                         flag = true;
                     }
                     ((ILogger)val).Debug((string)FormatWithTwoArgs(GetResourceString(16104), GetNetwork(network2), GetNetmask(network2)));
@@ -126,7 +126,7 @@ namespace Calmedor.VpnLib
             {
                 // An empty whitelist adds no address rules, but the DHCP and loopback rules below
                 // are always added.
-                if (((ServiceSettings)GetConfigData(configuration)).KillSwitchWhitelist.Length != 0)
+                if (((ServiceSettings)GetSettings(configuration)).KillSwitchWhitelist.Length != 0)
                 {
                     WriteDebug(val, GetResourceString(16316));
                     foreach (IPNetwork item in IpNetworkExtensions.ToIpNetworks(((Settings.Configuration)configuration).GetSettings().KillSwitchWhitelist))
