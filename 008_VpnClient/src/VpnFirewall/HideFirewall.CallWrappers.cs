@@ -71,7 +71,7 @@ namespace Calmedor.VpnLib
             return ((IPNetwork)network).Network;
         }
 
-        internal static void ReloadConfiguration(object configuration)
+        internal static void SaveBackup(object configuration)
         {
             ((Settings.Configuration)configuration).SaveBackup();
         }
@@ -99,7 +99,7 @@ namespace Calmedor.VpnLib
             Monitor.Exit(lockObject);
         }
 
-        internal static NfStatus InvokeFactory(object first, object second)
+        internal static NfStatus StartFirewallClient(object first, object second)
         {
             return FirewallClient.Start((string)first, (NF_EventHandler)second);
         }

@@ -21,7 +21,7 @@ namespace Calmedor.VpnLib
 	public partial class HideFirewall
 	{
 		/// <summary>
-		/// Starts the filter driver, trying up to three times. If the first factory call fails, the
+		/// Starts the filter driver, trying up to three times. If the first start fails, the
 		/// driver file is copied from the assembly folder into the system folder and checked again.
 		/// If that check still fails, an external process is run. Any failure still left after that
 		/// is thrown with diagnostic data attached.
@@ -31,7 +31,7 @@ namespace Calmedor.VpnLib
 		{
 			ConnectState state = new ConnectState();
 			WriteLoggerDebug(logger, GetResourceString(16474));
-			NfStatus status = InvokeFactory(GetResourceString(16524), state);
+			NfStatus status = StartFirewallClient(GetResourceString(16524), state);
 			if (status != NfStatus.Success)
 			{
 				WriteLoggerDebug(logger, string.Format((string)GetResourceString(16552), status));
@@ -69,12 +69,12 @@ namespace Calmedor.VpnLib
 				if (status != NfStatus.Success)
 				{
 					ProcessStartOutput processStartOutput = (ProcessStartOutput)StartProcess(StringTable.GetString(16740), GetResourceString(16748), null);
-					// Only exit code 1056 gets one more factory attempt. If that attempt succeeds,
+					// Only exit code 1056 gets one more start attempt. If that attempt succeeds,
 					// the method returns early with the same state object.
 					if (GetProcessExitCode(processStartOutput) == 1056)
 					{
 						WriteLoggerDebug(logger, StringTable.GetString(16788));
-						if (InvokeFactory(StringTable.GetString(16524), state) == NfStatus.Success)
+						if (StartFirewallClient(StringTable.GetString(16524), state) == NfStatus.Success)
 						{
 							WriteLoggerDebug(logger, GetResourceString(17344));
 							return state;
@@ -103,7 +103,7 @@ namespace Calmedor.VpnLib
 				// The third attempt runs only after the parser reported success. Its failure
 				// throws a plain Exception, so HandleConnectionError logs it through the
 				// non-ConnectionException branch.
-				status = InvokeFactory(StringTable.GetString(16524), state);
+				status = StartFirewallClient(StringTable.GetString(16524), state);
 				if (status != NfStatus.Success)
 				{
 					throw new Exception(string.Concat(GetResourceString(17250), status));

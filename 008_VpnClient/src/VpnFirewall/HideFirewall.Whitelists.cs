@@ -105,7 +105,7 @@ namespace Calmedor.VpnLib
                 // reloaded.
                 if (flag)
                 {
-                    ReloadConfiguration(configuration);
+                    SaveBackup(configuration);
                 }
             }
             catch (Exception ex)
