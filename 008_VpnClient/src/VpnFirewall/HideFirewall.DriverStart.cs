@@ -199,7 +199,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetAddressBytes2(object o)
+		internal static object GetAddressBytes(object o)
 		{
 			// Returns 4 bytes for IPv4 and 16 for IPv6.
 			return ((IPAddress)o).GetAddressBytes();
@@ -218,7 +218,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetSubLogger2(object o, object @as)
+		internal static object GetSubLogger(object o, object @as)
 		{
 			return ((Logger)o).GetSubLogger((string)@as);
 		}

@@ -312,7 +312,7 @@ namespace Calmedor.VpnLib
 			rule.Timestamp = 0u;
 			// Reserved carries the address family here, not a protocol code.
 			rule.Reserved = (ushort)address.AddressFamily;
-			rule.Token = (byte[])GetAddressBytes2(address);
+			rule.Token = (byte[])GetAddressBytes(address);
 			rule.Secret = payload;
 			((FirewallClient)this.firewallClient).AddRule(rule, 1, StringTable.GetString(15552));
 		}

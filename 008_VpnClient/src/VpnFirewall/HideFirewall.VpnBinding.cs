@@ -100,7 +100,7 @@ namespace Calmedor.VpnLib
             }
             // Order matters here: binding rules and diversion are removed before guard entries are
             // released and the rules are rebuilt.
-            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.GetString(12674));
+            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger(logger, StringTable.GetString(12674));
             try
             {
                 ((FirewallClient)firewallClient).DeleteBindingRules(true, (string)GetResourceString(12674));
@@ -186,7 +186,7 @@ namespace Calmedor.VpnLib
             {
                 throw new ArgumentNullException(StringTable.GetString(13096));
             }
-            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.GetString(13126));
+            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger(logger, StringTable.GetString(13126));
             try
             {
                 EnsureInstance();

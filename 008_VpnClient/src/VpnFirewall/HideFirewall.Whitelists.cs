@@ -52,7 +52,7 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            IDisposableLogger val = (IDisposableLogger)GetSubLogger2(logger, GetResourceString(15606));
+            IDisposableLogger val = (IDisposableLogger)GetSubLogger(logger, GetResourceString(15606));
             try
             {
                 AdapterInfo adapterInfo = new AdapterInfo();
@@ -98,7 +98,7 @@ namespace Calmedor.VpnLib
                         flag = true;
                     }
                     ((ILogger)val).Debug((string)FormatWithTwoArgs(GetResourceString(16104), GetNetwork(network2), GetNetmask(network2)));
-                    AddAddressFilterRule((IPAddress)GetNetwork(network2), (byte[])GetAddressBytes2(GetNetmask(network2)));
+                    AddAddressFilterRule((IPAddress)GetNetwork(network2), (byte[])GetAddressBytes(GetNetmask(network2)));
                 }
                 ipRangesExcluded = true;
                 // Reload only when entries were added, so an unchanged configuration is not
