@@ -367,25 +367,25 @@ namespace Calmedor.VpnLib
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetRemotePortMin(object o, ushort @as)
 		{
-			((AdapterHandle)o).SetRemotePortMin((ushort)@as);
+			((AdapterHandle)o).SetRemotePortMin(@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetRemotePortMax(object o, ushort @as)
 		{
-			((AdapterHandle)o).SetRemotePortMax((ushort)@as);
+			((AdapterHandle)o).SetRemotePortMax(@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetLocalPortMin(object o, ushort @as)
 		{
-			((AdapterHandle)o).SetLocalPortMin((ushort)@as);
+			((AdapterHandle)o).SetLocalPortMin(@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void SetLocalPortMax(object o, ushort @as)
 		{
-			((AdapterHandle)o).SetLocalPortMax((ushort)@as);
+			((AdapterHandle)o).SetLocalPortMax(@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -447,7 +447,7 @@ namespace Calmedor.VpnLib
 		{
 			// Converts to big-endian byte order. On a little-endian host 0x01020304 becomes
 			// 0x04030201.
-			return IPAddress.HostToNetworkOrder((int)o);
+			return IPAddress.HostToNetworkOrder(o);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -469,19 +469,19 @@ namespace Calmedor.VpnLib
 		{
 			// Throws ArgumentOutOfRangeException when start plus length runs past the end of the
 			// string.
-			return ((string)o).Substring((int)@as, (int)bo);
+			return ((string)o).Substring(@as, bo);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object SubstringFrom(object o, int @as)
 		{
-			return ((string)o).Substring((int)@as);
+			return ((string)o).Substring(@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static void AddFirewallRule(object o, global::Interop.Adapters.AdapterInfo rule, int toHead, object @as)
 		{
-			((FirewallClient)o).AddRule((global::Interop.Adapters.AdapterInfo)rule, (int)toHead, (string)@as);
+			((FirewallClient)o).AddRule(rule, toHead, (string)@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -128,10 +128,10 @@ namespace Calmedor.VpnLib
 			// UDP 500 is the IKE key-exchange port and 4500 is IKE over NAT traversal. Each port
 			// gets an inbound and an outbound rule, with the local and remote ranges swapped
 			// between them.
-			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetRemotePortMin(handle), GetLocalPortMin(handle), (ushort)500, (ushort)500, addressBytes, null);
-			this.AddPortRule(NF_DIRECTION.NF_D_OUT, (ushort)500, (ushort)500, GetRemotePortMin(handle), handle.GetLocalPortMin(), addressBytes, null);
-			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetRemotePortMax(handle), GetLocalPortMax(handle), (ushort)4500, (ushort)4500, addressBytes, null);
-			this.AddPortRule(NF_DIRECTION.NF_D_OUT, (ushort)4500, (ushort)4500, GetRemotePortMax(handle), GetLocalPortMax(handle), addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetRemotePortMin(handle), GetLocalPortMin(handle), 500, 500, addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_OUT, 500, 500, GetRemotePortMin(handle), handle.GetLocalPortMin(), addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetRemotePortMax(handle), GetLocalPortMax(handle), 4500, 4500, addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_OUT, 4500, 4500, GetRemotePortMax(handle), GetLocalPortMax(handle), addressBytes, null);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
