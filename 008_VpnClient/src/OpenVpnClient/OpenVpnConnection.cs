@@ -38,7 +38,7 @@ namespace OpenVpnClient
         private bool _processStarted;
         private Process _openVpnProcess;
         private bool _reconnect;
-        private readonly OpenVpnLauncher _processRunner;
+        private readonly OpenVpnLauncher _bindingTool;
         private static string _openVpnDirectory;
         private static string _openVpnPath;
         private static string _helperFilePath;
@@ -52,7 +52,7 @@ namespace OpenVpnClient
         internal OpenVpnConnection(ILogger logger, IVpnEnvironment connection)
             : base(logger, connection)
         {
-            _processRunner = new OpenVpnLauncher();
+            _bindingTool = new OpenVpnLauncher();
         }
 
         /// <summary>
@@ -350,7 +350,7 @@ namespace OpenVpnClient
                                         {
                                             return;
                                         }
-                                        Task.Run(() => _processRunner.StartProcessWithRetry(session.AdapterGuid(), LogSeverity.Info, LogCategory.OpenVpn));
+                                        Task.Run(() => _bindingTool.StartProcessWithRetry(session.AdapterGuid(), LogSeverity.Info, LogCategory.OpenVpn));
                                     }
                                     catch (Exception error)
                                     {
