@@ -479,7 +479,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddFirewallRule(object o, global::Interop.Adapters.AdapterInfo rule, int toHead, object @as)
+		internal static void AddFirewallRule(object o, NetFilter.NF_RULE rule, int toHead, object @as)
 		{
 			((FirewallClient)o).AddRule(rule, toHead, (string)@as);
 		}

@@ -186,18 +186,18 @@ namespace Calmedor.VpnLib
 			{
 				payload = (byte[])this.defaultPayload;
 			}
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 0u;
-			rule.Reserved = 2;
-			rule.Kind = (byte)direction;
-			rule.Token = addressBytes;
-			rule.Secret = payload;
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 0u;
+			rule.ip_family = 2;
+			rule.direction = (byte)direction;
+			rule.remoteIpAddress = addressBytes;
+			rule.remoteIpAddressMask = payload;
 			// Each port field keeps only the upper 16 bits of the converted value; the same
 			// conversion is applied to all four port bounds.
-			rule.Port = (ushort)(ToNetworkOrder(localPortFrom) >> 16);
-			rule.Version = (ushort)(ToNetworkOrder(localPortTo) >> 16);
-			rule.SubCode = (ushort)(ToNetworkOrder(remotePortFrom) >> 16);
-			rule.ExtraCode = (ushort)(ToNetworkOrder(remotePortTo) >> 16);
+			rule.localPort = (ushort)(ToNetworkOrder(localPortFrom) >> 16);
+			rule.remotePort = (ushort)(ToNetworkOrder(localPortTo) >> 16);
+			rule.toLocalPort = (ushort)(ToNetworkOrder(remotePortFrom) >> 16);
+			rule.toRemotePort = (ushort)(ToNetworkOrder(remotePortTo) >> 16);
 			((FirewallClient)this.firewallClient).AddRule(rule, 0, (string)GetResourceString(14368));
 		}
 
@@ -267,8 +267,8 @@ namespace Calmedor.VpnLib
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void AddDefaultRule(int position = 0)
 		{
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 1u;
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 1u;
 			((FirewallClient)this.firewallClient).AddRule(rule, position, (string)GetResourceString(15260));
 		}
 
@@ -276,10 +276,10 @@ namespace Calmedor.VpnLib
 		private void AddPortBlockRule(int port)
 		{
 			WriteLoggerDebug(this.logger, string.Format(StringTable.GetString(15278), port));
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 1u;
-			rule.Reserved = 23;
-			rule.Result = port;
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 1u;
+			rule.ip_family = 23;
+			rule.interfaceId = port;
 			AddFirewallRule(this.firewallClient, rule, 1, GetResourceString(15350));
 		}
 
@@ -287,16 +287,16 @@ namespace Calmedor.VpnLib
 		public void SetPortFilter(int port, bool b)
 		{
 			WriteLoggerDebug(this.logger, FormatWithTwoArgs(GetResourceString(15388), port, b));
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 0u;
-			rule.Reserved = 2;
-			rule.Result = port;
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 0u;
+			rule.ip_family = 2;
+			rule.interfaceId = port;
 			AddFirewallRule(this.firewallClient, rule, 1, GetResourceString(15484));
-			// The Reserved=2 rule is always added. When b is true, a second rule for the same port
-			// with Reserved=23 follows it.
+			// The ip_family=2 rule is always added. When b is true, a second rule for the same port
+			// with ip_family=23 follows it.
 			if (b)
 			{
-				rule.Reserved = 23;
+				rule.ip_family = 23;
 				((FirewallClient)this.firewallClient).AddRule(rule, 1, (string)GetResourceString(15516));
 			}
 		}
@@ -308,12 +308,12 @@ namespace Calmedor.VpnLib
 			{
 				payload = (byte[])this.defaultPayload;
 			}
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 0u;
-			// Reserved carries the address family here, not a protocol code.
-			rule.Reserved = (ushort)address.AddressFamily;
-			rule.Token = (byte[])GetAddressBytes(address);
-			rule.Secret = payload;
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 0u;
+			// ip_family carries the address family here, not a protocol code.
+			rule.ip_family = (ushort)address.AddressFamily;
+			rule.remoteIpAddress = (byte[])GetAddressBytes(address);
+			rule.remoteIpAddressMask = payload;
 			((FirewallClient)this.firewallClient).AddRule(rule, 1, StringTable.GetString(15552));
 		}
 	}

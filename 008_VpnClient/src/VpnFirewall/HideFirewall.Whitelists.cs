@@ -26,16 +26,16 @@ namespace Calmedor.VpnLib
             {
                 mask = (byte[])defaultPayload;
             }
-            Interop.Adapters.AdapterInfo addressBlockIPv = default(Interop.Adapters.AdapterInfo);
-            addressBlockIPv.Timestamp = 0u;
+            NetFilter.NF_RULE addressBlockIPv = default(NetFilter.NF_RULE);
+            addressBlockIPv.filteringFlag = 0u;
             // Keeps the upper 16 bits of the converted value as the port field, here DNS port 53.
-            addressBlockIPv.Version = (ushort)(ToNetworkOrder(53) >> 16);
+            addressBlockIPv.remotePort = (ushort)(ToNetworkOrder(53) >> 16);
             // The rule's address family follows the address, so one method serves both IPv4 and
             // IPv6 servers.
-            addressBlockIPv.Reserved = (ushort)address.AddressFamily;
-            addressBlockIPv.Token = address.GetAddressBytes();
-            addressBlockIPv.Secret = mask;
-            Interop.Adapters.AdapterInfo rule = addressBlockIPv;
+            addressBlockIPv.ip_family = (ushort)address.AddressFamily;
+            addressBlockIPv.remoteIpAddress = address.GetAddressBytes();
+            addressBlockIPv.remoteIpAddressMask = mask;
+            NetFilter.NF_RULE rule = addressBlockIPv;
             AddFirewallRule(firewallClient, rule, 1, GetResourceString(15570));
         }
 
@@ -135,30 +135,30 @@ namespace Calmedor.VpnLib
                         WriteDebug(val, FormatString(GetResourceString(16378), item));
                     }
                 }
-                Interop.Adapters.AdapterInfo addressBlockIPv = default(Interop.Adapters.AdapterInfo);
-                addressBlockIPv.Timestamp = 0u;
+                NetFilter.NF_RULE addressBlockIPv = default(NetFilter.NF_RULE);
+                addressBlockIPv.filteringFlag = 0u;
                 // 2 is AddressFamily.InterNetwork and protocol 17 is UDP, so both DHCP rules cover
                 // IPv4 UDP only.
-                addressBlockIPv.Reserved = 2;
-                addressBlockIPv.Kind = 2;
-                addressBlockIPv.Flags = 17;
-                addressBlockIPv.Key1 = (byte[])anyAddress;
-                addressBlockIPv.Key2 = (byte[])defaultPayload;
-                addressBlockIPv.Token = (byte[])defaultPayload;
-                addressBlockIPv.Secret = (byte[])defaultPayload;
+                addressBlockIPv.ip_family = 2;
+                addressBlockIPv.direction = 2;
+                addressBlockIPv.protocol = 17;
+                addressBlockIPv.localIpAddress = (byte[])anyAddress;
+                addressBlockIPv.localIpAddressMask = (byte[])defaultPayload;
+                addressBlockIPv.remoteIpAddress = (byte[])defaultPayload;
+                addressBlockIPv.remoteIpAddressMask = (byte[])defaultPayload;
                 // 68 is the DHCP client port and 67 the server port.
-                addressBlockIPv.Port = (ushort)(ToNetworkOrder(68) >> 16);
-                addressBlockIPv.Version = (ushort)(ToNetworkOrder(67) >> 16);
-                Interop.Adapters.AdapterInfo rule = addressBlockIPv;
+                addressBlockIPv.localPort = (ushort)(ToNetworkOrder(68) >> 16);
+                addressBlockIPv.remotePort = (ushort)(ToNetworkOrder(67) >> 16);
+                NetFilter.NF_RULE rule = addressBlockIPv;
                 ((FirewallClient)firewallClient).AddRule(rule, 1, (string)GetResourceString(16400));
-                Interop.Adapters.AdapterInfo addressBlockIPv2 = default(Interop.Adapters.AdapterInfo);
-                addressBlockIPv2.Timestamp = 0u;
-                addressBlockIPv2.Kind = 1;
-                addressBlockIPv2.Reserved = 2;
-                addressBlockIPv2.Flags = 17;
-                addressBlockIPv2.Port = (ushort)(ToNetworkOrder(68) >> 16);
-                addressBlockIPv2.Version = (ushort)(ToNetworkOrder(67) >> 16);
-                Interop.Adapters.AdapterInfo rule2 = addressBlockIPv2;
+                NetFilter.NF_RULE addressBlockIPv2 = default(NetFilter.NF_RULE);
+                addressBlockIPv2.filteringFlag = 0u;
+                addressBlockIPv2.direction = 1;
+                addressBlockIPv2.ip_family = 2;
+                addressBlockIPv2.protocol = 17;
+                addressBlockIPv2.localPort = (ushort)(ToNetworkOrder(68) >> 16);
+                addressBlockIPv2.remotePort = (ushort)(ToNetworkOrder(67) >> 16);
+                NetFilter.NF_RULE rule2 = addressBlockIPv2;
                 AddFirewallRule(firewallClient, rule2, 1, GetResourceString(16438));
                 // When IPv4 and IPv6 share one loopback interface, it is filtered once, with true.
                 if (GetLoopbackInterfaceIndex() != GetIPv6LoopbackInterfaceIndex())

@@ -6,7 +6,7 @@ using Calmedor.VpnLib;
 using Calmedor.VpnLib.NetFilter;
 using nfapinet;
 using Xunit;
-using Rule = Interop.Adapters.AdapterInfo;
+using Rule = Calmedor.VpnLib.NetFilter.NF_RULE;
 
 namespace Calmedor.Tests.VpnLib
 {
@@ -18,8 +18,8 @@ namespace Calmedor.Tests.VpnLib
 
         private static bool Allows(Rule rule, string network, string mask)
         {
-            return rule.Timestamp == 0 && rule.Token != null && rule.Token.SequenceEqual(IPAddress.Parse(network).GetAddressBytes())
-                && rule.Secret.SequenceEqual(mask == null ? FullMask : IPAddress.Parse(mask).GetAddressBytes());
+            return rule.filteringFlag == 0 && rule.remoteIpAddress != null && rule.remoteIpAddress.SequenceEqual(IPAddress.Parse(network).GetAddressBytes())
+                && rule.remoteIpAddressMask.SequenceEqual(mask == null ? FullMask : IPAddress.Parse(mask).GetAddressBytes());
         }
 
         [Fact]
@@ -34,13 +34,13 @@ namespace Calmedor.Tests.VpnLib
             Assert.Equal(FirewallState.Enabled, context.HideFirewall.State);
             // The block-all rule went in first at the head, so every allow rule added later stands before it.
             Rule last = rules.Last();
-            Assert.Equal(1u, last.Timestamp);
-            Assert.Null(last.Token);
+            Assert.Equal(1u, last.filteringFlag);
+            Assert.Null(last.remoteIpAddress);
             Assert.Contains(rules, r => Allows(r, "10.1.2.0", "255.255.255.0"));
             // A single address is read as its classful network.
             Assert.Contains(rules, r => Allows(r, "192.168.7.0", "255.255.255.0"));
             // DHCP out and in (UDP 68 to 67) stays open.
-            Assert.Equal(2, rules.Count(r => r.Flags == 17 && r.Port == 0x4400 && r.Version == 0x4300));
+            Assert.Equal(2, rules.Count(r => r.protocol == 17 && r.localPort == 0x4400 && r.remotePort == 0x4300));
 
             context.FreeFirewall();
 
@@ -59,9 +59,9 @@ namespace Calmedor.Tests.VpnLib
             context.HideFirewall.PrepareSafeConnect(() => new NetworkAdapters.AdapterBinding(loopback.Id, server), null, false);
 
             var rules = NFAPI.Rules.Cast<Rule>().ToList();
-            Assert.Equal(1u, rules.Last().Timestamp);
+            Assert.Equal(1u, rules.Last().filteringFlag);
             Assert.Contains(rules, r => Allows(r, "198.51.100.20", null));
-            Assert.Contains(rules, r => Allows(r, "10.8.0.1", null) && r.Version == 0x3500);
+            Assert.Contains(rules, r => Allows(r, "10.8.0.1", null) && r.remotePort == 0x3500);
             // Every wired and Wi-Fi adapter took the safe servers and keeps its own in the backup.
             var physical = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet || n.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)

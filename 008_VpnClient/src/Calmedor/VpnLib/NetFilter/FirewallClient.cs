@@ -30,7 +30,7 @@ namespace Calmedor.VpnLib
             return (NfStatus)NFAPI.nf_unRegisterDriver(driverName);
         }
 
-        public void AddRule(Interop.Adapters.AdapterInfo rule, int toHead, string purpose)
+        public void AddRule(NetFilter.NF_RULE rule, int toHead, string purpose)
         {
             Check(NFAPI.nf_addRule(rule, toHead), purpose);
         }
