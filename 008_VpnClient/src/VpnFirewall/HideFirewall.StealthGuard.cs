@@ -179,7 +179,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void AddPortRule(NF_DIRECTION direction, ushort localPortFrom, ushort localPortTo, ushort remotePortFrom, ushort remotePortTo, byte[] addressBytes, byte[] payload = null)
+		private void AddPortRule(NF_DIRECTION direction, ushort localPort, ushort remotePort, ushort toLocalPort, ushort toRemotePort, byte[] addressBytes, byte[] payload = null)
 		{
 			// A null payload falls back to the shared default payload.
 			if (payload == null)
@@ -193,11 +193,11 @@ namespace Calmedor.VpnLib
 			rule.remoteIpAddress = addressBytes;
 			rule.remoteIpAddressMask = payload;
 			// Each port field keeps only the upper 16 bits of the converted value; the same
-			// conversion is applied to all four port bounds.
-			rule.localPort = (ushort)(ToNetworkOrder(localPortFrom) >> 16);
-			rule.remotePort = (ushort)(ToNetworkOrder(localPortTo) >> 16);
-			rule.toLocalPort = (ushort)(ToNetworkOrder(remotePortFrom) >> 16);
-			rule.toRemotePort = (ushort)(ToNetworkOrder(remotePortTo) >> 16);
+			// conversion is applied to all four ports.
+			rule.localPort = (ushort)(ToNetworkOrder(localPort) >> 16);
+			rule.remotePort = (ushort)(ToNetworkOrder(remotePort) >> 16);
+			rule.toLocalPort = (ushort)(ToNetworkOrder(toLocalPort) >> 16);
+			rule.toRemotePort = (ushort)(ToNetworkOrder(toRemotePort) >> 16);
 			((FirewallClient)this.firewallClient).AddRule(rule, 0, (string)GetResourceString(14368));
 		}
 
