@@ -68,26 +68,26 @@ namespace Calmedor.VpnLib
             }
         }
 
-        private sealed class AdapterInfo
+        private sealed class ExternInterface
         {
             public int Id;
         }
 
         private sealed class AddressMatcher
         {
-            public uint FirstKey;
-            public uint SecondKey;
-            public AdapterInfo Rule;
+            public uint Destination;
+            public uint Mask;
+            public ExternInterface Interface;
 
             /// <summary>
-            /// All three must be equal. Rule must be set, though it is read only once both keys
-            /// match.
+            /// All three must be equal. Interface must be set, though it is read only once the
+            /// destination and the mask match.
             /// </summary>
             internal bool Matches(NetworkRoutes.IpHelperNative.IpForwardRow entry)
             {
-                return entry.ForwardDest == FirstKey
-                    && entry.ForwardMask == SecondKey
-                    && entry.ForwardIfIndex == Rule.Id;
+                return entry.ForwardDest == Destination
+                    && entry.ForwardMask == Mask
+                    && entry.ForwardIfIndex == Interface.Id;
             }
         }
     }

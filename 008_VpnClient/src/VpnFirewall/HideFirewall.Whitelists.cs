@@ -55,14 +55,14 @@ namespace Calmedor.VpnLib
             IDisposableLogger val = (IDisposableLogger)GetSubLogger(logger, GetResourceString(15606));
             try
             {
-                AdapterInfo adapterInfo = new AdapterInfo();
+                ExternInterface externInterface = new ExternInterface();
                 EnsureInstance();
                 RefreshAdapter(externNetworkAdapter);
                 // First throws when the adapter has no IPv4 address; the catch below logs it and
                 // leaves the flag unset.
                 UnicastIPAddressInformation unicastIPAddressInformation = Enumerable.First(externNetworkAdapter.UnicastAddresses(), (UnicastIPAddressInformation w) => w.Address.AddressFamily == AddressFamily.InterNetwork);
-                adapterInfo.Id = (int)GetInterfaceIndex(externNetworkAdapter);
-                ((ILogger)val).Debug((string)FormatString(GetResourceString(15662), GetAddress(unicastIPAddressInformation), unicastIPAddressInformation.IPv4Mask, adapterInfo.Id));
+                externInterface.Id = (int)GetInterfaceIndex(externNetworkAdapter);
+                ((ILogger)val).Debug((string)FormatString(GetResourceString(15662), GetAddress(unicastIPAddressInformation), unicastIPAddressInformation.IPv4Mask, externInterface.Id));
                 IPNetwork network = (IPNetwork)ParseIPNetwork(GetAddress(unicastIPAddressInformation), GetIPv4Mask(unicastIPAddressInformation));
                 List<IpHelperNative.IpForwardRow> obj = NativeHelpers.GetItems().ToList();
                 // An empty entry list is treated as an error rather than a first-time setup.
@@ -74,10 +74,10 @@ namespace Calmedor.VpnLib
                 foreach (IPNetwork network2 in IpNetworkExtensions.ToIpNetworks((IEnumerable<string>)GetExcludedIpRanges(GetFirewallParams(((Settings.Configuration)configuration).GetSettings()))))
                 {
                     AddressMatcher matcher = new AddressMatcher();
-                    matcher.Rule = adapterInfo;
+                    matcher.Interface = externInterface;
                     WriteDebug(val, FormatString(GetResourceString(15830), network2));
-                    matcher.FirstKey = ToUInt32Value(network2.Network);
-                    matcher.SecondKey = ToUInt32Value(GetNetmask(network2));
+                    matcher.Destination = ToUInt32Value(network2.Network);
+                    matcher.Mask = ToUInt32Value(GetNetmask(network2));
                     // A range already recorded is not added again, which keeps repeated runs from
                     // duplicating entries.
                     int index = obj.FindIndex(matcher.Matches);
@@ -92,7 +92,7 @@ namespace Calmedor.VpnLib
                     }
                     else
                     {
-                        IpHelperNative.IpForwardRow item = NativeHelpers.ResolveAddress(network2.Network, GetNetmask(network2), matcher.Rule.Id, null);
+                        IpHelperNative.IpForwardRow item = NativeHelpers.ResolveAddress(network2.Network, GetNetmask(network2), matcher.Interface.Id, null);
                         WriteDebug(val, FormatString(GetResourceString(16032), item));
                         ((BackupSettings)GetBackup(configuration)).HideFirewallBackup.RoutesToDelete.Add(item);
                         flag = true;
