@@ -13,7 +13,7 @@ namespace NativeInterop
         /// This is a lazy iterator: nothing runs until enumeration starts, and the table is freed
         /// only when the loop finishes or the enumerator is disposed.
         /// </summary>
-        public static IEnumerable<IpHelperNative.IpForwardRow> GetItems()
+        public static IEnumerable<IpHelperNative.IpForwardRow> GetRoutes()
         {
             int size = 0;
             // The first call passes no buffer only to learn the required size in bytes, so its
@@ -43,12 +43,12 @@ namespace NativeInterop
             }
         }
 
-        public static void ReleaseInfo(IpHelperNative.IpForwardRow route)
+        public static void DeleteRoute(IpHelperNative.IpForwardRow route)
         {
             ThrowIfFailed(IpHelperNative.DeleteIpForwardEntry(ref route));
         }
 
-        public static uint GetProtocolValue(int interfaceIndex)
+        public static uint GetInterfaceMetric(int interfaceIndex)
         {
             IpHelperNative.IpInterfaceRow row = default(IpHelperNative.IpInterfaceRow);
             // 2 is AF_INET, so only the IPv4 settings of the interface are read.
@@ -58,7 +58,7 @@ namespace NativeInterop
             return row.Metric;
         }
 
-        public static IpHelperNative.IpForwardRow ResolveAddress(object destination, object mask, int interfaceIndex, IPAddress gateway = null)
+        public static IpHelperNative.IpForwardRow AddRoute(object destination, object mask, int interfaceIndex, IPAddress gateway = null)
         {
             uint destinationValue = IpRanges.IpRangeHelper.ToUInt32Address(destination);
             uint maskValue = IpRanges.IpRangeHelper.ToUInt32Address(mask);
@@ -79,8 +79,8 @@ namespace NativeInterop
             row.ForwardType = 3;
             row.ForwardProto = 3;
             IpHelperNative.IpForwardRow route = row;
-            // The route's metric is copied from the interface row that GetProtocolValue reads.
-            uint metric = GetProtocolValue(interfaceIndex);
+            // The route's metric is copied from the interface row that GetInterfaceMetric reads.
+            uint metric = GetInterfaceMetric(interfaceIndex);
             route.ForwardMetric1 = (int)metric;
             ThrowIfFailed(IpHelperNative.CreateIpForwardEntry(ref route));
             return route;

@@ -172,8 +172,8 @@ namespace VpnConnectivity
                 {
                     // The two half routes use the adapter metric; a failure is logged and the
                     // connection still completes without them.
-                    NativeHelpers.ResolveAddress(IPAddress.Any, halfMask, (int)metric, null);
-                    NativeHelpers.ResolveAddress(halfMask, halfMask, (int)metric, null);
+                    NativeHelpers.AddRoute(IPAddress.Any, halfMask, (int)metric, null);
+                    NativeHelpers.AddRoute(halfMask, halfMask, (int)metric, null);
                 }
                 catch (Exception ex)
                 {

@@ -248,9 +248,9 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ReleaseItem(IpHelperNative.IpForwardRow o)
+		internal static void DeleteRoute(IpHelperNative.IpForwardRow o)
 		{
-			NativeHelpers.ReleaseInfo(o);
+			NativeHelpers.DeleteRoute(o);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -115,7 +115,7 @@ namespace Calmedor.VpnLib
                         try
                         {
                             ((ILogger)disposableLogger).Debug((string)FormatString(GetResourceString(12794), entry));
-                            ReleaseItem(entry);
+                            DeleteRoute(entry);
                         }
                         catch (Exception ex)
                         {

@@ -64,7 +64,7 @@ namespace Calmedor.VpnLib
                 externInterface.Id = (int)GetInterfaceIndex(externNetworkAdapter);
                 ((ILogger)val).Debug((string)FormatString(GetResourceString(15662), GetAddress(unicastIPAddressInformation), unicastIPAddressInformation.IPv4Mask, externInterface.Id));
                 IPNetwork network = (IPNetwork)ParseIPNetwork(GetAddress(unicastIPAddressInformation), GetIPv4Mask(unicastIPAddressInformation));
-                List<IpHelperNative.IpForwardRow> obj = NativeHelpers.GetItems().ToList();
+                List<IpHelperNative.IpForwardRow> obj = NativeHelpers.GetRoutes().ToList();
                 // An empty entry list is treated as an error rather than a first-time setup.
                 if (GetListCount(obj) == 0)
                 {
@@ -92,7 +92,7 @@ namespace Calmedor.VpnLib
                     }
                     else
                     {
-                        IpHelperNative.IpForwardRow item = NativeHelpers.ResolveAddress(network2.Network, GetNetmask(network2), matcher.Interface.Id, null);
+                        IpHelperNative.IpForwardRow item = NativeHelpers.AddRoute(network2.Network, GetNetmask(network2), matcher.Interface.Id, null);
                         WriteDebug(val, FormatString(GetResourceString(16032), item));
                         ((BackupSettings)GetBackup(configuration)).HideFirewallBackup.RoutesToDelete.Add(item);
                         flag = true;
