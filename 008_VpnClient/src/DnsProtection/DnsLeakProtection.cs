@@ -27,8 +27,8 @@ namespace DnsProtection {
 
         public event EventHandler<IReadOnlyCollection<ItemFilter>> DnsChanged;
 
-        internal DnsLeakProtection(Calmedor.VpnLib.Settings.Configuration c) {
-            configuration = c;
+        internal DnsLeakProtection(Calmedor.VpnLib.Settings.Configuration configuration) {
+            this.configuration = configuration;
             logger = new Logger(StringResources.GetString(6612), StringResources.GetString(56));
             protectionLock = new object();
         }
@@ -45,19 +45,19 @@ namespace DnsProtection {
             }
         }
 
-        public bool RepairBackups(IEnumerable<ItemFilter> c) {
+        public bool RepairBackups(IEnumerable<ItemFilter> backups) {
             lock (protectionLock) {
-                return RepairBackupsCore(c);
+                return RepairBackupsCore(backups);
             }
         }
 
         private void ProtectCore(Func<bool> isCancelling, SafeDns safeDns, bool usePublicDns, string vpnAdapterId) {
-            using (var o = logger.GetSubLogger(StringResources.GetString(6652))) {
+            using (var log = logger.GetSubLogger(StringResources.GetString(6652))) {
                 List<ItemFilter> backups;
                 if (safeDns == null) {
                     var ethAdapter = configuration.NetworkAdapters.Default;
                     if (ethAdapter == null) {
-                        o.Error(StringResources.GetString(6670), null);
+                        log.Error(StringResources.GetString(6670), null);
                         return;
                     }
                     vpnAdapterId = ethAdapter.AdapterGuid();
@@ -68,11 +68,11 @@ namespace DnsProtection {
                 }
                 // Without IPv4 safe servers nothing is changed and no backups are written.
                 if (safeDns.IPv4.Length == 0) {
-                    o.Warn(StringResources.GetString(6712));
+                    log.Warn(StringResources.GetString(6712));
                     return;
                 }
                 if (safeDns.IPv6.IsEmptyOrWithNulls())
-                    o.Debug(StringResources.GetString(6750));
+                    log.Debug(StringResources.GetString(6750));
                 backups = ChangeDns(isCancelling, configuration.Backup.NetworkAdaptersBackup, safeDns, vpnAdapterId);
                 // Listeners are notified before the configuration is saved, so they get the list
                 // that is about to be stored.
@@ -135,7 +135,7 @@ namespace DnsProtection {
         }
 
         ItemFilter StartDnsLeakAvoidense(NetworkAdapter na, ItemFilter existingBackup, SafeDns safeDns) {
-            using (var c = logger.GetSubLogger(StringResources.GetString(6970))) {
+            using (var log = logger.GetSubLogger(StringResources.GetString(6970))) {
                 na.Refresh();
                 var ipv4Enabled = na.HasIPv4();
                 var ipv6Enabled = na.HasIPv6();
@@ -147,36 +147,36 @@ namespace DnsProtection {
                     na.SetDnsServers(safeDns.IPv4, IpVersion.IPv4);
                     if (ipv6Enabled)
                         na.SetDnsServers(safeDns.IPv6, IpVersion.IPv6);
-                    c.Debug(debugInfo.ToString());
+                    log.Debug(debugInfo.ToString());
                     return existingBackup;
                 }
                 // An adapter with neither protocol enabled gets no backup, so RestoreDns has
                 // nothing to restore on it later.
                 if (!ipv4Enabled && !ipv6Enabled) {
                     debugInfo.AppendLine(StringResources.GetString(7122));
-                    c.Warn(debugInfo.ToString());
+                    log.Warn(debugInfo.ToString());
                     return null;
                 }
 
                 // The current configuration is read before any servers are written, so the backup
                 // holds the original values and not the safe ones.
-                var o = na.GetDnsServerLists();
-                debugInfo.AppendLine(string.Format(StringResources.GetString(7180), o));
+                var dnsServers = na.GetDnsServerLists();
+                debugInfo.AppendLine(string.Format(StringResources.GetString(7180), dnsServers));
                 var backup = new ItemFilter();
                 if (ipv4Enabled) {
                     na.SetDnsServers(safeDns.IPv4, IpVersion.IPv4);
-                    if (!o.HasOnlyNamedIpv4DnsServers())
-                        backup.PrimaryCodes = o.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToArray();
+                    if (!dnsServers.HasOnlyNamedIpv4DnsServers())
+                        backup.PrimaryCodes = dnsServers.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToArray();
                 }
                 // IPv6 is left unchanged when the safe list is empty or holds nulls, and
                 // SecondaryCodes then keeps its default.
                 if (ipv6Enabled && !safeDns.IPv6.IsEmptyOrWithNulls()) {
                     na.SetDnsServers(safeDns.IPv6, IpVersion.IPv6);
-                    if (!o.HasOnlyNamedIpv6DnsServers())
-                        backup.SecondaryCodes = o.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToArray();
+                    if (!dnsServers.HasOnlyNamedIpv6DnsServers())
+                        backup.SecondaryCodes = dnsServers.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToArray();
                 }
                 debugInfo.AppendLine(StringResources.GetString(6890) + backup.PrimaryCodes.StringJoin() + StringResources.GetString(7208) + backup.SecondaryCodes.StringJoin());
-                c.Debug(debugInfo.ToString());
+                log.Debug(debugInfo.ToString());
 
                 return backup;
             }
@@ -214,7 +214,7 @@ namespace DnsProtection {
         }
 
         void StopDnsLeakAvoidense(NetworkAdapter na, ItemFilter backup) {
-            using (var c = logger.GetSubLogger(StringResources.GetString(7344))) {
+            using (var log = logger.GetSubLogger(StringResources.GetString(7344))) {
                 var debugInfo = new StringBuilder();
                 debugInfo.AppendLine(na.Name + StringResources.GetString(7388) + na.AdapterGuid());
                 debugInfo.Append(StringResources.GetString(6890) + backup.PrimaryCodes.StringJoin());
@@ -228,7 +228,7 @@ namespace DnsProtection {
                     na.SetDnsServers(backup.SecondaryCodes, IpVersion.IPv6);
                     debugInfo.Append(StringResources.GetString(7208) + backup.SecondaryCodes.StringJoin());
                 }
-                c.Debug(debugInfo.ToString());
+                log.Debug(debugInfo.ToString());
             }
         }
 
@@ -236,7 +236,7 @@ namespace DnsProtection {
         /// This only returns true when at least one adapter still had a safe server and was set
         /// back from its backup.
         /// </summary>
-        bool RepairBackupsCore(IEnumerable<ItemFilter> c) {
+        bool RepairBackupsCore(IEnumerable<ItemFilter> backups) {
             var repaired = 0;
             var safeDns = configuration.Backup.SafeDns;
             // Without stored safe servers there is nothing to compare against, so no adapter is
@@ -245,7 +245,7 @@ namespace DnsProtection {
                 var counter = 0;
                 var adapters = GetPhysicalAdapters();
                 var parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = -1 };
-                Parallel.ForEach(c, parallelOptions, backup => {
+                Parallel.ForEach(backups, parallelOptions, backup => {
                     NetworkAdapter handler;
                     try {
                         handler = new NetworkAdapter(adapters, backup.Id);
@@ -268,18 +268,18 @@ namespace DnsProtection {
         /// An adapter counts as still protected if any IPv4 safe server, or failing that any IPv6
         /// one, shows up in its current server list; only then is the backup applied.
         /// </summary>
-        bool RestoreIfStillProtected(NetworkAdapter c, ItemFilter d, SafeDns e) {
+        bool RestoreIfStillProtected(NetworkAdapter adapter, ItemFilter backup, SafeDns safeDns) {
             var backupFound = false;
-            c.Refresh();
-            var adapterConfig = c.GetDnsServerLists();
+            adapter.Refresh();
+            var adapterConfig = adapter.GetDnsServerLists();
             if (!adapterConfig.HasOnlyNamedIpv4DnsServers()) {
                 var dnsServersv4 = adapterConfig.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToList();
                 // Matching is done by exact string, so the same address written in a different
                 // text form will not match.
-                foreach (var server in e.IPv4) {
+                foreach (var server in safeDns.IPv4) {
                     if (!dnsServersv4.Contains(server))
                         continue;
-                    logger.Debug(StringResources.GetString(7470) + c.AdapterGuid() + StringResources.GetString(7388) + server
+                    logger.Debug(StringResources.GetString(7470) + adapter.AdapterGuid() + StringResources.GetString(7388) + server
                                  + StringResources.GetString(7488));
                     backupFound = true;
                     break;
@@ -288,10 +288,10 @@ namespace DnsProtection {
 
             if (!backupFound && !adapterConfig.HasOnlyNamedIpv6DnsServers()) {
                 var dnsServersv6 = adapterConfig.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToList();
-                foreach (var server in e.IPv6) {
+                foreach (var server in safeDns.IPv6) {
                     if (!dnsServersv6.Contains(server))
                         continue;
-                    logger.Debug(StringResources.GetString(7470) + c.AdapterGuid() + StringResources.GetString(7388) + server
+                    logger.Debug(StringResources.GetString(7470) + adapter.AdapterGuid() + StringResources.GetString(7388) + server
                                  + StringResources.GetString(7488));
                     backupFound = true;
                     break;
@@ -299,11 +299,11 @@ namespace DnsProtection {
             }
 
             if (backupFound) {
-                c.SetDnsServers(d.PrimaryCodes, IpVersion.IPv4);
-                if (d.RestoreIPv6Binding)
-                    BindingTool.StartProcessWithRetry(c.AdapterGuid(), LogSeverity.Info, LogCategory.Ipv6);
+                adapter.SetDnsServers(backup.PrimaryCodes, IpVersion.IPv4);
+                if (backup.RestoreIPv6Binding)
+                    BindingTool.StartProcessWithRetry(adapter.AdapterGuid(), LogSeverity.Info, LogCategory.Ipv6);
                 else
-                    c.SetDnsServers(d.SecondaryCodes, IpVersion.IPv6);
+                    adapter.SetDnsServers(backup.SecondaryCodes, IpVersion.IPv6);
             }
 
             return backupFound;
@@ -314,14 +314,14 @@ namespace DnsProtection {
         /// while they are still empty. After the last try, whatever was read is returned, and it
         /// may be empty.
         /// </summary>
-        static SafeDns GetCurrentDns(NetworkAdapter c) {
-            c.Refresh();
-            var expectIPv6 = c.IsConnected();
+        static SafeDns GetCurrentDns(NetworkAdapter adapter) {
+            adapter.Refresh();
+            var expectIPv6 = adapter.IsConnected();
             string[] dns4;
             string[] dns6;
             var retry = 0;
             while (true) {
-                var adapterConfig = c.GetDnsServerLists();
+                var adapterConfig = adapter.GetDnsServerLists();
                 dns4 = adapterConfig.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToArray();
                 dns6 = adapterConfig.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToArray();
                 retry++;
