@@ -179,19 +179,19 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void AddPortRule(NF_DIRECTION direction, ushort localPort, ushort remotePort, ushort toLocalPort, ushort toRemotePort, byte[] addressBytes, byte[] payload = null)
+		private void AddPortRule(NF_DIRECTION direction, ushort localPort, ushort remotePort, ushort toLocalPort, ushort toRemotePort, byte[] addressBytes, byte[] mask = null)
 		{
-			// A null payload falls back to the shared default payload.
-			if (payload == null)
+			// A null mask falls back to the shared default payload.
+			if (mask == null)
 			{
-				payload = (byte[])this.defaultPayload;
+				mask = (byte[])this.defaultPayload;
 			}
 			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
 			rule.filteringFlag = 0u;
 			rule.ip_family = 2;
 			rule.direction = (byte)direction;
 			rule.remoteIpAddress = addressBytes;
-			rule.remoteIpAddressMask = payload;
+			rule.remoteIpAddressMask = mask;
 			// Each port field keeps only the upper 16 bits of the converted value; the same
 			// conversion is applied to all four ports.
 			rule.localPort = (ushort)(ToNetworkOrder(localPort) >> 16);
@@ -302,18 +302,18 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void AddAddressFilterRule(IPAddress address, byte[] payload = null)
+		private void AddAddressFilterRule(IPAddress address, byte[] mask = null)
 		{
-			if (payload == null)
+			if (mask == null)
 			{
-				payload = (byte[])this.defaultPayload;
+				mask = (byte[])this.defaultPayload;
 			}
 			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
 			rule.filteringFlag = 0u;
 			// ip_family carries the address family here, not a protocol code.
 			rule.ip_family = (ushort)address.AddressFamily;
 			rule.remoteIpAddress = (byte[])GetAddressBytes(address);
-			rule.remoteIpAddressMask = payload;
+			rule.remoteIpAddressMask = mask;
 			((FirewallClient)this.firewallClient).AddRule(rule, 1, StringTable.GetString(15552));
 		}
 	}
