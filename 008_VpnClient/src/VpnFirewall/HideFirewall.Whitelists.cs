@@ -26,16 +26,15 @@ namespace Calmedor.VpnLib
             {
                 mask = (byte[])defaultPayload;
             }
-            NetFilter.NF_RULE addressBlockIPv = default(NetFilter.NF_RULE);
-            addressBlockIPv.filteringFlag = 0u;
+            NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+            rule.filteringFlag = 0u;
             // Keeps the upper 16 bits of the converted value as the port field, here DNS port 53.
-            addressBlockIPv.remotePort = (ushort)(ToNetworkOrder(53) >> 16);
+            rule.remotePort = (ushort)(ToNetworkOrder(53) >> 16);
             // The rule's address family follows the address, so one method serves both IPv4 and
             // IPv6 servers.
-            addressBlockIPv.ip_family = (ushort)address.AddressFamily;
-            addressBlockIPv.remoteIpAddress = address.GetAddressBytes();
-            addressBlockIPv.remoteIpAddressMask = mask;
-            NetFilter.NF_RULE rule = addressBlockIPv;
+            rule.ip_family = (ushort)address.AddressFamily;
+            rule.remoteIpAddress = address.GetAddressBytes();
+            rule.remoteIpAddressMask = mask;
             AddFirewallRule(firewallClient, rule, 1, GetResourceString(15570));
         }
 
@@ -135,31 +134,29 @@ namespace Calmedor.VpnLib
                         WriteDebug(val, FormatString(GetResourceString(16378), item));
                     }
                 }
-                NetFilter.NF_RULE addressBlockIPv = default(NetFilter.NF_RULE);
-                addressBlockIPv.filteringFlag = 0u;
+                NetFilter.NF_RULE dhcpOutRule = default(NetFilter.NF_RULE);
+                dhcpOutRule.filteringFlag = 0u;
                 // 2 is AddressFamily.InterNetwork and protocol 17 is UDP, so both DHCP rules cover
                 // IPv4 UDP only.
-                addressBlockIPv.ip_family = 2;
-                addressBlockIPv.direction = 2;
-                addressBlockIPv.protocol = 17;
-                addressBlockIPv.localIpAddress = (byte[])anyAddress;
-                addressBlockIPv.localIpAddressMask = (byte[])defaultPayload;
-                addressBlockIPv.remoteIpAddress = (byte[])defaultPayload;
-                addressBlockIPv.remoteIpAddressMask = (byte[])defaultPayload;
+                dhcpOutRule.ip_family = 2;
+                dhcpOutRule.direction = 2;
+                dhcpOutRule.protocol = 17;
+                dhcpOutRule.localIpAddress = (byte[])anyAddress;
+                dhcpOutRule.localIpAddressMask = (byte[])defaultPayload;
+                dhcpOutRule.remoteIpAddress = (byte[])defaultPayload;
+                dhcpOutRule.remoteIpAddressMask = (byte[])defaultPayload;
                 // 68 is the DHCP client port and 67 the server port.
-                addressBlockIPv.localPort = (ushort)(ToNetworkOrder(68) >> 16);
-                addressBlockIPv.remotePort = (ushort)(ToNetworkOrder(67) >> 16);
-                NetFilter.NF_RULE rule = addressBlockIPv;
-                ((FirewallClient)firewallClient).AddRule(rule, 1, (string)GetResourceString(16400));
-                NetFilter.NF_RULE addressBlockIPv2 = default(NetFilter.NF_RULE);
-                addressBlockIPv2.filteringFlag = 0u;
-                addressBlockIPv2.direction = 1;
-                addressBlockIPv2.ip_family = 2;
-                addressBlockIPv2.protocol = 17;
-                addressBlockIPv2.localPort = (ushort)(ToNetworkOrder(68) >> 16);
-                addressBlockIPv2.remotePort = (ushort)(ToNetworkOrder(67) >> 16);
-                NetFilter.NF_RULE rule2 = addressBlockIPv2;
-                AddFirewallRule(firewallClient, rule2, 1, GetResourceString(16438));
+                dhcpOutRule.localPort = (ushort)(ToNetworkOrder(68) >> 16);
+                dhcpOutRule.remotePort = (ushort)(ToNetworkOrder(67) >> 16);
+                ((FirewallClient)firewallClient).AddRule(dhcpOutRule, 1, (string)GetResourceString(16400));
+                NetFilter.NF_RULE dhcpInRule = default(NetFilter.NF_RULE);
+                dhcpInRule.filteringFlag = 0u;
+                dhcpInRule.direction = 1;
+                dhcpInRule.ip_family = 2;
+                dhcpInRule.protocol = 17;
+                dhcpInRule.localPort = (ushort)(ToNetworkOrder(68) >> 16);
+                dhcpInRule.remotePort = (ushort)(ToNetworkOrder(67) >> 16);
+                AddFirewallRule(firewallClient, dhcpInRule, 1, GetResourceString(16438));
                 // When IPv4 and IPv6 share one loopback interface, it is filtered once, with true.
                 if (GetLoopbackInterfaceIndex() != GetIPv6LoopbackInterfaceIndex())
                 {
