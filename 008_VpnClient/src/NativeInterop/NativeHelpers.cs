@@ -78,12 +78,11 @@ namespace NativeInterop
             // management.
             row.ForwardType = 3;
             row.ForwardProto = 3;
-            IpHelperNative.IpForwardRow route = row;
             // The route's metric is copied from the interface row that GetInterfaceMetric reads.
             uint metric = GetInterfaceMetric(interfaceIndex);
-            route.ForwardMetric1 = (int)metric;
-            ThrowIfFailed(IpHelperNative.CreateIpForwardEntry(ref route));
-            return route;
+            row.ForwardMetric1 = (int)metric;
+            ThrowIfFailed(IpHelperNative.CreateIpForwardEntry(ref row));
+            return row;
         }
 
         private static void ThrowIfFailed(uint code)
