@@ -16,7 +16,7 @@ namespace Calmedor.Tests.VpnLib
         }
 
         [Fact]
-        public void AddressGroupsPreferTheFallbackListOnlyWhenThePrimaryIsEmpty()
+        public void DnsServerListsPreferTheNamedListOnlyWhenTheStoredOneIsEmpty()
         {
             var groups = new IpAddressGroups();
             groups.GetNamedIpv4DnsServers().Add(IPAddress.Parse("192.168.0.1"));
