@@ -15,11 +15,11 @@ namespace Networking
         /// <summary>
         /// Starts at 0, and any int, including negative values, is accepted.
         /// </summary>
-        private int timeout;
+        private int redialPause;
         /// <summary>
         /// Starts at 0 and is stored as given, even if negative.
         /// </summary>
-        private int retryCount;
+        private int redialCount;
         private string address;
         private VpnProtocol protocol;
 
@@ -33,24 +33,24 @@ namespace Networking
             session = value;
         }
 
-        public int Timeout()
+        public int RedialPause()
         {
-            return timeout;
+            return redialPause;
         }
 
-        public void SetTimeout(int value)
+        public void SetRedialPause(int value)
         {
-            timeout = value;
+            redialPause = value;
         }
 
-        public int RetryCount()
+        public int RedialCount()
         {
-            return retryCount;
+            return redialCount;
         }
 
-        public void SetRetryCount(int value)
+        public void SetRedialCount(int value)
         {
-            retryCount = value;
+            redialCount = value;
         }
 
         public string Address()

@@ -168,9 +168,9 @@ namespace VpnConnectionSetup
 		internal void ApplyDialSettings(Networking.ConnectionSettings c)
 		{
 			this.entry.Options.ReconnectIfDropped = false;
-			// Redial count is taken from RetryCount and redial pause from Timeout.
-			this.entry.RedialCount = c.RetryCount();
-			this.entry.RedialPause = c.Timeout();
+			// Redial count is taken from RedialCount and redial pause from RedialPause.
+			this.entry.RedialCount = c.RedialCount();
+			this.entry.RedialPause = c.RedialPause();
 			this.entry.VpnStrategy = RasEntryWrapper.ToRasStrategy(c.Protocol());
 			// Order matters: ApplyDeviceSettings runs last because its Update call saves
 			// everything set before it.

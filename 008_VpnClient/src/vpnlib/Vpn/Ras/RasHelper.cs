@@ -98,8 +98,8 @@ namespace Calmedor.VpnLib.Vpn.Ras
         /// </summary>
         internal static ConnectionSettings GetConnectionSettings(VpnProtocol p) {
             ConnectionSettings r = new ConnectionSettings();
-            r.SetTimeout(0);
-            r.SetRetryCount(0);
+            r.SetRedialPause(0);
+            r.SetRedialCount(0);
             r.SetAddress((string)ResourceStrings.Get(7564));
 
             SessionState properties;
