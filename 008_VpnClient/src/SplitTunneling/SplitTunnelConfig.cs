@@ -9,9 +9,9 @@ namespace SplitTunneling
     /// </summary>
     internal class SplitTunnelConfig
     {
-        private IPAddress[] includedAddresses;
+        private IPAddress[] dnsAddresses;
 
-        private IPAddress[] excludedAddresses;
+        private IPAddress[] dnsAddressesV6;
 
         private SplitTunnelMode tunnelMode;
 
@@ -19,27 +19,27 @@ namespace SplitTunneling
         /// The setter stores the caller's array reference, so later changes to that array show
         /// through this property.
         /// </summary>
-        public IPAddress[] IncludedAddresses
+        public IPAddress[] DnsAddresses
         {
             get
             {
-                return includedAddresses;
+                return dnsAddresses;
             }
             set
             {
-                includedAddresses = value;
+                dnsAddresses = value;
             }
         }
 
-        public IPAddress[] ExcludedAddresses
+        public IPAddress[] DnsAddressesV6
         {
             get
             {
-                return excludedAddresses;
+                return dnsAddressesV6;
             }
             set
             {
-                excludedAddresses = value;
+                dnsAddressesV6 = value;
             }
         }
 

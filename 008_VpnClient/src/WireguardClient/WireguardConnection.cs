@@ -99,19 +99,19 @@ namespace WireguardClient
         : StringResources.GetString(28686);
 
       var dnsList = new List<string>();
-      // Split-tunnel addresses, included first and then excluded, replace the server's DNS list;
+      // The given DNS addresses, IPv4 first and then IPv6, replace the server's DNS list;
       // the server list is used only when both yield nothing.
-      if (splitTunnel.IncludedAddresses != null)
+      if (splitTunnel.DnsAddresses != null)
       {
-        foreach (IPAddress address in splitTunnel.IncludedAddresses)
+        foreach (IPAddress address in splitTunnel.DnsAddresses)
         {
           if (address != null)
             dnsList.Add(address.ToString());
         }
       }
-      if (splitTunnel.ExcludedAddresses != null)
+      if (splitTunnel.DnsAddressesV6 != null)
       {
-        foreach (IPAddress address in splitTunnel.ExcludedAddresses)
+        foreach (IPAddress address in splitTunnel.DnsAddressesV6)
         {
           if (address != null)
             dnsList.Add(address.ToString());

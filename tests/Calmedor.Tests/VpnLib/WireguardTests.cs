@@ -58,8 +58,8 @@ namespace Calmedor.Tests.VpnLib
             }, null));
             var dial = (Delegate)typeof(Calmedor.VpnLib.Vpn.Connection).GetField("connectAction", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
             var config = dial.Target.GetType().GetFields().Select(f => f.GetValue(dial.Target)).OfType<SplitTunnelConfig>().Single();
-            Assert.Equal(dns, config.IncludedAddresses);
-            Assert.Equal(dnsV6, config.ExcludedAddresses);
+            Assert.Equal(dns, config.DnsAddresses);
+            Assert.Equal(dnsV6, config.DnsAddressesV6);
 
             var redirect = new ToListener { Port = NetworkHelper.GetFreePort() };
             WebRequest.RegisterPrefix("https://127.0.0.1:432/", redirect);

@@ -182,8 +182,8 @@ namespace Calmedor.VpnLib.Vpn
             {
                 WireguardConnection wireguardConnection = new WireguardConnection(logger, this);
                 VpnApi = new VpnServerApi { Username = options.Username, Password = options.Password, Hostname = options.Server, Server = options.Server, AccessToken = options.AccessToken };
-                // WireguardConnection takes the included and excluded addresses as the tunnel's DNS servers.
-                SplitTunnelConfig splitTunnel = new SplitTunnelConfig { TunnelMode = Configuration.FirewallParams.Mode, IncludedAddresses = options.DnsAddresses, ExcludedAddresses = options.DnsAddressesV6 };
+                // WireguardConnection takes these addresses as the tunnel's DNS servers.
+                SplitTunnelConfig splitTunnel = new SplitTunnelConfig { TunnelMode = Configuration.FirewallParams.Mode, DnsAddresses = options.DnsAddresses, DnsAddressesV6 = options.DnsAddressesV6 };
 
                 connectAction = delegate
                 {
