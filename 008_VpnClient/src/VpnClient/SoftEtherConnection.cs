@@ -257,7 +257,7 @@ namespace VpnClient
             // servers, so stale entries do not linger.
             if (!context.Adapter.HasDnsServers(settings.DnsServers, IpVersion.IPv4))
                 context.Adapter.SetDnsServers(null, IpVersion.IPv4);
-            if (!context.Adapter.HasDnsServers(settings.RouteServers, IpVersion.IPv6))
+            if (!context.Adapter.HasDnsServers(settings.DnsServersV6, IpVersion.IPv6))
                 context.Adapter.SetDnsServers(null, IpVersion.IPv6);
             this.client.AccountConnect(this.accountName);
             Task.Factory.StartNew(new Action(context.ConnectWithRetry), TaskCreationOptions.LongRunning);

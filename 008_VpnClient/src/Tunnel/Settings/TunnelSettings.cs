@@ -12,7 +12,7 @@ namespace Tunnel.Settings
         private SoftEtherVpnConfiguration vpnConfiguration;
         private System.Net.NetworkCredential credentials;
         private System.Net.IPAddress[] dnsServers;
-        private System.Net.IPAddress[] routeServers;
+        private System.Net.IPAddress[] dnsServersV6;
         private SplitTunnelMode splitTunnelMode;
 
         public SoftEtherVpnConfiguration VpnConfiguration
@@ -33,10 +33,10 @@ namespace Tunnel.Settings
             set => dnsServers = value;
         }
 
-        public System.Net.IPAddress[] RouteServers
+        public System.Net.IPAddress[] DnsServersV6
         {
-            get => routeServers;
-            set => routeServers = value;
+            get => dnsServersV6;
+            set => dnsServersV6 = value;
         }
 
         public SplitTunnelMode SplitTunnelMode

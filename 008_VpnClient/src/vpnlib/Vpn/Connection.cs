@@ -157,7 +157,7 @@ namespace Calmedor.VpnLib.Vpn
                     softEtherConnection.ConnectToServer(new TunnelSettings
                     {
                         VpnConfiguration = options.SoftEtherVpnConfiguration, Credentials = credential,
-                        DnsServers = options.DnsAddresses, RouteServers = options.DnsAddressesV6, SplitTunnelMode = Configuration.FirewallParams.Mode
+                        DnsServers = options.DnsAddresses, DnsServersV6 = options.DnsAddressesV6, SplitTunnelMode = Configuration.FirewallParams.Mode
                     });
                 };
 
