@@ -16,18 +16,18 @@ namespace VpnConnectionSetup
 	internal class RasEntryWrapper
 	{
 		private readonly RasEntry entry;
-		internal RasEntryWrapper(RasEntry c)
+		internal RasEntryWrapper(RasEntry entry)
 		{
-			this.entry = c;
+			this.entry = entry;
 		}
 		/// <summary>
-		/// Builds a new VPN entry from the protocol and hands the same instance back through n, so
+		/// Builds a new VPN entry from the protocol and hands the same instance back through entry, so
 		/// caller and wrapper share one object.
 		/// </summary>
-		internal RasEntryWrapper(string c, string d, VpnProtocol e, out RasEntry n)
+		internal RasEntryWrapper(string name, string phoneNumber, VpnProtocol protocol, out RasEntry entry)
 		{
-			this.entry = RasEntry.CreateVpnEntry(c, d, RasEntryWrapper.ToRasStrategy(e), RasEntryWrapper.ToRasDevice(e));
-			n = this.entry;
+			this.entry = RasEntry.CreateVpnEntry(name, phoneNumber, RasEntryWrapper.ToRasStrategy(protocol), RasEntryWrapper.ToRasDevice(protocol));
+			entry = this.entry;
 		}
 		internal IPAddress[] GetDnsAddresses()
 		{
@@ -102,32 +102,32 @@ namespace VpnConnectionSetup
 		{
 			return this.entry;
 		}
-		public void SetPhoneNumber(string c)
+		public void SetPhoneNumber(string phoneNumber)
 		{
-			this.entry.PhoneNumber = c;
+			this.entry.PhoneNumber = phoneNumber;
 		}
-		public void SetRemoteDefaultGateway(bool c)
+		public void SetRemoteDefaultGateway(bool enabled)
 		{
-			this.entry.Options.RemoteDefaultGateway = c;
+			this.entry.Options.RemoteDefaultGateway = enabled;
 		}
-		public void SetDnsAddresses(IPAddress[] c, IPAddress[] d)
+		public void SetDnsAddresses(IPAddress[] ipv4Addresses, IPAddress[] ipv6Addresses)
 		{
 			// A null, empty or null-containing array clears both slots; only the first two
-			// addresses are kept, e.g. three servers store c[0] and c[1].
-			if (!c.IsEmptyOrWithNulls<IPAddress>())
+			// addresses are kept, e.g. three servers store ipv4Addresses[0] and ipv4Addresses[1].
+			if (!ipv4Addresses.IsEmptyOrWithNulls<IPAddress>())
 			{
-				this.entry.DnsAddress = c[0];
-				this.entry.DnsAddressAlt = ((c.Length >= 2) ? c[1] : null);
+				this.entry.DnsAddress = ipv4Addresses[0];
+				this.entry.DnsAddressAlt = ((ipv4Addresses.Length >= 2) ? ipv4Addresses[1] : null);
 			}
 			else
 			{
 				this.entry.DnsAddress = null;
 				this.entry.DnsAddressAlt = null;
 			}
-			if (!d.IsEmptyOrWithNulls<IPAddress>())
+			if (!ipv6Addresses.IsEmptyOrWithNulls<IPAddress>())
 			{
-				this.entry.IPv6DnsAddress = d[0];
-				this.entry.IPv6DnsAddressAlt = ((d.Length >= 2) ? d[1] : null);
+				this.entry.IPv6DnsAddress = ipv6Addresses[0];
+				this.entry.IPv6DnsAddressAlt = ((ipv6Addresses.Length >= 2) ? ipv6Addresses[1] : null);
 			}
 			else
 			{
@@ -138,16 +138,16 @@ namespace VpnConnectionSetup
 			this.entry.Options.RegisterIPWithDns = true;
 			this.entry.Options.UseDnsSuffixForRegistration = false;
 		}
-		private void ApplyAuthentication(Sessions.SessionState c)
+		private void ApplyAuthentication(Sessions.SessionState authentication)
 		{
 			RasPreSharedKey rasPreSharedKey;
-			this.entry.Options.RequireChap = c.IsVisible();
-			this.entry.Options.RequireMSEncryptedPassword = c.IsEnabled();
-			this.entry.Options.RequireMSChap = c.IsPending();
-			this.entry.Options.RequireMSChap2 = c.IsActive();
+			this.entry.Options.RequireChap = authentication.IsVisible();
+			this.entry.Options.RequireMSEncryptedPassword = authentication.IsEnabled();
+			this.entry.Options.RequireMSChap = authentication.IsPending();
+			this.entry.Options.RequireMSChap2 = authentication.IsActive();
 			// None returns before UsePreSharedKey is set, so no key is written, while the four
 			// require flags above are still applied.
-			switch (c.Handler())
+			switch (authentication.Handler())
 			{
 			case AuthenticationMode.None:
 				return;
@@ -163,19 +163,19 @@ namespace VpnConnectionSetup
 			}
 			this.entry.Options.UsePreSharedKey = true;
 			// Must come after UsePreSharedKey is set so the key matches the selected key type.
-			this.entry.UpdateCredentials(rasPreSharedKey, c.Label());
+			this.entry.UpdateCredentials(rasPreSharedKey, authentication.Label());
 		}
-		internal void ApplyDialSettings(Networking.ConnectionSettings c)
+		internal void ApplyDialSettings(Networking.ConnectionSettings settings)
 		{
 			this.entry.Options.ReconnectIfDropped = false;
 			// Redial count is taken from RedialCount and redial pause from RedialPause.
-			this.entry.RedialCount = c.RedialCount();
-			this.entry.RedialPause = c.RedialPause();
-			this.entry.VpnStrategy = RasEntryWrapper.ToRasStrategy(c.Protocol());
+			this.entry.RedialCount = settings.RedialCount();
+			this.entry.RedialPause = settings.RedialPause();
+			this.entry.VpnStrategy = RasEntryWrapper.ToRasStrategy(settings.Protocol());
 			// Order matters: ApplyDeviceSettings runs last because its Update call saves
 			// everything set before it.
 			this.EnableSecureDefaults();
-			this.ApplyAuthentication(c.Session());
+			this.ApplyAuthentication(settings.Session());
 			this.ApplyDeviceSettings();
 		}
 		public void EnableSecureDefaults()
@@ -206,17 +206,17 @@ namespace VpnConnectionSetup
 			this.entry.FramingProtocol = RasFramingProtocol.Ppp;
 			this.entry.Update();
 		}
-		internal static RasVpnStrategy ToRasStrategy(VpnProtocol c)
+		internal static RasVpnStrategy ToRasStrategy(VpnProtocol protocol)
 		{
-			return RasHelper.GetVpnStrategy(c);
+			return RasHelper.GetVpnStrategy(protocol);
 		}
-		internal static RasDevice ToRasDevice(VpnProtocol c)
+		internal static RasDevice ToRasDevice(VpnProtocol protocol)
 		{
-			return RasHelper.GetDevice(c);
+			return RasHelper.GetDevice(protocol);
 		}
-		internal static VpnProtocol ToVpnProtocol(RasVpnStrategy c)
+		internal static VpnProtocol ToVpnProtocol(RasVpnStrategy strategy)
 		{
-			return RasHelper.GetVpnProtocol(c);
+			return RasHelper.GetVpnProtocol(strategy);
 		}
 	}
 }
