@@ -12,11 +12,11 @@ namespace Configuration
 		/// The constructor takes the flag, the name and the count in that order. They are stored as
 		/// given, with no checks.
 		/// </summary>
-		public RunSettings(bool c, string d, int e)
+		public RunSettings(bool enabled, string targetName, int retryCount)
 		{
-			enabled = c;
-			retryCount = e;
-			targetName = d;
+			this.enabled = enabled;
+			this.retryCount = retryCount;
+			this.targetName = targetName;
 		}
 
 		public bool IsEnabled()

@@ -7,8 +7,8 @@ namespace ErrorMessages
         /// <summary>
         /// The text becomes Message, so reporting code reads it unchanged.
         /// </summary>
-        public ReportedException(string c)
-            : base(c)
+        public ReportedException(string message)
+            : base(message)
         {
         }
     }

@@ -7,8 +7,8 @@ namespace Errors
     {
         private bool isFlagged;
 
-        public ConfigException(string c)
-            : base(c)
+        public ConfigException(string message)
+            : base(message)
         {
         }
 

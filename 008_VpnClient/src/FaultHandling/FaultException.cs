@@ -8,8 +8,8 @@ namespace FaultHandling
     /// </summary>
     class FaultException : Exception
     {
-        public FaultException(string b)
-            : base(b)
+        public FaultException(string message)
+            : base(message)
         {
         }
     }

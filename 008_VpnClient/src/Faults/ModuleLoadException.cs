@@ -7,7 +7,7 @@ namespace Faults
 /// </summary>
 internal class ModuleLoadException : Exception
     {
-        public ModuleLoadException(string c) : base(c)
+        public ModuleLoadException(string message) : base(message)
         {
         }
     }

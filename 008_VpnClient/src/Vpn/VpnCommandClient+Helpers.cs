@@ -133,9 +133,9 @@ namespace Vpn
 				throw new InvalidOperationException(DecodeString(23244));
 		}
 
-		private static String ToYesNo(Boolean c)
+		private static String ToYesNo(Boolean value)
 		{
-			return c ? DecodeString(23306) : DecodeString(23298);
+			return value ? DecodeString(23306) : DecodeString(23298);
 		}
 
 		private static String DecodeString(int id)

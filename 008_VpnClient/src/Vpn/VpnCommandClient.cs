@@ -186,9 +186,9 @@ namespace Vpn
 			this.ExecuteCommand(DecodeString(21852), String.Concat(accountName, DecodeString(21746), server, DecodeString(21876)));
 		}
 
-		public void SetSecret(String c)
+		public void SetSecret(String secret)
 		{
-			this.ExecuteCommand(DecodeString(21914), c ?? "");
+			this.ExecuteCommand(DecodeString(21914), secret ?? "");
 		}
 
 		public void SetOption(String c, String d)

@@ -42,14 +42,14 @@ namespace Calmedor.VpnLib
             /// <summary>
             /// Shares the 260 limit with TruncateLongPath; change both together.
             /// </summary>
-            internal string TruncatePath(string e)
+            internal string TruncatePath(string path)
             {
-                return ShortenPath(e, 260);
+                return ShortenPath(path, 260);
             }
 
-            internal string TruncateLongPath(string e)
+            internal string TruncateLongPath(string path)
             {
-                return ShortenPath(e, 260);
+                return ShortenPath(path, 260);
             }
 
             internal bool HasIPv4Address(System.Net.NetworkInformation.UnicastIPAddressInformation address)

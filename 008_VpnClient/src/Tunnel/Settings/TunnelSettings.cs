@@ -57,9 +57,9 @@ namespace CommandLine.Exceptions
         /// The exception message is left as the base default; the offending input travels only
         /// through Parameters, so handlers must read that to report what was wrong.
         /// </summary>
-        public CommandLineException(CommandLineParams c)
+        public CommandLineException(CommandLineParams parameters)
         {
-            parameters = c;
+            this.parameters = parameters;
         }
 
         public CommandLineParams Parameters => parameters;
@@ -73,8 +73,8 @@ namespace Errors.Messages
         /// <summary>
         /// The text passed here becomes Message and is meant to be shown to the user as is.
         /// </summary>
-        public MessageException(string c)
-        : base(c)
+        public MessageException(string message)
+        : base(message)
         {
         }
     }
@@ -84,8 +84,8 @@ namespace Runtime.Exceptions
 {
     internal class RuntimeException : Exception
     {
-        public RuntimeException(string c)
-        : base(c)
+        public RuntimeException(string message)
+        : base(message)
         {
         }
     }

@@ -4,16 +4,16 @@ namespace Calmedor.VpnLib.Vpn
 {
     public class VpnConnectException : Exception
     {
-        public VpnConnectException(string c)
-            : base(c)
+        public VpnConnectException(string message)
+            : base(message)
         {
         }
 
         /// <summary>
         /// Keeps the underlying failure as InnerException for callers.
         /// </summary>
-        public VpnConnectException(string c, Exception d)
-            : base(c, d)
+        public VpnConnectException(string message, Exception innerException)
+            : base(message, innerException)
         {
         }
     }
