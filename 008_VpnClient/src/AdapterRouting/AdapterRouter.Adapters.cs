@@ -40,9 +40,9 @@ namespace AdapterRouting
                     return;
                 }
 
-                previous = this.addr as NetworkAdapter;
-                this.addr = adapter;
-                this.ic.PublicExternAdapter = adapter;
+                previous = this.currentAdapter as NetworkAdapter;
+                this.currentAdapter = adapter;
+                this.configuration.PublicExternAdapter = adapter;
             }
 
             // The first adapter found is no change.

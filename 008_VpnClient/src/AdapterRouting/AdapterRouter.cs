@@ -22,16 +22,16 @@ namespace AdapterRouting
         /// </summary>
         private const int ErrorNetworkUnreachable = 1231;
 
-        private readonly Configuration ic;
+        private readonly Configuration configuration;
         private readonly ILogger logger;
         private static readonly object sLock;
         private long lastCheckedDateTime;
-        private object addr;
+        private object currentAdapter;
 
         internal AdapterRouter(
-            Configuration c)
+            Configuration configuration)
         {
-            this.ic = c;
+            this.configuration = configuration;
             this.logger = LoggerFactory.Get(StringResources.GetString(2536));
             // The notifier is held only by the event subscription, and its NetworkChanged handler
             // runs on this router.
