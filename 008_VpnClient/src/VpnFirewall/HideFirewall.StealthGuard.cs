@@ -18,31 +18,31 @@ namespace Calmedor.VpnLib
 		public bool ApplyFirewallRules()
 		{
 			Calmedor.ComLib.FirewallParams firewallParams;
-			bool flag;
+			bool passthrough;
 			List<string> list;
-			bool flag1;
-			List<string> strs;
+			bool applied;
+			List<string> limitedApps;
 			firewallParams = (Calmedor.ComLib.FirewallParams)GetFirewallParams(((Settings.Configuration)configuration).GetSettings());
 			// LimitConnectivityToVpn takes precedence over LimitAppsToVpn. In that case the two
-			// default executables get blocking rules (flag false); otherwise the configured apps
-			// get passthrough rules (flag true).
+			// default executables get blocking rules (passthrough false); otherwise the configured apps
+			// get passthrough rules (passthrough true).
 			if (firewallParams.LimitConnectivityToVpn)
 			{
 				list = HideFirewall.GetDefaultProcessPaths();
-				flag = false;
+				passthrough = false;
 			}
 			else
 			{
 				if (GetLimitAppsToVpn(firewallParams))
 				{
-					strs = ((Calmedor.ComLib.FirewallParams)GetFirewallParams(((Settings.Configuration)configuration).GetSettings())).LimitToVpnApps;
+					limitedApps = ((Calmedor.ComLib.FirewallParams)GetFirewallParams(((Settings.Configuration)configuration).GetSettings())).LimitToVpnApps;
 				}
 				else
 				{
-					strs = new List<string>();
+					limitedApps = new List<string>();
 				}
-				list = strs;
-				flag = true;
+				list = limitedApps;
+				passthrough = true;
 			}
 			this.allowedHosts = list;
 			this.connectivityLimited = GetLimitConnectivityToVpn(firewallParams);
@@ -56,9 +56,9 @@ namespace Calmedor.VpnLib
 			try
 			{
 				this.EnsureInstance();
-				WriteLoggerInfo(this.logger, string.Format(StringTable.GetString(14572), flag, GetNewLine(), string.Join(Environment.NewLine, list)));
+				WriteLoggerInfo(this.logger, string.Format(StringTable.GetString(14572), passthrough, GetNewLine(), string.Join(Environment.NewLine, list)));
 				List<string> paths = list.Select<string, string>(AddressFilters.Instance.TruncateLongPath).ToList();
-				if (flag)
+				if (passthrough)
 				{
 					// Rules are added for both the IPv4 and IPv6 loopback so that neither address
 					// family is left uncovered.
@@ -73,14 +73,14 @@ namespace Calmedor.VpnLib
 					SetProtectionLevel(VpnState.ProtectionLevel.ConnectivityLimited);
 				}
 				WriteLoggerDebug(this.logger, GetResourceString(14654));
-				flag1 = true;
+				applied = true;
 			}
 			catch (Exception exception)
 			{
 				LogError(this.logger, GetResourceString(14704), exception);
-				flag1 = false;
+				applied = false;
 			}
-			return flag1;
+			return applied;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -207,10 +207,10 @@ namespace Calmedor.VpnLib
 			// Everything before the first case-insensitive match of the marker is dropped. The
 			// tail is then trimmed, so a 300-character path with the default limit keeps its last
 			// 260 characters.
-			int num = IndexOfString(path, StringTable.GetString(9424), StringComparison.OrdinalIgnoreCase);
-			if (num >= 0)
+			int index = IndexOfString(path, StringTable.GetString(9424), StringComparison.OrdinalIgnoreCase);
+			if (index >= 0)
 			{
-				path = SubstringRange(path, num, GetStringLength(path) - num);
+				path = SubstringRange(path, index, GetStringLength(path) - index);
 			}
 			if (GetStringLength(path) <= maxLength)
 			{

@@ -51,7 +51,7 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            IDisposableLogger val = (IDisposableLogger)GetSubLogger(logger, GetResourceString(15606));
+            IDisposableLogger log = (IDisposableLogger)GetSubLogger(logger, GetResourceString(15606));
             try
             {
                 ExternInterface externInterface = new ExternInterface();
@@ -61,77 +61,77 @@ namespace Calmedor.VpnLib
                 // leaves the flag unset.
                 UnicastIPAddressInformation unicastIPAddressInformation = Enumerable.First(externNetworkAdapter.UnicastAddresses(), (UnicastIPAddressInformation w) => w.Address.AddressFamily == AddressFamily.InterNetwork);
                 externInterface.Id = (int)GetInterfaceIndex(externNetworkAdapter);
-                ((ILogger)val).Debug((string)FormatString(GetResourceString(15662), GetAddress(unicastIPAddressInformation), unicastIPAddressInformation.IPv4Mask, externInterface.Id));
+                ((ILogger)log).Debug((string)FormatString(GetResourceString(15662), GetAddress(unicastIPAddressInformation), unicastIPAddressInformation.IPv4Mask, externInterface.Id));
                 IPNetwork network = (IPNetwork)ParseIPNetwork(GetAddress(unicastIPAddressInformation), GetIPv4Mask(unicastIPAddressInformation));
-                List<IpHelperNative.IpForwardRow> obj = NativeHelpers.GetRoutes().ToList();
+                List<IpHelperNative.IpForwardRow> routes = NativeHelpers.GetRoutes().ToList();
                 // An empty entry list is treated as an error rather than a first-time setup.
-                if (GetListCount(obj) == 0)
+                if (GetListCount(routes) == 0)
                 {
                     throw new Exception(StringTable.GetString(15782));
                 }
-                bool flag = false;
-                foreach (IPNetwork network2 in IpNetworkExtensions.ToIpNetworks((IEnumerable<string>)GetExcludedIpRanges(GetFirewallParams(((Settings.Configuration)configuration).GetSettings()))))
+                bool routesAdded = false;
+                foreach (IPNetwork range in IpNetworkExtensions.ToIpNetworks((IEnumerable<string>)GetExcludedIpRanges(GetFirewallParams(((Settings.Configuration)configuration).GetSettings()))))
                 {
                     AddressMatcher matcher = new AddressMatcher();
                     matcher.Interface = externInterface;
-                    WriteDebug(val, FormatString(GetResourceString(15830), network2));
-                    matcher.Destination = ToUInt32Value(network2.Network);
-                    matcher.Mask = ToUInt32Value(GetNetmask(network2));
+                    WriteDebug(log, FormatString(GetResourceString(15830), range));
+                    matcher.Destination = ToUInt32Value(range.Network);
+                    matcher.Mask = ToUInt32Value(GetNetmask(range));
                     // A range already recorded is not added again, which keeps repeated runs from
                     // duplicating entries.
-                    int index = obj.FindIndex(matcher.Matches);
+                    int index = routes.FindIndex(matcher.Matches);
                     if (index >= 0)
                     {
-                        IpHelperNative.IpForwardRow existing = obj[index];
-                        WriteDebug(val, string.Format((string)GetResourceString(15868), existing));
+                        IpHelperNative.IpForwardRow existing = routes[index];
+                        WriteDebug(log, string.Format((string)GetResourceString(15868), existing));
                     }
-                    else if (NetworkContains(network, network2))
+                    else if (NetworkContains(network, range))
                     {
-                        WriteDebug(val, GetResourceString(15914));
+                        WriteDebug(log, GetResourceString(15914));
                     }
                     else
                     {
-                        IpHelperNative.IpForwardRow item = NativeHelpers.AddRoute(network2.Network, GetNetmask(network2), matcher.Interface.Id, null);
-                        WriteDebug(val, FormatString(GetResourceString(16032), item));
+                        IpHelperNative.IpForwardRow item = NativeHelpers.AddRoute(range.Network, GetNetmask(range), matcher.Interface.Id, null);
+                        WriteDebug(log, FormatString(GetResourceString(16032), item));
                         ((BackupSettings)GetBackup(configuration)).HideFirewallBackup.RoutesToDelete.Add(item);
-                        flag = true;
+                        routesAdded = true;
                     }
-                    ((ILogger)val).Debug((string)FormatWithTwoArgs(GetResourceString(16104), GetNetwork(network2), GetNetmask(network2)));
-                    AddAddressFilterRule((IPAddress)GetNetwork(network2), (byte[])GetAddressBytes(GetNetmask(network2)));
+                    ((ILogger)log).Debug((string)FormatWithTwoArgs(GetResourceString(16104), GetNetwork(range), GetNetmask(range)));
+                    AddAddressFilterRule((IPAddress)GetNetwork(range), (byte[])GetAddressBytes(GetNetmask(range)));
                 }
                 ipRangesExcluded = true;
                 // Reload only when entries were added, so an unchanged configuration is not
                 // reloaded.
-                if (flag)
+                if (routesAdded)
                 {
                     SaveBackup(configuration);
                 }
             }
             catch (Exception ex)
             {
-                ((ILogger)val).Error(StringTable.GetString(16170), ex);
+                ((ILogger)log).Error(StringTable.GetString(16170), ex);
             }
             finally
             {
-                DisposeObject(val);
+                DisposeObject(log);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void AllowLoopbackDhcpAndWhiteLists()
         {
-            IDisposableLogger val = ((Logger)logger).GetSubLogger((string)GetResourceString(16252));
+            IDisposableLogger log = ((Logger)logger).GetSubLogger((string)GetResourceString(16252));
             try
             {
                 // An empty whitelist adds no address rules, but the DHCP and loopback rules below
                 // are always added.
                 if (((ServiceSettings)GetSettings(configuration)).KillSwitchWhitelist.Length != 0)
                 {
-                    WriteDebug(val, GetResourceString(16316));
+                    WriteDebug(log, GetResourceString(16316));
                     foreach (IPNetwork item in IpNetworkExtensions.ToIpNetworks(((Settings.Configuration)configuration).GetSettings().KillSwitchWhitelist))
                     {
                         AddAddressFilterRule(item.Network, ((IPAddress)GetNetmask(item)).GetAddressBytes());
-                        WriteDebug(val, FormatString(GetResourceString(16378), item));
+                        WriteDebug(log, FormatString(GetResourceString(16378), item));
                     }
                 }
                 NetFilter.NF_RULE dhcpOutRule = default(NetFilter.NF_RULE);
@@ -170,9 +170,9 @@ namespace Calmedor.VpnLib
             }
             finally
             {
-                if (val != null)
+                if (log != null)
                 {
-                    DisposeObject(val);
+                    DisposeObject(log);
                 }
             }
         }
@@ -191,11 +191,11 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            object obj = ruleLock;
-            bool flag = false;
+            object lockObject = ruleLock;
+            bool lockTaken = false;
             try
             {
-                Monitor.Enter(obj, ref flag);
+                Monitor.Enter(lockObject, ref lockTaken);
                 // Checked again under the lock so two threads cannot both call Connect.
                 if (!IsInstanceCreated())
                 {
@@ -205,9 +205,9 @@ namespace Calmedor.VpnLib
             finally
             {
                 // Exit only if Enter actually took the lock.
-                if (flag)
+                if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(lockObject);
                 }
             }
         }
