@@ -167,9 +167,9 @@ namespace Calmedor.VpnLib
 		/// Delegate.Combine returns the other argument when one is null, and null when both are.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object CombineDelegates(object o, object @as)
+		internal static object CombineDelegates(object current, object handler)
 		{
-			return Delegate.Combine((Delegate)o, (Delegate)@as);
+			return Delegate.Combine((Delegate)current, (Delegate)handler);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -185,157 +185,157 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object RemoveDelegate(object o, object @as)
+		internal static object RemoveDelegate(object current, object handler)
 		{
 			// Delegate.Remove returns null once the last handler is removed, so callers must allow
 			// a null result.
-			return Delegate.Remove((Delegate)o, (Delegate)@as);
+			return Delegate.Remove((Delegate)current, (Delegate)handler);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void InitializeArray(object o, RuntimeFieldHandle @as)
+		internal static void InitializeArray(object array, RuntimeFieldHandle field)
 		{
-			RuntimeHelpers.InitializeArray((Array)o, @as);
+			RuntimeHelpers.InitializeArray((Array)array, field);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetAddressBytes(object o)
+		internal static object GetAddressBytes(object address)
 		{
 			// Returns 4 bytes for IPv4 and 16 for IPv6.
-			return ((IPAddress)o).GetAddressBytes();
+			return ((IPAddress)address).GetAddressBytes();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetResourceString(int o)
+		internal static object GetResourceString(int id)
 		{
-			return StringTable.GetString(o);
+			return StringTable.GetString(id);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddSettingsChanged(object o, object @as)
+		internal static void AddSettingsChanged(object configuration, object handler)
 		{
-			((Settings.Configuration)o).SettingsChanged += (EventHandler)@as;
+			((Settings.Configuration)configuration).SettingsChanged += (EventHandler)handler;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetSubLogger(object o, object @as)
+		internal static object GetSubLogger(object logger, object name)
 		{
-			return ((Logger)o).GetSubLogger((string)@as);
+			return ((Logger)logger).GetSubLogger((string)name);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetHideFirewallBackup(object o)
+		internal static object GetHideFirewallBackup(object backup)
 		{
-			return ((BackupSettings)o).HideFirewallBackup;
+			return ((BackupSettings)backup).HideFirewallBackup;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteDebug(object o, object @as)
+		internal static void WriteDebug(object logger, object message)
 		{
-			((ILogger)o).Debug((string)@as);
+			((ILogger)logger).Debug((string)message);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetBackup(object o)
+		internal static object GetBackup(object configuration)
 		{
-			return ((Settings.Configuration)o).Backup;
+			return ((Settings.Configuration)configuration).Backup;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object FormatString(object o, object @as)
+		internal static object FormatString(object format, object arg)
 		{
-			return string.Format((string)o, @as);
+			return string.Format((string)format, arg);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void DeleteRoute(IpHelperNative.IpForwardRow o)
+		internal static void DeleteRoute(IpHelperNative.IpForwardRow route)
 		{
-			NativeHelpers.DeleteRoute(o);
+			NativeHelpers.DeleteRoute(route);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteError(object o, object @as, object bo)
+		internal static void WriteError(object logger, object message, object exception)
 		{
-			((ILogger)o).Error((string)@as, (Exception)bo);
+			((ILogger)logger).Error((string)message, (Exception)exception);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ClearList(object o)
+		internal static void ClearList(object routes)
 		{
-			((List<IpHelperNative.IpForwardRow>)o).Clear();
+			((List<IpHelperNative.IpForwardRow>)routes).Clear();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void DisposeObject(object o)
+		internal static void DisposeObject(object disposable)
 		{
-			((IDisposable)o).Dispose();
+			((IDisposable)disposable).Dispose();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteLoggerDebug(object o, object @as)
+		internal static void WriteLoggerDebug(object logger, object message)
 		{
-			((Logger)o).Debug((string)@as);
+			((Logger)logger).Debug((string)message);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void RefreshAdapter(object o)
+		internal static void RefreshAdapter(object adapter)
 		{
-			((NetworkAdapter)o).Refresh();
+			((NetworkAdapter)adapter).Refresh();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static uint GetInterfaceIndex(object o)
+		internal static uint GetInterfaceIndex(object adapter)
 		{
-			return ((NetworkAdapter)o).GetInterfaceIndex();
+			return ((NetworkAdapter)adapter).GetInterfaceIndex();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetRemoteAddress(object o)
+		internal static object GetRemoteAddress(object binding)
 		{
-			return ((AdapterBinding)o).RemoteAddress;
+			return ((AdapterBinding)binding).RemoteAddress;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool HasIPv6(object o)
+		internal static bool HasIPv6(object adapter)
 		{
-			return ((NetworkAdapter)o).HasIPv6();
+			return ((NetworkAdapter)adapter).HasIPv6();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetDnsServerLists(object o)
+		internal static object GetDnsServerLists(object adapter)
 		{
-			return ((NetworkAdapter)o).GetDnsServerLists();
+			return ((NetworkAdapter)adapter).GetDnsServerLists();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool AdvanceEnumerator(object o)
+		internal static bool AdvanceEnumerator(object enumerator)
 		{
-			return ((IEnumerator)o).MoveNext();
+			return ((IEnumerator)enumerator).MoveNext();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ConcatStrings(object o, object @as)
+		internal static object ConcatStrings(object first, object second)
 		{
 			// String concatenation treats a null operand as empty, so this never returns null.
-			return (string)o + (string)@as;
+			return (string)first + (string)second;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteWarning(object o, object @as)
+		internal static void WriteWarning(object logger, object message)
 		{
-			((ILogger)o).Warn((string)@as);
+			((ILogger)logger).Warn((string)message);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetFirewallParams(object o)
+		internal static object GetFirewallParams(object settings)
 		{
-			return ((ServiceSettings)o).FirewallParams;
+			return ((ServiceSettings)settings).FirewallParams;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static SplitTunnelMode GetSplitTunnelMode(object o)
+		internal static SplitTunnelMode GetSplitTunnelMode(object firewallParams)
 		{
-			return ((FirewallParams)o).Mode;
+			return ((FirewallParams)firewallParams).Mode;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -345,23 +345,23 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteLoggerInfo(object o, object @as)
+		internal static void WriteLoggerInfo(object logger, object message)
 		{
-			((Logger)o).Info((string)@as);
+			((Logger)logger).Info((string)message);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetAddress(object o)
+		internal static object GetAddress(object addressInformation)
 		{
-			return ((IPAddressInformation)o).Address;
+			return ((IPAddressInformation)addressInformation).Address;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object FormatWithArgs(object o, object @as)
+		internal static object FormatWithArgs(object format, object args)
 		{
 			// The array is passed directly as the params array. A null array throws
 			// ArgumentNullException.
-			return string.Format((string)o, (object[])@as);
+			return string.Format((string)format, (object[])args);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -389,21 +389,21 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool GetLimitAppsToVpn(object o)
+		internal static bool GetLimitAppsToVpn(object firewallParams)
 		{
-			return ((FirewallParams)o).LimitAppsToVpn;
+			return ((FirewallParams)firewallParams).LimitAppsToVpn;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool GetLimitConnectivityToVpn(object o)
+		internal static bool GetLimitConnectivityToVpn(object firewallParams)
 		{
-			return ((FirewallParams)o).LimitConnectivityToVpn;
+			return ((FirewallParams)firewallParams).LimitConnectivityToVpn;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetListCount2(object o)
+		internal static int GetListCount2(object list)
 		{
-			return ((List<string>)o).Count;
+			return ((List<string>)list).Count;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -431,9 +431,9 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void RunSafely(object o)
+		internal static void RunSafely(object action)
 		{
-			Calmedor.Common.Try.Catch((Action)o);
+			Calmedor.Common.Try.Catch((Action)action);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -443,57 +443,57 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int ToNetworkOrder(int o)
+		internal static int ToNetworkOrder(int value)
 		{
 			// Converts to big-endian byte order. On a little-endian host 0x01020304 becomes
 			// 0x04030201.
-			return IPAddress.HostToNetworkOrder(o);
+			return IPAddress.HostToNetworkOrder(value);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int IndexOfString(object o, object @as, StringComparison bo)
+		internal static int IndexOfString(object text, object value, StringComparison comparison)
 		{
 			// Returns -1 when the substring is not found. Callers must check for it before passing
 			// the result to the Substring wrappers.
-			return ((string)o).IndexOf((string)@as, bo);
+			return ((string)text).IndexOf((string)value, comparison);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetStringLength(object o)
+		internal static int GetStringLength(object text)
 		{
-			return ((string)o).Length;
+			return ((string)text).Length;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object SubstringRange(object o, int @as, int bo)
+		internal static object SubstringRange(object text, int start, int length)
 		{
 			// Throws ArgumentOutOfRangeException when start plus length runs past the end of the
 			// string.
-			return ((string)o).Substring(@as, bo);
+			return ((string)text).Substring(start, length);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object SubstringFrom(object o, int @as)
+		internal static object SubstringFrom(object text, int start)
 		{
-			return ((string)o).Substring(@as);
+			return ((string)text).Substring(start);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddFirewallRule(object o, NetFilter.NF_RULE rule, int toHead, object @as)
+		internal static void AddFirewallRule(object client, NetFilter.NF_RULE rule, int toHead, object purpose)
 		{
-			((FirewallClient)o).AddRule(rule, toHead, (string)@as);
+			((FirewallClient)client).AddRule(rule, toHead, (string)purpose);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object FormatWithTwoArgs(object o, object @as, object bo)
+		internal static object FormatWithTwoArgs(object format, object arg0, object arg1)
 		{
-			return string.Format((string)o, @as, bo);
+			return string.Format((string)format, arg0, arg1);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetSettings(object o)
+		internal static object GetSettings(object configuration)
 		{
-			return ((Settings.Configuration)o).GetSettings();
+			return ((Settings.Configuration)configuration).GetSettings();
 		}
 	}
 }
