@@ -46,7 +46,7 @@ namespace Calmedor.VpnLib
             return IPNetwork.Parse((IPAddress)address, (IPAddress)netmask);
         }
 
-        internal static int GetListCount(object entries)
+        internal static int GetRouteCount(object entries)
         {
             return ((List<NetworkRoutes.IpHelperNative.IpForwardRow>)entries).Count;
         }

@@ -401,7 +401,7 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetListCount2(object list)
+		internal static int GetListCount(object list)
 		{
 			return ((List<string>)list).Count;
 		}

@@ -48,7 +48,7 @@ namespace Calmedor.VpnLib
 			this.connectivityLimited = GetLimitConnectivityToVpn(firewallParams);
 			this.appsLimitedToVpn = firewallParams.LimitAppsToVpn;
 			// An empty list installs no rules, sets protection to None and reports failure.
-			if (GetListCount2(list) == 0)
+			if (GetListCount(list) == 0)
 			{
 				SetProtectionLevel(VpnState.ProtectionLevel.None);
 				return false;

@@ -65,7 +65,7 @@ namespace Calmedor.VpnLib
                 IPNetwork network = (IPNetwork)ParseIPNetwork(GetAddress(unicastIPAddressInformation), GetIPv4Mask(unicastIPAddressInformation));
                 List<IpHelperNative.IpForwardRow> routes = NativeHelpers.GetRoutes().ToList();
                 // An empty entry list is treated as an error rather than a first-time setup.
-                if (GetListCount(routes) == 0)
+                if (GetRouteCount(routes) == 0)
                 {
                     throw new Exception(StringTable.GetString(15782));
                 }
