@@ -174,16 +174,16 @@ namespace WireguardClient
       VpnProcess.StartInfo.StandardErrorEncoding = Encoding.UTF8; // Set the encoding
       VpnProcess.EnableRaisingEvents = true;
 
-      VpnProcess.OutputDataReceived += SocketBase_OutputDataReceived;
-      VpnProcess.ErrorDataReceived += SocketBase_OutputDataReceived;
+      VpnProcess.OutputDataReceived += VpnProcess_OutputDataReceived;
+      VpnProcess.ErrorDataReceived += VpnProcess_OutputDataReceived;
       // The handler disposes the process and deletes the config file, so every exit path, success
       // or not, removes the key material from disk.
       VpnProcess.Exited += (p_Sender, p_Args) =>
       {
         m_started = false;
         int exitCode = VpnProcess.ExitCode;
-        VpnProcess.OutputDataReceived -= SocketBase_OutputDataReceived;
-        VpnProcess.ErrorDataReceived -= SocketBase_OutputDataReceived;
+        VpnProcess.OutputDataReceived -= VpnProcess_OutputDataReceived;
+        VpnProcess.ErrorDataReceived -= VpnProcess_OutputDataReceived;
         VpnProcess.Dispose();
 
         GetLogger().Debug(string.Format(StringResources.GetString(32490), exitCode));
@@ -360,7 +360,7 @@ namespace WireguardClient
       });
     }
 
-    private void SocketBase_OutputDataReceived(object sender, DataReceivedEventArgs e)
+    private void VpnProcess_OutputDataReceived(object sender, DataReceivedEventArgs e)
     {
       if (e.Data == null)
         return;
