@@ -15,10 +15,10 @@ internal class NetworkChangeNotifier
 	public void RegisterNetworkListeners()
 	{
 		NetworkChange.NetworkAvailabilityChanged += NetworkChange_NetworkAvailabilityChanged;
-		NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged1;
+		NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
 	}
 
-	private void NetworkChange_NetworkAddressChanged1(object sender, EventArgs e)
+	private void NetworkChange_NetworkAddressChanged(object sender, EventArgs e)
 	{
 		OnNetworkChanged();
 	}
