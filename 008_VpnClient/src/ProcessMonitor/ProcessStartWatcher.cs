@@ -24,29 +24,29 @@ namespace ProcessMonitor
 		{
 			add
 			{
-				EventHandler eventHandler = processStarted;
-				EventHandler eventHandler2;
+				EventHandler current = processStarted;
+				EventHandler previous;
 				// Lock-free add: retries until no other thread replaced the delegate between the
 				// read and the swap, so concurrent subscriptions are never lost.
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange(ref processStarted, value2, eventHandler2);
+					previous = current;
+					EventHandler combined = (EventHandler)Delegate.Combine(previous, value);
+					current = System.Threading.Interlocked.CompareExchange(ref processStarted, combined, previous);
 				}
-				while ((object)eventHandler != eventHandler2);
+				while ((object)current != previous);
 			}
 			remove
 			{
-				EventHandler eventHandler = processStarted;
-				EventHandler eventHandler2;
+				EventHandler current = processStarted;
+				EventHandler previous;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler2, value);
-					eventHandler = System.Threading.Interlocked.CompareExchange(ref processStarted, value2, eventHandler2);
+					previous = current;
+					EventHandler remaining = (EventHandler)Delegate.Remove(previous, value);
+					current = System.Threading.Interlocked.CompareExchange(ref processStarted, remaining, previous);
 				}
-				while ((object)eventHandler != eventHandler2);
+				while ((object)current != previous);
 			}
 		}
 
