@@ -99,19 +99,19 @@ namespace WireguardClient
         : StringResources.GetString(28686);
 
       var dnsList = new List<string>();
-      // Split-tunnel addresses, included first and then excluded, replace the server's DNS list;
+      // The given DNS addresses, IPv4 first and then IPv6, replace the server's DNS list;
       // the server list is used only when both yield nothing.
-      if (splitTunnel.IncludedAddresses != null)
+      if (splitTunnel.DnsAddresses != null)
       {
-        foreach (IPAddress address in splitTunnel.IncludedAddresses)
+        foreach (IPAddress address in splitTunnel.DnsAddresses)
         {
           if (address != null)
             dnsList.Add(address.ToString());
         }
       }
-      if (splitTunnel.ExcludedAddresses != null)
+      if (splitTunnel.DnsAddressesV6 != null)
       {
-        foreach (IPAddress address in splitTunnel.ExcludedAddresses)
+        foreach (IPAddress address in splitTunnel.DnsAddressesV6)
         {
           if (address != null)
             dnsList.Add(address.ToString());
@@ -174,16 +174,16 @@ namespace WireguardClient
       VpnProcess.StartInfo.StandardErrorEncoding = Encoding.UTF8; // Set the encoding
       VpnProcess.EnableRaisingEvents = true;
 
-      VpnProcess.OutputDataReceived += SocketBase_OutputDataReceived;
-      VpnProcess.ErrorDataReceived += SocketBase_OutputDataReceived;
+      VpnProcess.OutputDataReceived += VpnProcess_OutputDataReceived;
+      VpnProcess.ErrorDataReceived += VpnProcess_OutputDataReceived;
       // The handler disposes the process and deletes the config file, so every exit path, success
       // or not, removes the key material from disk.
       VpnProcess.Exited += (p_Sender, p_Args) =>
       {
         m_started = false;
         int exitCode = VpnProcess.ExitCode;
-        VpnProcess.OutputDataReceived -= SocketBase_OutputDataReceived;
-        VpnProcess.ErrorDataReceived -= SocketBase_OutputDataReceived;
+        VpnProcess.OutputDataReceived -= VpnProcess_OutputDataReceived;
+        VpnProcess.ErrorDataReceived -= VpnProcess_OutputDataReceived;
         VpnProcess.Dispose();
 
         GetLogger().Debug(string.Format(StringResources.GetString(32490), exitCode));
@@ -360,7 +360,7 @@ namespace WireguardClient
       });
     }
 
-    private void SocketBase_OutputDataReceived(object sender, DataReceivedEventArgs e)
+    private void VpnProcess_OutputDataReceived(object sender, DataReceivedEventArgs e)
     {
       if (e.Data == null)
         return;

@@ -4,7 +4,7 @@ using System.Net;
 using Calmedor.Common.Logging;
 using NetworkAdapters;
 using NetworkRoutes;
-using wGYSm2Jy73n0Uo5dqx;
+using DnsProtection;
 
 namespace Calmedor.VpnLib
 {
@@ -16,7 +16,7 @@ namespace Calmedor.VpnLib
 
     /// <summary>
     /// The kill switch the service and the connections call. Its rules live in the NetFilter driver
-    /// (VpnFirewall/CallWrappers*.cs hold the rest of this class); this piece makes it for one user's settings
+    /// (VpnFirewall/HideFirewall.*.cs hold the rest of this class); this piece makes it for one user's settings
     /// and lets go of what it holds.
     /// </summary>
     public partial class HideFirewall
@@ -24,14 +24,14 @@ namespace Calmedor.VpnLib
         internal HideFirewall(Settings.Configuration configuration, DnsLeakProtection dnsLeakProtection)
         {
             this.configuration = configuration;
-            firewall = dnsLeakProtection;
-            firewall2 = new FirewallClient();
+            this.dnsLeakProtection = dnsLeakProtection;
+            firewallClient = new FirewallClient();
             logger = new Logger(nameof(HideFirewall));
             ruleLock = new object();
             // A rule's address mask: the whole address, IPv4 or IPv6.
             defaultPayload = new byte[] { 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255 };
             // Any local address.
-            dnsLock = new byte[16];
+            anyAddress = new byte[16];
             allowedHosts = new System.Collections.Generic.List<string>();
             AddSettingsChanged(configuration, (EventHandler)new ConfigChangeHandler { owner = this, configuration = configuration }.OnSettingsChanged);
         }
@@ -45,7 +45,7 @@ namespace Calmedor.VpnLib
             if (IsInstanceCreated())
                 StopFiltering();
             SetProtectionLevel(VpnState.ProtectionLevel.None);
-            ((DnsLeakProtection)firewall).Unprotect();
+            ((DnsLeakProtection)dnsLeakProtection).Unprotect();
         }
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace Calmedor.VpnLib
         internal static void UninstallDriver()
         {
             FirewallClient.UnregisterDriver((string)GetResourceString(16524));
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.qd7eln57XE(16676), (string)GetResourceString(16640));
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.GetString(16676), (string)GetResourceString(16640));
             Common.Try.Catch(() => IpHelperNative.Wow64EnableWow64FsRedirection(false));
             try
             {

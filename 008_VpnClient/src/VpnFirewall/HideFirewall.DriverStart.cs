@@ -21,7 +21,7 @@ namespace Calmedor.VpnLib
 	public partial class HideFirewall
 	{
 		/// <summary>
-		/// Starts the filter driver, trying up to three times. If the first factory call fails, the
+		/// Starts the filter driver, trying up to three times. If the first start fails, the
 		/// driver file is copied from the assembly folder into the system folder and checked again.
 		/// If that check still fails, an external process is run. Any failure still left after that
 		/// is thrown with diagnostic data attached.
@@ -31,7 +31,7 @@ namespace Calmedor.VpnLib
 		{
 			ConnectState state = new ConnectState();
 			WriteLoggerDebug(logger, GetResourceString(16474));
-			NfStatus status = InvokeFactory(GetResourceString(16524), state);
+			NfStatus status = StartFirewallClient(GetResourceString(16524), state);
 			if (status != NfStatus.Success)
 			{
 				WriteLoggerDebug(logger, string.Format((string)GetResourceString(16552), status));
@@ -49,7 +49,7 @@ namespace Calmedor.VpnLib
 					// The guard is turned off only for the copy. The finally block turns it back
 					// on even when the copy throws.
 					IpHelperNative.Wow64EnableWow64FsRedirection(false);
-					string tempFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.qd7eln57XE(16676), (string)GetResourceString(16640));
+					string tempFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), StringTable.GetString(16676), (string)GetResourceString(16640));
 					// Overwrite is true, so an existing driver file in the system folder is
 					// replaced.
 					CopyFile(sourcePath, tempFileName, true);
@@ -59,7 +59,7 @@ namespace Calmedor.VpnLib
 				{
 					// A failed copy is logged but not rethrown. The status check below still runs
 					// and decides the outcome.
-					LoggerExtensions.ErrorWithSentry((ILogger)logger, StringTable.qd7eln57XE(16694), ex, null, null);
+					LoggerExtensions.ErrorWithSentry((ILogger)logger, StringTable.GetString(16694), ex, null, null);
 				}
 				finally
 				{
@@ -68,13 +68,13 @@ namespace Calmedor.VpnLib
 				status = FirewallClient.RegisterDriver((string)GetResourceString(16524));
 				if (status != NfStatus.Success)
 				{
-					ProcessStartOutput processStartOutput = (ProcessStartOutput)StartProcess(StringTable.qd7eln57XE(16740), GetResourceString(16748), null);
-					// Only exit code 1056 gets one more factory attempt. If that attempt succeeds,
+					ProcessStartOutput processStartOutput = (ProcessStartOutput)StartProcess(StringTable.GetString(16740), GetResourceString(16748), null);
+					// Only exit code 1056 gets one more start attempt. If that attempt succeeds,
 					// the method returns early with the same state object.
 					if (GetProcessExitCode(processStartOutput) == 1056)
 					{
-						WriteLoggerDebug(logger, StringTable.qd7eln57XE(16788));
-						if (InvokeFactory(StringTable.qd7eln57XE(16524), state) == NfStatus.Success)
+						WriteLoggerDebug(logger, StringTable.GetString(16788));
+						if (StartFirewallClient(StringTable.GetString(16524), state) == NfStatus.Success)
 						{
 							WriteLoggerDebug(logger, GetResourceString(17344));
 							return state;
@@ -91,11 +91,11 @@ namespace Calmedor.VpnLib
 					// data keys appear only when they carry a value.
 					if (!IsNullOrEmptyString(processStartOutput.Output))
 					{
-						AddDictionaryEntry(GetExceptionData(connectionException), StringTable.qd7eln57XE(17088), GetProcessOutput(processStartOutput));
+						AddDictionaryEntry(GetExceptionData(connectionException), StringTable.GetString(17088), GetProcessOutput(processStartOutput));
 					}
 					if (GetProcessException(processStartOutput) != null)
 					{
-						connectionException.Data.Add(StringTable.qd7eln57XE(17110), GetProcessException(processStartOutput).ToString());
+						connectionException.Data.Add(StringTable.GetString(17110), GetProcessException(processStartOutput).ToString());
 					}
 					throw connectionException;
 				}
@@ -103,7 +103,7 @@ namespace Calmedor.VpnLib
 				// The third attempt runs only after the parser reported success. Its failure
 				// throws a plain Exception, so HandleConnectionError logs it through the
 				// non-ConnectionException branch.
-				status = InvokeFactory(StringTable.qd7eln57XE(16524), state);
+				status = StartFirewallClient(StringTable.GetString(16524), state);
 				if (status != NfStatus.Success)
 				{
 					throw new Exception(string.Concat(GetResourceString(17250), status));
@@ -126,7 +126,7 @@ namespace Calmedor.VpnLib
 			}
 			else if (GetStopFlag(connectionException))
 			{
-				LoggerExtensions.ErrorWithSentry((ILogger)logger, message, error, null, new List<string> { StringTable.qd7eln57XE(17388) });
+				LoggerExtensions.ErrorWithSentry((ILogger)logger, message, error, null, new List<string> { StringTable.GetString(17388) });
 			}
 			else
 			{
@@ -137,7 +137,7 @@ namespace Calmedor.VpnLib
 			StopFiltering();
 			// The handler is copied to a local first, so an unsubscribe between the null check and
 			// the call cannot leave a null to invoke.
-			EventHandler eventHandler = disconnectedHandler;
+			EventHandler eventHandler = exceptionHandler;
 			if (eventHandler != null)
 			{
 				RaiseEvent(eventHandler, this, EventArgs.Empty);
@@ -154,22 +154,22 @@ namespace Calmedor.VpnLib
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void CloseUdpClient()
 		{
-			((UdpClient)cachedAdapter).Close();
+			((UdpClient)ikeSaClient).Close();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void ReleaseHandle()
 		{
-			CloseUdpClient(ipSecSaHandle);
+			CloseUdpClient(ipSecSaClient);
 		}
 
 		/// <summary>
 		/// Delegate.Combine returns the other argument when one is null, and null when both are.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object CombineDelegates(object o, object @as)
+		internal static object CombineDelegates(object current, object handler)
 		{
-			return Delegate.Combine((Delegate)o, (Delegate)@as);
+			return Delegate.Combine((Delegate)current, (Delegate)handler);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -185,157 +185,157 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object RemoveDelegate(object o, object @as)
+		internal static object RemoveDelegate(object current, object handler)
 		{
 			// Delegate.Remove returns null once the last handler is removed, so callers must allow
 			// a null result.
-			return Delegate.Remove((Delegate)o, (Delegate)@as);
+			return Delegate.Remove((Delegate)current, (Delegate)handler);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void InitializeArray(object o, RuntimeFieldHandle @as)
+		internal static void InitializeArray(object array, RuntimeFieldHandle field)
 		{
-			RuntimeHelpers.InitializeArray((Array)o, @as);
+			RuntimeHelpers.InitializeArray((Array)array, field);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetAddressBytes2(object o)
+		internal static object GetAddressBytes(object address)
 		{
 			// Returns 4 bytes for IPv4 and 16 for IPv6.
-			return ((IPAddress)o).GetAddressBytes();
+			return ((IPAddress)address).GetAddressBytes();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetResourceString(int o)
+		internal static object GetResourceString(int id)
 		{
-			return StringTable.qd7eln57XE(o);
+			return StringTable.GetString(id);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddSettingsChanged(object o, object @as)
+		internal static void AddSettingsChanged(object configuration, object handler)
 		{
-			((Settings.Configuration)o).SettingsChanged += (EventHandler)@as;
+			((Settings.Configuration)configuration).SettingsChanged += (EventHandler)handler;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetSubLogger2(object o, object @as)
+		internal static object GetSubLogger(object logger, object name)
 		{
-			return ((Logger)o).GetSubLogger((string)@as);
+			return ((Logger)logger).GetSubLogger((string)name);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetContext(object o)
+		internal static object GetHideFirewallBackup(object backup)
 		{
-			return ((BackupSettings)o).HideFirewallBackup;
+			return ((BackupSettings)backup).HideFirewallBackup;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteDebug(object o, object @as)
+		internal static void WriteDebug(object logger, object message)
 		{
-			((ILogger)o).Debug((string)@as);
+			((ILogger)logger).Debug((string)message);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetConfigValue(object o)
+		internal static object GetBackup(object configuration)
 		{
-			return ((Settings.Configuration)o).Backup;
+			return ((Settings.Configuration)configuration).Backup;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object FormatString(object o, object @as)
+		internal static object FormatString(object format, object arg)
 		{
-			return string.Format((string)o, @as);
+			return string.Format((string)format, arg);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ReleaseItem(IpHelperNative.IpForwardRow o)
+		internal static void DeleteRoute(IpHelperNative.IpForwardRow route)
 		{
-			NativeHelpers.ReleaseInfo(o);
+			NativeHelpers.DeleteRoute(route);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteError(object o, object @as, object bo)
+		internal static void WriteError(object logger, object message, object exception)
 		{
-			((ILogger)o).Error((string)@as, (Exception)bo);
+			((ILogger)logger).Error((string)message, (Exception)exception);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void ClearList(object o)
+		internal static void ClearList(object routes)
 		{
-			((List<IpHelperNative.IpForwardRow>)o).Clear();
+			((List<IpHelperNative.IpForwardRow>)routes).Clear();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void DisposeObject(object o)
+		internal static void DisposeObject(object disposable)
 		{
-			((IDisposable)o).Dispose();
+			((IDisposable)disposable).Dispose();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteLoggerDebug(object o, object @as)
+		internal static void WriteLoggerDebug(object logger, object message)
 		{
-			((Logger)o).Debug((string)@as);
+			((Logger)logger).Debug((string)message);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void TerminateTunnel(object o)
+		internal static void RefreshAdapter(object adapter)
 		{
-			((NetworkAdapter)o).Refresh();
+			((NetworkAdapter)adapter).Refresh();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static uint GetInterfaceIndex(object o)
+		internal static uint GetInterfaceIndex(object adapter)
 		{
-			return ((NetworkAdapter)o).GetInterfaceIndex();
+			return ((NetworkAdapter)adapter).GetInterfaceIndex();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetIterator(object o)
+		internal static object GetRemoteAddress(object binding)
 		{
-			return ((AdapterBinding)o).RemoteAddress;
+			return ((AdapterBinding)binding).RemoteAddress;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool IsActive(object o)
+		internal static bool HasIPv6(object adapter)
 		{
-			return ((NetworkAdapter)o).HasIPv6();
+			return ((NetworkAdapter)adapter).HasIPv6();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetTunnelState(object o)
+		internal static object GetDnsServerLists(object adapter)
 		{
-			return ((NetworkAdapter)o).GetConnectionStatus();
+			return ((NetworkAdapter)adapter).GetDnsServerLists();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool AdvanceEnumerator(object o)
+		internal static bool AdvanceEnumerator(object enumerator)
 		{
-			return ((IEnumerator)o).MoveNext();
+			return ((IEnumerator)enumerator).MoveNext();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ConcatStrings(object o, object @as)
+		internal static object ConcatStrings(object first, object second)
 		{
 			// String concatenation treats a null operand as empty, so this never returns null.
-			return (string)o + (string)@as;
+			return (string)first + (string)second;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteWarning(object o, object @as)
+		internal static void WriteWarning(object logger, object message)
 		{
-			((ILogger)o).Warn((string)@as);
+			((ILogger)logger).Warn((string)message);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetFirewallParams(object o)
+		internal static object GetFirewallParams(object settings)
 		{
-			return ((ServiceSettings)o).FirewallParams;
+			return ((ServiceSettings)settings).FirewallParams;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static SplitTunnelMode GetSplitTunnelMode(object o)
+		internal static SplitTunnelMode GetSplitTunnelMode(object firewallParams)
 		{
-			return ((FirewallParams)o).Mode;
+			return ((FirewallParams)firewallParams).Mode;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -345,155 +345,155 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void WriteLoggerInfo(object o, object @as)
+		internal static void WriteLoggerInfo(object logger, object message)
 		{
-			((Logger)o).Info((string)@as);
+			((Logger)logger).Info((string)message);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetAddress(object o)
+		internal static object GetAddress(object addressInformation)
 		{
-			return ((IPAddressInformation)o).Address;
+			return ((IPAddressInformation)addressInformation).Address;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object FormatWithArgs(object o, object @as)
+		internal static object FormatWithArgs(object format, object args)
 		{
 			// The array is passed directly as the params array. A null array throws
 			// ArgumentNullException.
-			return string.Format((string)o, (object[])@as);
+			return string.Format((string)format, (object[])args);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetLocalPort(object o, ushort @as)
+		internal static void SetRemotePortMin(object o, ushort @as)
 		{
-			((AdapterHandle)o).SetRemotePortMin((ushort)@as);
+			((AdapterHandle)o).SetRemotePortMin(@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetRemotePort(object o, ushort @as)
+		internal static void SetRemotePortMax(object o, ushort @as)
 		{
-			((AdapterHandle)o).SetRemotePortMax((ushort)@as);
+			((AdapterHandle)o).SetRemotePortMax(@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetMtu(object o, ushort @as)
+		internal static void SetLocalPortMin(object o, ushort @as)
 		{
-			((AdapterHandle)o).SetLocalPortMin((ushort)@as);
+			((AdapterHandle)o).SetLocalPortMin(@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetBufferSize(object o, ushort @as)
+		internal static void SetLocalPortMax(object o, ushort @as)
 		{
-			((AdapterHandle)o).SetLocalPortMax((ushort)@as);
+			((AdapterHandle)o).SetLocalPortMax(@as);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool GetLimitAppsToVpn(object o)
+		internal static bool GetLimitAppsToVpn(object firewallParams)
 		{
-			return ((FirewallParams)o).LimitAppsToVpn;
+			return ((FirewallParams)firewallParams).LimitAppsToVpn;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool GetLimitConnectivityToVpn(object o)
+		internal static bool GetLimitConnectivityToVpn(object firewallParams)
 		{
-			return ((FirewallParams)o).LimitConnectivityToVpn;
+			return ((FirewallParams)firewallParams).LimitConnectivityToVpn;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetListCount2(object o)
+		internal static int GetListCount(object list)
 		{
-			return ((List<string>)o).Count;
+			return ((List<string>)list).Count;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort GetLocalPort(object o)
+		internal static ushort GetRemotePortMin(object o)
 		{
 			return ((AdapterHandle)o).GetRemotePortMin();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort GetRemotePort(object o)
+		internal static ushort GetLocalPortMin(object o)
 		{
 			return ((AdapterHandle)o).GetLocalPortMin();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort GetMtu(object o)
+		internal static ushort GetRemotePortMax(object o)
 		{
 			return ((AdapterHandle)o).GetRemotePortMax();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static ushort GetBufferSize(object o)
+		internal static ushort GetLocalPortMax(object o)
 		{
 			return ((AdapterHandle)o).GetLocalPortMax();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void RunSafely(object o)
+		internal static void RunSafely(object action)
 		{
-			Calmedor.Common.Try.Catch((Action)o);
+			Calmedor.Common.Try.Catch((Action)action);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetNetworkStatus()
+		internal static int GetFreePort()
 		{
 			return Helpers.NetworkHelper.GetFreePort();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int ToNetworkOrder(int o)
+		internal static int ToNetworkOrder(int value)
 		{
 			// Converts to big-endian byte order. On a little-endian host 0x01020304 becomes
 			// 0x04030201.
-			return IPAddress.HostToNetworkOrder((int)o);
+			return IPAddress.HostToNetworkOrder(value);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int IndexOfString(object o, object @as, StringComparison bo)
+		internal static int IndexOfString(object text, object value, StringComparison comparison)
 		{
 			// Returns -1 when the substring is not found. Callers must check for it before passing
 			// the result to the Substring wrappers.
-			return ((string)o).IndexOf((string)@as, bo);
+			return ((string)text).IndexOf((string)value, comparison);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int GetStringLength(object o)
+		internal static int GetStringLength(object text)
 		{
-			return ((string)o).Length;
+			return ((string)text).Length;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object SubstringRange(object o, int @as, int bo)
+		internal static object SubstringRange(object text, int start, int length)
 		{
 			// Throws ArgumentOutOfRangeException when start plus length runs past the end of the
 			// string.
-			return ((string)o).Substring((int)@as, (int)bo);
+			return ((string)text).Substring(start, length);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object SubstringFrom(object o, int @as)
+		internal static object SubstringFrom(object text, int start)
 		{
-			return ((string)o).Substring((int)@as);
+			return ((string)text).Substring(start);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void AddFirewallRule(object o, global::Interop.Adapters.AdapterInfo rule, int toHead, object @as)
+		internal static void AddFirewallRule(object client, NetFilter.NF_RULE rule, int toHead, object purpose)
 		{
-			((FirewallClient)o).AddRule((global::Interop.Adapters.AdapterInfo)rule, (int)toHead, (string)@as);
+			((FirewallClient)client).AddRule(rule, toHead, (string)purpose);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object FormatWithTwoArgs(object o, object @as, object bo)
+		internal static object FormatWithTwoArgs(object format, object arg0, object arg1)
 		{
-			return string.Format((string)o, @as, bo);
+			return string.Format((string)format, arg0, arg1);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetConfigData(object o)
+		internal static object GetSettings(object configuration)
 		{
-			return ((Settings.Configuration)o).GetSettings();
+			return ((Settings.Configuration)configuration).GetSettings();
 		}
 	}
 }

@@ -24,26 +24,26 @@ namespace Calmedor.VpnLib
         {
             add
             {
-                EventHandler current = disconnectedHandler;
+                EventHandler current = exceptionHandler;
                 EventHandler previous;
                 do
                 {
                     previous = current;
                     EventHandler combined = (EventHandler)CombineDelegates(previous, value);
-                    current = Interlocked.CompareExchange(ref disconnectedHandler, combined, previous);
+                    current = Interlocked.CompareExchange(ref exceptionHandler, combined, previous);
                 }
                 while (current != previous);
             }
             // Same retry loop as add, so a concurrent add or remove is never overwritten.
             remove
             {
-                EventHandler current = disconnectedHandler;
+                EventHandler current = exceptionHandler;
                 EventHandler previous;
                 do
                 {
                     previous = current;
                     EventHandler remaining = (EventHandler)RemoveDelegate(previous, value);
-                    current = Interlocked.CompareExchange(ref disconnectedHandler, remaining, previous);
+                    current = Interlocked.CompareExchange(ref exceptionHandler, remaining, previous);
                 }
                 while (current != previous);
             }
@@ -87,7 +87,7 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            ((FirewallClient)firewall2).DeleteRules(true, (string)GetResourceString(12644));
+            ((FirewallClient)firewallClient).DeleteRules(true, (string)GetResourceString(12644));
             DisposeWorkers();
         }
 
@@ -100,22 +100,22 @@ namespace Calmedor.VpnLib
             }
             // Order matters here: binding rules and diversion are removed before guard entries are
             // released and the rules are rebuilt.
-            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.qd7eln57XE(12674));
+            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger(logger, StringTable.GetString(12674));
             try
             {
-                ((FirewallClient)firewall2).DeleteBindingRules(true, (string)GetResourceString(12674));
+                ((FirewallClient)firewallClient).DeleteBindingRules(true, (string)GetResourceString(12674));
                 StopDiversion();
-                if (((RouteCleanup.RouteCleanupRequest)GetContext(((Settings.Configuration)configuration).Backup)).RoutesToDelete.Count > 0)
+                if (((RouteCleanup.RouteCleanupRequest)GetHideFirewallBackup(((Settings.Configuration)configuration).Backup)).RoutesToDelete.Count > 0)
                 {
                     WriteDebug(disposableLogger, GetResourceString(12708));
-                    foreach (IpHelperNative.IpForwardRow entry in ((BackupSettings)GetConfigValue(configuration)).HideFirewallBackup.RoutesToDelete)
+                    foreach (IpHelperNative.IpForwardRow entry in ((BackupSettings)GetBackup(configuration)).HideFirewallBackup.RoutesToDelete)
                     {
                         // A failing release is logged and the loop moves on, so one bad entry does
                         // not leave the rest held.
                         try
                         {
                             ((ILogger)disposableLogger).Debug((string)FormatString(GetResourceString(12794), entry));
-                            ReleaseItem(entry);
+                            DeleteRoute(entry);
                         }
                         catch (Exception ex)
                         {
@@ -124,7 +124,7 @@ namespace Calmedor.VpnLib
                     }
                     // The list is cleared only after every entry has been attempted, including
                     // ones whose release threw.
-                    ClearList(((BackupSettings)GetConfigValue(configuration)).HideFirewallBackup.RoutesToDelete);
+                    ClearList(((BackupSettings)GetBackup(configuration)).HideFirewallBackup.RoutesToDelete);
                     ((Settings.Configuration)configuration).SaveBackup();
                 }
                 // Cleared before the rules are rebuilt, so the rebuild starts from the state where
@@ -134,7 +134,7 @@ namespace Calmedor.VpnLib
                 if (!ApplyFirewallRules())
                 {
                     activeSession = null;
-                    ((FirewallClient)firewall2).Stop(true);
+                    ((FirewallClient)firewallClient).Stop(true);
                 }
             }
             finally
@@ -151,7 +151,7 @@ namespace Calmedor.VpnLib
         {
             if (remoteIp == null)
             {
-                throw new ArgumentNullException(StringTable.qd7eln57XE(12874));
+                throw new ArgumentNullException(StringTable.GetString(12874));
             }
             // With no worker running there is nothing to divert to. Filtering is stopped and the
             // mode is left unchanged.
@@ -165,12 +165,12 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            ((Logger)logger).Debug(string.Format(StringTable.qd7eln57XE(12894), CurrentMode));
-            ((FirewallClient)firewall2).DeleteRules(false, StringTable.qd7eln57XE(12976));
+            ((Logger)logger).Debug(string.Format(StringTable.GetString(12894), CurrentMode));
+            ((FirewallClient)firewallClient).DeleteRules(false, StringTable.GetString(12976));
             // Added after the delete, so the remote address rules are the only ones this call
             // leaves in place.
             AddAddressRules((AdapterHandle)adapterHandle, remoteIp.GetAddressBytes());
-            WriteLoggerDebug(logger, StringTable.qd7eln57XE(13032));
+            WriteLoggerDebug(logger, StringTable.GetString(13032));
             // Set last, so an exception in the rule calls above leaves the previous mode.
             CurrentMode = ProtectionLevel.Unblocked;
         }
@@ -184,35 +184,35 @@ namespace Calmedor.VpnLib
             }
             if (externAdapter == null)
             {
-                throw new ArgumentNullException(StringTable.qd7eln57XE(13096));
+                throw new ArgumentNullException(StringTable.GetString(13096));
             }
-            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger2(logger, StringTable.qd7eln57XE(13126));
+            IDisposableLogger disposableLogger = (IDisposableLogger)GetSubLogger(logger, StringTable.GetString(13126));
             try
             {
                 EnsureInstance();
-                TerminateTunnel(vpnAdapter);
+                RefreshAdapter(vpnAdapter);
                 int interfaceIndex = (int)GetInterfaceIndex(vpnAdapter);
                 WriteDebug(disposableLogger, string.Format((string)GetResourceString(13172), interfaceIndex, CurrentMode));
                 // Only when coming from BlockAll are the existing rules removed. The external
                 // address is re-added only if the worker runs.
                 if (CurrentMode == ProtectionLevel.BlockAll)
                 {
-                    ((FirewallClient)firewall2).DeleteRules(false, (string)GetResourceString(13126));
+                    ((FirewallClient)firewallClient).DeleteRules(false, (string)GetResourceString(13126));
                     if (IsWorkerRunning())
                     {
-                        AddAddressRules((AdapterHandle)adapterHandle, ((IPAddress)GetIterator(externAdapter)).GetAddressBytes());
+                        AddAddressRules((AdapterHandle)adapterHandle, ((IPAddress)GetRemoteAddress(externAdapter)).GetAddressBytes());
                     }
                 }
                 // Old binding rules are removed before the default rule and the port filter are
                 // added, so no binding from an earlier state remains.
                 DeleteAllBindingRules();
                 AddDefaultRule(0);
-                SetPortFilter(interfaceIndex, IsActive(vpnAdapter));
+                SetPortFilter(interfaceIndex, HasIPv6(vpnAdapter));
                 // This is the same address-rule path as in the BlockAll branch above. Here it runs
                 // only when no worker is running.
                 if (!IsWorkerRunning())
                 {
-                    AddAddressFilterRule((IPAddress)GetIterator(externAdapter), null);
+                    AddAddressFilterRule((IPAddress)GetRemoteAddress(externAdapter), null);
                 }
                 AllowAdapterDnsServers(vpnAdapter, disposableLogger);
                 AllowLoopbackDhcpAndWhiteLists();
@@ -234,12 +234,12 @@ namespace Calmedor.VpnLib
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void AllowAdapterDnsServers(NetworkAdapter adapter, ILogger log)
         {
-            TerminateTunnel(adapter);
-            IpAddressGroups dnsSettings = (IpAddressGroups)GetTunnelState(adapter);
+            RefreshAdapter(adapter);
+            IpAddressGroups dnsSettings = (IpAddressGroups)GetDnsServerLists(adapter);
             bool anyAllowed = false;
             // Both DNS lists are combined. A server that appears in both lists gets one rule per
             // appearance.
-            IEnumerator<IPAddress> enumerator = Enumerable.Concat<IPAddress>(dnsSettings.GetPreferredAddresses(), dnsSettings.GetPreferredIpv6Addresses()).GetEnumerator();
+            IEnumerator<IPAddress> enumerator = Enumerable.Concat<IPAddress>(dnsSettings.GetPreferredIpv4DnsServers(), dnsSettings.GetPreferredIpv6DnsServers()).GetEnumerator();
             try
             {
                 while (AdvanceEnumerator(enumerator))
@@ -260,13 +260,13 @@ namespace Calmedor.VpnLib
             // Empty lists add no DNS rule. A warning is logged instead of throwing.
             if (!anyAllowed)
             {
-                WriteWarning(log, ConcatStrings(StringTable.qd7eln57XE(13348), adapter.Name));
+                WriteWarning(log, ConcatStrings(StringTable.GetString(13348), adapter.Name));
             }
         }
 
         private readonly object configuration;
 
-        private readonly object firewall;
+        private readonly object dnsLeakProtection;
 
         private readonly object logger;
 
@@ -276,11 +276,11 @@ namespace Calmedor.VpnLib
 
         private readonly object defaultPayload;
 
-        private readonly object dnsLock;
+        private readonly object anyAddress;
 
-        private object cachedAdapter;
+        private object ikeSaClient;
 
-        private object ipSecSaHandle;
+        private object ipSecSaClient;
 
         private object adapterHandle;
 
@@ -297,9 +297,9 @@ namespace Calmedor.VpnLib
 
         private bool ipRangesExcluded;
 
-        private readonly object firewall2;
+        private readonly object firewallClient;
 
-        private EventHandler disconnectedHandler;
+        private EventHandler exceptionHandler;
 
         private ProtectionLevel currentMode;
 

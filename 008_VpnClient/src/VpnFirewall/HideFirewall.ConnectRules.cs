@@ -1,7 +1,7 @@
 using Calmedor.ComLib;
 using Calmedor.Common.Logging;
 using NetworkAdapters;
-using wGYSm2Jy73n0Uo5dqx;
+using DnsProtection;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -77,7 +77,7 @@ namespace Calmedor.VpnLib
 				string[] dnsIPv4 = DnsGuard?.IPv4 ?? new string[0];
 				string[] dnsIPv6 = DnsGuard?.IPv6 ?? new string[0];
 
-				((DnsLeakProtection)firewall).Protect(() => false, DnsGuard, false, vpnAdapter?.AdapterGuid());
+				((DnsLeakProtection)dnsLeakProtection).Protect(() => false, DnsGuard, false, vpnAdapter?.AdapterGuid());
 
 				foreach (string address in Enumerable.Concat(dnsIPv4, dnsIPv6))
 				{
@@ -95,7 +95,7 @@ namespace Calmedor.VpnLib
 				{
 					subLogger.Debug((string)GetResourceString(13620));
 
-					((DnsLeakProtection)firewall).Unprotect();
+					((DnsLeakProtection)dnsLeakProtection).Unprotect();
 
 					if (blockEverythingOnFailure)
 						BlockEverything();
@@ -169,8 +169,8 @@ namespace Calmedor.VpnLib
 
 				((Logger)logger).Info(string.Format((string)GetResourceString(13848), firewallParams.Mode) + (apps.Any() ? Environment.NewLine + string.Join(Environment.NewLine, apps) : (string)GetResourceString(13924)));
 
-				TerminateTunnel(vpnAdapter);
-				TerminateTunnel(localAdapter);
+				RefreshAdapter(vpnAdapter);
+				RefreshAdapter(localAdapter);
 
 				bool hasIPv6 = vpnAdapter.HasIPv6();
 
@@ -253,17 +253,17 @@ namespace Calmedor.VpnLib
 					ipSecSaRemotePort = 443;
 				}
 
-				cachedAdapter = CreateUdpClient(out PortForwardType outBoundIkeSaTunnelRouteRemotePort);
-				ipSecSaHandle = CreateUdpClient(out PortForwardType outBoundIpSecSaTunnelRouteRemotePort);
+				ikeSaClient = CreateUdpClient(out PortForwardType outBoundIkeSaTunnelRouteRemotePort);
+				ipSecSaClient = CreateUdpClient(out PortForwardType outBoundIpSecSaTunnelRouteRemotePort);
 
 				subLogger.Debug(string.Format((string)GetResourceString(14390), new object[] { outBoundIkeSaTunnelRouteRemotePort, outBoundIpSecSaTunnelRouteRemotePort, ikeSaRemotePort, ipSecSaRemotePort }));
 
 				var handle = new AdapterHandle();
 
-				SetLocalPort(handle, outBoundIkeSaTunnelRouteRemotePort);
-				SetRemotePort(handle, outBoundIpSecSaTunnelRouteRemotePort);
-				SetMtu(handle, ikeSaRemotePort);
-				SetBufferSize(handle, ipSecSaRemotePort);
+				SetRemotePortMin(handle, outBoundIkeSaTunnelRouteRemotePort);
+				SetRemotePortMax(handle, outBoundIpSecSaTunnelRouteRemotePort);
+				SetLocalPortMin(handle, ikeSaRemotePort);
+				SetLocalPortMax(handle, ipSecSaRemotePort);
 
 				// The handle is published only after all four setters have run; if one throws,
 				// adapterHandle keeps its previous value.

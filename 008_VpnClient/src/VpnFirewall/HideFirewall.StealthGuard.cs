@@ -18,37 +18,37 @@ namespace Calmedor.VpnLib
 		public bool ApplyFirewallRules()
 		{
 			Calmedor.ComLib.FirewallParams firewallParams;
-			bool flag;
+			bool passthrough;
 			List<string> list;
-			bool flag1;
-			List<string> strs;
+			bool applied;
+			List<string> limitedApps;
 			firewallParams = (Calmedor.ComLib.FirewallParams)GetFirewallParams(((Settings.Configuration)configuration).GetSettings());
 			// LimitConnectivityToVpn takes precedence over LimitAppsToVpn. In that case the two
-			// default executables get blocking rules (flag false); otherwise the configured apps
-			// get passthrough rules (flag true).
+			// default executables get blocking rules (passthrough false); otherwise the configured apps
+			// get passthrough rules (passthrough true).
 			if (firewallParams.LimitConnectivityToVpn)
 			{
 				list = HideFirewall.GetDefaultProcessPaths();
-				flag = false;
+				passthrough = false;
 			}
 			else
 			{
 				if (GetLimitAppsToVpn(firewallParams))
 				{
-					strs = ((Calmedor.ComLib.FirewallParams)GetFirewallParams(((Settings.Configuration)configuration).GetSettings())).LimitToVpnApps;
+					limitedApps = ((Calmedor.ComLib.FirewallParams)GetFirewallParams(((Settings.Configuration)configuration).GetSettings())).LimitToVpnApps;
 				}
 				else
 				{
-					strs = new List<string>();
+					limitedApps = new List<string>();
 				}
-				list = strs;
-				flag = true;
+				list = limitedApps;
+				passthrough = true;
 			}
 			this.allowedHosts = list;
 			this.connectivityLimited = GetLimitConnectivityToVpn(firewallParams);
 			this.appsLimitedToVpn = firewallParams.LimitAppsToVpn;
 			// An empty list installs no rules, sets protection to None and reports failure.
-			if (GetListCount2(list) == 0)
+			if (GetListCount(list) == 0)
 			{
 				SetProtectionLevel(VpnState.ProtectionLevel.None);
 				return false;
@@ -56,9 +56,9 @@ namespace Calmedor.VpnLib
 			try
 			{
 				this.EnsureInstance();
-				WriteLoggerInfo(this.logger, string.Format(StringTable.GetString(14572), flag, GetNewLine(), string.Join(Environment.NewLine, list)));
+				WriteLoggerInfo(this.logger, string.Format(StringTable.GetString(14572), passthrough, GetNewLine(), string.Join(Environment.NewLine, list)));
 				List<string> paths = list.Select<string, string>(AddressFilters.Instance.TruncateLongPath).ToList();
-				if (flag)
+				if (passthrough)
 				{
 					// Rules are added for both the IPv4 and IPv6 loopback so that neither address
 					// family is left uncovered.
@@ -73,14 +73,14 @@ namespace Calmedor.VpnLib
 					SetProtectionLevel(VpnState.ProtectionLevel.ConnectivityLimited);
 				}
 				WriteLoggerDebug(this.logger, GetResourceString(14654));
-				flag1 = true;
+				applied = true;
 			}
 			catch (Exception exception)
 			{
 				LogError(this.logger, GetResourceString(14704), exception);
-				flag1 = false;
+				applied = false;
 			}
-			return flag1;
+			return applied;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -100,14 +100,14 @@ namespace Calmedor.VpnLib
 			// The session is cleared before the workers are disposed and the firewall is stopped.
 			this.activeSession = null;
 			this.DisposeWorkers();
-			((FirewallClient)this.firewall2).Stop(true);
+			((FirewallClient)this.firewallClient).Stop(true);
 			SetProtectionLevel(VpnState.ProtectionLevel.None);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void DeleteAllBindingRules()
 		{
-			((FirewallClient)this.firewall2).DeleteBindingRules(true, (string)GetResourceString(14834));
+			((FirewallClient)this.firewallClient).DeleteBindingRules(true, (string)GetResourceString(14834));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -115,11 +115,11 @@ namespace Calmedor.VpnLib
 		private bool IsWorkerRunning()
 		{
 			// Both the handle and the adapter must be present for the worker to count as running.
-			if (this.ipSecSaHandle == null)
+			if (this.ipSecSaClient == null)
 			{
 				return false;
 			}
-			return this.cachedAdapter != null;
+			return this.ikeSaClient != null;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -128,26 +128,26 @@ namespace Calmedor.VpnLib
 			// UDP 500 is the IKE key-exchange port and 4500 is IKE over NAT traversal. Each port
 			// gets an inbound and an outbound rule, with the local and remote ranges swapped
 			// between them.
-			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetLocalPort(handle), GetRemotePort(handle), (ushort)500, (ushort)500, addressBytes, null);
-			this.AddPortRule(NF_DIRECTION.NF_D_OUT, (ushort)500, (ushort)500, GetLocalPort(handle), handle.GetLocalPortMin(), addressBytes, null);
-			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetMtu(handle), GetBufferSize(handle), (ushort)4500, (ushort)4500, addressBytes, null);
-			this.AddPortRule(NF_DIRECTION.NF_D_OUT, (ushort)4500, (ushort)4500, GetMtu(handle), GetBufferSize(handle), addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetRemotePortMin(handle), GetLocalPortMin(handle), 500, 500, addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_OUT, 500, 500, GetRemotePortMin(handle), handle.GetLocalPortMin(), addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_IN, GetRemotePortMax(handle), GetLocalPortMax(handle), 4500, 4500, addressBytes, null);
+			this.AddPortRule(NF_DIRECTION.NF_D_OUT, 4500, 4500, GetRemotePortMax(handle), GetLocalPortMax(handle), addressBytes, null);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void DisposeWorkers()
 		{
-			if (this.cachedAdapter != null)
+			if (this.ikeSaClient != null)
 			{
 				// Close failures are swallowed. The field is cleared anyway, so IsWorkerRunning
 				// reports false afterward.
 				Calmedor.Common.Try.Catch(this.CloseUdpClient);
-				this.cachedAdapter = null;
+				this.ikeSaClient = null;
 			}
-			if (this.ipSecSaHandle != null)
+			if (this.ipSecSaClient != null)
 			{
 				RunSafely(new Action(this.ReleaseHandle));
-				this.ipSecSaHandle = null;
+				this.ipSecSaClient = null;
 			}
 		}
 
@@ -159,7 +159,7 @@ namespace Calmedor.VpnLib
 			int attempt = 1;
 			while (true)
 			{
-				port = (ushort)GetNetworkStatus();
+				port = (ushort)GetFreePort();
 				try
 				{
 					System.Net.Sockets.UdpClient udpClient = new System.Net.Sockets.UdpClient((int)port);
@@ -179,26 +179,26 @@ namespace Calmedor.VpnLib
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void AddPortRule(NF_DIRECTION direction, ushort localPortFrom, ushort localPortTo, ushort remotePortFrom, ushort remotePortTo, byte[] addressBytes, byte[] payload = null)
+		private void AddPortRule(NF_DIRECTION direction, ushort localPort, ushort remotePort, ushort toLocalPort, ushort toRemotePort, byte[] addressBytes, byte[] mask = null)
 		{
-			// A null payload falls back to the shared default payload.
-			if (payload == null)
+			// A null mask falls back to the shared default payload.
+			if (mask == null)
 			{
-				payload = (byte[])this.defaultPayload;
+				mask = (byte[])this.defaultPayload;
 			}
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 0u;
-			rule.Reserved = 2;
-			rule.Kind = (byte)direction;
-			rule.Token = addressBytes;
-			rule.Secret = payload;
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 0u;
+			rule.ip_family = 2;
+			rule.direction = (byte)direction;
+			rule.remoteIpAddress = addressBytes;
+			rule.remoteIpAddressMask = mask;
 			// Each port field keeps only the upper 16 bits of the converted value; the same
-			// conversion is applied to all four port bounds.
-			rule.Port = (ushort)(ToNetworkOrder(localPortFrom) >> 16);
-			rule.Version = (ushort)(ToNetworkOrder(localPortTo) >> 16);
-			rule.SubCode = (ushort)(ToNetworkOrder(remotePortFrom) >> 16);
-			rule.ExtraCode = (ushort)(ToNetworkOrder(remotePortTo) >> 16);
-			((FirewallClient)this.firewall2).AddRule(rule, 0, (string)GetResourceString(14368));
+			// conversion is applied to all four ports.
+			rule.localPort = (ushort)(ToNetworkOrder(localPort) >> 16);
+			rule.remotePort = (ushort)(ToNetworkOrder(remotePort) >> 16);
+			rule.toLocalPort = (ushort)(ToNetworkOrder(toLocalPort) >> 16);
+			rule.toRemotePort = (ushort)(ToNetworkOrder(toRemotePort) >> 16);
+			((FirewallClient)this.firewallClient).AddRule(rule, 0, (string)GetResourceString(14368));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -207,10 +207,10 @@ namespace Calmedor.VpnLib
 			// Everything before the first case-insensitive match of the marker is dropped. The
 			// tail is then trimmed, so a 300-character path with the default limit keeps its last
 			// 260 characters.
-			int num = IndexOfString(path, StringTable.GetString(9424), StringComparison.OrdinalIgnoreCase);
-			if (num >= 0)
+			int index = IndexOfString(path, StringTable.GetString(9424), StringComparison.OrdinalIgnoreCase);
+			if (index >= 0)
 			{
-				path = SubstringRange(path, num, GetStringLength(path) - num);
+				path = SubstringRange(path, index, GetStringLength(path) - index);
 			}
 			if (GetStringLength(path) <= maxLength)
 			{
@@ -232,14 +232,14 @@ namespace Calmedor.VpnLib
 			foreach (string str in processNames)
 			{
 				bindingRule.processName = str;
-				((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15008));
+				((FirewallClient)this.firewallClient).AddBindingRule(bindingRule, 0, StringTable.GetString(15008));
 			}
 			// The catch-all rule is added after the per-process rules. It has an empty process
 			// name, no address and the opposite flag, so it covers every process not listed.
 			bindingRule.filteringFlag = (ulong)0;
 			bindingRule.processName = "";
 			bindingRule.newLocalIpAddress = null;
-			((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15058));
+			((FirewallClient)this.firewallClient).AddBindingRule(bindingRule, 0, StringTable.GetString(15058));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -254,67 +254,67 @@ namespace Calmedor.VpnLib
 			foreach (string str in processNames)
 			{
 				bindingRule.processName = str;
-				((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15166));
+				((FirewallClient)this.firewallClient).AddBindingRule(bindingRule, 0, StringTable.GetString(15166));
 			}
 			// This is the inverse of the passthrough rules: listed processes get flag 0 and
 			// everything else is bound to the given address with flag 2.
 			bindingRule.filteringFlag = (ulong)2;
 			bindingRule.processName = "";
 			bindingRule.newLocalIpAddress = address.GetAddressBytes();
-			((FirewallClient)this.firewall2).AddBindingRule(bindingRule, 0, StringTable.GetString(15214));
+			((FirewallClient)this.firewallClient).AddBindingRule(bindingRule, 0, StringTable.GetString(15214));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void AddDefaultRule(int position = 0)
 		{
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 1u;
-			((FirewallClient)this.firewall2).AddRule(rule, position, (string)GetResourceString(15260));
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 1u;
+			((FirewallClient)this.firewallClient).AddRule(rule, position, (string)GetResourceString(15260));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void AddPortBlockRule(int port)
 		{
 			WriteLoggerDebug(this.logger, string.Format(StringTable.GetString(15278), port));
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 1u;
-			rule.Reserved = 23;
-			rule.Result = port;
-			AddFirewallRule(this.firewall2, rule, 1, GetResourceString(15350));
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 1u;
+			rule.ip_family = 23;
+			rule.interfaceId = port;
+			AddFirewallRule(this.firewallClient, rule, 1, GetResourceString(15350));
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void SetPortFilter(int port, bool b)
 		{
 			WriteLoggerDebug(this.logger, FormatWithTwoArgs(GetResourceString(15388), port, b));
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 0u;
-			rule.Reserved = 2;
-			rule.Result = port;
-			AddFirewallRule(this.firewall2, rule, 1, GetResourceString(15484));
-			// The Reserved=2 rule is always added. When b is true, a second rule for the same port
-			// with Reserved=23 follows it.
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 0u;
+			rule.ip_family = 2;
+			rule.interfaceId = port;
+			AddFirewallRule(this.firewallClient, rule, 1, GetResourceString(15484));
+			// The ip_family=2 rule is always added. When b is true, a second rule for the same port
+			// with ip_family=23 follows it.
 			if (b)
 			{
-				rule.Reserved = 23;
-				((FirewallClient)this.firewall2).AddRule(rule, 1, (string)GetResourceString(15516));
+				rule.ip_family = 23;
+				((FirewallClient)this.firewallClient).AddRule(rule, 1, (string)GetResourceString(15516));
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void AddAddressFilterRule(IPAddress address, byte[] payload = null)
+		private void AddAddressFilterRule(IPAddress address, byte[] mask = null)
 		{
-			if (payload == null)
+			if (mask == null)
 			{
-				payload = (byte[])this.defaultPayload;
+				mask = (byte[])this.defaultPayload;
 			}
-			Interop.Adapters.AdapterInfo rule = default(Interop.Adapters.AdapterInfo);
-			rule.Timestamp = 0u;
-			// Reserved carries the address family here, not a protocol code.
-			rule.Reserved = (ushort)address.AddressFamily;
-			rule.Token = (byte[])GetAddressBytes2(address);
-			rule.Secret = payload;
-			((FirewallClient)this.firewall2).AddRule(rule, 1, StringTable.GetString(15552));
+			NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+			rule.filteringFlag = 0u;
+			// ip_family carries the address family here, not a protocol code.
+			rule.ip_family = (ushort)address.AddressFamily;
+			rule.remoteIpAddress = (byte[])GetAddressBytes(address);
+			rule.remoteIpAddressMask = mask;
+			((FirewallClient)this.firewallClient).AddRule(rule, 1, StringTable.GetString(15552));
 		}
 	}
 }

@@ -6,7 +6,6 @@ using NetworkAdapters;
 using Protocols;
 using Resources;
 using Tunneling;
-using uDti4mq7x5OmhUjjhAu;
 using VpnClient2;
 using System;
 using System.Collections.Generic;
@@ -16,11 +15,11 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace wGYSm2Jy73n0Uo5dqx {
+namespace DnsProtection {
     internal class DnsLeakProtection {
-        private static readonly OpenVpnLauncher BindingTool = new OpenVpnLauncher(StringResources.C2bkvge8gC(7504));
-        private static readonly string[] PublicDnsIPv4 = { StringResources.C2bkvge8gC(7522), StringResources.C2bkvge8gC(7540) };
-        private static readonly string[] PublicDnsIPv6 = { StringResources.C2bkvge8gC(7558), StringResources.C2bkvge8gC(7602) };
+        private static readonly OpenVpnLauncher BindingTool = new OpenVpnLauncher(StringResources.GetString(7504));
+        private static readonly string[] PublicDnsIPv4 = { StringResources.GetString(7522), StringResources.GetString(7540) };
+        private static readonly string[] PublicDnsIPv6 = { StringResources.GetString(7558), StringResources.GetString(7602) };
 
         private readonly Calmedor.VpnLib.Settings.Configuration configuration;
         private readonly Logger logger;
@@ -28,9 +27,9 @@ namespace wGYSm2Jy73n0Uo5dqx {
 
         public event EventHandler<IReadOnlyCollection<ItemFilter>> DnsChanged;
 
-        internal DnsLeakProtection(Calmedor.VpnLib.Settings.Configuration c) {
-            configuration = c;
-            logger = new Logger(StringResources.C2bkvge8gC(6612), StringResources.C2bkvge8gC(56));
+        internal DnsLeakProtection(Calmedor.VpnLib.Settings.Configuration configuration) {
+            this.configuration = configuration;
+            logger = new Logger(StringResources.GetString(6612), StringResources.GetString(56));
             protectionLock = new object();
         }
 
@@ -46,19 +45,19 @@ namespace wGYSm2Jy73n0Uo5dqx {
             }
         }
 
-        public bool RepairBackups(IEnumerable<ItemFilter> c) {
+        public bool RepairBackups(IEnumerable<ItemFilter> backups) {
             lock (protectionLock) {
-                return RepairBackupsCore(c);
+                return RepairBackupsCore(backups);
             }
         }
 
         private void ProtectCore(Func<bool> isCancelling, SafeDns safeDns, bool usePublicDns, string vpnAdapterId) {
-            using (var o = logger.GetSubLogger(StringResources.C2bkvge8gC(6652))) {
+            using (var log = logger.GetSubLogger(StringResources.GetString(6652))) {
                 List<ItemFilter> backups;
                 if (safeDns == null) {
                     var ethAdapter = configuration.NetworkAdapters.Default;
                     if (ethAdapter == null) {
-                        o.Error(StringResources.C2bkvge8gC(6670), null);
+                        log.Error(StringResources.GetString(6670), null);
                         return;
                     }
                     vpnAdapterId = ethAdapter.AdapterGuid();
@@ -69,11 +68,11 @@ namespace wGYSm2Jy73n0Uo5dqx {
                 }
                 // Without IPv4 safe servers nothing is changed and no backups are written.
                 if (safeDns.IPv4.Length == 0) {
-                    o.Warn(StringResources.C2bkvge8gC(6712));
+                    log.Warn(StringResources.GetString(6712));
                     return;
                 }
                 if (safeDns.IPv6.IsEmptyOrWithNulls())
-                    o.Debug(StringResources.C2bkvge8gC(6750));
+                    log.Debug(StringResources.GetString(6750));
                 backups = ChangeDns(isCancelling, configuration.Backup.NetworkAdaptersBackup, safeDns, vpnAdapterId);
                 // Listeners are notified before the configuration is saved, so they get the list
                 // that is about to be stored.
@@ -87,9 +86,9 @@ namespace wGYSm2Jy73n0Uo5dqx {
         }
 
         List<ItemFilter> ChangeDns(Func<bool> isCancelling, IReadOnlyCollection<ItemFilter> existingBackups, SafeDns safeDns, string vpnAdapterId) {
-            using (var log = logger.GetSubLogger(StringResources.C2bkvge8gC(6868))) {
-                log.Debug(StringResources.C2bkvge8gC(6890) + safeDns.IPv4.StringJoin());
-                log.Debug(StringResources.C2bkvge8gC(6906) + safeDns.IPv6.StringJoin());
+            using (var log = logger.GetSubLogger(StringResources.GetString(6868))) {
+                log.Debug(StringResources.GetString(6890) + safeDns.IPv4.StringJoin());
+                log.Debug(StringResources.GetString(6906) + safeDns.IPv6.StringJoin());
                 var newBackups = new List<ItemFilter>();
                 // Existing backups are copied in first so adapters protected in an earlier session
                 // keep their original settings; re-protecting must never overwrite a backup with
@@ -109,7 +108,7 @@ namespace wGYSm2Jy73n0Uo5dqx {
                     if (state.IsStopped)
                         return;
                     if (isCancelling()) {
-                        log.Debug(StringResources.C2bkvge8gC(28670));
+                        log.Debug(StringResources.GetString(28670));
                         state.Stop();
                         return;
                     }
@@ -130,54 +129,54 @@ namespace wGYSm2Jy73n0Uo5dqx {
                     lock (syncRoot)
                         newBackups.Add(freshBackup);
                 });
-                log.Debug(string.Format(StringResources.C2bkvge8gC(6922), newBackups.Count));
+                log.Debug(string.Format(StringResources.GetString(6922), newBackups.Count));
                 return newBackups;
             }
         }
 
         ItemFilter StartDnsLeakAvoidense(NetworkAdapter na, ItemFilter existingBackup, SafeDns safeDns) {
-            using (var c = logger.GetSubLogger(StringResources.C2bkvge8gC(6970))) {
+            using (var log = logger.GetSubLogger(StringResources.GetString(6970))) {
                 na.Refresh();
                 var ipv4Enabled = na.HasIPv4();
                 var ipv6Enabled = na.HasIPv6();
                 var debugInfo = new StringBuilder();
-                debugInfo.AppendLine(string.Format(StringResources.C2bkvge8gC(7016), na.Name, na.AdapterGuid(), ipv4Enabled, ipv6Enabled, existingBackup != null));
+                debugInfo.AppendLine(string.Format(StringResources.GetString(7016), na.Name, na.AdapterGuid(), ipv4Enabled, ipv6Enabled, existingBackup != null));
                 // With a backup already saved, only the safe servers are reapplied and that backup
                 // is returned, because the current settings may already be the safe ones.
                 if (existingBackup != null) {
                     na.SetDnsServers(safeDns.IPv4, IpVersion.IPv4);
                     if (ipv6Enabled)
                         na.SetDnsServers(safeDns.IPv6, IpVersion.IPv6);
-                    c.Debug(debugInfo.ToString());
+                    log.Debug(debugInfo.ToString());
                     return existingBackup;
                 }
                 // An adapter with neither protocol enabled gets no backup, so RestoreDns has
                 // nothing to restore on it later.
                 if (!ipv4Enabled && !ipv6Enabled) {
-                    debugInfo.AppendLine(StringResources.C2bkvge8gC(7122));
-                    c.Warn(debugInfo.ToString());
+                    debugInfo.AppendLine(StringResources.GetString(7122));
+                    log.Warn(debugInfo.ToString());
                     return null;
                 }
 
                 // The current configuration is read before any servers are written, so the backup
                 // holds the original values and not the safe ones.
-                var o = na.GetConnectionStatus();
-                debugInfo.AppendLine(string.Format(StringResources.C2bkvge8gC(7180), o));
+                var dnsServers = na.GetDnsServerLists();
+                debugInfo.AppendLine(string.Format(StringResources.GetString(7180), dnsServers));
                 var backup = new ItemFilter();
                 if (ipv4Enabled) {
                     na.SetDnsServers(safeDns.IPv4, IpVersion.IPv4);
-                    if (!o.HasIpv4Connectivity())
-                        backup.PrimaryCodes = o.GetPreferredAddresses().Select(a => a.ToString()).ToArray();
+                    if (!dnsServers.HasOnlyNamedIpv4DnsServers())
+                        backup.PrimaryCodes = dnsServers.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToArray();
                 }
                 // IPv6 is left unchanged when the safe list is empty or holds nulls, and
                 // SecondaryCodes then keeps its default.
                 if (ipv6Enabled && !safeDns.IPv6.IsEmptyOrWithNulls()) {
                     na.SetDnsServers(safeDns.IPv6, IpVersion.IPv6);
-                    if (!o.HasIpv6Connectivity())
-                        backup.SecondaryCodes = o.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToArray();
+                    if (!dnsServers.HasOnlyNamedIpv6DnsServers())
+                        backup.SecondaryCodes = dnsServers.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToArray();
                 }
-                debugInfo.AppendLine(StringResources.C2bkvge8gC(6890) + backup.PrimaryCodes.StringJoin() + StringResources.C2bkvge8gC(7208) + backup.SecondaryCodes.StringJoin());
-                c.Debug(debugInfo.ToString());
+                debugInfo.AppendLine(StringResources.GetString(6890) + backup.PrimaryCodes.StringJoin() + StringResources.GetString(7208) + backup.SecondaryCodes.StringJoin());
+                log.Debug(debugInfo.ToString());
 
                 return backup;
             }
@@ -189,7 +188,7 @@ namespace wGYSm2Jy73n0Uo5dqx {
             var backups = configuration.Backup.NetworkAdaptersBackup;
             if (backups.Count == 0)
                 return;
-            using (var log = logger.GetSubLogger(StringResources.C2bkvge8gC(7228))) {
+            using (var log = logger.GetSubLogger(StringResources.GetString(7228))) {
                 var processed = 0;
                 var adapters = GetPhysicalAdapters();
                 // A backup whose adapter can no longer be found is logged and skipped, and only
@@ -200,13 +199,13 @@ namespace wGYSm2Jy73n0Uo5dqx {
                         handler = new NetworkAdapter(adapters, backup.Id);
                     }
                     catch (Exception) {
-                        log.Debug(StringResources.C2bkvge8gC(28738) + backup.Id);
+                        log.Debug(StringResources.GetString(28738) + backup.Id);
                         return;
                     }
                     Interlocked.Increment(ref processed);
                     StopDnsLeakAvoidense(handler, backup);
                 });
-                log.Debug(string.Format(StringResources.C2bkvge8gC(7250), backups.Count, processed));
+                log.Debug(string.Format(StringResources.GetString(7250), backups.Count, processed));
                 // The list is cleared even when some adapters were not found, so those backups are
                 // dropped and not retried on the next call.
                 configuration.Backup.NetworkAdaptersBackup = new List<ItemFilter>();
@@ -215,10 +214,10 @@ namespace wGYSm2Jy73n0Uo5dqx {
         }
 
         void StopDnsLeakAvoidense(NetworkAdapter na, ItemFilter backup) {
-            using (var c = logger.GetSubLogger(StringResources.C2bkvge8gC(7344))) {
+            using (var log = logger.GetSubLogger(StringResources.GetString(7344))) {
                 var debugInfo = new StringBuilder();
-                debugInfo.AppendLine(na.Name + StringResources.C2bkvge8gC(7388) + na.AdapterGuid());
-                debugInfo.Append(StringResources.C2bkvge8gC(6890) + backup.PrimaryCodes.StringJoin());
+                debugInfo.AppendLine(na.Name + StringResources.GetString(7388) + na.AdapterGuid());
+                debugInfo.Append(StringResources.GetString(6890) + backup.PrimaryCodes.StringJoin());
                 na.SetDnsServers(backup.PrimaryCodes, IpVersion.IPv4);
                 // When RestoreIPv6Binding is set, IPv6 is handled through BindingTool and not by writing
                 // the saved IPv6 servers.
@@ -227,9 +226,9 @@ namespace wGYSm2Jy73n0Uo5dqx {
                 }
                 else {
                     na.SetDnsServers(backup.SecondaryCodes, IpVersion.IPv6);
-                    debugInfo.Append(StringResources.C2bkvge8gC(7208) + backup.SecondaryCodes.StringJoin());
+                    debugInfo.Append(StringResources.GetString(7208) + backup.SecondaryCodes.StringJoin());
                 }
-                c.Debug(debugInfo.ToString());
+                log.Debug(debugInfo.ToString());
             }
         }
 
@@ -237,7 +236,7 @@ namespace wGYSm2Jy73n0Uo5dqx {
         /// This only returns true when at least one adapter still had a safe server and was set
         /// back from its backup.
         /// </summary>
-        bool RepairBackupsCore(IEnumerable<ItemFilter> c) {
+        bool RepairBackupsCore(IEnumerable<ItemFilter> backups) {
             var repaired = 0;
             var safeDns = configuration.Backup.SafeDns;
             // Without stored safe servers there is nothing to compare against, so no adapter is
@@ -246,7 +245,7 @@ namespace wGYSm2Jy73n0Uo5dqx {
                 var counter = 0;
                 var adapters = GetPhysicalAdapters();
                 var parallelOptions = new ParallelOptions { MaxDegreeOfParallelism = -1 };
-                Parallel.ForEach(c, parallelOptions, backup => {
+                Parallel.ForEach(backups, parallelOptions, backup => {
                     NetworkAdapter handler;
                     try {
                         handler = new NetworkAdapter(adapters, backup.Id);
@@ -260,7 +259,7 @@ namespace wGYSm2Jy73n0Uo5dqx {
                         Interlocked.Increment(ref repaired);
                 });
                 if (repaired > 0)
-                    logger.Debug(string.Format(StringResources.C2bkvge8gC(7396), counter, repaired));
+                    logger.Debug(string.Format(StringResources.GetString(7396), counter, repaired));
             }
             return repaired > 0;
         }
@@ -269,42 +268,42 @@ namespace wGYSm2Jy73n0Uo5dqx {
         /// An adapter counts as still protected if any IPv4 safe server, or failing that any IPv6
         /// one, shows up in its current server list; only then is the backup applied.
         /// </summary>
-        bool RestoreIfStillProtected(NetworkAdapter c, ItemFilter d, SafeDns e) {
+        bool RestoreIfStillProtected(NetworkAdapter adapter, ItemFilter backup, SafeDns safeDns) {
             var backupFound = false;
-            c.Refresh();
-            var adapterConfig = c.GetConnectionStatus();
-            if (!adapterConfig.HasIpv4Connectivity()) {
-                var dnsServersv4 = adapterConfig.GetPreferredAddresses().Select(a => a.ToString()).ToList();
+            adapter.Refresh();
+            var adapterConfig = adapter.GetDnsServerLists();
+            if (!adapterConfig.HasOnlyNamedIpv4DnsServers()) {
+                var dnsServersv4 = adapterConfig.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToList();
                 // Matching is done by exact string, so the same address written in a different
                 // text form will not match.
-                foreach (var server in e.IPv4) {
+                foreach (var server in safeDns.IPv4) {
                     if (!dnsServersv4.Contains(server))
                         continue;
-                    logger.Debug(StringResources.C2bkvge8gC(7470) + c.AdapterGuid() + StringResources.C2bkvge8gC(7388) + server
-                                 + StringResources.C2bkvge8gC(7488));
+                    logger.Debug(StringResources.GetString(7470) + adapter.AdapterGuid() + StringResources.GetString(7388) + server
+                                 + StringResources.GetString(7488));
                     backupFound = true;
                     break;
                 }
             }
 
-            if (!backupFound && !adapterConfig.HasIpv6Connectivity()) {
-                var dnsServersv6 = adapterConfig.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToList();
-                foreach (var server in e.IPv6) {
+            if (!backupFound && !adapterConfig.HasOnlyNamedIpv6DnsServers()) {
+                var dnsServersv6 = adapterConfig.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToList();
+                foreach (var server in safeDns.IPv6) {
                     if (!dnsServersv6.Contains(server))
                         continue;
-                    logger.Debug(StringResources.C2bkvge8gC(7470) + c.AdapterGuid() + StringResources.C2bkvge8gC(7388) + server
-                                 + StringResources.C2bkvge8gC(7488));
+                    logger.Debug(StringResources.GetString(7470) + adapter.AdapterGuid() + StringResources.GetString(7388) + server
+                                 + StringResources.GetString(7488));
                     backupFound = true;
                     break;
                 }
             }
 
             if (backupFound) {
-                c.SetDnsServers(d.PrimaryCodes, IpVersion.IPv4);
-                if (d.RestoreIPv6Binding)
-                    BindingTool.StartProcessWithRetry(c.AdapterGuid(), LogSeverity.Info, LogCategory.Ipv6);
+                adapter.SetDnsServers(backup.PrimaryCodes, IpVersion.IPv4);
+                if (backup.RestoreIPv6Binding)
+                    BindingTool.StartProcessWithRetry(adapter.AdapterGuid(), LogSeverity.Info, LogCategory.Ipv6);
                 else
-                    c.SetDnsServers(d.SecondaryCodes, IpVersion.IPv6);
+                    adapter.SetDnsServers(backup.SecondaryCodes, IpVersion.IPv6);
             }
 
             return backupFound;
@@ -315,16 +314,16 @@ namespace wGYSm2Jy73n0Uo5dqx {
         /// while they are still empty. After the last try, whatever was read is returned, and it
         /// may be empty.
         /// </summary>
-        static SafeDns GetCurrentDns(NetworkAdapter c) {
-            c.Refresh();
-            var expectIPv6 = c.IsConnected();
+        static SafeDns GetCurrentDns(NetworkAdapter adapter) {
+            adapter.Refresh();
+            var expectIPv6 = adapter.IsConnected();
             string[] dns4;
             string[] dns6;
             var retry = 0;
             while (true) {
-                var adapterConfig = c.GetConnectionStatus();
-                dns4 = adapterConfig.GetPreferredAddresses().Select(a => a.ToString()).ToArray();
-                dns6 = adapterConfig.GetPreferredIpv6Addresses().Select(a => a.ToString()).ToArray();
+                var adapterConfig = adapter.GetDnsServerLists();
+                dns4 = adapterConfig.GetPreferredIpv4DnsServers().Select(a => a.ToString()).ToArray();
+                dns6 = adapterConfig.GetPreferredIpv6DnsServers().Select(a => a.ToString()).ToArray();
                 retry++;
                 // This stops early once IPv4 servers are present and, when IPv6 is expected, IPv6
                 // servers are present too.

@@ -12,7 +12,7 @@ namespace Tunnel.Settings
         private SoftEtherVpnConfiguration vpnConfiguration;
         private System.Net.NetworkCredential credentials;
         private System.Net.IPAddress[] dnsServers;
-        private System.Net.IPAddress[] routeServers;
+        private System.Net.IPAddress[] dnsServersV6;
         private SplitTunnelMode splitTunnelMode;
 
         public SoftEtherVpnConfiguration VpnConfiguration
@@ -33,10 +33,10 @@ namespace Tunnel.Settings
             set => dnsServers = value;
         }
 
-        public System.Net.IPAddress[] RouteServers
+        public System.Net.IPAddress[] DnsServersV6
         {
-            get => routeServers;
-            set => routeServers = value;
+            get => dnsServersV6;
+            set => dnsServersV6 = value;
         }
 
         public SplitTunnelMode SplitTunnelMode
@@ -57,9 +57,9 @@ namespace CommandLine.Exceptions
         /// The exception message is left as the base default; the offending input travels only
         /// through Parameters, so handlers must read that to report what was wrong.
         /// </summary>
-        public CommandLineException(CommandLineParams c)
+        public CommandLineException(CommandLineParams parameters)
         {
-            parameters = c;
+            this.parameters = parameters;
         }
 
         public CommandLineParams Parameters => parameters;
@@ -73,8 +73,8 @@ namespace Errors.Messages
         /// <summary>
         /// The text passed here becomes Message and is meant to be shown to the user as is.
         /// </summary>
-        public MessageException(string c)
-        : base(c)
+        public MessageException(string message)
+        : base(message)
         {
         }
     }
@@ -84,8 +84,8 @@ namespace Runtime.Exceptions
 {
     internal class RuntimeException : Exception
     {
-        public RuntimeException(string c)
-        : base(c)
+        public RuntimeException(string message)
+        : base(message)
         {
         }
     }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Calmedor.Common;
 
-namespace o4lGcFWQjo1SobhwLd
+namespace NicBinding
 {
     internal class NicBindingTool
     {
@@ -145,7 +145,7 @@ namespace o4lGcFWQjo1SobhwLd
 
         internal static object LookupString(int id)
         {
-            return Resources.StringResources.C2bkvge8gC(id);
+            return Resources.StringResources.GetString(id);
         }
 
         internal static object ResolveProtocolName(dAvfkoaTUYLo8NYevB.AdapterScope scope)

@@ -46,7 +46,7 @@ namespace Calmedor.VpnLib
             return IPNetwork.Parse((IPAddress)address, (IPAddress)netmask);
         }
 
-        internal static int GetListCount(object entries)
+        internal static int GetRouteCount(object entries)
         {
             return ((List<NetworkRoutes.IpHelperNative.IpForwardRow>)entries).Count;
         }
@@ -71,7 +71,7 @@ namespace Calmedor.VpnLib
             return ((IPNetwork)network).Network;
         }
 
-        internal static void ReloadConfiguration(object configuration)
+        internal static void SaveBackup(object configuration)
         {
             ((Settings.Configuration)configuration).SaveBackup();
         }
@@ -99,7 +99,7 @@ namespace Calmedor.VpnLib
             Monitor.Exit(lockObject);
         }
 
-        internal static NfStatus InvokeFactory(object first, object second)
+        internal static NfStatus StartFirewallClient(object first, object second)
         {
             return FirewallClient.Start((string)first, (NF_EventHandler)second);
         }
@@ -380,7 +380,7 @@ namespace Calmedor.VpnLib
                     return;
                 }
 
-                FirewallParams firewallParams = (FirewallParams)GetFirewallParams(GetConfigData(configuration));
+                FirewallParams firewallParams = (FirewallParams)GetFirewallParams(GetSettings(configuration));
                 // Nothing is rebuilt unless the connectivity limit, the app limit or the app list
                 // differs. SequenceEqual compares in order, so the same apps listed in a new order
                 // still count as a change and trigger a rebuild.
@@ -397,7 +397,7 @@ namespace Calmedor.VpnLib
                 // the apply step runs.
                 if (owner.IsInstanceCreated())
                 {
-                    ((FirewallClient)owner.firewall2).DeleteBindingRules(true, StringTable.GetString(25492));
+                    ((FirewallClient)owner.firewallClient).DeleteBindingRules(true, StringTable.GetString(25492));
                 }
 
                 owner.ApplyFirewallRules();

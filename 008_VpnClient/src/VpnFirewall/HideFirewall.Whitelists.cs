@@ -26,17 +26,16 @@ namespace Calmedor.VpnLib
             {
                 mask = (byte[])defaultPayload;
             }
-            Interop.Adapters.AdapterInfo addressBlockIPv = default(Interop.Adapters.AdapterInfo);
-            addressBlockIPv.Timestamp = 0u;
+            NetFilter.NF_RULE rule = default(NetFilter.NF_RULE);
+            rule.filteringFlag = 0u;
             // Keeps the upper 16 bits of the converted value as the port field, here DNS port 53.
-            addressBlockIPv.Version = (ushort)(ToNetworkOrder(53) >> 16);
+            rule.remotePort = (ushort)(ToNetworkOrder(53) >> 16);
             // The rule's address family follows the address, so one method serves both IPv4 and
             // IPv6 servers.
-            addressBlockIPv.Reserved = (ushort)address.AddressFamily;
-            addressBlockIPv.Token = address.GetAddressBytes();
-            addressBlockIPv.Secret = mask;
-            Interop.Adapters.AdapterInfo rule = addressBlockIPv;
-            AddFirewallRule(firewall2, rule, 1, GetResourceString(15570));
+            rule.ip_family = (ushort)address.AddressFamily;
+            rule.remoteIpAddress = address.GetAddressBytes();
+            rule.remoteIpAddressMask = mask;
+            AddFirewallRule(firewallClient, rule, 1, GetResourceString(15570));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -48,118 +47,116 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            if (((Array)GetExcludedIpRanges(GetFirewallParams(GetConfigData(configuration)))).Length == 0)
+            if (((Array)GetExcludedIpRanges(GetFirewallParams(GetSettings(configuration)))).Length == 0)
             {
                 return;
             }
-            IDisposableLogger val = (IDisposableLogger)GetSubLogger2(logger, GetResourceString(15606));
+            IDisposableLogger log = (IDisposableLogger)GetSubLogger(logger, GetResourceString(15606));
             try
             {
-                AdapterInfo adapterInfo = new AdapterInfo();
+                ExternInterface externInterface = new ExternInterface();
                 EnsureInstance();
-                TerminateTunnel(externNetworkAdapter);
+                RefreshAdapter(externNetworkAdapter);
                 // First throws when the adapter has no IPv4 address; the catch below logs it and
                 // leaves the flag unset.
                 UnicastIPAddressInformation unicastIPAddressInformation = Enumerable.First(externNetworkAdapter.UnicastAddresses(), (UnicastIPAddressInformation w) => w.Address.AddressFamily == AddressFamily.InterNetwork);
-                adapterInfo.Id = (int)GetInterfaceIndex(externNetworkAdapter);
-                ((ILogger)val).Debug((string)FormatString(GetResourceString(15662), GetAddress(unicastIPAddressInformation), unicastIPAddressInformation.IPv4Mask, adapterInfo.Id));
+                externInterface.Id = (int)GetInterfaceIndex(externNetworkAdapter);
+                ((ILogger)log).Debug((string)FormatString(GetResourceString(15662), GetAddress(unicastIPAddressInformation), unicastIPAddressInformation.IPv4Mask, externInterface.Id));
                 IPNetwork network = (IPNetwork)ParseIPNetwork(GetAddress(unicastIPAddressInformation), GetIPv4Mask(unicastIPAddressInformation));
-                List<IpHelperNative.IpForwardRow> obj = NativeHelpers.GetItems().ToList();
+                List<IpHelperNative.IpForwardRow> routes = NativeHelpers.GetRoutes().ToList();
                 // An empty entry list is treated as an error rather than a first-time setup.
-                if (GetListCount(obj) == 0)
+                if (GetRouteCount(routes) == 0)
                 {
                     throw new Exception(StringTable.GetString(15782));
                 }
-                bool flag = false;
-                foreach (IPNetwork network2 in IpNetworkExtensions.ToIpNetworks((IEnumerable<string>)GetExcludedIpRanges(GetFirewallParams(((Settings.Configuration)configuration).GetSettings()))))
+                bool routesAdded = false;
+                foreach (IPNetwork range in IpNetworkExtensions.ToIpNetworks((IEnumerable<string>)GetExcludedIpRanges(GetFirewallParams(((Settings.Configuration)configuration).GetSettings()))))
                 {
                     AddressMatcher matcher = new AddressMatcher();
-                    matcher.Rule = adapterInfo;
-                    WriteDebug(val, FormatString(GetResourceString(15830), network2));
-                    matcher.FirstKey = ToUInt32Value(network2.Network);
-                    matcher.SecondKey = ToUInt32Value(GetNetmask(network2));
+                    matcher.Interface = externInterface;
+                    WriteDebug(log, FormatString(GetResourceString(15830), range));
+                    matcher.Destination = ToUInt32Value(range.Network);
+                    matcher.Mask = ToUInt32Value(GetNetmask(range));
                     // A range already recorded is not added again, which keeps repeated runs from
                     // duplicating entries.
-                    int index = obj.FindIndex(matcher.Matches);
+                    int index = routes.FindIndex(matcher.Matches);
                     if (index >= 0)
                     {
-                        IpHelperNative.IpForwardRow existing = obj[index];
-                        WriteDebug(val, string.Format((string)GetResourceString(15868), existing));
+                        IpHelperNative.IpForwardRow existing = routes[index];
+                        WriteDebug(log, string.Format((string)GetResourceString(15868), existing));
                     }
-                    else if (NetworkContains(network, network2))
+                    else if (NetworkContains(network, range))
                     {
-                        WriteDebug(val, GetResourceString(15914));
+                        WriteDebug(log, GetResourceString(15914));
                     }
                     else
                     {
-                        IpHelperNative.IpForwardRow item = NativeHelpers.ResolveAddress(network2.Network, GetNetmask(network2), matcher.Rule.Id, null);
-                        WriteDebug(val, FormatString(GetResourceString(16032), item));
-                        ((BackupSettings)GetConfigValue(configuration)).HideFirewallBackup.RoutesToDelete.Add(item);
-                        flag = true;
+                        IpHelperNative.IpForwardRow item = NativeHelpers.AddRoute(range.Network, GetNetmask(range), matcher.Interface.Id, null);
+                        WriteDebug(log, FormatString(GetResourceString(16032), item));
+                        ((BackupSettings)GetBackup(configuration)).HideFirewallBackup.RoutesToDelete.Add(item);
+                        routesAdded = true;
                     }
-                    ((ILogger)val).Debug((string)FormatWithTwoArgs(GetResourceString(16104), GetNetwork(network2), GetNetmask(network2)));
-                    AddAddressFilterRule((IPAddress)GetNetwork(network2), (byte[])GetAddressBytes2(GetNetmask(network2)));
+                    ((ILogger)log).Debug((string)FormatWithTwoArgs(GetResourceString(16104), GetNetwork(range), GetNetmask(range)));
+                    AddAddressFilterRule((IPAddress)GetNetwork(range), (byte[])GetAddressBytes(GetNetmask(range)));
                 }
                 ipRangesExcluded = true;
                 // Reload only when entries were added, so an unchanged configuration is not
                 // reloaded.
-                if (flag)
+                if (routesAdded)
                 {
-                    ReloadConfiguration(configuration);
+                    SaveBackup(configuration);
                 }
             }
             catch (Exception ex)
             {
-                ((ILogger)val).Error(StringTable.GetString(16170), ex);
+                ((ILogger)log).Error(StringTable.GetString(16170), ex);
             }
             finally
             {
-                DisposeObject(val);
+                DisposeObject(log);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void AllowLoopbackDhcpAndWhiteLists()
         {
-            IDisposableLogger val = ((Logger)logger).GetSubLogger((string)GetResourceString(16252));
+            IDisposableLogger log = ((Logger)logger).GetSubLogger((string)GetResourceString(16252));
             try
             {
                 // An empty whitelist adds no address rules, but the DHCP and loopback rules below
                 // are always added.
-                if (((ServiceSettings)GetConfigData(configuration)).KillSwitchWhitelist.Length != 0)
+                if (((ServiceSettings)GetSettings(configuration)).KillSwitchWhitelist.Length != 0)
                 {
-                    WriteDebug(val, GetResourceString(16316));
+                    WriteDebug(log, GetResourceString(16316));
                     foreach (IPNetwork item in IpNetworkExtensions.ToIpNetworks(((Settings.Configuration)configuration).GetSettings().KillSwitchWhitelist))
                     {
                         AddAddressFilterRule(item.Network, ((IPAddress)GetNetmask(item)).GetAddressBytes());
-                        WriteDebug(val, FormatString(GetResourceString(16378), item));
+                        WriteDebug(log, FormatString(GetResourceString(16378), item));
                     }
                 }
-                Interop.Adapters.AdapterInfo addressBlockIPv = default(Interop.Adapters.AdapterInfo);
-                addressBlockIPv.Timestamp = 0u;
+                NetFilter.NF_RULE dhcpOutRule = default(NetFilter.NF_RULE);
+                dhcpOutRule.filteringFlag = 0u;
                 // 2 is AddressFamily.InterNetwork and protocol 17 is UDP, so both DHCP rules cover
                 // IPv4 UDP only.
-                addressBlockIPv.Reserved = 2;
-                addressBlockIPv.Kind = 2;
-                addressBlockIPv.Flags = 17;
-                addressBlockIPv.Key1 = (byte[])dnsLock;
-                addressBlockIPv.Key2 = (byte[])defaultPayload;
-                addressBlockIPv.Token = (byte[])defaultPayload;
-                addressBlockIPv.Secret = (byte[])defaultPayload;
+                dhcpOutRule.ip_family = 2;
+                dhcpOutRule.direction = 2;
+                dhcpOutRule.protocol = 17;
+                dhcpOutRule.localIpAddress = (byte[])anyAddress;
+                dhcpOutRule.localIpAddressMask = (byte[])defaultPayload;
+                dhcpOutRule.remoteIpAddress = (byte[])defaultPayload;
+                dhcpOutRule.remoteIpAddressMask = (byte[])defaultPayload;
                 // 68 is the DHCP client port and 67 the server port.
-                addressBlockIPv.Port = (ushort)(ToNetworkOrder(68) >> 16);
-                addressBlockIPv.Version = (ushort)(ToNetworkOrder(67) >> 16);
-                Interop.Adapters.AdapterInfo rule = addressBlockIPv;
-                ((FirewallClient)firewall2).AddRule(rule, 1, (string)GetResourceString(16400));
-                Interop.Adapters.AdapterInfo addressBlockIPv2 = default(Interop.Adapters.AdapterInfo);
-                addressBlockIPv2.Timestamp = 0u;
-                addressBlockIPv2.Kind = 1;
-                addressBlockIPv2.Reserved = 2;
-                addressBlockIPv2.Flags = 17;
-                addressBlockIPv2.Port = (ushort)(ToNetworkOrder(68) >> 16);
-                addressBlockIPv2.Version = (ushort)(ToNetworkOrder(67) >> 16);
-                Interop.Adapters.AdapterInfo rule2 = addressBlockIPv2;
-                AddFirewallRule(firewall2, rule2, 1, GetResourceString(16438));
+                dhcpOutRule.localPort = (ushort)(ToNetworkOrder(68) >> 16);
+                dhcpOutRule.remotePort = (ushort)(ToNetworkOrder(67) >> 16);
+                ((FirewallClient)firewallClient).AddRule(dhcpOutRule, 1, (string)GetResourceString(16400));
+                NetFilter.NF_RULE dhcpInRule = default(NetFilter.NF_RULE);
+                dhcpInRule.filteringFlag = 0u;
+                dhcpInRule.direction = 1;
+                dhcpInRule.ip_family = 2;
+                dhcpInRule.protocol = 17;
+                dhcpInRule.localPort = (ushort)(ToNetworkOrder(68) >> 16);
+                dhcpInRule.remotePort = (ushort)(ToNetworkOrder(67) >> 16);
+                AddFirewallRule(firewallClient, dhcpInRule, 1, GetResourceString(16438));
                 // When IPv4 and IPv6 share one loopback interface, it is filtered once, with true.
                 if (GetLoopbackInterfaceIndex() != GetIPv6LoopbackInterfaceIndex())
                 {
@@ -173,9 +170,9 @@ namespace Calmedor.VpnLib
             }
             finally
             {
-                if (val != null)
+                if (log != null)
                 {
-                    DisposeObject(val);
+                    DisposeObject(log);
                 }
             }
         }
@@ -194,11 +191,11 @@ namespace Calmedor.VpnLib
             {
                 return;
             }
-            object obj = ruleLock;
-            bool flag = false;
+            object lockObject = ruleLock;
+            bool lockTaken = false;
             try
             {
-                Monitor.Enter(obj, ref flag);
+                Monitor.Enter(lockObject, ref lockTaken);
                 // Checked again under the lock so two threads cannot both call Connect.
                 if (!IsInstanceCreated())
                 {
@@ -208,9 +205,9 @@ namespace Calmedor.VpnLib
             finally
             {
                 // Exit only if Enter actually took the lock.
-                if (flag)
+                if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(lockObject);
                 }
             }
         }
