@@ -68,7 +68,7 @@ namespace Calmedor.VpnLib
             }
         }
 
-        private sealed class ExternInterface
+        private sealed class AdapterInfo
         {
             public int Id;
         }
@@ -77,7 +77,7 @@ namespace Calmedor.VpnLib
         {
             public uint Destination;
             public uint Mask;
-            public ExternInterface Interface;
+            public AdapterInfo Interface;
 
             /// <summary>
             /// All three must be equal. Interface must be set, though it is read only once the

@@ -54,7 +54,7 @@ namespace Calmedor.VpnLib
             IDisposableLogger log = (IDisposableLogger)GetSubLogger(logger, GetResourceString(15606));
             try
             {
-                ExternInterface externInterface = new ExternInterface();
+                AdapterInfo externInterface = new AdapterInfo();
                 EnsureInstance();
                 RefreshAdapter(externNetworkAdapter);
                 // First throws when the adapter has no IPv4 address; the catch below logs it and
