@@ -57,7 +57,7 @@ namespace AdapterRouting
             // The address is packed into a 32-bit value, so only IPv4 destinations fit this
             // lookup.
             index = IpRangeHelper.ToUInt32Address(address);
-            r = IpHelperNative.GetBestInterface(ref index, out result);
+            r = IpHelperNative.GetBestInterface(index, out result);
 
             if (r == 0)
             {

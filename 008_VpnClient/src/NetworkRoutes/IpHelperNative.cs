@@ -19,13 +19,8 @@ namespace NetworkRoutes
 		/// p0 is the destination IPv4 address in network byte order. It returns 0 on success and
 		/// writes the interface index to p1.
 		/// </summary>
-		public static int GetBestInterface(ref uint p0, out int p1)
-		{
-			return GetBestInterfaceByValue(p0, out p1);
-		}
-
-		[DllImport("Iphlpapi.dll", EntryPoint = "GetBestInterface")]
-		private static extern int GetBestInterfaceByValue(uint p0, out int p1);
+		[DllImport("Iphlpapi.dll")]
+		public static extern int GetBestInterface(uint p0, out int p1);
 
 		[DllImport("Iphlpapi.dll")]
 		public static extern uint FlushIpNetTable(uint p0);
