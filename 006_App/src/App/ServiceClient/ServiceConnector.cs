@@ -397,7 +397,7 @@ namespace App.ServiceClient
         /// </summary>
         private static void ReplaceChannel(ref ICommunicationObject current, ICommunicationObject next, EventHandler handler)
         {
-            if (current != null && current != next)
+            if (current != null)
             {
                 current.Faulted -= handler;
                 current.SafeClose();
