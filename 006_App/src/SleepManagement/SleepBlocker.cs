@@ -96,11 +96,6 @@ namespace SleepManagement
 			NativeMethods.AllowSleep();
 		}
 
-		private void PreventSleepLoop()
-		{
-			this.PreventSleepLoop(this.cancellationTokenSource);
-		}
-
 		private void PreventSleepLoop(CancellationTokenSource source)
 		{
 			// The block is re-applied every 30000 ms (30 s); cancelling wakes the wait at once
