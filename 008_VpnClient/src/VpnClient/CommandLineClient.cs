@@ -362,7 +362,8 @@ namespace VpnClient
                 // Reset before writing so the reply cannot set the event before the wait begins.
                 done.Reset();
 
-                ps.StandardInput.WriteLine(command + " " + optstr);
+                // Line breaks are stripped so that one command is always one input line.
+                ps.StandardInput.WriteLine(command + " " + optstr?.Replace("\r", "").Replace("\n", ""));
 
                 try
                 {

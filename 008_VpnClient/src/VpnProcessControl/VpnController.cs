@@ -187,7 +187,8 @@ namespace VpnProcessControl
 
         public void AccountPasswordSet ( string accountName , string password )
         {
-            // The password is wrapped in double quotes. Neither name nor password is escaped.
+            // The password is wrapped in double quotes. Neither name nor password is escaped;
+            // query only strips line breaks.
             query ( "accountAddLoginPassword" , accountName + "  \"" + password + "\"" );
         }
 
@@ -412,7 +413,9 @@ namespace VpnProcessControl
                 result = null;
                 wait4Ready.Reset ();
 
-                p.StandardInput.WriteLine ( query + "\t" + parameters );
+                // Line breaks are stripped so that one query is always one input line and a
+                // value can never start a second command.
+                p.StandardInput.WriteLine ( query + "\t" + parameters?.Replace ( "\r" , "" ).Replace ( "\n" , "" ) );
                 try
                 {
                     // This returns null instead of a Result if the process exits, a disconnect
