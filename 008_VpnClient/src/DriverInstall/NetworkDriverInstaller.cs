@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Management;
 using System.Reflection;
 using Calmedor.Common.Logging;
@@ -73,17 +74,17 @@ namespace DriverInstall
             {
                 LOG.Info("Working tap0901 detected, enabling it...");
 
-                var info = StartProcess("/c netsh interface set interface Local_Area_Connection enable");
-                ReadErr(info, TapInstaller);
+                var info = StartProcess("/c netsh interface set interface Local_Area_Connection enable", out var output, out var error);
+                ReadErr(error, TapInstaller);
                 // A non-zero exit from the tool ends the listing and falls through to the final
                 // throw.
                 if (info.ExitCode != 0)
                     break;
 
                 adapters.Clear();
-                while (!info.StandardOutput.EndOfStream)
+                while (output.Peek() != -1)
                 {
-                    var line = info.StandardOutput.ReadLine();
+                    var line = output.ReadLine();
                     LOG.Info(line);
                     // The first 38 characters of each output line are used as the WMI DeviceID. A
                     // shorter line throws here, and Execute wraps that.
@@ -127,11 +128,11 @@ namespace DriverInstall
                 while (installAttempts-- > 0)
                 {
                     LOG.Info("Installing new TAP");
-                    var install = StartProcess("/add");
-                    ReadErr(install, TapInstaller);
+                    var install = StartProcess("/add", out output, out error);
+                    ReadErr(error, TapInstaller);
                     if (install.ExitCode == 0)
                     {
-                        var guid = install.StandardOutput.ReadToEnd().Substring(0, 38);
+                        var guid = output.ReadToEnd().Substring(0, 38);
                         LOG.Info("Installed new TAP " + guid + ".");
                         break;
                     }
@@ -146,10 +147,11 @@ namespace DriverInstall
         }
 
         /// <summary>
-        /// Runs the bundled tool with both output streams redirected. It blocks until the process
-        /// exits, so callers read the output afterwards.
+        /// Runs the bundled tool with both output streams redirected. Both are read to their end,
+        /// stderr in the background, before it waits for the exit, so a tool that fills a pipe
+        /// cannot block; callers read the output from the two readers afterwards.
         /// </summary>
-        private Process StartProcess(string args)
+        private Process StartProcess(string args, out TextReader output, out TextReader error)
         {
             var process = new Process();
             var i = new ProcessStartInfo(_installerPath, args)
@@ -162,6 +164,9 @@ namespace DriverInstall
 
             process.StartInfo = i;
             process.Start();
+            var errorTask = process.StandardError.ReadToEndAsync();
+            output = new StringReader(process.StandardOutput.ReadToEnd());
+            error = new StringReader(errorTask.Result);
             process.WaitForExit();
             return process;
         }
@@ -169,11 +174,11 @@ namespace DriverInstall
         /// <summary>
         /// Drains stderr line by line into the error log, each line prefixed with the given label.
         /// </summary>
-        private void ReadErr(Process process, string info)
+        private void ReadErr(TextReader error, string info)
         {
-            while (!process.StandardError.EndOfStream)
+            while (error.Peek() != -1)
             {
-                LOG.Error(info + " " + process.StandardError.ReadLine(), null);
+                LOG.Error(info + " " + error.ReadLine(), null);
             }
         }
     }

@@ -54,8 +54,8 @@ namespace ProcessMonitoring
             {
                 var filter = new InterfaceFilter();
                 this.logger.Info(GetResourceString(25132) + this.adapterName + GetResourceString(25188));
-                var process = this.RunTool(GetResourceString(25210) + this.adapterArguments);
-                this.LogStandardError(process, GetResourceString(24832));
+                var process = this.RunTool(GetResourceString(25210) + this.adapterArguments, out var output, out var error);
+                this.LogStandardError(error, GetResourceString(24832));
                 if (process.ExitCode != 0)
                 {
                     this.logger.Error(string.Format(GetResourceString(25238), process.ExitCode), null);
@@ -65,9 +65,9 @@ namespace ProcessMonitoring
                 }
 
                 filter.AllowedInterfaceIds = new List<string>();
-                while (!process.StandardOutput.EndOfStream)
+                while (output.Peek() != -1)
                 {
-                    var line = process.StandardOutput.ReadLine();
+                    var line = output.ReadLine();
                     if (string.IsNullOrEmpty(line))
                     {
                         continue;
@@ -96,13 +96,13 @@ namespace ProcessMonitoring
                 while (installAttempts-- > 0)
                 {
                     this.logger.Info(GetResourceString(25428) + this.adapterName + GetResourceString(25478));
-                    process = this.RunTool(GetResourceString(25500) + this.adapterArguments);
-                    this.LogStandardError(process, GetResourceString(24832));
+                    process = this.RunTool(GetResourceString(25500) + this.adapterArguments, out output, out error);
+                    this.LogStandardError(error, GetResourceString(24832));
                     if (process.ExitCode == 0)
                     {
                         // Expects the new interface ID at the very start of the output. Output
                         // shorter than 38 characters throws here, outside the install retry.
-                        var interfaceId = process.StandardOutput.ReadToEnd().Substring(0, 38);
+                        var interfaceId = output.ReadToEnd().Substring(0, 38);
                         this.logger.Info(this.adapterName + GetResourceString(25532) + interfaceId + GetResourceString(25554));
                         break;
                     }
@@ -119,7 +119,7 @@ namespace ProcessMonitoring
             }
         }
 
-        private Process RunTool(string commandArguments)
+        private Process RunTool(string commandArguments, out TextReader output, out TextReader error)
         {
             var process = new Process();
             var startInfo = new ProcessStartInfo(this.toolPath, commandArguments)
@@ -132,20 +132,23 @@ namespace ProcessMonitoring
             startInfo.StandardOutputEncoding = Encoding.UTF8;
             startInfo.StandardErrorEncoding = Encoding.UTF8;
             process.StartInfo = startInfo;
-            // Redirected streams are read only after exit. Output large enough to fill the pipe
-            // buffer would block the child before WaitForExit returns.
+            // Both redirected streams are read to their end, stderr in the background, before
+            // WaitForExit, so output large enough to fill a pipe buffer cannot block the child.
             process.Start();
+            var errorTask = process.StandardError.ReadToEndAsync();
+            output = new StringReader(process.StandardOutput.ReadToEnd());
+            error = new StringReader(errorTask.Result);
             process.WaitForExit();
             return process;
         }
 
-        private void LogStandardError(Process process, string prefix)
+        private void LogStandardError(TextReader error, string prefix)
         {
-            // Drains stderr before stdout is read, so every error line is logged even when the
+            // Logs stderr before stdout is read, so every error line is logged even when the
             // exit code is zero.
-            while (!process.StandardError.EndOfStream)
+            while (error.Peek() != -1)
             {
-                this.logger.Error(prefix + GetResourceString(25694) + process.StandardError.ReadLine(), null);
+                this.logger.Error(prefix + GetResourceString(25694) + error.ReadLine(), null);
             }
         }
 

@@ -1,13 +1,19 @@
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using DriverInstall;
+using InstallErrors;
 using OpenVpnClient;
 using RelayClient;
 using Xunit;
 
 namespace Calmedor.Tests.VpnLib
 {
+    [Collection("Fake tools")]
     public class OpenVpnTests
     {
         [Fact]
@@ -16,6 +22,17 @@ namespace Calmedor.Tests.VpnLib
             // "#22880" is the placeholder the hidden prefix gives here.
             Assert.Equal(7, OpenVpnConnection.ParseVersionNumber("OpenVPN 2.5.9 #228807 x86_64"));
             Assert.Null(OpenVpnConnection.ParseVersionNumber("OpenVPN 2.5.9 x86_64"));
+        }
+
+        [Fact]
+        public void DriverInstallerDrainsAToolThatFillsBothPipes()
+        {
+            string dir = TempDir.Create();
+            string tool = Path.Combine(dir, "tapinstall.exe");
+            File.WriteAllText(tool, "#!/bin/sh\nhead -c 300000 /dev/zero | tr '\\0' e 1>&2\nhead -c 300000 /dev/zero | tr '\\0' o\nexit 1\n");
+            Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
+            var run = Task.Run(() => Assert.Throws<InstallerException>(() => new NetworkDriverInstaller(dir, dir).Execute()));
+            Assert.True(run.Wait(15000));
         }
 
         [Fact]
