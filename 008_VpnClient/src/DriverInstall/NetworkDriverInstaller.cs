@@ -96,7 +96,7 @@ namespace DriverInstall
                         {
                             // Only adapters that WMI reports with NetConnectionStatus 2 are kept;
                             // others are logged and skipped.
-                            if ((uint)mgmtObj["NetConnectionStatus"] != 2)
+                            if (Convert.ToUInt16(mgmtObj["NetConnectionStatus"]) != 2)
                             {
                                 LOG.Warn(string.Format("LAC{0} status: {1}", os, mgmtObj["NetConnectionStatus"]));
                                 continue;
