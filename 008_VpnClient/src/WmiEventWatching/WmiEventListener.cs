@@ -38,10 +38,10 @@ namespace WmiEventWatching
             ushort type;
             try
             {
-                // The event's Type property is an embedded object; its __CLASS value is converted
-                // to a number, so a missing property or non-numeric value throws and is logged
-                // instead of escaping the watcher thread.
-                type = Convert.ToUInt16(((ManagementBaseObject)e.NewEvent.Properties["Type"].Value)["__CLASS"]);
+                // The event's TargetInstance property is the changed adapter; its
+                // NetConnectionStatus is read, so a missing property or out-of-range value throws
+                // and is logged instead of escaping the watcher thread.
+                type = Convert.ToUInt16(((ManagementBaseObject)e.NewEvent.Properties["TargetInstance"].Value)["NetConnectionStatus"]);
             }
             catch (Exception ex)
             {
@@ -49,7 +49,7 @@ namespace WmiEventWatching
                 return;
             }
 
-            // Type 2 is dropped without notifying subscribers.
+            // Status 2 (connected) is dropped without notifying subscribers.
             if (2 == type)
                 return;
 
