@@ -62,6 +62,7 @@ using Calmedor.GUI.Core;
                 if (value != isBusy)
                 {
                     isBusy = value;
+                    BusyChanged?.Invoke(this, EventArgs.Empty);
                 }
             }
         }

@@ -180,10 +180,15 @@ namespace Calmedor.Tests.Gui
             var updater = new AppUpdater.UpdateChecker2(context.Object);
             Calmedor.GUI.Core.UpdateInfo offer = null;
             updater.StatusChanged += (sender, e) => offer = e.GetSender();
+            var busy = new System.Collections.Generic.List<bool>();
+            updater.BusyChanged += (sender, e) => busy.Add(updater.IsBusy);
 
             await updater.CheckForUpdatesAsync(false);
 
             Assert.True(updater.UpdateAvailable);
+            // The check raises BusyChanged as it starts, and as it ends unless the update is mandatory.
+            Assert.True(busy[0]);
+            Assert.Equal(mandatory, busy.Last());
             Assert.Equal(new Version(3, 9, 0, 0), offer.NewVersion);
             Assert.Equal(!mandatory, new UpdateChecker.UpdateNotifier(offer, context.Object).NonMandatoryUpdateAvailable);
             context.Verify(c => c.RefreshState(), mandatory ? Times.Once() : Times.Never());
