@@ -44,11 +44,12 @@ namespace SettingsPersistence
                 return CreateProfile(version);
             }
 
-            // A missing or unreadable file both end in fresh defaults, so a corrupt profile is
-            // silently replaced on the next Save.
+            // A missing or unreadable file both end in fresh defaults; an unreadable one is copied
+            // aside first, so the next Save does not overwrite the stored profile.
             var settings = Try.Catch(() => JsonHelper.DeserializeFromFile<Settings>(filename)); // NOTE: May return null
             if (settings == null)
             {
+                Try.Catch(() => File.Copy(filename, filename + ".bak", true));
                 return CreateProfile(version);
             }
 

@@ -63,6 +63,8 @@ namespace Calmedor.Tests.Gui
             Assert.True(manager.Settings.FirstRun);
             Assert.Equal("3.8.1.0", manager.Settings.Version);
             Assert.Contains("\"FirstRun\":true", File.ReadAllText(path));
+            // The file that could not be read is kept beside it.
+            Assert.Equal("{ not json", File.ReadAllText(path + ".bak"));
         }
     }
 }

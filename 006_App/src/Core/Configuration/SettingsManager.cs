@@ -84,6 +84,10 @@ internal class SettingsManager : AppConfiguration.IAppConfiguration
     o.filePath = filePath;
     // Any exception while reading or parsing is swallowed and treated like a missing file.
     Settings settings = File.Exists(o.filePath) ? Try.Catch<Settings>(o.LoadFromFile, null) : null;
+    // A file that exists but cannot be read is copied aside first, so the defaults the
+    // constructor saves do not overwrite the stored profiles and settings.
+    if (settings == null && File.Exists(o.filePath))
+      Try.Catch(() => File.Copy(o.filePath, o.filePath + ".bak", true));
 
     if (settings == null)
       return new Settings
