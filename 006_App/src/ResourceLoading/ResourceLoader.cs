@@ -5,7 +5,7 @@ namespace ResourceLoading
 {
     internal abstract class ResourceLoader
     {
-        private static readonly Uri _iconUri;
+        private static readonly Uri _iconUri = new Uri("pack://application:,,,/Calmedor;component/common/missing_flag_img.png");
 
         public static Uri GetResourceUri(string relativeUri)
         {

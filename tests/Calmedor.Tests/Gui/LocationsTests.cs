@@ -157,6 +157,14 @@ namespace Calmedor.Tests.Gui
             Assert.True(tracker.GetNetworks().Single(n => n.IsMultihop).IsFavorite);
         }
 
+        /// <summary>A resource asked for without a path gets the missing image, as a flag without a name does.</summary>
+        [Fact]
+        public void AResourceWithoutAPathFallsBackToTheMissingImage()
+        {
+            RegisterPackScheme();
+            Assert.Equal(ResourceLoaders.ResourceLoader.GetUri(null), ResourceLoading.ResourceLoader.GetResourceUri(null));
+        }
+
         [Fact]
         public void ALockedStreamingServerOffersTheUpgradeAndNeverConnects()
         {
