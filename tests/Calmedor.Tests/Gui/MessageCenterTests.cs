@@ -93,6 +93,30 @@ namespace Calmedor.Tests.Gui
         }
 
         [Fact]
+        public void ASnapshotRebuildsTheMessagesOnTheUiThreadWhereTheirReadersEnumerateThem()
+        {
+            Window(out var services);
+            var onUi = false;
+            var changedElsewhere = 0;
+            var ui = new Mock<App.Dispatch.IUiDispatcher>();
+            ui.Setup(d => d.BeginInvoke(It.IsAny<System.Action>())).Callback<System.Action>(a => { onUi = true; a(); onUi = false; });
+            ((System.Collections.Specialized.INotifyCollectionChanged)services.MessageCenter.Messages).CollectionChanged += (s, e) => changedElsewhere += onUi ? 0 : 1;
+            App.UiDispatch.DispatcherProvider.SetInstance(ui.Object);
+            try
+            {
+                Mock.Get(services.AccountDataLoader).Raise(a => a.ConnectionInfoChanged += null, null,
+                    new ServerSnapshot(null, null, null, null, null, new List<Message> { Item("a", Inbox).Item1 }));
+            }
+            finally
+            {
+                GuiContext.RunUiInline();
+            }
+
+            Assert.Single(services.MessageCenter.Messages);
+            Assert.Equal(0, changedElsewhere);
+        }
+
+        [Fact]
         public void AMessageOfAnUnknownKindIsLeftOutAndTheRestAreListed()
         {
             var window = Window(out _, Item("u", "no-such-kind"), Item("a", Inbox));

@@ -70,7 +70,7 @@ namespace Calmedor.VpnClient.Services
 
         /// <summary>
         /// A snapshot without messages keeps the current list. Otherwise the whole list is rebuilt,
-        /// and every message is wrapped anew.
+        /// and every message is wrapped anew, on the UI thread, where the list's readers enumerate it.
         /// </summary>
         private void UpdateMessages(object sender, ServerSnapshot snapshot)
         {
@@ -78,14 +78,17 @@ namespace Calmedor.VpnClient.Services
             {
                 return;
             }
-            lock (messagesLock)
+            DispatcherProvider.Current.BeginInvoke(new Action(() =>
             {
-                messages.Clear();
-                foreach (var message in snapshot.Messages)
+                lock (messagesLock)
                 {
-                    messages.Add(new ExpiringMessage(message));
+                    messages.Clear();
+                    foreach (var message in snapshot.Messages)
+                    {
+                        messages.Add(new ExpiringMessage(message));
+                    }
                 }
-            }
+            }));
         }
 
         private async void AccountData_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
