@@ -399,8 +399,8 @@ namespace DyXQm2wvuZnNEEKSoPO
                 FallbackProtocols = new System.Collections.ObjectModel.ObservableCollection<VpnApp.Theme.Contracts.SettingsPage.IVpnProtocolVM>();
                 // The first entry of VpnProtocols is never offered as a fallback, and disabled
                 // protocols are skipped. Each enabled protocol lands in exactly one of the two
-                // lists, decided by membership in the saved fallback set.
-                foreach (VpnApp.Theme.Contracts.SettingsPage.IVpnProtocolVM protocol in VpnProtocols.Skip(1).Where(p => p.Enable))
+                // lists, decided by membership in the saved fallback set, in the set's order.
+                foreach (VpnApp.Theme.Contracts.SettingsPage.IVpnProtocolVM protocol in VpnProtocols.Skip(1).Where(p => p.Enable).OrderBy(p => Settings.Fq6AeLVc2c.ToList().IndexOf(p.Protocol)))
                 {
                     (Settings.Fq6AeLVc2c.Contains(protocol.Protocol) ? FallbackProtocols : AvailableProtocols).Add(protocol);
                 }
@@ -782,8 +782,8 @@ namespace DyXQm2wvuZnNEEKSoPO
 
         private void SaveSettings()
         {
-            // The fallback order is stored as a set built from FallbackProtocols. Only membership
-            // is written here; the list order is not kept in this value.
+            // The fallback order is stored as a set built from FallbackProtocols in list order;
+            // the Settings setter lists the fallback protocols in that order again.
             Settings.Fq6AeLVc2c = new HashSet<Calmedor.ComLib.VpnProtocol>(FallbackProtocols.Select(p => p.Protocol));
 
             // Blank DNS fields are normalised to null so the later comparisons with the

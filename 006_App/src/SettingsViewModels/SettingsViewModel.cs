@@ -333,8 +333,8 @@ namespace SettingsViewModels
 
                 // The first entry of VpnProtocols is never offered as a fallback, and disabled
                 // protocols are left out. Each remaining protocol goes into exactly one of the two
-                // lists.
-                foreach (IVpnProtocolVM protocol in VpnProtocols.Skip(1).Where(p => p.Enable))
+                // lists; the fallback list takes the order it was saved in.
+                foreach (IVpnProtocolVM protocol in VpnProtocols.Skip(1).Where(p => p.Enable).OrderBy(p => Settings.nIjt3DxPR5.ToList().IndexOf(p.Protocol)))
                 {
                     if (Settings.nIjt3DxPR5.Contains(protocol.Protocol))
                     {
@@ -627,8 +627,8 @@ namespace SettingsViewModels
 
         private void SaveSettings()
         {
-            // The fallback order on screen is stored as a HashSet, so only membership is written
-            // here, not the order built with the up and down commands.
+            // The fallback order on screen, built with the up and down commands, is stored as a
+            // HashSet filled in that order; the Settings setter lists the protocols in it again.
             Settings.nIjt3DxPR5 = new HashSet<VpnProtocol>(FallbackProtocols.Select(p => p.Protocol));
 
             // Custom DNS is kept only as a complete pair: if either the primary or the secondary
