@@ -316,8 +316,8 @@ namespace VpnSettings
 
                     // The first protocol is skipped, so it never appears in either the available
                     // list or the fallback list. Each enabled protocol goes into exactly one of
-                    // the two lists.
-                    foreach (var protocol in this.VpnProtocols.Skip(1).Where(p => p.Enable))
+                    // the two lists; the fallback list takes the order it was saved in.
+                    foreach (var protocol in this.VpnProtocols.Skip(1).Where(p => p.Enable).OrderBy(p => this.Settings.CustomFallback.ToList().IndexOf(p.Protocol)))
                     {
                         if (this.Settings.CustomFallback.Contains(protocol.Protocol))
                         {

@@ -103,8 +103,8 @@ namespace Calmedor.Tests.Gui
             Assert.Equal(new[] { VpnProtocol.SSTP, VpnProtocol.OpenVpn }, settings.CustomFallback.ToArray());
 
             page = OpenPage();
-            // The page lists the fallback protocols in the order of VpnProtocols.
-            Assert.Equal(new[] { VpnProtocol.OpenVpn, VpnProtocol.SSTP }, page.FallbackProtocols.Select(p => p.Protocol).ToArray());
+            // The page lists the fallback protocols in the order they were saved in.
+            Assert.Equal(new[] { VpnProtocol.SSTP, VpnProtocol.OpenVpn }, page.FallbackProtocols.Select(p => p.Protocol).ToArray());
             page.CommandRestoreDefaultFallback.Execute(null);
             Assert.Empty(page.FallbackProtocols);
             Assert.Equal(new[] { VpnProtocol.IKEv2, VpnProtocol.OpenVpn, VpnProtocol.SoftEther, VpnProtocol.SSTP },
