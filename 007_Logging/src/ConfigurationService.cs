@@ -8,6 +8,7 @@ using Calmedor.Common.Rpc;
 using Calmedor.ComLib;
 using Calmedor.VpnLib;
 using Calmedor.VpnLib.Helpers;
+using Microsoft.Win32;
 
 [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, IncludeExceptionDetailInFaults = true)]
 internal class ConfigurationService : IConfiguration
@@ -58,8 +59,16 @@ internal class ConfigurationService : IConfiguration
 			throw new ArgumentNullException(TextTable.RrUsWfDeJ9(1148));
 		try
 		{
+			WindowsIdentity caller = OperationContext.Current.ServiceSecurityContext.WindowsIdentity;
+			// The folder (where the log and the engine's files are written) is kept inside the caller's
+			// own profile folder, where the GUI's application data folder lies.
+			string profile;
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + caller.User.Value))
+				profile = key?.GetValue("ProfileImagePath") as string;
+			if (profile == null || !Path.GetFullPath(folder).StartsWith(Path.GetFullPath(profile).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+				throw new UnauthorizedAccessException("The application data folder is not inside the caller's profile folder.");
 			InitializeAppDataFolder(folder);
-			string userName = OperationContext.Current.ServiceSecurityContext.WindowsIdentity.Name;
+			string userName = caller.Name;
 			RecordStore store = RecordStore.Load();
 			var records = store.UQoOU73SP;
 			var record = records.FirstOrDefault(item => item.WRFJp26OH == userName);

@@ -14,6 +14,7 @@ using Calmedor.VpnLib;
 using Calmedor.VpnLib.Helpers;
 using Calmedor.VpnLib.Settings;
 using Lifecycle;
+using Microsoft.Win32;
 using ServiceContextCache;
 using SettingsStorage;
 using ComLibServiceSettings = Calmedor.ComLib.ServiceSettings;
@@ -84,7 +85,16 @@ namespace ConfigurationService
 
          try
          {
-            string user = OperationContext.Current.ServiceSecurityContext.WindowsIdentity.Name;
+            WindowsIdentity caller = OperationContext.Current.ServiceSecurityContext.WindowsIdentity;
+            string user = caller.Name;
+
+            // The folder (where the log and the engine's files are written) is kept inside the caller's
+            // own profile folder, where the GUI's application data folder lies.
+            string profile;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + caller.User.Value))
+               profile = key?.GetValue("ProfileImagePath") as string;
+            if (profile == null || !Path.GetFullPath(appDataFolder).StartsWith(Path.GetFullPath(profile).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+               throw new UnauthorizedAccessException("The application data folder is not inside the caller's profile folder.");
 
             InitializeUserContext(user, appDataFolder);
 
