@@ -42,7 +42,7 @@ namespace Calmedor.Common
             byte[] buffer = new byte[sizeof(int)];
 
             // Path length in characters
-            if (reader.Read(buffer, 0, sizeof(int)) < sizeof(int))
+            if (ReadFully(reader, buffer) < sizeof(int))
             {
                 return false;
             }
@@ -53,9 +53,10 @@ namespace Calmedor.Common
 
             for (int i = 0; i < pathLength; i++)
             {
-                // Short reads are ignored here, so a truncated path leaves stale bytes in the
-                // buffer.
-                _ = reader.Read(buffer, 0, sizeof(char));
+                if (ReadFully(reader, buffer) < sizeof(char))
+                {
+                    throw new InvalidDataException("Package ends inside a path.");
+                }
 
                 char ch = BitConverter.ToChar(buffer, 0);
                 _ = sbPath.Append(ch);
@@ -65,7 +66,10 @@ namespace Calmedor.Common
 
             // File length
             buffer = new byte[sizeof(int)];
-            _ = reader.Read(buffer, 0, sizeof(int));
+            if (ReadFully(reader, buffer) < sizeof(int))
+            {
+                throw new InvalidDataException("Package ends inside a file length.");
+            }
 
             int fileLength = BitConverter.ToInt32(buffer, 0);
 
@@ -102,6 +106,21 @@ namespace Calmedor.Common
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// GZipStream may return fewer bytes than requested, so this reads until the buffer is full
+        /// or the stream ends, and returns the count read.
+        /// </summary>
+        private static int ReadFully(Stream reader, byte[] buffer)
+        {
+            int offset = 0;
+            int read;
+            while (offset < buffer.Length && (read = reader.Read(buffer, offset, buffer.Length - offset)) > 0)
+            {
+                offset += read;
+            }
+            return offset;
         }
 
         private static bool IsInsideDirectory(string directory, string fullPath)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Calmedor.Common;
 using Xunit;
@@ -63,6 +64,31 @@ namespace Calmedor.Tests.Common
             File.WriteAllBytes(package, bytes.Take(bytes.Length / 2).ToArray());
 
             Assert.False(Unpacker.Unpack(package, Path.Combine(dir, "out")));
+        }
+
+        [Fact]
+        public void ReadsEachFieldFullyWhenTheStreamReturnsFewerBytes()
+        {
+            var package = Package(("a.txt", "alpha"), (Path.Combine("sub", "b.txt"), "beta"));
+            var raw = new OneByteStream();
+            using (var gz = new GZipStream(File.OpenRead(package), CompressionMode.Decompress))
+                gz.CopyTo(raw);
+            raw.Position = 0;
+            var target = Path.Combine(dir, "out");
+            var next = typeof(Unpacker).GetMethod("UnpackNextFile", BindingFlags.NonPublic | BindingFlags.Static);
+
+            while ((bool)next.Invoke(null, new object[] { target, raw })) { }
+
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(target, "a.txt")));
+            Assert.Equal("beta", File.ReadAllText(Path.Combine(target, "sub", "b.txt")));
+        }
+
+        /// <summary>
+        /// Hands out one byte per read, as a decompressor may at its buffer boundaries.
+        /// </summary>
+        private class OneByteStream : MemoryStream
+        {
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
         }
     }
 }
