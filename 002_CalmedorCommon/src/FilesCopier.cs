@@ -135,13 +135,16 @@ namespace Calmedor.Common
                         IOHelper.SafeDelete(original);
                         File.Move(item3, original);
                     }
-                    catch (Exception)
+                    catch (Exception restoreException)
                     {
+                        this.logger.Error(@"Can't restore backup " + item3, restoreException);
                     }
                 }
+                // The restored backups are gone; one whose restore move failed is the only copy of
+                // the original, so it stays on disk.
+                list.Clear();
             }
-            // Backups are deleted on success and after rollback; any still here when a restore
-            // move failed are lost.
+            // Backups are deleted on success.
             foreach (string item4 in list)
             {
                 IOHelper.SafeDelete(item4);
