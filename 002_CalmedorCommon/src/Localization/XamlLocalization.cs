@@ -26,8 +26,8 @@ namespace Calmedor.Common.Localization {
 
 
         /// <summary>
-        /// Collects every .xaml entry name from the assembly's compiled WPF resources as a language
-        /// code. Call this before reading Languages, otherwise only en-US is listed.
+        /// Collects the file name of every .xaml or compiled .baml entry in the assembly's WPF resources
+        /// as a language code. Call this before reading Languages, otherwise only en-US is listed.
         /// </summary>
         public static void InitLanguages(Assembly asm)
         {
@@ -38,11 +38,15 @@ namespace Calmedor.Common.Localization {
                 while (items.MoveNext())
                 {
                     var file = (DictionaryEntry)items.Current;
-                    if (new FileInfo(file.Key.ToString()).Extension.Equals(".xaml"))
+                    // Keys are lowercased paths, and a compiled dictionary ends in .baml, e.g.
+                    // "localization/languages/fr-fr.baml".
+                    var key = file.Key.ToString();
+                    var extension = Path.GetExtension(key);
+                    if (extension.Equals(".xaml") || extension.Equals(".baml"))
                     {
-                        // Strips the extension, so "fr-FR.xaml" gives "fr-FR"; the set drops
+                        // The file name without its extension, "fr-fr" here; the set drops
                         // duplicates.
-                        var lang = file.Key.ToString().Replace(".xaml", null);
+                        var lang = Path.GetFileNameWithoutExtension(key);
                         _Languages.Add(lang);
                     }
                 }
@@ -50,10 +54,10 @@ namespace Calmedor.Common.Localization {
         }
 
         /// <summary>
-        /// en-US is always offered even without a matching file, and names that are not valid
-        /// cultures are dropped instead of throwing.
+        /// en-US is always offered even without a matching file, once whatever the case of the file
+        /// name, and names that are not valid cultures are dropped instead of throwing.
         /// </summary>
-        public static IEnumerable<CultureInfo> Languages => new HashSet<string>(_Languages) { "en-US" }.Select(TryGetCulture).Where(x => x != null);
+        public static IEnumerable<CultureInfo> Languages => new HashSet<string>(_Languages, StringComparer.OrdinalIgnoreCase) { "en-US" }.Select(TryGetCulture).Where(x => x != null);
 
         private static CultureInfo TryGetCulture(string code) {
             try {

@@ -1,8 +1,13 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Resources;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using Calmedor.ComLib;
 using Calmedor.Common;
+using Calmedor.Common.Localization;
 using Calmedor.Common.Rpc;
 using Xunit;
 
@@ -52,6 +57,34 @@ namespace Calmedor.Tests.Common
             var loudErrors = Task.Run(() => ProcessHelper.Start("/bin/sh", "-c \"yes err | head -c 300000 1>&2; echo out\""));
             Assert.True(loudErrors.Wait(15000));
             Assert.StartsWith("out", loudErrors.Result.Output);
+        }
+
+        [Fact]
+        public void InitLanguagesListsEachCompiledDictionaryAsItsCulture()
+        {
+            var resources = new MemoryStream();
+            var writer = new ResourceWriter(resources);
+            writer.AddResource("localization/languages/en-us.baml", new byte[0]);
+            writer.AddResource("localization/languages/fr-fr.baml", new byte[0]);
+            writer.Generate();
+
+            XamlLocalization.InitLanguages(new ResourcesAssembly(resources.ToArray()));
+
+            Assert.Equal(new[] { "en-US", "fr-FR" }, XamlLocalization.Languages.Select(c => c.Name).OrderBy(name => name));
+        }
+
+        /// <summary>
+        /// An assembly that holds only the given compiled WPF resources.
+        /// </summary>
+        private class ResourcesAssembly : Assembly
+        {
+            private readonly byte[] resources;
+
+            public ResourcesAssembly(byte[] resources) => this.resources = resources;
+
+            public override AssemblyName GetName() => new AssemblyName("Dictionaries");
+
+            public override Stream GetManifestResourceStream(string name) => name == "Dictionaries.g.resources" ? new MemoryStream(resources) : null;
         }
     }
 }
