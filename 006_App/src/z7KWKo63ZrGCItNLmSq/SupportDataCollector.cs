@@ -1,4 +1,5 @@
 using AppServices;
+using AsyncExtensions;
 using ConnectionEvents;
 using Calmedor.ComLib;
 using Calmedor.Common;
@@ -56,10 +57,9 @@ namespace z7KWKo63ZrGCItNLmSq
                 throw new ArgumentNullException(nameof(progress));
             }
 
-            // The continuation observes and handles every exception, so the returned task
-            // completes normally even when collection fails or is cancelled. Callers cannot see a
-            // failure from the task itself.
-            return Task.Run(() => CollectSupportData(request, token, progress), token).ContinueWith(task =>
+            // The continuation logs every exception; the returned task still ends as the
+            // collection did (cancelled, faulted or done), so callers can report a failed send.
+            return Task.Run(() => CollectSupportData(request, token, progress), token).ContinueWithTask(task =>
             {
                 if (task.IsCanceled)
                 {
